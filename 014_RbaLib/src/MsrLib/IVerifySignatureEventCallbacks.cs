@@ -1,0 +1,8 @@
+namespace MsrLib {
+    public interface IVerifySignatureEventCallbacks : IMsrEventCallbacks
+    {
+        void SignatureVerified(SignatureVerificationResult result);
+
+    }
+
+}

@@ -1,0 +1,6 @@
+namespace MsrLib.IoKit
+{
+    class NamespaceDoc
+    {
+    }
+}

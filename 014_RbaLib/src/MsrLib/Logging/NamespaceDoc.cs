@@ -1,0 +1,6 @@
+namespace MsrLib.Logging
+{
+    class NamespaceDoc
+    {
+    }
+}

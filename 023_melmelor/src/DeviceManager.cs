@@ -1,0 +1,346 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+
+namespace melmelor
+{
+    /// <summary>
+    /// Base for reader managers. Delegates handed to RUANative.dll are kept in fields so the
+    /// garbage collector does not collect them while native code may still call them.
+    /// </summary>
+    public abstract class DeviceManager
+    {
+        #region Native Methods & Callbacks
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void onProgressHandlerDel(ProgressMessage msg, IntPtr additionalMsg);
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void onConnectedCallbackDel();
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void onErrorCallbackDel(IntPtr msg);
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        protected delegate void onPairSucceededCallbackDel();
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        protected delegate void onPairFailedCallbackDel();
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        protected delegate void onLEDPairSequenceConfirmationCallbackDel(IntPtr sequencesString);
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        protected delegate void onPairCancelledCallbackDel();
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void onDisConnectedCallbackDel();
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void onProgressCallbackDel(ProgressMessage progressMsg, String additionalMsg);
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void onResponseCallbackDel(IntPtr responseMap, int mapSize);
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void DeviceDiscoveredCallbackDel(string deviceName, string deviceAddress, CommunicationType commType);
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void DiscCompleteCallbackDel();
+
+        /// <summary>
+        /// Native entry points return immediately or block; callers wrap the blocking ones in
+        /// Task.Run so the calling thread is not held up.
+        /// </summary>
+        [DllImport("RUANative.dll", CallingConvention = CallingConvention.StdCall)]
+        protected static extern int nativeSearchDevicesAll(DeviceDiscoveredCallbackDel cbFunction, DiscCompleteCallbackDel cbFunction1);
+
+        [DllImport("RUANative.dll", CallingConvention = CallingConvention.StdCall)]
+        protected static extern int nativeSearchDevices(IntPtr[] commTypesList, int commTypeSize, DeviceDiscoveredCallbackDel cbFunction, DiscCompleteCallbackDel cbFunction1);
+
+        [DllImport("RUANative.dll", CallingConvention = CallingConvention.StdCall)]
+        protected static extern void nativeActivateDevice(string deviceName, string deviceAddress, CommunicationType commType, onConnectedCallbackDel onConnectedCallback, onErrorCallbackDel onErrorCallback);
+
+        [DllImport("RUANative.dll", CallingConvention = CallingConvention.StdCall)]
+        protected static extern void nativeActivateDeviceWithPairingListener(string deviceName, string deviceAddress, CommunicationType commType, onConnectedCallbackDel onConnectedCallback, onErrorCallbackDel onErrorCallback, onPairSucceededCallbackDel onPairSucceedCallback, onPairFailedCallbackDel onPairFailedCallback, onLEDPairSequenceConfirmationCallbackDel onLEDPairSequenceConfirmationCallback, onPairCancelledCallbackDel onPairCancelledCallback);
+
+        [DllImport("RUANative.dll", CallingConvention = CallingConvention.StdCall)]
+        protected static extern void nativeDisconnectDevice(string deviceName, string deviceAddress, CommunicationType commType, onDisConnectedCallbackDel onDisconnectedCallback);
+
+        [DllImport("RUANative.dll", CallingConvention = CallingConvention.StdCall)]
+        protected static extern void nativeDisconnectDeviceWithError(string deviceName, string deviceAddress, CommunicationType commType, onDisConnectedCallbackDel onDisconnectedCallback, onErrorCallbackDel onErrorCallback);
+
+        [DllImport("RUANative.dll", CallingConvention = CallingConvention.StdCall)]
+        protected static extern void nativeGetBatteryStatus(onProgressCallbackDel cbFunction, onResponseCallbackDel cbFunction1);
+
+        [DllImport("RUANative.dll", CallingConvention = CallingConvention.StdCall)]
+        protected static extern void nativeGetBatteryLevelWithChargingStatus(onProgressCallbackDel cbFunction, onResponseCallbackDel cbFunction1);
+
+        [DllImport("RUANative.dll", CallingConvention = CallingConvention.StdCall)]
+        protected static extern int nativeRegisterProgressHandler(onProgressHandlerDel del1);
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void onDownloadProgressCallbackDel(int current, int total);
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void onDownloadErrorCallbackDel(int error);
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void onDownloadCompleteCallbackDel();
+
+        /// <summary>
+        /// Static fields keep download callback delegates alive for the native side across
+        /// instances.
+        /// </summary>
+        protected static DownloadCallback nativeDownloadCallbackStatic = null;
+        protected static onDownloadProgressCallbackDel onDownloadProgressCallbackDelStatic = null;
+        protected static onDownloadErrorCallbackDel onDownloadErrorCallbackDelStatic = null;
+        protected static onDownloadCompleteCallbackDel onDownloadCompleteCallbackDelStatic = null;
+
+        #endregion
+
+        #region Abstract Class Properties & Methods
+        protected KeyPadControl m_KeyPadControl;
+        protected DisplayControl m_DisplayControl;
+
+        public abstract ConfigurationManager getConfigurationManager();
+
+        public abstract TransactionManager getTransactionManager();
+
+        public abstract DeviceType? getType();
+
+        public abstract void enableFirmwareUpdateMode(DeviceResponseHandler devResp);
+
+        public abstract void UpdateFirmware(String path, IDownloadCallback downloadCB, bool bSmartUpdate, ReaderVersionInfo readerInfo, bool bRepackageOnly);
+
+        public abstract void cancelFirmwareUpdate();
+
+        public abstract DeviceStatus? isReady();
+
+        public abstract KeyPadControl getKeyPadControl();
+
+        public abstract DisplayControl getDisplayControl();
+
+        #endregion
+        /// <summary>
+        /// del1 to del7 and delOnError hold the callbacks passed to native code; a second connect
+        /// or disconnect overwrites them, so only the latest set is kept alive.
+        /// </summary>
+        private onConnectedCallbackDel del1;
+        private onErrorCallbackDel del2;
+        private NativePairingListener cbObj;
+        private onPairSucceededCallbackDel del3;
+        private onPairFailedCallbackDel del4;
+        private onLEDPairSequenceConfirmationCallbackDel del5;
+        private onPairCancelledCallbackDel del6;
+        private onDisConnectedCallbackDel del7;
+        private onErrorCallbackDel delOnError;
+        /// <summary>
+        /// Static lists are shared by every DeviceManager instance, while the events they feed
+        /// belong to one instance.
+        /// </summary>
+        private static List<nativeDeviceStatusHandler> registeredNativeCallbackHandlers = new List<nativeDeviceStatusHandler>();
+        private static List<nativeProgressHandler> registeredProgressHandlers = new List<nativeProgressHandler>();
+
+        protected event onConnectedCallbackDel onConnectedCallbackEvent;
+        protected event onDisConnectedCallbackDel onDisConnectedCallbackEvent;
+        protected event onErrorCallbackDel onErrorCallbackEvent;
+        protected event onProgressHandlerDel onProgressCallbackEvent;
+
+        /// <summary>
+        /// Counts this instance's progress handlers so that only the first one is registered
+        /// natively.
+        /// </summary>
+        int progressHandlerCount = 0;
+
+        public void getBatteryStatus(DeviceResponseHandler devResp)
+        {
+            // Keep the proxy from Attach in scope for the native call; its delegates are what the
+            // driver calls back.
+            var proxy = nativeDeviceResponseHandler.Attach(devResp);
+            // The task is not awaited; results and errors arrive only through devResp.
+            var t = Task.Run(() => nativeGetBatteryStatus(proxy.onProgressCallbackDel, proxy.onResponseCallbackDel));
+        }
+
+        public void getBatteryLevelWithChargingStatus(DeviceResponseHandler devResp)
+        {
+            var proxy = nativeDeviceResponseHandler.Attach(devResp);
+            var t = Task.Run(() => nativeGetBatteryLevelWithChargingStatus(proxy.onProgressCallbackDel, proxy.onResponseCallbackDel));
+        }
+
+        public void searchDevices(SearchListener searchListener)
+        {
+            var cbObj = nativeSearchListener.Attach(searchListener);
+            
+            var t = Task.Run(() => nativeSearchDevicesAll(cbObj.delDeviceDiscovered, cbObj.delDiscComplete));
+        }
+
+        public void searchDevices(List<CommunicationType> commTypes, SearchListener searchListener)
+        {
+            var cbObj = nativeSearchListener.Attach(searchListener);
+            // Each CommunicationType is passed as its integer value wrapped in an IntPtr; for
+            // example, a list of two types becomes a two-element array with the count 2.
+            IntPtr[] s_array = new IntPtr[commTypes.Count];
+            int i = 0;
+            foreach (CommunicationType entry in commTypes)
+            {
+                s_array[i] = new IntPtr((int)entry);
+                i++;
+            }
+
+            // The array and count are captured before the task runs, so later changes to commTypes
+            // do not change this search.
+            var t = Task.Run(() => { nativeSearchDevices(s_array, commTypes.Count, cbObj.delDeviceDiscovered, cbObj.delDiscComplete); });
+        }
+
+        public void InitializeDevice(Device device) {
+          // Assign to fields before starting the task so the delegates stay reachable until native
+          // code calls them back.
+          del1 = new onConnectedCallbackDel(setDeviceStatusConnected);
+          del2 = new onErrorCallbackDel(setDeviceStatusError);
+          var t = Task.Run(() => nativeActivateDevice(device.getDeviceName(), device.getDeviceAddress(), device.getCommunicationType(), del1, del2));
+        }
+
+        public void InitializeDeviceWithPairingListener(Device device, PairingListener pairingListener) {
+          del1 = new onConnectedCallbackDel(setDeviceStatusConnected);
+          del2 = new onErrorCallbackDel(setDeviceStatusError);
+          // The pairing callbacks are bound to cbObj, so cbObj must stay reachable as long as del3
+          // to del6 are.
+          cbObj = new NativePairingListener(pairingListener);
+          del3 = new onPairSucceededCallbackDel(cbObj.onNativePairSucceeded);
+          del4 = new onPairFailedCallbackDel(cbObj.onNativePairFailed);
+          del5 = new onLEDPairSequenceConfirmationCallbackDel(cbObj.onNativeLEDPairSequenceConfirmation);
+          del6 = new onPairCancelledCallbackDel(cbObj.onNativePairCancelled);
+
+          var t = Task.Run(() => nativeActivateDeviceWithPairingListener(device.getDeviceName(), device.getDeviceAddress(), device.getCommunicationType(), del1, del2, del3, del4, del5, del6));
+        }
+
+        public void disconnectDevice(Device device, Action onDisconnected = null, Action onError = null)
+        {
+            // The disconnect callback first raises the status event, then runs the caller's
+            // action.
+            del7 = new onDisConnectedCallbackDel(
+                () =>
+                {
+                    setDeviceStatusDisconnected();
+                    onDisconnected?.Invoke();
+                }
+            );
+            delOnError = new onErrorCallbackDel((IntPtr msg) => { onError?.Invoke(); });
+            // Called on the calling thread, unlike connect, so it blocks for as long as the native
+            // call does.
+            nativeDisconnectDeviceWithError(device.getDeviceName(), device.getDeviceAddress(), device.getCommunicationType(), del7, delOnError);
+        }
+
+        private void setDeviceStatusConnected() {
+            onConnectedCallbackEvent?.Invoke();
+        }
+
+        /// <summary>
+        /// Fires the status event before clearing the fields, so handlers run while the delegates
+        /// are still referenced.
+        /// </summary>
+        private void setDeviceStatusError(IntPtr msg)
+        {
+            onErrorCallbackEvent?.Invoke(msg);
+
+            //de-register all callback to prevent crash    
+            del1 = null;
+            del2 = null;
+            cbObj = null;
+            del3 = null;
+            del4 = null;
+            del5 = null;
+            del6 = null;
+            del7 = null;
+            delOnError = null;
+        }
+
+        private void setDeviceStatusDisconnected()
+        {
+            onDisConnectedCallbackEvent?.Invoke();
+
+            //de-register all callback to prevent crash     
+            del1 = null;
+            del2 = null;
+            cbObj = null;
+            del3 = null;
+            del4 = null;
+            del5 = null;
+            del6 = null;
+            del7 = null;
+            delOnError = null;
+        }
+
+        /// <summary>
+        /// Returns the live shared list, so changes made by callers affect registration directly.
+        /// </summary>
+        public static List<nativeDeviceStatusHandler> getNativeDevicestatusHandlerList()
+        {
+            return registeredNativeCallbackHandlers;
+        }
+
+        /// <summary>
+        /// One wrapper per registration; registering the same handler twice subscribes it twice.
+        /// </summary>
+        public void registerDeviceStatusHandler(DeviceStatusHandler deviceStatusHandler)
+        {
+            var nativeDevStatHandlerObj = new nativeDeviceStatusHandler(deviceStatusHandler);
+            onDisConnectedCallbackEvent += nativeDevStatHandlerObj.del1;
+            onConnectedCallbackEvent += nativeDevStatHandlerObj.del2;
+            onErrorCallbackEvent += nativeDevStatHandlerObj.del3;
+            registeredNativeCallbackHandlers.Add(nativeDevStatHandlerObj);
+        }
+
+        public void unRegisterDeviceStatusHandler(DeviceStatusHandler deviceStatusHandler)
+        {
+            foreach (nativeDeviceStatusHandler nativeDevStatHandlerObj in registeredNativeCallbackHandlers)
+            {
+                // Removes only the first matching wrapper and then breaks, since changing the list
+                // while enumerating it would throw.
+                if (nativeDevStatHandlerObj.getDevStatHandlerObject().Equals(deviceStatusHandler))
+                {
+                    onDisConnectedCallbackEvent -= nativeDevStatHandlerObj.del1;
+                    onConnectedCallbackEvent -= nativeDevStatHandlerObj.del2;
+                    onErrorCallbackEvent -= nativeDevStatHandlerObj.del3;
+                    registeredNativeCallbackHandlers.Remove(nativeDevStatHandlerObj);
+                    break;
+                }
+            }
+        }
+
+        public void registerProgressHandler(ProgressHandler progressHandler)
+        {
+            var nativeProgHandlerObj = new nativeProgressHandler(progressHandler);
+            onProgressCallbackEvent += nativeProgHandlerObj.del1;
+            registeredProgressHandlers.Add(nativeProgHandlerObj);
+
+            // Only the first handler's delegate goes to the driver; later handlers are reached
+            // through onProgressCallbackEvent only if that delegate raises it.
+            if (progressHandlerCount == 0)
+            {
+                nativeRegisterProgressHandler(nativeProgHandlerObj.del1);
+            }
+
+            progressHandlerCount++;
+        }
+
+        public void unRegisterProgressHandler(ProgressHandler progressHandler)
+        {
+            foreach (nativeProgressHandler nativeProgHandlerObj in registeredProgressHandlers)
+            {
+                if (nativeProgHandlerObj.getProgressHandlerObject().Equals(progressHandler))
+                {
+                    // Unregistering the handler whose delegate went to the driver does not
+                    // re-register another, and the count can reach zero again, causing a new
+                    // native registration on the next add.
+                    onProgressCallbackEvent -= nativeProgHandlerObj.del1;
+                    registeredProgressHandlers.Remove(nativeProgHandlerObj);
+                    progressHandlerCount--;
+                    break;
+                }
+            }
+        }
+    }
+}
