@@ -44,6 +44,9 @@ using FreewayResponseSubType=Freeway.Clients.SoapWebReference.FreewaySubType;
 
 namespace WelsaLor
 {
+    /// <summary>
+    /// Credentials needed to process payment.  Currently supports Freeway and EstPOS credentials.
+    /// </summary>
     public interface IFreewayCredentials
     {
         string ClientId { get; set; }
@@ -299,11 +302,6 @@ namespace WelsaLor
     [Serializable()]
     public enum TransactionOptions
     { None = 0 }
-
-    public interface ITransportRequest
-    {
-        MessageBase GetResponseMessage();
-    }
 
     public enum DccElectionStatus
     {
@@ -572,8 +570,6 @@ namespace WelsaLor
         [XmlEnum("X")]
         Off
     }
-
-    internal delegate void DropEventHandler(object sender, DropEventArgs e);
 
     [Serializable]
     public enum PaymentDataSource

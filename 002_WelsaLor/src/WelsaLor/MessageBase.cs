@@ -1,4 +1,3 @@
-using MsrLib.Serialization;
 using System;
 using System.ComponentModel;
 using System.Xml;

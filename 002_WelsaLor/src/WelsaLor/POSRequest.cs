@@ -9,15 +9,6 @@ using Freeway.Clients.SoapWebReference;
 
 namespace WelsaLor
 {
-    /// <summary>
-    /// Credentials needed to process payment.  Currently supports Freeway and EstPOS credentials.
-    /// </summary>
-    public interface IFreewayCredentials
-    {
-        string ClientId { get; set; }
-        string EsKey { get; set; }
-    }
-
     #region POSRequest
     /// <summary>
     /// A single payment request from the point-of-sale. The ShouldSerialize methods below are

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Xml.Serialization;
 using WelsaLor.ReceiptData;
 
-namespace WelsaLor
+namespace WelsaLor.TransFlow
 {
     [XmlType("beginPaymentRequest"), XmlRoot("beginPaymentRequest")]
     public class BeginPaymentRequest : TransactionSessionRequestBase, IRequestBase<BeginPaymentResponse>, IReceiptFormatParams

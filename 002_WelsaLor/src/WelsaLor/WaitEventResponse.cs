@@ -5,7 +5,7 @@ using WelsaLor.ReceiptData;
 using WelsaLor.TransFlow.Events;
 using WelsaLor.Utilities;
 
-namespace WelsaLor
+namespace WelsaLor.TransFlow
 {
     /// <summary>
     /// waitEventResponse for all flow type events (use the event type to figure out specifically what Event is inside

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Security;
+using System.Xml.Serialization;
 
 namespace Atlas.Collections
 {
@@ -129,6 +130,7 @@ namespace Atlas.Collections
 
     /// <summary>
     /// Controls the behavior of PathRouter when TryGetRoute is called
+    /// Serialized in XML as "exact" or "prefix".
     /// </summary>
     public enum PathMatchMode
     {
@@ -138,12 +140,14 @@ namespace Atlas.Collections
         /// directory-like paths where only the leaf directory should respond
         /// to a URL request.
         /// </summary>
-        ExactMatch,
+        [XmlEnum("exact")]
+        ExactMatch = 0,
 
         /// <summary>
         /// This pattern matches any path that starts with the given base path.
         /// </summary>
-        PrefixMatch,
+        [XmlEnum("prefix")]
+        PrefixMatch = 1,
     }
 
 

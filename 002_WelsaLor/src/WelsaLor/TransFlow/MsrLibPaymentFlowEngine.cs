@@ -1435,7 +1435,7 @@ namespace WelsaLor.TransFlow
         /// <summary>
         /// Approves everything offline and records nothing. It is used when no gateway is supplied.
         /// </summary>
-        protected class NullPaymentProcessor : PoiDrivers.AlsaNiaProcessor
+        protected class NullPaymentProcessor : AlsaNiaProcessor
         {
             public static readonly NullPaymentProcessor Instance = new NullPaymentProcessor();
 
@@ -1460,7 +1460,7 @@ namespace WelsaLor.TransFlow
                 return OfflineResult();
             }
 
-            public PoiDrivers.PaymentProcessorResponseData Authorize(PoiDrivers.PaymentStateData psd, CardSwipeEvents e, bool allowSaf, bool forceOffline)
+            public PoiDrivers.PaymentProcessorResponseData Authorize(PaymentStateData psd, CardSwipeEvents e, bool allowSaf, bool forceOffline)
             {
                 return OfflineResult();
             }
@@ -1479,12 +1479,12 @@ namespace WelsaLor.TransFlow
                 return OfflineResult();
             }
 
-            public PoiDrivers.PaymentProcessorResponseData KeyExchange(PoiDrivers.PaymentStateData psd, CardSwipeEvents e)
+            public PoiDrivers.PaymentProcessorResponseData KeyExchange(PaymentStateData psd, CardSwipeEvents e)
             {
                 return OfflineResult();
             }
 
-            public DccRateResponseData GetDccRate(PoiDrivers.PaymentStateData psd, CardSwipeEvents e)
+            public DccRateResponseData GetDccRate(PaymentStateData psd, CardSwipeEvents e)
             {
                 return new DccRateResponseData();
             }
@@ -1502,7 +1502,7 @@ namespace WelsaLor.TransFlow
             {
             }
 
-            public void UpdateOfflineChipData(MsrLib.CardSwipeEvents e)
+            public void UpdateOfflineChipData(CardSwipeEvents e)
             {
                
             }

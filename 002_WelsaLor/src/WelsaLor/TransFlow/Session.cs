@@ -55,7 +55,7 @@ namespace WelsaLor.TransFlow{
     }
 
     [XmlRoot("beginTransRequest")]
-    [XmlType("beginTransReque[st")]
+    [XmlType("beginTransRequest")]
     public class BeginTransRequest: TransactionStateRequestBase, IRequestBase<BeginTransResponse>
     {
         [XmlElement("displayData")]

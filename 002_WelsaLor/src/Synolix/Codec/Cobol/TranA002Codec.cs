@@ -10,6 +10,8 @@ namespace Synolix.Codec.Cobol
     {
         public TranA002Codec() : base("TRANA002") { }
 
+        protected TranA002Codec(string messageType) : base(messageType) { }
+
         private static readonly CobolField RequestId = new CobolField("RequestId", 32);
         private static readonly CobolField AccountBalance = new CobolField("AccountBalance", 9);
         private static readonly CobolField ApprovedAmount = new CobolField("ApprovedAmount", 9);
@@ -23,8 +25,8 @@ namespace Synolix.Codec.Cobol
         private static readonly CobolField CardIssuerName = new CobolField("cardIssuerName", 30);
 
         /// <summary>
-        /// Decode does not consume the 19 reserved characters that Encode writes between
-        /// SigCaptured and Token.
+        /// Reads fields in the same order that Encode writes them, the 19 reserved characters
+        /// between SigCaptured and Token included.
         /// </summary>
         public static TransactionResponse Decode(CobolMessageCodec ctx, CobolCookieData ccd, CobolMessageReader r, string type)
         {
@@ -41,6 +43,7 @@ namespace Synolix.Codec.Cobol
             a.CardTypeCode = r.ReadInteger(CardType3);
             // Any character other than 'Y' decodes as false.
             a.SigCaptured = r.ReadChar(SigCaptured) == 'Y';
+            r.ReadString(Reserved1);
             a.Token = r.ReadString(Token);
             a.ExpiryDate = r.ReadString(ExpiryDate);
             a.CardIssuerName = r.ReadString(CardIssuerName);

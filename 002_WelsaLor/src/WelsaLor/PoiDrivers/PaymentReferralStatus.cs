@@ -1,0 +1,13 @@
+namespace WelsaLor.PoiDrivers
+{
+    /// <summary>
+    /// How the POS settled a referral.
+    /// </summary>
+    public enum PaymentReferralStatus
+    {
+        Unspecified,
+        Declined,
+        ApproveOffline,
+        PosStored,
+    }
+}

@@ -1,0 +1,10 @@
+using System.Xml.Serialization;
+
+namespace WelsaLor.TransFlow
+{
+    [XmlRoot("signOffResponse")]
+    [XmlType("signOffResponse")]
+    public class SignOffResponse : TransactionStateResponseBase
+    {
+    }
+}

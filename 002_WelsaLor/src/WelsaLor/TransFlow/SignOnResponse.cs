@@ -1,0 +1,10 @@
+using System.Xml.Serialization;
+
+namespace WelsaLor.TransFlow
+{
+    [XmlRoot("signOnResponse")]
+    [XmlType("signOnResponse")]
+    public class SignOnResponse : TransactionStateResponseBase
+    {
+    }
+}
