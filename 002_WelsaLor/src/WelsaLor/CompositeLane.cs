@@ -33,7 +33,7 @@ namespace WelsaLor
 			((CancellationTokenSource)state).Cancel();
 		}
 
-		internal delegate TransactionResponse RunTransaction(TransactionRequest request, SusannaLane lane);
+		internal delegate TransactionResponse RunTransaction(TransactionRequest request, SynolixLane lane);
 
 		/// <summary>
 		/// Result comes from the first lane task to finish; every other lane is cancelled, awaited
@@ -42,12 +42,12 @@ namespace WelsaLor
 		private async Task<TransactionResponse> AsyncRunTransaction(RunTransaction runTransaction, TransactionRequest originalRequest)
 		{
 			#region Filter lanes
-			var lanes = new List<SusannaLane>();
+			var lanes = new List<SynolixLane>();
 			for (int i = 0; i < _lanes.Length; i++)
 			{
 				// Member lanes that are not registered or do not support the request type are
 				// skipped; none left gives error 3140.
-				SusannaLane lane = (SusannaLane)DispatchableLaneCollection.GetLane(_lanes[i].VirtualLaneId);
+				SynolixLane lane = (SynolixLane)DispatchableLaneCollection.GetLane(_lanes[i].VirtualLaneId);
 				if (lane != null)
 				{
 					if (lane.IsSupported(originalRequest.GetTransactionRequestType()))
@@ -119,10 +119,10 @@ namespace WelsaLor
 		private async Task<TransactionResponse> AsyncRunPaymentTransaction(TransactionRequest originalRequest)
 		{
 			#region Filter lanes
-			var lanes = new List<SusannaLane>();
+			var lanes = new List<SynolixLane>();
 			for (int i = 0; i < _lanes.Length; i++)
 			{
-				var lane = (SusannaLane)DispatchableLaneCollection.GetLane(_lanes[i].VirtualLaneId);
+				var lane = (SynolixLane)DispatchableLaneCollection.GetLane(_lanes[i].VirtualLaneId);
 				if (lane != null)
 				{
 					if (lane.IsSupported(originalRequest.GetTransactionRequestType()))
@@ -138,7 +138,7 @@ namespace WelsaLor
 			#endregion
 			var masterCts = new CancellationTokenSource();
 			originalRequest.CancellationToken.Register(Abort, masterCts);
-			var individualLaneCts = new Dictionary<SusannaLane, CancellationTokenSource>();
+			var individualLaneCts = new Dictionary<SynolixLane, CancellationTokenSource>();
 			foreach (var lane in lanes)
 			{
 				var cts = new CancellationTokenSource();

@@ -232,11 +232,11 @@ namespace WelsaLor
         public void ResetDevice(int laneID)
         {
             IDispatchableLane genericLane = DispatchableLaneCollection.GetLane(laneID);
-            // Only an exact SusannaLane is handled. A subclass fails this type check, and any
+            // Only an exact SynolixLane is handled. A subclass fails this type check, and any
             // other lane ID is ignored silently.
-            if (genericLane != null && genericLane.GetType() == typeof(SusannaLane))
+            if (genericLane != null && genericLane.GetType() == typeof(SynolixLane))
             {
-                SusannaLane lane = (SusannaLane)genericLane;
+                SynolixLane lane = (SynolixLane)genericLane;
                 IMsrCardReadOperation op = lane.GetPaymentOperation();
 
                 // A lane with no operation in progress still reports OperatorCancel to the UI.

@@ -172,7 +172,7 @@ namespace WelsaLor
         {
             var devicePropsAdapter = MsrLibPalDeviceAdapterFactory.GetPalDeviceProperties(device);
 
-            var poiDriver = SusannaDispatcher.GetPoiDriver(device);
+            var poiDriver = SynolixDispatcher.GetPoiDriver(device);
 
             // The "as" cast yields null for any other response type, and the next use of dinfo
             // then throws before anything is sent.

@@ -26,7 +26,7 @@ using WelsaLor.Util;
 
 namespace WelsaLor
 {
-    public class SynolixDaemon
+    public class SusannaDaemon
     {
         public enum WorkstationMethod
         {
@@ -39,7 +39,7 @@ namespace WelsaLor
         private const int DefaultPort = 9082;
 
         private VirtualWorkstationMap _virtualWorkstationMap;
-        private SynolixPalManager _palManager;
+        private SusannaPalManager _palManager;
         private WelsaLorLogger _mainLogger;
         private MsrLogLevel _mainLogLevel;
         private MsrLogLevel _laneLogLevel;
@@ -356,7 +356,7 @@ namespace WelsaLor
         /// the device library is initialized, lanes are configured before the listeners start, and
         /// front-end connections for single-lane mode are made last.
         /// </summary>
-        public SynolixDaemon(WelsaLorLogger mainLogger, NameValueCollection config)
+        public SusannaDaemon(WelsaLorLogger mainLogger, NameValueCollection config)
         {
             _mainLogger = mainLogger;
 
@@ -385,7 +385,7 @@ namespace WelsaLor
             BinMapDebug.Initialize(mainLogger);
 
             _mainLogger.LogMessage(MsrLogLevel.Info, "Initializing PAL");
-            _palManager = new SynolixPalManager(cfg);
+            _palManager = new SusannaPalManager(cfg);
             if (_palManager.Initialize(_mainLogger))
             {
                 _mainLogger.LogMessage(MsrLogLevel.Info, "PAL initialized.");
@@ -431,7 +431,7 @@ namespace WelsaLor
             MsrLibKernel.LaneFactory = LaneFactory;
             MsrLibKernel.LaneCreated += MsrLibKernel_LaneCreated;
 
-            MsrLibKernel.LocalStorageService = new SynolixLocalStorageService();
+            MsrLibKernel.LocalStorageService = new SusannaLocalStorageService();
 
             if (_multiLane && TerminalConfigFileWatcher.Enabled(_cfg))
             {

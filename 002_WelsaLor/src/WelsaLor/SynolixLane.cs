@@ -26,8 +26,8 @@ namespace WelsaLor
         /// <summary>
         /// One lock per lane, created with the lane and never replaced.
         /// </summary>
-        public SynolixLaneLock Lock { get { return _lock; } }
-        readonly SynolixLaneLock _lock = new SynolixLaneLock();
+        public SusannaLaneLock Lock { get { return _lock; } }
+        readonly SusannaLaneLock _lock = new SusannaLaneLock();
 
         /// <summary>
         /// Payment operation associated with this lane which is currently running.
@@ -71,7 +71,7 @@ namespace WelsaLor
 
         public SynolixLane(MsrDeviceLaneCreateParams cp) : base(cp)
         {
-            Logger = new SynolixLaneLogger(cp.LaneId, cp.LogTarget);
+            Logger = new SusannaLaneLogger(cp.LaneId, cp.LogTarget);
             // Resets the shared counter for all lanes, not only this one.
             Interlocked.Exchange(ref _p2peFailureCount, 0);
 
@@ -133,7 +133,7 @@ namespace WelsaLor
         {
             // If no UI is connected the update is dropped without notice; a disposed or aborted
             // channel is only logged, so UI failures never reach the caller.
-            ISynolixCallBacks CallBack = SynolixAgent.getDispatcher();
+            ISusannaCallBacks CallBack = SusannaAgent.getDispatcher();
             if (CallBack != null)
             {
                 try
@@ -153,7 +153,7 @@ namespace WelsaLor
 
         public virtual void UpdateUIDeviceState(DeviceState state)
         {
-            ISynolixCallBacks CallBack = SynolixAgent.getDispatcher();
+            ISusannaCallBacks CallBack = SusannaAgent.getDispatcher();
             if (CallBack != null)
             {
                 try
@@ -178,7 +178,7 @@ namespace WelsaLor
 
             try
             {
-                ISynolixCallBacks CallBack = SynolixAgent.getDispatcher();
+                ISusannaCallBacks CallBack = SusannaAgent.getDispatcher();
                 if (CallBack == null)
                 {
                     base.Logger.LogMessage(MsrLogLevel.Error, "Unable to perform DCC: UI is not available.");
@@ -325,7 +325,7 @@ namespace WelsaLor
         #region - MUST POS Messages -
         internal virtual void UpdateUISignature(ISigCapData data)
         {
-            ISynolixCallBacks CallBack = SynolixAgent.getDispatcher();
+            ISusannaCallBacks CallBack = SusannaAgent.getDispatcher();
             if (CallBack != null)
             {
                 try

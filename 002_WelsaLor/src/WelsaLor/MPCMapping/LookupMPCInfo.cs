@@ -13,7 +13,7 @@ namespace WelsaLor.MPCMapping
     /// <summary>
     /// One site lookup result, keyed by the same cache key used to store it.
     /// </summary>
-    public class EvtanorStateInfo : IEvtanorStateInfo
+    public class EvtanorStateInfo : IMarshaStateInfo
     {
         /// <summary>
         /// EvtanorStateInfo
@@ -21,7 +21,7 @@ namespace WelsaLor.MPCMapping
         public EvtanorStateInfo(string cacheKey, string evtanorCode, string deviceId, string workstationId, string storeId, string terminalId)
         {
             this.CacheKey = cacheKey;
-            this.EvtanorCode = evtanorCode;
+            this.MarshaCode = evtanorCode;
             this.DeviceId = deviceId;
             this.WorkstationId = workstationId;
             this.StoreId = storeId;
@@ -32,7 +32,7 @@ namespace WelsaLor.MPCMapping
         public string StoreId { get; }
         public string TerminalId { get; }
         public string WorkstationId { get; }
-        public string EvtanorCode { get; }
+        public string MarshaCode { get; }
     }
 
     /// <summary>
@@ -62,7 +62,7 @@ namespace WelsaLor.MPCMapping
         /// Static, so shared by all mappers in the process; site, device and workstation are
         /// compared case-insensitively.
         /// </summary>
-        private static Dictionary<string, IEvtanorStateInfo> mpcCache = new Dictionary<string, IEvtanorStateInfo>(StringComparer.OrdinalIgnoreCase);
+        private static Dictionary<string, IMarshaStateInfo> mpcCache = new Dictionary<string, IMarshaStateInfo>(StringComparer.OrdinalIgnoreCase);
 
         private static readonly object lockCache = new object();
 
@@ -77,9 +77,9 @@ namespace WelsaLor.MPCMapping
         /// Returns cached IDs if present, else asks the asset service. Success is not cached here;
         /// HandleResponse adds it later.
         /// </summary>
-        public IEvtanorStateInfo GetMPCMapping(IMsrLogger logger, LogEntry logEntry, string siteCode, string deviceId = null, string workstationId = null)
+        public IMarshaStateInfo GetMPCMapping(IMsrLogger logger, LogEntry logEntry, string siteCode, string deviceId = null, string workstationId = null)
         {
-            IEvtanorStateInfo info = null;
+            IMarshaStateInfo info = null;
 
             var cacheKey = GetCacheKey(siteCode ,deviceId, workstationId);
             // The lock covers only the cache read; the remote call runs outside it, so parallel
@@ -139,7 +139,7 @@ namespace WelsaLor.MPCMapping
         /// Code "234" or not-found evicts the entry so the next lookup asks the service again; any
         /// other code caches it.
         /// </summary>
-        public void HandleResponse(string errorCode, IEvtanorStateInfo evtanorInfo)
+        public void HandleResponse(string errorCode, IMarshaStateInfo evtanorInfo)
         {
 
             lock (lockCache)
@@ -156,7 +156,7 @@ namespace WelsaLor.MPCMapping
                     // Only complete entries are cached; a blank site, store or terminal ID is
                     // never stored, and an existing key stays.
                     if (!mpcCache.ContainsKey(evtanorInfo.CacheKey) 
-                        && !string.IsNullOrWhiteSpace(evtanorInfo.EvtanorCode) 
+                        && !string.IsNullOrWhiteSpace(evtanorInfo.MarshaCode) 
                         && !string.IsNullOrWhiteSpace(evtanorInfo.StoreId) 
                         && !string.IsNullOrWhiteSpace(evtanorInfo.TerminalId))
                     {

@@ -263,7 +263,7 @@ namespace WelsaLor.PoiDrivers
         private DccElectionStatus DisplayDccForm(DccPromptRequest promptRequest)
         {
             DccElectionStatus retVal = DccElectionStatus.None;
-            var dev = SusannaDispatcher.GetPoiDriver(this._device);
+            var dev = SynolixDispatcher.GetPoiDriver(this._device);
             if (dev.CanDccPrompt) retVal = dev.DccPrompt(promptRequest);
             return retVal;
         }

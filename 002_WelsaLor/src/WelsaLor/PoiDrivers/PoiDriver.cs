@@ -104,7 +104,7 @@ namespace WelsaLor.PoiDrivers
         }
 
         // Get donation asks
-        public virtual decimal PromptForDonation(PromptForDonationRequest req, TransactionRequest tranreq, SusannaLane lane)
+        public virtual decimal PromptForDonation(PromptForDonationRequest req, TransactionRequest tranreq, SynolixLane lane)
         {
             var state = DonationPromptState.PresetValues;
             var donationAmount = 0.00m;
@@ -134,7 +134,7 @@ namespace WelsaLor.PoiDrivers
             return donationAmount;
         }
 
-        protected virtual DonationPromptState GetDonationPresetAmount(PromptForDonationRequest donationreq, out decimal donationAmount, TransactionRequest tranreq, SusannaLane lane)
+        protected virtual DonationPromptState GetDonationPresetAmount(PromptForDonationRequest donationreq, out decimal donationAmount, TransactionRequest tranreq, SynolixLane lane)
         {
             donationAmount = 0m;
             return DonationPromptState.Done;
@@ -146,7 +146,7 @@ namespace WelsaLor.PoiDrivers
             return DonationPromptState.Done;
         }
 
-        protected virtual DonationPromptState GetOneFixedAmountDonation(PromptForDonationRequest donationreq, out decimal donationAmount, TransactionRequest tranreq, SusannaLane lane)
+        protected virtual DonationPromptState GetOneFixedAmountDonation(PromptForDonationRequest donationreq, out decimal donationAmount, TransactionRequest tranreq, SynolixLane lane)
         {
             donationAmount = 0m;
             return DonationPromptState.Done;
@@ -168,7 +168,7 @@ namespace WelsaLor.PoiDrivers
 
         public abstract FormEntryResponse FormEntry_AchSignature(string terms, string returnFee, string returnNote, int timeout, CancellationToken cancelToken);
 
-        public virtual void SetupPaymentDisplayParameters(TransactionRequest req, MsrLib.PaymentOptions payopt, SusannaLane lane) { }
+        public virtual void SetupPaymentDisplayParameters(TransactionRequest req, MsrLib.PaymentOptions payopt, SynolixLane lane) { }
 
         // For working with DCC file based prompts
         public virtual bool StbHackNeeded() { return false; }
@@ -185,7 +185,7 @@ namespace WelsaLor.PoiDrivers
             return DccElectionStatus.Error;
         }
 
-        public abstract MsrLib.PaymentOptions GetPaymentOptions(TransactionRequest req, bool clearLines, SusannaLane lane);
+        public abstract MsrLib.PaymentOptions GetPaymentOptions(TransactionRequest req, bool clearLines, SynolixLane lane);
 
         public abstract FormEntryResponse GetNumericInput(string promptId, int minLength, int maxLength, int timeout, CancellationToken cancelToken);
 

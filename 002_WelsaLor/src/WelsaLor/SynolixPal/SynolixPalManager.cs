@@ -14,9 +14,9 @@ namespace WelsaLor.SynolixPal
 {
     public class SynolixLanePalManager : MsrLibLanePalManager
     {
-        private readonly SynolixPalManager _boss;
+        private readonly SusannaPalManager _boss;
 
-        public SynolixLanePalManager(SynolixPalManager boss, SynolixLane lane, string profileManifestLocation, string deviceDirectoryPath) : base(lane, profileManifestLocation, deviceDirectoryPath)
+        public SynolixLanePalManager(SusannaPalManager boss, SynolixLane lane, string profileManifestLocation, string deviceDirectoryPath) : base(lane, profileManifestLocation, deviceDirectoryPath)
         {
             _boss = boss;
         }
@@ -31,7 +31,7 @@ namespace WelsaLor.SynolixPal
         /// </summary>
         class LaneLockWrapper : ILaneLock, IDisposable
         {
-            public SynolixLaneLock.LockHandle handle;
+            public SusannaLaneLock.LockHandle handle;
 
             public bool IsOwner { get { return handle.IsOwner; } }
 
@@ -65,25 +65,25 @@ namespace WelsaLor.SynolixPal
         /// </summary>
         protected override void OnPackageWritten(PackageWrittenEventArgs eventArgs)
         {
-            var dmp = SynolixDmpClient.Instance;
+            var dmp = SusannaDmpClient.Instance;
             if (dmp != null) dmp.SendPalWriteSucceededNotification(eventArgs);
         }
 
         protected override void OnPackageNotWritten(PackageNotWrittenEventArgs eventArgs)
         {
-            var dmp = SynolixDmpClient.Instance;
+            var dmp = SusannaDmpClient.Instance;
             if (dmp != null) dmp.SendPalWriteFailedNotification(eventArgs);
         }
 
         protected override void OnDeviceAttached(IMsrDeviceInstance device)
         {
-            var dmp = SynolixDmpClient.Instance;
+            var dmp = SusannaDmpClient.Instance;
             if (dmp != null) dmp.SendDeviceAttachNotification(device);
         }
 
         protected override void OnDeviceRemoved(IMsrDeviceInstance device)
         {
-            var dmp = SynolixDmpClient.Instance;
+            var dmp = SusannaDmpClient.Instance;
             if (dmp != null) dmp.SendDeviceDetachNotification(device);
         }
 
@@ -136,9 +136,9 @@ namespace WelsaLor.SynolixPal
 
 
 
-    public class SynolixPalManager
+    public class SusannaPalManager
     {
-        public SynolixPalManager(ConfigHelper config)
+        public SusannaPalManager(ConfigHelper config)
         {
             _cfg = config;
             _laneManagers = new List<SynolixLanePalManager>();
@@ -146,7 +146,7 @@ namespace WelsaLor.SynolixPal
 
 
 
-        public static SynolixPalManager Instance { get { return _singleton; } }
+        public static SusannaPalManager Instance { get { return _singleton; } }
 
         public SynolixLanePalManager[] GetLaneManagers()
         {
@@ -334,7 +334,7 @@ namespace WelsaLor.SynolixPal
 
 
 
-        private static SynolixPalManager _singleton;
+        private static SusannaPalManager _singleton;
 
         private readonly ConfigHelper _cfg;
         private readonly List<SynolixLanePalManager> _laneManagers;

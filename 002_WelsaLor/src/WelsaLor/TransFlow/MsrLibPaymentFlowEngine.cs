@@ -16,7 +16,6 @@ using WelsaLor.TransFlow.Events;
 using WelsaLor.TransFlow.IngenicoReceipt;
 using WelsaLor.Util;
 using WelsaLor.Utilities;
-using SynolixLane;
 using PaymentResponseData = WelsaLor.TransFlow.Events.PaymentResponseData;
 using ServerResponseData = WelsaLor.TransFlow.Events.ServerResponseData;
 

@@ -12,7 +12,7 @@ namespace WelsaLor.TransFlow
     /// </summary>
     class UppTransactionFlowManager : RbaTransactionFlowManager
     {
-        public UppTransactionFlowManager(bool isOnline, SusannaLane lane)
+        public UppTransactionFlowManager(bool isOnline, SynolixLane lane)
             : base(isOnline, lane)
         {
         }

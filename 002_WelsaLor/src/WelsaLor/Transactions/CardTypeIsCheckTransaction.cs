@@ -32,7 +32,7 @@ namespace WelsaLor.Transactions
             using (var cancelReg = linkedCancelSource.Token.Register(x => linkedCancelSource.Cancel(false), null))
             {
                 var devId = MsrUtil.GetPoiDeviceIdentifier(lane.GetCurrentDevice()?.Properties);
-                var fp = new FreewayAuthorizeProcessor(lane.Config, SynolixDmpClient.Instance, lane.Logger, devId);
+                var fp = new FreewayAuthorizeProcessor(lane.Config, SusannaDmpClient.Instance, lane.Logger, devId);
                 return RunCheckTransaction(request, fp, lane, linkedCancelSource.Token);
             }
         }

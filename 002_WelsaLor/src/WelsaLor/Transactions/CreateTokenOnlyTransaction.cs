@@ -70,7 +70,7 @@ namespace WelsaLor.Transactions
                 }
 
                 var op = dev.OpenCardReadOperation(readOpt);
-                var tokenRequestor = new SynolixAgentTokenRequestor(lane.Logger, lane.Config, request.TokenType, request, dev);
+                var tokenRequestor = new SusannaAgentTokenRequestor(lane.Logger, lane.Config, request.TokenType, request, dev);
                 op.Event += tokenRequestor.CardRead_Event;
                 op.Begin();
 

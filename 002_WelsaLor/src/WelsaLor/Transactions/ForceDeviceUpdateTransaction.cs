@@ -10,7 +10,7 @@ namespace WelsaLor.Transactions
 	/// </summary>
 	internal static class ForceDeviceUpdateTransaction
 	{
-		internal static TransactionResponse Run(TransactionRequest request, SusannaLane lane)
+		internal static TransactionResponse Run(TransactionRequest request, SynolixLane lane)
 		{
 			if (request == null) { throw new ArgumentNullException(nameof(request)); }
 			if (lane == null) { throw new ArgumentNullException(nameof(lane)); }

@@ -13,7 +13,7 @@ namespace WelsaLor.Transactions
     /// </summary>
     internal static class GetSignatureTransaction
     {
-        internal static TransactionResponse Run(TransactionRequest request, SusannaLane lane)
+        internal static TransactionResponse Run(TransactionRequest request, SynolixLane lane)
         {
             if (request == null) { throw new ArgumentNullException(nameof(request)); }
             if (lane == null) { throw new ArgumentNullException(nameof(lane)); }

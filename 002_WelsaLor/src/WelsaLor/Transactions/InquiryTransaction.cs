@@ -13,7 +13,7 @@ namespace WelsaLor.Transactions
     /// </summary>
     internal static class InquiryTransaction
     {
-        internal static TransactionResponse Run(TransactionRequest request, SusannaLane lane)
+        internal static TransactionResponse Run(TransactionRequest request, SynolixLane lane)
         {
             if (request == null) { throw new ArgumentNullException(nameof(request)); }
             if (lane == null) { throw new ArgumentNullException(nameof(lane)); }
@@ -43,7 +43,7 @@ namespace WelsaLor.Transactions
         /// Builds the swipe data sent to Freeway, with CardType taken from configuration for
         /// scanned cards or from a bin map prefix match otherwise.
         /// </summary>
-        private static CardSwipeEvents GetCardSwipeEvents(TransactionResponse cardReadResponse, SusannaLane lane)
+        private static CardSwipeEvents GetCardSwipeEvents(TransactionResponse cardReadResponse, SynolixLane lane)
         {
             // The first non-null of masked number, Track2m or Track2 is used. If all three are
             // null, Contains throws.
@@ -89,7 +89,7 @@ namespace WelsaLor.Transactions
         /// With introducing DPE, we believe those rules are no longer called for.  Therefore instead of filtering responses 
         /// it's OK to be more permissive and include additional reply data.
         /// </summary>
-        private static TransactionResponse GetInquiryResponse(TransactionResponse cardReadResponse, CardSwipeEvents cardSwipeEvents, FigaroAuthorizeResponseData ard, TransactionRequest request, SusannaLane lane)
+        private static TransactionResponse GetInquiryResponse(TransactionResponse cardReadResponse, CardSwipeEvents cardSwipeEvents, FigaroAuthorizeResponseData ard, TransactionRequest request, SynolixLane lane)
         {
             //Fill a transaction response with reply information
             var tr = new TransactionResponse // Fill out and send off a Transaction Response

@@ -7,7 +7,7 @@ namespace WelsaLor.Transactions.PaymentFlow
     /// </summary>
     internal static class DeviceIdleEventHandler
     {
-        internal static void OnPaymentEvent(SusannaLane lane) {
+        internal static void OnPaymentEvent(SynolixLane lane) {
             if (lane == null)
                 throw new ArgumentNullException("lane");
             lane.UpdateUIDeviceState(DeviceState.Closed);

@@ -33,7 +33,7 @@ namespace WelsaLor.Transactions.PaymentFlow
         /// </summary>
         /// <param name="request">Transaction request</param>
         /// <param name="lane">Susanna lane processing the request</param>
-        internal static TransactionResponse Run(TransactionRequest request, SusannaLane lane, LaneCancelLock compositeLaneCancelLock = null)
+        internal static TransactionResponse Run(TransactionRequest request, SynolixLane lane, LaneCancelLock compositeLaneCancelLock = null)
         {
             if (request == null) { throw new ArgumentNullException("request"); }
             if (lane == null) { throw new ArgumentNullException("lane"); }
@@ -507,7 +507,7 @@ namespace WelsaLor.Transactions.PaymentFlow
 
                 if (transactionContext.TraceInputEvents)
                 {
-                    SusannaLane.TraceOperationEvent(transactionContext.Lane.Logger, transactionContext.PaymentOperation, e);
+                    SynolixLane.TraceOperationEvent(transactionContext.Lane.Logger, transactionContext.PaymentOperation, e);
                 }
                 else
                 {
@@ -591,15 +591,15 @@ namespace WelsaLor.Transactions.PaymentFlow
     /// </summary>
     internal class LaneCancelLock
     {
-        private Dictionary<SusannaLane, CancellationTokenSource> _ctsMap;
+        private Dictionary<SynolixLane, CancellationTokenSource> _ctsMap;
         //The first lane to acquire this lock
-        private SusannaLane _firstLane;
+        private SynolixLane _firstLane;
 
         /// <summary>
         /// Contains the cancellation tokens of the transactions - this class will attempt to cancel all transactions not made on the original lane
         /// </summary>
         /// <param name="ctsMap">'Lane to CancellationTokenSource' map</param>
-        internal LaneCancelLock(Dictionary<SusannaLane, CancellationTokenSource> ctsMap)
+        internal LaneCancelLock(Dictionary<SynolixLane, CancellationTokenSource> ctsMap)
         {
             this._ctsMap = ctsMap;
         }
@@ -609,7 +609,7 @@ namespace WelsaLor.Transactions.PaymentFlow
         /// </summary>
         /// <param name="lane">Lane trying to acquire the lock</param>
         /// <returns>true if the passed-in lane is the first lane to acquire the lock, otherwise false</returns>
-        internal bool TryLockAndCancel(SusannaLane lane)
+        internal bool TryLockAndCancel(SynolixLane lane)
         {
             lock (this)
             {
@@ -619,7 +619,7 @@ namespace WelsaLor.Transactions.PaymentFlow
                 if (this._firstLane == null || lane == this._firstLane)  //read: if this lock has not been acquired yet or has been acquired by the passed-in lane
                 {
                     this._firstLane = lane;
-                    foreach (KeyValuePair<SusannaLane, CancellationTokenSource> kvp in this._ctsMap)
+                    foreach (KeyValuePair<SynolixLane, CancellationTokenSource> kvp in this._ctsMap)
                     {
                         if (kvp.Key != lane)
                         {

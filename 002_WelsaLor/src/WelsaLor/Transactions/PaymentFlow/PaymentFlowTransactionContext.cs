@@ -12,7 +12,7 @@ namespace WelsaLor.Transactions.PaymentFlow
     {
         internal TransactionRequest Request => _request;
         internal IAuthorizeProcessor Processor => _processor;
-        internal SusannaLane Lane => _lane;
+        internal SynolixLane Lane => _lane;
         internal MsrLib.IMsrDeviceInstance Device => _device;
         internal PoiDriver PoiDriver => _poiDriver;
         internal bool ClearLines => _clearLines;
@@ -52,7 +52,7 @@ namespace WelsaLor.Transactions.PaymentFlow
 
         internal PaymentFlowTransactionContext(TransactionRequest request,
                                                IAuthorizeProcessor processor,
-                                               SusannaLane lane,
+                                               SynolixLane lane,
                                                MsrLib.IMsrDeviceInstance device,
                                                PoiDriver poiDriver,
                                                bool clearLines,
@@ -112,7 +112,7 @@ namespace WelsaLor.Transactions.PaymentFlow
 
         private readonly TransactionRequest _request;
         private readonly IAuthorizeProcessor _processor;
-        private readonly SusannaLane _lane;
+        private readonly SynolixLane _lane;
         private readonly MsrLib.IMsrDeviceInstance _device;
         private readonly PoiDriver _poiDriver;
         private readonly bool _clearLines;

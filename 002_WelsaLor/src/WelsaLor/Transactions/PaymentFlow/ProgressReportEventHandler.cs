@@ -13,7 +13,7 @@ namespace WelsaLor.Transactions.PaymentFlow
         /// Maps a terminal progress step to the lane's UI device state. Steps with no mapping
         /// return early, so the UI keeps whatever state it last showed instead of being reset.
         /// </summary>
-        internal static void OnPaymentEvent(SusannaLane lane, MsrOperationEventArgs e)
+        internal static void OnPaymentEvent(SynolixLane lane, MsrOperationEventArgs e)
         {
             if (lane == null) { throw new ArgumentNullException("lane"); }
             if (e == null) { throw new ArgumentNullException("e"); }
