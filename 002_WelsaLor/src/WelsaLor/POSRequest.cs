@@ -379,7 +379,7 @@ namespace WelsaLor
         /// <summary>
         /// The Default commerce type is never sent, so the receiver's own default applies.
         /// </summary>
-        public bool ShouldSerializeCommerceIndicator() { return CommerceIndicator != CommerceType.Default; }
+        public bool ShouldSerializeCommerceIndicator() { return CommerceIndicator != CommerceType.unspecified; }
 
         [Obsolete]
         [FieldName("updateToken")]
@@ -450,7 +450,7 @@ namespace WelsaLor
         /// <summary>
         /// As with commerce type, the Default format stays off the wire.
         /// </summary>
-        public bool ShouldSerializeSignatureFormat() { return SignatureFormat != SignatureFormatType.Default; }
+        public bool ShouldSerializeSignatureFormat() { return SignatureFormat != SignatureFormatType.unspecified; }
 
         /// <summary>
         /// The receipt automatically printed by the CWR after a transaction.
@@ -553,7 +553,7 @@ namespace WelsaLor
         /// <summary>
         /// Unknown is the unset marker for check type and is never sent.
         /// </summary>
-        public bool ShouldSerializeCheckType() { return CheckType != CheckType.Unknown; }
+        public bool ShouldSerializeCheckType() { return CheckType != CheckType.unspecified; }
 
         [FieldName("checkReaderStatus")]
         public string CheckReaderStatus { get; set; }

@@ -138,7 +138,7 @@ namespace WelsaLor
         /// <summary>
         /// When the format is None, the element is left out of the XML.
         /// </summary>
-        public bool ShouldSerializeSignatureFormat() => SignatureFormat != SignatureFormatType.None;
+        public bool ShouldSerializeSignatureFormat() => SignatureFormat != SignatureFormatType.unspecified;
 
         [FieldName("signature")]
         public string Signature { get; set; }
@@ -506,7 +506,7 @@ namespace WelsaLor
         /// <summary>
         /// Text counts as the default, so it is left out. Any other format is written.
         /// </summary>
-        public bool ShouldSerializeReceiptFormat() => ReceiptFormat != ReceiptDataFormat.Text;
+        public bool ShouldSerializeReceiptFormat() => ReceiptFormat != ReceiptDataFormat.unspecified;
 
         [FieldName("receiptCulture")]
         public string ReceiptCulture { get; set; }

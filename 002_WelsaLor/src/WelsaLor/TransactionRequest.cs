@@ -4,9 +4,6 @@ using System.Linq;
 using System.Xml.Serialization;
 using Freeway.Clients;
 using Freeway.Clients.SoapWebReference;
-using WelsaLor.Communication;
-using WelsaLor.Components;
-using WelsaLor.EventLogger;
 using WelsaLor.Utilities;
 using WelsaLor.Meta;
 
@@ -223,7 +220,7 @@ namespace WelsaLor
         /// </summary>
         public bool ShouldSerializeCommerceIndicator()
         {
-            return CommerceIndicator != CommerceType.None;
+            return CommerceIndicator != CommerceType.unspecified;
         }
 
         [FieldName("installmentCount")]
@@ -660,7 +657,7 @@ namespace WelsaLor
         /// </summary>
         public bool ShouldSerializeSignatureFormat()
         {
-            return SignatureFormat != SignatureFormatType.Bmp;
+            return SignatureFormat != SignatureFormatType.unspecified;
         }
 
         /// <summary>

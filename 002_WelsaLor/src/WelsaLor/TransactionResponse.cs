@@ -316,7 +316,7 @@ namespace WelsaLor
         /// UNKNOWN means no format was set, so the field is left out instead of being sent as
         /// UNKNOWN.
         /// </summary>
-        public bool ShouldSerializeSignatureFormat() { return SignatureFormat != SignatureFormatType.UNKNOWN; }
+        public bool ShouldSerializeSignatureFormat() { return SignatureFormat != SignatureFormatType.unspecified; }
 
         [FieldName("deviceSerialNumber")]
         public string DeviceSerialNumber { get; set; }

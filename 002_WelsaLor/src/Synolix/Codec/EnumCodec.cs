@@ -17,9 +17,10 @@ namespace Synolix.Codec
         private bool _compacted;
 
         /// <summary>
-        /// Maps a member to its wire text; a member or a text given twice throws.
+        /// Maps a member to its wire text; further texts (aliases) decode to the same member but
+        /// are never sent. A member or a text given twice throws.
         /// </summary>
-        public void Add(T value, string code)
+        public void Add(T value, string code, params string[] aliases)
         {
             if(_compacted)
                 throw new InvalidOperationException("EnumCodec<" + typeof(T).Name + "> is already compacted");
@@ -27,6 +28,8 @@ namespace Synolix.Codec
                 throw new ArgumentNullException("code");
             _encodeMap.Add(value, code);
             _decodeMap.Add(code, value);
+            foreach (var alias in aliases)
+                _decodeMap.Add(alias, value);
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 
 using System.Xml.Serialization;
 using Freeway.Clients.SoapWebReference;
-using WelsaLor.Components.StoreAndForward;
 using WelsaLor.Meta;
 using WelsaLor.Utilities;
 

@@ -15,7 +15,7 @@ namespace WelsaLor.TransFlow.Events
         /// </summary>
         public bool ShouldSerializeSignatureFormat()
         {
-            return SignatureFormat != SignatureFormatType.Unknown;
+            return SignatureFormat != SignatureFormatType.unspecified;
         }
 
         [XmlElement("signature")]
