@@ -1,0 +1,19 @@
+namespace WelsaLor
+{
+    /// <summary>
+    /// A captured signature as it travels in a response: the format it is encoded in and the
+    /// encoded text.
+    /// </summary>
+    public class SerializedSignatureData
+    {
+        public SerializedSignatureData(SignatureFormatType format, string data)
+        {
+            Format = format;
+            Data = data;
+        }
+
+        public SignatureFormatType Format { get; private set; }
+
+        public string Data { get; private set; }
+    }
+}
