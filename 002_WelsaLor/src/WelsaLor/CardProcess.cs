@@ -1,6 +1,5 @@
 using System.Xml.Serialization;
 using System.ServiceModel;
-using OperaServiceLibrary;
 
 namespace WelsaLor
 {

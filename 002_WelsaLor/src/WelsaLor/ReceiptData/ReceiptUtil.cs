@@ -161,7 +161,7 @@ namespace WelsaLor.ReceiptData
         /// A null flag is resolved from the "poi.DisplayCurrencyIsoCodeOnDevice" setting,
         /// defaulting to false.
         /// </summary>
-        public static string FormatCurrency(decimal amount, bool? replaceSymbolWithIsoCode)
+        public static string FormatCurrency(decimal amount, bool? replaceSymbolWithIsoCode = null)
         {
             if (replaceSymbolWithIsoCode == null)
             {

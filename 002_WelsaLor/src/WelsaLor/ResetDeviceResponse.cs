@@ -1,0 +1,9 @@
+using System.Xml.Serialization;
+
+namespace WelsaLor
+{
+    [XmlRoot("resetDeviceResponse"), XmlType("resetDeviceResponse")]
+    public class ResetDeviceResponse : ResponseBase
+    {
+    }
+}
