@@ -1,0 +1,4 @@
+namespace WelsaLor.SynolixConn
+{
+    internal delegate T FactoryFunc<T>();
+}
