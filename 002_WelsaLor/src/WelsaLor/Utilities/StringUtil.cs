@@ -32,9 +32,15 @@ namespace WelsaLor.Utilities
 
         public static string Reverse(this string s)
         {
-            char[] chars = s.ToCharArray();
-            System.Array.Reverse(chars);
-            return new string(chars);
+            return StringEx.Reverse(s);
+        }
+
+        /// <summary>
+        /// The first count bytes as text.
+        /// </summary>
+        public static string GetString(this byte[] bytes, int count)
+        {
+            return StringEx.GetString(bytes, count);
         }
     }
 }
