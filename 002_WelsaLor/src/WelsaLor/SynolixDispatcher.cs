@@ -5,8 +5,6 @@ using MsrLib;
 using MsrLib.Logging;
 using WelsaLor.Compatibility;
 using WelsaLor.PoiDrivers;
-using WelsaLor.Requests;
-using WelsaLor.Responses;
 using WelsaLor.ResourceStrings;
 using WelsaLor.Transactions;
 using WelsaLor.TransFlow;
