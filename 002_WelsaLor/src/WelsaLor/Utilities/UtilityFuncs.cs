@@ -1,0 +1,30 @@
+using System;
+
+namespace WelsaLor.Utilities
+{
+    public static class UtilityFuncs
+    {
+        /// <summary>
+        /// The MMYY expiry of a month and a two- or four-digit year ("7", "2027" gives "0727");
+        /// null when either is missing.
+        /// </summary>
+        public static string MakeExpiryDate(string year, string month)
+        {
+            if (string.IsNullOrEmpty(year) || string.IsNullOrEmpty(month))
+                return null;
+            string yy = year.Length > 2 ? year.Substring(year.Length - 2) : year.PadLeft(2, '0');
+            return month.PadLeft(2, '0') + yy;
+        }
+
+        /// <summary>
+        /// What a round-up adds to the amount to reach the next multiple of roundTo (23.60 to
+        /// 1.00 gives 0.40); 0 for an amount already on a multiple, or a roundTo of 0 or less.
+        /// </summary>
+        public static decimal RoundUpCalculation(decimal roundTo, decimal amount)
+        {
+            if (roundTo <= 0)
+                return 0.00m;
+            return Math.Ceiling(amount / roundTo) * roundTo - amount;
+        }
+    }
+}
