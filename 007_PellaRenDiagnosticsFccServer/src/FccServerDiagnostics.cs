@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using PellaRen.Diagnostics.Framework;
 
+[assembly: PellaRenDiagnosticAssembly]
+
 namespace PellaRen.Diagnostics.FccServer
 {
     public class FccServerDiagnostics : IDiagnosticSet
