@@ -31,6 +31,11 @@ namespace ZENLEVIO.DorneMex.Common.SqlServer
 
         public SqlCommand CurrentCommand { get; private set; }
 
+        /// <summary>
+        /// When false, a failed connection open is not retried.
+        /// </summary>
+        public bool AutoRetryConnect { get; set; } = true;
+
         public object Clone()
         {
             // The private constructor skips the name lookup because _connString is already
@@ -40,6 +45,7 @@ namespace ZENLEVIO.DorneMex.Common.SqlServer
                 da.Connection = (SqlConnection)((ICloneable)Connection).Clone();
             da._connString = _connString;
             da.Timeout = Timeout;
+            da.AutoRetryConnect = AutoRetryConnect;
             return da;
         }
 
@@ -52,7 +58,7 @@ namespace ZENLEVIO.DorneMex.Common.SqlServer
             lock (this)
             {
                 // Two attempts: the first failure is logged and retried, the second is rethrown.
-                int tries = 2;
+                int tries = AutoRetryConnect ? 2 : 1;
                 do
                 {
                     tries--;

@@ -26,12 +26,16 @@ namespace Hermes
         /// we're different here for the sake of partioning records.
         /// </summary>
         Archive,
+
+        none = None,
     }
 
     public enum NoVoidCode
     {
         VoidPermitted,
         VoidRequest,
+
+        None = VoidPermitted,
     }
 
     // code here is saf_request_status
@@ -44,6 +48,11 @@ namespace Hermes
 
         ArchivePending = 5,
         Archived = 6,            
+
+        /// <summary>
+        /// Confirmed through a core match; neither provider writes it.
+        /// </summary>
+        ConfirmedByCoreMatch = 7,
     }
 
     // code here is saf_lock_status
@@ -67,6 +76,14 @@ namespace Hermes
         OfflineComplete    = 5,
 
         Archived  = 6,
+
+        // Replay outcomes under the names the SAF controller uses: a failure bumps poisonCount,
+        // a decline/reject bumps rejectCount, success completes the record.
+        Failed    = OfflineIncomplete,
+        Rejected  = OnlineIncomplete,
+        Decline   = OnlineIncomplete,
+        Succeeded = OnlineComplete,
+        Archive   = Archived,
     }
 
     /// <summary>
@@ -78,6 +95,7 @@ namespace Hermes
         /// The values are returned to callers, so they must not be renumbered; 8 is not assigned.
         /// </summary>
         NoError = 0,
+        Ok = NoError,
         UnknownError = 1,
 
         /// <summary>
@@ -110,6 +128,7 @@ namespace Hermes
         RequestNotVoidable = 7,
 
         RecordLocked = 9,
+        RecordAlreadyLocked = RecordLocked,
         RequestComplete = 10,
         LockBroken = 11,
         ReplayFailed = 12,

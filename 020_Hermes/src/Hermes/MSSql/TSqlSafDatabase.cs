@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 
-using ZENLEVIO.Cs.Data;
-using ZENLEVIO.DorneMex.Common.Database;
+using ZENLEVIO.DorneMex.Common;
+using ZENLEVIO.DorneMex.Common.SqlServer;
 
 namespace Hermes.MSSql
 {

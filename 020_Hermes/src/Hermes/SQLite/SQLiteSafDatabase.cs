@@ -1,4 +1,4 @@
-using FP.Cs.Data;
+using ZENLEVIO.DorneMex.Common;
 using Hermes.Tests;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using Hermes.MSSql.dbinit.scripts;
-using ZENLEVIO.DorneMex.Common.Database;
+using ZENLEVIO.DorneMex.Common.SqlServer;
 using System.Linq;
 using SQLScriptBatcher;
 
@@ -216,7 +216,7 @@ namespace Hermes.MSSql.dbinit
             // procs value with the same schema.
             return (((ulong)schemaVersion) << 32) | ((uint)procsVersion);
         }
-        public static SchemaStatus GetSchemaStatus(Hermes.HermesSchemaInfo info)
+        public static SchemaStatus GetSchemaStatus(HermesSchemaInfo info)
         {
             if (info == null) {
                 return SchemaStatus.NotInstalled;
@@ -238,7 +238,7 @@ namespace Hermes.MSSql.dbinit
         /// Reads the first row of hermes.SchemaVersion and throws if the table has no rows;
         /// timestamps are marked as UTC.
         /// </summary>
-        public Hermes.HermesSchemaInfo GetSchemaInfo(bool check_for_no_schema)
+        public HermesSchemaInfo GetSchemaInfo(bool check_for_no_schema)
         {
             if (check_for_no_schema) {
                 var obj = _da.ExecuteScalar(CommandType.Text, "select 1 from information_schema.tables where table_schema = 'hermes' and table_name = 'SchemaVersion'");
@@ -248,7 +248,7 @@ namespace Hermes.MSSql.dbinit
             }
             using (var reader = _da.ExecuteDataReader(CommandType.Text, "select * from hermes.SchemaVersion")) {
                 while (reader.Read()) {
-                    return new Hermes.HermesSchemaInfo()
+                    return new HermesSchemaInfo()
                     {
                         SchemaVersion = (int)reader["schemaVersion"],
                         ProcsVersion = (int)reader["procsVersion"],

@@ -1,4 +1,5 @@
 using System.Data.Common;
+using ZENLEVIO.DorneMex.Common.SqlServer;
 
 namespace ZENLEVIO.DorneMex.Common.Database
 {
