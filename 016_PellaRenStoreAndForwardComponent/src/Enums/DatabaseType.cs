@@ -1,0 +1,8 @@
+namespace PellaRen.StoreAndForwardComponent.Enums
+{
+    public enum DatabaseType
+    {
+        Sqlite,
+        SqlServer,
+    }
+}

@@ -1,0 +1,10 @@
+namespace PellaRen.StoreAndForwardComponent.TruncateHandler
+{
+    /// <summary>
+    /// Empties the store-and-forward database.
+    /// </summary>
+    internal interface ITruncate
+    {
+        void TruncateDatabase();
+    }
+}
