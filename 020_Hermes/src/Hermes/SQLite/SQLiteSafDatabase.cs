@@ -719,7 +719,7 @@ values (@safRequestId, @requestTypeId, @noVoidCode, @requestDataFormat, @request
 select last_insert_rowid();
 ",
                         new SQLiteParameter("@safRequestId", safRequestId),
-                        new SQLiteParameter("@requestTypeid", requestTypeId),
+                        new SQLiteParameter("@requestTypeId", requestTypeId),
                         new SQLiteParameter("@noVoidCode", (int)noVoidCode),
                         new SQLiteParameter("@requestDataFormat", requestDataFormat),
                         new SQLiteParameter("@requestData", requestData),
