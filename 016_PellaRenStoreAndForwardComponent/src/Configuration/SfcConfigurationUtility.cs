@@ -6,8 +6,7 @@ namespace PellaRen.StoreAndForwardComponent.Configuration
     public static class SfcConfigurationUtility
     {
         /// <summary>
-        /// Copies the settings once. A replay frequency below the minimum is raised to it, and
-        /// negative counts and timers become 0.
+        /// Copies the settings once; a replay frequency below the minimum is raised to it.
         /// </summary>
         public static ISfcConfiguration CreateDefaultConfig(ISfcConfiguration config, ISfcLogger logger)
         {
@@ -30,9 +29,9 @@ namespace PellaRen.StoreAndForwardComponent.Configuration
                 ReplayFrequencyInSecondsMinimum = c.ReplayFrequencyInSecondsMinimum;
                 DeclineReplayForceKeyed = c.DeclineReplayForceKeyed;
                 DeclineReplayForceKeyedCount = c.DeclineReplayForceKeyedCount;
-                DeclineReplayCount = System.Math.Max(0, c.DeclineReplayCount);
-                FailureReplayTimer = System.Math.Max(0, c.FailureReplayTimer);
-                RejectReplayTimer = System.Math.Max(0, c.RejectReplayTimer);
+                DeclineReplayCount = c.DeclineReplayCount;
+                FailureReplayTimer = c.FailureReplayTimer;
+                RejectReplayTimer = c.RejectReplayTimer;
                 OfflineFailurePurgeAge = c.OfflineFailurePurgeAge;
                 OfflineReplayDays = c.OfflineReplayDays;
                 AllowErrorResultReplay = c.AllowErrorResultReplay;
