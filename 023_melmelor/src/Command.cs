@@ -102,7 +102,37 @@ namespace melmelor
         ComputeMacMasterSession,
         ComputeMacMasterSessionP106,
         VerifyMacMasterSession,
-        DisplayPredefinedScreen
+        DisplayPredefinedScreen,
+        // Names the LorroTra driver uses that this library had not held yet.
+        START_TRANSACTION,
+        CTLS_START_TRANSACTION,
+        CONTINUE_TRANSACTION,
+        COMPLETE_TRANSACTION,
+        FINALIZE_TRANSACTION,
+        READER_CANCEL_TRANSACTION,
+        EmvContinueTransaction,
+        GoOnline,
+        // Names the LorroTra driver uses for members this library holds under another name.
+        ClearAllPublicKeys = ClearPublicKeys,
+        ClearAidsList = ClearAIDSList,
+        SubmitAidsList = SubmitAIDList,
+        SubmitContactlessAidsList = SubmitContactlessAIDList,
+        DisableAllContactlessReader = DisableContactless,
+        EnableContactlessReader = EnableContactless,
+        ConfigureContactlessTransactionsOptions = ConfigureContactlessTransaction,
+        SetAmountDol = SetAmountDOL,
+        SetOnlineDol = SetOnlineDOL,
+        SetResponseDol = SetResponseDOL,
+        SetContactlessOnlineDol = SetContactlessOnlineDOL,
+        SetContactlessResponseDol = SetContactlessResponseDOL,
+        SetExpectedAmountDol = SetExpectedAmountDOL,
+        SetExpectedOnlineDol = SetExpectedOnlineDOL,
+        SetExpectedResponseDol = SetExpectedResponseDOL,
+        SetExpectedContactlessOnlineDol = SetExpectedContactlessOnlineDOL,
+        SetExpectedContactlessResponseDol = SetExpectedContactlessResponseDOL,
+        EmvStartTransaction = EMVStartTransaction,
+        EmvDataTransaction = EMVTransactionData,
+        EmvStopTransaction = EMVTransactionStop
         
     }
 }

@@ -7,6 +7,8 @@ namespace melmelor
     public enum CommunicationType
     {
         Bluetooth = 0,
-        Usb = 2
+        Usb = 2,
+        // Names the LorroTra driver uses for members this library holds under another name.
+        USB = Usb
     }
 }

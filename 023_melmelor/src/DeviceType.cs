@@ -12,6 +12,9 @@ namespace melmelor
         MOBY8500 = 6,
         RP45USB = 7,
         MOBY5500 = 8,
-        MOBY6500 = 9
+        MOBY6500 = 9,
+        // Types the LorroTra driver names: the tablet's own reader, and a USB reader it compares against.
+        APPLICATION_PROCESSOR = 10,
+        USB = 11
     }
 }

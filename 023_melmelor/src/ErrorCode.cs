@@ -657,6 +657,16 @@ namespace melmelor
         /// Catch-all for any error not listed above. It must stay last so that new codes do not
         /// move it.
         /// </summary>
-        Unknown
+        // Names the LorroTra driver uses that this library had not held yet.
+        USER_REMOVED_CARD,
+        CARD_READ_FAILURE,
+        READER_OPERATION_ABORTED,
+        READER_NOT_AVAILABLE,
+        USER_TIMEOUT,
+        ProcessingError,
+        Unknown,
+        // Names the LorroTra driver uses for members this library holds under another name.
+        UNKNOWN = Unknown,
+        READER_NOT_CONNECTED = CardReaderNotConnected
     }
 }

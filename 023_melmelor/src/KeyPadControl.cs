@@ -1,4 +1,3 @@
-using TelteVoType;
 
 namespace melmelor
 {

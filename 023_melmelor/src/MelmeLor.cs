@@ -67,6 +67,8 @@ namespace melmelor
                         return MOBY5500DeviceManager.getInstance();
                     case DeviceType.MOBY6500:
                         return MOBY6500DeviceManager.getInstance();
+                    case DeviceType.APPLICATION_PROCESSOR:
+                        return ApplicationProcessorDeviceManager.getInstance();
                     default:
                         break;
                 }

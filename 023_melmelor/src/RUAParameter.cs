@@ -323,6 +323,23 @@ namespace melmelor
                 roam_addParameter(Parameter.CTQFlag, "CTQFlag");
                 roam_addParameter(Parameter.MerchantRoutingLimit, "MerchantRoutingLimit");
                 roam_addParameter(Parameter.MerchantRoutingFlag, "MerchantRoutingFlag");
+                roam_addParameter(Parameter.ROAMDATA_TAG, "ROAMDATA_TAG");
+                roam_addParameter(Parameter.ApplicationSerialNumber, "ApplicationSerialNumber");
+                roam_addParameter(Parameter.CHIP_DATA, "CHIP_DATA");
+                roam_addParameter(Parameter.CVM_COMPLETED_REASON, "CVM_COMPLETED_REASON");
+                roam_addParameter(Parameter.ENCRYPTED_PIN_BLOCK, "ENCRYPTED_PIN_BLOCK");
+                roam_addParameter(Parameter.ENCRYPTED_TRACK_KSN, "ENCRYPTED_TRACK_KSN");
+                roam_addParameter(Parameter.KEY_INDEX, "KEY_INDEX");
+                roam_addParameter(Parameter.TLV_ARPC, "TLV_ARPC");
+                roam_addParameter(Parameter.TLV_SCRIPT, "TLV_SCRIPT");
+                roam_addParameter(Parameter.TLV_TERMINAL_ACTION_CODE, "TLV_TERMINAL_ACTION_CODE");
+                roam_addParameter(Parameter.TLV_OPERATION_RESPONSE, "TLV_OPERATION_RESPONSE");
+                roam_addParameter(Parameter.TLV_OTHER_AMOUNT, "TLV_OTHER_AMOUNT");
+                roam_addParameter(Parameter.TLV_AUTHORIZATION_RESULT, "TLV_AUTHORIZATION_RESULT");
+                roam_addParameter(Parameter.TLV_REFERRAL, "TLV_REFERRAL");
+                roam_addParameter(Parameter.TLV_CARD_VERIFICATION_RESULT, "TLV_CARD_VERIFICATION_RESULT");
+                roam_addParameter(Parameter.TLV_AMOUNT_FOR_TRANS_RESULT_1, "TLV_AMOUNT_FOR_TRANS_RESULT_1");
+                roam_addParameter(Parameter.TLV_AMOUNT_FOR_TRANS_RESULT_2, "TLV_AMOUNT_FOR_TRANS_RESULT_2");
             }
 		}
 

@@ -24,6 +24,9 @@ namespace melmelor
       *    The Acceptor system would generally use this response if the DataMessage could not be completely processed as a result of e.g.
       *    one or more syntax errors or a transaction status that would prevent the successful processing of a particular Message Type.
       */
-        Error
+        Error,
+        // Names the LorroTra driver uses for members this library holds under another name.
+        FAIL = Error,
+        Failed = Error
     }
 }

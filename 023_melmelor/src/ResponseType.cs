@@ -33,6 +33,14 @@ namespace melmelor
         /// </summary>
         APPLE_VAS_RESPONSE,
         //null or unknown
-        UNKNOWN
+        UNKNOWN,
+        // Names the LorroTra driver uses that this library had not held yet.
+        SELECT_APPLICATION_ID,
+        SWIPE_PENDING,
+        STEP1_CHIP_PENDING,
+        CHIP_DECLINE_CONTACT,
+        CTLS_AUTH_CONFIRM,
+        APPROVED,
+        PENDING
     }
 }
