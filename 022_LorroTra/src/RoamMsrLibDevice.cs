@@ -19,10 +19,12 @@ using LorroTra.Handlers;
 using LorroTra.Managers;
 using melmelor;
 using FileVersionInfo = melmelor.FileVersionInfo;
+using DeviceStatusHandler = LorroTra.Handlers.DeviceStatusHandler;
+using ProgressHandler = LorroTra.Handlers.ProgressHandler;
 
 namespace LorroTra
 {
-    public class RoamMsrLibDevice : MsrDeviceDriverBase
+    internal class RoamMsrLibDevice : MsrDeviceDriverBase
     {
         private string _deviceName;
         private string _deviceAddress;
@@ -636,7 +638,7 @@ namespace LorroTra
                 var downloadHandler = new DownloadHandler(this);
                 // A firmware download gets 300000 ms (5 minutes) instead of the default 10000 ms
                 // wait.
-                WaitMethodCall(() => { _devMgr.UpdateFirmware(filePath, downloadHandler, false, versionInfo); }, downloadHandler, 300000);
+                WaitMethodCall(() => { _devMgr.UpdateFirmware(filePath, downloadHandler, false, versionInfo, false); }, downloadHandler, 300000);
             }
             catch (Exception e)
             {

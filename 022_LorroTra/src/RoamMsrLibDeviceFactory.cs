@@ -102,7 +102,7 @@ namespace LorroTra
 
         /// <summary>
         /// Stays false unless every native file exists and every load succeeds in the static
-        /// constructor.
+        /// constructor; off Windows, unless the mapped reader library lies beside this assembly.
         /// </summary>
         public static readonly bool IsRoamInstalled;
 
@@ -149,6 +149,14 @@ namespace LorroTra
             string landiLib;
             string btLib;
             string dllDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+
+            // Off Windows, melmelor.dll lies beside this assembly and its dllmap (melmelor.dll.config)
+            // names the reader library, which the runtime loads on first call.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                IsRoamInstalled = File.Exists(Path.Combine(dllDir, "libRUANative.so"));
+                return;
+            }
 
             if (Environment.Is64BitProcess)
             {

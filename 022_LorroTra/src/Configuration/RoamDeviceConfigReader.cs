@@ -10,7 +10,7 @@ namespace LorroTra.Configuration
     /// Reads reader files through the ROAM device. Config settings are not supported, so those
     /// methods do nothing or return empty.
     /// </summary>
-    public class RoamDeviceConfigReader : DeviceConfigReader<RoamDeviceConfiguration>
+    internal class RoamDeviceConfigReader : DeviceConfigReader<RoamDeviceConfiguration>
     {
         private readonly RoamMsrLibDevice _roamDevice;
 

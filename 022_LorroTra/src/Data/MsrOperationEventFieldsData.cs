@@ -8,7 +8,7 @@ using System.Text;
 
 namespace LorroTra.Data
 {
-    public static class MsrOperationEventFieldsData
+    internal static class MsrOperationEventFieldsData
     {
         public static MsrOperationEventFields PopulateEmvResponse(TransactionData transactionData, LogShim logShim)
         {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using MsrLib.Data;
 using melmelor;
 using LorroTra.Data.Configuration;
 using MsrLib.Logging;
@@ -19,7 +18,7 @@ namespace LorroTra.Handlers
         /// Constructor for handling configuration.
         /// </summary>
         /// <param name="device">Device pointer to the running MSR device.</param>
-        public ConfigurationResponseHandler(RoamMsrLibDevice device)
+        internal ConfigurationResponseHandler(RoamMsrLibDevice device)
         {
             _device = device;
         }

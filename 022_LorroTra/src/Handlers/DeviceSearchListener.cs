@@ -7,7 +7,7 @@ namespace LorroTra.Handlers
     {
         private RoamMsrLibDevice _device;
 
-        public DeviceSearchListener(RoamMsrLibDevice device)
+        internal DeviceSearchListener(RoamMsrLibDevice device)
         {
             _device = device;
         }

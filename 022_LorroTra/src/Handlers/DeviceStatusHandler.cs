@@ -24,7 +24,7 @@ namespace LorroTra.Handlers
         /// Constructor for device status.
         /// </summary>
         /// <param name="device">MsrLibDevice pointer to device.</param>
-        public DeviceStatusHandler(RoamMsrLibDevice device)
+        internal DeviceStatusHandler(RoamMsrLibDevice device)
         {
             _device = device;
         }

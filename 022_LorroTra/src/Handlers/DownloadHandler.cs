@@ -15,7 +15,7 @@ namespace LorroTra.Handlers
         /// Constructor for Download Handler.
         /// </summary>
         /// <param name="device">MSR Device pointer that will handle the downloaded data.</param>
-        public DownloadHandler(RoamMsrLibDevice device)
+        internal DownloadHandler(RoamMsrLibDevice device)
         {
             _device = device;
         }

@@ -14,7 +14,7 @@ namespace LorroTra.Handlers
         /// Constructor for the MSR library progress handler.
         /// </summary>
         /// <param name="device">The device that logs the progress messages.</param>
-        public ProgressHandler(RoamMsrLibDevice device)
+        internal ProgressHandler(RoamMsrLibDevice device)
         {
             _device = device;
         }

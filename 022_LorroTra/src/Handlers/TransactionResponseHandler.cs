@@ -1,7 +1,6 @@
 using MsrLib;
 using MsrLib.Logging;
 using LorroTra.Data.Transaction;
-using LorroTra.Data.Transaction.Events;
 using melmelor;
 using System;
 using System.Collections.Generic;
@@ -31,7 +30,7 @@ namespace LorroTra.Handlers
 
         private RoamMsrLibDevice _device;
 
-        public TransactionResponseHandler(RoamMsrLibDevice device)
+        internal TransactionResponseHandler(RoamMsrLibDevice device)
         {
             _device = device;
         }

@@ -1,4 +1,4 @@
-using LorroTra.RamLib;
+using RamLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -19,7 +19,7 @@ namespace LorroTra.Data.Emv
         /// <summary>
         /// Updates the EMV configuration data
         /// </summary>
-        public static EmvFileData UpdateEmvConfig(XmlDocument xml, RoamMsrLibDevice device, bool isIoctlCall = true)
+        internal static EmvFileData UpdateEmvConfig(XmlDocument xml, RoamMsrLibDevice device, bool isIoctlCall = true)
         {
             // With no contactless document, only contact applications are built and no contactless
             // terminal defaults are merged.
@@ -29,7 +29,7 @@ namespace LorroTra.Data.Emv
         /// <summary>
         /// Updates the EMV configuration data
         /// </summary>
-        public static EmvFileData UpdateEmvConfig(XmlDocument xmlContact, XmlDocument xmlContactless, RoamMsrLibDevice device, bool isIoctlCall = true)
+        internal static EmvFileData UpdateEmvConfig(XmlDocument xmlContact, XmlDocument xmlContactless, RoamMsrLibDevice device, bool isIoctlCall = true)
         {
             // The contactless document may be null; the contact document is required because
             // terminal, key and application nodes all come from it.

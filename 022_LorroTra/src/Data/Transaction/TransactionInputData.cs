@@ -10,7 +10,7 @@ using static MsrLib.MsrDeviceDriverBase;
 
 namespace LorroTra.Data.Transaction
 {
-    public static class TransactionInputData
+    internal static class TransactionInputData
     {
         const string DefaultCurrencyCode = "0840"; // USD
         const string DefaultExponent = "02";

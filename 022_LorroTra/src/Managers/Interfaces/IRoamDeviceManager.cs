@@ -1,6 +1,8 @@
 using LorroTra.Handlers;
 using LorroTra.Managers.Interfaces;
 using melmelor;
+using DeviceStatusHandler = LorroTra.Handlers.DeviceStatusHandler;
+using ProgressHandler = LorroTra.Handlers.ProgressHandler;
 
 namespace LorroTra.Managers.Interfaces
 {
