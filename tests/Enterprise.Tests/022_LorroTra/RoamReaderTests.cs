@@ -37,7 +37,7 @@ namespace Enterprise.Tests.LorroTra
             }
         }
 
-        private static Dictionary<Parameter, object> SwipeRead(string cardFile)
+        private static DeviceManager Connect(string cardFile)
         {
             Environment.SetEnvironmentVariable("RUANATIVE_CARD", cardFile);
             DeviceManager devMgr = MelmeLor.getDeviceManager(DeviceType.APPLICATION_PROCESSOR);
@@ -50,23 +50,56 @@ namespace Enterprise.Tests.LorroTra
             devMgr.InitializeDevice(device);
             Assert.True(status.Connected.WaitOne(10000), "reader did not connect");
             devMgr.unRegisterDeviceStatusHandler(status);
+            return devMgr;
+        }
 
+        private static Dictionary<Parameter, object> Ask(Action<DeviceResponseHandler> call)
+        {
             var handler = new ResponseHandler();
-            devMgr.getTransactionManager().sendCommand(new Dictionary<Parameter, string>
+            call(handler);
+            Assert.True(handler.Received.WaitOne(10000), "no reply from the reader");
+            return handler.Response;
+        }
+
+        private static Dictionary<Parameter, object> SwipeRead(string cardFile)
+        {
+            DeviceManager devMgr = Connect(cardFile);
+            return Ask(h => devMgr.getTransactionManager().sendCommand(new Dictionary<Parameter, string>
             {
                 { Parameter.ROAMDATA_TAG, "EMVStartTransaction" },
                 { Parameter.TLV_EMV_OPERATION, "03" },
                 { Parameter.TLV_TRANSACTION_TYPE, "00" },
                 { Parameter.TLV_TRANSACTION_CURRENCY_CODE, "0840" },
-            }, handler);
-            Assert.True(handler.Received.WaitOne(10000), "no reply to the card read");
-            return handler.Response;
+            }, h));
         }
 
         private static string DecodeTrack(object hex, int offset)
         {
             string s = hex.ToString();
             return new string(Enumerable.Range(0, s.Length / 2).Select(i => (char)(Convert.ToByte(s.Substring(i * 2, 2), 16) + offset)).ToArray());
+        }
+
+        [Fact]
+        public void ConnectedReaderGivesItsSerialNumberAndVersion()
+        {
+            string cardFile = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(cardFile, "serial=RP75012345678\nversion=RP750x 4.2.3\n");
+                DeviceManager devMgr = Connect(cardFile);
+
+                var capabilities = Ask(h => devMgr.getConfigurationManager().getDeviceCapabilities(h));
+                Assert.Equal(Command.GetDeviceCapabilities.ToString(), capabilities[Parameter.Command]);
+                Assert.Equal("RP75012345678", capabilities[Parameter.ApplicationSerialNumber]);
+
+                var version = Ask(h => devMgr.getConfigurationManager().readVersion(h));
+                Assert.Equal("RP750x 4.2.3", version[Parameter.ConfigurationRevisionNumber]);
+                Assert.Equal("4.2.3", ((ReaderVersionInfo)version[Parameter.VersionInfo]).getUserFileVersions().First().getVersion());
+            }
+            finally
+            {
+                File.Delete(cardFile);
+            }
         }
 
         [Fact]
