@@ -1,0 +1,34 @@
+// Stands in for the SOAP data type BillTo of the Freeway gateway client (outside code):
+// the members the Synolix codecs register by name and the callers read, as properties.
+using System.Xml.Serialization;
+
+namespace Freeway.Clients.SoapWebReference
+{
+    [XmlType(Namespace = SoapNamespaces.Freeway)]
+    public class BillTo
+    {
+        public string ipAddress { get; set; }
+        public string customerID { get; set; }
+        public string dateOfBirth { get; set; }
+        public string driversLicenseNumber { get; set; }
+        public string driversLicenseState { get; set; }
+        public string company { get; set; }
+        public string title { get; set; }
+        public string firstName { get; set; }
+        public string middleName { get; set; }
+        public string lastName { get; set; }
+        public string suffix { get; set; }
+        public string street1 { get; set; }
+        public string street2 { get; set; }
+        public string street3 { get; set; }
+        public string street4 { get; set; }
+        public string city { get; set; }
+        public string state { get; set; }
+        public string postalCode { get; set; }
+        public string country { get; set; }
+        public string phoneNumber { get; set; }
+        public string faxNumber { get; set; }
+        public string email { get; set; }
+        public string ssn { get; set; }
+    }
+}

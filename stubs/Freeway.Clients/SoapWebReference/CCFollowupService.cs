@@ -1,0 +1,12 @@
+// Stands in for the SOAP data type CCFollowupService of the Freeway gateway client (outside code):
+// the members the Synolix codecs register by name and the callers read, as properties.
+using System.Xml.Serialization;
+
+namespace Freeway.Clients.SoapWebReference
+{
+    [XmlType(Namespace = SoapNamespaces.Freeway)]
+    public class CCFollowupService
+    {
+        public string run { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+// Stands in for the SOAP data type DccService of the Freeway gateway client (outside code):
+// the members the Synolix codecs register by name and the callers read, as properties.
+using System.Xml.Serialization;
+
+namespace Freeway.Clients.SoapWebReference
+{
+    [XmlType(Namespace = SoapNamespaces.Freeway)]
+    public class DccService
+    {
+        public string bin { get; set; }
+        public string amount { get; set; }
+        public string run { get; set; }
+    }
+}

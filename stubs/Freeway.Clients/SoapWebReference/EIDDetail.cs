@@ -1,0 +1,16 @@
+// Stands in for the SOAP data type EIDDetail of the Freeway gateway client (outside code):
+// the members the Synolix codecs register by name and the callers read, as properties.
+using System.Xml.Serialization;
+
+namespace Freeway.Clients.SoapWebReference
+{
+    [XmlType(Namespace = SoapNamespaces.Freeway)]
+    public class EIDDetail
+    {
+        public string discountKey { get; set; }
+        public string code { get; set; }
+        public string qty { get; set; }
+        public string offset { get; set; }
+        public string totalAmount { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+// Stands in for the SOAP data type EfvOptions of the Freeway gateway client (outside code):
+// the members the Synolix codecs register by name and the callers read, as properties.
+using System.Xml.Serialization;
+
+namespace Freeway.Clients.SoapWebReference
+{
+    [XmlType(Namespace = SoapNamespaces.Freeway)]
+    public class EfvOptions
+    {
+        public string options { get; set; }
+        public string force { get; set; }
+        public string forceCode { get; set; }
+        public string forceMessage { get; set; }
+    }
+}

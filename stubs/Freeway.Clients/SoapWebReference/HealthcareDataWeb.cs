@@ -1,0 +1,16 @@
+// Stands in for the SOAP data type HealthcareDataWeb of the Freeway gateway client (outside code):
+// the members the Synolix codecs register by name and the callers read, as properties.
+using System.Xml.Serialization;
+
+namespace Freeway.Clients.SoapWebReference
+{
+    [XmlType(Namespace = SoapNamespaces.Freeway)]
+    public class HealthcareDataWeb
+    {
+        public string totalAmount { get; set; }
+        public string rx { get; set; }
+        public string vision { get; set; }
+        public string clinic { get; set; }
+        public string dental { get; set; }
+    }
+}

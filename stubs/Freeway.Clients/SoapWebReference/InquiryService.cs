@@ -1,0 +1,14 @@
+// Stands in for the SOAP data type InquiryService of the Freeway gateway client (outside code):
+// the members the Synolix codecs register by name and the callers read, as properties.
+using System.Xml.Serialization;
+
+namespace Freeway.Clients.SoapWebReference
+{
+    [XmlType(Namespace = SoapNamespaces.Freeway)]
+    public class InquiryService
+    {
+        public string verifyMode { get; set; }
+        public string fields { get; set; }
+        public string run { get; set; }
+    }
+}

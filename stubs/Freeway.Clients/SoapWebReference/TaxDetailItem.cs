@@ -1,0 +1,13 @@
+// Stands in for the SOAP data type TaxDetailItem of the Freeway gateway client (outside code):
+// the members the Synolix codecs register by name and the callers read, as properties.
+using System.Xml.Serialization;
+
+namespace Freeway.Clients.SoapWebReference
+{
+    [XmlType(Namespace = SoapNamespaces.Freeway)]
+    public class TaxDetailItem
+    {
+        public string type { get; set; }
+        public string amount { get; set; }
+    }
+}
