@@ -37,6 +37,12 @@ namespace FreewayGateway
 
         public Authorizer Authorizer { get; } = new Authorizer();
 
+        /// <summary>
+        /// Wait before a runTransaction reply is sent; the request is decided (and an approval kept)
+        /// first, as when a reply is lost to a client timeout.
+        /// </summary>
+        public TimeSpan ReplyDelay { get; set; }
+
         public void Start()
         {
             _listener.Start();
@@ -88,6 +94,7 @@ namespace FreewayGateway
                     using (XmlReader r = payload.CreateReader())
                         rm = (RequestMessage)RequestSerializer.Deserialize(r);
                     ReplyMessage reply = Authorizer.Decide(rm, DateTime.Now);
+                    if (ReplyDelay > TimeSpan.Zero) Thread.Sleep(ReplyDelay);
                     Write(ctx, 200, "text/xml; charset=utf-8", SoapClient.WriteEnvelope(ReplySerializer, reply));
                 }
                 else if (payload.Name == XName.Get("Submit", TokenServices.CardStorNamespace))

@@ -1,5 +1,6 @@
 // Stands in for the Freeway payment gateway host (outside service): starts GatewayServer on
-// 127.0.0.1 at the port given as the first argument and runs until Ctrl+C or end of input.
+// 127.0.0.1 at the port given as the first argument (the optional second one delays each
+// authorisation reply by that many milliseconds) and runs until Ctrl+C (or the process is ended).
 using System;
 using System.Threading;
 
@@ -9,14 +10,15 @@ namespace FreewayGateway
     {
         public static int Main(string[] args)
         {
-            int port;
-            if (args.Length < 1 || !int.TryParse(args[0], out port) || port <= 0 || port > 65535)
+            int port, delayMs = 0;
+            if (args.Length < 1 || !int.TryParse(args[0], out port) || port <= 0 || port > 65535
+                || (args.Length > 1 && (!int.TryParse(args[1], out delayMs) || delayMs < 0)))
             {
-                Console.Error.WriteLine("usage: FreewayGateway.exe <port>");
+                Console.Error.WriteLine("usage: FreewayGateway.exe <port> [replyDelayMs]");
                 return 2;
             }
 
-            using (var server = new GatewayServer(port))
+            using (var server = new GatewayServer(port) { ReplyDelay = TimeSpan.FromMilliseconds(delayMs) })
             {
                 server.Start();
                 Console.WriteLine("Freeway gateway stand-in on {0}", server.BaseUrl);
@@ -27,8 +29,6 @@ namespace FreewayGateway
 
                 var stop = new ManualResetEvent(false);
                 Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
-                // Without a console (started by another process) the end of standard input stops it too.
-                new Thread(() => { while (Console.In.ReadLine() != null) { } stop.Set(); }) { IsBackground = true }.Start();
                 stop.WaitOne();
             }
             return 0;

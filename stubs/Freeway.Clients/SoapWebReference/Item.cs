@@ -1,5 +1,5 @@
 // Stands in for the SOAP data type Item of the Freeway gateway client (outside code):
-// the members the Synolix codecs register by name and the callers read, as properties.
+// the members the Synolix codecs register by name (as properties) and the callers use.
 using System.Xml.Serialization;
 
 namespace Freeway.Clients.SoapWebReference

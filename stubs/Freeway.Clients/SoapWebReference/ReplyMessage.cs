@@ -1,7 +1,5 @@
 // Stands in for the SOAP data type ReplyMessage of the Freeway gateway client (outside code):
-// the members the Synolix codecs register by name and the callers read, as properties.
-using System;
-using System.Globalization;
+// the members the callers use.
 using System.Xml.Serialization;
 
 namespace Freeway.Clients.SoapWebReference
