@@ -72,7 +72,7 @@ namespace FreewayGateway
             if (reason == null && (auth || credit) && !IsPositive(rm.purchaseTotals?.chargeAmount))
             {
                 reason = ReasonInvalidField;
-                message = "invalid amount";
+                message = "INVALID AMOUNT";
             }
 
             string amount = rm.purchaseTotals?.chargeAmount;
