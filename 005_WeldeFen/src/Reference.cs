@@ -305,7 +305,7 @@ namespace WeldeFen {
     
     /// <remarks/>
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
-    [System.ServiceModel.ServiceContractAttribute(Namespace="http://pellaren.com/susanna/1.0/", ConfigurationName="ISusannaAgent", CallbackContract=typeof(WeldeFen.ISusannaAgentCallback), SessionMode=System.ServiceModel.SessionMode.Required)]
+    [System.ServiceModel.ServiceContractAttribute(Namespace="http://pellaren.com/susanna/1.0/", ConfigurationName="ISusannaAgent", CallbackContract=typeof(global::WeldeFen.ISusannaAgentCallback), SessionMode=System.ServiceModel.SessionMode.Required)]
     public interface ISusannaAgent {
         
         [System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/susanna/1.0/ISusannaAgent/GetDCCAndCapture", ReplyAction="http://pellaren.com/susanna/1.0/ISusannaAgent/GetDCCAndCaptureResponse")]
@@ -347,10 +347,10 @@ namespace WeldeFen {
     public interface ISusannaAgentCallback {
         
         [System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/susanna/1.0/ISusannaAgent/UpdateDeviceState", ReplyAction="http://pellaren.com/susanna/1.0/ISusannaAgent/UpdateDeviceStateResponse")]
-        void UpdateDeviceState(WeldeFen.DeviceState state);
+        void UpdateDeviceState(global::WeldeFen.DeviceState state);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/susanna/1.0/ISusannaAgent/WriteLogEntry", ReplyAction="http://pellaren.com/susanna/1.0/ISusannaAgent/WriteLogEntryResponse")]
-        void WriteLogEntry(WeldeFen.LogLevel level, string log);
+        void WriteLogEntry(global::WeldeFen.LogLevel level, string log);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/susanna/1.0/ISusannaAgent/UpdateSignature", ReplyAction="http://pellaren.com/susanna/1.0/ISusannaAgent/UpdateSignatureResponse")]
         void UpdateSignature(object blob);
@@ -361,7 +361,10 @@ namespace WeldeFen {
         [System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/susanna/1.0/ISusannaAgent/DisplayFileWriteProgress", ReplyAction="http://pellaren.com/susanna/1.0/ISusannaAgent/DisplayFileWriteProgressResponse")]
         void DisplayFileWriteProgress(int total, int written);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/susanna/1.0/ISusannaAgent/DisplayOnDeviceSettings")]
-        string DisplayOnDeviceSettings(string[] dccInfo);
+        [System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/susanna/1.0/ISusannaAgent/UpdateDCCPrompt", ReplyAction="http://pellaren.com/susanna/1.0/ISusannaAgent/UpdateDCCPromptResponse")]
+        void UpdateDCCPrompt();
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/susanna/1.0/ISusannaAgent/DisplayOnDeviceSettings", ReplyAction="http://pellaren.com/susanna/1.0/ISusannaAgent/DisplayOnDeviceSettingsResponse")]
+        void DisplayOnDeviceSettings(string[] dccInfo);
     }
 }

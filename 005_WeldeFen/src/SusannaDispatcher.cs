@@ -123,6 +123,10 @@ namespace WeldeFen
                     _reconnect.Tick += (o, e) => tryToReconnect();
                     _reconnect.Start();
                 }
+                // Mono opens the channel when the client first builds it and throws again on every
+                // later InnerChannel read, so a client that failed to connect is dropped and the
+                // next CanCall reconnects.
+                _agent = null;
                 if (!(WriteLog is null)) WriteLog(LogLevel.Error, "Unable to connect to server (" + ex.Message + ")");
                 _status.BackgroundImage = Properties.Resources.redsmall;
                 _lblstatus.Text = ResourceStrings.Not_Active;
@@ -509,9 +513,17 @@ namespace WeldeFen
             return _agent.GetDCCAndCapture(result);
         }
 
+        /// <summary>
+        /// The service tells that the DCC prompt is over, so the answer buttons go away.
+        /// </summary>
+        public void UpdateDCCPrompt()
+        {
+            this.weldeFen.Invoke(f => f.ResetDccPrompt());
+        }
+
         //used for device dcc//
 
-        public string DisplayOnDeviceSettings(string[] dccInfo)
+        public void DisplayOnDeviceSettings(string[] dccInfo)
         {
             var list = dccInfo.ToList();
             // The added label turns six entries into seven, so DisplayDCC uses the seven-entry
@@ -538,9 +550,6 @@ namespace WeldeFen
               l.Click += this.weldeFen.btnDccOnDevice_Click;
               l.Click -= this.weldeFen.btnForeign_Click;
             });
-
-            // Always returns null.
-            return null;
         }
 
         #endregion

@@ -1,34 +1,34 @@
 namespace WeldeFen {
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
-    public class SynolixAgentClient : System.ServiceModel.DuplexClientBase<WeldeFen.ISynolixAgent>, WeldeFen.ISynolixAgent {
+    public class SusannaAgentClient : System.ServiceModel.DuplexClientBase<global::WeldeFen.ISusannaAgent>, global::WeldeFen.ISusannaAgent {
         
-        public SynolixAgentClient(System.ServiceModel.InstanceContext callbackInstance) : 
+        public SusannaAgentClient(System.ServiceModel.InstanceContext callbackInstance) : 
                 base(callbackInstance) {
         }
         
-        public SynolixAgentClient(System.ServiceModel.InstanceContext callbackInstance, string endpointConfigurationName) : 
+        public SusannaAgentClient(System.ServiceModel.InstanceContext callbackInstance, string endpointConfigurationName) : 
                 base(callbackInstance, endpointConfigurationName) {
         }
         
-        public SynolixAgentClient(System.ServiceModel.InstanceContext callbackInstance, string endpointConfigurationName, string remoteAddress) : 
+        public SusannaAgentClient(System.ServiceModel.InstanceContext callbackInstance, string endpointConfigurationName, string remoteAddress) : 
                 base(callbackInstance, endpointConfigurationName, remoteAddress) {
         }
         
-        public SynolixAgentClient(System.ServiceModel.InstanceContext callbackInstance, string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
+        public SusannaAgentClient(System.ServiceModel.InstanceContext callbackInstance, string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
                 base(callbackInstance, endpointConfigurationName, remoteAddress) {
         }
         
-        public SynolixAgentClient(System.ServiceModel.InstanceContext callbackInstance, System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
+        public SusannaAgentClient(System.ServiceModel.InstanceContext callbackInstance, System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
                 base(callbackInstance, binding, remoteAddress) {
         }
         
-        public string GetTokenFromSynolix() {
-            return base.Channel.GetTokenFromSynolix();
+        public string GetTokenFromSusanna() {
+            return base.Channel.GetTokenFromSusanna();
         }
         
-        public string GetTestTokenFromSynolix() {
-            return base.Channel.GetTestTokenFromSynolix();
+        public string GetTestTokenFromSusanna() {
+            return base.Channel.GetTestTokenFromSusanna();
         }
         
         public void Ping() {
