@@ -21,6 +21,12 @@ namespace WeldeFen
             btnStatus.BackgroundImage = Properties.Resources.redsmall;
             lblConnected.Text = ResourceStrings.Disconnected;
             lblStatus.Text = ResourceStrings.Not_Active;
+            // Under Mono a control that the dispatcher shows from a callback thread is only drawn
+            // once it is refreshed.
+            foreach (Control c in new Control[] { btnUSD, btnForeign, btnDccOnDevice, pbSignature, prgBar })
+            {
+                c.VisibleChanged += (s, e) => ((Control)s).Refresh();
+            }
         }
 
         protected override void OnLoad(EventArgs e)
