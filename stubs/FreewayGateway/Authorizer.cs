@@ -158,9 +158,11 @@ namespace FreewayGateway
         public static TokenInformation TokenInformationFor(string pan, string month, string year, string trackExpiry)
         {
             CardData.TryGetExpiry(month, year, trackExpiry, out int expMonth, out int expYear);
+            string token = CardData.Token(pan, null);
+            TokenVault.Remember(token, pan, expMonth, expYear);
             return new TokenInformation
             {
-                token = CardData.Token(pan, null),
+                token = token,
                 accountNumberMasked = CardData.Mask(pan),
                 brand = CardData.Brand(pan),
                 cardExpirationMonth = expMonth > 0 ? expMonth.ToString("00", CultureInfo.InvariantCulture) : null,

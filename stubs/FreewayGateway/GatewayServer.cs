@@ -1,7 +1,8 @@
 // Stands in for the Freeway payment gateway host (outside service): an HttpListener on 127.0.0.1
 // that answers the SOAP runTransaction call of SoapClient (RequestMessage -> ReplyMessage, decided
 // by Authorizer), the CardStor Submit and Tempoe Tokenize SOAP calls of the wsdl proxies
-// (TokenServices), and GET /Freeway/HealthCheck.ashx. SOAP calls are told apart by the element in
+// (TokenServices), the Tardis DecryptToken call of TardisLib (TardisService), and
+// GET /Freeway/HealthCheck.ashx. SOAP calls are told apart by the element in
 // the SOAP body, so any POST path works.
 using System;
 using System.IO;
@@ -101,6 +102,8 @@ namespace FreewayGateway
                     WriteXml(ctx, TokenServices.Submit(payload));
                 else if (payload.Name == XName.Get("Tokenize", TokenServices.TempoeNamespace))
                     WriteXml(ctx, TokenServices.Tokenize(payload));
+                else if (payload.Name == XName.Get("DecryptToken", TardisService.Namespace))
+                    WriteXml(ctx, TardisService.DecryptToken(payload));
                 else
                     WriteFault(ctx, "soap:Client", "Unknown operation " + payload.Name);
             }

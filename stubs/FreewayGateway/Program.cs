@@ -25,6 +25,7 @@ namespace FreewayGateway
                 Console.WriteLine("  freewayUrl  = {0}Freeway/", server.BaseUrl);
                 Console.WriteLine("  cardStorUrl = {0}CardStor/CardStorService.asmx", server.BaseUrl);
                 Console.WriteLine("  calretecUrl = {0}Freeway/Tempoe.asmx", server.BaseUrl);
+                Console.WriteLine("  decryptionServiceUrl = {0}Tardis/tardis.asmx", server.BaseUrl);
                 Console.WriteLine("  health check: {0}Freeway/HealthCheck.ashx", server.BaseUrl);
 
                 var stop = new ManualResetEvent(false);

@@ -74,9 +74,11 @@ namespace FreewayGateway
             {
                 CardData.TryGetExpiry(null, null, CardData.FindTrackExpiry(FieldValue(cardData, "T2"), FieldValue(cardData, "T1")),
                     out int month, out int year);
+                string token = CardData.Token(pan, cardData);
+                TokenVault.Remember(token, pan, month, year);
                 result.Add(new XElement(ns + "Success", "true"),
                     new XElement(ns + "ResponseCode", Authorizer.ReasonSuccess),
-                    new XElement(ns + "PanToken", CardData.Token(pan, cardData)),
+                    new XElement(ns + "PanToken", token),
                     new XElement(ns + "ExpMonth", month),
                     new XElement(ns + "ExpYear", year));
             }
