@@ -1,0 +1,12 @@
+// Stands in for the SOAP data type VendControlService of the Freeway gateway client (outside code):
+// the members the Synolix codecs register by name (as properties) and the callers use.
+using System.Xml.Serialization;
+
+namespace Freeway.Clients.SoapWebReference
+{
+    [XmlType(Namespace = SoapNamespaces.Freeway)]
+    public class VendControlService
+    {
+        public VendProductList products { get; set; }
+    }
+}

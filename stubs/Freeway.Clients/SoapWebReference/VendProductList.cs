@@ -1,0 +1,13 @@
+// Stands in for the SOAP data type VendProductList of the Freeway gateway client (outside code):
+// the members the Synolix codecs register by name (as properties) and the callers use.
+using System.Xml.Serialization;
+
+namespace Freeway.Clients.SoapWebReference
+{
+    [XmlType(Namespace = SoapNamespaces.Freeway)]
+    public class VendProductList
+    {
+        public VendProduct[] product { get; set; }
+        public string options { get; set; }
+    }
+}
