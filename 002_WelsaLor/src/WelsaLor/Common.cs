@@ -40,7 +40,6 @@ using WelsaLor.Util;
 using FPFormat = WelsaLor.FormFormatType;
 using FPPromptType = WelsaLor.FormPromptType;
 using FreewayResponse=Freeway.Clients.SoapWebReference.ReplyMessage;
-using FreewayResponseSubType=Freeway.Clients.SoapWebReference.FreewaySubType;
 
 namespace WelsaLor
 {
