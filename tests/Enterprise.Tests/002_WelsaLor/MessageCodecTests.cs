@@ -112,6 +112,37 @@ namespace Enterprise.Tests.WelsaLorMessages
         }
 
         [Fact]
+        public void CobolTranQ003RequestIsAnsweredInTheTranA002LayoutWhoseTokenDecodesPastTheReservedField()
+        {
+            var codec = new CobolMessageCodec(null);
+            string q003 = "TRANQ003" + "000000002"
+                + "S100".PadRight(16) + "T-77".PadRight(16) + "CUST1".PadRight(16) + "CLERK9".PadRight(16)
+                + "MRC-42".PadRight(25) + "000123" + "000002000" + "000000150"
+                + "S" + "00000000" + "C" + "R-2".PadRight(32) + new string(' ', 20);
+            object cookie;
+            var request = (TransactionRequest)codec.Decode(Encoding.ASCII.GetBytes(q003), out cookie);
+            Assert.Equal("T-77", request.TerminalId);
+            Assert.Equal(1.50m, request.TaxAmount);
+            Assert.Equal(TransactionType.Purchase, request.TransactionType);
+
+            var response = new TransactionResponse
+            {
+                Decision = "A", RequestId = "R-2", ApprovedAmount = 20.00m, SigCaptured = true,
+                Token = "9411111111111111", ExpiryDate = "1227", CardIssuerName = "VISA",
+            };
+            var ms = new MemoryStream();
+            codec.Encode(ms, response, cookie);
+            Assert.StartsWith("TRANA002", Encoding.ASCII.GetString(ms.ToArray()));
+
+            object rspCookie;
+            var decoded = (TransactionResponse)codec.Decode(ms.ToArray(), out rspCookie);
+            Assert.True(decoded.SigCaptured);
+            Assert.Equal("9411111111111111", decoded.Token);
+            Assert.Equal("1227", decoded.ExpiryDate);
+            Assert.Equal("VISA", decoded.CardIssuerName);
+        }
+
+        [Fact]
         public void MalformedMessagesGiveAnErrorRequestWhoseReplyEncodes()
         {
             // Cobol: the required amount is not a number.
