@@ -1,14 +1,7 @@
 using System;
 using System.Threading;
-using Configuration;
-using Configuration.Data;
-using Configuration.Data.Peripherals;
 using MsrLib;
-using MsrLib.IngenicoComms;
 using MsrLib.Logging;
-using MsrLib.Payments;
-using MsrLib.PaymentWorkflow;
-using MsrLib.PosCommon;
 using WelsaLor.ReceiptData;
 using WelsaLor.PoiDrivers;
 using WelsaLor.TransFlow.Events;

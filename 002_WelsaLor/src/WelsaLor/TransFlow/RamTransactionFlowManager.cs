@@ -1,10 +1,6 @@
 using System.Collections.Generic;
-using Configuration.Data.Peripherals;
 using MsrLib;
-using MsrLib.IngenicoComms;
 using MsrLib.Logging;
-using MsrLib.Payments;
-using MsrLib.PaymentWorkflow;
 using WelsaLor.PoiDrivers;
 
 namespace WelsaLor.TransFlow

@@ -1,8 +1,6 @@
-using FccTerminalPrereqs;
 using MsrLib;
 using MsrLib.Logging;
 using MsrLib.Rba;
-using MsrLib.RUAH2;
 using System;
 using System.Collections.Generic;
 using System.Linq;

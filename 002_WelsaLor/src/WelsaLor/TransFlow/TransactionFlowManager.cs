@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using WelsaLor.CommonTypes;
 using WelsaLor.PoiDrivers;
 using WelsaLor.TransFlow.States;
 

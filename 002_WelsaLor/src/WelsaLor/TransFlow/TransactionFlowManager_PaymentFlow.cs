@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using WelsaLor.CommonTypes;
 using WelsaLor.PoiDrivers;
 
 namespace WelsaLor.TransFlow

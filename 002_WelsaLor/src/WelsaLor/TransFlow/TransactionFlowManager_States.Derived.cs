@@ -1,6 +1,4 @@
 using System.Linq;
-using WelsaLor.CommonTypes;
-using WelsaLor.Kernel;
 using WelsaLor.PoiDrivers;
 
 namespace WelsaLor.TransFlow

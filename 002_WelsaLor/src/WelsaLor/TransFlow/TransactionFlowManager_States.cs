@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using WelsaLor.CommonTypes;
 using WelsaLor.PoiDrivers;
 using WelsaLor.TransFlow.States;
 

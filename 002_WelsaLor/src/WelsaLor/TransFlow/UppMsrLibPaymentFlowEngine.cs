@@ -1,7 +1,4 @@
 using MsrLib;
-using MsrLib.Payment;
-using MsrLib.Payment.MsrAppEngine;
-using MsrLib.MsrAppEngine;
 
 namespace WelsaLor.TransFlow
 {

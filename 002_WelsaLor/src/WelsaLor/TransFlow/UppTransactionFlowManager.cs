@@ -1,9 +1,5 @@
 using MsrLib;
 using MsrLib.Logging;
-using MsrLib.MsrAppEngine;
-using MsrLib.Payment;
-using MsrLib.Payment.DeviceCommands;
-using MsrLib.Payment.MsrAppEngine;
 
 namespace WelsaLor.TransFlow
 {
