@@ -1,0 +1,427 @@
+// Stands in for the application of an RBA payment terminal: answers the RBA driver's messages for
+// initialisation (00., 01., 11., 28., 29., 07., 08., 60., 61., 22.) and a sale (10., 14., 13., 04.,
+// 33.01 status, 20. signature), each reply built from the request and the terminal's state, and
+// drives the sale: once the amount is known it presents the next card from its input in a "50."
+// authorisation request, takes the host's "50." answer, captures a signature when its cards.dat
+// entry asks for one, and ends the transaction with "10.x". Other messages are ACKed and logged.
+using System;
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.Text;
+using System.Threading;
+
+namespace RbaTerminal
+{
+    internal sealed class Terminal
+    {
+        private const char FS = '\x1c';
+        private const char GS = '\x1d';
+
+        // The 46 characters in front of the serial number in a 50. request: acquirer (8), merchant (12),
+        // store (4), lane (4), merchant category (4), currency (3), postal code (5), time zone (3).
+        public string AcquirerId = "00000001";
+        public string MerchantId = "000000000001";
+        public string StoreId = "0001";
+        public string LaneId = "0001";
+        public string Category = "5999";
+        public string Currency = "840";
+        public string PostalCode = "00000";
+        public string TimeZone = "000";
+
+        private readonly TerminalState _s;
+        private readonly CardSource _cards;
+        private readonly Action<string> _log;
+        private BlockingCollection<string> _inbox = new BlockingCollection<string>();
+        private RbaLink _link;
+        private Card _heldCard;
+        private volatile bool _signing;
+
+        public Terminal(TerminalState state, CardSource cards, Action<string> log)
+        {
+            _s = state;
+            _cards = cards;
+            _log = log;
+            SettleMs = 300;
+        }
+
+        /// <summary>Quiet time on the link before the customer acts (card, signature, end).</summary>
+        public int SettleMs { get; set; }
+
+        /// <summary>Serves one connection until it ends.</summary>
+        public void Run(RbaLink link)
+        {
+            _link = link;
+            _inbox = new BlockingCollection<string>();
+            var worker = new Thread(() =>
+            {
+                foreach (string m in _inbox.GetConsumingEnumerable())
+                {
+                    try { Handle(m); }
+                    catch (Exception ex) { _log("Error handling " + RbaLink.Printable(m) + ": " + ex); }
+                }
+            });
+            worker.IsBackground = true;
+            worker.Name = "terminal";
+            worker.Start();
+            link.Run(m => _inbox.Add(m));
+            _inbox.CompleteAdding();
+            worker.Join();
+        }
+
+        private void Reply(string message)
+        {
+            _link.Send(message);
+        }
+
+        private void Handle(string m)
+        {
+            _log("Rx: " + RbaLink.Printable(m));
+            string id = m.Length >= 3 && m[2] == '.' ? m.Substring(0, 3) : m;
+            switch (id)
+            {
+                case "00.":
+                    lock (_s) { _s.Online = false; _s.InTransaction = false; }
+                    break;
+                case "01.":
+                    lock (_s) _s.Online = true;
+                    Reply(m);
+                    break;
+                case "04.":
+                    SetPaymentType(m);
+                    break;
+                case "07.":
+                    Reply("07." + string.Join(FS.ToString(), _s.Manufacturer, _s.Product, _s.Serial, "4096", "32768", "0100",
+                        "0100", "0100", _s.RbaVersion, "0000", "0000", "100", "0", _s.Serial));
+                    break;
+                case "08.":
+                    Reply("08." + Health());
+                    if (m == "08.1")
+                        lock (_s) { _s.SwipeCount = 0; _s.SignatureCount = 0; }
+                    break;
+                case "10.":
+                    HardReset(m);
+                    break;
+                case "11.":
+                    Reply("11." + Status());
+                    break;
+                case "13.":
+                    SetAmount(m);
+                    break;
+                case "14.":
+                    lock (_s) _s.TransactionType = m.Substring(3);
+                    break;
+                case "20.":
+                    _signing = true;
+                    ThreadPool.QueueUserWorkItem(_ => Signature(false));
+                    break;
+                case "22.":
+                    Reply("22." + _s.AppName + FS + _s.RbaVersion);
+                    break;
+                case "28.":
+                    SetVariable(m);
+                    break;
+                case "29.":
+                    if (m.Length >= 11)
+                        Reply(m.Substring(0, 11) + GS + _s.GetVariable(m.Substring(5, 6)));
+                    break;
+                case "":
+                case "33.":
+                    // The driver asks for the EMV status with 33.01 (and with an empty message, after
+                    // which it also waits for a 33.01 reply); status bit [2] is 'I' only with a chip
+                    // card in the slot, and this terminal takes no chip cards.
+                    if (m.Length == 0 || m.StartsWith("33.01"))
+                        Reply("33.01.0000" + FS + "00N" + new string('0', 21));
+                    else
+                        _log("(chip message not handled)");
+                    break;
+                case "50.":
+                    HostAnswer(m);
+                    break;
+                case "60.":
+                    Reply("60." + WriteConfig(m.Substring(3)));
+                    break;
+                case "61.":
+                    Reply("61." + ReadConfig(m.Substring(3)));
+                    break;
+                default:
+                    _log("(no reply)");
+                    break;
+            }
+        }
+
+        private string Health()
+        {
+            lock (_s)
+                return string.Join(FS.ToString(),
+                    _s.SwipeCount.ToString(CultureInfo.InvariantCulture), "0", "0", "0",
+                    _s.SignatureCount.ToString(CultureInfo.InvariantCulture), _s.RebootCount.ToString(CultureInfo.InvariantCulture),
+                    _s.Product, _s.Serial, "0100", _s.RbaVersion, "0100", "0000", "0000", "0000", "2048", "16384", "010126", "",
+                    _s.Pen ? "OK" : "UNSUPPORTED_DEVICE", _s.AppName, _s.Manufacturer, "0100");
+        }
+
+        private string Status()
+        {
+            lock (_s)
+            {
+                if (!_s.Online)
+                    return "15Offline";
+                return _s.InTransaction ? "00Transaction" : "99Idle";
+            }
+        }
+
+        private void HardReset(string m)
+        {
+            bool answer;
+            lock (_s)
+            {
+                _s.ResetTransaction();
+                answer = _s.GetConfig("7", "9") == "1";
+            }
+            if (answer)
+                Reply(m);
+        }
+
+        private void SetAmount(string m)
+        {
+            int txId = 0;
+            lock (_s)
+            {
+                int cents;
+                if (int.TryParse(m.Substring(3), NumberStyles.None, CultureInfo.InvariantCulture, out cents))
+                    _s.AmountCents = cents;
+                if (_s.InTransaction && !_s.CardRequested)
+                {
+                    _s.CardRequested = true;
+                    txId = _s.TransactionId;
+                }
+            }
+            if (txId != 0)
+                ThreadPool.QueueUserWorkItem(_ => PresentCard(txId));
+        }
+
+        /// <summary>04.[forced][type][cents]: answered 04.[forced][type][cash back in cents].</summary>
+        private void SetPaymentType(string m)
+        {
+            int cashback;
+            lock (_s)
+            {
+                if (m.Length >= 5)
+                {
+                    _s.ForcedPaymentType = m[4];
+                    if (_s.Card != null && m[4] != '9')
+                        _s.Variables[TerminalState.VarPaymentType] = m[4].ToString();
+                }
+                int cents;
+                if (m.Length > 5 && int.TryParse(m.Substring(5), NumberStyles.None, CultureInfo.InvariantCulture, out cents))
+                    _s.AmountCents = cents;
+                cashback = _s.Card != null ? _s.Card.CashbackCents : 0;
+            }
+            Reply(m.Substring(0, Math.Min(5, m.Length)) + cashback.ToString(CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>28.[1|9]0[id6][value]: stored; '1' asks for a 28.2 reply.</summary>
+        private void SetVariable(string m)
+        {
+            if (m.Length < 11)
+                return;
+            string varId = m.Substring(5, 6);
+            lock (_s) _s.Variables[varId] = m.Substring(11);
+            if (m[3] == '1')
+                Reply("28.2" + m.Substring(4, 7));
+        }
+
+        /// <summary>group GS index GS value entries, FS between them; status 2 = written, 5 = bad format.</summary>
+        private string WriteConfig(string body)
+        {
+            lock (_s)
+            {
+                foreach (string entry in body.Split(new[] { FS }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    string[] p = entry.Split(GS);
+                    int n;
+                    if (p.Length < 3 || !int.TryParse(p[0], out n) || !int.TryParse(p[1], out n))
+                        return "5";
+                    _s.SetConfig(p[0], p[1], p[2]);
+                }
+            }
+            return "2";
+        }
+
+        /// <summary>group GS index entries, FS between them; answered 2 then group GS index GS value for each.</summary>
+        private string ReadConfig(string body)
+        {
+            var sb = new StringBuilder("2");
+            lock (_s)
+            {
+                string[] entries = body.Split(FS);
+                for (int i = 0; i < entries.Length; i++)
+                {
+                    string[] p = entries[i].Split(GS);
+                    int n;
+                    if (p.Length < 2 || !int.TryParse(p[0], out n) || !int.TryParse(p[1], out n))
+                        return "5";
+                    if (i > 0)
+                        sb.Append(FS);
+                    sb.Append(p[0]).Append(GS).Append(p[1]).Append(GS).Append(_s.GetConfig(p[0], p[1]));
+                }
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>Waits until the driver has gone quiet, as a customer acts after the screen settles.</summary>
+        private void WaitIdle()
+        {
+            while ((DateTime.UtcNow - _link.LastReceived).TotalMilliseconds < SettleMs || _inbox.Count > 0)
+                Thread.Sleep(50);
+        }
+
+        private bool IsCurrent(int txId)
+        {
+            return _s.InTransaction && _s.TransactionId == txId;
+        }
+
+        private void PresentCard(int txId)
+        {
+            Card card = Interlocked.Exchange(ref _heldCard, null) ?? _cards.Next();
+            if (card == null)
+            {
+                _log("No card in the input for this sale");
+                return;
+            }
+            WaitIdle();
+            lock (_s)
+            {
+                if (!IsCurrent(txId))
+                {
+                    _log("Transaction ended before the card came; card kept for the next sale");
+                    _heldCard = card;
+                    return;
+                }
+                if (card.Cancel)
+                    _s.InTransaction = false;
+                else
+                    _s.TakeCard(card);
+            }
+            if (card.Cancel)
+            {
+                _log("Customer pressed cancel");
+                Reply("10.1");
+                return;
+            }
+            _log("Card presented: " + (card.Keyed ? "keyed" : card.Tap ? "tapped" : "swiped") + " PAN ending " +
+                 (card.Pan != null && card.Pan.Length >= 4 ? card.Pan.Substring(card.Pan.Length - 4) : "?"));
+            SendAuthorisationRequest();
+        }
+
+        /// <summary>
+        /// 50. + 46 characters of merchant data + serial (8) + '0' + transaction number (4) + '@' +
+        /// entry mode + track data, FS, PIN field (7 characters the driver skips, PIN block (16), KSN
+        /// (20); empty without a PIN), FS, amount in cents (sale plus cash back).
+        /// </summary>
+        private void SendAuthorisationRequest()
+        {
+            string message;
+            lock (_s)
+            {
+                Card card = _s.Card;
+                _s.AuthNumber = _s.AuthNumber % 9999 + 1;
+                _s.PendingAuthNumber = _s.AuthNumber.ToString("D4", CultureInfo.InvariantCulture);
+                char entry = card.Keyed ? 'T' : card.Track2 != null ? 'D' : 'H';
+                if (card.Tap && !card.Keyed)
+                    entry = char.ToLowerInvariant(entry);
+                string track = entry == 'H' || entry == 'h' ? card.Track1 : card.Track2;
+                string pinBlock = _s.EncryptPin(card);
+                string pinField = pinBlock == null ? "" : card.Pin.Length.ToString("D2", CultureInfo.InvariantCulture) + "00000" + pinBlock + _s.CurrentKsn;
+                string header = "50." + AcquirerId + MerchantId + StoreId + LaneId + Category + Currency + PostalCode + TimeZone;
+                if (header.Length != 46)
+                    throw new InvalidOperationException("merchant data must come to 46 characters with the 50. header");
+                message = header + _s.Serial.PadRight(8).Substring(0, 8) + "0" + _s.PendingAuthNumber + "@" + entry + track
+                          + FS + pinField + FS + (_s.AmountCents + card.CashbackCents).ToString(CultureInfo.InvariantCulture);
+            }
+            Reply(message);
+        }
+
+        /// <summary>50. + serial (8) + '0' + transaction number (4) + AP/NP/ER + approval code (6) + yyMMdd + text FS.</summary>
+        private void HostAnswer(string m)
+        {
+            if (m.Length < 30)
+            {
+                _log("Host answer too short");
+                return;
+            }
+            string serial = m.Substring(3, 8), number = m.Substring(12, 4), status = m.Substring(16, 2);
+            string approval = m.Substring(18, 6).Trim(), text = m.Substring(30).TrimEnd(FS);
+            int txId;
+            lock (_s)
+            {
+                if (number != _s.PendingAuthNumber || serial != _s.Serial.PadRight(8).Substring(0, 8))
+                {
+                    _log("Host answer for " + serial + "/" + number + " does not match the request " + _s.PendingAuthNumber);
+                    return;
+                }
+                _s.PendingAuthNumber = null;
+                txId = _s.TransactionId;
+            }
+            switch (status)
+            {
+                case "AP":
+                    _log("Approved, code " + approval + " " + text);
+                    bool sign;
+                    lock (_s) sign = _s.SignatureAfterAuthorisation();
+                    ThreadPool.QueueUserWorkItem(_ =>
+                    {
+                        if (sign)
+                            Signature(true);
+                        EndTransaction(txId);
+                    });
+                    break;
+                case "NP":
+                    _log("Invalid PIN, the customer tries again: " + text);
+                    ThreadPool.QueueUserWorkItem(_ =>
+                    {
+                        WaitIdle();
+                        lock (_s)
+                            if (!IsCurrent(txId))
+                                return;
+                        SendAuthorisationRequest();
+                    });
+                    break;
+                default:
+                    _log("Declined (" + status + ") " + text);
+                    ThreadPool.QueueUserWorkItem(_ => EndTransaction(txId));
+                    break;
+            }
+        }
+
+        /// <summary>The customer signs; answered 20.0 with the signature in the variables 000700...</summary>
+        private void Signature(bool afterAuthorisation)
+        {
+            _signing = true;
+            WaitIdle();
+            lock (_s)
+                _s.CaptureSignature(_s.Card != null ? _s.Card.Holder : _s.Serial);
+            _log(afterAuthorisation ? "Signature captured after authorisation" : "Signature captured");
+            Reply("20.0");
+            _signing = false;
+        }
+
+        /// <summary>The result form stays up for the configured seconds, then the terminal resets: 10.0.</summary>
+        private void EndTransaction(int txId)
+        {
+            int seconds;
+            lock (_s)
+                int.TryParse(_s.GetConfig("7", "22"), out seconds);
+            Thread.Sleep(Math.Max(0, seconds) * 1000);
+            while (_signing)
+                Thread.Sleep(50);
+            WaitIdle();
+            lock (_s)
+            {
+                if (!IsCurrent(txId))
+                    return;
+                _s.InTransaction = false;
+            }
+            Reply("10.0");
+        }
+    }
+}
