@@ -24,7 +24,9 @@ namespace RbaTerminal
             "              optional words: pin=1234  cashback=<cents>  tap; a line 'cancel' presses cancel\n" +
             "  --poi-proxy send the POI proxy init message first (properties Host, DevicePath, Driver=rba,\n" +
             "              SerialNumber; --prop adds or replaces one)\n" +
+            "  --serial    unit serial number (default 12345678); --rba-version: unit data field 8 (default 2300)\n" +
             "  --pen       report a signature pen (the driver then asks for signatures)\n" +
+            "  --ack-timeout  ms to wait for an ACK before sending again (default 15000)\n" +
             "  --once      exit when the connection ends instead of dialling again";
 
         public static int Main(string[] args)

@@ -1,9 +1,10 @@
 // Stands in for the application of an RBA payment terminal: answers the RBA driver's messages for
-// initialisation (00., 01., 11., 28., 29., 07., 08., 60., 61., 22.) and a sale (10., 14., 13., 04.,
-// 33.01 status, 20. signature), each reply built from the request and the terminal's state, and
-// drives the sale: once the amount is known it presents the next card from its input in a "50."
-// authorisation request, takes the host's "50." answer, captures a signature when its cards.dat
-// entry asks for one, and ends the transaction with "10.x". Other messages are ACKed and logged.
+// initialisation (00., 01., 11., 28., 29., 07., 08., 60., 61., 22.), a sale (10., 14., 13., 04.,
+// 33.01 status, 20. signature) and card reads (23., 87.), each reply built from the request and
+// the terminal's state, and drives the sale: once the amount is known it presents the next card
+// from its input in a "50." authorisation request, takes the host's "50." answer, captures a
+// signature when its cards.dat entry asks for one, and ends the transaction with "10.x". Other
+// messages are ACKed and logged.
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -116,6 +117,10 @@ namespace RbaTerminal
                     break;
                 case "22.":
                     Reply("22." + _s.AppName + FS + _s.RbaVersion);
+                    break;
+                case "23.":
+                case "87.":
+                    ThreadPool.QueueUserWorkItem(_ => CardRead(id));
                     break;
                 case "28.":
                     SetVariable(m);
@@ -311,6 +316,30 @@ namespace RbaTerminal
             _log("Card presented: " + (card.Keyed ? "keyed" : card.Tap ? "tapped" : "swiped") + " PAN ending " +
                  (card.Pan != null && card.Pan.Length >= 4 ? card.Pan.Substring(card.Pan.Length - 4) : "?"));
             SendAuthorisationRequest();
+        }
+
+        /// <summary>
+        /// A card read outside a sale: 23.0 or 87.0, then M (swiped), C (tapped) or H (keyed) and the
+        /// track data (23.: track 1 FS track 2; 87.: track 2 alone); 23.2 / 87.2 when cancelled.
+        /// </summary>
+        private void CardRead(string id)
+        {
+            Card card = Interlocked.Exchange(ref _heldCard, null) ?? _cards.Next();
+            if (card == null)
+            {
+                _log("No card in the input for this card read");
+                return;
+            }
+            WaitIdle();
+            if (card.Cancel)
+            {
+                Reply(id + "2");
+                return;
+            }
+            lock (_s)
+                _s.TakeCard(card);
+            char mode = card.Keyed ? 'H' : card.Tap ? 'C' : 'M';
+            Reply(id + "0" + mode + (id == "87." ? card.Track2 ?? "" : (card.Track1 ?? "") + FS + (card.Track2 ?? "")));
         }
 
         /// <summary>

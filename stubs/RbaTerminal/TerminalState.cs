@@ -17,6 +17,7 @@ namespace RbaTerminal
         public const string VarTrack1 = "000406";
         public const string VarTrack2 = "000407";
         public const string VarEncryptionStatus = "000414";
+        public const string Var23xEncryptionStatus = "000395";
         public const string VarSigBlockCount = "000712";
         public const string VarSmidStatus = "000810";
         private const int SigBlockLength = 200;
@@ -111,6 +112,7 @@ namespace RbaTerminal
             switch (id)
             {
                 case VarEncryptionStatus:
+                case Var23xEncryptionStatus:
                     return GetConfig("91", "1");
                 case VarSmidStatus:
                     return "KSN_0=" + CurrentKsn;
