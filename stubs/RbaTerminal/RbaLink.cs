@@ -128,7 +128,9 @@ namespace RbaTerminal
                         }
                         _lastRx = payload;
                         _lastRxExpires = DateTime.UtcNow + DuplicateWindow;
-                        received(Encoding.GetString(payload));
+                        string message = Encoding.GetString(payload);
+                        _log("Rx: " + Printable(message));
+                        received(message);
                     }
                     else if (frame == null)
                     {

@@ -76,8 +76,8 @@ namespace RbaTerminal
 
         private void Handle(string m)
         {
-            _log("Rx: " + RbaLink.Printable(m));
             string id = m.Length >= 3 && m[2] == '.' ? m.Substring(0, 3) : m;
+            string value;
             switch (id)
             {
                 case "00.":
@@ -91,13 +91,17 @@ namespace RbaTerminal
                     SetPaymentType(m);
                     break;
                 case "07.":
-                    Reply("07." + string.Join(FS.ToString(), _s.Manufacturer, _s.Product, _s.Serial, "4096", "32768", "0100",
-                        "0100", "0100", _s.RbaVersion, "0000", "0000", "100", "0", _s.Serial));
+                    lock (_s) value = _s.UnitData();
+                    Reply("07." + value);
                     break;
                 case "08.":
-                    Reply("08." + Health());
-                    if (m == "08.1")
-                        lock (_s) { _s.SwipeCount = 0; _s.SignatureCount = 0; }
+                    lock (_s)
+                    {
+                        value = _s.Health();
+                        if (m == "08.1")
+                            _s.SwipeCount = _s.SignatureCount = 0;
+                    }
+                    Reply("08." + value);
                     break;
                 case "10.":
                     HardReset(m);
@@ -126,8 +130,12 @@ namespace RbaTerminal
                     SetVariable(m);
                     break;
                 case "29.":
+                    // The request's header and variable id come back, then GS and the value.
                     if (m.Length >= 11)
-                        Reply(m.Substring(0, 11) + GS + _s.GetVariable(m.Substring(5, 6)));
+                    {
+                        lock (_s) value = _s.GetVariable(m.Substring(5, 6));
+                        Reply(m.Substring(0, 11) + GS + value);
+                    }
                     break;
                 case "":
                 case "33.":
@@ -152,16 +160,6 @@ namespace RbaTerminal
                     _log("(no reply)");
                     break;
             }
-        }
-
-        private string Health()
-        {
-            lock (_s)
-                return string.Join(FS.ToString(),
-                    _s.SwipeCount.ToString(CultureInfo.InvariantCulture), "0", "0", "0",
-                    _s.SignatureCount.ToString(CultureInfo.InvariantCulture), _s.RebootCount.ToString(CultureInfo.InvariantCulture),
-                    _s.Product, _s.Serial, "0100", _s.RbaVersion, "0100", "0000", "0000", "0000", "2048", "16384", "010126", "",
-                    _s.Pen ? "OK" : "UNSUPPORTED_DEVICE", _s.AppName, _s.Manufacturer, "0100");
         }
 
         private string Status()

@@ -28,6 +28,16 @@ namespace RbaTerminal
         public string RbaVersion = "2300";
         public string AppName = "RBATERM";
         public bool Pen;
+        public string OsVersion = "0100";
+        public string SecurityModuleVersion = "0100";
+        public string DigitizerVersion = "0100";
+        public string EftlVersion = "0000";
+        public string EftpVersion = "0000";
+        public string TdaVersion = "0000";
+        public int RamKb = 4096, FlashKb = 32768, RamFreeKb = 2048, RomFreeKb = 16384;
+        public string AssemblyDate = "010126";
+        public int BatteryLevel = 100;
+        public bool Charging;
 
         public readonly Dictionary<string, string> Variables = new Dictionary<string, string>();
         private readonly Dictionary<string, string> _config = new Dictionary<string, string>();
@@ -96,6 +106,33 @@ namespace RbaTerminal
         {
             string v;
             return _config.TryGetValue(ConfigKey(group, index), out v) ? v : "";
+        }
+
+        /// <summary>
+        /// 07. unit data, FS between: maker, product, serial, RAM, flash, digitizer, security module,
+        /// OS, RBA application version, EFTL, EFTP, battery level, charging, manufacturer serial.
+        /// </summary>
+        public string UnitData()
+        {
+            return string.Join("\x1c", Manufacturer, Product, Serial, Num(RamKb), Num(FlashKb), DigitizerVersion,
+                SecurityModuleVersion, OsVersion, RbaVersion, EftlVersion, EftpVersion, Num(BatteryLevel), Charging ? "1" : "0", Serial);
+        }
+
+        /// <summary>
+        /// 08. health statistics, FS between: swipes, track 1/2/3 failures, signatures, reboots, product,
+        /// serial, OS, application version, security module, TDA, EFTL, EFTP, free RAM, free ROM, assembly
+        /// date, (unused), pen status, application name, maker, digitizer.
+        /// </summary>
+        public string Health()
+        {
+            return string.Join("\x1c", Num(SwipeCount), "0", "0", "0", Num(SignatureCount), Num(RebootCount), Product, Serial,
+                OsVersion, RbaVersion, SecurityModuleVersion, TdaVersion, EftlVersion, EftpVersion, Num(RamFreeKb), Num(RomFreeKb),
+                AssemblyDate, "", Pen ? "OK" : "UNSUPPORTED_DEVICE", AppName, Manufacturer, DigitizerVersion);
+        }
+
+        private static string Num(int n)
+        {
+            return n.ToString(CultureInfo.InvariantCulture);
         }
 
         public string CurrentKsn
