@@ -1,3 +1,4 @@
+using MsrLib.IoKit;
 namespace MsrLib {
 	/// <summary>Used internally to build an EnumeratedDeviceCollection.</summary>
 	internal class EnumeratedHidDevice : EnumeratedDevice {

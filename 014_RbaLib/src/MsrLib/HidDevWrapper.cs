@@ -1,7 +1,8 @@
 using System;
 
-using MsrLib.USB.HID;
+using USB.HID;
 using System.Runtime.InteropServices;
+using MsrLib.IoKit;
 
 namespace MsrLib
 {
@@ -88,7 +89,7 @@ namespace MsrLib
 			}
 		}
 
-		public MsrLib.USB.HID.HidDevCapabilities Capabilities { get { return this._dev.Capabilities; } }
+		public USB.HID.HidDevCapabilities Capabilities { get { return this._dev.Capabilities; } }
 
 		public int ReadInputReport(byte[] buffer, int offset, int count)
 		{

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
-using MsrLib.USB.HID;
+using USB.HID;
+using MsrLib.IoKit;
 
 namespace MsrLib
 {

@@ -1,5 +1,4 @@
 using System;
-using MsrLib.CrossPlatform;
 
 namespace MsrLib
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 
-using static MsrLib.ProgressStageConverter;
 
 namespace MsrLib {
     /// <summary>

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-using MsrLib.DeviceStateSessions;
-using MsrLib.EventArgs;
 using MsrLib.Logging;
 
 namespace MsrLib
@@ -57,7 +55,7 @@ namespace MsrLib
 		/// <summary>
 		/// Retrieves configuration settings associated with the specified keys
 		/// </summary>
-		public KeyValuePair<String, String>[] GetLaneConfigSettings(String[] settingKeys)
+		public KeyValuePair<String, String>[] GetLaneConfigSettings(params String[] settingKeys)
 		{
 			if (_service == null)
 			{
@@ -98,7 +96,7 @@ namespace MsrLib
 		/// <summary>
 		/// Persists the specified name-value pairs
 		/// </summary>
-		public void StoreLaneConfigSettings(KeyValuePair<String, String>[] settings)
+		public void StoreLaneConfigSettings(params KeyValuePair<String, String>[] settings)
 		{
 			if (_service == null)
 			{

@@ -36,6 +36,14 @@ namespace MsrLib
         protected abstract void CancelRequestRead();
 
         protected abstract HostResponseStatus ProcessHostResponse(PaymentAuthorizeResponseData responseData);
+
+        /// <summary>
+        /// The final answer to a referral; by default it is processed like the host's answer.
+        /// </summary>
+        protected virtual void ProcessReferralResult(PaymentAuthorizeResponseData responseData)
+        {
+            ProcessHostResponse(responseData);
+        }
         protected abstract void PostToDispatchThread(DispatchType dt, Action a);
 
         protected abstract bool IsForcedEntryModeSupported(string entryMode);

@@ -1,3 +1,4 @@
+using MsrLib.IoKit;
 namespace MsrLib
 {
     using MsrLib.Util;

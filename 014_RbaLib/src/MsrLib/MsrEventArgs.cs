@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Text;
 using MsrLib.Enums;
-using PellaRen.RoamCommonLib.DataContracts;
 
 namespace MsrLib
 {

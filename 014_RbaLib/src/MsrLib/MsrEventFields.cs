@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using MsrLib.Enums;
-using PellaRen.RoamCommonLib.DataContracts;
 
 namespace MsrLib
 {

@@ -46,6 +46,7 @@ namespace MsrLib {
 
     public enum MsrEventNotificationType : int
     {
+        Unknown = 0,
         OneWay = 1,
         ResponseRequired = 2,
         Informational = 3,
@@ -71,7 +72,16 @@ namespace MsrLib {
         /// <summary>
         /// This event has been interrupted. Run() will return for subsequent events.
         /// </summary>
-        Interrupted = -1
+        Interrupted = -1,
+        /// <summary>
+        /// The event is waiting for its response (the state a new event starts in); the
+        /// callbacks name this state after what they wait for.
+        /// </summary>
+        Waiting = 3,
+        Idle = Waiting,
+        Pending = Waiting,
+        InProgress = Waiting,
+        Ready = Waiting,
     }
 
     /// <summary>
@@ -114,6 +124,10 @@ namespace MsrLib {
     /// </summary>
     public enum MsrEventType : int
     {
+        // The value of fields nobody has set.
+        None = 0,
+        Unknown = 0,
+
         /// <summary>
         /// card was unsolicitedly swiped
         /// </summary>
@@ -151,6 +165,7 @@ namespace MsrLib {
         /// device is complete, unit might very well be busy
         /// </summary>
         PaymentComplete = 0x000205,
+        SaleComplete = PaymentComplete,
         /// <summary>
         /// device is completing referral event
         /// </summary>
@@ -190,7 +205,10 @@ namespace MsrLib {
         /// <summary>
         /// Pair with MsrProgressReportStep for the stage being reported.
         /// </summary>
-        ProgressReport = 0x000700
+        ProgressReport = 0x000700,
+
+        ObserverStep = 0x000801,
+        ObserverComplete = 0x000802,
 
     }
 
@@ -223,6 +241,7 @@ namespace MsrLib {
     /// </summary>
     public enum MsrOperationType : int
     {
+        Unknown = 0,
         Payment = 1,
         KeyExchange = 2,
         SigCap = 3,
@@ -268,6 +287,8 @@ namespace MsrLib {
         None = 0,
         OnlineReferral = 1, 
         HostOffline = 2, 
+        Online = OnlineReferral,
+        Offline = HostOffline,
     }
 
     public delegate void SettingChangedCallback(Atom key, object newValue);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PellaRen.LorroTra.Logger;
 using MsrLib.Logging;
 
 namespace MsrLib {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using MsrLib.Logging;
 using System.Threading;
-using MsrLib.Requests;
 using MsrLib.InternalUtil;
 
 namespace MsrLib
@@ -1057,8 +1056,8 @@ namespace MsrLib
 			_lanes.Clear();
 		}
 
-		public HostSupportFactory HostSupportFactory { get { return _hostSupportFactory; } set { _hostSupportFactory = (Requests.HostSupportFactoryInternal)value; } }
-		internal Requests.HostSupportFactoryInternal HostSupportFactoryInternal { get { return _hostSupportFactory; } set { _hostSupportFactory = value; } }
+		public HostSupportFactory HostSupportFactory { get { return _hostSupportFactory; } set { _hostSupportFactory = (HostSupportFactoryInternal)value; } }
+		internal HostSupportFactoryInternal HostSupportFactoryInternal { get { return _hostSupportFactory; } set { _hostSupportFactory = value; } }
 
 		private HostSupportFactoryInternal _hostSupportFactory;
 		#endregion

@@ -112,6 +112,8 @@ namespace MsrLib {
         Purchase        = 1,
         Return          = 2,
         CardVerify      = 3,
+        Cash            = 4,
+        Credit          = Purchase,
     }
 
 
@@ -269,7 +271,10 @@ namespace MsrLib {
         F6,
         F7,
         F8,
-        F9
+        F9,
+
+        // The key reported with captured signature data.
+        SigCap = 201,
     }
 
 }

@@ -1,7 +1,8 @@
 using System;
 using System.IO;
 using Microsoft.Win32.SafeHandles;
-using static MsrLib.SetupDeviceInstaller;
+using SetupDeviceInstaller;
+using MsrLib.IoKit;
 
 namespace MsrLib {
     /// <summary>

@@ -3,6 +3,7 @@ using System.IO;
 
 using MsrLib;
 using MsrLib.Logging;
+using MsrLib.IoKit;
 
 namespace SimpleMsrLib {
 	/// <summary>

@@ -5,6 +5,7 @@ using System.Threading;
 using Microsoft.Win32.SafeHandles;
 using MsrLib;
 using MsrLib.Logging;
+using MsrLib.IoKit;
 
 namespace SimpleMsrLib {
 	internal class IDTechMOIR : IDTechSecureMag {

@@ -7,6 +7,7 @@ using System.Threading;
 
 using MsrLib;
 using MsrLib.Logging;
+using MsrLib.IoKit;
 
 namespace SimpleMsrLib {
 	internal partial class IDTechSecureMag : HidCardReader {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using MsrLib;
+using MsrLib.IoKit;
 
 namespace SimpleMsrLib
 {

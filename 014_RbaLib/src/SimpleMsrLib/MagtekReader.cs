@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using USB.HID;
 using MsrLib;
+using MsrLib.IoKit;
 
 namespace SimpleMsrLib
 {

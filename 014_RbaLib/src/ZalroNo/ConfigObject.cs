@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 using ZalroNo.Utilities;
 using System.Globalization;
 using System.Xml.Serialization;
-using PellaRen.FreewayMsrLib;
+using MsrLib;
 
 namespace ZalroNo
 {

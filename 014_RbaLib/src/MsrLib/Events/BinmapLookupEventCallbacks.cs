@@ -1,5 +1,5 @@
 using System;
-using PellaRen.FreewayMsrLib;
+using MsrLib;
 using MsrLib.Enums;
 using MsrLib.Logging;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using PellaRen.FreewayMsrLib;
+using MsrLib;
 using MsrLib.Logging;
 
 namespace MsrLib.HostSupport

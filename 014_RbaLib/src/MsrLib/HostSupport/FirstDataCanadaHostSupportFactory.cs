@@ -8,7 +8,7 @@ namespace MsrLib.HostSupport
         /// Builds a new support object for each kernel with the lane storage and device properties
         /// supplied.
         /// </summary>
-        public override HostSupportInternal CreateInstance(MsrLibKernelImpl kernel, IMsrLogger logger, PellaRen.FreewayMsrLib.LocalStorageHelper lsh, PellaRen.FreewayMsrLib.MsrDeviceProperties devprops)
+        public override HostSupportInternal CreateInstance(MsrLibKernelImpl kernel, IMsrLogger logger, MsrLib.LocalStorageHelper lsh, MsrLib.MsrDeviceProperties devprops)
         {
             return new FirstDataCanadaHostSupport(kernel, logger, lsh, devprops);
         }

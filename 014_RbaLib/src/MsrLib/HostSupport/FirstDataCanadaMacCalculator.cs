@@ -1,5 +1,5 @@
 using System.Globalization;
-using PellaRen.FreewayMsrLib;
+using MsrLib;
 
 namespace MsrLib.HostSupport
 {

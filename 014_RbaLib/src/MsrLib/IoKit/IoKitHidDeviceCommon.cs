@@ -14,6 +14,12 @@ namespace MsrLib.IoKit
 		int UsagePage { get; } // USAGE bound to Win32
 
 		string DevicePath { get; }
+
+		int Revision { get; }
+
+		string GetManufacturerName();
+		string GetProductName();
+		string GetSerialNumber();
 	}
 
 	/// <summary>

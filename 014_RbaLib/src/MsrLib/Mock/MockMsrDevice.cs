@@ -97,7 +97,7 @@ namespace MsrLib.Mock
             /// Runs when the kernel finishes the card read. An aborted read does not raise
             /// ContinuePayment.
             /// </summary>
-            private void cardReadEvent_EventComplete(MsrLib.MsrDeviceDriverBase.MsrEventInternalCallbacks obj)
+            private void cardReadEvent_EventComplete(MsrEventInternalCallbacks obj)
             {
                 try
                 {
@@ -151,7 +151,7 @@ namespace MsrLib.Mock
                 PostEvent(eventData);
             }
 
-            private void verifySignature_EventComplete(MsrLib.MsrDeviceDriverBase.MsrEventInternalCallbacks obj)
+            private void verifySignature_EventComplete(MsrEventInternalCallbacks obj)
             {
                 if (obj.EventState == MsrEventState.Aborted)
                     return;

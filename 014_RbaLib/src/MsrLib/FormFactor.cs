@@ -1,0 +1,17 @@
+using System;
+
+namespace MsrLib
+{
+    /// <summary>
+    /// The form of the payment instrument that was presented.
+    /// </summary>
+    [Serializable]
+    public enum FormFactor : int
+    {
+        Unknown = 0,
+        Card = 1,
+        Magstripe = 2,
+        Chip = 3,
+        Contactless = 4,
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace MsrLib.Garlerix
+{
+    /// <summary>
+    /// Encodes the sensitive fields of a submitted form (name and secret value of each) into the
+    /// text handed to the caller in place of the clear values.
+    /// </summary>
+    public delegate string SfeEncodeCallback(List<KeyValuePair<string, SecretString>> sensitiveData);
+}

@@ -1,0 +1,7 @@
+namespace MsrLib {
+    /// <summary>
+    /// An operation that loads new keys into the device (IMsrDeviceInstance.OpenKeyExchangeOperation).
+    /// </summary>
+    public interface IMsrKeyExchangeOperation : IMsrOperation, System.IDisposable {
+    }
+}
