@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using ZalroNo.Utilities;
 using System.Globalization;
 using System.Xml.Serialization;
 using MsrLib;
@@ -591,97 +590,97 @@ namespace ZalroNo
 
             // Terminal properties
             if (Terminal.CardEntryTimeout == 0)
-                throw new ZalroNo.Utilities.PTxEException("CardEntryTimeout has an invalid value");
+                throw new PTxEException("CardEntryTimeout has an invalid value");
 
             if (Terminal.CardEntryTimeout >= MAX_TIMEOUT)
-                throw new ZalroNo.Utilities.PTxEException("CardEntryTimeout must be less than " + MAX_TIMEOUT.ToString() + " (seconds)");
+                throw new PTxEException("CardEntryTimeout must be less than " + MAX_TIMEOUT.ToString() + " (seconds)");
 
             if (Terminal.StandardEntryTimeout == 0)
-                throw new ZalroNo.Utilities.PTxEException("StandardEntryTimeout has an invalid value");
+                throw new PTxEException("StandardEntryTimeout has an invalid value");
 
             if (Terminal.StandardEntryTimeout >= MAX_TIMEOUT)
-                throw new ZalroNo.Utilities.PTxEException("StandardEntryTimeout must be less than " + MAX_TIMEOUT.ToString() + " (seconds)");
+                throw new PTxEException("StandardEntryTimeout must be less than " + MAX_TIMEOUT.ToString() + " (seconds)");
 
             if (Terminal.PINEntryTimeout == 0)
-                throw new ZalroNo.Utilities.PTxEException("PINEntryTimeout has an invalid value");
+                throw new PTxEException("PINEntryTimeout has an invalid value");
 
             if (Terminal.PINEntryTimeout >= MAX_TIMEOUT)
-                throw new ZalroNo.Utilities.PTxEException("PINEntryTimeout must be less than " + MAX_TIMEOUT.ToString() + " (seconds)");
+                throw new PTxEException("PINEntryTimeout must be less than " + MAX_TIMEOUT.ToString() + " (seconds)");
 
             // EMV
-            if (EMV == null) throw new ZalroNo.Utilities.PTxEException("EMV Object is null");
+            if (EMV == null) throw new PTxEException("EMV Object is null");
             if (EMV.EnableEMV)
             {
                 // Each hex field is upper-cased and stored back before the checks, so "e0f8c8" is
                 // kept as "E0F8C8" and passes. The hex regex would reject the lower-case form.
                 EMV.TerminalCapabilities = EMV.TerminalCapabilities.ToUpper(CultureInfo.InvariantCulture);
-                if (EMV.TerminalCapabilities.Length != 6) throw new ZalroNo.Utilities.PTxEException("EMV TerminalCapabilities field is incorrect length");
-                if (!hexPattern.IsMatch(EMV.TerminalCapabilities)) throw new ZalroNo.Utilities.PTxEException("EMV TerminalCapabilities field has invalid character(s)");
+                if (EMV.TerminalCapabilities.Length != 6) throw new PTxEException("EMV TerminalCapabilities field is incorrect length");
+                if (!hexPattern.IsMatch(EMV.TerminalCapabilities)) throw new PTxEException("EMV TerminalCapabilities field has invalid character(s)");
 
                 EMV.AdditionalTerminalCapabilities = EMV.AdditionalTerminalCapabilities.ToUpper(CultureInfo.InvariantCulture);
                 // This must be exactly 10 hex characters. Line 554 depends on it, because it reads
                 // the first byte of this value.
-                if (EMV.AdditionalTerminalCapabilities.Length != 10) throw new ZalroNo.Utilities.PTxEException("EMV AdditionalTerminalCapabilities field is incorrect length");
-                if (!hexPattern.IsMatch(EMV.AdditionalTerminalCapabilities)) throw new ZalroNo.Utilities.PTxEException("EMV AdditionalTerminalCapabilities field has invalid character(s)");
+                if (EMV.AdditionalTerminalCapabilities.Length != 10) throw new PTxEException("EMV AdditionalTerminalCapabilities field is incorrect length");
+                if (!hexPattern.IsMatch(EMV.AdditionalTerminalCapabilities)) throw new PTxEException("EMV AdditionalTerminalCapabilities field has invalid character(s)");
 
                 // This runs only after the length and hex checks above. It takes the first element
-                // returned by B2Utilities.StringToHexArray and requires bit 0x10 to be set when
+                // returned by HexUtil.HexToBytes and requires bit 0x10 to be set when
                 // debit cashback is on. For example, a first byte of 0x70 passes and 0x60 fails.
-                if (Terminal.EnableDebitCashback && (B2Utilities.StringToHexArray(EMV.AdditionalTerminalCapabilities)[0] & 0x10) == 0)
-                    throw new ZalroNo.Utilities.PTxEException("EMV AdditionalTerminalCapabilities field does not support Debit Cashback");
+                if (Terminal.EnableDebitCashback && (HexUtil.HexToBytes(EMV.AdditionalTerminalCapabilities)[0] & 0x10) == 0)
+                    throw new PTxEException("EMV AdditionalTerminalCapabilities field does not support Debit Cashback");
 
                 // Country and currency codes must be exactly three decimal digits. Letters are not
                 // allowed here, even though the hex fields accept them.
-                if (EMV.CountryCode.Length != 3) throw new ZalroNo.Utilities.PTxEException("EMV CountryCode field is incorrect length");
-                if (!numericPattern.IsMatch(EMV.CountryCode)) throw new ZalroNo.Utilities.PTxEException("EMV CountryCode field has invalid character(s)");
+                if (EMV.CountryCode.Length != 3) throw new PTxEException("EMV CountryCode field is incorrect length");
+                if (!numericPattern.IsMatch(EMV.CountryCode)) throw new PTxEException("EMV CountryCode field has invalid character(s)");
 
-                if (EMV.CurrencyCode.Length != 3) throw new ZalroNo.Utilities.PTxEException("EMV CurrencyCode field is incorrect length");
-                if (!numericPattern.IsMatch(EMV.CurrencyCode)) throw new ZalroNo.Utilities.PTxEException("EMV CurrencyCode field has invalid character(s)");
+                if (EMV.CurrencyCode.Length != 3) throw new PTxEException("EMV CurrencyCode field is incorrect length");
+                if (!numericPattern.IsMatch(EMV.CurrencyCode)) throw new PTxEException("EMV CurrencyCode field has invalid character(s)");
 
                 // RIDs and AIDs are checked only when EMV is enabled. With EMV off, an empty or
                 // malformed RID list passes.
-                if (RIDList.Count == 0) throw new ZalroNo.Utilities.PTxEException("No EMV RIDs are defined");
+                if (RIDList.Count == 0) throw new PTxEException("No EMV RIDs are defined");
                 foreach (RIDProperties rid in RIDList)
                 {
                     // Only emptiness is checked for the RID. The lookup in RetrieveEmvRidIndex
                     // compares exactly 10 characters, with case counting, against this value.
-                    if (rid.RID.Length == 0) throw new ZalroNo.Utilities.PTxEException("RID field is empty");
-                    if (rid.AIDList.Count == 0) throw new ZalroNo.Utilities.PTxEException("No EMV AIDs are defined for RID " + rid.RID);
+                    if (rid.RID.Length == 0) throw new PTxEException("RID field is empty");
+                    if (rid.AIDList.Count == 0) throw new PTxEException("No EMV AIDs are defined for RID " + rid.RID);
                     foreach (AIDProperties aid in rid.AIDList)
                     {
                         // An empty AID is rejected because RetrieveEmvAidIndex would take a
                         // zero-length prefix of the card AID and match every card.
-                        if (aid.AID.Length == 0) throw new ZalroNo.Utilities.PTxEException(aid.Name + " AID field is empty");
+                        if (aid.AID.Length == 0) throw new PTxEException(aid.Name + " AID field is empty");
 
                         aid.AppVersion = aid.AppVersion.ToUpper(CultureInfo.InvariantCulture);
                         // For contact AIDs, AppVersion is checked only for length, not for hex
                         // digits.
-                        if (aid.AppVersion.Length != 4) throw new ZalroNo.Utilities.PTxEException(aid.Name + " AppVersion field is incorrect length");
+                        if (aid.AppVersion.Length != 4) throw new PTxEException(aid.Name + " AppVersion field is incorrect length");
 
                         aid.TACDefault = aid.TACDefault.ToUpper(CultureInfo.InvariantCulture);
-                        if (aid.TACDefault.Length != 10) throw new ZalroNo.Utilities.PTxEException(aid.Name + " TACDefault field is incorrect length");
-                        if (!hexPattern.IsMatch(aid.TACDefault)) throw new ZalroNo.Utilities.PTxEException(aid.Name + " TACDefault field has invalid character(s)");
+                        if (aid.TACDefault.Length != 10) throw new PTxEException(aid.Name + " TACDefault field is incorrect length");
+                        if (!hexPattern.IsMatch(aid.TACDefault)) throw new PTxEException(aid.Name + " TACDefault field has invalid character(s)");
 
                         aid.TACDenial = aid.TACDenial.ToUpper(CultureInfo.InvariantCulture);
-                        if (aid.TACDenial.Length != 10) throw new ZalroNo.Utilities.PTxEException(aid.Name + " TACDenial field is incorrect length");
-                        if (!hexPattern.IsMatch(aid.TACDenial)) throw new ZalroNo.Utilities.PTxEException(aid.Name + " TACDenial field has invalid character(s)");
+                        if (aid.TACDenial.Length != 10) throw new PTxEException(aid.Name + " TACDenial field is incorrect length");
+                        if (!hexPattern.IsMatch(aid.TACDenial)) throw new PTxEException(aid.Name + " TACDenial field has invalid character(s)");
 
                         aid.TACOnline = aid.TACOnline.ToUpper(CultureInfo.InvariantCulture);
-                        if (aid.TACOnline.Length != 10) throw new ZalroNo.Utilities.PTxEException(aid.Name + " TACOnline field is incorrect length");
-                        if (!hexPattern.IsMatch(aid.TACOnline)) throw new ZalroNo.Utilities.PTxEException(aid.Name + " TACOnline field has invalid character(s)");
+                        if (aid.TACOnline.Length != 10) throw new PTxEException(aid.Name + " TACOnline field is incorrect length");
+                        if (!hexPattern.IsMatch(aid.TACOnline)) throw new PTxEException(aid.Name + " TACOnline field has invalid character(s)");
 
                         // TDOL and DDOL are optional. When present they must be hex, with no
                         // length limit.
                         if (aid.DefaultTDOL.Length > 0)
                         {
                             aid.DefaultTDOL = aid.DefaultTDOL.ToUpper(CultureInfo.InvariantCulture);
-                            if (!hexPattern.IsMatch(aid.DefaultTDOL)) throw new ZalroNo.Utilities.PTxEException(aid.Name + " DefaultTDOL field has invalid character(s)");
+                            if (!hexPattern.IsMatch(aid.DefaultTDOL)) throw new PTxEException(aid.Name + " DefaultTDOL field has invalid character(s)");
                         }
 
                         if (aid.DefaultDDOL.Length > 0)
                         {
                             aid.DefaultDDOL = aid.DefaultDDOL.ToUpper(CultureInfo.InvariantCulture);
-                            if (!hexPattern.IsMatch(aid.DefaultDDOL)) throw new ZalroNo.Utilities.PTxEException(aid.Name + " DefaultDDOL field has invalid character(s)");
+                            if (!hexPattern.IsMatch(aid.DefaultDDOL)) throw new PTxEException(aid.Name + " DefaultDDOL field has invalid character(s)");
                         }
 
                         // This is optional. When present it must be exactly 10 hex characters, the
@@ -689,8 +688,8 @@ namespace ZalroNo
                         if (aid.StandinActionCode.Length > 0)
                         {
                             aid.StandinActionCode = aid.StandinActionCode.ToUpper(CultureInfo.InvariantCulture);
-                            if (aid.StandinActionCode.Length != 10) throw new ZalroNo.Utilities.PTxEException(aid.Name + " StandinActionCode field is incorrect length");
-                            if (!hexPattern.IsMatch(aid.StandinActionCode)) throw new ZalroNo.Utilities.PTxEException(aid.Name + " StandinActionCode field has invalid character(s)");
+                            if (aid.StandinActionCode.Length != 10) throw new PTxEException(aid.Name + " StandinActionCode field is incorrect length");
+                            if (!hexPattern.IsMatch(aid.StandinActionCode)) throw new PTxEException(aid.Name + " StandinActionCode field has invalid character(s)");
                         }
                     }
                 }
@@ -704,18 +703,18 @@ namespace ZalroNo
                 if (Contactless.ContactlessSupport == TxnObject.ContactlessSupportType.Reader)
                 {
                     if (Contactless.SerialCommPort == null || Contactless.SerialCommPort.Length == 0)
-                        throw new ZalroNo.Utilities.PTxEException("Contactless Reader SerialCommPort field is empty");
+                        throw new PTxEException("Contactless Reader SerialCommPort field is empty");
                 }
 
                 // These capability fields are checked for every contactless mode except None,
                 // regardless of which brands are enabled.
                 Contactless.TerminalCapabilities = Contactless.TerminalCapabilities.ToUpper(CultureInfo.InvariantCulture);
-                if (Contactless.TerminalCapabilities.Length != 6) throw new ZalroNo.Utilities.PTxEException("Contactless TerminalCapabilities field is incorrect length");
-                if (!hexPattern.IsMatch(Contactless.TerminalCapabilities)) throw new ZalroNo.Utilities.PTxEException("Contactless TerminalCapabilities field has invalid character(s)");
+                if (Contactless.TerminalCapabilities.Length != 6) throw new PTxEException("Contactless TerminalCapabilities field is incorrect length");
+                if (!hexPattern.IsMatch(Contactless.TerminalCapabilities)) throw new PTxEException("Contactless TerminalCapabilities field has invalid character(s)");
 
                 Contactless.AddTerminalCapabilities = Contactless.AddTerminalCapabilities.ToUpper(CultureInfo.InvariantCulture);
-                if (Contactless.AddTerminalCapabilities.Length != 10) throw new ZalroNo.Utilities.PTxEException("Contactless AddTerminalCapabilities field is incorrect length");
-                if (!hexPattern.IsMatch(Contactless.AddTerminalCapabilities)) throw new ZalroNo.Utilities.PTxEException("Contactless AddTerminalCapabilities field has invalid character(s)");
+                if (Contactless.AddTerminalCapabilities.Length != 10) throw new PTxEException("Contactless AddTerminalCapabilities field is incorrect length");
+                if (!hexPattern.IsMatch(Contactless.AddTerminalCapabilities)) throw new PTxEException("Contactless AddTerminalCapabilities field has invalid character(s)");
 
                 // Each brand's TACs and AppVersion are checked only when that brand's EMV-style
                 // mode flag is on. The Visa settings and the Amex MSD-only mode are not checked
@@ -723,68 +722,68 @@ namespace ZalroNo
                 if (Contactless.MasterCard.EnableMChip)
                 {
                     Contactless.MasterCard.TACDefault = Contactless.MasterCard.TACDefault.ToUpper(CultureInfo.InvariantCulture);
-                    if (Contactless.MasterCard.TACDefault.Length != 10) throw new ZalroNo.Utilities.PTxEException("Contactless MasterCard TACDefault field is incorrect length");
-                    if (!hexPattern.IsMatch(Contactless.MasterCard.TACDefault)) throw new ZalroNo.Utilities.PTxEException("Contactless MasterCard TACDefault field has invalid character(s)");
+                    if (Contactless.MasterCard.TACDefault.Length != 10) throw new PTxEException("Contactless MasterCard TACDefault field is incorrect length");
+                    if (!hexPattern.IsMatch(Contactless.MasterCard.TACDefault)) throw new PTxEException("Contactless MasterCard TACDefault field has invalid character(s)");
 
                     Contactless.MasterCard.TACDenial = Contactless.MasterCard.TACDenial.ToUpper(CultureInfo.InvariantCulture);
-                    if (Contactless.MasterCard.TACDenial.Length != 10) throw new ZalroNo.Utilities.PTxEException("Contactless MasterCard TACDenial field is incorrect length");
-                    if (!hexPattern.IsMatch(Contactless.MasterCard.TACDenial)) throw new ZalroNo.Utilities.PTxEException("Contactless MasterCard TACDenial field has invalid character(s)");
+                    if (Contactless.MasterCard.TACDenial.Length != 10) throw new PTxEException("Contactless MasterCard TACDenial field is incorrect length");
+                    if (!hexPattern.IsMatch(Contactless.MasterCard.TACDenial)) throw new PTxEException("Contactless MasterCard TACDenial field has invalid character(s)");
 
                     Contactless.MasterCard.TACOnline = Contactless.MasterCard.TACOnline.ToUpper(CultureInfo.InvariantCulture);
-                    if (Contactless.MasterCard.TACOnline.Length != 10) throw new ZalroNo.Utilities.PTxEException("Contactless MasterCard TACOnline field is incorrect length");
-                    if (!hexPattern.IsMatch(Contactless.MasterCard.TACOnline)) throw new ZalroNo.Utilities.PTxEException("Contactless MasterCard TACOnline field has invalid character(s)");
+                    if (Contactless.MasterCard.TACOnline.Length != 10) throw new PTxEException("Contactless MasterCard TACOnline field is incorrect length");
+                    if (!hexPattern.IsMatch(Contactless.MasterCard.TACOnline)) throw new PTxEException("Contactless MasterCard TACOnline field has invalid character(s)");
 
                     Contactless.MasterCard.AppVersion = Contactless.MasterCard.AppVersion.ToUpper(CultureInfo.InvariantCulture);
-                    if (Contactless.MasterCard.AppVersion.Length != 4) throw new ZalroNo.Utilities.PTxEException("Contactless MasterCard AppVersion field is incorrect length");
-                    if (!hexPattern.IsMatch(Contactless.MasterCard.AppVersion)) throw new ZalroNo.Utilities.PTxEException("Contactless MasterCard AppVersion field has invalid character(s)");
+                    if (Contactless.MasterCard.AppVersion.Length != 4) throw new PTxEException("Contactless MasterCard AppVersion field is incorrect length");
+                    if (!hexPattern.IsMatch(Contactless.MasterCard.AppVersion)) throw new PTxEException("Contactless MasterCard AppVersion field has invalid character(s)");
                 }
 
                 if (Contactless.Interac.EnableFlash)
                 {
                     Contactless.Interac.TACDefault = Contactless.Interac.TACDefault.ToUpper(CultureInfo.InvariantCulture);
-                    if (Contactless.Interac.TACDefault.Length != 10) throw new ZalroNo.Utilities.PTxEException("Contactless Interac TACDefault field is incorrect length");
-                    if (!hexPattern.IsMatch(Contactless.Interac.TACDefault)) throw new ZalroNo.Utilities.PTxEException("Contactless Interac TACDefault field has invalid character(s)");
+                    if (Contactless.Interac.TACDefault.Length != 10) throw new PTxEException("Contactless Interac TACDefault field is incorrect length");
+                    if (!hexPattern.IsMatch(Contactless.Interac.TACDefault)) throw new PTxEException("Contactless Interac TACDefault field has invalid character(s)");
 
                     Contactless.Interac.TACDenial = Contactless.Interac.TACDenial.ToUpper(CultureInfo.InvariantCulture);
-                    if (Contactless.Interac.TACDenial.Length != 10) throw new ZalroNo.Utilities.PTxEException("Contactless Interac TACDenial field is incorrect length");
-                    if (!hexPattern.IsMatch(Contactless.Interac.TACDenial)) throw new ZalroNo.Utilities.PTxEException("Contactless Interac TACDenial field has invalid character(s)");
+                    if (Contactless.Interac.TACDenial.Length != 10) throw new PTxEException("Contactless Interac TACDenial field is incorrect length");
+                    if (!hexPattern.IsMatch(Contactless.Interac.TACDenial)) throw new PTxEException("Contactless Interac TACDenial field has invalid character(s)");
 
                     Contactless.Interac.TACOnline = Contactless.Interac.TACOnline.ToUpper(CultureInfo.InvariantCulture);
-                    if (Contactless.Interac.TACOnline.Length != 10) throw new ZalroNo.Utilities.PTxEException("Contactless Interac TACOnline field is incorrect length");
-                    if (!hexPattern.IsMatch(Contactless.Interac.TACOnline)) throw new ZalroNo.Utilities.PTxEException("Contactless Interac TACOnline field has invalid character(s)");
+                    if (Contactless.Interac.TACOnline.Length != 10) throw new PTxEException("Contactless Interac TACOnline field is incorrect length");
+                    if (!hexPattern.IsMatch(Contactless.Interac.TACOnline)) throw new PTxEException("Contactless Interac TACOnline field has invalid character(s)");
 
                     Contactless.Interac.AppVersion = Contactless.Interac.AppVersion.ToUpper(CultureInfo.InvariantCulture);
-                    if (Contactless.Interac.AppVersion.Length != 4) throw new ZalroNo.Utilities.PTxEException("Contactless Interac AppVersion field is incorrect length");
-                    if (!hexPattern.IsMatch(Contactless.Interac.AppVersion)) throw new ZalroNo.Utilities.PTxEException("Contactless Interac AppVersion field has invalid character(s)");
+                    if (Contactless.Interac.AppVersion.Length != 4) throw new PTxEException("Contactless Interac AppVersion field is incorrect length");
+                    if (!hexPattern.IsMatch(Contactless.Interac.AppVersion)) throw new PTxEException("Contactless Interac AppVersion field has invalid character(s)");
                     // The valid range is 1 to 5 inclusive.
-                    if (Contactless.Interac.MerchantTypeIndicator < 1 || Contactless.Interac.MerchantTypeIndicator > 5) throw new ZalroNo.Utilities.PTxEException("Contactless Interac MerchantTypeIndicator contains an invalid value");
+                    if (Contactless.Interac.MerchantTypeIndicator < 1 || Contactless.Interac.MerchantTypeIndicator > 5) throw new PTxEException("Contactless Interac MerchantTypeIndicator contains an invalid value");
 
                     Contactless.Interac.TerminalOptionStatus = Contactless.Interac.TerminalOptionStatus.ToUpper(CultureInfo.InvariantCulture);
-                    if (Contactless.Interac.TerminalOptionStatus.Length != 4) throw new ZalroNo.Utilities.PTxEException("Contactless Interac TerminalOptionStatus field is incorrect length");
-                    if (!hexPattern.IsMatch(Contactless.Interac.TerminalOptionStatus)) throw new ZalroNo.Utilities.PTxEException("Contactless Interac TerminalOptionStatus field has invalid character(s)");
+                    if (Contactless.Interac.TerminalOptionStatus.Length != 4) throw new PTxEException("Contactless Interac TerminalOptionStatus field is incorrect length");
+                    if (!hexPattern.IsMatch(Contactless.Interac.TerminalOptionStatus)) throw new PTxEException("Contactless Interac TerminalOptionStatus field has invalid character(s)");
 
                     Contactless.Interac.TerminalTransactionInformation = Contactless.Interac.TerminalTransactionInformation.ToUpper(CultureInfo.InvariantCulture);
-                    if (Contactless.Interac.TerminalTransactionInformation.Length != 6) throw new ZalroNo.Utilities.PTxEException("Contactless Interac TerminalTransactionInformation field is incorrect length");
-                    if (!hexPattern.IsMatch(Contactless.Interac.TerminalTransactionInformation)) throw new ZalroNo.Utilities.PTxEException("Contactless Interac TerminalTransactionInformation field has invalid character(s)");
+                    if (Contactless.Interac.TerminalTransactionInformation.Length != 6) throw new PTxEException("Contactless Interac TerminalTransactionInformation field is incorrect length");
+                    if (!hexPattern.IsMatch(Contactless.Interac.TerminalTransactionInformation)) throw new PTxEException("Contactless Interac TerminalTransactionInformation field has invalid character(s)");
                 }
 
                 if (Contactless.Amex.EnableExpressPayEMV)
                 {
                     Contactless.Amex.AppVersion = Contactless.Amex.AppVersion.ToUpper(CultureInfo.InvariantCulture);
-                    if (Contactless.Amex.AppVersion.Length != 4) throw new ZalroNo.Utilities.PTxEException("Contactless Amex AppVersion field is incorrect length");
-                    if (!hexPattern.IsMatch(Contactless.Amex.AppVersion)) throw new ZalroNo.Utilities.PTxEException("Contactless Amex AppVersion field has invalid character(s)");
+                    if (Contactless.Amex.AppVersion.Length != 4) throw new PTxEException("Contactless Amex AppVersion field is incorrect length");
+                    if (!hexPattern.IsMatch(Contactless.Amex.AppVersion)) throw new PTxEException("Contactless Amex AppVersion field has invalid character(s)");
 
                     Contactless.Amex.TACDefault = Contactless.Amex.TACDefault.ToUpper(CultureInfo.InvariantCulture);
-                    if (Contactless.Amex.TACDefault.Length != 10) throw new ZalroNo.Utilities.PTxEException("Contactless Amex TACDefault field is incorrect length");
-                    if (!hexPattern.IsMatch(Contactless.Amex.TACDefault)) throw new ZalroNo.Utilities.PTxEException("Contactless Amex TACDefault field has invalid character(s)");
+                    if (Contactless.Amex.TACDefault.Length != 10) throw new PTxEException("Contactless Amex TACDefault field is incorrect length");
+                    if (!hexPattern.IsMatch(Contactless.Amex.TACDefault)) throw new PTxEException("Contactless Amex TACDefault field has invalid character(s)");
 
                     Contactless.Amex.TACDenial = Contactless.Amex.TACDenial.ToUpper(CultureInfo.InvariantCulture);
-                    if (Contactless.Amex.TACDenial.Length != 10) throw new ZalroNo.Utilities.PTxEException("Contactless Amex TACDenial field is incorrect length");
-                    if (!hexPattern.IsMatch(Contactless.Amex.TACDenial)) throw new ZalroNo.Utilities.PTxEException("Contactless Amex TACDenial field has invalid character(s)");
+                    if (Contactless.Amex.TACDenial.Length != 10) throw new PTxEException("Contactless Amex TACDenial field is incorrect length");
+                    if (!hexPattern.IsMatch(Contactless.Amex.TACDenial)) throw new PTxEException("Contactless Amex TACDenial field has invalid character(s)");
 
                     Contactless.Amex.TACOnline = Contactless.Amex.TACOnline.ToUpper(CultureInfo.InvariantCulture);
-                    if (Contactless.Amex.TACOnline.Length != 10) throw new ZalroNo.Utilities.PTxEException("Contactless Amex TACOnline field is incorrect length");
-                    if (!hexPattern.IsMatch(Contactless.Amex.TACOnline)) throw new ZalroNo.Utilities.PTxEException("Contactless Amex TACOnline field has invalid character(s)");
+                    if (Contactless.Amex.TACOnline.Length != 10) throw new PTxEException("Contactless Amex TACOnline field is incorrect length");
+                    if (!hexPattern.IsMatch(Contactless.Amex.TACOnline)) throw new PTxEException("Contactless Amex TACOnline field has invalid character(s)");
                 }
             }
 
@@ -793,72 +792,72 @@ namespace ZalroNo
             {
                 // Only HostTimeout has a range check. StandinFloorLimit and HostIPPort are not
                 // validated.
-                if (Host.HostTimeout <= 0) throw new ZalroNo.Utilities.PTxEException("Host Timeout value must be > 0");
+                if (Host.HostTimeout <= 0) throw new PTxEException("Host Timeout value must be > 0");
 
                 if (Host.HostIPAddress.Length == 0)
-                    throw new ZalroNo.Utilities.PTxEException("Host HostIPAddress field is empty");
+                    throw new PTxEException("Host HostIPAddress field is empty");
 
                 // The SSL server name is required only when SSL is enabled.
                 if (Host.EnableSSL && (Host.HostSSLServer.Length == 0))
-                    throw new ZalroNo.Utilities.PTxEException("Host HostSSLServer field is empty");
+                    throw new PTxEException("Host HostSSLServer field is empty");
             }
 
             // PIN Pad
             if (PINPad.Type != "None" && PINPad.Type != "B2_Generic_PINPad")
             {
-                if (PINPad.ConnectionType == TxnObject.DeviceConnectionType.Serial)
+                if (PINPad.ConnectionType == TxnObject.DeviceConnectionType.SerialPort)
                 {
                     if (PINPad.SerialCommPort == null || PINPad.SerialCommPort.Length == 0)
-                        throw new ZalroNo.Utilities.PTxEException("PINPad SerialCommPort field is empty");
+                        throw new PTxEException("PINPad SerialCommPort field is empty");
                 }
                 else if (PINPad.ConnectionType == TxnObject.DeviceConnectionType.Ethernet)
                 {
                     if (PINPad.IPAddress.Length == 0)
-                        throw new ZalroNo.Utilities.PTxEException("PINPad IPAddress field is empty");
+                        throw new PTxEException("PINPad IPAddress field is empty");
 
                     // Only zero is rejected for the port, so negative or out-of-range ports pass.
                     if (PINPad.IPPort == 0)
-                        throw new ZalroNo.Utilities.PTxEException("PINPad IPPort field is invalid");
+                        throw new PTxEException("PINPad IPPort field is invalid");
                 }
             }
 
             // BIN Range Table
-            if (BINRanges == null) throw new ZalroNo.Utilities.PTxEException("BINRange Table is null");
+            if (BINRanges == null) throw new PTxEException("BINRange Table is null");
 
             // CAPK Table
             if (EMV.EnableEMV)
             {
                 // An empty key list fails with an operator message from Message rather than fixed
                 // text. This happens only when EMV is enabled.
-                if (CAKeys == null) throw new ZalroNo.Utilities.PTxEException("CAPK Table is null");
-                if (CAKeys.Count == 0) throw new ZalroNo.Utilities.PTxEException(Message.GetOperatorText(Message.OperatorMessageID.CAPK_LIST_EMPTY));
+                if (CAKeys == null) throw new PTxEException("CAPK Table is null");
+                if (CAKeys.Count == 0) throw new PTxEException(Message.GetOperatorText(Message.OperatorMessageID.CAPK_LIST_EMPTY));
 
                 foreach (CAKey key in CAKeys)
                 {
                     // Upper-casing happens before the empty check, so the stored RID is upper case
                     // even when a later check fails. Index is not validated.
                     key.RID = key.RID.ToUpper(CultureInfo.InvariantCulture);
-                    if (key.RID.Length == 0) throw new ZalroNo.Utilities.PTxEException("CAPK RID field is empty");
-                    if (!hexPattern.IsMatch(key.RID)) throw new ZalroNo.Utilities.PTxEException(key.RID + " CAPK RID field has invalid character(s)");
+                    if (key.RID.Length == 0) throw new PTxEException("CAPK RID field is empty");
+                    if (!hexPattern.IsMatch(key.RID)) throw new PTxEException(key.RID + " CAPK RID field has invalid character(s)");
 
                     key.Modulus = key.Modulus.ToUpper(CultureInfo.InvariantCulture);
-                    if (key.Modulus.Length == 0) throw new ZalroNo.Utilities.PTxEException(key.RID + " CAPK Modulus field is empty");
-                    if (!hexPattern.IsMatch(key.Modulus)) throw new ZalroNo.Utilities.PTxEException("CAPK Modulus field has invalid character(s)");
+                    if (key.Modulus.Length == 0) throw new PTxEException(key.RID + " CAPK Modulus field is empty");
+                    if (!hexPattern.IsMatch(key.Modulus)) throw new PTxEException("CAPK Modulus field has invalid character(s)");
 
                     key.Exponent = key.Exponent.ToUpper(CultureInfo.InvariantCulture);
-                    if (key.Exponent.Length == 0) throw new ZalroNo.Utilities.PTxEException(key.RID + " CAPK Exponent field is empty");
-                    if (!hexPattern.IsMatch(key.Exponent)) throw new ZalroNo.Utilities.PTxEException("CAPK Exponent field has invalid character(s)");
+                    if (key.Exponent.Length == 0) throw new PTxEException(key.RID + " CAPK Exponent field is empty");
+                    if (!hexPattern.IsMatch(key.Exponent)) throw new PTxEException("CAPK Exponent field has invalid character(s)");
 
                     key.Hash = key.Hash.ToUpper(CultureInfo.InvariantCulture);
-                    if (key.Hash.Length == 0) throw new ZalroNo.Utilities.PTxEException(key.RID + " CAPK Hash field is empty");
-                    if (!hexPattern.IsMatch(key.Hash)) throw new ZalroNo.Utilities.PTxEException("CAPK Hash field has invalid character(s)");
+                    if (key.Hash.Length == 0) throw new PTxEException(key.RID + " CAPK Hash field is empty");
+                    if (!hexPattern.IsMatch(key.Hash)) throw new PTxEException("CAPK Hash field has invalid character(s)");
 
                     // ExpiryDate is optional. When present it must be hex.
                     if (key.ExpiryDate.Length > 0)
                     {
                         key.ExpiryDate = key.ExpiryDate.ToUpper(CultureInfo.InvariantCulture);
-                        if (key.ExpiryDate.Length == 0) throw new ZalroNo.Utilities.PTxEException(key.RID + " CAPK ExpiryDate field is empty");
-                        if (!hexPattern.IsMatch(key.ExpiryDate)) throw new ZalroNo.Utilities.PTxEException("CAPK ExpiryDate field has invalid character(s)");
+                        if (key.ExpiryDate.Length == 0) throw new PTxEException(key.RID + " CAPK ExpiryDate field is empty");
+                        if (!hexPattern.IsMatch(key.ExpiryDate)) throw new PTxEException("CAPK ExpiryDate field has invalid character(s)");
                     }
                 }
             }

@@ -1,4 +1,3 @@
-using ZalroNo.Utilities;
 using System;
 using System.Globalization;
 
@@ -665,7 +664,7 @@ namespace ZalroNo
                 throw new PTxEException(Message.GetOperatorText(Message.OperatorMessageID.MISSING_OR_INVALID_DATA_ELEMENT) + ": " + TagsObject.Element.t9F27_CRYPTO_INFO_DATA.ToString());
             }
 
-            return (byte)(BelneRex.StringToHexArray(t9F27)[0] & 0xC0);
+            return (byte)(MsrLib.HexUtil.HexToBytes(t9F27)[0] & 0xC0);
         }
 
         /// <summary>
