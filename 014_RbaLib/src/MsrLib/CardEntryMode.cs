@@ -3,15 +3,16 @@ using System;
 namespace MsrLib
 {
     /// <summary>
-    /// How the card data was entered.
+    /// How the card data was entered. The names are the entry-mode strings the host messages
+    /// carry (ToString gives them): swiped, keyed, icc (contact chip), ricc (contactless chip).
     /// </summary>
     [Serializable]
     public enum CardEntryMode : int
     {
         Unspecified = 0,
-        Swipe = 1,
-        SmartCard = 2,
-        Contactless = 3,
-        Keyed = 4,
+        swiped,
+        keyed,
+        icc,
+        ricc,
     }
 }

@@ -66,7 +66,7 @@ namespace MsrLib
 				_threadReady.Set();
 				return;
 			}
-			dn = DeviceNotify.CreateNoWindow(new DevBroadcastDeviceInterface(USB.HID.HidDevice.HidGuid), DeviceNotifyFlags.None);
+			dn = DeviceNotify.CreateNoWindow(new DevBroadcastDeviceInterface(USB.HID.HidDevice.HidGuid, null), DeviceNotifyFlags.None);
 			dn.EventReceived += new DevBroadcastEventHandler(dn_EventReceived);
 			_threadReady.Set();
 			try

@@ -20,23 +20,34 @@ namespace SetupDeviceInstaller
 		public IntPtr Handle { get { return _handle; } }
 
 		/// <summary>
-		/// The devices of the given setup or interface class; null classGuid takes all classes.
+		/// The devices of the given setup or interface class (null classGuid: all classes) whose
+		/// enumerator is <paramref name="enumerator"/> (null: any). The set lives while the
+		/// devices are enumerated and is destroyed at the end.
 		/// </summary>
-		public static DeviceInfoSet GetClassDevices(Guid? classGuid, GetClassDevsFlags flags)
+		public static IEnumerable<DeviceInfo> GetClassDevices(Guid? classGuid, string enumerator, IntPtr hwndParent, GetClassDevsFlags flags)
 		{
 			IntPtr h;
 			if (classGuid.HasValue)
 			{
 				Guid g = classGuid.Value;
-				h = SetupDi.SetupDiGetClassDevs_WithGuid(ref g, null, IntPtr.Zero, flags);
+				h = SetupDi.SetupDiGetClassDevs_WithGuid(ref g, enumerator, hwndParent, flags);
 			}
 			else
 			{
-				h = SetupDi.SetupDiGetClassDevs_WithoutGuid(IntPtr.Zero, null, IntPtr.Zero, flags | GetClassDevsFlags.AllClasses);
+				h = SetupDi.SetupDiGetClassDevs_WithoutGuid(IntPtr.Zero, enumerator, hwndParent, flags | GetClassDevsFlags.AllClasses);
 			}
 			if (h == IntPtr.Zero || h == new IntPtr(-1))
 				throw new ExternalException("SetupDiGetClassDevs failed", Marshal.GetHRForLastWin32Error());
-			return new DeviceInfoSet(h);
+			return Enumerate(new DeviceInfoSet(h));
+		}
+
+		private static IEnumerable<DeviceInfo> Enumerate(DeviceInfoSet set)
+		{
+			using (set)
+			{
+				foreach (DeviceInfo d in set.GetDevices())
+					yield return d;
+			}
 		}
 
 		public DeviceInfo[] GetDevices()

@@ -8,6 +8,7 @@ using System.Threading;
 using MsrLib;
 using MsrLib.Logging;
 using MsrLib.IoKit;
+using static MsrLib.MsrLibUtil;
 
 namespace SimpleMsrLib {
 	internal partial class IDTechSecureMag : HidCardReader {

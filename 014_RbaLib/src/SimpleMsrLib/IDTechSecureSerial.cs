@@ -5,6 +5,7 @@ using System.IO.Ports;
 using System.Text;
 using System.Threading;
 using MsrLib;
+using static MsrLib.MsrLibUtil;
 
 namespace SimpleMsrLib
 {

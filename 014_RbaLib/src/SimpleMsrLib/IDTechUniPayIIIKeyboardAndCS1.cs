@@ -1,7 +1,5 @@
 using System;
 using System.Text;
-using HidDevice;
-using InTheHand.Net.Bluetooth;
 using MsrLib;
 
 namespace SimpleMsrLib

@@ -247,6 +247,48 @@ namespace USB.HID {
 
         #region IoCompletionPort
         /// <summary>
+        /// For a handle bound to the thread pool's completion port: the result comes back through
+        /// _DeviceIoControl_IoCompletionCallback, and the caller blocks until it has.
+        /// </summary>
+        unsafe private static bool DeviceIoControl_IoCompletionPort( HANDLE device, int ioctl, byte[] inBuffer, int inOffset, int inCount, byte[] outBuffer, int outOffset, int outSize, out int nTransferred ) {
+            if ( inBuffer == null ) {
+                if ( inOffset > 0 || inCount > 0 )
+                    throw new ArgumentException( "inBuffer is null but inOffset or inCount is nonzero" );
+            } else if ( inBuffer.Length - inOffset < inCount )
+                throw new IndexOutOfRangeException();
+            if ( outBuffer == null ) {
+                if ( outOffset > 0 || outSize > 0 )
+                    throw new ArgumentException( "outBuffer is null but outOffset or outCount is nonzero" );
+            } else if ( outBuffer.Length - outOffset < outSize )
+                throw new IndexOutOfRangeException();
+
+            using ( var mre = new ManualResetEvent( false ) ) {
+                var result = new DeviceIoControlAsyncResult( mre );
+                // Pack pins both buffers until the overlapped structure is freed.
+                NativeOverlapped* pov = new Overlapped( 0, 0, IntPtr.Zero, result ).Pack( _DeviceIoControl_IoCompletionCallback, new object[] { inBuffer, outBuffer } );
+                try {
+                    fixed ( byte* pin = inBuffer, pout = outBuffer ) {
+                        if ( !DeviceIoControl( device, unchecked((uint)ioctl), pin + inOffset, inCount, pout + outOffset, outSize, out nTransferred, pov ) ) {
+                            int error = Marshal.GetLastWin32Error();
+                            if ( error != ERROR_IO_PENDING )
+                                return false;
+                        }
+                    }
+                    // A call that completed at once is also reported to the completion port.
+                    mre.WaitOne();
+                    nTransferred = result.Result.BytesTransferred;
+                    if ( result.Result.ErrorCode != 0 ) {
+                        SetLastError( result.Result.ErrorCode );
+                        return false;
+                    }
+                    return true;
+                } finally {
+                    Overlapped.Free( pov );
+                }
+            }
+        }
+
+        /// <summary>
         /// A struct which represents the result of the device I/O control operation.
         /// </summary>
         public struct DeviceIoControlResult {
