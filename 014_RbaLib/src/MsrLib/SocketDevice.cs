@@ -21,11 +21,16 @@ namespace MsrLib
 		private byte[] _pumpBuffer;
 
 		public SocketDevice(Socket socket)
+			: this(socket, socket == null ? null : "tcp://" + socket.RemoteEndPoint)
+		{
+		}
+
+		protected SocketDevice(Socket socket, string devicePath)
 		{
 			if (socket == null)
 				throw new ArgumentNullException("socket");
 			_socket = socket;
-			_devicePath = "tcp://" + socket.RemoteEndPoint;
+			_devicePath = devicePath;
 		}
 
 		public event EventHandler Disconnected;
@@ -44,7 +49,7 @@ namespace MsrLib
 
 		public string DevicePath { get { return _devicePath; } }
 
-		public MsrDeviceTransport Transport { get { return MsrDeviceTransport.TCP; } }
+		public virtual MsrDeviceTransport Transport { get { return MsrDeviceTransport.TCP; } }
 
 		public int PreferredReceiveBufferLength { get { return ReceiveBufferLength; } }
 
