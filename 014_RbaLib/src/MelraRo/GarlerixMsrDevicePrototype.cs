@@ -2,7 +2,6 @@ using System.IO;
 using System.Text;
 using MsrLib;
 using MsrLib.Logging;
-using MS = MsrLib.MsrOperationResult;
 
 namespace MelraRo
 {
@@ -127,21 +126,21 @@ namespace MelraRo
 			{
 				// Any status not listed fails the transaction as a device error with the raw text
 				// attached.
-				default: FailEmvTransaction(MS.DeviceError, "EMV status " + emvStatus); break;
+				default: FailEmvTransaction(MsrOperationResult.DeviceError, "EMV status " + emvStatus); break;
 
 				case 0x00: break;
-				case 0x0A: FailEmvTransaction(MS.CardBlocked); break;
+				case 0x0A: FailEmvTransaction(MsrOperationResult.CardBlocked); break;
 				// Fallback statuses do not end the transaction; they only permit a later swipe of
 				// a chip card.
 				case 0x18: SetFallbackMode(FallbackMode.BrandNotPresent); break;
 				case 0x19: SetFallbackMode(FallbackMode.Technical); break;
-				case 0x1F: FailEmvTransaction(MS.AppBlocked); break;
-				case 0x54: FailEmvTransaction(MS.UserTimeout); break;
-				case 0x55: FailEmvTransaction(MS.UserCancel); break;
-				case 0x51: FailEmvTransaction(MS.CardRemoved); break;
+				case 0x1F: FailEmvTransaction(MsrOperationResult.AppBlocked); break;
+				case 0x54: FailEmvTransaction(MsrOperationResult.UserTimeout); break;
+				case 0x55: FailEmvTransaction(MsrOperationResult.UserCancel); break;
+				case 0x51: FailEmvTransaction(MsrOperationResult.CardRemoved); break;
 				case 0x52: SetFallbackMode(FallbackMode.Technical); break;
-				case 0x58: FailEmvTransaction(MS.SredEncryptionError); break;
-				case 0x80: FailEmvTransaction(MS.ChipDecline); break;
+				case 0x58: FailEmvTransaction(MsrOperationResult.SredEncryptionError); break;
+				case 0x80: FailEmvTransaction(MsrOperationResult.ChipDecline); break;
 				case 0x81: ApproveEmvTransaction(ppmd); break;
 				case 0x82: EmvGoOnline(ppmd); break;
 				
@@ -158,9 +157,9 @@ namespace MelraRo
 			LogMessage(MsrLogLevel.Verbose, "RAISE EVENT: PaymentComplete");
 		}
 
-		private void FailEmvTransaction(MS result) { FailEmvTransaction(result, null); }
+		private void FailEmvTransaction(MsrOperationResult result) { FailEmvTransaction(result, null); }
 
-		private void FailEmvTransaction(MS result, string message)
+		private void FailEmvTransaction(MsrOperationResult result, string message)
 		{
 			LogMessage(MsrLogLevel.Verbose, "RAISE EVENT: OperationFailed {0} [{1}]", result, message);
 		}

@@ -272,7 +272,7 @@ namespace MelraRo
 				}
 			}
 
-			return new SigCap.SimpleSigCapData(final_sigdata);
+			return new MsrLib.SigCap.SimpleSigCapData(final_sigdata);
 		}
 	}
 
