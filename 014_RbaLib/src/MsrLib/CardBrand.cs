@@ -19,5 +19,15 @@ namespace MsrLib
         Interac = 8,
         UsDebit = 9,
         MasterCardMaestro = 10,
+        GiftCard = 11,
+
+        // Other spellings the callers use.
+        UNKNOWN = Unknown,
+        Visacard = Visa,
+        Mastercard = MasterCard,
+        Amex = AmericanExpress,
+        Americanexpress = AmericanExpress,
+        Unionpay = UnionPay,
+        Giftcard = GiftCard,
     }
 }

@@ -11,5 +11,15 @@ namespace MsrLib
         NoFallback = 0,
         Technical = 1,
         BrandNotPresent = 2,
+
+        // Other names the callers use: the receipt code is "B" for BrandNotPresent and "T" for
+        // Technical (MsrEventArgs.MapFallbackMode).
+        None = NoFallback,
+        Manual = BrandNotPresent,
+        SwipedFallback = BrandNotPresent,
+        KeyedFallback = Technical,
+        NONE = NoFallback,
+        EMV_FALLBACK = Technical,
+        CONTACTLESS_EMV_FAILURE = Technical,
     }
 }

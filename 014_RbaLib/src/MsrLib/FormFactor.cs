@@ -13,5 +13,10 @@ namespace MsrLib
         Magstripe = 2,
         Chip = 3,
         Contactless = 4,
+
+        // Other names the callers use: a card that was inserted, or a chip card read by its
+        // stripe, is a chip card.
+        INSERTED = Chip,
+        SWIPED_CHIP = Chip,
     }
 }

@@ -18,5 +18,18 @@ namespace MsrLib.Logging
         Debug2 = 7,
         Debug3 = 8,
         Debug4 = 9,
+
+        // Other names the callers use for the same levels.
+        Fatal = Critical,
+        Warn = Warning,
+        WARN = Warning,
+        Info = Information,
+        INFO = Information,
+        Notice = Information,
+        Config = Information,
+        Diagnostic = Verbose,
+        DiagnosticOnly = Debug1,
+        Debug = Debug1,
+        Trace = Debug4,
     }
 }
