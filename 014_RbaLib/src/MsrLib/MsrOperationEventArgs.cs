@@ -25,8 +25,8 @@ namespace MsrLib
         }
 
         /// <summary>
-        /// The event as AsyncEvent handlers see it before it is delivered: the same fields, but
-        /// without the callbacks, which only the delivered event answers through.
+        /// The event as AsyncEvent handlers see it, when it is posted and before Run delivers it;
+        /// with no Event handler it is the only delivery, so it carries the callbacks too.
         /// </summary>
         public static MsrOperationEventArgs CreatePreview(MsrOperationEventFields f)
         {
@@ -42,7 +42,7 @@ namespace MsrLib
             _progress = f.Progress;
             _reversalReasonCode = f.ReversalReasonCode;
             _isPreview = isPreview;
-            _eventCallbacks = isPreview ? null : f.EventCallbacks;
+            _eventCallbacks = f.EventCallbacks;
         }
 
         public MsrOperationType OperationType => _operationType;
