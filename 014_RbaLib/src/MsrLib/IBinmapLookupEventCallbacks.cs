@@ -1,3 +1,5 @@
+using MsrLib.Enums;
+
 namespace MsrLib {
     /// <summary>
     /// Callbacks of a BinmapLookupRequest event: the caller looks the card range up and answers

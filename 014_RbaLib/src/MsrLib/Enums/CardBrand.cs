@@ -1,6 +1,6 @@
 using System;
 
-namespace MsrLib
+namespace MsrLib.Enums
 {
     /// <summary>
     /// The card scheme of a card, from its AID or BIN range.
