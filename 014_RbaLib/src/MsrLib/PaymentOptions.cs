@@ -1,7 +1,5 @@
 using System;
 using System.Collections;
-using System.IO;
-using System.Runtime.Serialization.Formatters.Binary;
 
 namespace MsrLib {
 	/// <summary>
@@ -118,15 +116,21 @@ namespace MsrLib {
 		public string[] SupplementalMacData { get { return _supplementalMacData; } set { _supplementalMacData = value; } }
 
 		/// <summary>
-		/// A copy that shares nothing with this one (chip data and device data included).
+		/// A copy whose arrays and device data are its own, so changing one does not change the
+		/// other. Chip data is read-only and is shared. The copy has the same runtime type.
 		/// </summary>
 		public PaymentOptions DeepClone() {
-			using (MemoryStream ms = new MemoryStream()) {
-				BinaryFormatter bf = new BinaryFormatter();
-				bf.Serialize(ms, this);
-				ms.Position = 0;
-				return (PaymentOptions)bf.Deserialize(ms);
-			}
+			PaymentOptions c = (PaymentOptions)MemberwiseClone();
+			if (_displayLines != null)
+				c._displayLines = (string[])_displayLines.Clone();
+			if (_supplementalMacData != null)
+				c._supplementalMacData = (string[])_supplementalMacData.Clone();
+			if (_deviceSpecificData != null)
+				c._deviceSpecificData = new Hashtable(_deviceSpecificData);
+			Array parameters = _customFormParameters as Array;
+			if (parameters != null)
+				c._customFormParameters = parameters.Clone();
+			return c;
 		}
 	}
 }
