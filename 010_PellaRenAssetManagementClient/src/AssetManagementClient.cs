@@ -1,6 +1,7 @@
 #region using
 
 using System;
+using System.Net.Http;
 using System.Collections.Generic;
 using System.Dynamic;
 using System.IO;
@@ -9,7 +10,7 @@ using System.Text;
 using System.Threading;
 using PellaRen.AssetManagement.Client.Models;
 using PellaRen.AssetManagement.Client.Queue;
-using PellaRen.AssetManagement.Client.Registration;
+using static PellaRen.AssetManagement.Client.Registration;
 using Newtonsoft.Json.Linq;
 
 #endregion
@@ -207,7 +208,7 @@ namespace PellaRen.AssetManagement.Client
 				// only windows has a mechanism for monitoring key changes
 				if (!Common.IsUnixPlatform)
 				{
-					Registration.Registration.RegistrationChanged += OnRegistrationChanged;
+					Registration.RegistrationChanged += OnRegistrationChanged;
 					_isMonitoringRegistrationRegistry = true;
 				}
 			}
@@ -227,7 +228,7 @@ namespace PellaRen.AssetManagement.Client
 					this._isAutoActivationDisabled = activationLock.IsAutoActivationDisabled();
 					if (AssetManagementClient.IsActivated(AssetManagementSettings.GetSettings().ActivationLockTimeoutInMilliseconds))
 					{
-						Registration.Registration.RegistrationChanged -= OnRegistrationChanged;
+						Registration.RegistrationChanged -= OnRegistrationChanged;
 						this._registrationId = activationLock.GetRegistrationId();
 						_isMonitoringRegistrationRegistry = false;
 						autoActivationAttempts.Clear();

@@ -1,4 +1,5 @@
 using System;
+using System.Net.Http;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -6,7 +7,7 @@ using System.Text;
 namespace PellaRen.AssetManagement.Client {
     internal static class ServiceClient {
         public static AssetManagementResponse Request(RemoteApplication remoteApplication, Uri uri, Uri proxyUri, HttpMethod httpMethod, string content,
-            MediaType mediaType, Registration.RegistrationLock registrationLock) {
+            MediaType mediaType, Registration.RegistrationLock registrationLock = null) {
             var req = (HttpWebRequest)WebRequest.Create(uri);
             req.Method = httpMethod.Method;
 

@@ -1,4 +1,5 @@
 using System;
+using System.Net.Http;
 using System.Diagnostics;
 
 namespace PellaRen.AssetManagement.Client.Queue

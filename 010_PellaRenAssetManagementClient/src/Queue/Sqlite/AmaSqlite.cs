@@ -1,9 +1,11 @@
 using System;
+using System.Net.Http;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
 using System.Globalization;
 using System.Linq;
+using ZENLEVIO.DorneMex.Common.Sqlite;
 using System.Text;
 using System.Threading;
 

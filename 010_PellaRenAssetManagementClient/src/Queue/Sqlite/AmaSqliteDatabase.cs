@@ -1,4 +1,5 @@
 using System;
+using ZENLEVIO.DorneMex.Common.Sqlite;
 using System.Collections.Generic;
 using System.IO;
 

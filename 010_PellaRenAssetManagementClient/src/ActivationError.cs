@@ -1,0 +1,15 @@
+namespace PellaRen.AssetManagement.Client
+{
+    public enum ActivationError
+    {
+        RegistryLockDenied,
+        RegistryAccessDenied,
+        AlreadyActivated,
+        NetworkError,
+        InvalidActivationKey,
+        HttpError,
+        Active,
+        AlreadyExists,
+        DUPLICATE
+    }
+}

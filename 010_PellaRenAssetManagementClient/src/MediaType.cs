@@ -1,0 +1,8 @@
+namespace PellaRen.AssetManagement.Client
+{
+    public enum MediaType
+    {
+        Json,
+        Xml
+    }
+}

@@ -1,0 +1,10 @@
+namespace PellaRen.AssetManagement.Client
+{
+    public enum ValidationError
+    {
+        RegistryLockDenied,
+        RegistrationDataNotFound,
+        NetworkError,
+        HttpError
+    }
+}
