@@ -13,8 +13,6 @@ using PellaRen.RemoteUpdateCore.Ama;
 using System.IO;
 using System.Xml.Linq;
 using PellaRen.Common.PersistedData;
-using PellaRen.Common.Utils;
-using PellaRen.Common.Utils.Configuration;
 using RemoteUpdateService;
 using PellaRen.RemoteUpdateCore.Storage;
 

@@ -162,7 +162,7 @@ namespace RemoteUpdateService
             {
                 var timeout = PellaRen.AssetManagement.Client.AssetManagementSettings.GetSettings().ActivationLockTimeoutInMilliseconds;
                 PellaRen.AssetManagement.Client.AssetManagementClient.Activate(PellaRen.AssetManagement.Client.AssetManagementSettings.GetSettings().ActivationUrl, key,
-                    timeout, commandLine["force"], message => Console.WriteLine(message));
+                    timeout, (bool)commandLine["force"], message => Console.WriteLine(message));
 
             }
             catch (Exception e) when (!(e is PellaRen.AssetManagement.Client.ActivationException aex) || aex.ActivationError != PellaRen.AssetManagement.Client.ActivationError.Active)

@@ -16,6 +16,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.EventLog;
 using System;
 using System.Configuration;
+using ConfigurationManager = System.Configuration.ConfigurationManager;
 using System.ServiceProcess;
 using System.Threading;
 using Microsoft.Extensions.Options;

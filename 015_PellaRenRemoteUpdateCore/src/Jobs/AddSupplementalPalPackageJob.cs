@@ -80,7 +80,7 @@ namespace PellaRen.RemoteUpdateCore.Jobs
             }
 
             _logger.LogInformation("Starting download for command " + Command.Id);
-            string blobDirectoryFullPath = JobHelpers.DownloadBlob(Command, _rusConfiguration.BlobDirectoryPath, _logger);
+            string blobDirectoryFullPath = JobHelpers.DownloadBlob(Command, _rusConfiguration.BlobDirectoryPath, _logger, true, false);
 
             var blobReferenceDir = new DirectoryInfo(blobDirectoryFullPath);
 

@@ -178,7 +178,7 @@ namespace PellaRen.RemoteUpdateCore.Jobs
         {
             MartinConfiguration martinConfiguration =
                 new MartinConfiguration(_persistedDataFactory.GetPersistedDataStore(PersistedDataTypes.MartinData));
-            MiddlewareVersionDataCommandHandler middlewareDateHandler =
+            IMiddlewareMetadata middlewareDateHandler =
                 MiddlewareDataCollector.GetMetadataHandler(target, _serviceInfo, martinConfiguration);
 
             return middlewareDateHandler.PalDeviceConfigLocation;
@@ -190,7 +190,7 @@ namespace PellaRen.RemoteUpdateCore.Jobs
         /// </summary>
         private bool CreateTriggerFile(string directory, string deviceId)
         {
-            List<string> existingFiles = _fileSystem.GetFilesFromDirectory(directory, deviceId);
+            IReadOnlyList<string> existingFiles = _fileSystem.GetFilesFromDirectory(directory, deviceId);
             
             // There's already an existing file, don't overwrite it.
             if (existingFiles.Count > 0)

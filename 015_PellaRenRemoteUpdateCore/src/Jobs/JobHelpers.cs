@@ -33,7 +33,7 @@ namespace PellaRen.RemoteUpdateCore.Jobs
                 // Create unique folder under our working directory
                 var timeStamp = DateTime.UtcNow.Ticks.ToString();
                 var scratchDirectory = LocalStorageBlobHandler.CreateWorkingBlobDirectory(blobWorkingDirectory,
-                    timeStamp, clean: true);
+                    timeStamp, deleteIfExists: true);
                 var storageType = StorageFactory.GetStorageType(command.Request.StorageTypeId);
 
                 // FileSet payloads are fetched as individual file records; all other storage types
@@ -49,7 +49,7 @@ namespace PellaRen.RemoteUpdateCore.Jobs
                     logger.LogDebug("Blob downloaded to location " + blobZip);
                     // Validate and extract.
                     return UriGroupDownloader.ValidateAndExtractPayload(blobZip, command.Request.Hash,
-                        command.Request.Signature, command.Id, logger, skipSignatureVerification: !verifySignature);
+                        command.Request.Signature, command.Id, logger, verifyHashOnly: !verifySignature);
                 }
 
                 return UriGroupDownloader.DownloadFileRecords(command.Request.Files, logger, command.Id,

@@ -88,7 +88,7 @@ namespace PellaRen.RemoteUpdateCore.Jobs
                     _logger.LogDebug($"Proceeding with target directory: {targetDirectory.FullName}");
 
                     var eligibleFilesToUpdate = BuildFilesToUpdate(
-                        new ConfigUpdateData(parameters.ConfigUpdateRule),
+                        new ConfigUpdateData(parameters.ConfigUpdateRule, null, null, null, null),
                         payloadDirectoryInfo.EnumerateFiles().Select(x => x.Name).ToArray(),
                         handler.ConfigFiles);
 

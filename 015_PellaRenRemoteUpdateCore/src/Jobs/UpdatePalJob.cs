@@ -140,7 +140,7 @@ namespace PellaRen.RemoteUpdateCore.Jobs
             _fileSystem.CopyDirectory(
                 palDirectoryPath,
                 backupLocation,
-                recursive: false);
+                allowExistingDestination: false);
             // The indicator file marks this folder as a PAL backup.
             File.WriteAllText(Path.Combine(backupLocation, BACKUP_INDICATOR_FILE), backupSuffix);
             _logger.LogInformation($"PAL directory is backed up to " + backupLocation);

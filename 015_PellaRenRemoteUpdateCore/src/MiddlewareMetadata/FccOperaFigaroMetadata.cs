@@ -2,6 +2,7 @@ using PellaRen.RemoteUpdateCore.Commands;
 using PellaRen.Common.Configuration;
 using PellaRen.Common.Services;
 using System;
+using System.Configuration;
 using System.Collections.Generic;
 using System.IO;
 

@@ -19,11 +19,11 @@ namespace PellaRen.Windows.Registry
         {
             switch (dataType)
             {
-                case PersistedDataTypes.Martin:
+                case PersistedDataTypes.MartinData:
                     return @"HKEY_LOCAL_MACHINE\Software\Pellaren\Martin";
-                case PersistedDataTypes.UpdateService:
+                case PersistedDataTypes.RusUpdateData:
                     return @"HKEY_LOCAL_MACHINE\Software\Pellaren\RemoteUpdateService\Updates";
-                case PersistedDataTypes.Atlas_Pal:
+                case PersistedDataTypes.PalData:
                     return @"HKEY_LOCAL_MACHINE\Software\Pellaren\Atlas\Pal";
                 // Any other type throws, so a new enum value also needs a path here.
                 default:
