@@ -38,6 +38,7 @@ namespace RemoteUpdateService
         /// an already-cancelled token.
         /// </summary>
         private readonly CancellationTokenSource _cancelToken = new CancellationTokenSource();
+        private System.Threading.Tasks.Task _host;
 
         public RemoteUpdateSvc()
         {
@@ -86,7 +87,7 @@ namespace RemoteUpdateService
 
                 // RunAsync is not awaited, so OnStart returns while the host keeps running; only
                 // exceptions thrown synchronously while building reach the catch below.
-                new HostBuilder()
+                _host = new HostBuilder()
                     .ConfigureAppConfiguration((hostingContext, config) =>
                     {
                         config.Add(new RusConfigurationProvider());
@@ -144,6 +145,9 @@ namespace RemoteUpdateService
             {
                 // Cancelling the token passed to RunAsync stops the host and its hosted services.
                 _cancelToken.Cancel();
+                // The host stops its hosted services (and reports the stop) within its
+                // ShutdownTimeout; waiting keeps the process up until then.
+                _host?.Wait();
                 base.OnStop();
             }
             catch
