@@ -21,7 +21,7 @@ namespace PellaRen.AssetManagement.Client
         /// <param name="remoteApplication">The remote application context</param>
         /// <param name="registrationId">(optional) The remote application registration identifier</param>
         /// <param name="applicationVersion">The version of the reporting application</param>
-        public EcosystemEventMessage(EcosystemEvent eventId, RemoteApplication remoteApplication, string aggregateName = null, string registrationId = null, string deviceIdentifier = null, string responseText = null, object eventData = null, string applicationVersion = null)
+        public EcosystemEventMessage(EcosystemEvent eventId, RemoteApplication remoteApplication, string aggregateName = null, string registrationId = null, string deviceId = null, string message = null, object storeResponse = null, string applicationVersion = null)
         {
             // Stamped once, in UTC, at construction. It is written in round-trip "o" format, so
             // the zone and full precision survive.
@@ -30,13 +30,13 @@ namespace PellaRen.AssetManagement.Client
             // remoteApplication is dereferenced here, so it must not be null.
             _remoteApplicationName = remoteApplication.GetName();
             EventType = eventId;
-            DeviceId = deviceIdentifier;
-            ResponseText = responseText;
+            DeviceId = deviceId;
+            ResponseText = message;
             AggregateName = aggregateName;
             ApplicationData = new Dictionary<string, string>();
             Connections = new List<EcosystemConnectionInfo>();
             MachineData = new Dictionary<string, string>();
-            _eventData = eventData;
+            _eventData = storeResponse;
             ApplicationVersion = applicationVersion;
         }
         public string DeviceId { get;  set; }
