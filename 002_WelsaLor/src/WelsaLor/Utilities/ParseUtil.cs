@@ -10,7 +10,7 @@ namespace WelsaLor.Utilities
         /// after it: "12.50" gives "12.5", "12.00" gives "12"; a number without a point is
         /// unchanged.
         /// </summary>
-        public static string RemoveTrailingZero(string value)
+        public static string RemoveTrailingZero(this string value)
         {
             if (string.IsNullOrEmpty(value) || value.IndexOf('.') < 0)
                 return value;
