@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
+using System.Transactions;
 using global::WeldeFen;
 using Xunit;
 
@@ -56,6 +57,10 @@ namespace Enterprise.Tests.WeldeFenGui
         [Fact]
         public void AgentCallbacksOverNetTcpReachTheDispatcherEvents()
         {
+            // Mono's net.tcp factory and listener open inside a TransactionScope they never dispose,
+            // which leaves an ambient transaction on this thread; a later test's SQLite connection
+            // would enlist in it and never commit, so it is put back in the finally below.
+            var ambient = Transaction.Current;
             var address = new Uri("net.tcp://127.0.0.1:" + FreePort() + "/SusannaAgent/SusannaAgent");
             var agent = new AgentHost();
             var host = new ServiceHost(agent);
@@ -89,6 +94,7 @@ namespace Enterprise.Tests.WeldeFenGui
                 // Mono's net.tcp Close can wait a long time; the test only needs the sockets gone.
                 client.Abort();
                 host.Abort();
+                Transaction.Current = ambient;
             }
         }
 
