@@ -81,11 +81,13 @@ namespace Enterprise.Tests.WeldeFenGui
                 Assert.True(agent.Connected.Wait(TimeSpan.FromSeconds(20)));
                 Assert.True(agent.DccPrompting);
 
+                // Mono opens the callback's inner channel on its first call, and two first calls at
+                // once race ("not at created state"), so the second is sent once the first arrived.
                 Send(() => agent.Callback.UpdateDeviceState(DeviceState.AwaitingSwipe));
-                Send(() => agent.Callback.WriteLogEntry(LogLevel.Warning, "Lane 1 reset"));
-
                 Assert.True(states.TryTake(out var state, TimeSpan.FromSeconds(10)));
                 Assert.Equal(DeviceState.AwaitingSwipe, state);
+
+                Send(() => agent.Callback.WriteLogEntry(LogLevel.Warning, "Lane 1 reset"));
                 Assert.True(logs.TryTake(out var log, TimeSpan.FromSeconds(10)));
                 Assert.Equal("Warning:Lane 1 reset", log);
             }
