@@ -1,4 +1,4 @@
-using RemoteUpdateService.Install;
+using ServiceUtils;
 using System.ComponentModel;
 using System.Configuration.Install;
 using System.ServiceProcess;

@@ -5,7 +5,7 @@ using System.Configuration.Install;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
 
-namespace RemoteUpdateService.Install
+namespace ServiceUtils
 {
     /// <summary>
     /// A ServiceInstaller that also sets the recovery actions of the service and can start it once
