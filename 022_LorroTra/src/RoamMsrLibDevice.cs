@@ -348,8 +348,8 @@ namespace LorroTra
         {
             // Chip-card and validate-only payments are stopped here; every other entry mode sends
             // the host response through GoOnline. Always reports Approved to the base class.
-            if (_transactionData.PaymentState.CardEntryMode == CardEntryMode.SmartCard ||
-                _transactionData.PaymentOptions.PaymentMode == PaymentMode.Validate)
+            if (_transactionData.PaymentState.CardEntryMode == CardEntryMode.icc ||
+                _transactionData.PaymentOptions.PaymentMode == PaymentMode.CardVerify)
             {
                 SendTransactionCommand(Command.EmvStopTransaction);
             }
@@ -358,7 +358,7 @@ namespace LorroTra
                 SendTransactionCommand(Command.GoOnline, responseData);
             }
 
-            return HostResponseStatus.Approved;
+            return HostResponseStatus.Success;
         }
 
 
@@ -402,7 +402,7 @@ namespace LorroTra
                 var message = $"There was an error configuring Dol Data! Card Read Disabled!";
 
                 Log(MsrLogLevel.Error, message);
-                AbortRead(MsrOperationResult.InternalError, message);
+                AbortRead(MsrOperationResult.DriverError, message);
 
                 return;
             }
@@ -777,7 +777,7 @@ namespace LorroTra
                     {
                         var paymentOptionsErrorMessage = "Payment options required for EMVStartTransaction.";
                         Log(MsrLogLevel.Error, paymentOptionsErrorMessage);
-                        AbortRead(MsrOperationResult.InternalError, paymentOptionsErrorMessage);
+                        AbortRead(MsrOperationResult.DriverError, paymentOptionsErrorMessage);
                         break;
                     }
 
@@ -790,7 +790,7 @@ namespace LorroTra
                         var message = $"There was an error configuring Dol Data! Payment disabled!";
 
                         Log(MsrLogLevel.Error, message);
-                        AbortRead(MsrOperationResult.InternalError, message);
+                        AbortRead(MsrOperationResult.DriverError, message);
 
                         return;
                     }
@@ -996,9 +996,9 @@ namespace LorroTra
         {
             var f = MsrOperationEventFieldsData.PopulateEmvResponse(_transactionData, logShim);
             f.ChipMode = true;
-            f.EventType = MsrEventType.PaymentGoOnline;
+            f.EventType = MsrEventType.Authorize;
             f.ChipData = _transactionData.PaymentOptions.ChipData;
-            f.NotificationType = MsrEventNotificationType.Prompt;
+            f.NotificationType = MsrEventNotificationType.ResponseRequired;
 
             OnOperationEvent(f);
         }
@@ -1056,6 +1056,35 @@ namespace LorroTra
 
             // Stopping the transaction is always the last step after finalize.
             SendTransactionCommand(Command.EmvStopTransaction);
+        }
+
+        //called by a transaction handler when a chip card was read: the caller sees the card first, then the follow on call goes on
+        public void RaisePaymentCardReadEvent(FollowOnCall followOn)
+        {
+            RaisePaymentCardReadEvent(MsrOperationEventFieldsData.PopulateEmvResponse(_transactionData, logShim), followOn);
+        }
+
+        //called by a transaction handler when a card was swiped: the event carries the track data
+        public void RaisePaymentCardReadEvent_Fallback(FollowOnCall followOn)
+        {
+            RaisePaymentCardReadEvent(MsrOperationEventFieldsData.CreateFallbackTrackData(_transactionData, logShim), followOn);
+        }
+
+        private void RaisePaymentCardReadEvent(MsrOperationEventFields f, FollowOnCall followOn)
+        {
+            f.EventType = MsrEventType.CardRead;
+            f.NotificationType = MsrEventNotificationType.Informational;
+            if (!f.TransactionAmount.HasValue)
+            {
+                f.TransactionAmount = _transactionData.PaymentOptions.Amount;
+            }
+
+            var cb = new CardReadEventCallbacks(CurrentOperation, logShim);
+            cb.UserData = followOn;
+            cb.EventComplete += DoCardReadEventComplete;
+            f.EventCallbacks = cb;
+
+            OnOperationEvent(f);
         }
 
         private void DoCardReadEventComplete(MsrEventInternalCallbacks obj)
@@ -1116,7 +1145,7 @@ namespace LorroTra
             }
             else
             {
-                AbortRead(MsrOperationResult.InvalidState, "No post-CardRead callback");
+                AbortRead(MsrOperationResult.DriverError, "No post-CardRead callback");
             }
 
         }
@@ -1131,8 +1160,8 @@ namespace LorroTra
         public void DoFallbackProcessing()
         {
             MsrOperationEventFields f = MsrOperationEventFieldsData.CreateFallbackTrackData(_transactionData, logShim);
-            f.EventType = MsrEventType.PaymentGoOnline;
-            f.NotificationType = MsrEventNotificationType.Prompt;
+            f.EventType = MsrEventType.Authorize;
+            f.NotificationType = MsrEventNotificationType.ResponseRequired;
             OnOperationEvent(f);
         }
 
@@ -1145,9 +1174,9 @@ namespace LorroTra
         public void CompleteCardReadOperation()
         {
             MsrOperationEventFields f = MsrOperationEventFieldsData.PopulateCardReadResponse(_transactionData, logShim);
-            f.Result = MsrOperationResult.Completed;
-            f.EventType = MsrEventType.CardReadComplete;
-            f.NotificationType = MsrEventNotificationType.Complete;
+            f.Result = MsrOperationResult.Success;
+            f.EventType = MsrEventType.CardRead;
+            f.NotificationType = MsrEventNotificationType.OneWay;
             OnOperationEvent(f);
 
             SetOperationComplete();
@@ -1161,7 +1190,7 @@ namespace LorroTra
             // Chip payments that are not validate-only decide approval from the device data; every
             // other payment counts as approved.
             if (_transactionData.PaymentOptions.ChipData != null &&
-                _transactionData.PaymentOptions.PaymentMode != PaymentMode.Validate)
+                _transactionData.PaymentOptions.PaymentMode != PaymentMode.CardVerify)
             {
                 // the terminal decision after GenAC tells whether the payment was approved
                 if (_transactionData.TerminalDecisionAfterGenAC != null)
@@ -1195,7 +1224,7 @@ namespace LorroTra
             else
             {
                 f = MsrEventUtil.FillPaymentFailedEventFields(logShim, _transactionData.PaymentState, new MsrOperationEventFields(),
-                    MsrOperationResult.Cancelled, true);
+                    MsrOperationResult.UserCancel, true);
             }
 
             f.SignatureRequired = _transactionData.SignatureRequired;
@@ -1203,8 +1232,8 @@ namespace LorroTra
 
             // This sets the flag after the event fields have already taken it, so it has no effect
             // on the event sent below.
-            if (_transactionData.PaymentState.CardEntryMode == CardEntryMode.SmartCard ||
-                _transactionData.PaymentState.CardEntryMode == CardEntryMode.Swiped)
+            if (_transactionData.PaymentState.CardEntryMode == CardEntryMode.icc ||
+                _transactionData.PaymentState.CardEntryMode == CardEntryMode.swiped)
             {
                 _transactionData.SignatureRequired = true;
             }
@@ -1234,7 +1263,7 @@ namespace LorroTra
             {
                 if (CurrentOperation != null)
                 {
-                    OnOperationEvent(MsrOperationEventFieldsData.CreateFailureResult(MsrOperationResult.UserAbort,
+                    OnOperationEvent(MsrOperationEventFieldsData.CreateFailureResult(MsrOperationResult.UserCancel,
                         CurrentOperation.AbortMessage, _transactionData, logShim));
                 }
             }
@@ -1291,7 +1320,7 @@ namespace LorroTra
         /// <param name="hash">The hash.</param>
         /// <param name="type"></param>
         /// <returns>Byte array of file contents. Null if the file could not be read.</returns>
-        public byte[] OpenFileWithHash(string filename, out string hash, HashType type = HashType.MD5)
+        public byte[] OpenFileWithHash(string filename, out string hash, HashType type = HashType.Md5)
         {
             var data = ReadFile(filename);
             hash = null;

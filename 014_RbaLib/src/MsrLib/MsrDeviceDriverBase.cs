@@ -46,6 +46,11 @@ namespace MsrLib
         }
         protected abstract void PostToDispatchThread(DispatchType dt, Action a);
 
+        // Standing display strings; a device that has none ignores them.
+        public virtual void DisplayString(DisplayStringType type, string txt) { }
+        public virtual void ClearDisplayString(DisplayStringType type) { }
+        public virtual void ClearAllDisplayStrings() { }
+
         protected abstract bool IsForcedEntryModeSupported(string entryMode);
 
         protected virtual MsrDeviceCardReadOperation CreateCardReadOperation(CardReadOptions options)

@@ -100,6 +100,17 @@ namespace MsrLib {
         TransactionVoid = 35,
         Complete = 36,
         Authorizing = 37,
+        ReaderReset = 38,
+        UseChipReader = 39,
+        PlugInCardReader = 40,
+        InsertSwipeFailureLimitExceeded = 41,
+        ChipError = 42,
+        ContactlessChipError = 43,
+        CodecFormatError = 44,
+        CapkError = 45,
+        ChipNotAccepted = 46,
+        InputTimeout = 47,
+        IncompatibleReader = 48,
     }
 
     /// <summary>

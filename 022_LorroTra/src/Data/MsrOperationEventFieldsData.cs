@@ -112,7 +112,7 @@ namespace LorroTra.Data
             PaymentState state = transactionData.PaymentState;
             // A missing payment state is treated as chip, so only an explicit swipe entry mode
             // clears ChipMode.
-            bool isChip = state == null || state.CardEntryMode != CardEntryMode.Swipe;
+            bool isChip = state == null || state.CardEntryMode != CardEntryMode.swiped;
 
             MsrOperationEventFields fields = new MsrOperationEventFields
             {
@@ -130,7 +130,7 @@ namespace LorroTra.Data
             Dictionary<Parameter, object> responseMap = transactionData.ResponseMap;
             // Sets the shared payment state to swipe, which later failure results read to set
             // ChipMode false.
-            transactionData.PaymentState.CardEntryMode = CardEntryMode.Swipe;
+            transactionData.PaymentState.CardEntryMode = CardEntryMode.swiped;
             result.EntryMode = "swiped";
             result.FormFactor = FormFactor.SWIPED_CHIP;
 

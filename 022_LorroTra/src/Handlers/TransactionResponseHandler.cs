@@ -85,7 +85,7 @@ namespace LorroTra.Handlers
                     case ErrorCode.USER_REMOVED_CARD:
                         errorMessage = "User removed card.";
                         _device.Log(MsrLogLevel.Trace, errorMessage);
-                        _device.AbortRead(MsrOperationResult.OPERATION_ABORTED, errorMessage);
+                        _device.AbortRead(MsrOperationResult.Aborted, errorMessage);
                         // The flag is cleared after the abort, so anything AbortRead runs still
                         // sees the card as inserted.
                         transactionData.CardInserted = false;
@@ -93,25 +93,25 @@ namespace LorroTra.Handlers
 
                     case ErrorCode.CARD_READ_FAILURE:
                         errorMessage = "Card Read General Error.";
-                        _device.AbortRead(MsrOperationResult.OPERATION_CARD_READ_ERROR, errorMessage);
+                        _device.AbortRead(MsrOperationResult.ReadError, errorMessage);
                         break;
 
                     case ErrorCode.READER_OPERATION_ABORTED:
                         errorMessage = "Operation Aborted.";
                         _device.Log(MsrLogLevel.Trace, errorMessage);
-                        _device.AbortRead(MsrOperationResult.OPERATION_CANCELED, errorMessage);
+                        _device.AbortRead(MsrOperationResult.UserCancel, errorMessage);
                         break;
 
                     case ErrorCode.READER_NOT_AVAILABLE:
                         errorMessage = "Reader not available.";
                         _device.Log(MsrLogLevel.Trace, errorMessage);
-                        _device.AbortRead(MsrOperationResult.OPERATION_CARD_READ_ERROR, errorMessage);
+                        _device.AbortRead(MsrOperationResult.ReadError, errorMessage);
                         break;
 
                     case ErrorCode.USER_TIMEOUT:
                         errorMessage = "User timed out.";
                         _device.Log(MsrLogLevel.Trace, errorMessage);
-                        _device.AbortRead(MsrOperationResult.OPERATION_TIMED_OUT, errorMessage);
+                        _device.AbortRead(MsrOperationResult.UserTimeout, errorMessage);
                         break;
 
                     case ErrorCode.READER_NOT_CONNECTED:
@@ -119,7 +119,7 @@ namespace LorroTra.Handlers
                         _device.Log(MsrLogLevel.Trace, errorMessage);
                         // The abort is raised before Detach so that the caller gets this specific
                         // result rather than whatever tearing down the operation would report.
-                        _device.AbortRead(MsrOperationResult.OPERATION_EMV_TRANSACTION_ABORTED, errorMessage);
+                        _device.AbortRead(MsrOperationResult.DeviceRemoved, errorMessage);
 
                         // The device detach action will also tear down the current operation, but
                         // we want to also abort the read which we do above by calling AbortRead.
@@ -127,7 +127,7 @@ namespace LorroTra.Handlers
                         break;
 
                     default:
-                        _device.AbortRead(MsrOperationResult.OPERATION_UNEXPECTED_RESPONSE, string.Format("Transaction Response Handler received error code: {0}", ec));
+                        _device.AbortRead(MsrOperationResult.DeviceError, string.Format("Transaction Response Handler received error code: {0}", ec));
                         break;
                 }
 
@@ -202,9 +202,9 @@ namespace LorroTra.Handlers
                                         // abort meanwhile; the null and abort checks below guard
                                         // that case.
                                         MsrDeviceDriverBase.MsrDeviceOperationBase operation = _device.GetCurrentOperation();
-                                        paymentState.CardEntryMode = CardEntryMode.swipe;
+                                        paymentState.CardEntryMode = CardEntryMode.swiped;
                                         transactionData.State = TransactionState.SwipeCardRead;
-                                        PostProgressReport(MsrProgressReportStep.CARD_READ_COMPLETED, transactionData);
+                                        PostProgressReport(MsrProgressReportStep.CardSwiped, transactionData);
 
                                         // If the operation has already been completed (e.g. abort was called)
                                         if (operation == null || operation.IsAborted || operation.IsAbortPending)
@@ -234,7 +234,7 @@ namespace LorroTra.Handlers
 
                                         break;
                                     case ResponseType.STEP1_CHIP_PENDING:
-                                        paymentState.CardEntryMode = CardEntryMode.ICC;
+                                        paymentState.CardEntryMode = CardEntryMode.icc;
                                         // Unlike the swipe path, this does not check for null, so
                                         // a missing current operation throws here.
                                         if (_device.GetCurrentOperation().IsAborted)
@@ -263,8 +263,8 @@ namespace LorroTra.Handlers
                                     case ResponseType.CHIP_DECLINE_CONTACT:
                                         // The entry mode is set to Contactless even though the
                                         // response type names a contact decline.
-                                        paymentState.CardEntryMode = CardEntryMode.Contactless;
-                                        if (transactionData.PaymentOptions.PaymentMode == PaymentMode.Online)
+                                        paymentState.CardEntryMode = CardEntryMode.ricc;
+                                        if (transactionData.PaymentOptions.PaymentMode == PaymentMode.Purchase)
                                         {
                                             if (paymentOptions.EnableCardReadEvent)
                                             {
@@ -280,18 +280,18 @@ namespace LorroTra.Handlers
                                             // Without online mode a declined chip card cannot go
                                             // on to authorization, so the read ends as not
                                             // supported.
-                                            _device.AbortRead(MsrOperationResult.OPERATION_CHIP_CARD_NOT_SUPPORTED, "Gen1 Chip Decline");
+                                            _device.AbortRead(MsrOperationResult.UnsupportedEntryMode, "Gen1 Chip Decline");
                                         }
                                         break;
 
                                     case ResponseType.CTLS_AUTH_CONFIRM:
                                         transactionData.State = TransactionState.EmvContactlessCardRead;
-                                        paymentState.CardEntryMode = CardEntryMode.Contactless;
+                                        paymentState.CardEntryMode = CardEntryMode.ricc;
 
                                         // The report is posted before the abort check, so the
                                         // caller sees the read completed even when the operation
                                         // is then torn down.
-                                        PostProgressReport(MsrProgressReportStep.CTLS_CARD_READ_COMPLETED, transactionData);
+                                        PostProgressReport(MsrProgressReportStep.CardTapped, transactionData);
 
                                         if (_device.GetCurrentOperation().IsAborted)
                                         {
@@ -318,7 +318,7 @@ namespace LorroTra.Handlers
                                 // signals.
                                 if (responseMap[Parameter.ResponseType].ToString() == ResponseType.APPROVED.ToString())
                                 {
-                                    if (transactionData.PaymentOptions.PaymentMode == PaymentMode.Online)
+                                    if (transactionData.PaymentOptions.PaymentMode == PaymentMode.Purchase)
                                     {
                                         _device.DoAuthorization();
 
@@ -342,7 +342,7 @@ namespace LorroTra.Handlers
                                     }
                                     else
                                     {
-                                        _device.AbortRead(MsrOperationResult.OPERATION_CHIP_CARD_NOT_SUPPORTED, "Gen1 Chip Decline");
+                                        _device.AbortRead(MsrOperationResult.UnsupportedEntryMode, "Gen1 Chip Decline");
                                         if (transactionData.State == TransactionState.EmvContactCardInserted)
                                         {
                                             transactionData.State = TransactionState.EmvContactWaitForCardRemoval;
@@ -391,7 +391,7 @@ namespace LorroTra.Handlers
                                 break;
 
                             default:
-                                _device.AbortRead(MsrOperationResult.OPERATION_UNEXPECTED_RESPONSE, string.Format("Transaction Response Handler received unknown command response: {0}", command));
+                                _device.AbortRead(MsrOperationResult.DeviceError, string.Format("Transaction Response Handler received unknown command response: {0}", command));
                                 break;
                         }
                     }
@@ -425,7 +425,7 @@ namespace LorroTra.Handlers
 
                     // The report goes out before the state changes, so the caller is told of the
                     // insertion while the previous state still holds.
-                    PostProgressReport(MsrProgressReportStep.CONTACT_CARD_INSERTED, transactionData);
+                    PostProgressReport(MsrProgressReportStep.CardInserted, transactionData);
 
                     transactionData.CardInserted = true;
                     transactionData.CardReadFailed = false;
@@ -434,7 +434,7 @@ namespace LorroTra.Handlers
 
                 case ProgressMessage.CARD_BAD_READ:
                 case ProgressMessage.CTLS_CARD_BAD_READ:
-                    PostProgressReport(MsrProgressReportStep.CONTACT_BAD_READ, transactionData);
+                    PostProgressReport(MsrProgressReportStep.CardReadError, transactionData);
 
                     transactionData.CardReadFailed = true;
                     transactionData.FallbackTriggered = true;
@@ -490,7 +490,7 @@ namespace LorroTra.Handlers
 
                     // The same report is sent for all three messages, including USE_CHIP_READER
                     // and USE_SWIPE_READER.
-                    PostProgressReport(MsrProgressReportStep.INSERT_SWIPE_FAILURE_LIMIT_EXCEEDED, transactionData);
+                    PostProgressReport(MsrProgressReportStep.InsertSwipeFailureLimitExceeded, transactionData);
                     transactionData.CardReadFailed = true;
                     break;
 
@@ -507,7 +507,7 @@ namespace LorroTra.Handlers
                     }
                     else
                     {
-                        PostProgressReport(MsrProgressReportStep.CONTACT_FALLBACK_TO_SWIPE, transactionData);
+                        PostProgressReport(MsrProgressReportStep.FallbackSwipe, transactionData);
                         // Fallback to magstripe
                         transactionData.FallbackTriggered = true;
                         transactionData.State = TransactionState.WaitForFallbackSwipeRead;
@@ -519,7 +519,7 @@ namespace LorroTra.Handlers
                 case ProgressMessage.SWIPE_REQUIRED:
                     // The sleep keeps the fallback prompt on the PED display for
                     // ProgressReportTimeoutDefault ms before the read thread goes on.
-                    PostProgressReport(MsrProgressReportStep.CONTACT_FALLBACK_TO_SWIPE, transactionData, ProgressReportTimeoutDefault);
+                    PostProgressReport(MsrProgressReportStep.FallbackSwipe, transactionData, ProgressReportTimeoutDefault);
 
                     transactionData.CardInserted = false;
                     transactionData.FallbackTriggered = true;
@@ -545,7 +545,7 @@ namespace LorroTra.Handlers
 
                 case ProgressMessage.CTLS_CARD_BAD_READ_TRY_ANOTHER_INTERFACE:
                     transactionData.State = TransactionState.EmvContactlessBadRead;
-                    PostProgressReport(MsrProgressReportStep.CTLS_BAD_READ, transactionData, ProgressReportTimeoutDefault);
+                    PostProgressReport(MsrProgressReportStep.ErrorReadingContactlessCard, transactionData, ProgressReportTimeoutDefault);
 
                     break;
 
@@ -555,7 +555,7 @@ namespace LorroTra.Handlers
                     if (transactionData.State == TransactionState.EmvContactWaitForCardRemoval)
                     {
                         transactionData.State = TransactionState.EmvContactRemoveCardAlreadySent;
-                        PostProgressReport(MsrProgressReportStep.CONTACT_CARD_REMOVED, transactionData);
+                        PostProgressReport(MsrProgressReportStep.CardRemoved, transactionData);
                     }
                     else if (transactionData.State == TransactionState.EmvContactRemoveCardAlreadySent)
                     {
@@ -590,7 +590,7 @@ namespace LorroTra.Handlers
                     // the remove card message, so they are not an indication of a card being picked up.
                     if (transactionData.CardInserted)
                     {
-                        PostProgressReport(MsrProgressReportStep.CONTACT_CARD_REMOVED, transactionData);
+                        PostProgressReport(MsrProgressReportStep.CardRemoved, transactionData);
                     }
                     else
                     {
@@ -599,13 +599,13 @@ namespace LorroTra.Handlers
                     break;
 
                 case ProgressMessage.PROCESSING_PAYMENT:
-                    PostProgressReport(MsrProgressReportStep.CTLS_BAD_READ, transactionData, ProgressReportTimeoutDefault);
+                    PostProgressReport(MsrProgressReportStep.ErrorReadingContactlessCard, transactionData, ProgressReportTimeoutDefault);
                     break;
 
                 case ProgressMessage.FIRMWARE_UPDATED:
 
                 case ProgressMessage.PED_RESET:
-                    PostProgressReport(MsrProgressReportStep.READER_RESET, transactionData);
+                    PostProgressReport(MsrProgressReportStep.ReaderReset, transactionData);
                     break;
 
                 case ProgressMessage.CTLS_SWIPE_PENDING:
@@ -613,24 +613,24 @@ namespace LorroTra.Handlers
                     // The contactless bit is cleared and the other readers stay active, so the
                     // next prompt offers only the interfaces left.
                     transactionData.ActiveReaders &= ~RoamCardReader.Contactless;
-                    PostProgressReport(MsrProgressReportStep.CTLS_SWIPE_PENDING, transactionData, ProgressReportTimeoutDefault);
+                    PostProgressReport(MsrProgressReportStep.WaitingForCardSwipe, transactionData, ProgressReportTimeoutDefault);
                     break;
 
                 case ProgressMessage.DO_SWIPE_CARD:
                 case ProgressMessage.SWIPE_OR_CHIP_CARD:
                 case ProgressMessage.T2INCOMPATIBLE_REMOVE_CARD:
                 case ProgressMessage.CTLS_SWIPE:
-                    PostProgressReport(MsrProgressReportStep.CTLS_SWIPE_PENDING, transactionData);
+                    PostProgressReport(MsrProgressReportStep.WaitingForCardSwipe, transactionData);
                     break;
 
                 case ProgressMessage.DO_USE_CTLS_READER_CHIP_CARD:
                 case ProgressMessage.CTLS_USE_IC_READER:
-                    PostProgressReport(MsrProgressReportStep.CTLS_USE_CHIP_READER, transactionData);
+                    PostProgressReport(MsrProgressReportStep.UseChipReader, transactionData);
                     break;
 
                 case ProgressMessage.PLUG_IN_CARD_READER:
                     transactionData.State = TransactionState.WaitingForCardReadResponse;
-                    PostProgressReport(MsrProgressReportStep.CTLS_BAD_READ, transactionData, ProgressReportTimeoutDefault);
+                    PostProgressReport(MsrProgressReportStep.ErrorReadingContactlessCard, transactionData, ProgressReportTimeoutDefault);
                     break;
 
                 case ProgressMessage.DO_INSERT_OR_PRESENT_CARD:
@@ -678,30 +678,30 @@ namespace LorroTra.Handlers
                 case ProgressMessage.ICC_ERROR:
                     // This is the state the ICC_UNKNOWN_AID branch waits for.
                     transactionData.State = TransactionState.EmvContactUnknownAidWaitForIccError;
-                    PostProgressReport(MsrProgressReportStep.ICC_ERROR, transactionData, ProgressReportTimeoutDefault);
+                    PostProgressReport(MsrProgressReportStep.ChipError, transactionData, ProgressReportTimeoutDefault);
                     break;
                 case ProgressMessage.CTLS_ICC_ERROR:
-                    PostProgressReport(MsrProgressReportStep.CTLS_ICC_ERROR, transactionData, ProgressReportTimeoutDefault);
+                    PostProgressReport(MsrProgressReportStep.ContactlessChipError, transactionData, ProgressReportTimeoutDefault);
                     break;
 
                 case ProgressMessage.CODEC_FORMAT_ERROR:
-                    PostProgressReport(MsrProgressReportStep.CODEC_FORMAT_ERROR, transactionData);
+                    PostProgressReport(MsrProgressReportStep.CodecFormatError, transactionData);
                     break;
 
                 case ProgressMessage.CAPK_ERROR:
-                    PostProgressReport(MsrProgressReportStep.CAPK_ERROR, transactionData);
+                    PostProgressReport(MsrProgressReportStep.CapkError, transactionData);
                     break;
 
                 case ProgressMessage.ICC_NOT_ACCEPTED:
-                    PostProgressReport(MsrProgressReportStep.ICC_NOT_ACCEPTED, transactionData);
+                    PostProgressReport(MsrProgressReportStep.ChipNotAccepted, transactionData);
                     break;
 
                 case ProgressMessage.INPUT_TIMEOUT:
-                    PostProgressReport(MsrProgressReportStep.INPUT_TIMEOUT, transactionData);
+                    PostProgressReport(MsrProgressReportStep.InputTimeout, transactionData);
                     break;
 
                 case ProgressMessage.T2INCOMPATIBLE_USE_DIP_READER:
-                    PostProgressReport(MsrProgressReportStep.T2INCOMPATIBLE_READER, transactionData);
+                    PostProgressReport(MsrProgressReportStep.IncompatibleReader, transactionData);
                     break;
 
                 // PIN not supported, so these should not be received
@@ -719,16 +719,16 @@ namespace LorroTra.Handlers
                     // A PIN prompt cannot be answered, so the read is aborted with a cardholder
                     // error instead of waiting for the reader to time out.
                     _device.Log(MsrLib.Logging.MsrLogLevel.Error, string.Format("ProgressMessage.{0} received. PIN is not supported.", progressMsg));
-                    _device.AbortRead(MsrOperationResult.OPERATION_CARDHOLDER_ERROR, string.Format("ProgressMessage.{0} received. PIN is not supported.", progressMsg));
+                    _device.AbortRead(MsrOperationResult.ReadError, string.Format("ProgressMessage.{0} received. PIN is not supported.", progressMsg));
                     break;
 
                 case ProgressMessage.WAIT:
-                    PostProgressReport(MsrProgressReportStep.CTLS_USE_CHIP_READER, transactionData);
+                    PostProgressReport(MsrProgressReportStep.UseChipReader, transactionData);
                     break;
 
                 case ProgressMessage.DEVICE_WARNING:
                 case ProgressMessage.DEVICE_ERROR:
-                    PostProgressReport(MsrProgressReportStep.PLUG_IN_CARD_READER, transactionData);
+                    PostProgressReport(MsrProgressReportStep.PlugInCardReader, transactionData);
                     break;
             }
 
@@ -798,35 +798,35 @@ namespace LorroTra.Handlers
             switch (cardReaders)
             {
                 case RoamCardReader.Swipe | RoamCardReader.Contact | RoamCardReader.Contactless:
-                    rval = MsrProgressReportStep.PRESENT_CARD_OR_INSERT_OR_SWIPE;
+                    rval = MsrProgressReportStep.WaitingForCardTapChipSwipe;
                     break;
 
                 case RoamCardReader.Swipe | RoamCardReader.Contact:
-                    rval = MsrProgressReportStep.DO_INSERT_OR_SWIPE_CARD;
+                    rval = MsrProgressReportStep.WaitingForCardChipSwipe;
                     break;
 
                 case RoamCardReader.Swipe | RoamCardReader.Contactless:
-                    rval = MsrProgressReportStep.INSERT_OR_SWIPE_CARD;
+                    rval = MsrProgressReportStep.WaitingForCardChipSwipe;
                     break;
 
                 case RoamCardReader.Contact | RoamCardReader.Contactless:
-                    rval = MsrProgressReportStep.INSERT_SWIPE_PENDING;
+                    rval = MsrProgressReportStep.WaitingForCardChipSwipe;
                     break;
 
                 case RoamCardReader.Contactless:
-                    rval = MsrProgressReportStep.PLUG_IN_CARD_READER;
+                    rval = MsrProgressReportStep.PlugInCardReader;
                     break;
 
                 case RoamCardReader.Contact:
-                    rval = MsrProgressReportStep.DO_INSERT_CARD;
+                    rval = MsrProgressReportStep.WaitingForCardChip;
                     break;
 
                 case RoamCardReader.Swipe:
-                    rval = MsrProgressReportStep.DO_SWIPE_CARD;
+                    rval = MsrProgressReportStep.WaitingForCardSwipe;
                     break;
 
                 default:
-                    rval = MsrProgressReportStep.DO_SWIPE_CARD;
+                    rval = MsrProgressReportStep.WaitingForCardSwipe;
                     break;
             }
             return rval;

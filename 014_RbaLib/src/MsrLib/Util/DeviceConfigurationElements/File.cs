@@ -14,6 +14,8 @@ namespace MsrLib.Util.DeviceConfigurationElements
 		{
 			Checksum,
 			FileAndChecksum,
+			// A file sent as it is, with no checksum to compare.
+			Binary,
 		}
 
 		public string Name;
