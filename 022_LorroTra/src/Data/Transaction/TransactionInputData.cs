@@ -211,9 +211,8 @@ namespace LorroTra.Data.Transaction
         {
             Dictionary<Parameter, string> tlvDictionary = new Dictionary<Parameter, string>();
 
-            // Unlike the start input, this method has no null guard: emvFileData and its
-            // TerminalDefaults must not be null.
-            var terminalDefaults = emvFileData.TerminalDefaults;
+            var terminalDefaults = emvFileData?.TerminalDefaults;
+            if (terminalDefaults == null) terminalDefaults = new System.Collections.ObjectModel.ReadOnlyDictionary<string, string>(new Dictionary<string, string>());
 
             DateTime date = DateTime.Today;
             DateTime time = DateTime.Now;

@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using System.Threading;
+using LorroTra;
+using MsrLib;
+using MsrLib.Logging;
+using Xunit;
+
+namespace Enterprise.Tests.LorroTra
+{
+    /// <summary>
+    /// The kernel finds the Roam reader through RoamMsrLibDeviceFactory, attaches and initialises
+    /// the driver, and a card read on it gives the swiped card (the reader stand-in of
+    /// stubs/RUANative) as the kernel's card-read event.
+    /// </summary>
+    public class RoamDriverCardReadTests
+    {
+        private const string Track1 = "B4761739001010010^TEST/CARD^28121010000000000000";
+        private const string Track2 = "4761739001010010=28121010000000000";
+
+        // Reports the reader the way the USB enumerator does: its ids and its HID path (MI_00).
+        private class ReaderEnumerator : IMsrDeviceEnumerator
+        {
+            private IMsrDeviceEnumeratorCallbacks _callbacks;
+            public bool Attached;
+
+            public void SetCallbackObject(IMsrDeviceEnumeratorCallbacks callbacks) { _callbacks = callbacks; }
+
+            public void Start()
+            {
+                var props = new MsrDeviceProperties
+                {
+                    DevicePath = @"\\?\hid#vid_26f1&pid_56b0&mi_00#7&1a2b3c4d&0&0000#{4d1e55b2-f16f-11cf-88cb-001111000030}",
+                    Transport = MsrDeviceTransport.USB,
+                    UsbVid = "26F1",
+                    UsbPid = "56B0",
+                };
+                Attached = _callbacks.DeviceAttachedSync(new EnumeratedDevice(props, new object()));
+            }
+
+            public EnumeratedDeviceCollection FindDevices(bool manuallyTriggered) { return null; }
+            public void Stop() { }
+        }
+
+        [Fact]
+        public void KernelAttachesTheRoamReaderAndASwipedCardComesBackAsTheCardReadEvent()
+        {
+            string cardFile = Path.GetTempFileName();
+            var kernel = new MsrLibKernelImpl();
+            try
+            {
+                File.WriteAllText(cardFile, "serial=RP75012345678\nversion=RP750x 4.2.3\ntrack1=" + Track1 + "\ntrack2=" + Track2 + "\n");
+                Environment.SetEnvironmentVariable("RUANATIVE_CARD", cardFile);
+                Assert.True(RoamMsrLibDeviceFactory.IsRoamInstalled);
+
+                kernel.Logger = NullMsrLogger.NullLogger;
+                kernel.GetLane(1, true).SetLaneOpen(true);
+                kernel.RegisterMsrDeviceFactory(new RoamMsrLibDeviceFactory());
+                var enumerator = new ReaderEnumerator();
+                kernel.RegisterMsrDeviceEnumerator(enumerator, 1);
+                Assert.True(enumerator.Attached, "the kernel did not attach the Roam reader");
+
+                IMsrDeviceInstance reader = kernel.GetLane(1, true).GetCurrentDevice();
+                MsrOperationEventArgs cardRead = null;
+                using (IMsrCardReadOperation op = reader.OpenCardReadOperation(new CardReadOptions()))
+                {
+                    op.Event += (s, e) => { if (e.EventType == MsrEventType.CardRead) cardRead = e; };
+                    op.Begin();
+                    Assert.Equal(MsrOperationRunResult.Complete, op.Run(null, 10000, true));
+                }
+
+                Assert.NotNull(cardRead);
+                Assert.Equal(MsrOperationResult.Success, cardRead.Result);
+                Assert.Equal("swiped", cardRead.EntryMode);
+                Assert.Equal(Track2, cardRead.GetTrack2String());
+                Assert.Equal("TEST/CARD", cardRead.NameOnCard);
+                Assert.Equal("476173******0010", cardRead.GetMaskedPan(6, 4, '*'));
+            }
+            finally
+            {
+                kernel.Uninitialize();
+                File.Delete(cardFile);
+            }
+        }
+    }
+}
