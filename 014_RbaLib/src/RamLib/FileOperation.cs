@@ -1,3 +1,5 @@
+using RamLib.FileOperations;
+
 namespace RamLib
 {
 	/// <summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using MsrLib;
 using MsrLib.Enums;
-using RamMsrDevice.StandardRamCommands;
+using static RamLib.RamMsrDevice.StandardRamCommands;
 using RbaLib;
 using RbaLib.Ram;
 using RbaLib.Utilities;

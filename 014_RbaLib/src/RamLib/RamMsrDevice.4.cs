@@ -5,10 +5,9 @@ using System.IO;
 using System.Text;
 using System.Xml;
 using MsrLib;
-using MsrLib.EventQueue;
 using MsrLib.Logging;
 using MsrLib.Util;
-using RamLib.RamUtil;
+using static RamLib.RamUtil;
 using RbaLib;
 using RbaLib.Ram;
 using RbaLib.Ram.Encoding;
@@ -858,7 +857,7 @@ namespace RamLib
       }
       else
       {
-        byte[] rawInput = RamUtil.RamUtil.StringToByteArray(arg.ToString());
+        byte[] rawInput = RamUtil.StringToByteArray(arg.ToString());
         result = SendRawMessage(rawInput, ValidIfData, DefaultTimeout).CreatePrintableString();
       }
 

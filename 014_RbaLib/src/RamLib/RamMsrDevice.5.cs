@@ -10,7 +10,7 @@ using RamLib;
 using RbaLib;
 using RbaLib.Ram;
 using LorroTra;
-using RamUtil = RbaLib.Ram.RamUtil;
+using RamUtil = RamLib.RamUtil;
 
 namespace RamLib
 {

@@ -5,7 +5,6 @@ using System.Threading;
 using RbaLib;
 using MsrLib;
 using RbaLib.Ram;
-using Log = MsrLib.Logging.Logger;
 using Level = MsrLib.Logging.MsrLogLevel;
 
 namespace RamLib
@@ -418,6 +417,42 @@ namespace RamLib
 		}
 
 		/// <summary>
+		/// 08h: command on the data file system (DFS); the sub-command is the P1 byte of the
+		/// command descriptions.
+		/// RESPONSE: RamResponse
+		/// </summary>
+		public class RamDfsCommand : RamFileCommandBase
+		{
+			public RamDfsCommand(byte cmd, byte[] data)
+				: base(0x08, cmd, data)
+			{
+			}
+
+			public override IRamResponse ParseResponse(byte[] data)
+			{
+				return new RamResponse(data);
+			}
+		}
+
+		/// <summary>
+		/// 09h: command on the configuration file system (CFS); the sub-command is the P1 byte of
+		/// the command descriptions.
+		/// RESPONSE: RamCfsResponse
+		/// </summary>
+		public class RamCfsCommand : RamFileCommandBase
+		{
+			public RamCfsCommand(byte cmd, byte[] data)
+				: base(0x09, cmd, data)
+			{
+			}
+
+			public override IRamResponse ParseResponse(byte[] data)
+			{
+				return new RamCfsResponse(data);
+			}
+		}
+
+		/// <summary>
 		/// Describes the RAM response from the device.
 		/// </summary>
 		public abstract class RamResponseBase : IRamResponse
@@ -628,6 +663,30 @@ namespace RamLib
 			{
 				return String.Format("{0}[{1:X2}{2:X2}]", RamUtil.PrintableString.CreatePrintableString(Data), SW1, SW2);
 			}
+		}
+
+		/// <summary>
+		/// A CFS reply: SW1 SW2 and the 1-byte status the CFS commands answer with (00 successful).
+		/// </summary>
+		public class RamCfsResponse : RamResponse
+		{
+			/// <summary>
+			/// The write-block status 01: the block did not go in until the CFS is defragmented
+			/// (and the terminal restarted).
+			/// </summary>
+			public const byte DeFragmentationRequired = 0x01;
+
+			public RamCfsResponse(byte[] message)
+				: base(message)
+			{
+			}
+
+			/// <summary>
+			/// The status byte; a reply without data has none and reads as successful (00).
+			/// </summary>
+			public byte ReturnCode { get { return Data.Length > 0 ? Data[0] : (byte)0; } }
+
+			public override bool IsSuccess { get { return base.IsSuccess && ReturnCode == 0; } }
 		}
 
 		public class RawRamCommand : IRamCommand

@@ -7,8 +7,6 @@ using System.ComponentModel;
 using MsrLib;
 using RamLib;
 using RbaLib.Ram;
-using RbaLib.Ram.MessageWrapper;
-using RbaLib.Exceptions;
 
 namespace RamLib
 {

@@ -8,22 +8,13 @@ using System.Text;
 using System.Threading;
 using System.Xml.Serialization;
 using MsrLib;
-using MsrLib.EmvLib.Roam;
 using MsrLib.Logging;
-using MsrLib.NativeDevice.Types;
-using MsrLib.ObjectModel;
-using MsrLib.PinPadDatabase;
-using Payment;
 using RbaLib;
 using RbaLib.Ram;
-using RbaLib.Ram.StressTest;
 using RbaLib.RamMsrDevice.Command;
 using RbaLib.RamMsrDevice.Command.Ecr;
 using RbaLib.RamMsrDevice.Command.UI;
-using RbaLib.RamMsrDevice.Response;
 using LorroTra;
-using LorroTra.EMV_TagDB;
-using LorroTra.Verification;
 
 namespace RamLib
 {
@@ -690,8 +681,6 @@ namespace RamLib
 			RestartTransaction,
 			RaiseSignatureVerification
 		}
-
-		private delegate object IoctlFunction(object arg);
 
 		/// <summary>Basic command class for use in the IRamDevice send loop.</summary>
 		public interface IRamCommand

@@ -6,7 +6,7 @@ using System.Xml;
 using MsrLib;
 using RamLib;
 using RamLib.Compatability;
-using RamUtil;
+using static RamLib.RamUtil;
 using RbaLib.Ram;
 
 namespace RamLib

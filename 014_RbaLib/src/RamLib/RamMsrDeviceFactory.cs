@@ -1,7 +1,7 @@
 using System;
 using MsrLib;
 using MsrLib.Logging;
-using RamMsrDevice;
+using static RamLib.RamMsrDevice;
 using RbaLib.Ram;
 using RbaLib;
 

@@ -1,5 +1,5 @@
-using RamLib.RamMsrDevice;
-using RamLib.RamMsrDevice.StandardRamCommands;
+using static RamLib.RamMsrDevice;
+using static RamLib.RamMsrDevice.StandardRamCommands;
 using System;
 using System.Collections.Generic;
 using System.IO;

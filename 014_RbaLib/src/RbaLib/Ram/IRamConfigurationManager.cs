@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using MsrLib.Logging;
 using RamLib;
-using RamLib.RamMsrDevice;
+using static RamLib.RamMsrDevice;
 
 namespace RbaLib.Ram
 {
