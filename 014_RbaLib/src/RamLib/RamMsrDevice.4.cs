@@ -192,6 +192,124 @@ namespace RamLib
     #region Overrides of MsrDeviceDriverBase
     public override bool KeysNeeded { get { return false; } }
 
+    /// <summary>
+    /// The terminal encrypts with its own DUKPT keys, so there are no host keys to load.
+    /// </summary>
+    protected override bool LoadKeys(HostResponseData result)
+    {
+      LogMessage(MsrLogLevel.Warning, "LoadKeys(): the terminal takes no host keys.");
+      return false;
+    }
+
+    protected override bool BeginKeyExchange(bool force)
+    {
+      LogMessage(MsrLogLevel.Warning, "BeginKeyExchange(): the terminal has no key exchange.");
+      return false;
+    }
+
+    /// <summary>
+    /// The payment is cancelled the way its current step allows (_abortNextAction): a running
+    /// EMV transaction is stopped, a pending terminal command is cancelled and its reply ends the
+    /// payment, otherwise the payment is torn down at once.
+    /// </summary>
+    protected override void CancelPayment()
+    {
+      ScheduleApc(_ =>
+      {
+        switch (_abortNextAction)
+        {
+          case OperationAbortMode.NoAbort:
+            LogMessage(MsrLogLevel.Information, "CancelPayment(): the payment cannot be cancelled at this step.");
+            break;
+          case OperationAbortMode.StopEmv:
+            SendEmvStopCommand(null, CardRemovalNextStep.EndTransaction);
+            break;
+          case OperationAbortMode.SendCancelCommand:
+            SendCancelCommand();
+            break;
+          case OperationAbortMode.AbortImmediately:
+            if (IsAsyncCommandInProgress)
+              SendCancelCommand();
+            else
+              TearDownPaymentOperation(true);
+            break;
+          default:
+            TearDownPaymentOperation(true);
+            break;
+        }
+      }, null);
+    }
+
+    /// <summary>
+    /// A card read prompts for a swipe; the swiped card comes back as the card-read event.
+    /// </summary>
+    protected override void RequestRead(CardReadOptions options)
+    {
+      _handlingCardReadEvent = false;
+      _transactionContext = new RamTransactionContext();
+      _transactionContext.PaymentState = new PaymentState();
+      ScheduleApc(_ =>
+      {
+        PreStartOperation();
+        DoSwipedEntry(options ?? new CardReadOptions(), HandleCardReadResponse);
+      }, null);
+    }
+
+    protected override void CancelRequestRead()
+    {
+      ScheduleApc(_ => SendCancelCommand(), null);
+    }
+
+    private bool HandleCardReadResponse(IRamResponse response)
+    {
+      if (response == null)
+      {
+        FailCardRead(MsrOperationResult.UnknownError, "No reply to the card read.");
+        return true;
+      }
+
+      if (!response.IsSuccess)
+      {
+        if (response.ResponseCode == 0xFFFF || response.ResponseCode == RAM_STATUS_CANCELED)
+          FailCardRead(CurrentOperation != null && CurrentOperation.IsAborted ? MsrOperationResult.Aborted : MsrOperationResult.UserCancel, "Card read cancelled.");
+        else if (response.ResponseCode == 0x8E0A)
+          FailCardRead(MsrOperationResult.UserTimeout, "Card read timed out.");
+        else if (response.ResponseCode == 0x8E83)
+          FailCardRead(MsrOperationResult.ReadError, "Reader error.");
+        else
+          FailCardRead(MsrOperationResult.DeviceError, string.Format("Card read failed ({0:X4}) {1}", response.ResponseCode, response.ResponseDescription));
+        return true;
+      }
+
+      _transactionContext.CardData.FormFactor = MsrLib.FormFactor.Card;
+      PopulateEncryptionResponse();
+      PopulateCardReadResponse(response.Data);
+
+      MsrOperationEventFields f = GetCurrentMsrOperationEventFields();
+      f.EventType = MsrEventType.CardRead;
+      f.NotificationType = MsrEventNotificationType.OneWay;
+      f.Result = MsrOperationResult.Success;
+      OnOperationEvent(f);
+      SetOperationComplete();
+      GotoIdleState();
+      return true;
+    }
+
+    private void FailCardRead(MsrOperationResult result, string message)
+    {
+      LogMessage(MsrLogLevel.Information, "Card read: {0}", message);
+      var f = new MsrOperationEventFields
+      {
+        EventType = MsrEventType.OperationFailed,
+        NotificationType = MsrEventNotificationType.OneWay,
+        Result = result,
+        ErrorMessage = message,
+      };
+      OnOperationEvent(f);
+      SetOperationComplete();
+      GotoIdleState();
+    }
+
     #endregion
 
     protected override void OnEndTransaction()

@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using RamLib.Compatability;
 
 namespace RamLib
 {
@@ -1725,6 +1726,51 @@ namespace RamLib
             private readonly bool _supportsMerchantChoiceRouting;
             private readonly bool _supportsStandalonePinRequestBypass;
             private readonly bool _supportsBinList;
+
+            /// <param name="version">Firmware release without its three-character prefix, e.g. "2109".</param>
+            /// <param name="hardware">Hardware identifier the terminal reports.</param>
+            public Compatibility(string version, string hardware)
+            {
+                Version = RamVersion.GetComparableDotVersion(version);
+                Hardware = hardware;
+
+                _supportExtendedCardKeyEntry = RamVersion.SupportsExtendedKeyedEntry.IsCompatible(Version);
+                _supportNonNumericTextPrompts = RamVersion.SupportsNonNumericKeypressPrompts.IsCompatible(Version);
+                _supportEcrPrompts = RamVersion.SupportsEcrDisplay.IsCompatible(Version);
+                _supportsUnionPay = RamVersion.SupportsUnionPay.IsCompatible(Version);
+                _supportsJCB = RamVersion.SupportsJCB.IsCompatible(Version);
+                _supportsAmExDrlSets = RamVersion.SupportsAmExExpressPayDrlSets.IsCompatible(Version);
+                _supportsVisaTransactionRestarts = RamVersion.SupportsMobileDeviceRestart.IsCompatible(Version);
+                _supportsMarkupType = RamVersion.SupportsMarkupType.IsCompatible(Version);
+                _supportsDirectConfigReport = RamVersion.SupportsDirectConfigReport.IsCompatible(Version);
+                _supportsBarcodeReads = RamVersion.SupportsBarCodeReads.IsCompatible(Version);
+                _supportsVisaDrlSets = RamVersion.SupportsVisaDrlSets.IsCompatible(Version);
+                _supportsFastFileWrite = RamVersion.SupportsFastFileWrite.IsCompatible(Version);
+                _supportsFirmwareWrite = RamVersion.SupportsFirmwareWrite.IsCompatible(Version);
+                _supportsDccConfirmationV2 = RamVersion.SupportsDccChoiceV2.IsCompatible(Version);
+                _supportsDccConfirmationV3 = RamVersion.SupportsDccChoiceV3.IsCompatible(Version);
+                _supportsMerchantChoiceRouting = RamVersion.SupportsMerchantChoiceRouting.IsCompatible(Version);
+                _supportsStandalonePinRequestBypass = RamVersion.SupportsStandalonePinRequestBypass.IsCompatible(Version);
+                _supportsBinList = RamVersion.SupportsBinList.IsCompatible(Version);
+            }
+
+            public bool CanSendExtendedCardKeyEntry { get { return _supportExtendedCardKeyEntry; } }
+            public bool CanSendNonNumericTextPrompts { get { return _supportNonNumericTextPrompts; } }
+            public bool CanDisplayEcrPrompts { get { return _supportEcrPrompts; } }
+            public bool SupportsUnionPay { get { return _supportsUnionPay; } }
+            public bool SupportsJCB { get { return _supportsJCB; } }
+            public bool SupportsAmExDrlSets { get { return _supportsAmExDrlSets; } }
+            public bool SupportsScaTransactionRestarts { get { return _supportsVisaTransactionRestarts; } }
+            public bool SupportsMarkupType { get { return _supportsMarkupType; } }
+            public bool SupportsDirectConfigReport { get { return _supportsDirectConfigReport; } }
+            public bool SupportsBarcodeReads { get { return _supportsBarcodeReads; } }
+            public bool SupportsVisaDrlSets { get { return _supportsVisaDrlSets; } }
+            public bool SupportsFastFileWrite { get { return _supportsFastFileWrite; } }
+            public bool SuportsFirmwareWrite { get { return _supportsFirmwareWrite; } }
+            public bool SupportsDccConfirmationV2 { get { return _supportsDccConfirmationV2; } }
+            public bool SupportsDccConfirmationV3 { get { return _supportsDccConfirmationV3; } }
+            public bool SupportsMerchantChoiceRouting { get { return _supportsMerchantChoiceRouting; } }
+            public bool SupportsBinList { get { return _supportsBinList; } }
         }
     }
 }

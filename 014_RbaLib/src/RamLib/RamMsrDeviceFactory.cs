@@ -136,7 +136,8 @@ namespace RamLib
 		{
 			return new RamMsrDeviceCreateParams {
 				Device = (IGenericStreamDevice)cp.Device,
-				Pump = (IStreamPump)cp.Device
+				Pump = (IStreamPump)cp.Device,
+				CommManager = new RamCommManagerUsb((IGenericStreamDevice)cp.Device, (IStreamPump)cp.Device, null)
 			};
 		}
 
