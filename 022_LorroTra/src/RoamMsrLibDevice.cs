@@ -1269,11 +1269,15 @@ namespace LorroTra
             }
 
             // If an EMV transaction has started, cancel and stop it, and let the later response
-            // complete the operation; otherwise complete now.
+            // complete the operation; otherwise complete now (a card read has no payment to end).
             if (_transactionData.EmvTransactionStarted)
             {
                 SendTransactionCommand(Command.CancelLastCommand);
                 SendTransactionCommand(Command.EmvStopTransaction);
+            }
+            else if (CurrentOperation is IMsrCardReadOperation)
+            {
+                SetOperationComplete();
             }
             else
             {

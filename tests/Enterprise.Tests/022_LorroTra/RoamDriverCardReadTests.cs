@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using LorroTra;
 using MsrLib;
@@ -42,14 +44,15 @@ namespace Enterprise.Tests.LorroTra
             public void Stop() { }
         }
 
-        [Fact]
-        public void KernelAttachesTheRoamReaderAndASwipedCardComesBackAsTheCardReadEvent()
+        // The kernel finds and attaches the reader holding the card of cardText, and runs one
+        // card read on it; the events the operation posted come back.
+        private static List<MsrOperationEventArgs> ReadCard(string cardText)
         {
             string cardFile = Path.GetTempFileName();
             var kernel = new MsrLibKernelImpl();
             try
             {
-                File.WriteAllText(cardFile, "serial=RP75012345678\nversion=RP750x 4.2.3\ntrack1=" + Track1 + "\ntrack2=" + Track2 + "\n");
+                File.WriteAllText(cardFile, cardText);
                 Environment.SetEnvironmentVariable("RUANATIVE_CARD", cardFile);
                 Assert.True(RoamMsrLibDeviceFactory.IsRoamInstalled);
 
@@ -61,26 +64,42 @@ namespace Enterprise.Tests.LorroTra
                 Assert.True(enumerator.Attached, "the kernel did not attach the Roam reader");
 
                 IMsrDeviceInstance reader = kernel.GetLane(1, true).GetCurrentDevice();
-                MsrOperationEventArgs cardRead = null;
+                var events = new List<MsrOperationEventArgs>();
                 using (IMsrCardReadOperation op = reader.OpenCardReadOperation(new CardReadOptions()))
                 {
-                    op.Event += (s, e) => { if (e.EventType == MsrEventType.CardRead) cardRead = e; };
+                    op.Event += (s, e) => events.Add(e);
                     op.Begin();
                     Assert.Equal(MsrOperationRunResult.Complete, op.Run(null, 10000, true));
                 }
-
-                Assert.NotNull(cardRead);
-                Assert.Equal(MsrOperationResult.Success, cardRead.Result);
-                Assert.Equal("swiped", cardRead.EntryMode);
-                Assert.Equal(Track2, cardRead.GetTrack2String());
-                Assert.Equal("TEST/CARD", cardRead.NameOnCard);
-                Assert.Equal("476173******0010", cardRead.GetMaskedPan(6, 4, '*'));
+                return events;
             }
             finally
             {
                 kernel.Uninitialize();
                 File.Delete(cardFile);
             }
+        }
+
+        [Fact]
+        public void KernelAttachesTheRoamReaderAndASwipedCardComesBackAsTheCardReadEvent()
+        {
+            var events = ReadCard("serial=RP75012345678\nversion=RP750x 4.2.3\ntrack1=" + Track1 + "\ntrack2=" + Track2 + "\n");
+
+            MsrOperationEventArgs cardRead = events.Single(e => e.EventType == MsrEventType.CardRead);
+            Assert.Equal(MsrOperationResult.Success, cardRead.Result);
+            Assert.Equal("swiped", cardRead.EntryMode);
+            Assert.Equal(Track2, cardRead.GetTrack2String());
+            Assert.Equal("TEST/CARD", cardRead.NameOnCard);
+            Assert.Equal("476173******0010", cardRead.GetMaskedPan(6, 4, '*'));
+        }
+
+        [Fact]
+        public void CardReadWithNoCardPresentedEndsWithUserTimeout()
+        {
+            var events = ReadCard("serial=RP75012345678\nversion=RP750x 4.2.3\n");
+
+            Assert.DoesNotContain(events, e => e.EventType == MsrEventType.CardRead);
+            Assert.Equal(MsrOperationResult.UserTimeout, events.Single(e => e.EventType == MsrEventType.OperationFailed).Result);
         }
     }
 }
