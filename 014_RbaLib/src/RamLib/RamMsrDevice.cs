@@ -115,7 +115,7 @@ namespace RamLib
 
         private int GetTransactionAuthorizedAmountInMinorUnits(ChipData chipData, PaymentOptions po)
         {
-            var amountFromChipData = chipData?.GetNumericValue(ChipTags.TransactionAuthorizedAmount);
+            var amountFromChipData = chipData?.GetNumericValue(ChipTags.AmountAuthorisedNumeric);
             if (amountFromChipData != null)
             {
                 return (int)amountFromChipData;
@@ -155,10 +155,10 @@ namespace RamLib
         /// </summary>
         private int GetPreferredExponent(ChipData chipData, PaymentOptions po)
         {
-            int? currencyExponentFromChipData = chipData?.GetNumericValue(ChipTags.CurrencyExponent);
+            int? currencyExponentFromChipData = chipData?.GetNumericValue(ChipTags.TransactionCurrencyExponent);
             if (currencyExponentFromChipData == null)
             {
-                var terminalCurrencyExponentFromChipData = _terminalDefaults.GetNumericValue(ChipTags.CurrencyExponent);
+                var terminalCurrencyExponentFromChipData = _terminalDefaults.GetNumericValue(ChipTags.TransactionCurrencyExponent);
                 if (terminalCurrencyExponentFromChipData == null)
                 {
                     var exponent = po.DccCurrencyScale;
@@ -259,9 +259,9 @@ namespace RamLib
             // There is no card data yet, so the amount always comes from the tender amount times
             // 10^exponent. For example, 12.34 with exponent 2 gives 1234.
             var authorizedAmount = GetTransactionAuthorizedAmountInMinorUnits(null, p);
-            emvStartTags.Add(ChipDataElement.CreateBcd(ChipTags.TransactionAuthorizedAmount, authorizedAmount, 12));
+            emvStartTags.Add(ChipDataElement.CreateBcd(ChipTags.AmountAuthorisedNumeric, authorizedAmount, 12));
             emvStartTags.Add(RamUtil.GetBcdTag(_terminalDefaults, ChipTags.TransactionCurrencyCode, p.DccCurrencyCode ?? "826"));
-            emvStartTags.Add(RamUtil.GetBcdTag(_terminalDefaults, ChipTags.CurrencyExponent, GetPreferredExponent(null, p), 2));
+            emvStartTags.Add(RamUtil.GetBcdTag(_terminalDefaults, ChipTags.TransactionCurrencyExponent, GetPreferredExponent(null, p), 2));
             
             emvStartTags.Add(ChipDataElement.CreateBcd(ChipTags.TransactionDate, DateTime.Now.ToString("yyMMdd")));
             emvStartTags.Add(ChipDataElement.CreateBcd(ChipTags.TransactionTime, DateTime.Now.ToString("HHmmss")));
@@ -663,7 +663,7 @@ namespace RamLib
                 }
             }
 
-            string aid = RamUtil.PrintableString.CreateRawStringNoBrackets(_transactionContext.PaymentOptions.ChipData[ChipTags.ApplicationIdentifier_Term].Value);
+            string aid = RamUtil.PrintableString.CreateRawStringNoBrackets(_transactionContext.PaymentOptions.ChipData[ChipTags.ApplicationIdentifierAIDterminal].Value);
             LogMessage(Logging.MsrLogLevel.Verbose, "AID {0} selected", aid);
             ChipData aidHostData = null;
             // The first configured prefix that the selected AID starts with supplies the host
@@ -691,7 +691,7 @@ namespace RamLib
                 && _transactionContext.PaymentState.OriginalPaymentAmount != _transactionContext.PaymentOptions.Amount.GetValueOrDefault())
             {
                 var authorizedAmount = GetTransactionAuthorizedAmountInMinorUnits(_transactionContext.PaymentOptions.ChipData, _transactionContext.PaymentOptions);
-                emvSalesDataMessageTags.Add(ChipDataElement.CreateBcd(ChipTags.TransactionAuthorizedAmount, authorizedAmount, 12));
+                emvSalesDataMessageTags.Add(ChipDataElement.CreateBcd(ChipTags.AmountAuthorisedNumeric, authorizedAmount, 12));
             }
             if (!String.IsNullOrEmpty(_transactionContext.PaymentOptions.DccCurrencyCode))
             {
@@ -699,7 +699,7 @@ namespace RamLib
             }
             if (_transactionContext.PaymentOptions.DccCurrencyScale != null)
             {
-                emvSalesDataMessageTags.Add(ChipDataElement.CreateBin(ChipTags.CurrencyExponent, _transactionContext.PaymentOptions.DccCurrencyScale.GetValueOrDefault(), 1));
+                emvSalesDataMessageTags.Add(ChipDataElement.CreateBin(ChipTags.TransactionCurrencyExponent, _transactionContext.PaymentOptions.DccCurrencyScale.GetValueOrDefault(), 1));
             }
             if (aidHostData[ChipTags.TerminalCountryCode] != null) emvSalesDataMessageTags.Add(aidHostData[ChipTags.TerminalCountryCode]);
 
@@ -779,22 +779,22 @@ namespace RamLib
 
         internal static readonly List<RamUtil.TagData> AmountDolTags = new List<RamUtil.TagData>()
         {
-            new RamUtil.TagData(ChipTags.AuthorizationResponseCode, 2),
+            new RamUtil.TagData(ChipTags.AuthorisationResponseCode, 2),
         };
 
         internal static readonly List<RamUtil.TagData> OnlineDolTags = new List<RamUtil.TagData>()
         {
-            new RamUtil.TagData(ChipTags.ApplicationPrimaryAccountNumber, 10),
+            new RamUtil.TagData(ChipTags.ApplicationPrimaryAccountNumberPAN, 10),
             new RamUtil.TagData(ChipTags.ApplicationExpirationDate, 2),
             new RamUtil.TagData(ChipTags.CardholderName, 26),
             new RamUtil.TagData(ChipTags.ProcessReason, 1),
-            new RamUtil.TagData(ChipTags.POSEntryMode, 1),
-            new RamUtil.TagData(ChipTags.ApplicationTransactionCounter, 2),
+            new RamUtil.TagData(ChipTags.PointofServicePOSEntryMode, 1),
+            new RamUtil.TagData(ChipTags.ApplicationTransactionCounterATC, 2),
             new RamUtil.TagData(ChipTags.FormFactorIndicator_EMV, 4),
-            new RamUtil.TagData(ChipTags.ApplicationPANSequenceNumber, 1),
-            new RamUtil.TagData(ChipTags.ApplicationVersionNumber_Card, 2),
-            new RamUtil.TagData(ChipTags.TerminalTransactionQualifiers, 4),
-            new RamUtil.TagData(ChipTags.DeviceSerialNumber, 24),
+            new RamUtil.TagData(ChipTags.ApplicationPrimaryAccountNumberPANSequenceNumber, 1),
+            new RamUtil.TagData(ChipTags.ApplicationVersionNumber1, 2),
+            new RamUtil.TagData(ChipTags.TerminalTransactionQualifier, 4),
+            new RamUtil.TagData(ChipTags.InterfaceDeviceIFDSerialNumber, 24),
             new RamUtil.TagData(ChipTags.KernelTransactionIdentifier, 16),
             new RamUtil.TagData(ChipTags.MagTrack2EquivalentData, 24),
             new RamUtil.TagData(ChipTags.PrioritizedMSDKernels, 1),
@@ -804,8 +804,8 @@ namespace RamLib
         internal static readonly List<RamUtil.TagData> ResponseDolTags = new List<RamUtil.TagData>()
         {
             new RamUtil.TagData(ChipTags.CryptogramInformationData, 1),
-            new RamUtil.TagData(ChipTags.AuthorizationResponseCode, 2),
-            new RamUtil.TagData(ChipTags.ApplicationPANSequenceNumber, 1),
+            new RamUtil.TagData(ChipTags.AuthorisationResponseCode, 2),
+            new RamUtil.TagData(ChipTags.ApplicationPrimaryAccountNumberPANSequenceNumber, 1),
         };
 
         internal static readonly List<RamUtil.TagData> ContactlessResponseDolTags = new List<RamUtil.TagData>()
