@@ -11,6 +11,7 @@ using RbaLib;
 using RbaLib.Ram;
 using LorroTra;
 using RamUtil = RamLib.RamUtil;
+using static RamLib.RamUtil;
 
 namespace RamLib
 {

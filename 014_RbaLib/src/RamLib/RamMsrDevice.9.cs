@@ -22,6 +22,38 @@ namespace RamLib
 	{
 		private partial class RamUserInputOperation : MsrDeviceDriverBase.MsrDeviceUserInputOperationBase
 		{
+			private readonly RamMsrDevice _owner;
+			private readonly UserInputOptions _options;
+			private readonly string _defaultLanguage;
+			private readonly Dictionary<string, string[]> _formCache = new Dictionary<string, string[]>();
+			private RamMsrDevice.RamFormTypes _ramFormType;
+			private IRamCommand _displayCommand;
+			private IRamCommand _userInputCommand;
+			private string _abortMessage;
+
+			public RamUserInputOperation(RamMsrDevice owner, UserInputOptions options, string defaultLanguage)
+				: base(owner, options)
+			{
+				this._owner = owner;
+				this._options = options;
+				this._defaultLanguage = defaultLanguage;
+			}
+
+			/// <summary>
+			/// Builds the commands before the operation begins: the form options, the lines shown
+			/// ahead of a single-key input, and the input command itself.
+			/// </summary>
+			public void Initialize()
+			{
+				this.ConfigureFormOptions();
+				if ((this._options.Mode == UserInputMode.SingleKey || this._ramFormType == RamMsrDevice.RamFormTypes.SplitInputAndDisplayCommands)
+					&& this._options.DisplayLines != null && this._options.DisplayLines.Length > 0)
+				{
+					this._displayCommand = StandardRamCommands.DisplayFormattedText(this._owner.CompatibilityMode.CanDisplayEcrPrompts, string.Join("\n", this._options.DisplayLines));
+				}
+				this._userInputCommand = this.BuildUserInputCommand();
+			}
+
 			private void ConfigureFormOptions()
 			{
 				if (this._options.CustomForm == null)

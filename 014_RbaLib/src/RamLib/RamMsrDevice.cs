@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MsrLib;
+using Logging = MsrLib.Logging;
 using LorroTra;
 using RbaLib;
 using RbaLib.Ram;
