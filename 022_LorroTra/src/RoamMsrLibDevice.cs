@@ -1122,7 +1122,7 @@ namespace LorroTra
                     currentPaymentOptions.ChipData = newOptionsInternal.ChipData;
                 }
 
-                if (newOptionsInternal.DisableUserCancel.HasValue)
+                if (newOptionsInternal.DisableUserCancel)
                 {
                     currentPaymentOptions.DisableUserCancel = newOptionsInternal.DisableUserCancel;
                 }

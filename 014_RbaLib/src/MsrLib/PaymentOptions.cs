@@ -23,7 +23,7 @@ namespace MsrLib {
 		private object _customFormParameters;
 		private bool _clearLinesOnStart = true;
 		private bool _disableCashback;
-		private bool? _disableUserCancel;
+		private bool _disableUserCancel;
 		private bool _enableCardReadEvent;
 		private bool _enableReferralEvent;
 		private bool _deferKeyExchange;
@@ -79,7 +79,7 @@ namespace MsrLib {
 
 		public bool DisableCashback { get { return _disableCashback; } set { _disableCashback = value; } }
 
-		public bool? DisableUserCancel { get { return _disableUserCancel; } set { _disableUserCancel = value; } }
+		public bool DisableUserCancel { get { return _disableUserCancel; } set { _disableUserCancel = value; } }
 
 		/// <summary>
 		/// Raise a CardRead event, answered with UpdatePaymentOptions, before the payment goes on.

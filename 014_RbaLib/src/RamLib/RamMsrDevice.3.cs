@@ -445,7 +445,7 @@ namespace RamLib
                     _transactionContext.PaymentOptions.ChipData = newOptions.ChipData;
                 }
 
-                if (newOptions.DisableUserCancel.HasValue)
+                if (newOptions.DisableUserCancel)
                 {
                     _transactionContext.PaymentOptions.DisableUserCancel = newOptions.DisableUserCancel;
                 }

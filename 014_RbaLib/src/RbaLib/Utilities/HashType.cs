@@ -1,7 +1,7 @@
 namespace RbaLib.Utilities
 {
     /// <summary>
-    /// The checksum <see cref="Hash.GetHash(byte[], HashType)"/> computes over a file.
+    /// Hash algorithms <see cref="Hash.GetHash"/> computes.
     /// </summary>
     internal enum HashType
     {
