@@ -1,7 +1,7 @@
 using System;
 using MsrLib;
 using MsrLib.Logging;
-using RamMsrDevice;
+using static RamLib.RamMsrDevice;
 using RbaLib.Ram;
 using RbaLib;
 
@@ -136,7 +136,8 @@ namespace RamLib
 		{
 			return new RamMsrDeviceCreateParams {
 				Device = (IGenericStreamDevice)cp.Device,
-				Pump = (IStreamPump)cp.Device
+				Pump = (IStreamPump)cp.Device,
+				CommManager = new RamCommManagerUsb((IGenericStreamDevice)cp.Device, (IStreamPump)cp.Device, null)
 			};
 		}
 
