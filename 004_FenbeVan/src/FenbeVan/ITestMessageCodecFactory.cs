@@ -1,4 +1,3 @@
-using ECMLib.Codec;
 using WelsaLor.TransFlow;
 using Synolix.Codec;
 

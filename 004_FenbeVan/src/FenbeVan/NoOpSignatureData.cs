@@ -1,5 +1,4 @@
 using System.Drawing;
-using Fcc;
 namespace FenbeVan
 {
     public class NoOpSignatureData : FccSignatureData

@@ -305,13 +305,13 @@ namespace FenbeVan
                 new DirectPoiActionSetting("/poi/beginTrans", () => new WelsaLor.TransFlow.BeginTransRequest(), typeof(WelsaLor.TransFlow.BeginTransRequest), typeof(WelsaLor.TransFlow.BeginTransResponse)),
                 new DirectPoiActionSetting("/poi/updateDisplay", () => new WelsaLor.TransFlow.UpdateDisplayRequest(), typeof(WelsaLor.TransFlow.UpdateDisplayRequest), typeof(WelsaLor.TransFlow.UpdateDisplayResponse)),
                 new DirectPoiActionSetting("/poi/endTrans", () => new WelsaLor.TransFlow.EndTransRequest(), typeof(WelsaLor.TransFlow.EndTransRequest), typeof(WelsaLor.TransFlow.EndTransResponse)),
-                new DirectPoiActionSetting("/poi/beginRead", () => new WelsaLor.TransFlow.BeginReadRequest(), typeof(WelsaLor.TransFlow.BeginReadRequest), typeof(WelsaLor.TransFlow.BeginReadResponse)),
-                new DirectPoiActionSetting("/poi/abortFlow", () => new WelsaLor.TransFlow.AbortFlowRequest(), typeof(WelsaLor.TransFlow.AbortFlowRequest), typeof(WelsaLor.TransFlow.AbortFlowResponse)),
-                new DirectPoiActionSetting("/poi/beginPayment", () => new WelsaLor.TransFlow.BeginPaymentRequest(), typeof(WelsaLor.TransFlow.BeginPaymentRequest), typeof(WelsaLor.TransFlow.BeginPaymentResponse)),
-                new DirectPoiActionSetting("/poi/completeReferral", () => new WelsaLor.TransFlow.CompleteReferralRequest(), typeof(WelsaLor.TransFlow.CompleteReferralRequest), typeof(WelsaLor.TransFlow.CompleteReferralResponse)),
-                new DirectPoiActionSetting("/poi/completeSignature", () => new WelsaLor.TransFlow.CompleteSignatureRequest(), typeof(WelsaLor.TransFlow.CompleteSignatureRequest), typeof(WelsaLor.TransFlow.CompleteSignatureResponse)),
-                new DirectPoiActionSetting("/poi/waitEvent", () => new WelsaLor.TransFlow.WaitEventRequest(), typeof(WelsaLor.TransFlow.WaitEventRequest), typeof(WelsaLor.TransFlow.WaitEventResponse)),
-                new DirectPoiActionSetting("/poi/endPayment", () => new WelsaLor.TransFlow.EndPaymentRequest(), typeof(WelsaLor.TransFlow.EndPaymentRequest), typeof(WelsaLor.TransFlow.EndPaymentResponse)),
+                new DirectPoiActionSetting("/poi/beginRead", () => new WelsaLor.BeginReadRequest(), typeof(WelsaLor.BeginReadRequest), typeof(WelsaLor.BeginReadResponse)),
+                new DirectPoiActionSetting("/poi/abortFlow", () => new WelsaLor.AbortFlowRequest(), typeof(WelsaLor.AbortFlowRequest), typeof(WelsaLor.AbortFlowResponse)),
+                new DirectPoiActionSetting("/poi/beginPayment", () => new WelsaLor.BeginPaymentRequest(), typeof(WelsaLor.BeginPaymentRequest), typeof(WelsaLor.BeginPaymentResponse)),
+                new DirectPoiActionSetting("/poi/completeReferral", () => new WelsaLor.CompleteReferralRequest(), typeof(WelsaLor.CompleteReferralRequest), typeof(WelsaLor.CompleteReferralResponse)),
+                new DirectPoiActionSetting("/poi/completeSignature", () => new WelsaLor.CompleteSignatureRequest(), typeof(WelsaLor.CompleteSignatureRequest), typeof(WelsaLor.CompleteSignatureResponse)),
+                new DirectPoiActionSetting("/poi/waitEvent", () => new WelsaLor.WaitEventRequest(), typeof(WelsaLor.WaitEventRequest), typeof(WelsaLor.WaitEventResponse)),
+                new DirectPoiActionSetting("/poi/endPayment", () => new WelsaLor.EndPaymentRequest(), typeof(WelsaLor.EndPaymentRequest), typeof(WelsaLor.EndPaymentResponse)),
 
 			});
 			lstDirectPoiAction.SelectedIndex = 0;
@@ -385,7 +385,7 @@ namespace FenbeVan
 				ClientEnvironment = assembly.GetName().Name + " " + ver,
 				MerchantReferenceCode = GenerateMerchantReferenceCode(),
 				InvoiceNumber = DateTime.Now.ToString("HHmmss"),
-				RequestType = POSRequestType.CreditCardSale
+				RequestType = POSRequestType.Sale
 			};
 		}
 
@@ -1031,8 +1031,7 @@ namespace FenbeVan
 				// On any failure, a caller waiting in SubmitDirectPoiRequest still receives null,
 				// so its flow does not stall.
 				if (!success)
-					if (_submitCompleteCallback != null)
-						_submitCompleteCallback(null);
+					OnSubmitComplete(null);
 			}
 		}
 
@@ -1345,7 +1344,7 @@ namespace FenbeVan
 		}
 
 		/// <summary>
-		/// A Decision of "a" or "A" counts as approved. Only CreditCardForceReturn counts as a
+		/// A Decision of "a" or "A" counts as approved. Only Refund counts as a
 		/// return, which selects the credit wording on the merchant copy.
 		/// </summary>
 		private void WriteReceiptFooterUk(WelsaLor.ReceiptData.ReceiptFormatter rf, POSRequest req, POSResponse resp, bool isCustomerCopy)
@@ -1354,7 +1353,7 @@ namespace FenbeVan
 			bool isTransApproved = resp.Decision.ToUpper() == "A";
 
 			//Check if transaction is a return
-			bool isTransReturn = req.RequestType == POSRequestType.CreditCardForceReturn;
+			bool isTransReturn = req.RequestType == POSRequestType.Refund;
 
 			if (isCustomerCopy == true)
 			{
@@ -1438,17 +1437,17 @@ namespace FenbeVan
 			string fmtData = resp.Signature;
 			switch (sigFmt)
 			{
-				case SignatureFormatType.PngImage:
+				case SignatureFormatType.png:
 					{
 						var bmp = Image.FromStream(new MemoryStream(Convert.FromBase64String(fmtData)));
 						return new FccSignatureDataImage(sigFmt.ToString(), bmp);
 					}
-				case SignatureFormatType.Base64SCD:
-				case SignatureFormatType.StringSCD:
+				case SignatureFormatType.oldpoints:
+				case SignatureFormatType.scd1:
 					{
-						// Base64SCD is decoded to ASCII first and then parsed exactly like
-						// StringSCD.
-						if (sigFmt == SignatureFormatType.Base64SCD)
+						// oldpoints is decoded to ASCII first and then parsed exactly like
+						// scd1.
+						if (sigFmt == SignatureFormatType.oldpoints)
 						{
 							var bytes = Convert.FromBase64String(fmtData);
 							fmtData = System.Text.Encoding.ASCII.GetString(bytes);
@@ -1457,17 +1456,17 @@ namespace FenbeVan
 						sigData.FormatName = sigFmt.ToString();
 						return sigData;
 					}
-				case SignatureFormatType.Base64MTSF1:
+				case SignatureFormatType.sde308200:
 					{
 						var bytes = Convert.FromBase64String(fmtData);
 						var scd = new MsrLib.SigCap.SigCapDataEncoding308200().Decode(bytes);
 						return new FccSignatureDataPoints(sigFmt.ToString(), scd);
 					}
-				case SignatureFormatType.NoSignature:
+				case SignatureFormatType.none:
 					return null;
-				// DynamicPoi returns a no-op object rather than null, so MakeSignature can still
+				// sigbin2 returns a no-op object rather than null, so MakeSignature can still
 				// describe and render it.
-				case SignatureFormatType.DynamicPoi:
+				case SignatureFormatType.sigbin2:
 					return new NoOpSignatureData();
 				default:
 					throw new Exception("Unknown signature format ID: '" + sigFmt.ToString() + "'");
@@ -1511,10 +1510,10 @@ namespace FenbeVan
 		{
 			foreach (SignatureFormatType otherFormat in Enum.GetValues(typeof(SignatureFormatType)))
 			{
-				if (otherFormat == SignatureFormatType.NoSignature ||
-					otherFormat == SignatureFormatType.Unknown ||
+				if (otherFormat == SignatureFormatType.none ||
+					otherFormat == SignatureFormatType.unspecified ||
 					otherFormat == originalFormat ||
-					otherFormat == SignatureFormatType.DynamicPoi)
+					otherFormat == SignatureFormatType.sigbin2)
 				{
 					continue;
 				}

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text;
 
-using ECMLib.Codec;
 using Synolix.Codec.Cobol;
 
 namespace FenbeVan.Formatters

@@ -1,6 +1,5 @@
 using System.IO;
 
-using ECMLib.Codec;
 using Synolix.Codec;
 using Synolix.Codec.Cobol;
 using Synolix.Codec.Standard;

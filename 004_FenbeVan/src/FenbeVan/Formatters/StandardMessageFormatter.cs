@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using System.Collections.Generic;
 
-using ECMLib.Codec;
 using Synolix.Codec;
 using Synolix.Codec.Standard;
 

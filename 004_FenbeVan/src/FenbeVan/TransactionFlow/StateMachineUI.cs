@@ -10,7 +10,6 @@ using TestClientCore;
 using WelsaLor;
 using WelsaLor.TransFlow;
 using WelsaLor.TransFlow.Events;
-using PellaRen.FreewayMsrLib.MerchantNet;
 
 namespace FenbeVan.TransactionFlow
 {

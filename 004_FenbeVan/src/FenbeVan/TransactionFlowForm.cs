@@ -1,0 +1,134 @@
+using System;
+using System.Globalization;
+using System.Windows.Forms;
+using WelsaLor;
+using WelsaLor.TransFlow;
+
+namespace FenbeVan
+{
+    /// <summary>
+    /// Runs a Direct-POI payment one step at a time through the owning TestClient, which sends
+    /// each request and shows it and its response. The cookie from beginTrans goes into every
+    /// later session request.
+    /// </summary>
+    public partial class TransactionFlowForm : Form
+    {
+        private class FlowStep
+        {
+            public readonly string Action;
+            public readonly Func<TransactionFlowForm, object> CreateRequest;
+
+            public FlowStep(string action, Func<TransactionFlowForm, object> createRequest)
+            {
+                Action = action;
+                CreateRequest = createRequest;
+            }
+
+            public override string ToString()
+            {
+                return Action;
+            }
+        }
+
+        private static readonly FlowStep[] Steps =
+        {
+            new FlowStep("/poi/signOn", f => new SignOnRequest()),
+            new FlowStep("/poi/beginTrans", f => new BeginTransRequest()),
+            new FlowStep("/poi/beginRead", f => new BeginReadRequest { tranCookie = f._tranCookie }),
+            new FlowStep("/poi/waitEvent", f => new WaitEventRequest { tranCookie = f._tranCookie }),
+            new FlowStep("/poi/beginPayment", f => new BeginPaymentRequest { tranCookie = f._tranCookie, TenderAmount = f.GetAmount() }),
+            new FlowStep("/poi/waitEvent", f => new WaitEventRequest { tranCookie = f._tranCookie }),
+            new FlowStep("/poi/endPayment", f => new EndPaymentRequest { tranCookie = f._tranCookie }),
+            new FlowStep("/poi/endTrans", f => new EndTransRequest()),
+            new FlowStep("/poi/signOff", f => new SignOffRequest()),
+        };
+
+        private int _tranCookie;
+        private bool _busy;
+
+        public TransactionFlowForm()
+        {
+            InitializeComponent();
+            lstSteps.Items.AddRange(Steps);
+            lstSteps.SelectedIndex = 0;
+        }
+
+        private TestClient Client
+        {
+            get { return (TestClient)Owner; }
+        }
+
+        private decimal GetAmount()
+        {
+            return decimal.Parse(txtAmount.Text, NumberStyles.Number, CultureInfo.InvariantCulture);
+        }
+
+        private void SetBusy(bool busy)
+        {
+            _busy = busy;
+            btnSend.Enabled = !busy;
+            btnCancel.Enabled = busy;
+        }
+
+        private void Log(string text)
+        {
+            txtLog.AppendText(text + Environment.NewLine);
+        }
+
+        /// <summary>
+        /// Sends the selected step; once it answers, the next step is selected, so pressing Send
+        /// again walks the flow. A step can be selected again to repeat it (e.g. waitEvent).
+        /// </summary>
+        private void btnSend_Click(object sender, EventArgs e)
+        {
+            var step = lstSteps.SelectedItem as FlowStep;
+            if (step == null || _busy)
+                return;
+            object request;
+            try
+            {
+                request = step.CreateRequest(this);
+            }
+            catch (FormatException exc)
+            {
+                Log("Amount: " + exc.Message);
+                return;
+            }
+            Log("> " + step.Action);
+            SetBusy(true);
+            Client.SubmitDirectPoiRequest(step.Action, request, r => StepComplete(step, r));
+        }
+
+        private void StepComplete(FlowStep step, object response)
+        {
+            SetBusy(false);
+            if (response == null)
+            {
+                Log("< " + step.Action + " failed");
+                return;
+            }
+            var sessionResponse = response as TransactionSessionResponseBase;
+            if (sessionResponse != null && step.Action == "/poi/beginTrans")
+                _tranCookie = sessionResponse.tranCookie;
+            Log("< " + response.GetType().Name + DescribeResponse(response));
+            if (lstSteps.SelectedIndex < lstSteps.Items.Count - 1)
+                lstSteps.SelectedIndex++;
+        }
+
+        private static string DescribeResponse(object response)
+        {
+            var waitEvent = response as WaitEventResponse;
+            if (waitEvent != null)
+                return " " + waitEvent.EventType;
+            var sessionResponse = response as TransactionSessionResponseBase;
+            if (sessionResponse != null)
+                return " tranCookie=" + sessionResponse.tranCookie;
+            return string.Empty;
+        }
+
+        private void btnCancel_Click(object sender, EventArgs e)
+        {
+            Client.CancelDirectPoiRequest();
+        }
+    }
+}
