@@ -21,10 +21,10 @@ namespace FenbeVan
             _contentType = contentType;
             _proxyUrl = proxyUrl;
 
-            // The Uri constructor already rejects relative strings, so this check is a second
-            // guard.
+            // On Windows the Uri constructor already rejects relative strings; Mono reads a bare
+            // path such as "/poi/devInfo" (an empty Client URL) as a file URI, caught here.
             Uri u = new Uri(url);
-            if (!u.IsAbsoluteUri)
+            if (!u.IsAbsoluteUri || u.IsFile)
             {
                 throw new InvalidOperationException("Endpoint URI must be absolute");
             }
