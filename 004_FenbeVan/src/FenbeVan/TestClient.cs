@@ -426,13 +426,13 @@ namespace FenbeVan
 
 		/// <summary>
 		/// The grid holds an AutoExpandableTypeDescriptor wrapper, so the request must be unwrapped
-		/// from it.
+		/// from it. Mono's PropertyGrid hands back the wrapped object itself.
 		/// </summary>
 		private object GetCurrentRequest()
 		{
-			var obj = (AutoExpandableTypeDescriptor)pgRequest.SelectedObject;
+			var obj = pgRequest.SelectedObject as AutoExpandableTypeDescriptor;
 			if (obj == null)
-				return null;
+				return pgRequest.SelectedObject;
 			return obj.WrappedObject;
 		}
 

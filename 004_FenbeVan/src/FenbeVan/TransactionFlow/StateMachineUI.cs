@@ -127,7 +127,8 @@ namespace FenbeVan.TransactionFlow
             pgResponse.Enabled = false;
 
             TransactionFlowCommands command = (TransactionFlowCommands)lstCommands.SelectedValue;
-            AutoExpandableTypeDescriptor obj = (AutoExpandableTypeDescriptor)pgRequest.SelectedObject;
+            // Mono's PropertyGrid hands back the wrapped object itself rather than the descriptor.
+            object obj = pgRequest.SelectedObject is AutoExpandableTypeDescriptor d ? d.WrappedObject : pgRequest.SelectedObject;
 
             // The command and the wrapped request are read on the UI thread before the task
             // starts. Only the dispatch runs off it; every control update goes back through
@@ -136,7 +137,7 @@ namespace FenbeVan.TransactionFlow
             {
                 try
                 {
-                    TransactionSessionResponseBase r = SendCommand(command, obj.WrappedObject);
+                    TransactionSessionResponseBase r = SendCommand(command, obj);
 
                     this.Invoke(new Action<TransactionSessionResponseBase>((r2) =>
                     {
@@ -201,8 +202,8 @@ namespace FenbeVan.TransactionFlow
         {
             try
             {
-                var obj = (AutoExpandableTypeDescriptor)pgEvent.SelectedObject;
-                _mgr.PostEventFromUI((TransactionEvent)obj.WrappedObject);
+                var obj = pgEvent.SelectedObject;
+                _mgr.PostEventFromUI((TransactionEvent)(obj is AutoExpandableTypeDescriptor d ? d.WrappedObject : obj));
                 // The event grid is emptied after posting, so a new event must be created before
                 // raising again.
                 SetEventObject(null);
