@@ -97,6 +97,8 @@ namespace FenbeVan
                     ttdo.Encoding = ct.MediaType;
                 }
                 ttdo.RawMessage = response_data;
+                // Frees the connection; an open response holds one of the host's few connections.
+                wrsp.Close();
                 ttdo.TransportData = new Hashtable();
 
                 return ttdo;

@@ -52,6 +52,8 @@ namespace FenbeVan
                 {
                     StreamReader responseStream = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
                     string responseXml = responseStream.ReadToEnd();
+                    // Frees the connection; an open response holds one of the host's few connections.
+                    response.Close();
                     return responseXml;
                 }
                 // A non-OK status that does not throw yields a null RawMessage.

@@ -220,6 +220,50 @@ namespace Enterprise.Tests.FenbeVanClient
             Assert.Equal("iSC250", ((DevInfoProbeResponse)decoded.ObjectMessage).model);
         }
 
+        /// <summary>
+        /// Each step of a flow is a new request to the same server; a response left open holds
+        /// one of the host's two connections, so the third step would wait for ever.
+        /// </summary>
+        [Fact]
+        public void Transports_ReleaseTheConnectionAfterEachReply()
+        {
+            int port = FreePort();
+            string url = "http://127.0.0.1:" + port;
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url + "/");
+            listener.Start();
+            var server = Task.Run(() =>
+            {
+                for (int i = 0; i < 6; i++)
+                {
+                    var ctx = listener.GetContext();
+                    new StreamReader(ctx.Request.InputStream).ReadToEnd();
+                    byte[] data = Encoding.UTF8.GetBytes("<devInfoResponse><model>" + i + "</model></devInfoResponse>");
+                    ctx.Response.ContentType = "application/xml";
+                    ctx.Response.ContentLength64 = data.Length;
+                    ctx.Response.OutputStream.Write(data, 0, data.Length);
+                    ctx.Response.Close();
+                }
+            });
+            try
+            {
+                var steps = Task.Run(() =>
+                {
+                    for (int i = 0; i < 3; i++)
+                    {
+                        new DirectPoiTransport(url + "/poi/devInfo", "application/xml", null).SubmitRequest(Encoding.UTF8.GetBytes("<devInfoRequest/>"), CancellationToken.None);
+                        new FigaroXmlTransport(url).SubmitRequest("<POSRequest/>", CancellationToken.None);
+                    }
+                });
+                Assert.True(steps.Wait(TimeSpan.FromSeconds(20)), "a later request never got a connection");
+                server.Wait();
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
         [Fact]
         public void DirectPoi_RejectsWhatTheFormReportsAsErrors()
         {
