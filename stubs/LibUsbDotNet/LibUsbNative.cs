@@ -29,6 +29,7 @@ namespace LibUsbDotNet
         [DllImport(Lib)] public static extern int libusb_open(IntPtr dev, out IntPtr handle);
         [DllImport(Lib)] public static extern void libusb_close(IntPtr handle);
         [DllImport(Lib)] public static extern int libusb_set_configuration(IntPtr handle, int configuration);
+        [DllImport(Lib)] public static extern int libusb_reset_device(IntPtr handle);
         [DllImport(Lib)] public static extern int libusb_claim_interface(IntPtr handle, int interfaceNumber);
         [DllImport(Lib)] public static extern int libusb_set_auto_detach_kernel_driver(IntPtr handle, int enable);
         [DllImport(Lib)] public static extern int libusb_get_string_descriptor_ascii(IntPtr handle, byte index, byte[] data, int length);

@@ -10,6 +10,7 @@ namespace LibUsbDotNet.Main
     /// </summary>
     public enum ReadEndpointID : byte
     {
+        Ep01 = 0x81,
     }
 
     /// <summary>
@@ -17,6 +18,7 @@ namespace LibUsbDotNet.Main
     /// </summary>
     public enum WriteEndpointID : byte
     {
+        Ep02 = 0x02,
     }
 
     public enum ErrorCode

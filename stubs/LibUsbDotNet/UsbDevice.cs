@@ -17,6 +17,8 @@ namespace LibUsbDotNet
         bool SetConfiguration(byte config);
 
         bool ClaimInterface(int interfaceID);
+
+        bool ResetDevice();
     }
 
     public class UsbDevice : IUsbDevice
@@ -165,6 +167,11 @@ namespace LibUsbDotNet
         public bool ClaimInterface(int interfaceID)
         {
             return LibUsbNative.libusb_claim_interface(_handle, interfaceID) == 0;
+        }
+
+        public bool ResetDevice()
+        {
+            return LibUsbNative.libusb_reset_device(_handle) == 0;
         }
 
         public bool Close()

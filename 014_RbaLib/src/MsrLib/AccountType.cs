@@ -13,5 +13,6 @@ namespace MsrLib
         Checking = 2,
         Savings = 3,
         Credit = 4,
+        Debit = 5,
     }
 }

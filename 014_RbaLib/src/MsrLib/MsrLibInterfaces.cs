@@ -313,6 +313,7 @@ namespace MsrLib {
     /// </summary>
     public enum OldMsrEventType : int
     {
+        Unknown = 0,
         Reset = 1,
         HeartbeatNeeded,
         DeviceRemoved,

@@ -19,6 +19,11 @@ namespace MsrLib {
 		public LineDisplayMode LineDisplayMode { get { return _lineDisplayMode; } set { _lineDisplayMode = value; } }
 
 		/// <summary>
+		/// Clear the line display before the new lines are shown.
+		/// </summary>
+		public bool ClearLineDisplay { get; set; }
+
+		/// <summary>
 		/// Values inserted into the custom form.
 		/// </summary>
 		public object CustomFormParameters { get { return _customFormParameters; } set { _customFormParameters = value; } }

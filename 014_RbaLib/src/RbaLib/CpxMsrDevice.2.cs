@@ -1,8 +1,6 @@
 using System;
 using System.Threading;
 using System.IO;
-using RBA_Lib;
-using RbaUtil;
 using MsrLib;
 using MsrLib.Logging;
 
@@ -585,7 +583,7 @@ namespace RbaLib
 		/// These are registered in the global atom table when the class is first used, so each name
 		/// has to be unique across that table.
 		/// </summary>
-		public static readonly MsrLibAtom
+		public static readonly Atom
 			setting_TestMacFailures = MsrLibAtomTable.GlobalAtomTable.AddAtom("testMacFailures"),
 			setting_SendInvalidMac = MsrLibAtomTable.GlobalAtomTable.AddAtom("sendInvalidMac"),
 			setting_SendInvalidPin = MsrLibAtomTable.GlobalAtomTable.AddAtom("sendInvalidPin"),

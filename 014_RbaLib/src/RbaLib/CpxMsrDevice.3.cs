@@ -13,14 +13,9 @@ using System.Diagnostics.CodeAnalysis;
 using MsrLib;
 using MsrLib.Logging;
 using LorroTra;
-using RbaLib.Ingenico;
-using RbaUtil;
 
 using ZalroNo;
-using ZalroNo.Core;
-using ZalroNo.Message;
-using ZalroNo.EMV;
-using ZalroNo.Ingenico;
+using static ZalroNo.Message;
 namespace RbaLib
 {
     internal partial class CpxMsrDevice : MsrDeviceDriverBase, IMsrDeviceDriver, IArgvBuilderVariableProvider

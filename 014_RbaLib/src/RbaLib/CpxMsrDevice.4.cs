@@ -11,7 +11,6 @@ using MsrLib;
 using MsrLib.Logging;
 
 using Atom = MsrLib.Atom;
-using DeviceInformationType = RbaLib.CpxMsrDevice.DeviceInformationType;
 
 namespace RbaLib
 {

@@ -652,20 +652,6 @@ namespace RbaLib
 		}
 
 		/// <summary>
-		/// Struct with contents of parser results
-		/// </summary>
-		private struct Parse6IResult
-		{
-			public TeliumSredData sredData;
-			public MsrInputEventFields evtFields;
-			public Parse6IResult(TeliumSredData s, MsrInputEventFields e)
-			{
-				sredData = s;
-				evtFields = e;
-			}
-		}
-
-		/// <summary>
 		/// Parse the SRED swipe blob, for readers that support it
 		/// </summary>
 		private Parse6IResult ParseSredSwipeOutput(StringScanner ss)

@@ -1,8 +1,6 @@
 using ZalroNo;
-using PellaRen.FreewayMsrLib;
 using MsrLib;
 using MsrLib.Logging;
-using Roam.RbaObject;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

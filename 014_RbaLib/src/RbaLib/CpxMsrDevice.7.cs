@@ -5,7 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using ZalroNo.Message;
+using static ZalroNo.Message;
 using MsrLib;
 using MsrLib.Logging;
 using System.IO;

@@ -5,13 +5,9 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using ZalroNo;
-using ZalroNo.ConfigObject;
+using static ZalroNo.ConfigObject;
 using MsrLib;
-using NetworkEngineManager;
 using LorroTra;
-using LorroTra.CAKeySchemes;
-using LorroTra.Desktop;
-using LorroTra.RoamAPDU;
 
 namespace RbaLib
 {

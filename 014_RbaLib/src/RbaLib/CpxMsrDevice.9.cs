@@ -12,8 +12,6 @@ using MsrLib;
 using MsrLib.Logging;
 using ZalroNo;
 using LorroTra;
-using LorroTra.ApduUtil.Samuel7;
-using MsrLib.HostTransaction;
 using static ZalroNo.ConfigObject;
 
 namespace RbaLib {

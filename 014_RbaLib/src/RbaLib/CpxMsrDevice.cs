@@ -20,12 +20,6 @@ namespace RbaLib
     {
         #region Secure prompt definitions
 
-        private struct CpxSecurePrompt
-        {
-            public CpxSecurePrompt(string text, int index) { Text = text; Index = index; }
-            public readonly string Text;
-            public readonly int Index;
-        }
 
         private const string EnterPinStringEnglish =            "ENTER PIN & OK  ";
         private const string EnterPinStringFrench =             "ENTRER NIP & OK ";
@@ -45,22 +39,6 @@ namespace RbaLib
         private const string ConfirmNewPinStringEnglish =       "ENTER PIN & OK  ";
         private const string ConfirmNewPinStringFrench =        "ENTRER NIP & OK ";
         
-        private static readonly CpxSecurePrompt TipAmountPromptEnglish =
-            new CpxSecurePrompt(TipAmountEnglish, GetPromptMacIndex(PromptMacTipAmountEnglish));
-        private static readonly CpxSecurePrompt TipAmountPromptFrench =
-            new CpxSecurePrompt(TipAmountFrench, GetPromptMacIndex(PromptMacTipAmountFrench));
-        private static readonly CpxSecurePrompt CashbackAmountPromptEnglish =
-            new CpxSecurePrompt(CashbackAmountEnglish, GetPromptMacIndex(PromptMacCashbackEnglish));
-        private static readonly CpxSecurePrompt CashbackAmountPromptFrench =
-            new CpxSecurePrompt(CashbackAmountFrench, GetPromptMacIndex(PromptMacCashbackFrench));
-
-        /// <summary>
-        /// The PIN prompts use fixed indexes 0xF1 and 0xF2. The other prompts take their index from
-        /// GetPromptMacIndex.
-        /// </summary>
-        private static readonly CpxSecurePrompt EnterPinPromptEnglish =
-            new CpxSecurePrompt(EnterPinStringEnglish, 0xF1);
-        private static readonly CpxSecurePrompt EnterPinPromptFrench =
             new CpxSecurePrompt(EnterPinStringFrench, 0xF2);
 
         /// <summary>
@@ -76,61 +54,20 @@ namespace RbaLib
 
         #endregion
 
-        private static readonly string GP_CAKey_txt = "GP_CAKey.txt";
 
 
-        #region Settings atoms
-
-        private static Atom setting_TestMacFailures = new Atom(
-            new RbsSettingInfo("inject_sred_errors", ConfigSetting.Security, "SuretyCodes",
-                "TestSreds - fail SRED process"));
-        private static Atom setting_SendInvalidMac = new Atom(
-            new RbsSettingInfo("test_invalid_mac", ConfigSetting.DebugOptions, "TestCSharp",
-                "Test authorization retry with invalid MAC"));
-        private static Atom setting_SendInvalidPin = new Atom(
-            new RbsSettingInfo("test_invalid_pin", ConfigSetting.DebugOptions, "TestCSharp",
-                "Test authorization retry with invalid PIN"));
-        private static Atom setting_ForceMacKeyDesync = new Atom(
-            new RbsSettingInfo("force_mac_key_desync", ConfigSetting.DebugOptions, "TestCSharp",
-                "Force a MAC failure and key resync"));
-        private static Atom setting_ForcePinKeyDesync = new Atom(
-            new RbsSettingInfo("force_pin_key_desync", ConfigSetting.DebugOptions, "TestCSharp",
-                "Force a PIN encryption failure and key resync"));
-        private static Atom setting_cpx_trace_init_sequence = new Atom(
-            new RbsSettingInfo("cpx_trace_init_sequence", ConfigSetting.DebugOptions, "TestCSharp",
-                "Show a message box for each step of the CPX EMV kernel initialization process"));
-
-        #endregion //Settings atoms
 
         #region Helper class declarations
 
-        private enum RemoveCardReason
-        {
-            None,
-            Completed,
-            Cancelled,
-            AuthFailed,
-            ReadNotAllowed
-        }
-
-        private enum DeviceOwner
-        {
-            None,
-            Driver,
-            FirmwareUpdate,
-            BootstrapLoad
-        }
 
         #endregion
 
         #region Member variables
 
         private CpxEmvCommManager dev;
-        private System.Threading.ManualResetEvent _shutdownSignal;
         private System.Threading.ManualResetEvent _idleEnabled;
         private System.Threading.ManualResetEvent _idleDisabled;
         private bool _e2eeMode;
-        private CpxEngine _engine;
         private Mutex _deviceLock;
         private DeviceOwner _lastOwner;
         private string _devicePath;
@@ -189,12 +126,8 @@ namespace RbaLib
 
         public const string BinMap_CardType_Debit = "A";
         public const string BinMap_CardType_Credit = "B";
-        private static readonly CpxEngineScript _gotoIdleScript;
         private static DeviceConfiguration _customDefaultConfiguration;
-        private static bool _alwaysUseDefaultConfiguration;
         private static CpxRegisteredPrompt[] _promptsToRegister;
-        protected internal static readonly Encoding Encoding;
-        private static readonly string SixteenSpaces;
         private bool _emvSessionOpen;
         #endregion
 
@@ -313,11 +246,6 @@ namespace RbaLib
             return CpxInputType.UnknownError;
         }
         private const int InitialTimeout = 30000;
-        /// <summary>
-        /// Two 16-character display lines of spaces. Menus use it as a blank line and as the base
-        /// for column layouts.
-        /// </summary>
-        static readonly string CpxBlankLine = new string(' ', 32);
         private CpxInputType Cpx58Mode1(string line1, string line2,
                                         string line3, string line4,
 											int timeout)
@@ -371,11 +299,6 @@ namespace RbaLib
 
         #region Command/response prompt input with key input mode (for amount input)
 
-        private enum Cpx58PromptInputMode
-        {
-            StartWithEmptyInput,
-            StartWithPreset
-        }
 
         private static string BuildCpx58PromptInput(CpxSecurePrompt prompt, int timeout, 
             Cpx58PromptInputMode mode, int maxInputLength)
@@ -704,17 +627,12 @@ namespace RbaLib
 
         // ASCII control codes
         private const char FS = '\x1c';
-        private static readonly char[] FS_array = new[] { FS };
         private const char GS = '\x1d';
         private const char RS = '\x1e';
         private const char US = '\x1f';
 
         #endregion
 
-        /// <summary>
-        /// These bytes are the ASCII characters "05".
-        /// </summary>
-        private static readonly byte[] pos_entrymode_emv = new byte[] { 0x30, 0x35 };
         private CpxEmvAsyncMessage goOnlineMessage;
 
         #region Key Loading

@@ -498,7 +498,7 @@ namespace RbaLib
 
             private static bool UseScrollingDisplay(FormDisplayOptions opt)
             {
-                if (opt.LineDisplayMode != LineDisplayMode.Default)
+                if (opt.LineDisplayMode != LineDisplayMode.Unspecified)
                     return opt.LineDisplayMode == LineDisplayMode.Scrolling;
 
                 return opt.AppendDisplayLines;
@@ -692,7 +692,7 @@ namespace RbaLib
             public override void PostAsyncEvent(MsrOperationEventFields f)
             {
                 // Events posted without a type are labelled as signature capture.
-                if (f.OperationType == MsrOperationType.None)
+                if (f.OperationType == MsrOperationType.Unknown)
                     f.OperationType = MsrOperationType.SigCap;
 
                 base.PostAsyncEvent(f);
@@ -728,7 +728,7 @@ namespace RbaLib
             /// </summary>
             private static bool UseScrollingDisplay(FormDisplayOptions opt)
             {
-                if (opt.LineDisplayMode != LineDisplayMode.Default)
+                if (opt.LineDisplayMode != LineDisplayMode.Unspecified)
                     return opt.LineDisplayMode == LineDisplayMode.Scrolling;
 
                 return opt.AppendDisplayLines;

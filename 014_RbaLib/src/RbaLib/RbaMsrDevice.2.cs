@@ -176,7 +176,7 @@ namespace RbaLib
             sb.Append(value);
             TryParseFunc<WriteConfigResult> parser = (string s, out WriteConfigResult lineResult) =>
                 {
-                    return Utilities.TryParseWriteConfigurationResult(s, out lineResult);
+                    return new WriteConfigReplyMatcher { owner = this, paramId = paramId, value = value }.TryParseReply(s, out lineResult);
                 };
             WriteConfigResult result;
             if (!SendWaitAndParseMessage(sb.ToString(), timeoutMs, parser, out result))

@@ -10,8 +10,7 @@ using MsrLib.Bluetooth;
 using MsrLib.Logging;
 using MsrLib.Rba;
 using RbaLib.Upp;
-using static RbaLib.Upp.Enums;
-using static MessageFormatParser;
+using RbaLib.Upp.Enums;
 
 using Timer = System.Threading.Timer;
 using RbaLib.Upp.Emv;
@@ -149,12 +148,12 @@ namespace RbaLib
 			
 			// A missing mode or amount is allowed only as a card-read check. It becomes a purchase
 			// of 1.00, so that the device will accept the card.
-			if (p.PaymentMode == PaymentMode.None || p.Amount == null) {
+			if (p.PaymentMode == PaymentMode.Unspecified || p.Amount == null) {
 				// No payment mode or amount has been specified. In this case, we are only
 				// going to perform a card read. This is used to verify that a customer's
 				// card is still around at a register log screen or similar.
 				if (p.EnableCardReadEvent) {
-					if (p.PaymentMode == PaymentMode.None)
+					if (p.PaymentMode == PaymentMode.Unspecified)
 						p.PaymentMode = PaymentMode.Purchase;
 					if (p.Amount == null)
 						p.Amount = 1.00M;

@@ -5,16 +5,9 @@ using System.Globalization;
 using RbaLib.Upp.Enums;
 
 using MsrLib;
-using MsrLib.Drivers;
-using MsrLib.Generic.SerialDevices;
-using MsrLib.Http;
 using MsrLib.Logging;
-using MsrLib.Msd;
 using MsrLib.Rba;
-using MsrLib.Serial;
 
-using R3Serial = LorroTra.Serial;
-using RMsr = LorroTra.Msr;
 
 namespace RbaLib
 {
@@ -389,14 +382,14 @@ namespace RbaLib
                 {
                     return AbortRead("Track 1 retrieval timed out");
                 }
-                csef.Track1 = Encoding.ASCII.GetBytes(track1);
+                csef.Track1 = (SecretString) Encoding.ASCII.GetBytes(track1);
 
                 string track2 = data.track2 ?? GetVariable(RbaVar_Track2, RbaMsrDevice.DefaultTimeout);
                 if (track2 == null)
                 {
                     return AbortRead("Track 2 retrieval timed out");
                 }
-                csef.Track2 = Encoding.ASCII.GetBytes(track2);
+                csef.Track2 = (SecretString) Encoding.ASCII.GetBytes(track2);
                 // The clear tracks are blanked on the pending data once copied into the event, so
                 // the retained callback data no longer holds them.
                 data.track1 = data.track2 = "";
@@ -780,9 +773,9 @@ namespace RbaLib
                 _useAmexPin = true;
             }
             csef.CardType = GetCardTypeValue(_paymentType,
-                usesNumberKeys: csef.PinBlock != null,
-                usesDebitPinMessage: false,
-                localizedCardTypeDisplay: null);
+                isValidPinData: csef.PinBlock != null,
+                isEmv: false,
+                tagData: null);
             log.LogMessage(MsrLogLevel.Verbose, "Mapped payment type ID '{0}' to Freeway card type '{1}'", payment_type_num, csef.CardType);
             
             // This reads the 9F6E tag only for contactless entries in contactless mode "9", and
@@ -902,14 +895,14 @@ namespace RbaLib
                 {
                     return AbortRead("Track 1 retrieval timed out");
                 }
-                csef.Track1 = Encoding.ASCII.GetBytes(track1);
+                csef.Track1 = (SecretString) Encoding.ASCII.GetBytes(track1);
 
                 string track2 = GetVariable(RbaVar_Track2, DefaultTimeout);
                 if (track2 == null)
                 {
                     return AbortRead("Track 2 retrieval timed out");
                 }
-                csef.Track2 = Encoding.ASCII.GetBytes(track2);
+                csef.Track2 = (SecretString) Encoding.ASCII.GetBytes(track2);
             }
             else
             {

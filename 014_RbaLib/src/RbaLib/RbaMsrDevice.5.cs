@@ -7,13 +7,9 @@ using System.Text;
 using System.Threading;
 using MsrLib;
 using System.Collections.ObjectModel;
-using RbaLib.Deprecated;
 using RbaLib.Upp.Enums;
 using RbaLib.Upp.Utilities;
 using RbaLib.Upp.Emv;
-using MsrLib.ChipTags;
-using MsrLib.CapksSupport;
-using MsrLib.EmvSupport;
 using MsrLib.Logging;
 using MsrLib.Rba;
 
@@ -715,7 +711,7 @@ namespace RbaLib
                             this._paymentOptions.ForceCardType = po.ForceCardType;
                             SetupForceCardType(po.ForceCardType);
                         }
-                        if (po.PaymentMode != PaymentMode.Unknown &&
+                        if (po.PaymentMode != PaymentMode.Unspecified &&
                             this._paymentOptions.PaymentMode != po.PaymentMode)
                         {
                             _paymentState.PaymentMode = _paymentOptions.PaymentMode = po.PaymentMode;
@@ -730,7 +726,7 @@ namespace RbaLib
                         if (po.TenderAmount != 0.0M && po.TenderAmount != _paymentOptions.TenderAmount)
                         {
                             // If form says amount but we didn't pass one, force to purchase
-                            if (_paymentOptions.PaymentMode == PaymentMode.Unknown && po.PaymentMode == PaymentMode.Unknown)
+                            if (_paymentOptions.PaymentMode == PaymentMode.Unspecified && po.PaymentMode == PaymentMode.Unspecified)
                                 po.PaymentMode = PaymentMode.Purchase;
 
                             _paymentOptions.TenderAmount = po.TenderAmount;

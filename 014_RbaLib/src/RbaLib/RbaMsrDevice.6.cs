@@ -162,7 +162,7 @@ namespace RbaLib
             if (CurrentOperation.IsAborted)
             {
                 // Abort is allowed even after approval. 
-                HardReset(restartAfter: false);
+                HardReset(clearDisplay: false);
                 return;
             }
 
@@ -185,7 +185,7 @@ namespace RbaLib
                 {
                     return;
                 }
-                evt.CardType = GetCardTypeValue(_paymentType, (evt.PinKsn != null), onlineDebitCapable: true, emvTags: new EmvTagData(evt.ChipData));
+                evt.CardType = GetCardTypeValue(_paymentType, (evt.PinKsn != null), isEmv: true, tagData: new EmvTagData(evt.ChipData));
                 RaisePaymentCardReadEvent(evt, quickChip_cardRead_EventComplete, null);
                 return;
             }
@@ -250,7 +250,7 @@ namespace RbaLib
                 return;
             }
 
-            evt.CardType = GetCardTypeValue(_paymentType, !string.IsNullOrEmpty(evt.PinKsn), onlineDebitCapable: true, emvTags: new EmvTagData(_quickchipChipData));
+            evt.CardType = GetCardTypeValue(_paymentType, !string.IsNullOrEmpty(evt.PinKsn), isEmv: true, tagData: new EmvTagData(_quickchipChipData));
 
             if (updateAmount)
             {
@@ -287,7 +287,7 @@ namespace RbaLib
             evt.ChipMode = true;
             evt.ChipData = chipData;
             evt.EntryMode = emvp_05.IsContactlessEmv ? "ricc" : "icc";
-            evt.CardType = GetCardTypeValue(_paymentType, Utils.IsValidPinData(string.Empty), onlineDebitCapable: true, emvTags: new EmvTagData(evt.ChipData));
+            evt.CardType = GetCardTypeValue(_paymentType, Utils.IsValidPinData(string.Empty), isEmv: true, tagData: new EmvTagData(evt.ChipData));
             
             if (!FillInputEventFromChipData(evt, evt.ChipData, emvp_05))
             {
@@ -396,7 +396,7 @@ namespace RbaLib
                         case "CDIV":
                             LogMessage(MsrLogLevel.Information, "Got EMV failure with code {0}, going to technical fallback mode", responseMessage);
                             // If authorized do not restart
-                            if (_paymentState.HostAuthorizationStatus == AuthorizationStatus.None)
+                            if (_paymentState.HostAuthorizationStatus == HostAuthorizationStatus.NotAttempted)
                             {
                                 // StartTechnicalFallback decides what card removal does next:
                                 // start fallback, or restart the same transaction.
@@ -420,7 +420,7 @@ namespace RbaLib
                         case "CDIVN":
                             LogMessage(MsrLogLevel.Information, "Got EMV failure with code {0}", responseMessage);
                             // If authorized do not restart
-                            if (_paymentState.HostAuthorizationStatus == AuthorizationStatus.None)
+                            if (_paymentState.HostAuthorizationStatus == HostAuthorizationStatus.NotAttempted)
                             {
                                 // For CDIVN, the post-transaction behavior also decides whether
                                 // fallback waits for card removal or for the hard reset.
@@ -532,7 +532,7 @@ namespace RbaLib
             // If no other action was set, it defaults to ending the transaction.
             if (emvp_05.IsContactlessEmv)
             {
-                if (_cardRemovalAction == CardRemovalAction.None)
+                if (_cardRemovalAction == CardRemovalAction.Ignore)
                 {
                     _cardRemovalAction = CardRemovalAction.EndTransaction;
                 }

@@ -786,10 +786,10 @@ namespace RbaLib
                         LogMessage(MsrLogLevel.Warning, "Got IOCTL_RBA_WRITE_FILE_OLD, update your IOCTLs!");
                         goto case IOCTL_RBA_WRITE_FILE;
                     }
-                case IOCTL_DEVICE_ACTIVATE_P2PE_OLD:
+                case Ioctls.IOCTL_DEVICE_ACTIVATE_P2PE_OLD:
                     {
                         LogMessage(MsrLogLevel.Warning, "Got IOCTL_DEVICE_ACTIVATE_P2PE_OLD, update your IOCTLs!");
-                        goto case IOCTL_DEVICE_ACTIVATE_P2PE;
+                        goto case Ioctls.IOCTL_DEVICE_ACTIVATE_P2PE;
                     }
                 case IOCTL_RBA_READ_CONFIG:
                     {
@@ -833,7 +833,7 @@ namespace RbaLib
                         return IoctlWriteVariable(arg);
                     }
 
-                case IOCTL_ENTER_ADVERTISING_MODE:
+                case IOCTL_RBA_GOTO_ADVERTISING:
                     {
                         bool result = arg is int
                                           ? EnterAdvertisingMode((int)arg)
@@ -842,7 +842,7 @@ namespace RbaLib
                         return result;
                     }
 
-                case IOCTL_DEVICE_ACTIVATE_P2PE:
+                case Ioctls.IOCTL_DEVICE_ACTIVATE_P2PE:
                     {
                         return IoctlActivateP2pe(arg);
                     }
@@ -872,7 +872,7 @@ namespace RbaLib
                         return ClearState();
                     }
 
-                case IOCTL_DEVICE_PING:
+                case Ioctls.IOCTL_DEVICE_PING:
                     {
                         return PingDevice();
                     }
@@ -882,12 +882,12 @@ namespace RbaLib
                         return IoctlPrintMessage((string)arg);
                     }
 
-                case IOCTL_RBA_QUERY_CHIP_CARD:
+                case IOCTL_RBA_GET_CARD_INSERTED:
                     {
                         return QueryChipCardInserted();
                     }
 
-                case IOCTL_CHANGE_LANGUAGE:
+                case Ioctls.IOCTL_DEVICE_SET_LANGUAGE:
                     {
                         if (arg == null)
                         {
@@ -913,12 +913,12 @@ namespace RbaLib
                         return false;
                     }
 
-                case IOCTL_CYCLEOFFLINE:
+                case IOCTL_RBA_CYCLE_OFFLINE:
                     {
                         return IoctlCycleOffline(arg);
                     }
 
-                case IOCTL_RBA_SET_EMVCONTACT_FILE:
+                case IOCTL_RBA_SET_EMV_CONTACT:
                     {
                         return IoctlSetEmvContactFile(arg);
                     }
@@ -1075,7 +1075,7 @@ namespace RbaLib
                 _fakeTransDeathCounter = 2;
             }
             string options;
-            if (_emvEnabled && _msrFallback == PaymentFallbackMode.FallbackToMSR)
+            if (_emvEnabled && _msrFallback == FallbackMode.Technical)
             {
                 options = _restoreClessMode ? "311" : "312"; // chipcard only
             }

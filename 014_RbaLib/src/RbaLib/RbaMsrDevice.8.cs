@@ -7,6 +7,7 @@ using MsrLib.Enums;
 using MsrLib.Logging;
 using MsrLib.Rba;
 using RbaLib.Upp.Messages;
+using FindFileRequest = MsrLib.Rba.FindFileRequest;
 
 namespace RbaLib
 {
@@ -530,7 +531,7 @@ namespace RbaLib
                 firstResponse = RetrieveFileResponse.Parse(GetRbaEncoding(), RbaEncoding.GetBytes(response), log);
             }
 
-            if (firstResponse.ReadResult != RetrieveFileResponse.Result.Success)
+            if (firstResponse.ReadResult != RetrieveFileResponse.Result.FileFound)
             {
                 return null;
             }
@@ -554,7 +555,7 @@ namespace RbaLib
                     return null;
                 }
                 RetrieveFileResponse agg = RetrieveFileResponse.Parse(GetRbaEncoding(), RbaEncoding.GetBytes(response), log);
-                if (agg.ReadResult != RetrieveFileResponse.Result.Success)
+                if (agg.ReadResult != RetrieveFileResponse.Result.FileFound)
                 {
                     ThrowLastError("ReadFile_Loop");
                 }

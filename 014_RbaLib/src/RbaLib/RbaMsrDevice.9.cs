@@ -881,7 +881,7 @@ namespace RbaLib
 
         private string BuildUserInputRequest(UserInputOptions options)
         {
-            if (options.Mode == UserInputMode.NotSet)
+            if (options.Mode == UserInputMode.Unspecified)
             { throw new ArgumentException("Mode is not set", "UserInputOptions.Mode"); }
             switch (options.Mode)
             {
@@ -901,7 +901,7 @@ namespace RbaLib
 
         private static string BuildNumericOrAlphaRequest(UserInputOptions options)
         {
-            if (options.Prompt == UserInputPrompt.NotSet)
+            if (options.Prompt == UserInputPrompt.Unspecified)
             { throw new ArgumentException("Prompt is not set", "UserInputOptions.Prompt"); }
             // Builds the command as "21." for numeric input or "27." for alphanumeric, followed by
             // the mask character, the two-digit minimum and maximum lengths, the prompt, then the

@@ -1,4 +1,3 @@
-using InTheHand.Net.Bluetooth;
 using MsrLib;
 using MsrLib.Logging;
 using MsrLib.Rba;
@@ -72,7 +71,7 @@ namespace RbaLib
             if (cd == null)
                 return EmvCardType.Default;
 
-            byte[] aid = cd.GetRawValue(DataElementId.TagValuePair_DedicatedFileName);
+            byte[] aid = cd.GetRawValue(ChipTags.DedicatedFileDFName);
             if (null == aid)
                 return EmvCardType.Default;
 
@@ -116,7 +115,7 @@ namespace RbaLib
             if (cd == null)
                 return false;
 
-            byte[] aid = cd.GetRawValue(DataElementId.TagValuePair_DedicatedFileName);
+            byte[] aid = cd.GetRawValue(ChipTags.DedicatedFileDFName);
             
             if (null == aid)
                 return false;
@@ -138,7 +137,7 @@ namespace RbaLib
             if (cd == null)
                 return false;
 
-            byte[] aid = cd.GetRawValue(DataElementId.TagValuePair_DedicatedFileName);
+            byte[] aid = cd.GetRawValue(ChipTags.DedicatedFileDFName);
             
             if (null == aid)
                 return false;
@@ -572,6 +571,9 @@ namespace RbaLib
         private const char FS = '\u001C';
         private const char GS = '\u001D';
         private const string GS_string = "\u001D";
+        internal const char FS_chr = FS;
+        private const char RbaField_Separator = GS;
+        private const char RbaField_ListSeparator = FS;
 
         private const char NO_FORCED_CARD_TYPE = '9';
         private const char INVALID_CARD_TYPE = '0';
@@ -831,7 +833,7 @@ namespace RbaLib
             return response;
         }
 
-        string SendMessageWaitReply(byte[] message, int timeoutMs, Predicate<string> testFunction, SendMessageOptions opts)
+        string SendMessageWaitReply(byte[] message, int timeoutMs, Predicate<string> testFunction, SendMessageOptions opts = SendMessageOptions.None)
         {
             string response = null;
             SendMessageWaitReplyBase(message, timeoutMs, (s) =>
@@ -916,6 +918,7 @@ namespace RbaLib
         public const int IOCTL_RBA_GET_CARD_INSERTED = 4259905;
         public const int IOCTL_RBA_CYCLE_OFFLINE = 4259910;
         public const int IOCTL_RBA_SET_EMV_CONTACT = 4259974;
+        public const int IOCTL_RBA_CLEAR_SENSITIVE_DATA = 4259914;
         #endregion
 
         bool IsCompatFlagActive(CompatFlags flag)

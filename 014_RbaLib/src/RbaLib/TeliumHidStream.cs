@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using MsrLib;
+using MsrLib.IoKit;
 
 namespace RbaLib {
     /// <summary>

@@ -1,5 +1,6 @@
 using MsrLib;
 using MsrLib.Logging;
+using MsrLib.IoKit;
 
 namespace RbaLib {
     /// <summary>

@@ -95,7 +95,7 @@ namespace RbaLib
 
                 // Keeps the first 6 and last 4 digits and fills the middle with '0'; a 16-digit
                 // PAN gets 6 kept, 6 zeros and 4 kept.
-                outStr.maskedpan = track2.GetMasked(0, ptr, 6, 4, '0');
+                outStr.maskedpan = track2.Subarray(0, ptr).GetMasked(6, 4, '0');
 
                 // The 4 expiry digits follow '=', so the service code starts at ptr + 5; the check
                 // stops Substring from running past the end.

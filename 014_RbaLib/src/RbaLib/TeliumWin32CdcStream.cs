@@ -1,7 +1,6 @@
 using System;
 
 using LibUsbDotNet;
-using LibUsbDotNet.LibUsb;
 using LibUsbDotNet.Main;
 
 using MsrLib;

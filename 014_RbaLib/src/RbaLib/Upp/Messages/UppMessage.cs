@@ -1,3 +1,5 @@
+using RbaLib.Upp.Utilities;
+
 namespace RbaLib.Upp.Messages
 {
     internal abstract class UppMessage
