@@ -26,6 +26,7 @@ namespace RbaTerminal
             "              SerialNumber; --prop adds or replaces one)\n" +
             "  --serial    unit serial number (default 12345678); --rba-version: unit data field 8 (default 2300)\n" +
             "  --pen       report a signature pen (the driver then asks for signatures)\n" +
+            "  --spin-the-bin  Spin-the-BIN mode: each card is offered in a 19. request before the 50.\n" +
             "  --ack-timeout  ms to wait for an ACK before sending again (default 15000)\n" +
             "  --once      exit when the connection ends instead of dialling again";
 
@@ -55,6 +56,7 @@ namespace RbaTerminal
                         case "--serial": state.Serial = args[++i]; break;
                         case "--rba-version": state.RbaVersion = args[++i]; break;
                         case "--pen": state.Pen = true; break;
+                        case "--spin-the-bin": state.SetConfig("5", "2", "1"); break;
                         case "--ack-timeout": ackTimeout = int.Parse(args[++i]); break;
                         case "--once": once = true; break;
                         default: positional.Add(args[i]); break;

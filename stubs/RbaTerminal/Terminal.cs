@@ -36,6 +36,8 @@ namespace RbaTerminal
         private RbaLink _link;
         private Card _heldCard;
         private volatile bool _signing;
+        private readonly BlockingCollection<string> _stbReplies = new BlockingCollection<string>();
+        private int _stbCounter;
 
         public Terminal(TerminalState state, CardSource cards, Action<string> log)
         {
@@ -114,6 +116,9 @@ namespace RbaTerminal
                     break;
                 case "14.":
                     lock (_s) _s.TransactionType = m.Substring(3);
+                    break;
+                case "19.":
+                    _stbReplies.Add(m);
                     break;
                 case "20.":
                     _signing = true;
@@ -313,7 +318,62 @@ namespace RbaTerminal
             }
             _log("Card presented: " + (card.Keyed ? "keyed" : card.Tap ? "tapped" : "swiped") + " PAN ending " +
                  (card.Pan != null && card.Pan.Length >= 4 ? card.Pan.Substring(card.Pan.Length - 4) : "?"));
+            bool spinTheBin;
+            lock (_s) spinTheBin = _s.GetConfig("5", "2") != "0" && _s.GetConfig("5", "2") != "";
+            if (spinTheBin && !SpinTheBin(card, txId))
+                return;
             SendAuthorisationRequest();
+        }
+
+        /// <summary>
+        /// Spin-the-BIN: 19. + entry mode + track 1 and track 2 read flags ('1' read, '0' not) + '0' +
+        /// counter (4) + account number, FS track 1 FS track 2 FS service code; the host answers 19. +
+        /// payment type + the counter and account number. A payment type of '0' refuses the card; '9'
+        /// leaves the type the terminal chose.
+        /// </summary>
+        private bool SpinTheBin(Card card, int txId)
+        {
+            string message, counter;
+            lock (_s)
+            {
+                _stbCounter = _stbCounter % 9999 + 1;
+                counter = _stbCounter.ToString("D4", CultureInfo.InvariantCulture);
+                char entry = EntryMode(card);
+                string serviceCode = "";
+                int sep = card.Track2 != null ? card.Track2.IndexOf('=') : -1;
+                if (sep >= 0 && card.Track2.Length >= sep + 8)
+                    serviceCode = card.Track2.Substring(sep + 5, 3);
+                message = "19." + entry + (card.Track1 != null ? '1' : '0') + (card.Track2 != null ? '1' : '0') + '0' + counter + card.Pan
+                          + FS + (card.Track1 ?? "") + FS + (card.Track2 ?? "") + FS + serviceCode;
+            }
+            string reply;
+            while (_stbReplies.TryTake(out reply)) { }
+            Reply(message);
+            if (!_stbReplies.TryTake(out reply, 60000))
+            {
+                _log("No answer to the Spin-the-BIN request");
+                return false;
+            }
+            lock (_s)
+            {
+                if (!IsCurrent(txId))
+                    return false;
+                if (reply.Length < 4 || reply[3] == '0' || reply.Substring(4) != counter + card.Pan)
+                {
+                    _log("Card refused: " + RbaLink.Printable(reply));
+                    return false;
+                }
+                if (reply[3] != '9')
+                    _s.Variables[TerminalState.VarPaymentType] = reply[3].ToString();
+            }
+            _log("Spin-the-BIN answered with payment type " + reply[3]);
+            return true;
+        }
+
+        private static char EntryMode(Card card)
+        {
+            char entry = card.Keyed ? 'T' : card.Track2 != null ? 'D' : 'H';
+            return card.Tap && !card.Keyed ? char.ToLowerInvariant(entry) : entry;
         }
 
         /// <summary>
@@ -353,9 +413,7 @@ namespace RbaTerminal
                 Card card = _s.Card;
                 _s.AuthNumber = _s.AuthNumber % 9999 + 1;
                 _s.PendingAuthNumber = _s.AuthNumber.ToString("D4", CultureInfo.InvariantCulture);
-                char entry = card.Keyed ? 'T' : card.Track2 != null ? 'D' : 'H';
-                if (card.Tap && !card.Keyed)
-                    entry = char.ToLowerInvariant(entry);
+                char entry = EntryMode(card);
                 string track = entry == 'H' || entry == 'h' ? card.Track1 : card.Track2;
                 string pinBlock = _s.EncryptPin(card);
                 string pinField = pinBlock == null ? "" : card.Pin.Length.ToString("D2", CultureInfo.InvariantCulture) + "00000" + pinBlock + _s.CurrentKsn;
