@@ -166,6 +166,8 @@ namespace RbaLib
                         if ((opts & SendMessageOptions.NoTrace) == 0)
                             DebugOut("Tx: {0}", new RbaUtil.PrintableString(msg, 1, msg.Length - 3));
 
+                        // A NAK leaves the event set; it is cleared so each send waits for its own answer.
+                        _ackEvent.Reset();
                         _is.Write(msg, 0, msg.Length);
 
                         if (_ackEvent.WaitOne(AckTimeout, false))
