@@ -25,7 +25,7 @@ namespace MsrLib
 			_offset = offset;
 		}
 
-		public int Offset { get { return _offset; } }
+		public int Offset { get { return _offset; } set { _offset = value; } }
 
 		public int CharsLeft { get { return _s.Length - _offset; } }
 

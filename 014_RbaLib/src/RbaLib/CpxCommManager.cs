@@ -150,7 +150,7 @@ namespace RbaLib
         /// bytes give length 7 and a 12-byte message. Timeout and length use only their low 16
         /// bits.
         /// </summary>
-        public bool WriteF0Message(F0MessageType msgType, int timeout, byte cmd, byte[] data_e)
+        public bool WriteF0Message(F0MessageType msgType, int timeout, byte cmd, byte[] data_e = null)
         {
             if (data_e == null)
                 data_e = new byte[] { };
@@ -271,12 +271,12 @@ namespace RbaLib
 
                     for (int retransmitCount = 3; retransmitCount > 0; retransmitCount--)
                     {
+                        // A NAK leaves the event set; it is cleared so each send waits for its own answer.
+                        _ackEvent.Reset();
                         WriteRawMessageUnlocked(buf);
 
                         if (_ackEvent.WaitOne(AckTimeout, false))
                         {
-                            // The event stays set after a NAK, so later tries return at once until
-                            // an ACK arrives.
                             if (wasAcked)
                                 return true;
 

@@ -863,7 +863,7 @@ namespace RbaLib
 
             private CpxEngineScript BuildRequest(UserInputOptions options)
             {
-                if (options.Mode == UserInputMode.Unset)
+                if (options.Mode == UserInputMode.Unspecified)
                 {
                     throw new ArgumentException("Mode is not set", "UserInputOptions.Mode");
                 }

@@ -80,8 +80,8 @@ namespace RbaLib {
       UnknownError = -255,
 
       /// <summary>
-      /// No input occurred; values 5 and 7 through 9 are not defined here, so converting them
-      /// yields an unnamed enum value.
+      /// No input occurred; values 5, 7 and 8 are not defined here, so converting them yields an
+      /// unnamed enum value.
       /// </summary>
       None = 0,
 
@@ -108,10 +108,35 @@ namespace RbaLib {
       EnterKey = 15,
 
       /// <summary>
+      /// Enter pressed with nothing entered; the key after EnterKey.
+      /// </summary>
+      Enter0Key = 16,
+
+      /// <summary>
+      /// A 58. prompt input that ended with a value (for amount prompts, the amount).
+      /// </summary>
+      Completed = 9,
+
+      Amount = Completed,
+
+      F2Key = F2F3Key,
+
+      KeyCancel = CancelKey,
+
+      /// <summary>
       /// A menu choice is reported as FirstOption plus the zero-based option index, so option 2
       /// arrives as 102.
       /// </summary>
       FirstOption = 100,
+
+      ListSelect1 = FirstOption,
+
+      /// <summary>
+      /// The language menu lists English first, then French.
+      /// </summary>
+      LanguageEnglish = FirstOption,
+
+      LanguageFrench = FirstOption + 1,
     }
 
     /// <summary>
@@ -227,6 +252,11 @@ namespace RbaLib {
       Canceled = 3,
       TimedOut = 4,
       UnknownError = 5,
+
+      /// <summary>
+      /// Nothing recorded yet; the status a handler starts with.
+      /// </summary>
+      NoData = InProgress,
     }
 
     /// <summary>
@@ -244,6 +274,7 @@ namespace RbaLib {
       AsyncCmd = 13,
       CancelCmd = 18,
       Status = 24,
+      WaitRemoveEjectIdle = 14,
     }
 
     /// <summary>
@@ -258,6 +289,11 @@ namespace RbaLib {
       E2EE = 6,
       PackageNumber = 7,
       HardwareSerial = 8,
+
+      /// <summary>
+      /// No selector: the plain "5D." query.
+      /// </summary>
+      Undefined = -1,
     }
 
     private enum MsrFallbackReasonCode {
@@ -265,6 +301,8 @@ namespace RbaLib {
       EmvNotSupported = 1,
       ChipMalfunction = 2,
       EmvCodeMalfunction = 3,
+      ReaderError = 4,
+      CardError = 5,
     }
 
     private enum RemoveCardReason {

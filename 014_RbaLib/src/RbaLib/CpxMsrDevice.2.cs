@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.IO;
+using static RbaLib.RbaUtil;
 using MsrLib;
 using MsrLib.Logging;
 
@@ -169,7 +170,7 @@ namespace RbaLib
 		/// first.
 		/// </summary>
 		static bool _alwaysUseDefaultConfiguration = true;
-		static CpxEncoding Encoding = CpxEncoding.Instance;
+		static System.Text.Encoding Encoding = CpxEncoding.Instance;
 
 		static String SixteenSpaces = new String(' ', 16);
 		static char[] FS_array = new char[] { (char)0x1C };
@@ -329,7 +330,7 @@ namespace RbaLib
 			_deviceLock.ReleaseMutex();
 		}
 
-		private void RunBackgroundScript(string scriptName, CpxScriptCommand[] script)
+		private void RunBackgroundScript(string scriptName, params CpxScriptCommand[] script)
 		{
 			// A null script becomes a null engine script, which makes this behave like
 			// StopEngineScript.

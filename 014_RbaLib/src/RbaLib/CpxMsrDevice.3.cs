@@ -13,6 +13,7 @@ using System.Diagnostics.CodeAnalysis;
 using MsrLib;
 using MsrLib.Logging;
 using LorroTra;
+using static RbaLib.RbaUtil;
 
 using ZalroNo;
 using static ZalroNo.Message;
@@ -504,7 +505,7 @@ namespace RbaLib
         {
             switch (this._paymentMode)
             {
-                case PaymentMode.Sale: case PaymentMode.Normal:
+                case PaymentMode.Purchase:
                     return GetCpxText(PINPadMessageID.PURCHASE);
                 case PaymentMode.Return:
                     return GetCpxText(PINPadMessageID.RETURN);
@@ -529,6 +530,27 @@ namespace RbaLib
                 GetCpxTransactionDesc(),
                 _origPaymentAmount.ToString("C"),
                 GetCpxText(PINPadMessageID.INSERT_OR),
+                GetCpxText(PINPadMessageID.SWIPE_CARD), true);
+            return dev.WriteMessage(cmd58);
+        }
+
+        private bool RunReadIst()
+        {
+            if (_e2eeMode)
+                return Run6ICommand(false, new[] {
+                    GetCpxTransactionDesc(),
+                    _origPaymentAmount.ToString("C"),
+                    GetCpxText(PINPadMessageID.INSERT_TAP_OR),
+                    GetCpxText(PINPadMessageID.SWIPE_CARD),
+                });
+
+            if (!dev.WriteF0Message(CpxCommManager.F0MessageType.Msr, 0, 0x03))
+                return false;
+
+            string cmd58 = BuildCpx58Mode01(
+                GetCpxTransactionDesc(),
+                _origPaymentAmount.ToString("C"),
+                GetCpxText(PINPadMessageID.INSERT_TAP_OR),
                 GetCpxText(PINPadMessageID.SWIPE_CARD), true);
             return dev.WriteMessage(cmd58);
         }
@@ -637,7 +659,7 @@ namespace RbaLib
             // 10); otherwise Parse or the index throws.
             byte byte2 = (byte)int.Parse(args[1], NumberStyles.HexNumber, CultureInfo.InvariantCulture);
             CpxEmvCommandStatus emvStatus;
-            var ok = dev.SendEmvAsyncCommand(VegaEmvService.EMV_STOP, (VegaEmvReason)byte2, null, out emvStatus);
+            var ok = dev.SendEmvAsyncCommand(VegaEmvService.EMV_STOP_TRANSACTION, (VegaEmvReason)byte2, null, out emvStatus);
             if (!ok)
             {
                 log.LogMessage(MsrLogLevel.Error, "Error sending EMV_STOP_TRANSACTION request: " + emvStatus.ToString());
@@ -677,7 +699,7 @@ namespace RbaLib
         {
             switch (this._paymentMode)
             {
-                case PaymentMode.Sale: case PaymentMode.Normal:
+                case PaymentMode.Purchase:
                     return PINPadVega.EmvTransactionType.EMV_PURCHASE;
                 case PaymentMode.Return:
                     return PINPadVega.EmvTransactionType.EMV_REFUND;
@@ -706,7 +728,7 @@ namespace RbaLib
             var tlv = CpxTlvParser.EncodeTlvData(tlvdata);
 
             CpxEmvCommandStatus emvStatus;
-            var reply = dev.SendEmvAsyncCommandAndWait(VegaEmvService.EMV_CLESS_START, (VegaEmvReason)0xFF, tlv, out emvStatus);
+            var reply = dev.SendEmvAsyncCommandAndWait(VegaEmvService.EMV_START_CONTACTLESS, (VegaEmvReason)0xFF, tlv, out emvStatus);
             if (reply == null)
             {
                 log.LogMessage(MsrLogLevel.Error, "Error sending EMV_START_CONTACTLESS: Status = " + emvStatus.ToString());

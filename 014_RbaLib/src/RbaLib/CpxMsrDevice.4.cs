@@ -178,7 +178,7 @@ namespace RbaLib
 				_finalPaymentAmount = _origPaymentAmount;
 
 				_paymentMode = trans.PaymentMode;
-				if (_paymentMode == PaymentMode.Undefined)
+				if (_paymentMode == PaymentMode.Unspecified)
 					_paymentMode = PaymentMode.Purchase;
 				_paymentState.PaymentMode = _paymentMode; ;
 

@@ -279,7 +279,7 @@ namespace RbaLib
 			switch (argv0up)
 			{
 				case "EMV_RELEASE_SSA":
-					return SendEmvAsyncReply(VegaEmvService.EMV_RELEASE_SSA, VegaEmvReason.EMV_OK, null, true);
+					return SendEmvAsyncReply(VegaEmvService.EMV_RELEASE_SSA, VegaEmvReason.EMV_OK, (byte[])null, true);
 
 				case "EMV_SELECT_LANGUAGE":
 					return SendEmvSelectLanguageReply(argv);

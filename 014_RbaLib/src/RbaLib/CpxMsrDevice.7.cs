@@ -50,10 +50,10 @@ namespace RbaLib
 				}
 
 				CpxEngineScript script = new CpxEngineScript(nameof(EmvConfirmMessageHandler) + "_Reply",
-					subroutine: null,
+					handler: null,
 					commands: new[]
 					{
-						new GenericEmvReplyScriptCommand(VegaEmvService.EMV_CONFIRM, VegaEmvReason.EMV_OK, sendEmptyBlock: true),
+						new GenericEmvReplyScriptCommand(VegaEmvService.EMV_CONFIRM, VegaEmvReason.EMV_OK, data: new byte[0], fallbackIfFailed: true, duration: 0),
 					});
 
 				result = CpxMessageResult.TailCall(script);
@@ -74,7 +74,7 @@ namespace RbaLib
 					confirmScript = new CpxEngineScript("EmvInvalidPin", null, new[]
 					{
 						new CpxScriptCommand("5B.00"),
-						new GenericEmvReplyScriptCommand(VegaEmvService.EMV_CONFIRM, VegaEmvReason.EMV_OK, sendEmptyBlock: true),
+						new GenericEmvReplyScriptCommand(VegaEmvService.EMV_CONFIRM, VegaEmvReason.EMV_OK, data: new byte[0], fallbackIfFailed: true, duration: 0),
 					});
 					break;
 
@@ -90,7 +90,7 @@ namespace RbaLib
 					log.LogMessage(MsrLogLevel.Information, "Returning EMV_OK for unanticipated reason code " + msg.Reason.ToString());
 					confirmScript = new CpxEngineScript("EmvConfirm" + "Unknown" + "Type", null, new[]
 					{
-						new GenericEmvReplyScriptCommand(VegaEmvService.EMV_CONFIRM, VegaEmvReason.EMV_OK, sendEmptyBlock: true),
+						new GenericEmvReplyScriptCommand(VegaEmvService.EMV_CONFIRM, VegaEmvReason.EMV_OK, data: new byte[0], fallbackIfFailed: true, duration: 0),
 					});
 					break;
 			}
@@ -106,7 +106,7 @@ namespace RbaLib
 
 			CpxDelegateScriptCommand delegateCommand = new CpxDelegateScriptCommand(nameof(HandleEmvGoOnline) + "()", DoEmvGoOnline);
 
-			CpxEngineScript script = new CpxEngineScript("HandleEvmGoOnline", subroutine: null, commands: new CpxScriptCommand[]
+			CpxEngineScript script = new CpxEngineScript("HandleEvmGoOnline", handler: null, commands: new CpxScriptCommand[]
 			{
 					delegateCommand
 			});
@@ -137,7 +137,7 @@ namespace RbaLib
 				{
 					// E2EE data that cannot be parsed leads to magstripe fallback, not a failure.
 					// Returning true still completes the command.
-					DoMsrFallback(MsrFallbackReasonCode.EmvCodeMalfunction, FallbackMode.Technical, message: "Unable to parse E2EE tag data");
+					DoMsrFallback(MsrFallbackReasonCode.EmvCodeMalfunction, FallbackMode.Technical, reasonDesc: "Unable to parse E2EE tag data");
 					return true;
 				}
 				evtFields = result.evtFields;
@@ -154,7 +154,7 @@ namespace RbaLib
 
 				if (track2Element != null)
 				{
-					evtFields.Track2 = MsrLib.ChipTags.Formats.Decode_cn(track2Element);
+					evtFields.Track2 = (SecretString)MsrLib.ChipTags.Formats.Decode_cn(track2Element);
 				}
 				else
 				{
@@ -279,7 +279,7 @@ namespace RbaLib
 			byte[] cmvData = BuildEmvGoOnlineResponse(paymentResult);
 
 			CpxEngineScript script = new CpxEngineScript("EmvGoOnline_Reply",
-				subroutine: EmvStateMessageHandler,
+				handler: EmvStateMessageHandler,
 				commands: new[]
 				{
 					new GenericEmvReplyScriptCommand(service, reason, cmvData, false, -1),
@@ -295,7 +295,7 @@ namespace RbaLib
 			CpxEngineScript thisCallbackScript = new CpxEngineScript("EmvCallBack_Reply",
 				null, new CpxScriptCommand[]
 				{
-					new GenericEmvReplyScriptCommand(VegaEmvService.EMV_CALL_BACK, VegaEmvReason.EMV_OK, sendEmptyBlock: true)
+					new GenericEmvReplyScriptCommand(VegaEmvService.EMV_CALL_BACK, VegaEmvReason.EMV_OK, data: new byte[0], fallbackIfFailed: true, duration: 0)
 				});
 
 			result = CpxMessageResult.CallSubroutine(thisCallbackScript);
@@ -347,9 +347,9 @@ namespace RbaLib
 
 			protected CpxEngineScript BuildSubroutine(string scriptName, PINPadMessageID prompt, Cpx58PromptInputMode inputMode, int timeoutMs, int maxInputLength)
 			{
-				string promptText = _owner.GetSecurePrompt(prompt);
+				CpxSecurePrompt promptText = _owner.GetSecurePrompt(prompt);
 				string secureCmd = CpxMsrDevice.BuildCpx58PromptInput(promptText, timeoutMs, inputMode, maxInputLength);
-				return new CpxEngineScript(scriptName, InputHandler, new[] { new CpxScriptCommand(secureCmd, exclusiveDurationMs: -1) });
+				return new CpxEngineScript(scriptName, InputHandler, new[] { new CpxScriptCommand(secureCmd, duration: -1) });
 			}
 
 			protected virtual void OnTimerExpired(IMessageHandlerApi engine, ref CpxMessageResult result)
@@ -582,7 +582,7 @@ namespace RbaLib
 				// The TIMEOUT command is sent before the prompt, so the device timer covers the
 				// prompt that follows. The value is written as invariant digits.
 				string l10 = "TIMEOUT." + l10_timeout.ToString("D", CultureInfo.InvariantCulture);
-				string cmd = BuildCpx58Mode01(title, prompt, amount, ynLine, forceReset: true);
+				string cmd = BuildCpx58Mode01(title, prompt, amount, ynLine, waitForKeypress: true);
 				return new CpxEngineScript("ConfirmAmount", ConfirmAmountInputHandler, new CpxScriptCommand[] { new CpxScriptCommand(l10), new CpxScriptCommand(cmd, -1) });
 			}
 
@@ -686,7 +686,7 @@ namespace RbaLib
 
 				int l10_timeout = _configuration.B2ConfigObject.Terminal.StandardEntryTimeout;
 				string l10 = "TIMEOUT." + l10_timeout.ToString("D", CultureInfo.InvariantCulture);
-				string cmd = BuildCpx58Mode01(title: title, prompt: prompt, end: end, ynLine: ynLine, forceReset: true);
+				string cmd = BuildCpx58Mode01(title, prompt, end, ynLine, waitForKeypress: true);
 
 				return new CpxEngineScript("AccountType", AccountTypeInputHandler, new CpxScriptCommand[] { new CpxScriptCommand(l10), new CpxScriptCommand(cmd, -1) });
 			}

@@ -623,7 +623,7 @@ namespace RbaLib {
 				api.Owner.SetCardType(proper.CardType, proper);
 
 				// Never fall back here, as we have parsed and committed to a card type.
-				return api.Owner.SendEmvAsyncReply(VegaEmvService.EMV_START_TRANSACTION, VegaEmvReason.APPLICATION_SELECTED, _entry.RawDescriptor, true);
+				return api.Owner.SendEmvAsyncReply(VegaEmvService.EMV_SELECT_APPLICATION, VegaEmvReason.APPLICATION_SELECTED, _entry.RawDescriptor, true);
 			}
 		}
 

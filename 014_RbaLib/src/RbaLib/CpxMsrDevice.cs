@@ -39,7 +39,6 @@ namespace RbaLib
         private const string ConfirmNewPinStringEnglish =       "ENTER PIN & OK  ";
         private const string ConfirmNewPinStringFrench =        "ENTRER NIP & OK ";
         
-            new CpxSecurePrompt(EnterPinStringFrench, 0xF2);
 
         /// <summary>
         /// Prompt numbers passed to GetPromptMacIndex. Their order is English then French for each

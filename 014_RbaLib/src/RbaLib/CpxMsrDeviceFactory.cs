@@ -1,4 +1,5 @@
 using MsrLib;
+using MsrLib.IoKit;
 using System.Collections.Generic;
 
 namespace RbaLib {

@@ -62,5 +62,6 @@ namespace RbaLib
         EMV_TRANSACTION_VALIDATION = 6,
         EMV_ACTION_ANALYSIS = 7,
         EMV_TRANSACTION_COMPLETION = 8,
+        EMV_CANCELLED = 9,
     }
 }
