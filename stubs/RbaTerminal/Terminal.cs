@@ -2,9 +2,9 @@
 // initialisation (00., 01., 11., 28., 29., 07., 08., 60., 61., 22.), a sale (10., 14., 13., 04.,
 // 33.01 status, 20. signature) and card reads (23., 87.), each reply built from the request and
 // the terminal's state, and drives the sale: once the amount is known it presents the next card
-// from its input in a "50." authorisation request, takes the host's "50." answer, captures a
-// signature when its cards.dat entry asks for one, and ends the transaction with "10.x". Other
-// messages are ACKed and logged.
+// from its input (first in a "19." Spin-the-BIN request when that mode is on) in a "50."
+// authorisation request, takes the host's "50." answer, captures a signature when its cards.dat
+// entry asks for one, and ends the transaction with "10.x". Other messages are ACKed and logged.
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;
