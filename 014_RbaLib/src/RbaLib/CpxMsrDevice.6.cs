@@ -1,8 +1,6 @@
 using ZalroNo;
-using PellaRen.FreewayMsrLib;
 using MsrLib;
 using MsrLib.Logging;
-using Roam.RbaObject;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -281,7 +279,7 @@ namespace RbaLib
 			switch (argv0up)
 			{
 				case "EMV_RELEASE_SSA":
-					return SendEmvAsyncReply(VegaEmvService.EMV_RELEASE_SSA, VegaEmvReason.EMV_OK, null, true);
+					return SendEmvAsyncReply(VegaEmvService.EMV_RELEASE_SSA, VegaEmvReason.EMV_OK, (byte[])null, true);
 
 				case "EMV_SELECT_LANGUAGE":
 					return SendEmvSelectLanguageReply(argv);
