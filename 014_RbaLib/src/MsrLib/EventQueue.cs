@@ -85,6 +85,12 @@ namespace MsrLib {
             return object.ReferenceEquals (_managedThread, Thread.CurrentThread);
         }
 
+        /// <summary>True on the thread that currently runs the queue's events or holds its lock.</summary>
+        public bool IsOnDispatchThread
+        {
+            get { return IsRunningOnDispatchThread(); }
+        }
+
         public void VerifyRunningOnQueueThread(IMsrLogger logger)
         {
         }

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using MsrLib.Util;
 using MsrLib.Util.DeviceConfigurationElements;
 using RbaLib;
-using RbaLib.RbaUtil;
+using static RbaLib.RbaUtil;
 using RbaLib.Upp;
 using RbaLib.Upp.Messages;
 using RbaLib.Upp.Utilities;
@@ -219,7 +219,7 @@ namespace UppLib
 
 		protected override void WriteFile(byte[] bytes, string path)
 		{
-			_uppDevice.SendFileToDevice(file: path, isIntegrityCheckNeeded: false, monitor: null, isAsync: false, fileData: bytes, checksum: 0);
+			_uppDevice.SendFileToDevice(path, bytes, false, 0, false);
 		}
 	}
 }

@@ -338,7 +338,7 @@ namespace RbaLib.Upp
             byte[] requestMsg,
             Predicate<byte[]> filter,
             int timeoutMs,
-            SendMessageOptions options)
+            SendMessageOptions options = SendMessageOptions.None)
         {
             if (requestMsg == null)
             {

@@ -5,16 +5,12 @@ using MsrLib;
 using MsrLib.Events;
 using MsrLib.Logging;
 using MsrLib.Rba;
-using RbaLib.Upp.ConfigProperties;
 using RbaLib.Upp.Barcode;
 using RbaLib.Upp.Configuration;
 using RbaLib.Upp.Enums;
-using RbaLib.Upp.Events;
 using RbaLib.Upp.ManualEntry;
 using RbaLib.Upp.Messages;
-using RbaLib.Upp.Records;
 using RbaLib.Upp.Utilities;
-using RbaLib.Upp.Utilities.KeycardDevice;
 
 namespace RbaLib.Upp
 {

@@ -6,22 +6,17 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using MsrLib;
-using MsrLib.Components;
 using MsrLib.Logging;
-using MsrLib.Utilities;
 using MsrLib.Rba;
 using RbaLib.Upp.Enums;
 using RbaLib.Upp.Messages;
-using RbaLib.Upp.Procedures;
 using RbaLib.Upp.Utilities;
 using LorroTra;
-using RbaLib.Upp.GiftCard;
-using LorroTra.BluetoothLE;
 using Utils = RbaLib.Upp.Utilities.Utils;
 
 namespace RbaLib.Upp
 {
-    using PaymentState = MsrLib.MsrDeviceDriverBase.PaymentState;
+    using PaymentState = MsrLib.PaymentState;
     using ResponseData = MsrLib.MsrDeviceDriverBase.PaymentAuthorizeResponseData;
 
     internal partial class UppMsrDevice : MsrDeviceDriverBase

@@ -1,14 +1,11 @@
 using MsrLib;
 using MsrLib.Enums;
 using MsrLib.Events;
-using MsrLib.Events.EventCallbacks;
-using MsrLib.FreewayDeviceDriver.Interfaces;
 using MsrLib.Logging;
 using MsrLib.Rba;
-using MsrLib.Tokens;
-using MsrLib.Utilities;
 using RbaLib.Upp.Enums;
 using RbaLib.Upp.Keycards;
+using MsrLib.Tokens;
 using RbaLib.Upp.Messages;
 using RbaLib.Upp.Messages.MerchantWriteRequestCommands;
 using RbaLib.Upp.Messages.MerchantWriteResponseCommands;

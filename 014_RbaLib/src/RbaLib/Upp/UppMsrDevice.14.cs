@@ -2,23 +2,15 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using MsrLib;
-using MsrLib.Emv;
 using MsrLib.Events;
 using MsrLib.Logging;
 using MsrLib.Rba;
-using MsrLib.Utilities;
-using RbaLib.Extensions;
-using RbaLib.Forms;
 using RbaLib.Upp.Enums;
-using RbaLib.Upp.Exceptions;
 using RbaLib.Upp.Messages;
 using RbaLib.Upp.Utilities;
 using RbaLib.Utilities;
-using MsrLib.Rba.Enums;
 using MsrLib.EmvUtilities;
 using MsrLib.Enums;
-using MsrLib.Internal;
-using RbaLib.Requests;
 using Messages = RbaLib.Upp.Messages;
 
 namespace RbaLib.Upp

@@ -6,6 +6,7 @@ using MsrLib.Rba;
 using RbaLib.Upp;
 using RbaLib.Upp.Enums;
 using RbaLib.Upp.Messages;
+using RbaLib.Upp.Utilities;
 
 namespace RbaLib.Upp
 {

@@ -8,10 +8,8 @@ using MsrLib;
 using MsrLib.Logging;
 using MsrLib.Rba;
 using RbaLib.Upp.Barcode;
-using RbaLib.Upp.CommandCenter;
 using RbaLib.Upp.Enums;
 using RbaLib.Upp.Messages;
-using RbaLib.Upp.Security;
 using RbaLib.Upp.Utilities;
 
 namespace RbaLib.Upp

@@ -23,7 +23,7 @@ namespace RbaLib.Upp
             bool unpack,
             int timeout,
             bool useDisplay,
-            IRbaFileWriteEvents events
+            IRbaFileWriteEvents events = null
             )
         {
             // The write operation does the actual transfer. A result of 0 means success, and it is

@@ -5,32 +5,15 @@ using System.Diagnostics.CodeAnalysis;
 using System.Text;
 
 using MsrLib;
-using MsrLib.Configuration;
 using MsrLib.Events;
-using MsrLib.Events.Hardware;
-using MsrLib.Loading;
 using MsrLib.Logging;
-using MsrLib.Processing;
 using MsrLib.Rba;
-using MsrLib.Rba.CardProcessing;
 
 using RbaLib.Upp.Configuration;
-using RbaLib.Upp.Configuration.Enums;
 using RbaLib.Upp.Configuration.ManualEntry;
-using RbaLib.Upp.Configuration.Sleep;
 using RbaLib.Upp.Enums;
-using RbaLib.Upp.Enums.DiagnosticCodes;
-using RbaLib.Upp.Events;
-using RbaLib.Upp.Extensions;
 using RbaLib.Upp.Messages;
 using RbaLib.Upp.Utilities;
-using RbaLib.Upp.Delay;
-using RbaLib.Upp.Keypad;
-using RbaLib.Upp.Messages.UppProtocolExtensions;
-using RbaLib.Upp.OfflinePin;
-using RbaLib.Upp.Version2;
-using RbaLib.Upp.Version2.EmvConfiguration;
-using RbaLib.Upp.BatchDecrypt;
 using RbaLib.Upp.Barcode;
 using RbaLib.Upp.ManualEntry;
 

@@ -1,17 +1,9 @@
 namespace RbaLib.Upp
 {
-    using global::RbaLib.Common;
-    using global::RbaLib.Common.Messages;
-    using global::RbaLib.Common.XmlObjects;
     using global::RbaLib.Upp;
     using global::RbaLib.Upp.Enums;
     using global::RbaLib.Upp.Messages;
-    using global::RbaLib.Upp.PrintDocument;
     using MsrLib;
-    using RoamDeviceDisplay;
-    using RoamDeviceDriverInterface;
-    using RoamDeviceInfo;
-    using RoamLogger;
     using System;
 
     internal partial class UppMsrDevice : MsrDeviceDriverBase

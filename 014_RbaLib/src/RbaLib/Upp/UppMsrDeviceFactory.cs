@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MsrLib;
+using MsrLib.IoKit;
 
 namespace RbaLib.Upp
 {

@@ -130,7 +130,7 @@ namespace RbaLib.Upp.Barcode
                 return false;
             }
 
-            if (_configurationManager.CameraStatus == CameraSupportStatus.NotSupported)
+            if (_configurationManager.CameraStatus == CameraSupportStatus.StatusNotSupportedByDevice)
             {
                 _logger.LogMessage(MsrLogLevel.Warning, "UPP version does not support camera status reporting.");
             }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using RbaLib.Upp.Messages;
-using RbaLib.Upp.Messages.ContactlessModeRequest;
+using static RbaLib.Upp.Messages.ContactlessModeRequest;
 using RbaLib.Upp.Messages.MerchantWriteRequestCommands;
 
 namespace RbaLib.Upp.Keycards

@@ -17,10 +17,13 @@ namespace RbaLib.Upp.Utilities
         /// </summary>
         public static readonly Encoding UppEncoding = GetUppEncoding();
 
+        /// <summary>FS, between the fields of a message.</summary>
+        public const char UppDataFs = '\x1C';
+
         /// <summary>
         /// Enum values that are not defined collapse to default(TEnum) instead of passing through.
         /// </summary>
-        public static TEnum GetEnumValue<TEnum>(TEnum src)
+        public static TEnum GetEnumValue<TEnum>(this TEnum src)
             where TEnum : struct
         {
             if (Enum.IsDefined(typeof(TEnum), src))
@@ -78,7 +81,7 @@ namespace RbaLib.Upp.Utilities
             return Encoding.GetEncoding(28591);
         }
 
-        internal static SecretString AsciiToSecretString(String source)
+        internal static SecretString AsciiToSecretString(this String source)
         {
             return (SecretString)Encoding.ASCII.GetBytes(source);
         }

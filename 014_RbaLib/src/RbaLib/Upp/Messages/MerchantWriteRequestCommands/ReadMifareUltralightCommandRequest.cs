@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 using MsrLib;
-using RbaLib.Upp.Messages.ContactlessModeRequest;
+using static RbaLib.Upp.Messages.ContactlessModeRequest;
 
 namespace RbaLib.Upp.Messages.MerchantWriteRequestCommands
 {
