@@ -45,6 +45,13 @@ namespace MsrLib.Rba
     [Serializable]
     public sealed class FindFileResult
     {
+        /// <summary>The status characters of a find file answer.</summary>
+        public enum ResultStatus
+        {
+            Found = '0',
+            FileNotFound = '1'
+        }
+
         /// <summary>
         /// Result is a single status character as reported for the lookup.
         /// </summary>

@@ -5,7 +5,8 @@ namespace RbaLib.Upp
 {
     /// <summary>
     /// The cashback settings of the terminal (configuration group 2): the maximum amount and the
-    /// four quick-select amounts, all in minor units. Cashback is enabled when a maximum is set.
+    /// four quick-select amounts, all in minor units, and whether amounts are shown without cents.
+    /// Cashback is enabled when a maximum is set.
     /// </summary>
     internal sealed class CashBackOptions
     {
@@ -18,9 +19,12 @@ namespace RbaLib.Upp
             get { return MaxCashback > 0; }
         }
 
-        public CashBackOptions(int maxCashback, IList<int> quickSelectOptions)
+        public bool HideCents { get; }
+
+        public CashBackOptions(int maxCashback, IList<int> quickSelectOptions, bool hideCents)
         {
             MaxCashback = maxCashback;
+            HideCents = hideCents;
             _quickSelectOptions = new int[quickSelectOptions.Count];
             quickSelectOptions.CopyTo(_quickSelectOptions, 0);
         }

@@ -7,6 +7,7 @@ namespace RbaLib.Upp
     using System.Linq;
     using System.Reflection;
     using System.Text;
+    using System.Text.RegularExpressions;
     using MsrLib;
     using MsrLib.Enums;
     using MsrLib.Logging;
@@ -16,6 +17,7 @@ namespace RbaLib.Upp
     using RbaLib.Upp.Configuration.ManualEntry;
     using RbaLib.Upp.Emv;
     using RbaLib.Upp.Enums;
+    using RbaLib.Upp.EmvUtilities;
     using RbaLib.Upp.Keycards;
     using RbaLib.Upp.Messages;
     using RbaLib.Upp.Messages.MerchantWriteRequestCommands;
@@ -576,7 +578,7 @@ namespace RbaLib.Upp
                     GetCachedInt(UppConfigurationIds.CashBackSoftKey02, 0),
                     GetCachedInt(UppConfigurationIds.CashBackSoftKey03, 0),
                     GetCachedInt(UppConfigurationIds.CashBackSoftKey04, 0),
-                });
+                }, GetCachedBool(UppConfigurationIds.CashBackHideCents));
             }
         }
 
@@ -883,24 +885,24 @@ namespace RbaLib.Upp
             get { return _configurationFile.PaymentSettings.CashbackSettings.EnableSwipeCashback; }
         }
 
-        public string[] CashbackWithPurchaseDomesticAids
+        public Regex[] CashbackWithPurchaseDomesticAids
         {
-            get { return _configurationFile.PaymentSettings.CashbackSettings.CashbackWithPurchaseDomesticAids; }
+            get { return EmvAidConfigurationUtilities.GenerateRegexFromWildcards(_configurationFile.PaymentSettings.CashbackSettings.CashbackWithPurchaseDomesticAids); }
         }
 
-        public string[] CashbackWithPurchaseInternationalAids
+        public Regex[] CashbackWithPurchaseInternationalAids
         {
-            get { return _configurationFile.PaymentSettings.CashbackSettings.CashbackWithPurchaseInternationalAids; }
+            get { return EmvAidConfigurationUtilities.GenerateRegexFromWildcards(_configurationFile.PaymentSettings.CashbackSettings.CashbackWithPurchaseInternationalAids); }
         }
 
-        public string[] CashbackWithoutPurchaseDomesticAids
+        public Regex[] CashbackWithoutPurchaseDomesticAids
         {
-            get { return _configurationFile.PaymentSettings.CashbackSettings.CashbackWithoutPurchaseDomesticAids; }
+            get { return EmvAidConfigurationUtilities.GenerateRegexFromWildcards(_configurationFile.PaymentSettings.CashbackSettings.CashbackWithoutPurchaseDomesticAids); }
         }
 
-        public string[] CashbackWithoutPurchaseInternationalAids
+        public Regex[] CashbackWithoutPurchaseInternationalAids
         {
-            get { return _configurationFile.PaymentSettings.CashbackSettings.CashbackWithoutPurchaseInternationalAids; }
+            get { return EmvAidConfigurationUtilities.GenerateRegexFromWildcards(_configurationFile.PaymentSettings.CashbackSettings.CashbackWithoutPurchaseInternationalAids); }
         }
 
         public string EmvContactlessZeroCvmLimitConfigFile

@@ -67,7 +67,7 @@ namespace RbaLib.Upp
                 // A successful form exit on function key 27 is a cancel press that reached a state
                 // not waiting for it. It is dropped rather than aborting the transaction. Other
                 // form entry responses fall through to the abort below.
-                if ((formEntry.Status == FormEntryResponse.ExitType.Success) && (formEntry.KeyId == (char)PredefinedFormKeyPress.FormKeyFunctionKey27))
+                if ((formEntry.Status == FormEntryResponse.ExitType.Success) && (formEntry.KeyId == (char)FormEntryResponse.FunctionKeyPress.Cancel27))
                 {
                     LogMessage(MsrLogLevel.Debug4, "{0}: Dropping unexpected cancel button press", StateMachine.CurrentState);
                     return;
@@ -331,8 +331,8 @@ namespace RbaLib.Upp
 
                 var dynamicManualEntryRequest = (DynamicManualEntryFlowRequest)message;
                 var operationEventFields = OperationEventUtils.BuildDynamicManualEntryBinmapLookupEventFields(
-                    transactionContext.RequestType == UppTransactionContext.TransactionType.Payment ?
-                        MsrOperationType.PaymentAuthorize : MsrOperationType.CaptureCard, 
+                    transactionContext.RequestType == UppRequestType.Payment ?
+                        MsrOperationType.Payment : MsrOperationType.CardRead, 
                     dynamicManualEntryRequest);
 
                 // The callback state carries the context and the original request, so the
@@ -399,7 +399,7 @@ namespace RbaLib.Upp
             else
             {
                 LogMessage(MsrLogLevel.Warning, "Language selection requested, but the device does not support multiple languages");
-                if(transactionContext.RequestType == UppTransactionContext.TransactionType.Payment)
+                if(transactionContext.RequestType == UppRequestType.Payment)
                 {
                     StateMachine.SetStateInDispatch(UppStateId.PaymentStartCardRead);
                 } 
@@ -448,7 +448,7 @@ namespace RbaLib.Upp
                 }
 
                 // Move to start capture/payment card read.
-                if (transactionContext.RequestType == UppTransactionContext.TransactionType.Payment)
+                if (transactionContext.RequestType == UppRequestType.Payment)
                 {
                     StateMachine.SetStateInDispatch(UppStateId.PaymentStartCardRead);
                 }
@@ -896,7 +896,7 @@ namespace RbaLib.Upp
                             // (150.00) is rejected.
                             if (cashbackAmount > MaxCashback)
                             {
-                                DisplayMessageWithDelay((int)Message.ClScCashbackLimit, "Cashback Limit");
+                                DisplayMessageWithDelay(UppFormPrompts.CASHBACK_LIMIT, "Cashback Limit");
                                 DisplayCashbackEnterAmountForm();
                             }
                             else

@@ -423,10 +423,11 @@ namespace RbaLib.Upp
                     transactionContext.CardData.CardSource,
                     forceCardType,
                     transactionContext.PaymentOptions,
+                    cashbackAmount: transactionContext.CashbackAmount,
                     fallbackMode: transactionContext.FallbackMode,
-                    uppCardData: transactionContext.CardData,
+                    cardData: transactionContext.CardData,
                     formFactor: transactionContext.FormFactor,
-                    configurationManager: ConfigurationManager);
+                    config: ConfigurationManager);
                 // FormFactor is set again after building, even though it was also passed to the
                 // builder.
                 eventFields.FormFactor = transactionContext.FormFactor;
@@ -449,7 +450,7 @@ namespace RbaLib.Upp
                     && transactionContext.CardData.RefundMode == UppRefundMode.Partial)
                 {
                     Thread.Sleep(250);
-                    DisplayMessage(MessageId.PleaseRemoveCard);
+                    DisplayMessage(UppFormPrompts.REMOVE_CARD);
                 }
             }
             else {
@@ -472,7 +473,7 @@ namespace RbaLib.Upp
                     // updates the prompt. For other chip sources a removal at this point aborts
                     // with CardRemoved.
                     if (transactionContext.CardData.CardSource == UppCardSource.EmvContactQuickChip) {
-                        DisplayMessage(MessageId.PleaseRemoveCard);
+                        DisplayMessage(UppFormPrompts.REMOVE_CARD);
                     }
                     else {
                         AbortOperationInDispatch(
@@ -508,7 +509,7 @@ namespace RbaLib.Upp
                     SetPaymentTypeResponse.Filter,
                     SetPaymentTypeResponse.Parse);
 
-                if (response.ForcePaymentTypeResult != SetPaymentTypeResponse.ForcePaymentTypeStatus.Success
+                if (response.ForcePaymentTypeResult != SetPaymentTypeResponse.ForcePaymentTypeStatus.Successful
                     && response.ForcePaymentTypeResult != SetPaymentTypeResponse.ForcePaymentTypeStatus.ChangedCustomerSelection)
                 {
                     LogMessage(MsrLogLevel.Error, "Set payment type request failed");
@@ -626,9 +627,9 @@ namespace RbaLib.Upp
                 transactionContext.PaymentOptions,
                 transactionContext.CashbackAmount,
                 transactionContext.FallbackMode,
-                uppCardData: transactionContext.CardData,
+                cardData: transactionContext.CardData,
                 formFactor: transactionContext.FormFactor,
-                configurationManager: ConfigurationManager);
+                config: ConfigurationManager);
             eventFields.IsScaUpgradeResponse = transactionContext.ScaUpgradeRequested;
             // PaymentState records the fallback reason and clears quick-chip processing before the
             // host sees it.
@@ -675,12 +676,12 @@ namespace RbaLib.Upp
                         else {
                             // Swiped card removed after response message got lost in driver
                             // Display "please remove card" message
-                            DisplayMessage(MessageId.PleaseRemoveCard);
+                            DisplayMessage(UppFormPrompts.REMOVE_CARD);
                         }
                     }
                     else if (transactionContext.CardData.CardSource == UppCardSource.EmvContact &&
                              transactionContext.CardData.RefundMode == UppRefundMode.Partial) {
-                        DisplayMessage(MessageId.PleaseRemoveCard);
+                        DisplayMessage(UppFormPrompts.REMOVE_CARD);
                     }
                     else {
                         AbortOperationInDispatch(
@@ -787,14 +788,14 @@ namespace RbaLib.Upp
                     DisplayForm("MSGTHICK.K3Z", new FormPromptTextOverride("PROMPTLINE1", responseData.Message));
                 }
                 else {
-                    DisplayMessage(MessageId.ReferToIssuer);
+                    DisplayMessage(UppFormPrompts.CALL_FOR_AUTHORIZATION);
                 }
             }
             else if (responseData.AuthorizationResult == AuthorizationStatus.Offline) {
-                DisplayMessage(MessageId.AuthorizationPending);
+                DisplayMessage(UppFormPrompts.AUTHORIZING);
             }
             else {
-                DisplayMessage(MessageId.PleaseSeePhoneForDetails);
+                DisplayMessage(UppFormPrompts.DECLINED);
             }
         }
 

@@ -417,7 +417,7 @@ namespace RbaLib.Upp
                     case PinEntryResponse.PinStatus.PinKeyPressed:
                         LogMessage(MsrLogLevel.Debug4, "Online PIN data received from device");
                         transactionContext.CardData.PinData = pinEntry.PinData;
-                        DisplayMessage((int)UppMessageIndex.Processing, Array.Empty<FormParameter>());
+                        DisplayMessage(UppFormPrompts.PROCESSING_PLEASE_WAIT, Array.Empty<FormParameter>());
                         StateMachine.SetStateInDispatch(UppStateId.EmvSendHostAuthorizationRequest);
                         break;
 
@@ -456,7 +456,7 @@ namespace RbaLib.Upp
         void OnEnterStateEmvRestartCreditRequired(UppTransactionContext transactionContext)
         {
             LogMessage(MsrLogLevel.Error, "Debit AID received for CardVerify request. Displaying error message to user and forcing restart");
-            DisplayMessageWithDelay((int)UppMessageIndex.CreditCardRequired, MessageDisplayDelayTime);
+            DisplayMessageWithDelay(UppFormPrompts.INVALID_CARD_TYPE_FOR_PAYMENT, MessageDisplayDelayTime);
             if (transactionContext.CardData.CardSource == UppCardSource.EmvContact)
             {
                 CommManager.SendMessage(SoftResetRequest.Serialize(ConfigurationManager.DeviceEncoding, SoftResetRequest.SoftResetType.CancelTransaction));

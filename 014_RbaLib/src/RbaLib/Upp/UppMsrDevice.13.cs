@@ -72,7 +72,7 @@ namespace RbaLib.Upp
             MerchantDataWriteResponse response =
                 CommManager.SendAndReceive<MerchantDataWriteResponse>(
                     Serialize(ConfigurationManager.DeviceEncoding, mifareCommands.AsReadOnly()),
-                    Filter,
+                    MerchantDataWriteResponse.Filter,
                     Parse);
 
             if (response.CommandStatus != MerchantDataCommandStatus.Success)
@@ -89,23 +89,23 @@ namespace RbaLib.Upp
                     CreateFailureResult(MsrOperationResult.ReadError, $"Incorrect command list received from keycard"),
                     true);
             }
-            else if (response.Commands[0].Command != CommandType.AuthenticateSectorWithKeyA &&
-                    response.Commands[0].Command != CommandType.AuthenticateSectorWithKeyB)
+            else if (response.Commands[0].Command != MerchantDataWriteResponse.CommandType.AuthenticateSectorWithKeyA &&
+                    response.Commands[0].Command != MerchantDataWriteResponse.CommandType.AuthenticateSectorWithKeyB)
             {
                 AbortKeycardOperationInDispatch(
                     transactionContext,
                     CreateFailureResult(
                         MsrOperationResult.ReadError, 
-                        $"Incorrect first command {response.Commands[0].Command} - expected {CommandType.AuthenticateSectorWithKeyA}"),
+                        $"Incorrect first command {response.Commands[0].Command} - expected {MerchantDataWriteResponse.CommandType.AuthenticateSectorWithKeyA}"),
                     true);
             }
-            else if (response.Commands[1].Command != CommandType.Read)
+            else if (response.Commands[1].Command != MerchantDataWriteResponse.CommandType.Read)
             {
                 AbortKeycardOperationInDispatch(
                     transactionContext,
                     CreateFailureResult(
                         MsrOperationResult.ReadError,
-                        $"Incorrect second command {response.Commands[1].Command} - expected {CommandType.Read}"),
+                        $"Incorrect second command {response.Commands[1].Command} - expected {MerchantDataWriteResponse.CommandType.Read}"),
                     true);
             }
             else
@@ -173,15 +173,15 @@ namespace RbaLib.Upp
                     transactionContext.KeycardRecord.CardType,
                     startSectorIndex: 0,
                     startBlockIndex: 2,
-                    byteCount: transactionContext.TokenHeader.Length,
+                    bytesToRead: transactionContext.TokenHeader.Length,
                     keyId: ConfigurationManager.MifareClassicKeyId,
-                    keyData: ConfigurationManager.MifareClassicAuthenticationKey,
-                    authenticateFirstSector: true);
+                    key: ConfigurationManager.MifareClassicAuthenticationKey,
+                    includeTapComplete: true);
 
             MerchantDataWriteResponse response =
                 CommManager.SendAndReceive<MerchantDataWriteResponse>(
                     Serialize(ConfigurationManager.DeviceEncoding, mifareCommands),
-                    Filter,
+                    MerchantDataWriteResponse.Filter,
                     Parse);
 
             if (response.CommandStatus != MerchantDataCommandStatus.Success)
@@ -211,15 +211,15 @@ namespace RbaLib.Upp
                     // Authenticate responses carry no user data and are skipped; only Read
                     // responses contribute bytes, in response order, so the token is the
                     // concatenation of the blocks as read.
-                    if (responseCommand.Command != CommandType.AuthenticateSectorWithKeyA &&
-                        responseCommand.Command != CommandType.AuthenticateSectorWithKeyB)
+                    if (responseCommand.Command != MerchantDataWriteResponse.CommandType.AuthenticateSectorWithKeyA &&
+                        responseCommand.Command != MerchantDataWriteResponse.CommandType.AuthenticateSectorWithKeyB)
                     {
-                        if (responseCommand.Command == CommandType.Read)
+                        if (responseCommand.Command == MerchantDataWriteResponse.CommandType.Read)
                         {
                             ReadMifareClassicCommandResponse readResponse = Parse((ReadCommandResponse)responseCommand);
                             dataReadFromKeycardBuilder.Append(readResponse.Data);
                         }
-                        else if (responseCommand.Command == CommandType.CompleteTap)
+                        else if (responseCommand.Command == MerchantDataWriteResponse.CommandType.CompleteTap)
                         {
                             // Reference comparison against the last element: a CompleteTap
                             // anywhere but at the end is only logged, and its data is never
@@ -277,7 +277,7 @@ namespace RbaLib.Upp
                         ConfigurationManager.DeviceEncoding,
                         SoftResetRequest.SoftResetType.CancelTransaction));
 
-                    DisplayMessage(UppForm.ProcessingPayment);
+                    DisplayMessage(UppFormPrompts.PROCESSING_PLEASE_WAIT);
                     StateMachine.SetStateInDispatch(UppStateId.PaymentTokenSendCardReadEvent);
                 }
             }
@@ -288,10 +288,10 @@ namespace RbaLib.Upp
             if (transactionContext.PaymentOptions.EnableCardReadEvent)
             {
                 MsrOperationEventFields fields = BuildTokenEventFields(
-                    MsrOperationType.PaymentRequest,
+                    MsrOperationType.Payment,
                     MsrEventType.CardRead,
-                    MsrEventNotificationType.TwoPhaseAsync,
-                    MsrOperationResult.None,
+                    MsrEventNotificationType.ResponseRequired,
+                    MsrOperationResult.Success,
                     transactionContext.TokenHeader.TokenType,
                     transactionContext.CardData,
                     transactionContext.PaymentOptions.ForceCardType ?? "token",
@@ -378,13 +378,13 @@ namespace RbaLib.Upp
 
         private void OnEnterStatePaymentTokenAuthorizePayment(UppTransactionContext transactionContext)
         {
-            DisplayMessage(UppForm.PleaseWait);
+            DisplayMessage(UppFormPrompts.AUTHORIZING);
 
             MsrOperationEventFields fields = BuildTokenEventFields(
-                MsrOperationType.PaymentRequest,
-                MsrEventType.PaymentRequest,
-                MsrEventNotificationType.OneWayAsync,
-                MsrOperationResult.None,
+                MsrOperationType.Payment,
+                MsrEventType.Authorize,
+                MsrEventNotificationType.OneWay,
+                MsrOperationResult.Success,
                 transactionContext.TokenHeader.TokenType,
                 transactionContext.CardData,
                 transactionContext.PaymentOptions.ForceCardType ?? "token",
@@ -441,8 +441,8 @@ namespace RbaLib.Upp
             if (transactionContext.OperationResult == MsrOperationResult.Success)
             {
                 fields = OperationEventUtils.BuildTokenEventFields(
-                    MsrOperationType.PaymentRequest,
-                    MsrEventType.AuthorizePayment,
+                    MsrOperationType.Payment,
+                    MsrEventType.PaymentComplete,
                     MsrEventNotificationType.OneWay,
                     MsrOperationResult.Success,
                     transactionContext.TokenHeader.TokenType,
@@ -456,8 +456,8 @@ namespace RbaLib.Upp
             else
             {
                 fields = OperationEventUtils.BuildTokenEventFields(
-                    MsrOperationType.PaymentRequest,
-                    MsrEventType.PaymentError,
+                    MsrOperationType.Payment,
+                    MsrEventType.OperationFailed,
                     MsrEventNotificationType.OneWay,
                     transactionContext.OperationResult,
                     transactionContext.TokenHeader.TokenType,
@@ -505,7 +505,7 @@ namespace RbaLib.Upp
                 }
             }
 
-            DisplayMessage(UppForm.ProcessingPayment);
+            DisplayMessage(UppFormPrompts.PROCESSING_PLEASE_WAIT);
 
             transactionContext.FormFactor = FormFactor.Card;
 
@@ -579,7 +579,7 @@ namespace RbaLib.Upp
                 }
             }
 
-            if (transactionContext.RequestType == UppCardReadRequestType.RequestAccount)
+            if (transactionContext.RequestType == UppRequestType.Payment)
             {
                 transactionContext.CardData.OnGuardEncryptionData?.UpdatePaymentState(transactionContext.PaymentState);
 
@@ -631,7 +631,7 @@ namespace RbaLib.Upp
         {
             // Only account requests continue into the payment flow; other reads report the card
             // data at once and return to Idle.
-            if (transactionContext.RequestType == UppCardReadRequestType.RequestAccount)
+            if (transactionContext.RequestType == UppRequestType.Payment)
             {
                 StateMachine.SetStateInDispatch(UppStateId.NonEmvSendCardReadEvent);
             }

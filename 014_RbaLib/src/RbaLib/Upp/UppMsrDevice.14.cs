@@ -8,6 +8,7 @@ using MsrLib.Rba;
 using RbaLib.Upp.Enums;
 using RbaLib.Upp.Messages;
 using RbaLib.Upp.Utilities;
+using FindFileRequest = RbaLib.Upp.Messages.FindFileRequest;
 using RbaLib.Utilities;
 using MsrLib.EmvUtilities;
 using MsrLib.Enums;
@@ -20,7 +21,7 @@ namespace RbaLib.Upp
 		private static readonly int[] RequiredEmvTags =
 		{
 			0x5F36,
-			(int)EmvTag.Cardholder_Name_5F20,
+			ChipTags.CardholderName,
 			0x9F0B,
 			0x9F07,
 			0x9F1E,
@@ -80,12 +81,13 @@ namespace RbaLib.Upp
 				if (!transactionContext.CaptureSignatureOnDevice)
 				{
 					var payment = OperationEventUtils.BuildSwipePaymentCompleteEvent(
-						GetCardTypeValue(transactionContext.PaymentType, transactionContext.CardData.PinData.IsValidPinData(), transactionContext.CardData.CardSource),
+						GetCardTypeValue(transactionContext.PaymentType, transactionContext.CardData.PinData.IsValidPinData(), transactionContext.CardData.CardSource, transactionContext.CardData.EmvTags),
 						transactionContext.PaymentOptions,
 						transactionContext.CashbackAmount,
 						transactionContext.FallbackMode,
 						transactionContext.CardData,
-						signatureCaptured: signatureRequired,
+						signatureRequired: signatureRequired,
+						sigCapData: null,
 						formFactor: transactionContext.FormFactor);
 					OnOperationEvent(payment);
 				}
@@ -94,7 +96,7 @@ namespace RbaLib.Upp
 			{
 				var opEvent = OperationEventUtils.BuildSwipeEventFields(MsrOperationType.Payment,
 					MsrEventType.OperationFailed, MsrEventNotificationType.OneWay, transactionContext.OperationResult,
-					GetCardTypeValue(transactionContext.PaymentType, transactionContext.CardData.PinData.IsValidPinData(), transactionContext.CardData.CardSource), transactionContext.PaymentOptions,
+					GetCardTypeValue(transactionContext.PaymentType, transactionContext.CardData.PinData.IsValidPinData(), transactionContext.CardData.CardSource, transactionContext.CardData.EmvTags), transactionContext.PaymentOptions,
 					transactionContext.CashbackAmount, transactionContext.FallbackMode, transactionContext.CardData,
 					transactionContext.FormFactor);
 				OnOperationEvent(opEvent);
@@ -345,7 +347,7 @@ namespace RbaLib.Upp
 			{
 				// An explicit LineDisplayMode wins; Default falls back to scrolling only when
 				// lines are appended.
-				if(opt.LineDisplayMode != LineDisplayMode.Default)
+				if(opt.LineDisplayMode != LineDisplayMode.Unspecified)
 				{
 					return opt.LineDisplayMode == LineDisplayMode.Scrolling;
 				}
@@ -410,7 +412,7 @@ namespace RbaLib.Upp
 			private static bool ScaOnlineDeclineTryContact(UppMsrDevice device, UppTransactionContext transactionContext, PaymentAuthorizeResponseData responseData)
 			{
 				// Insert is preferred over retap when the card form factor supports both.
-				var formFactor = ChipDataHelper.GetFormFactor(new ChipData(transactionContext.CardData.EmvTags), transactionContext.CardBrand);
+				var formFactor = ChipDataHelper.GetFormFactor(new ChipData(transactionContext.CardData.EmvTags), transactionContext.CardBrand, false);
 				if (formFactor.SupportsInsert)
 				{
 					//Restart payment as chip, inform card to re-tap and user to insert and re-tap
@@ -448,7 +450,7 @@ namespace RbaLib.Upp
 					return true;
 				}
 
-				var formFactor = ChipDataHelper.GetFormFactor(new ChipData(transactionContext.CardData.EmvTags), transactionContext.CardBrand);
+				var formFactor = ChipDataHelper.GetFormFactor(new ChipData(transactionContext.CardData.EmvTags), transactionContext.CardBrand, false);
 				if (formFactor.SupportsInsert)
 				{
 					//Restart payment as chip, inform card to re-tap and user to insert and re-tap
@@ -471,7 +473,7 @@ namespace RbaLib.Upp
 			private static bool ScaFallForwardToInsert(UppMsrDevice device, UppTransactionContext transactionContext)
 			{
 				// forceChip makes the restarted read go through the chip path and not contactless.
-				transactionContext.ResetForSca(forceChip:true);
+				transactionContext.ResetForSca(disableContactless: true);
 				device.StateMachine.SetStateInDispatch(UppStateId.PaymentStartCardRead);
 				return true;
 			}
@@ -522,7 +524,7 @@ namespace RbaLib.Upp
 					return true;
 				}
 
-				if (transactionContext.CardData.EmvTags.TryGetElement((int)EmvTag.Terminal_Capabilities_9F33, out var terminalCapabilitiesTag))
+				if (transactionContext.CardData.EmvTags.TryGetElement(ChipTags.TerminalCapabilities, out var terminalCapabilitiesTag))
 				{
 					//Terminal must support OnlineEncipheredPin to do this
 					var terminalCapabilities = TerminalCapabilities.Parse(terminalCapabilitiesTag);

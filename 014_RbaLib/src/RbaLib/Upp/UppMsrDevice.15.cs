@@ -921,7 +921,7 @@ namespace RbaLib.Upp
             public override void PostAsyncEvent(MsrOperationEventFields f)
             {
                 // Add some info to make this consistent with other sigcap result types
-                if (f.OperationType == MsrOperationType.None)
+                if (f.OperationType == MsrOperationType.Unknown)
                 {
                     f.OperationType = MsrOperationType.SigCap;
                 }

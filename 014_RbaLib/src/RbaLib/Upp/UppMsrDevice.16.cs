@@ -33,7 +33,7 @@ namespace RbaLib.Upp
             public void BeginOperation(UppTransactionContext transactionContext)
             {
                 // add response filters to make sure next deserialize routine checks security mode before accepting message
-                if (_options.SecurityMode != SecurityMode.NotRequired)
+                if (_options.SecurityMode != SecurityMode.None)
                 {
                     _device.CommManager.AddResponseMessageFilter(_numericResponseFilter);
                     _device.CommManager.AddResponseMessageFilter(_formEntryResponseFilter);
@@ -102,7 +102,7 @@ namespace RbaLib.Upp
 
                             _device.CommManager.SendMessage(
                                 MenuRequest.Serialize(_device.ConfigurationManager.DeviceEncoding, _options.CustomForm ?? string.Empty,
-                                    _options.CustomPrompt, menuStyle: 1, items: _options.MenuItems));
+                                    _options.CustomPrompt, selectedIndex: 1, menuItems: _options.MenuItems));
                             break;
                         default:
                             _device.AbortOperationInDispatch(this,
@@ -188,7 +188,7 @@ namespace RbaLib.Upp
             /// </summary>
             private static bool UseScrollingDisplay(FormDisplayOptions opt)
             {
-                if (opt.LineDisplayMode == LineDisplayMode.Undefined)
+                if (opt.LineDisplayMode == LineDisplayMode.Unspecified)
                     return opt.AppendDisplayLines;
                 return opt.LineDisplayMode == LineDisplayMode.Scrolling;
             }
@@ -645,7 +645,7 @@ namespace RbaLib.Upp
             {
                 // This must use the same condition as BeginOperation so that only filters that
                 // were added get removed.
-                if (_options.SecurityMode != SecurityMode.NotRequired)
+                if (_options.SecurityMode != SecurityMode.None)
                 {
                     _device.CommManager.RemoveResponseMessageFilter(_numericResponseFilter);
                     _device.CommManager.RemoveResponseMessageFilter(_formEntryResponseFilter);

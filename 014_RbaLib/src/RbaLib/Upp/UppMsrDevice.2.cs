@@ -159,7 +159,7 @@ namespace RbaLib.Upp
                 // bit is already set. Don't run this path twice for one read, or the second pass
                 // would switch contactless back on.
                 transactionContext.ActiveReaders ^= UppCardReader.Contactless;
-                if (transactionContext.RequestType == UppCardReadRequestType.Payment)
+                if (transactionContext.RequestType == UppRequestType.Payment)
                 {
                     // The card read restarts from the beginning with the reduced reader set. The
                     // start state must match the request type so a payment is not resumed as a
@@ -177,9 +177,9 @@ namespace RbaLib.Upp
                 // reported the block.
                 var eventFields = new MsrOperationEventFields
                 {
-                    OperationType = transactionContext.RequestType == UppCardReadRequestType.Payment
-                                        ? MsrOperationType.RequestPayment
-                                        : MsrOperationType.RequestCardRead,
+                    OperationType = transactionContext.RequestType == UppRequestType.Payment
+                                        ? MsrOperationType.Payment
+                                        : MsrOperationType.CardRead,
                     Result = MsrOperationResult.AppBlocked,
                     ErrorMessage = "CABLK (App blocked)",
                     NotificationType = MsrEventNotificationType.OneWay,
@@ -229,7 +229,7 @@ namespace RbaLib.Upp
                 DisplayMessageWithDelay(100, "Insert Card");
                 LogMessage(MsrLogLevel.Debug1, "Restarting card read after contactless fall forward");
 
-                if (transactionContext.RequestType == UppCardReadRequestType.Payment)
+                if (transactionContext.RequestType == UppRequestType.Payment)
                 {
                     StateMachine.SetStateInDispatch(UppStateId.PaymentStartCardRead);
                 }
@@ -244,7 +244,7 @@ namespace RbaLib.Upp
                 // Chip fallback case.  Force technical fallback and retry the request
                 transactionContext.FailedNonSwipeAttempts = ConfigurationManager.FallbackOnBadEmvReadLimit;
                 transactionContext.FallbackMode = FallbackMode.Technical;
-                if (transactionContext.RequestType == UppCardReadRequestType.Payment)
+                if (transactionContext.RequestType == UppRequestType.Payment)
                 {
                     StateMachine.SetStateInDispatch(UppStateId.PaymentStartCardRead);
                 }
@@ -454,11 +454,11 @@ namespace RbaLib.Upp
         {
             // Brands already at None are skipped, so only brands that actually change appear in
             // both lists. That keeps the restore set minimal.
-            if (currentSetting != UppDebitCardPreference.None)
+            if (currentSetting != UppDebitCardPreference.NoPreference)
             {
                 // The value is sent as the enum's integer value in decimal text, not as its name.
                 oldSettings.Add(new ConfigurationSetting(configId, ((int)currentSetting).ToString()));
-                newSettings.Add(new ConfigurationSetting(configId, ((int)UppDebitCardPreference.None).ToString()));
+                newSettings.Add(new ConfigurationSetting(configId, ((int)UppDebitCardPreference.NoPreference).ToString()));
             }
         }
         #region Public Fields

@@ -11,6 +11,7 @@ using RbaLib.Upp.Barcode;
 using RbaLib.Upp.Enums;
 using RbaLib.Upp.Messages;
 using RbaLib.Upp.Utilities;
+using FindFileRequest = RbaLib.Upp.Messages.FindFileRequest;
 
 namespace RbaLib.Upp
 {
@@ -130,7 +131,7 @@ namespace RbaLib.Upp
                 // "0000" in a health status version field means the component is absent, so that
                 // attribute is left out instead of being reported with a zero version.
                 const string noneValue = "0000";
-                UnitDataResponse unitDataResult = ConfigurationManager.GetUnitData(getOnDemandComponentFw: true);
+                UnitDataResponse unitDataResult = ConfigurationManager.GetUnitData(true);
 
                 var response = CommManager.SendAndReceive<HealthStatusResponse>(
                     HealthStatusRequest.Serialize(

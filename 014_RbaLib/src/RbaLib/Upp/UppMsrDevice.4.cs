@@ -314,7 +314,7 @@ namespace RbaLib.Upp
                             transactionContext.PaymentOptions.ForceCardType = newPaymentOptions.ForceCardType;
                         // Changing the payment mode also resends the transaction type so the
                         // terminal stays in step with the context.
-                        if (newPaymentOptions.PaymentMode != PaymentMode.Unknown && transactionContext.PaymentOptions.PaymentMode != newPaymentOptions.PaymentMode)
+                        if (newPaymentOptions.PaymentMode != PaymentMode.Unspecified && transactionContext.PaymentOptions.PaymentMode != newPaymentOptions.PaymentMode)
                         {
                             transactionContext.PaymentOptions.PaymentMode = newPaymentOptions.PaymentMode;
                             this.SendTransactionType(transactionContext.PaymentOptions.PaymentMode);
@@ -333,7 +333,7 @@ namespace RbaLib.Upp
                                 // This writes the default Purchase mode onto the new options after
                                 // the payment mode has already been applied above, so it does not
                                 // change the context in this pass.
-                                if (transactionContext.PaymentOptions.PaymentMode == PaymentMode.Unknown && newPaymentOptions.PaymentMode == PaymentMode.Unknown)
+                                if (transactionContext.PaymentOptions.PaymentMode == PaymentMode.Unspecified && newPaymentOptions.PaymentMode == PaymentMode.Unspecified)
                                     newPaymentOptions.PaymentMode = PaymentMode.Purchase;
                                 if (!flag)
                                     transactionContext.PaymentOptions.Amount = newPaymentOptions.Amount;
@@ -341,7 +341,7 @@ namespace RbaLib.Upp
                         }
                         if (newPaymentOptions.ChipData != null)
                             transactionContext.PaymentOptions.ChipData = newPaymentOptions.ChipData;
-                        if (newPaymentOptions.DisableUserCancel.HasValue)
+                        if (newPaymentOptions.DisableUserCancel)
                             transactionContext.PaymentOptions.DisableUserCancel = newPaymentOptions.DisableUserCancel;
                         // New cashback is adopted only when none was set before. The context-held
                         // cashback is then zeroed so the same cashback is not counted twice in the
@@ -538,7 +538,7 @@ namespace RbaLib.Upp
             if (transactionContext.RequestType == UppRequestType.Payment)
             {
                 str = transactionContext.PaymentOptions.ForcedEntryMode ?? string.Empty;
-                if (transactionContext.PaymentOptions.ClearLinesOnStart.HasValue && transactionContext.PaymentOptions.ClearLinesOnStart.Value)
+                if (transactionContext.PaymentOptions.ClearLinesOnStart)
                     this.ClearLineDisplay();
                 this.SendTransactionType(transactionContext.PaymentOptions.PaymentMode);
                 // With optimized quick chip, a return forces the debit payment type first. A

@@ -611,7 +611,7 @@ namespace RbaLib.Upp
             // request without an AID is sent.
             foreach (ChipDataElement emv9FTag in request.CardAids)
             {
-              if (!UppMsrDevice.IsDebitAid(emv9FTag))
+              if (!IsDebitAid(emv9FTag))
               {
                 this.CommManager.SendMessage(EmvExternalAidSelectionRequest.Serialize(this.ConfigurationManager.DeviceEncoding, emv9FTag));
                 this.StateMachine.SetStateInDispatch(UppStateId.WaitForEmvAidSelectionResponse);

@@ -281,9 +281,9 @@ namespace RbaLib.Upp
                                                                                        transactionContext.FallbackMode,
                                                                                        transactionContext.CardData,
                                                                                        signatureRequired: isSignatureRequired,
-                                                                                       signatureData: null,
+                                                                                       sigCapData: null,
                                                                                        formFactor: transactionContext.FormFactor,
-                                                                                       configurationManager: ConfigurationManager);
+                                                                                       config: ConfigurationManager);
                     OnOperationEvent(eventFields);
                 }
             }
@@ -340,7 +340,7 @@ namespace RbaLib.Upp
             MsrLib.ChipDataElement confirmationCode;
             // Tag 1003 carries the device's A/D/E confirmation. Without it there is no way to tell
             // approval from decline, so the operation is aborted.
-            if (!authConfMessage.EmvTags.TryGetElement(Constants.Tag1003, out confirmationCode))
+            if (!authConfMessage.EmvTags.TryGetElement(UppNonEmvTag.ConfirmationResponseCode, out confirmationCode))
             {
                 LogMessage(MsrLogLevel.Critical, "FATAL: 1003 tag missing from 33.05 - probable firmware error. Aborting operation.");
                 AbortOperationInDispatch(OperationEventUtils.CreateFailureResult(MsrOperationResult.DeviceError, transactionContext.CardData, "Firmware error - required tag missing"));
@@ -370,7 +370,7 @@ namespace RbaLib.Upp
                 DisplayMessage(309, Array.Empty<FormParameter>());
 
                 MsrLib.ChipDataElement aidTag;
-                if (transactionContext.CardData.EmvTags.TryGetElement(Constants.Tag84, out aidTag))
+                if (transactionContext.CardData.EmvTags.TryGetElement(ChipTags.DedicatedFileDFName, out aidTag))
                 {
                     transactionContext.CardBrand = _emvAidBrandMap.GetBrandForAid(aidTag.StringValue);
                 }
@@ -441,14 +441,14 @@ namespace RbaLib.Upp
 
             var emvTags = transactionContext.CardData.EmvTags;
             MsrLib.ChipDataElement aidTag;
-            if (!emvTags.TryGetElement(Constants.Tag84, out aidTag))
+            if (!emvTags.TryGetElement(ChipTags.DedicatedFileDFName, out aidTag))
             {
                 return false;
             }
 
             MsrLib.ChipDataElement issuerCountryCodeTag, terminalCountryCodeTag;
-            if (!emvTags.TryGetElement(Constants.Tag5F28, out issuerCountryCodeTag) ||
-                !emvTags.TryGetElement(Constants.Tag9F1A, out terminalCountryCodeTag))
+            if (!emvTags.TryGetElement(ChipTags.IssuerCountryCode, out issuerCountryCodeTag) ||
+                !emvTags.TryGetElement(ChipTags.TerminalCountryCode, out terminalCountryCodeTag))
             {
                 LogMessage(MsrLogLevel.Warning, "Necessary cashback tags were not found");
                 return false;
@@ -470,7 +470,7 @@ namespace RbaLib.Upp
             }
 
             MsrLib.ChipDataElement applicationUsageControlTag;
-            if (!emvTags.TryGetElement(Constants.Tag9F07, out applicationUsageControlTag))
+            if (!emvTags.TryGetElement(ChipTags.ApplicationUsageControl, out applicationUsageControlTag))
             {
                 LogMessage(MsrLogLevel.Warning, "Necessary cashback tags were not found");
                 return false;
@@ -548,9 +548,9 @@ namespace RbaLib.Upp
             MsrLib.ChipDataElement issuerCountryCodeTag;
             MsrLib.ChipDataElement terminalCountryCodeTag;
 
-            if (!emvTags.TryGetElement(Constants.Tag84, out aidTag) ||
-                !emvTags.TryGetElement(Constants.Tag5F28, out issuerCountryCodeTag) ||
-                !emvTags.TryGetElement(Constants.Tag9F1A, out terminalCountryCodeTag))
+            if (!emvTags.TryGetElement(ChipTags.DedicatedFileDFName, out aidTag) ||
+                !emvTags.TryGetElement(ChipTags.IssuerCountryCode, out issuerCountryCodeTag) ||
+                !emvTags.TryGetElement(ChipTags.TerminalCountryCode, out terminalCountryCodeTag))
             {
                 AbortOperationInDispatch(OperationEventUtils.CreateFailureResult(MsrOperationResult.BadRequest, "Necessary cashback tags were not found"));
                 return false;
@@ -582,21 +582,21 @@ namespace RbaLib.Upp
             // missing-tags warning.
             var emvTagRequestList = new[]
             {
-                Constants.Tag84,
-                Constants.Tag5F28,
+                ChipTags.DedicatedFileDFName,
+                ChipTags.IssuerCountryCode,
                 0x5F2A,
                 0x5F36,
-                Constants.Tag9F07,
-                Constants.Tag9F1A,
+                ChipTags.ApplicationUsageControl,
+                ChipTags.TerminalCountryCode,
             };
 
             var cashbackTags = new[]
             {
-                Constants.Tag84,
-                Constants.Tag5F28,
+                ChipTags.DedicatedFileDFName,
+                ChipTags.IssuerCountryCode,
                 0x5F2A,
-                Constants.Tag9F07,
-                Constants.Tag9F1A,
+                ChipTags.ApplicationUsageControl,
+                ChipTags.TerminalCountryCode,
             };
 
             // For contactless the tags are already in the card data. For contact they must be
@@ -701,7 +701,7 @@ namespace RbaLib.Upp
             UpdatePaymentLanguageFromTagData(transactionContext);
 
             MsrLib.ChipDataElement confirmationCode;
-            if (!message.EmvTags.TryGetElement(Constants.Tag1003, out confirmationCode))
+            if (!message.EmvTags.TryGetElement(UppNonEmvTag.ConfirmationResponseCode, out confirmationCode))
             {
                 LogMessage(MsrLogLevel.Critical, "FATAL: 1003 tag missing from 33.05 - probable firmware error. Aborting operation.");
                 AbortOperationInDispatch(OperationEventUtils.CreateFailureResult(MsrOperationResult.DeviceError, transactionContext.CardData, "Firmware error - required tag missing"));
@@ -774,7 +774,7 @@ namespace RbaLib.Upp
             }
 
             MsrLib.ChipDataElement aidTag;
-            if (transactionContext.CardData.EmvTags.TryGetElement(Constants.Tag84, out aidTag))
+            if (transactionContext.CardData.EmvTags.TryGetElement(ChipTags.DedicatedFileDFName, out aidTag))
             {
                 transactionContext.CardBrand = _emvAidBrandMap.GetBrandForAid(aidTag.StringValue);
             }

@@ -11,6 +11,7 @@ using RbaLib.Upp.Emv;
 using RbaLib.Upp.Enums;
 using RbaLib.Upp.Messages;
 using RbaLib.Upp.Utilities;
+using FindFileRequest = RbaLib.Upp.Messages.FindFileRequest;
 using LorroTra;
 
 namespace RbaLib.Upp
@@ -375,10 +376,10 @@ namespace RbaLib.Upp
             // An unknown account type is set to Chequing in both the event fields and the payment
             // state. The MAC block built below is computed from the payment state, so both must
             // carry the same account type.
-            if (fields.AccountType == AccountType.Unknown)
+            if (fields.AccountType == AccountType.Unspecified)
             {
                 fields.AccountType =
-                    transactionContext.PaymentState.AccountType = AccountType.Chequing;
+                    transactionContext.PaymentState.AccountType = AccountType.Checking;
             }
 
             transactionContext.PaymentState.InteracMode = true;
@@ -914,7 +915,7 @@ namespace RbaLib.Upp
                 {
                     // Big message, not at the end yet
                     command = charsSent == 0
-                                  ? PrintRequest.PrintCommand.StartPrintJob
+                                  ? PrintRequest.PrintCommand.StartNewJobFirstPacket
                                   : PrintRequest.PrintCommand.ContinuePrintJob;
                 }
                 else

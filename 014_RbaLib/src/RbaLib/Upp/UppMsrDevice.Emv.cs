@@ -249,7 +249,7 @@ namespace RbaLib.Upp
             var fields = OperationEventUtils.BuildSwipeEventFields(MsrOperationType.Payment, MsrEventType.Authorize,
                 MsrEventNotificationType.ResponseRequired, MsrOperationResult.Unspecified,
                 GetCardTypeValue(transactionContext.PaymentType,
-                    Utils.IsValidPinData(transactionContext.CardData.PinData), transactionContext.CardData.CardSource),
+                    Utils.IsValidPinData(transactionContext.CardData.PinData), transactionContext.CardData.CardSource, transactionContext.CardData.EmvTags),
                 transactionContext.PaymentOptions, transactionContext.CashbackAmount, transactionContext.FallbackMode,
                 transactionContext.CardData, transactionContext.FormFactor);
             // Tells the host whether this authorization answers an SCA upgrade request.
@@ -554,7 +554,7 @@ namespace RbaLib.Upp
                         fields = OperationEventUtils.BuildSwipePaymentCompleteEvent(
                             GetCardTypeValue(transactionContext.PaymentType,
                                 Utils.IsValidPinData(transactionContext.CardData.PinData),
-                                transactionContext.CardData.CardSource),
+                                transactionContext.CardData.CardSource, transactionContext.CardData.EmvTags),
                             transactionContext.PaymentOptions, transactionContext.CashbackAmount,
                             transactionContext.FallbackMode, transactionContext.CardData, false,
                             transactionContext.SignatureData.Serialize(), transactionContext.FormFactor);

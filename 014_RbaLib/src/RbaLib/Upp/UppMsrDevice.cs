@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using MsrLib;
+using MsrLib.Enums;
 using RbaLib.Upp.Enums;
 using RbaLib.Upp.Utilities;
 using RbaLib.Utilities;
@@ -511,7 +512,8 @@ namespace RbaLib.Upp
                 ConfigurationManager.DeviceEncoding, 
                 transactionContext.EmvUpdateSteps.Steps,
                 transactionContext.EmvSuspendSteps.Steps,
-                timeout: -1));
+                resendTimer: -1,
+                emvTags: string.Empty));
             StateMachine.SetStateInDispatch(UppStateId.WaitForEmvContactStartTransactionResponse);
         }
         private void OnEmvQuickChipCardRead(UppTransactionContext transactionContext)

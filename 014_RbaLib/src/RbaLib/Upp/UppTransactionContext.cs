@@ -144,7 +144,7 @@ namespace RbaLib.Upp
     /// Restarts the card read for an SCA upgrade using a deep copy of OriginalPaymentOptions, which
     /// must be set beforehand.
     /// </summary>
-    internal void ResetForSca(Boolean disableContactless)
+    internal void ResetForSca(Boolean disableContactless = false)
     {
       CardData.Reset();
       // XOR toggles the contactless flag, so it only turns contactless off if it is currently on.

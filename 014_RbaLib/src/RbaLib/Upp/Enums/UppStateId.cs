@@ -10,6 +10,7 @@ namespace RbaLib.Upp.Enums
         /// Idle is 1 and holds no transaction. New states added in the middle would renumber every
         /// state after them.
         /// </summary>
+        None = 0,
         Idle = 1,
         /// <summary>
         /// The card-read flow uses 2 to 5 and the payment flow starts at 6.

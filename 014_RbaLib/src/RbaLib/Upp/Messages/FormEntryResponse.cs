@@ -35,6 +35,13 @@ namespace RbaLib.Upp.Messages
 		/// <summary>
 		/// Identifies the exit status of the current form entry session.
 		/// </summary>
+		/// <summary>Key ids of the function keys the driver reacts to.</summary>
+		public enum FunctionKeyPress
+		{
+			/// <summary>The cancel key, function key 27 (ESC).</summary>
+			Cancel27 = 27
+		}
+
 		public enum ExitType
 		{
 			Unknown = 0,

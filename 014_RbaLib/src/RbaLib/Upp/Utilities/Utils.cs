@@ -86,7 +86,7 @@ namespace RbaLib.Upp.Utilities
             return (SecretString)Encoding.ASCII.GetBytes(source);
         }
 
-        public static string FormatApplicationVersion(string version)
+        public static string FormatApplicationVersion(this string version)
         {
             // A single-digit major version gets a leading zero: "1.2" becomes "01.2".
             if (version.Split(new[] { "." }, StringSplitOptions.None)[0].Length == 1)
@@ -97,7 +97,7 @@ namespace RbaLib.Upp.Utilities
             return version;
         }
 
-        public static bool IsValidPinData(string pinData)
+        public static bool IsValidPinData(this string pinData)
         {
             return (!String.IsNullOrEmpty(pinData)) && pinData.Length > 20;
         }
@@ -122,7 +122,7 @@ namespace RbaLib.Upp.Utilities
             return version.ToString();
         }
 
-        public static MsrOperationResult GetOperationResult(AuthorizationStatus status)
+        public static MsrOperationResult GetOperationResult(this AuthorizationStatus status)
         {
             // Approved statuses are checked before the switch, so they map to Success whatever
             // case they might also fall under.
