@@ -5,9 +5,12 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Collections.Generic;
 using MsrLib;
+using MsrLib.Enums;
 using MsrLib.Logging;
 using RbaLib.Upp;
+using RbaLib.Upp.Barcode;
 using RbaLib.Upp.Enums;
 using RbaLib.Upp.Messages;
 using RbaLib.Upp.Utilities;
@@ -155,6 +158,117 @@ namespace Enterprise.Tests.RbaLib
                     Assert.Equal(new Version(8, 1, 2), unitData.GetUppVersion());
                     // Asked again without a refresh, the data read is kept and the terminal is not asked.
                     Assert.Same(unitData, device.ConfigurationManager.GetUnitData(false));
+                }
+            }
+            finally
+            {
+                device?.Dispose();
+                server.Stop();
+            }
+        }
+    
+        /// <summary>
+        /// Answers the driver's requests like a terminal would, by message number, until the
+        /// file read ("65.") that ends the configuration load; returns the requests seen.
+        /// </summary>
+        private static List<string> AnswerConfigurationLoad(Stream link)
+        {
+            var seen = new List<string>();
+            while (true)
+            {
+                string request = ReadFrame(link);
+                link.WriteByte(0x06);
+                seen.Add(request);
+                switch (request.Substring(0, 3))
+                {
+                    case "07.":
+                        string[] unit = Enumerable.Repeat(string.Empty, 24).ToArray();
+                        unit[2] = "12345678";
+                        unit[8] = "8.1.2-0005";
+                        WriteFrame(link, "07." + string.Join("\x1C", unit));
+                        break;
+                    case "08.":
+                        string[] health = Enumerable.Repeat("0", 26).ToArray();
+                        health[18] = "OK";
+                        health[19] = "RBA-UPP";
+                        health[24] = "NO";
+                        WriteFrame(link, "08." + string.Join("\x1C", health));
+                        break;
+                    case "61.":
+                        WriteFrame(link, "61.2" + string.Join("\x1C",
+                            "19\x1D" + "7\x1D" + "1",
+                            "2\x1D" + "1\x1D" + "2000",
+                            "2\x1D" + "4\x1D" + "500",
+                            "15\x1D" + "1\x1D" + "4",
+                            "21\x1D" + "1\x1D" + "A0000000031010 00 1 02 0 0 0 0 1"));
+                        break;
+                    case "29.":
+                        WriteFrame(link, "29.20" + request.Substring(5, 6) + "KSN_0:FFFF9876543210E00001\nKCV_M0:1A2B3C\nKCV_M1:4D5E6F");
+                        break;
+                    case "65.":
+                        WriteFrame(link, "65.1");
+                        link.ReadByte();
+                        return seen;
+                }
+                link.ReadByte();
+            }
+        }
+
+        [Fact]
+        public void InitializeLoadsTheTerminalConfiguration()
+        {
+            var kernel = new MsrLibKernelImpl();
+            kernel.Logger = NullMsrLogger.NullLogger;
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            UppMsrDevice device = null;
+            try
+            {
+                using (var terminal = new TcpClient())
+                {
+                    terminal.Connect((IPEndPoint)server.LocalEndpoint);
+                    var cp = new MsrDeviceCreateParams
+                    {
+                        DeviceInfo = new EnumeratedSocketDevice("upp", new SocketDevice(server.AcceptSocket())),
+                        Kernel = kernel,
+                        Logger = NullMsrLogger.NullLogger,
+                    };
+                    device = Assert.IsType<UppMsrDevice>(new UppMsrDeviceFactory(kernel).GetFactoryMethod(cp, NullMsrLogger.NullLogger)(cp));
+
+                    List<string> seen = null;
+                    var terminalThread = new Thread(() => seen = AnswerConfigurationLoad(terminal.GetStream()));
+                    terminalThread.Start();
+
+                    device.MessageQueue.DangerousSetActiveThread();
+                    UppConfigurationManager config = device.ConfigurationManager;
+                    config.Initialize();
+                    Assert.True(terminalThread.Join(5000));
+
+                    Assert.Equal(new[] { "07.", "08.", "61.", "29.", "65." }, seen.Select(r => r.Substring(0, 3)));
+                    Assert.Equal("29.00000810", seen[3]);
+
+                    // Health data: application name, signature pen, no camera.
+                    Assert.Equal("RBA-UPP", config.ApplicationName);
+                    Assert.True(config.IsSigCapSupported);
+                    Assert.Equal(CameraSupportStatus.NoCameraInstalled, config.CameraStatus);
+
+                    // Configuration ids, and what the driver makes of them.
+                    Assert.True(config.IsInteracEnabled);
+                    Assert.True(config.CashBackOptions.Enabled);
+                    Assert.Equal(2000, config.CashBackOptions.MaxCashback);
+                    Assert.Equal(500, config.CashBackOptions.GetQuickSelectOption(1));
+                    Assert.Equal(BarcodeDeviceType.Imager, config.BarcodeDeviceType);
+                    Assert.False(config.IsEmvSupported);
+                    Assert.Equal(CardBrand.Visa, config.EmvAidConfigurations["A0000000031010"].CardBrand);
+
+                    // SMID status: PIN key 0 and both master keys.
+                    Assert.True(config.KeyTable.ContainsKey('0'));
+                    Assert.False(config.KeyTable.ContainsKey('1'));
+                    Assert.True(config.IsMasterKeyAvailable);
+
+                    // No configuration file on the terminal: the defaults apply.
+                    Assert.Equal(2, config.DefaultCurrencyExponent);
+                    Assert.True(config.EnableSwipeCashback);
                 }
             }
             finally
