@@ -2,8 +2,8 @@ namespace RbaLib.Upp.Enums
 {
     /// <summary>
     /// Terminal variable ids read with "29." and written with "28.", sent as six decimal digits.
-    /// The display lines 111-119 and the signature blocks 700-709 are addressed by adding an
-    /// offset to the first id.
+    /// The display lines 111-119 are sent by number; the signature blocks 700-709 are addressed
+    /// by adding the block offset to SIGNATURE_BLOCK1.
     /// </summary>
     internal enum UppVariableId
     {
