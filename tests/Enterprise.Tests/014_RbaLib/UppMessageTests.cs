@@ -106,8 +106,11 @@ namespace Enterprise.Tests.RbaLib
             s.WriteByte(lrc);
         }
 
-        [Fact]
-        public void ConfigurationManagerReadsUnitDataFromTheTerminal()
+        /// <summary>
+        /// A UPP driver made by its factory for a terminal that dialled in over loopback; the test
+        /// is the terminal on the other end and the caller's thread is the driver's dispatch thread.
+        /// </summary>
+        private static void WithUppDevice(Action<UppMsrDevice, Stream> test)
         {
             var kernel = new MsrLibKernelImpl();
             kernel.Logger = NullMsrLogger.NullLogger;
@@ -118,7 +121,6 @@ namespace Enterprise.Tests.RbaLib
             {
                 using (var terminal = new TcpClient())
                 {
-                    // A terminal dialled in: the listener hands its socket on as a "upp" socket device.
                     terminal.Connect((IPEndPoint)server.LocalEndpoint);
                     var cp = new MsrDeviceCreateParams
                     {
@@ -126,38 +128,12 @@ namespace Enterprise.Tests.RbaLib
                         Kernel = kernel,
                         Logger = NullMsrLogger.NullLogger,
                     };
-
                     MsrDeviceFactoryMethod create = new UppMsrDeviceFactory(kernel).GetFactoryMethod(cp, NullMsrLogger.NullLogger);
                     Assert.NotNull(create);
                     device = Assert.IsType<UppMsrDevice>(create(cp));
-
-                    string request = null;
-                    var link = terminal.GetStream();
-                    var terminalThread = new Thread(() =>
-                    {
-                        request = ReadFrame(link);
-                        link.WriteByte(0x06);
-                        string[] fields = Enumerable.Repeat(string.Empty, 24).ToArray();
-                        fields[0] = "INGNAR";
-                        fields[1] = "LANE3000";
-                        fields[2] = "12345678";
-                        fields[8] = "8.1.2-0005";
-                        WriteFrame(link, "07." + string.Join("\x1C", fields));
-                        link.ReadByte();
-                    });
-                    terminalThread.Start();
-
-                    // The driver's initialization runs on the caller's thread as its dispatch thread.
                     device.MessageQueue.DangerousSetActiveThread();
-                    var unitData = device.ConfigurationManager.GetUnitData(true);
-                    Assert.True(terminalThread.Join(5000));
 
-                    Assert.Equal("07.", request);
-                    Assert.Equal("12345678", unitData.UnitSerialNumber);
-                    Assert.Equal("LANE3000", unitData.TerminalId);
-                    Assert.Equal(new Version(8, 1, 2), unitData.GetUppVersion());
-                    // Asked again without a refresh, the data read is kept and the terminal is not asked.
-                    Assert.Same(unitData, device.ConfigurationManager.GetUnitData(false));
+                    test(device, terminal.GetStream());
                 }
             }
             finally
@@ -166,7 +142,73 @@ namespace Enterprise.Tests.RbaLib
                 server.Stop();
             }
         }
-    
+
+        /// <summary>Runs the terminal's side of one exchange: takes a request, ACKs it, answers and takes the ACK.</summary>
+        private static Thread AnswerOnce(Stream link, Func<string, string> answer, Action<string> seen)
+        {
+            var thread = new Thread(() =>
+            {
+                string request = ReadFrame(link);
+                link.WriteByte(0x06);
+                seen(request);
+                WriteFrame(link, answer(request));
+                link.ReadByte();
+            });
+            thread.Start();
+            return thread;
+        }
+
+        [Fact]
+        public void ConfigurationManagerReadsUnitDataFromTheTerminal()
+        {
+            WithUppDevice((device, link) =>
+            {
+                string request = null;
+                string[] fields = Enumerable.Repeat(string.Empty, 24).ToArray();
+                fields[0] = "INGNAR";
+                fields[1] = "LANE3000";
+                fields[2] = "12345678";
+                fields[8] = "8.1.2-0005";
+                Thread terminal = AnswerOnce(link, r => "07." + string.Join("\x1C", fields), r => request = r);
+
+                var unitData = device.ConfigurationManager.GetUnitData(true);
+                Assert.True(terminal.Join(5000));
+
+                Assert.Equal("07.", request);
+                Assert.Equal("12345678", unitData.UnitSerialNumber);
+                Assert.Equal("LANE3000", unitData.TerminalId);
+                Assert.Equal(new Version(8, 1, 2), unitData.GetUppVersion());
+                // Asked again without a refresh, the data read is kept and the terminal is not asked.
+                Assert.Same(unitData, device.ConfigurationManager.GetUnitData(false));
+            });
+        }
+
+        [Fact]
+        public void ConfigurationWriteUpdatesTheSettingOnlyWhenTheTerminalTakesIt()
+        {
+            WithUppDevice((device, link) =>
+            {
+                UppConfigurationManager config = device.ConfigurationManager;
+                var changed = new List<string>();
+                config.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+
+                string request = null;
+                Thread terminal = AnswerOnce(link, r => "60.2", r => request = r);
+                Assert.True(config.SetConfigurationValue(UppConfigurationIds.BarcodeDeviceType, "3"));
+                Assert.True(terminal.Join(5000));
+                Assert.Equal("60.15\x1D" + "1\x1D" + "3\x1C", request);
+                Assert.Equal(BarcodeDeviceType.Laser, config.BarcodeDeviceType);
+                Assert.Equal(new[] { "BarcodeDeviceType" }, changed);
+
+                // Refused (invalid id): false, and the setting and the listeners are left alone.
+                terminal = AnswerOnce(link, r => "60.3", r => request = r);
+                Assert.False(config.SetConfigurationValue(UppConfigurationIds.BarcodeDeviceType, "0"));
+                Assert.True(terminal.Join(5000));
+                Assert.Equal(BarcodeDeviceType.Laser, config.BarcodeDeviceType);
+                Assert.Single(changed);
+            });
+        }
+
         /// <summary>
         /// Answers the driver's requests like a terminal would, by message number, until the
         /// file read ("65.") that ends the configuration load; returns the requests seen.
@@ -217,65 +259,42 @@ namespace Enterprise.Tests.RbaLib
         [Fact]
         public void InitializeLoadsTheTerminalConfiguration()
         {
-            var kernel = new MsrLibKernelImpl();
-            kernel.Logger = NullMsrLogger.NullLogger;
-            var server = new TcpListener(IPAddress.Loopback, 0);
-            server.Start();
-            UppMsrDevice device = null;
-            try
+            WithUppDevice((device, link) =>
             {
-                using (var terminal = new TcpClient())
-                {
-                    terminal.Connect((IPEndPoint)server.LocalEndpoint);
-                    var cp = new MsrDeviceCreateParams
-                    {
-                        DeviceInfo = new EnumeratedSocketDevice("upp", new SocketDevice(server.AcceptSocket())),
-                        Kernel = kernel,
-                        Logger = NullMsrLogger.NullLogger,
-                    };
-                    device = Assert.IsType<UppMsrDevice>(new UppMsrDeviceFactory(kernel).GetFactoryMethod(cp, NullMsrLogger.NullLogger)(cp));
+                List<string> seen = null;
+                var terminal = new Thread(() => seen = AnswerConfigurationLoad(link));
+                terminal.Start();
 
-                    List<string> seen = null;
-                    var terminalThread = new Thread(() => seen = AnswerConfigurationLoad(terminal.GetStream()));
-                    terminalThread.Start();
+                UppConfigurationManager config = device.ConfigurationManager;
+                config.Initialize();
+                Assert.True(terminal.Join(5000));
 
-                    device.MessageQueue.DangerousSetActiveThread();
-                    UppConfigurationManager config = device.ConfigurationManager;
-                    config.Initialize();
-                    Assert.True(terminalThread.Join(5000));
+                Assert.Equal(new[] { "07.", "08.", "61.", "29.", "65." }, seen.Select(r => r.Substring(0, 3)));
+                Assert.Equal("29.00000810", seen[3]);
 
-                    Assert.Equal(new[] { "07.", "08.", "61.", "29.", "65." }, seen.Select(r => r.Substring(0, 3)));
-                    Assert.Equal("29.00000810", seen[3]);
+                // Health data: application name, signature pen, no camera.
+                Assert.Equal("RBA-UPP", config.ApplicationName);
+                Assert.True(config.IsSigCapSupported);
+                Assert.Equal(CameraSupportStatus.NoCameraInstalled, config.CameraStatus);
 
-                    // Health data: application name, signature pen, no camera.
-                    Assert.Equal("RBA-UPP", config.ApplicationName);
-                    Assert.True(config.IsSigCapSupported);
-                    Assert.Equal(CameraSupportStatus.NoCameraInstalled, config.CameraStatus);
+                // Configuration ids, and what the driver makes of them.
+                Assert.True(config.IsInteracEnabled);
+                Assert.True(config.CashBackOptions.Enabled);
+                Assert.Equal(2000, config.CashBackOptions.MaxCashback);
+                Assert.Equal(500, config.CashBackOptions.GetQuickSelectOption(1));
+                Assert.Equal(BarcodeDeviceType.Imager, config.BarcodeDeviceType);
+                Assert.False(config.IsEmvSupported);
+                Assert.Equal(CardBrand.Visa, config.EmvAidConfigurations["A0000000031010"].CardBrand);
 
-                    // Configuration ids, and what the driver makes of them.
-                    Assert.True(config.IsInteracEnabled);
-                    Assert.True(config.CashBackOptions.Enabled);
-                    Assert.Equal(2000, config.CashBackOptions.MaxCashback);
-                    Assert.Equal(500, config.CashBackOptions.GetQuickSelectOption(1));
-                    Assert.Equal(BarcodeDeviceType.Imager, config.BarcodeDeviceType);
-                    Assert.False(config.IsEmvSupported);
-                    Assert.Equal(CardBrand.Visa, config.EmvAidConfigurations["A0000000031010"].CardBrand);
+                // SMID status: PIN key 0 and both master keys.
+                Assert.True(config.KeyTable.ContainsKey('0'));
+                Assert.False(config.KeyTable.ContainsKey('1'));
+                Assert.True(config.IsMasterKeyAvailable);
 
-                    // SMID status: PIN key 0 and both master keys.
-                    Assert.True(config.KeyTable.ContainsKey('0'));
-                    Assert.False(config.KeyTable.ContainsKey('1'));
-                    Assert.True(config.IsMasterKeyAvailable);
-
-                    // No configuration file on the terminal: the defaults apply.
-                    Assert.Equal(2, config.DefaultCurrencyExponent);
-                    Assert.True(config.EnableSwipeCashback);
-                }
-            }
-            finally
-            {
-                device?.Dispose();
-                server.Stop();
-            }
+                // No configuration file on the terminal: the defaults apply.
+                Assert.Equal(2, config.DefaultCurrencyExponent);
+                Assert.True(config.EnableSwipeCashback);
+            });
         }
     }
 }
