@@ -209,9 +209,39 @@ namespace Enterprise.Tests.RbaLib
             });
         }
 
+        /// <summary>The terminal's answers to the configuration load: unit data, health data, configuration ids.</summary>
+        private static string ConfigurationLoadAnswer(string request)
+        {
+            switch (request.Substring(0, 3))
+            {
+                case "07.":
+                    string[] unit = Enumerable.Repeat(string.Empty, 24).ToArray();
+                    unit[2] = "12345678";
+                    unit[8] = "8.1.2-0005";
+                    return "07." + string.Join("\x1C", unit);
+                case "08.":
+                    string[] health = Enumerable.Repeat("0", 26).ToArray();
+                    health[18] = "OK";
+                    health[19] = "RBA-UPP";
+                    health[24] = "NO";
+                    return "08." + string.Join("\x1C", health);
+                case "61.":
+                    return "61.2" + string.Join("\x1C",
+                        "19\x1D" + "7\x1D" + "1",
+                        "2\x1D" + "1\x1D" + "2000",
+                        "2\x1D" + "4\x1D" + "500",
+                        "15\x1D" + "1\x1D" + "4",
+                        "21\x1D" + "1\x1D" + "A0000000031010 00 1 02 0 0 0 0 1");
+                case "29.":
+                    return "29.20" + request.Substring(5, 6) + "KSN_0:FFFF9876543210E00001\nKCV_M0:1A2B3C\nKCV_M1:4D5E6F";
+                default:
+                    return "65.1";
+            }
+        }
+
         /// <summary>
-        /// Answers the driver's requests like a terminal would, by message number, until the
-        /// file read ("65.") that ends the configuration load; returns the requests seen.
+        /// Answers the driver's configuration load like a terminal would, until the file read
+        /// ("65.") that ends it; returns the requests seen.
         /// </summary>
         private static List<string> AnswerConfigurationLoad(Stream link)
         {
@@ -221,38 +251,10 @@ namespace Enterprise.Tests.RbaLib
                 string request = ReadFrame(link);
                 link.WriteByte(0x06);
                 seen.Add(request);
-                switch (request.Substring(0, 3))
-                {
-                    case "07.":
-                        string[] unit = Enumerable.Repeat(string.Empty, 24).ToArray();
-                        unit[2] = "12345678";
-                        unit[8] = "8.1.2-0005";
-                        WriteFrame(link, "07." + string.Join("\x1C", unit));
-                        break;
-                    case "08.":
-                        string[] health = Enumerable.Repeat("0", 26).ToArray();
-                        health[18] = "OK";
-                        health[19] = "RBA-UPP";
-                        health[24] = "NO";
-                        WriteFrame(link, "08." + string.Join("\x1C", health));
-                        break;
-                    case "61.":
-                        WriteFrame(link, "61.2" + string.Join("\x1C",
-                            "19\x1D" + "7\x1D" + "1",
-                            "2\x1D" + "1\x1D" + "2000",
-                            "2\x1D" + "4\x1D" + "500",
-                            "15\x1D" + "1\x1D" + "4",
-                            "21\x1D" + "1\x1D" + "A0000000031010 00 1 02 0 0 0 0 1"));
-                        break;
-                    case "29.":
-                        WriteFrame(link, "29.20" + request.Substring(5, 6) + "KSN_0:FFFF9876543210E00001\nKCV_M0:1A2B3C\nKCV_M1:4D5E6F");
-                        break;
-                    case "65.":
-                        WriteFrame(link, "65.1");
-                        link.ReadByte();
-                        return seen;
-                }
+                WriteFrame(link, ConfigurationLoadAnswer(request));
                 link.ReadByte();
+                if (request.StartsWith("65."))
+                    return seen;
             }
         }
 
@@ -294,6 +296,75 @@ namespace Enterprise.Tests.RbaLib
                 // No configuration file on the terminal: the defaults apply.
                 Assert.Equal(2, config.DefaultCurrencyExponent);
                 Assert.True(config.EnableSwipeCashback);
+            });
+        }
+    
+        /// <summary>
+        /// A terminal that answers the driver until the link closes: offline, status, unit and
+        /// health data, configuration reads and writes, variables and file reads; other messages
+        /// (forms) are only ACKed. Every request is recorded.
+        /// </summary>
+        private static Thread RunTerminal(Stream link, List<string> seen)
+        {
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        string request = ReadFrame(link);
+                        link.WriteByte(0x06);
+                        lock (seen)
+                            seen.Add(request);
+                        string answer;
+                        switch (request.Substring(0, 3))
+                        {
+                            case "00.": answer = "00.0000"; break;
+                            case "11.": answer = "11.99Welcome\x1C" + "ADVERT.K3Z"; break;
+                            case "60.": answer = "60.2"; break;
+                            case "65.": answer = "65.1"; break;
+                            case "28.": answer = request[3] == '1' ? "28.20" + request.Substring(5, 6) : null; break;
+                            case "29.": answer = "29.20" + request.Substring(5, 6) + (request.EndsWith("810") ? "KSN_0:FFFF9876543210E00001" : "1"); break;
+                            case "07.":
+                            case "08.":
+                            case "61.": answer = ConfigurationLoadAnswer(request); break;
+                            default: answer = null; break;
+                        }
+                        if (answer != null)
+                        {
+                            WriteFrame(link, answer);
+                            link.ReadByte();
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                    // The link closed at the end of the test.
+                }
+            });
+            thread.IsBackground = true;
+            thread.Start();
+            return thread;
+        }
+
+        [Fact]
+        public void PreInitializeAndInitializeBringTheTerminalOnline()
+        {
+            WithUppDevice((device, link) =>
+            {
+                var seen = new List<string>();
+                RunTerminal(link, seen);
+
+                device.PreInitialize();
+                device.Initialize(true);
+
+                string[] order;
+                lock (seen)
+                    order = seen.Select(r => r.Substring(0, 3)).ToArray();
+                Assert.Equal(new[] { "00.", "11.", "07.", "08.", "61.", "29.", "65." }, order.Take(7));
+                Assert.Equal("11.01", seen[1]);
+                // With the lane open the terminal is put into its advertising form.
+                Assert.True(SpinWait.SpinUntil(() => { lock (seen) return seen.Any(r => r.Contains("AD1.K3Z")); }, 5000));
             });
         }
     }
