@@ -322,6 +322,8 @@ namespace Enterprise.Tests.RbaLib
                             case "00.": answer = "00.0000"; break;
                             case "11.": answer = "11.99Welcome\x1C" + "ADVERT.K3Z"; break;
                             case "60.": answer = "60.2"; break;
+                            case "24.": answer = request.StartsWith("24.EACCOUNT") ? "24.06" : null; break;
+                            case "23.": answer = "23.0M%B4111111111111111^TEST/CARD^29121010000000000000?\x1C" + ";4111111111111111=29121010000000000000?"; break;
                             case "65.": answer = "65.1"; break;
                             case "28.": answer = request[3] == '1' ? "28.20" + request.Substring(5, 6) : null; break;
                             case "29.": answer = "29.20" + request.Substring(5, 6) + (request.EndsWith("810") ? "KSN_0:FFFF9876543210E00001" : "1"); break;
@@ -330,11 +332,9 @@ namespace Enterprise.Tests.RbaLib
                             case "61.": answer = ConfigurationLoadAnswer(request); break;
                             default: answer = null; break;
                         }
+                        // The driver's ACK of the answer is skipped by the next read.
                         if (answer != null)
-                        {
                             WriteFrame(link, answer);
-                            link.ReadByte();
-                        }
                     }
                 }
                 catch (Exception)
@@ -366,6 +366,81 @@ namespace Enterprise.Tests.RbaLib
                 // With the lane open the terminal is put into its advertising form.
                 Assert.True(SpinWait.SpinUntil(() => { lock (seen) return seen.Any(r => r.Contains("AD1.K3Z")); }, 5000));
             });
+        }
+    
+        [Fact]
+        public void SwipedCreditSaleThroughTheKernel()
+        {
+            var kernel = new MsrLibKernelImpl();
+            kernel.Logger = NullMsrLogger.NullLogger;
+            kernel.GetLane(1, true).SetLaneOpen(true);
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            try
+            {
+                using (var terminal = new TcpClient())
+                {
+                    terminal.Connect((IPEndPoint)server.LocalEndpoint);
+                    var cp = new MsrDeviceCreateParams
+                    {
+                        DeviceInfo = new EnumeratedSocketDevice("upp", new SocketDevice(server.AcceptSocket())),
+                        Kernel = kernel,
+                        Logger = kernel.Logger,
+                    };
+                    MsrDeviceFactoryMethod create = new UppMsrDeviceFactory(kernel).GetFactoryMethod(cp, kernel.Logger);
+                    var seen = new List<string>();
+                    RunTerminal(terminal.GetStream(), seen);
+
+                    // The kernel attaches the driver to lane 1: PreInitialize, identity, Initialize.
+                    IMsrDeviceEndpoint endpoint;
+                    IMsrDeviceInstance instance = kernel.AttachToMockMsrDevice(1, kcp => create(cp), new MsrDeviceProperties { Driver = "upp", DevicePath = "UPPTEST" }, out endpoint);
+                    Assert.NotNull(instance);
+
+                    var events = new List<MsrOperationEventArgs>();
+                    var options = new PaymentOptions { PaymentMode = PaymentMode.Purchase, Amount = 12.34m, TenderAmount = 12.34m };
+                    using (IMsrPaymentOperation op = instance.OpenPaymentOperation(options))
+                    {
+                        op.Event += (s, e) =>
+                        {
+                            if (e.EventType == MsrEventType.ProgressReport)
+                                return;
+                            lock (events)
+                                events.Add(e);
+                            if (e.EventType == MsrEventType.Authorize)
+                                e.GetEventCallbacks<IAuthorizeEventCallbacks>().ProcessAuthResponse(new HostResponseData
+                                {
+                                    AuthorizationResult = AuthorizationStatus.OnlineApproval,
+                                    ApprovedAmount = 12.34m,
+                                    ApprovalCode = "123456",
+                                    SuppressSignaturePrompt = true,
+                                });
+                        };
+                        op.Begin();
+                        Assert.Equal(MsrOperationRunResult.Complete, op.Run(null, 15000, true));
+                    }
+
+                    lock (events)
+                    {
+                        Assert.Equal(new[] { "Authorize", "PaymentComplete" },
+                            events.Where(e => e.EventType != MsrEventType.DeviceIdle).Select(e => e.EventType.ToString()));
+                        MsrOperationEventArgs authorize = events[0];
+                        Assert.Equal("credit", authorize.CardType);
+                        Assert.Equal(12.34m, authorize.TransactionAmount);
+                        Assert.Equal(MsrOperationResult.Success, events[1].Result);
+                    }
+                    lock (seen)
+                    {
+                        // Transaction type, amount, then the card read on the magstripe reader.
+                        Assert.Contains("14.01", seen);
+                        Assert.Contains("13.1234", seen);
+                        Assert.Contains(seen, r => r.StartsWith("23.") && r.EndsWith("M"));
+                    }
+                }
+            }
+            finally
+            {
+                server.Stop();
+            }
         }
     }
 }
