@@ -80,8 +80,6 @@ namespace RbaLib.Upp
                 transactionContext.CardData.PinData = encryptedPinBlock.StringValue;
             }
 
-            // An abort from here on must cancel the chip transaction on the device.
-            transactionContext.SendTransactionCancelOnAbort = true;
             StateMachine.SetStateInDispatch(UppStateId.EmvSendHostAuthorizationRequest);
         }
 
@@ -129,7 +127,6 @@ namespace RbaLib.Upp
             }
 
             transactionContext.CardData.EmvTags.Merge(message.EmvTags);
-            transactionContext.SendTransactionCancelOnAbort = false;
 
             if (ConfigurationManager.IsEncryptionEnabled && transactionContext.CardData.OnGuardEncryptionData == null)
             {
