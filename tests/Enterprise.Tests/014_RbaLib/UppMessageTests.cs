@@ -368,8 +368,11 @@ namespace Enterprise.Tests.RbaLib
             });
         }
     
-        [Fact]
-        public void SwipedCreditSaleThroughTheKernel()
+        /// <summary>
+        /// A terminal over loopback, attached by the kernel to lane 1 through the UPP factory
+        /// (PreInitialize, identity, Initialize) and answered by <see cref="RunTerminal"/>.
+        /// </summary>
+        private static void WithAttachedTerminal(Action<IMsrDeviceInstance, List<string>> test)
         {
             var kernel = new MsrLibKernelImpl();
             kernel.Logger = NullMsrLogger.NullLogger;
@@ -391,56 +394,93 @@ namespace Enterprise.Tests.RbaLib
                     var seen = new List<string>();
                     RunTerminal(terminal.GetStream(), seen);
 
-                    // The kernel attaches the driver to lane 1: PreInitialize, identity, Initialize.
                     IMsrDeviceEndpoint endpoint;
                     IMsrDeviceInstance instance = kernel.AttachToMockMsrDevice(1, kcp => create(cp), new MsrDeviceProperties { Driver = "upp", DevicePath = "UPPTEST" }, out endpoint);
                     Assert.NotNull(instance);
 
-                    var events = new List<MsrOperationEventArgs>();
-                    var options = new PaymentOptions { PaymentMode = PaymentMode.Purchase, Amount = 12.34m, TenderAmount = 12.34m };
-                    using (IMsrPaymentOperation op = instance.OpenPaymentOperation(options))
-                    {
-                        op.Event += (s, e) =>
-                        {
-                            if (e.EventType == MsrEventType.ProgressReport)
-                                return;
-                            lock (events)
-                                events.Add(e);
-                            if (e.EventType == MsrEventType.Authorize)
-                                e.GetEventCallbacks<IAuthorizeEventCallbacks>().ProcessAuthResponse(new HostResponseData
-                                {
-                                    AuthorizationResult = AuthorizationStatus.OnlineApproval,
-                                    ApprovedAmount = 12.34m,
-                                    ApprovalCode = "123456",
-                                    SuppressSignaturePrompt = true,
-                                });
-                        };
-                        op.Begin();
-                        Assert.Equal(MsrOperationRunResult.Complete, op.Run(null, 15000, true));
-                    }
-
-                    lock (events)
-                    {
-                        Assert.Equal(new[] { "Authorize", "PaymentComplete" },
-                            events.Where(e => e.EventType != MsrEventType.DeviceIdle).Select(e => e.EventType.ToString()));
-                        MsrOperationEventArgs authorize = events[0];
-                        Assert.Equal("credit", authorize.CardType);
-                        Assert.Equal(12.34m, authorize.TransactionAmount);
-                        Assert.Equal(MsrOperationResult.Success, events[1].Result);
-                    }
-                    lock (seen)
-                    {
-                        // Transaction type, amount, then the card read on the magstripe reader.
-                        Assert.Contains("14.01", seen);
-                        Assert.Contains("13.1234", seen);
-                        Assert.Contains(seen, r => r.StartsWith("23.") && r.EndsWith("M"));
-                    }
+                    test(instance, seen);
                 }
             }
             finally
             {
                 server.Stop();
             }
+        }
+
+        [Fact]
+        public void SwipedCreditSaleThroughTheKernel()
+        {
+            WithAttachedTerminal((instance, seen) =>
+            {
+                var events = new List<MsrOperationEventArgs>();
+                var options = new PaymentOptions { PaymentMode = PaymentMode.Purchase, Amount = 12.34m, TenderAmount = 12.34m };
+                using (IMsrPaymentOperation op = instance.OpenPaymentOperation(options))
+                {
+                    op.Event += (s, e) =>
+                    {
+                        if (e.EventType == MsrEventType.ProgressReport)
+                            return;
+                        lock (events)
+                            events.Add(e);
+                        if (e.EventType == MsrEventType.Authorize)
+                            e.GetEventCallbacks<IAuthorizeEventCallbacks>().ProcessAuthResponse(new HostResponseData
+                            {
+                                AuthorizationResult = AuthorizationStatus.OnlineApproval,
+                                ApprovedAmount = 12.34m,
+                                ApprovalCode = "123456",
+                                SuppressSignaturePrompt = true,
+                            });
+                    };
+                    op.Begin();
+                    Assert.Equal(MsrOperationRunResult.Complete, op.Run(null, 15000, true));
+                }
+
+                lock (events)
+                {
+                    Assert.Equal(new[] { "Authorize", "PaymentComplete" },
+                        events.Where(e => e.EventType != MsrEventType.DeviceIdle).Select(e => e.EventType.ToString()));
+                    MsrOperationEventArgs authorize = events[0];
+                    Assert.Equal("credit", authorize.CardType);
+                    Assert.Equal(12.34m, authorize.TransactionAmount);
+                    Assert.Equal(MsrOperationResult.Success, events[1].Result);
+                }
+                lock (seen)
+                {
+                    // Transaction type, amount, then the card read on the magstripe reader.
+                    Assert.Contains("14.01", seen);
+                    Assert.Contains("13.1234", seen);
+                    Assert.Contains(seen, r => r.StartsWith("23.") && r.EndsWith("M"));
+                }
+            });
+        }
+
+        [Fact]
+        public void CardReadOnlyReportsTheSwipedCard()
+        {
+            WithAttachedTerminal((instance, seen) =>
+            {
+                var events = new List<MsrOperationEventArgs>();
+                using (IMsrCardReadOperation op = instance.OpenCardReadOperation(new CardReadOptions()))
+                {
+                    op.Event += (s, e) =>
+                    {
+                        if (e.EventType != MsrEventType.ProgressReport)
+                            lock (events)
+                                events.Add(e);
+                    };
+                    op.Begin();
+                    Assert.Equal(MsrOperationRunResult.Complete, op.Run(null, 15000, true));
+                }
+
+                lock (events)
+                {
+                    MsrOperationEventArgs read = Assert.Single(events, e => e.EventType == MsrEventType.CardRead);
+                    Assert.Equal(MsrOperationResult.Success, read.Result);
+                    Assert.Equal("411111******1111", read.GetMaskedPan(6, 4));
+                }
+                lock (seen)
+                    Assert.DoesNotContain(seen, r => r.StartsWith("14."));
+            });
         }
     }
 }
