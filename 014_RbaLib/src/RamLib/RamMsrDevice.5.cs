@@ -10,7 +10,8 @@ using RamLib;
 using RbaLib;
 using RbaLib.Ram;
 using LorroTra;
-using RamUtil = RbaLib.Ram.RamUtil;
+using RamUtil = RamLib.RamUtil;
+using static RamLib.RamUtil;
 
 namespace RamLib
 {
