@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Net.Mime;
 using System.Text;
 using System.Xml;
 using MiscUtil;
@@ -20,7 +19,7 @@ namespace FenbeVan
         {
             if (string.IsNullOrEmpty(encoding))
                 return encoding;
-            string mediaType = new ContentType(encoding).MediaType.ToLowerInvariant();
+            string mediaType = encoding.Split(';')[0].Trim().ToLowerInvariant();
             switch (mediaType)
             {
                 case "text/xml":
