@@ -16,10 +16,13 @@ namespace WelsaLor
     {
         /// <summary>
         /// png, oldpoints and sde308200 are base64 text; scd1 is the SCD1 string itself. none and
-        /// suppressed carry no data and give an empty string.
+        /// suppressed carry no data and give an empty string. No signature gives null, as
+        /// SigDataFormatter does.
         /// </summary>
         public static string SerializeSignature(ISigCapData sigCapData, SignatureFormatType format)
         {
+            if (sigCapData == null)
+                return null;
             switch (format)
             {
                 case SignatureFormatType.scd1:
