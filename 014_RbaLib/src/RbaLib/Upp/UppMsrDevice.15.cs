@@ -6,6 +6,7 @@ using MsrLib.Rba;
 using RbaLib.Upp;
 using RbaLib.Upp.Enums;
 using RbaLib.Upp.Messages;
+using RbaLib.Upp.Utilities;
 
 namespace RbaLib.Upp
 {
@@ -920,7 +921,7 @@ namespace RbaLib.Upp
             public override void PostAsyncEvent(MsrOperationEventFields f)
             {
                 // Add some info to make this consistent with other sigcap result types
-                if (f.OperationType == MsrOperationType.None)
+                if (f.OperationType == MsrOperationType.Unknown)
                 {
                     f.OperationType = MsrOperationType.SigCap;
                 }
