@@ -655,6 +655,36 @@ namespace MsrLib
         public const int MerchantRoutingPerformed = 0xDFFF14;
         public const int AccountType = 0x5F57;
 
+        // RAM terminal tags. The default TACs and the reader contactless limits are the tags the RAM
+        // driver writes the AID's TAC and reader limit settings under (RamLib.EmvTag DF03-DF09);
+        // 9F6B is the contactless track 2 data. The others are terminal-proprietary and no file
+        // fixes them: their values are chosen, unique in this class and among the RAM tags.
+        public const int DefaultTAC_Default = 0xDF03;
+        public const int DefaultTAC_Denial = 0xDF04;
+        public const int DefaultTAC_Online = 0xDF05;
+        public const int ContactlessCVMLimit = 0xDF07;
+        public const int ContactlessFloorLimit = 0xDF08;
+        public const int ContactlessTransactionLimit = 0xDF09;
+        public const int MagTrack2EquivalentData = 0x9F6B;
+        public const int GenerateAcControl = 0xDF20;
+        public const int TerminalCapabilities2 = 0xDF21;
+        public const int VCPMerchantVerificationResultsCodes = 0xDF22;
+        public const int SCAWPosEntryModes = 0xDF23;
+        public const int ManualCVMSupportedCVMList = 0xDF24;
+        public const int ContactlessMaximumCVMLimit = 0xDF25;
+        public const int OriginalTransactionAuthorizationAmount = 0xDF26;
+        public const int IssuerTransactionProcessingCode = 0xDF27;
+        public const int OnlinePinKeyIndex = 0xDF28;
+        public const int AcquirerMerchantID = 0xDF29;
+        public const int ReferralCenterTelephoneNumber = 0xDF2A;
+        public const int ProcessReason = 0xDF2B;
+        public const int ProcessReason2 = 0xDF2C;
+        public const int KernelTransactionIdentifier = 0xDF2D;
+        public const int PrioritizedMSDKernels = 0xDF2E;
+        public const int ContactlessMSDProfileIndication = 0xDF2F;
+        public const int CombinedMerchantChoiceRoutingIndicators = 0xDFFF12;
+        public const int MerchantChoiceRoutingBinIndexes = 0xDFFF13;
+
 
         /// <summary>
         /// _tagNames is the lock object for every read and write of the registry. Its static

@@ -49,5 +49,9 @@ namespace RamLib
 		MerchantSupportedKernelIdentifiers2 = 0xDFFF0D,     // 0xDFFF0D
 		MCRDefaultActionCode = 0xDFFF0E,                    // 0xDFFF0E
 		TOSIdList = 0xDFFF0F,                               // 0xDFFF0F
+
+		// Chosen: one element per dynamic reader limit set (keys 0x9F6B00-0x9F6B15); no tag in the
+		// tree fixes it, and DF61 is used by no other tag here or in ChipTags.
+		DynamicReaderLimits = 0xDF61,
 	}
 }

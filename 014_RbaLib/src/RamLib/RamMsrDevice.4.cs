@@ -27,7 +27,7 @@ namespace RamLib
     public override MsrDeviceAttribute[] GetDeviceAttributes(IFormatProvider formatProvider, int diagnosticLevel)
     {
       // This fails at once with a busy exception instead of waiting for a running operation.
-      using (Lock acquire = SeizeDispatchThread())
+      using (EventQueue.Lock acquire = SeizeDispatchThread())
       {
         if (!acquire.IsLockAcquired)
         {
@@ -151,7 +151,7 @@ namespace RamLib
 
         // A file that fails to parse still yields an empty prompt file, so the language stays
         // registered. Only a missing file or an exception returns null.
-        if (status != RamPromptFile.FileStatus.Success)
+        if (status != RamPromptFile.FileStatus.Valid)
           rpf = new RamPromptFile(languageCode);
 
         return rpf;
@@ -321,7 +321,7 @@ namespace RamLib
     protected override void OnLaneOpenChanged(bool isOpen)
     {
       // talk to device only from one thread at a time
-      using (Lock acquire = SeizeDispatchThread())
+      using (EventQueue.Lock acquire = SeizeDispatchThread())
       {
         if (acquire.IsLockAcquired)
         {
@@ -336,8 +336,8 @@ namespace RamLib
     {
       switch (validationMode)
       {
-        case ValidationMode.Off:
-        case ValidationMode.OnDemand:
+        case ValidationMode.None:
+        case ValidationMode.FreewayMac:
           return true;
 
         default:
@@ -885,7 +885,7 @@ namespace RamLib
     {
       // This waits up to DefaultTimeout for the dispatch thread, then reports busy. Every
       // device-facing ioctl runs under this lock.
-      using (Lock acquire = TrySeizeDispatchThread((uint)DefaultTimeout))
+      using (EventQueue.Lock acquire = TrySeizeDispatchThread((ushort)DefaultTimeout))
       {
         if (!acquire.IsLockAcquired)
           throw new MsrDeviceBusyException("Cannot perform this IOCTL during an operation");
@@ -1077,7 +1077,7 @@ namespace RamLib
     public IRamCommand GetFormattedDisplay(UpdateDisplayOptions inputOptions)
     {
       RamForm rf = new RamForm(GetCurrentCardholderLanguage(), _ramConfig.DefaultLanguage, this);
-      IDictionary<string, string> formParameters = inputOptions.CustomFormParameters;
+      IDictionary<string, string> formParameters = (IDictionary<string, string>)inputOptions.CustomFormParameters;
       rf.Load(inputOptions.DisplayLines, formParameters, false, false);
 
       string markup = rf.GetMarkupText();

@@ -118,15 +118,15 @@ namespace RamLib
 
                 RamUtil.AddDataTag(clessChipData, (int) EmvTag.TCC, RamUtil.FindRbaTagData("0x9F35", contactlessData));
 
-                RamUtil.AddDataTag(clessChipData, (int) RbaLib.Ram.EmvTag.AmexAuthenticationFlags, RamUtil.FindRbaTagData("0x9F918525", contactlessData));
-                RamUtil.AddDataTag(clessChipData, (int) RbaLib.Ram.EmvTag.AmexCapabilities, RamUtil.FindRbaTagData("0x9F918526", contactlessData));
-                RamUtil.AddDataTag(clessChipData, (int) RbaLib.Ram.EmvTag.AmexCvmThreshold, RamUtil.FindRbaTagData("0x9F918527", contactlessData));
-                RamUtil.AddDataTag(clessChipData, (int) RbaLib.Ram.EmvTag.AmexEnhancedContactlessCvm, RamUtil.FindRbaTagData("0x9F918528", contactlessData));
+                RamUtil.AddDataTag(clessChipData, (int) EmvTag.AmexAuthenticationFlags, RamUtil.FindRbaTagData("0x9F918525", contactlessData));
+                RamUtil.AddDataTag(clessChipData, (int) EmvTag.AmexCapabilities, RamUtil.FindRbaTagData("0x9F918526", contactlessData));
+                RamUtil.AddDataTag(clessChipData, (int) EmvTag.AmexCvmThreshold, RamUtil.FindRbaTagData("0x9F918527", contactlessData));
+                RamUtil.AddDataTag(clessChipData, (int) EmvTag.AmexEnhancedContactlessCvm, RamUtil.FindRbaTagData("0x9F918528", contactlessData));
                 // This limit is added through AddReversedDataTag, unlike its neighbours, so it
                 // keeps the byte order that helper produces.
-                RamUtil.AddReversedDataTag(clessChipData, (int) RbaLib.Ram.EmvTag.AmexTerminalPerTransactionLimit, RamUtil.FindRbaTagData("0x9F91851D", contactlessData));
-                RamUtil.AddDataTag(clessChipData, (int) RbaLib.Ram.EmvTag.AmexTornTransactionLog, RamUtil.FindRbaTagData("0x9F918565", contactlessData));
-                RamUtil.AddDataTag(clessChipData, (int) RbaLib.Ram.EmvTag.AmexTransactionLog, RamUtil.FindRbaTagData("0x9F918561", contactlessData));
+                RamUtil.AddReversedDataTag(clessChipData, (int) EmvTag.AmexTerminalPerTransactionLimit, RamUtil.FindRbaTagData("0x9F91851D", contactlessData));
+                RamUtil.AddDataTag(clessChipData, (int) EmvTag.AmexTornTransactionLog, RamUtil.FindRbaTagData("0x9F918565", contactlessData));
+                RamUtil.AddDataTag(clessChipData, (int) EmvTag.AmexTransactionLog, RamUtil.FindRbaTagData("0x9F918561", contactlessData));
 
                 RamUtil.AddDataTag(clessChipData, (int) EmvTag.BASE_CHECKSUM, RamUtil.FindRbaTagData("0x9F918502", contactlessData));
 

@@ -229,6 +229,11 @@ namespace RamLib
 			/// RAM data for the message body.
 			/// </summary>
 			public readonly byte[] Data;
+
+			/// <summary>
+			/// RAM class byte that opens the frame: FF for the standard commands, 0F for the UI screens.
+			/// </summary>
+			public readonly byte Class = 255;
 			
 			protected RamCommandBase(byte ins, byte p1, byte p2)
 				: this(ins, p1, p2, new byte[0])
@@ -241,6 +246,12 @@ namespace RamLib
 				Param1 = p1;
 				Param2 = p2;
 				Data = data;
+			}
+
+			protected RamCommandBase(byte cla, byte ins, byte p1, byte p2, byte[] data)
+				: this(ins, p1, p2, data)
+			{
+				Class = cla;
 			}
 
 			public abstract IRamResponse ParseResponse(byte[] data);
@@ -259,13 +270,13 @@ namespace RamLib
 			{
 				if (Data == null || Data.Length == 0)
 				{
-					return new byte[5] { 255, Instruction, Param1, Param2, 0 };
+					return new byte[5] { Class, Instruction, Param1, Param2, 0 };
 				}
 				else
 				{
 					int len = Data.Length;
 					byte[] buffer = new byte[len + 6];
-					buffer[0] = 255;
+					buffer[0] = Class;
 					buffer[1] = Instruction;
 					buffer[2] = Param1;
 					buffer[3] = Param2;
@@ -289,6 +300,10 @@ namespace RamLib
 			}
 			public RamCommand(byte ins, byte p1, byte p2, byte[] data)
 				: base(ins, p1, p2, data)
+			{
+			}
+			public RamCommand(byte cla, byte ins, byte p1, byte[] data, byte p2 = 0)
+				: base(cla, ins, p1, p2, data)
 			{
 			}
 

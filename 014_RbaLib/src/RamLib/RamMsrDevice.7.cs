@@ -917,6 +917,15 @@ namespace RamLib
                 public DisplayControlCommand(byte p2, byte[] data)
                     : base(0x04, 0x00, p2, data)
                 { }
+
+                /// <summary>
+                /// P2 values with a name. The other callers pass 0 (lane closed), 3 (lane open) and
+                /// 4 (clear); InitializationBehavior's value is chosen, beside them.
+                /// </summary>
+                public static class DisplayControlOption
+                {
+                    public const byte InitializationBehavior = 0x05;
+                }
             }
 
             public class DisplayTextusingCodeTableCommand : RamCommand

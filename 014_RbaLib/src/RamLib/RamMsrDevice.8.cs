@@ -1,4 +1,3 @@
-#if WINDOWS
 using MsrLib;
 using RbaLib;
 using RbaLib.Ram;
@@ -1775,4 +1774,3 @@ namespace RamLib
     }
 }
 
-#endif

@@ -162,7 +162,7 @@ namespace RamLib
 				{
 					throw new ArgumentNullException("_options");
 				}
-				if (this._options.Mode == UserInputMode.NotSet)
+				if (this._options.Mode == UserInputMode.Unspecified)
 				{
 					throw new ArgumentException("Mode is not set", "UserInputOptions.Mode");
 				}
@@ -175,13 +175,13 @@ namespace RamLib
 					switch (this._ramFormType)
 					{
 					case RamMsrDevice.RamFormTypes.PromptForKeypress:
-						return StandardRamCommands.ReadKeypress(!this._owner.CompatibilityMode.CanSendNonNumericTextPrompts, this._options.DisplayLines, default(ushort?), this._owner.GetCurrentCardholderLanguage(), this._defaultLanguage, this._options.CustomFormParameters, this._owner);
+						return StandardRamCommands.ReadKeypress(!this._owner.CompatibilityMode.CanSendNonNumericTextPrompts, this._options.DisplayLines, default(ushort?), this._owner.GetCurrentCardholderLanguage(), this._defaultLanguage, (IDictionary<string, string>)this._options.CustomFormParameters, this._owner);
 					case RamMsrDevice.RamFormTypes.MenuSelection:
-						return StandardRamCommands.MenuSelectionCommand.GetMenuSelectionCommand(this._options.CustomPrompt, this._options.DisplayLines, this._owner.GetCurrentCardholderLanguage(), this._defaultLanguage, this._options.CustomFormParameters, this._owner);
+						return StandardRamCommands.MenuSelectionCommand.GetMenuSelectionCommand(this._options.CustomPrompt, this._options.DisplayLines, this._owner.GetCurrentCardholderLanguage(), this._defaultLanguage, (IDictionary<string, string>)this._options.CustomFormParameters, this._owner);
 					case RamMsrDevice.RamFormTypes.MenuSelectionEnhanced:
-						return ConfirmationPromptEcrScreen.BuildConfirmationPromptEcrScreen(this._options.CustomPrompt, this._options.DisplayLines, this._owner.GetCurrentCardholderLanguage(), this._defaultLanguage, this._options.CustomFormParameters, default(ushort?), this._owner, Array.Empty<Button>());
+						return ConfirmationPromptEcrScreen.BuildConfirmationPromptEcrScreen(this._options.CustomPrompt, this._options.DisplayLines, this._owner.GetCurrentCardholderLanguage(), this._defaultLanguage, (IDictionary<string, string>)this._options.CustomFormParameters, default(ushort?), this._owner, Array.Empty<Button>());
 					case RamMsrDevice.RamFormTypes.PromptForKeypressEnhanced:
-						return ConfirmationPromptEcrScreen.BuildConfirmationPromptEcrScreen(this._options.CustomPrompt, this._options.DisplayLines, this._owner.GetCurrentCardholderLanguage(), this._defaultLanguage, this._options.CustomFormParameters, default(ushort?), this._owner, Array.Empty<Button>());
+						return ConfirmationPromptEcrScreen.BuildConfirmationPromptEcrScreen(this._options.CustomPrompt, this._options.DisplayLines, this._owner.GetCurrentCardholderLanguage(), this._defaultLanguage, (IDictionary<string, string>)this._options.CustomFormParameters, default(ushort?), this._owner, Array.Empty<Button>());
 					case RamMsrDevice.RamFormTypes.DccChoose:
 						return this.BuildDccChoiceForm(this._owner.GetCurrentCardholderLanguage(), UIScreen.DccScreenType.DCCFirstPinpadDCCSelection);
 					case RamMsrDevice.RamFormTypes.DccChooseV2:
@@ -211,7 +211,7 @@ namespace RamLib
 			/// </summary>
 			private DccConfirmation BuildDccChoiceForm(string language, UIScreen.DccScreenType screenType)
 			{
-				IDictionary<string, string> customFormParameters = this._options.CustomFormParameters;
+				IDictionary<string, string> customFormParameters = (IDictionary<string, string>)this._options.CustomFormParameters;
 				string sourceCurrencyCode = customFormParameters["FromNumericIsoCode"];
 				decimal d = decimal.Parse(customFormParameters["FromTotalAmount"], CultureInfo.InvariantCulture);
 				string targetCurrencyCode = customFormParameters["ToNumericIsoCode"];
@@ -221,7 +221,7 @@ namespace RamLib
 				// PaymentMode is compared case-insensitively. Only "refund" selects the refund
 				// title; a missing or other value shows the sale title.
 				string text = customFormParameters.ContainsKey("PaymentMode") ? customFormParameters["PaymentMode"] : string.Empty;
-				Title title = text.ToLower().Equals("refund") ? Title.DCC_REFUND : Title.DCC_SALE;
+				Title title = text.ToLower().Equals("refund") ? Title.Refund : Title.Sale;
 				DccMarkupType markupDisplayType = this.GetMarkupDisplayType(customFormParameters);
 				// Each amount is passed with its own exponent, so the device shows as many
 				// decimals as the string supplied.
@@ -230,13 +230,13 @@ namespace RamLib
 
 			private DccConfirmation BuildDccConfirmForm(string language)
 			{
-				IDictionary<string, string> customFormParameters = this._options.CustomFormParameters;
+				IDictionary<string, string> customFormParameters = (IDictionary<string, string>)this._options.CustomFormParameters;
 				string targetCurrencyCode = customFormParameters["ToNumericIsoCode"];
 				decimal d = decimal.Parse(customFormParameters["ToTotalAmount"], CultureInfo.InvariantCulture);
 				decimal d2 = decimal.Parse(customFormParameters["Denominator"], CultureInfo.InvariantCulture);
 				decimal d3 = decimal.Parse(customFormParameters["Margin"], CultureInfo.InvariantCulture);
 				string text = customFormParameters.ContainsKey("PaymentMode") ? customFormParameters["PaymentMode"] : string.Empty;
-				Title operationType = text.ToLower().Equals("refund") ? Title.DCC_REFUND : Title.DCC_SALE;
+				Title operationType = text.ToLower().Equals("refund") ? Title.Refund : Title.Sale;
 				DccMarkupType markupDisplayType = this.GetMarkupDisplayType(customFormParameters);
 				return DccConfirmation.GetConfirmScreen(operationType, language, d, targetCurrencyCode, this.GetExponent(d), true, d2, this.GetExponent(d2), true, d3, this.GetExponent(d3), markupDisplayType, this._owner.CompatibilityMode);
 			}

@@ -153,7 +153,7 @@ namespace RamLib
             ResponseDolTags.Add(new TagData(0x5f24, 3));
             ResponseDolTags.Add(new TagData(0x5f25, 3));
             ResponseDolTags.Add(new TagData(0x5f57, 1, RamVersion.Ram2200));
-            ResponseDolTags.Add(new TagData(0x9f918b18, 5, TagData.TagFormat.SpecialHandling, RamVersion.Ram2200));
+            ResponseDolTags.Add(new TagData(unchecked((int)0x9f918b18), 5, TagData.TagFormat.SpecialHandling, RamVersion.Ram2200));
 
 
             // The contactless response list is built the same way: it copies the whole

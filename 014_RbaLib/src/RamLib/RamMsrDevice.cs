@@ -268,7 +268,7 @@ namespace RamLib
             emvStartTags.Add(ChipDataElement.CreateBcd(ChipTags.TransactionTime, DateTime.Now.ToString("HHmmss")));
             emvStartTags.Add(RamUtil.GetBcdTag(_terminalDefaults, ChipTags.TerminalCapabilities, "E0B8C8"));
             emvStartTags.Add(RamUtil.GetBcdTag(_terminalDefaults, ChipTags.TerminalType, "22"));
-            emvStartTags.Add(RamUtil.GetBcdTag(_terminalDefaults, ChipTags.TerminalCommunicationCapabilities, "F800F0A001"));
+            emvStartTags.Add(RamUtil.GetBcdTag(_terminalDefaults, ChipTags.AdditionalTerminalCapabilities, "F800F0A001"));
             emvStartTags.Add(ChipDataElement.CreateBcd(ChipTags.AcquirerIdentifier, "9F3704"));
             emvStartTags.Add(ChipDataElement.CreateText(ChipTags.VCPMerchantVerificationResultsCodes, AuthorizationResponseCodesList));
             emvStartTags.Add(ChipDataElement.CreateBin(ChipTags.SCAWPosEntryModes, 1, 1)); //For SCA enabled cards
@@ -382,7 +382,7 @@ namespace RamLib
                         {
                             LogMessage(Logging.MsrLogLevel.Information, "User canceled from Insert Card screen. Prompting for manual entry.");
                             SendAsyncSimpleCommand(
-                                StandardRamCommands.ReadKeypress(CompatibilityMode, RamPrompt.PromptForManual, null, base.GetCurrentCardholderLanguage(), _ramConfig.DefaultLanguage, this, RbaLib.RamMsrDevice.Command.Ecr.Button.Clear, RbaLib.RamMsrDevice.Command.Ecr.Button.Cancel),
+                                StandardRamCommands.ReadKeypress(CompatibilityMode, RamPrompt.PromptForManual, null, GetCurrentCardholderLanguage(), _ramConfig.DefaultLanguage, this, RbaLib.RamMsrDevice.Command.Ecr.Button.Clear, RbaLib.RamMsrDevice.Command.Ecr.Button.Cancel),
                                 this.HandleManualEntryPromptResponse);
                         }
                         else
@@ -399,7 +399,7 @@ namespace RamLib
                         else if (_ramConfig.BadReadsPromptForManualEntry)
                         {
                             SendAsyncSimpleCommand(
-                                StandardRamCommands.ReadKeypress(CompatibilityMode, RamPrompt.PromptForManual, null, base.GetCurrentCardholderLanguage(), _ramConfig.DefaultLanguage, this, RbaLib.RamMsrDevice.Command.Ecr.Button.Clear, RbaLib.RamMsrDevice.Command.Ecr.Button.Cancel),
+                                StandardRamCommands.ReadKeypress(CompatibilityMode, RamPrompt.PromptForManual, null, GetCurrentCardholderLanguage(), _ramConfig.DefaultLanguage, this, RbaLib.RamMsrDevice.Command.Ecr.Button.Clear, RbaLib.RamMsrDevice.Command.Ecr.Button.Cancel),
                                 this.HandleManualEntryPromptResponse);
                         }
                         else
@@ -791,7 +791,7 @@ namespace RamLib
             new RamUtil.TagData(ChipTags.ProcessReason, 1),
             new RamUtil.TagData(ChipTags.PointofServicePOSEntryMode, 1),
             new RamUtil.TagData(ChipTags.ApplicationTransactionCounterATC, 2),
-            new RamUtil.TagData(ChipTags.FormFactorIndicator_EMV, 4),
+            new RamUtil.TagData(ChipTags.ContactlessBrandData, 4),
             new RamUtil.TagData(ChipTags.ApplicationPrimaryAccountNumberPANSequenceNumber, 1),
             new RamUtil.TagData(ChipTags.ApplicationVersionNumber1, 2),
             new RamUtil.TagData(ChipTags.TerminalTransactionQualifier, 4),

@@ -252,5 +252,25 @@ namespace RamLib
                 message.Add(b);
             }
         }
+            /// <summary>
+        /// SW1 of an unsolicited EMV progress reply; its SW2 names the step (card inserted, PIN
+        /// prompt, ...). Chosen: the value sits outside the status groups of the driver's response
+        /// table (90, 63, 82, 8E, 8F, C1, C3, C4, EF, FF).
+        /// </summary>
+        internal const byte EMV_PROGRESS_SW1 = 0x91;
+
+        /// <summary>
+        /// True for an EMV progress reply, which is logged and leaves the command waiting for its
+        /// real answer.
+        /// </summary>
+        internal static bool IsProgressMessage(RamMsrDevice.IRamResponse response)
+        {
+            return response != null && GetHighByte(response.ResponseCode) == EMV_PROGRESS_SW1;
+        }
+
+        public static string CreatePrintableString(this byte[] data)
+        {
+            return data == null ? null : PrintableString.CreatePrintableString(data);
+        }
     }
 }

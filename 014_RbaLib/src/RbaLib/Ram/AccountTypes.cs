@@ -10,5 +10,6 @@ namespace RbaLib.Ram
         Savings,
         Credit,
         Debit,
+        Unknown,
     }
 }

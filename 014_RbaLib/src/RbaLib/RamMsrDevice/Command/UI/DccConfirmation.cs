@@ -130,7 +130,7 @@ namespace RbaLib.RamMsrDevice.Command.UI {
 			if (includeMarkup && screenType != DccScreenType.DCCFinalPinpadDCCSelection) {		//Do NOT display mark up on final DCC choice screen
 				// The tag byte is 5 for a plain MarkUp and 6 for any other markup type. Only tag 6
 				// carries the extra type byte added after the exponent.
-				if (dccMarkUpType != DccMarkupType.MarkUp)
+				if (dccMarkUpType != DccMarkupType.Markup)
 					dataBytes.Add(6);
 				else
 					dataBytes.Add(5);
@@ -144,7 +144,7 @@ namespace RbaLib.RamMsrDevice.Command.UI {
 				dataBytes.Add((byte)i);
 				dataBytes.Add((byte)markupExponent);
 
-				if(dccMarkUpType != DccMarkupType.MarkUp)
+				if(dccMarkUpType != DccMarkupType.Markup)
 					dataBytes.Add((byte)dccMarkUpType);
 			}
 			else
