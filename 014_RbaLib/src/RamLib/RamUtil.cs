@@ -252,7 +252,8 @@ namespace RamLib
                 message.Add(b);
             }
         }
-            /// <summary>
+
+        /// <summary>
         /// SW1 of an unsolicited EMV progress reply; its SW2 names the step (card inserted, PIN
         /// prompt, ...). Chosen: the value sits outside the status groups of the driver's response
         /// table (90, 63, 82, 8E, 8F, C1, C3, C4, EF, FF).
