@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using MsrLib;
-using MsrLib.Logging;
 using MsrLib.Mock;
 using MsrLib.SigCap;
 using Xunit;
@@ -16,7 +15,8 @@ namespace Enterprise.Tests.RbaLib
         [Fact]
         public void SaleRunsThroughCardReadAuthorisationSignatureAndPaymentComplete()
         {
-            MockMsrDevice mock = MockMsrDevice.Create(1, new MsrDeviceProperties { DevicePath = "MOCKDEVICE" }, NullMsrLogger.NullLogger);
+            MsrLibKernel.GetLane(5, true).SetLaneOpen(true);
+            MockMsrDevice mock = MsrLibKernel.CreateMockDevice(5, new MsrDeviceProperties { DevicePath = "MOCKDEVICE" });
             HostResponseData hostAnswerSeen = null;
             SignatureVerificationResult verdictSeen = SignatureVerificationResult.Unspecified;
 
