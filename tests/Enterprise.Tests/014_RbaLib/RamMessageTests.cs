@@ -1,0 +1,42 @@
+using MsrLib;
+using RamLib;
+using Xunit;
+
+namespace Enterprise.Tests.RbaLib
+{
+    /// <summary>
+    /// The RAM driver's reply parsing: data first, the status word SW1 SW2 last.
+    /// </summary>
+    public class RamMessageTests
+    {
+        [Fact]
+        public void ReplySplitsDataFromStatusWordAndOnly9000IsSuccess()
+        {
+            var ok = new RamMsrDevice.RamResponse(new byte[] { 0x41, 0x42, 0x90, 0x00 });
+            Assert.True(ok.IsSuccess);
+            Assert.Equal(new byte[] { 0x41, 0x42 }, ok.Data);
+            Assert.Equal(0x9000, ok.ResponseCode);
+
+            var timeout = new RamMsrDevice.RamResponse(new byte[] { 0x8E, 0x0A });
+            Assert.False(timeout.IsSuccess);
+            Assert.Empty(timeout.Data);
+            Assert.Equal("Timeout has expired", timeout.ResponseDescription);
+            Assert.Equal("Undocumented", new RamMsrDevice.RamResponse(new byte[] { 0x12, 0x34 }).ResponseDescription);
+
+            Assert.Throws<MsrFailureException>(() => new RamMsrDevice.RamResponse(new byte[] { 0x90 }));
+        }
+
+        [Fact]
+        public void DfsStatusReadsBlockSizeTotalAndFreeBlocksBigEndian()
+        {
+            var reply = new RamMsrDevice.RamResponse(new byte[] { 0, 0, 0x04, 0x00, 0, 0, 0x10, 0x00, 0, 0, 0x08, 0x01, 0x90, 0x00 });
+            var status = RamMsrDevice.StandardRamCommands.DfsStatusResponse.Parse(reply);
+            Assert.True(status.Success);
+            Assert.Equal(1024, status.BlockSizeInBytes);
+            Assert.Equal(4096, status.TotalBlocks);
+            Assert.Equal(2049, status.FreeBlocks);
+
+            Assert.False(RamMsrDevice.StandardRamCommands.DfsStatusResponse.Parse(new RamMsrDevice.RamResponse(new byte[] { 0x8E, 0x00 })).Success);
+        }
+    }
+}
