@@ -18,6 +18,17 @@ namespace Atlas.MsrLibPal
         {           
         }
 
+        private readonly MsrLib.Util.DeviceConfiguration VerifyDeviceConfiguration = new MsrLib.Util.DeviceConfiguration();
+
+        public override MsrLib.Util.DeviceConfiguration GetDeviceConfiguration()
+        {
+            return VerifyDeviceConfiguration;
+        }
+
+        public override void ProcessVerifyConfig(VerifyConfigCommand cmd)
+        {
+        }
+
         public override void CycleOffline()
         {
             // The GARLERIX automatically returns to the online state. No action is needed.

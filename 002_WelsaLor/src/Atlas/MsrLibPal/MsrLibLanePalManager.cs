@@ -867,7 +867,7 @@ namespace Atlas.MsrLibPal
                     PalProfileEngine engine = new PalProfileEngine(palCtx);
                     using (var exec = engine.PrepareExecute(
                         manifest,
-                        allowDeviceInterruption: !allowServiceInterruption,
+                        offSchedule: !allowServiceInterruption,
                         verbose: verbose))
                     {
                         // A null executor means the device is already up to date. The lane lock is

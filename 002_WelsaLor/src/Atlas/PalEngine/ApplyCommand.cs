@@ -1,4 +1,3 @@
-using MsrLib.Utilities;
 
 namespace Atlas.PalEngine
 {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using MiscUtil;
-using Atlas.Common;
 
 
 namespace Atlas.PalEngine

@@ -18,7 +18,7 @@ namespace Atlas.PalEngine
             new PalPackageDbInfo(PalPackageVersion.None, "not_installed", null, null);
 
 
-        public PalPackageDbInfo(PalPackageVersion version, string variant, string type, bool? validated)
+        public PalPackageDbInfo(PalPackageVersion version, string variant, string type, bool? validated = null)
         {
             Version = version;
             // Variant and type are never null after construction; null becomes an empty string.
