@@ -263,6 +263,16 @@ namespace MsrLib.Mock
             }
 
             /// <summary>
+            /// Driver-specific ioctls (file writes and the like) go to the test's OnIoctl when set.
+            /// </summary>
+            public override object Ioctl(int code, object arg)
+            {
+                if (_owner.OnIoctl != null)
+                    return _owner.OnIoctl(code, arg);
+                return base.Ioctl(code, arg);
+            }
+
+            /// <summary>
             /// A reboot is emulated as removal of the device.
             /// </summary>
             public override void Reboot()
@@ -339,6 +349,7 @@ namespace MsrLib.Mock
         public EventHandler<MockUserInputEventArgs> GetUserInput;
         public EventHandler<MockDisplayEventArgs> OnDisplay;
         public EventHandler<MockSigCapEventArgs> GetSignatureResult;
+        public Func<int, object, object> OnIoctl;
 
         private Dictionary<MsrDeviceFeature,MsrDeviceFeatureStatus> _featureStatus = new Dictionary<MsrDeviceFeature,MsrDeviceFeatureStatus>();
         /// <summary>

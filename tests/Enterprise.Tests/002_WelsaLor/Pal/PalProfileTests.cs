@@ -1,0 +1,93 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using Atlas.MsrLibPal;
+using Atlas.PalEngine;
+using MsrLib;
+using MsrLib.Logging;
+using MsrLib.Mock;
+using Xunit;
+
+namespace Enterprise.Tests.WelsaLorPal
+{
+    /// <summary>
+    /// A device profile pushed to the kernel's mock terminal through the lane PAL manager, the
+    /// profile and package engines, with the installed version kept in the registry.
+    /// </summary>
+    public class PalProfileTests
+    {
+        private sealed class TestLanePalManager : MsrLibLanePalManager
+        {
+            public TestLanePalManager(IMsrDeviceEndpoint lane, string profile, string deviceDir)
+                : base(lane, 1, NullMsrLogger.NullLogger, profile, deviceDir)
+            {
+            }
+
+            private sealed class HeldLock : ILaneLock
+            {
+                public bool IsOwner { get { return true; } }
+                public void Dispose() { }
+            }
+
+            protected override ILaneLock TryAcquireLaneLock(string name, int timeout) { return new HeldLock(); }
+            protected override bool IsVerboseLoggingEnabled() { return true; }
+            protected override bool IsServiceInterruptionAllowed() { return true; }
+            protected override int GetPalCheckInterval() { return 0; }
+            protected override IPalUiControl GetUiControl() { return null; }
+        }
+
+        private static MockMsrDevice CreateTerminal(string serial, Dictionary<string, byte[]> written)
+        {
+            var props = new MsrDeviceProperties { DevicePath = "MOCKDEVICE", Driver = "garlerix", AppSerialNumber = serial };
+            MockMsrDevice mock = MockMsrDevice.Create(1, props, NullMsrLogger.NullLogger);
+            mock.OnIoctl = (code, arg) =>
+            {
+                var req = (IDictionary)arg;
+                written[(string)req["filename"]] = (byte[])req["contents"];
+                return null;
+            };
+            return mock;
+        }
+
+        [Fact]
+        public void PackageWritesItsFileRebootsTheTerminalAndIsRecordedAsInstalled()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "pal-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "welcome"));
+            File.WriteAllText(Path.Combine(dir, "profile.txt"), "welcome\n");
+            File.WriteAllText(Path.Combine(dir, "welcome", "manifest.dat"), "NAME=welcome\nVERSION=1.0.0.2\nENDHEADER\nifile WELCOME.TXT\nreboot\n");
+            File.WriteAllText(Path.Combine(dir, "welcome", "WELCOME.TXT"), "hello");
+            string serial = "PAL" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var db = new RegistryPalAgentDb();
+            try
+            {
+                var written = new Dictionary<string, byte[]>();
+                MockMsrDevice mock = CreateTerminal(serial, written);
+                string deviceId = MsrLibPalDeviceAdapterFactory.GetPoiDeviceIdentifier(mock.DeviceInstance);
+                var manager = new TestLanePalManager(mock.DeviceEndpoint, Path.Combine(dir, "profile.txt"), Path.Combine(dir, "device"));
+
+                Assert.True(manager.ForceCheckNow(true, true, "test"));
+
+                Assert.Equal("hello", Encoding.ASCII.GetString(written["WELCOME.TXT"]));
+                Assert.True(mock.DeviceInstance.Disconnected);
+                Assert.Equal("1.0.0.2", db.GetInstalledVersion(deviceId, "welcome").Version.ToString());
+
+                // The same package on the same terminal is up to date: nothing is written again.
+                var writtenAgain = new Dictionary<string, byte[]>();
+                MockMsrDevice again = CreateTerminal(serial, writtenAgain);
+                var manager2 = new TestLanePalManager(again.DeviceEndpoint, Path.Combine(dir, "profile.txt"), Path.Combine(dir, "device"));
+                Assert.True(manager2.ForceCheckNow(true, true, "test"));
+                Assert.Empty(writtenAgain);
+                Assert.False(again.DeviceInstance.Disconnected);
+
+                db.DeleteDeviceData(deviceId);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+}
