@@ -1,4 +1,3 @@
-using PellaRen.DomainObjects.API;
 using Freeway.Clients.SoapWebReference;
 using System;
 using System.Collections.Generic;
