@@ -150,7 +150,7 @@ namespace WelsaLor
 
 			try
 			{
-				Activate(activationUrl, activationKey, proxyUrl, settings.ActivationLockTimeoutInMilliseconds, forceActivation, logger);
+				AssetManagementClient.Activate(activationUrl, activationKey, proxyUrl, settings.ActivationLockTimeoutInMilliseconds, forceActivation, logger);
                 logger.Invoke("Successfully activated.");
 			}
 			catch (ActivationException)

@@ -3,15 +3,11 @@ using System.Reflection;
 using System.Text;
 using Atlas;
 using Atlas.MsrLibPal;
-using Atlas.PalDeviceData;
 using Atlas.PalEngine;
-using Atlas.PalEngine.Interfaces.Messages.Responses;
 using PellaRen.AssetManagement.Client;
-using PellaRen.FreewayMsrLib;
 using MsrLib;
 using MsrLib.Logging;
 using WelsaLor.Util;
-using DeviceInfo = Atlas.PalEngine.DeviceInfo;
 
 namespace WelsaLor
 {
