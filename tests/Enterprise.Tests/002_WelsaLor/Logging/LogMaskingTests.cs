@@ -1,0 +1,53 @@
+using System.IO;
+using System.Xml;
+using WelsaLor.Utilities;
+using Xunit;
+
+namespace Enterprise.Tests.WelsaLorLogging
+{
+    /// <summary>
+    /// The masking writer the log serializers write messages through.
+    /// </summary>
+    public class LogMaskingTests
+    {
+        private static string WriteLogEntry(ScrubPolicy policy)
+        {
+            var sw = new StringWriter();
+            using (var xw = new ScrubbingXmlWriter(XmlWriter.Create(sw, new XmlWriterSettings { OmitXmlDeclaration = true }), policy))
+            {
+                xw.WriteStartElement("card");
+                xw.WriteAttributeString("holder", "JANE DOE");
+                xw.WriteElementString("accountNumber", "4111111111111111");
+                xw.WriteElementString("expirationMonth", "12");
+                xw.WriteEndElement();
+            }
+            return sw.ToString();
+        }
+
+        [Fact]
+        public void CardNumberInALogEntryIsMaskedToItsLengthWhenWritten()
+        {
+            var policy = new ScrubPolicy();
+            policy.AddElement("accountNumber");
+
+            string logged = WriteLogEntry(policy);
+
+            Assert.DoesNotContain("4111111111111111", logged);
+            Assert.Contains("<accountNumber>****************</accountNumber>", logged);
+            Assert.Contains("<expirationMonth>12</expirationMonth>", logged);
+            Assert.Contains("holder=\"JANE DOE\"", logged);
+        }
+
+        [Fact]
+        public void AnAttributeRuleMasksOnlyThatAttribute()
+        {
+            var policy = new ScrubPolicy();
+            policy.AddAttribute("card", "holder");
+
+            string logged = WriteLogEntry(policy);
+
+            Assert.Contains("holder=\"********\"", logged);
+            Assert.Contains("<accountNumber>4111111111111111</accountNumber>", logged);
+        }
+    }
+}
