@@ -167,7 +167,7 @@ namespace WelsaLor.Logging {
 
         public override void Write(byte[] buffer, int offset, int count) {
             // The CRC covers uncompressed input, so it must be updated here before deflating.
-            crc32.Update(buffer, offset, count);
+            crc32.Update(new ArraySegment<byte>(buffer, offset, count));
             base.Write(buffer, offset, count);
         }
 
