@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Text;
 using Atlas.MsrLibPal;
 using Atlas.PalEngine;
@@ -49,6 +50,62 @@ namespace Enterprise.Tests.WelsaLorPal
                 return null;
             };
             return mock;
+        }
+
+        private static void RunProfile(string packageDat, bool zipped, Action<MockMsrDevice, string, Dictionary<string, byte[]>, RegistryPalAgentDb> check)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "pal-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "profile.txt"), "welcome\n");
+            if (zipped)
+            {
+                using (var zip = ZipFile.Open(Path.Combine(dir, "welcome.palpkg"), ZipArchiveMode.Create))
+                {
+                    using (var w = new StreamWriter(zip.CreateEntry("manifest.dat").Open())) w.Write(packageDat);
+                    using (var w = new StreamWriter(zip.CreateEntry("WELCOME.TXT").Open())) w.Write("hello");
+                }
+            }
+            else
+            {
+                Directory.CreateDirectory(Path.Combine(dir, "welcome"));
+                File.WriteAllText(Path.Combine(dir, "welcome", "manifest.dat"), packageDat);
+                File.WriteAllText(Path.Combine(dir, "welcome", "WELCOME.TXT"), "hello");
+            }
+            var written = new Dictionary<string, byte[]>();
+            MockMsrDevice mock = CreateTerminal("PAL" + Guid.NewGuid().ToString("N").Substring(0, 8), written);
+            string deviceId = MsrLibPalDeviceAdapterFactory.GetPoiDeviceIdentifier(mock.DeviceInstance);
+            var db = new RegistryPalAgentDb();
+            try
+            {
+                var manager = new TestLanePalManager(mock.DeviceEndpoint, Path.Combine(dir, "profile.txt"), Path.Combine(dir, "device"));
+                Assert.True(manager.ForceCheckNow(true, true, "test"));
+                check(mock, deviceId, written, db);
+            }
+            finally
+            {
+                db.DeleteDeviceData(deviceId);
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void ZippedPackageIsReadFromItsArchive()
+        {
+            RunProfile("NAME=welcome\nVERSION=1.0.0.3\nENDHEADER\nifile WELCOME.TXT\n", true, (mock, deviceId, written, db) =>
+            {
+                Assert.Equal("hello", Encoding.ASCII.GetString(written["WELCOME.TXT"]));
+                Assert.Equal("1.0.0.3", db.GetInstalledVersion(deviceId, "welcome").Version.ToString());
+            });
+        }
+
+        [Fact]
+        public void RejectedDeviceGetsNothingAndNothingIsRecorded()
+        {
+            RunProfile("NAME=welcome\nVERSION=1.0.0.4\nENDHEADER\nbegin-device-check\nreject-device\nend-device-check\nifile WELCOME.TXT\n", false, (mock, deviceId, written, db) =>
+            {
+                Assert.Empty(written);
+                Assert.Equal("not_installed", db.GetInstalledVersion(deviceId, "welcome").Variant);
+            });
         }
 
         [Fact]
