@@ -1,4 +1,3 @@
-using PellaRen.Components.Logging;
 using MsrLib.Logging;
 using WelsaLor;
 using WelsaLor.ResourceStrings;

@@ -1,5 +1,4 @@
 using System;
-using Atlas.Core;
 using MsrLib;
 
 namespace WelsaLor.ReceiptData

@@ -2,8 +2,6 @@ using System;
 using System.Configuration;
 using WelsaLor.ReceiptData;
 using WelsaLor.Utilities;
-using PaymentData = MsrLib.Payment.PaymentData;
-using FpLineout = MsrLib.Payment.FpLineout;
 using MsrLib.Logging;
 
 namespace WelsaLor.TransFlow
