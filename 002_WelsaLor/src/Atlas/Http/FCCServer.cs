@@ -1,4 +1,3 @@
-using Atlas.Protocol;
 using Atlas.Util;
 using System;
 using System.Net;
@@ -117,7 +116,7 @@ namespace Atlas.Http
                 _logger.LogMessage(MsrLogLevel.Error, "Unhandled exception servicing HTTP request: {0}", ex);
                 try {
                     if (!rsp.HeadersSent) {
-                        rsp.WriteHeaders("500", "Internal Server Error");
+                        rsp.WriteHeaders("500", "Internal Server Error", null);
                         rsp.End();
                     }
                 } catch {

@@ -1,4 +1,3 @@
-using Atlas.Protocol;
 using System.Net;
 using System.Security.Authentication;
 

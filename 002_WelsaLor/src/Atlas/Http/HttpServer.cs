@@ -708,7 +708,7 @@ namespace Atlas.Http
                 }
                 else
                 {
-                    full_url += "?" + _uri_full;
+                    _request.QueryString = System.Web.HttpUtility.ParseQueryString(_uri_query);
                 }
                 _request.Url = new Uri(full_url);
                 // The request is dispatched inline, so the handler can take over the stream before
