@@ -1,0 +1,10 @@
+namespace WelsaLor.Utilities
+{
+    public enum LogSinkType
+    {
+        Console,
+        File,
+        WebService,
+        Database,
+    }
+}
