@@ -2,7 +2,6 @@ using Synolix;
 using Synolix.Codec;
 using WelsaLor.Exceptions;
 using WelsaLor.Logging;
-using WelsaLor.QueryDevices;
 using WelsaLor.Utilities;
 using System;
 using System.Collections.Generic;
@@ -10,7 +9,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.ServiceModel;
-using WelsaLor.Connectivity;
 using WelsaLor.Diagnostics;
 
 namespace WelsaLor.SynolixConn
