@@ -42,10 +42,10 @@ namespace WelsaLor
             { "endPayment", typeof(EndPaymentRequest) },
         };
 
-        private readonly SynolixDaemon _daemon;
+        private readonly SusannaDaemon _daemon;
         private readonly IMsrLogger _logger;
 
-        public SynolixWebServer(SynolixDaemon daemon, IMsrLogger logger)
+        public SynolixWebServer(SusannaDaemon daemon, IMsrLogger logger)
         {
             _daemon = daemon;
             _logger = logger;

@@ -1,0 +1,12 @@
+using System.Xml.Serialization;
+
+namespace WelsaLor.Util
+{
+    [XmlRoot("DeviceInfoMap")]
+    public class DeviceInfoMap
+    {
+        [XmlArray("DeviceList")]
+        [XmlArrayItem("DeviceInfo")]
+        public DeviceInfo[] DeviceList { get; set; }
+    }
+}
