@@ -11,7 +11,6 @@ using MsrLib;
 using MsrLib.Logging;
 
 using Atom = MsrLib.Atom;
-using DeviceInformationType = RbaLib.CpxMsrDevice.DeviceInformationType;
 
 namespace RbaLib
 {
@@ -179,7 +178,7 @@ namespace RbaLib
 				_finalPaymentAmount = _origPaymentAmount;
 
 				_paymentMode = trans.PaymentMode;
-				if (_paymentMode == PaymentMode.Undefined)
+				if (_paymentMode == PaymentMode.Unspecified)
 					_paymentMode = PaymentMode.Purchase;
 				_paymentState.PaymentMode = _paymentMode; ;
 
