@@ -759,11 +759,11 @@ namespace WelsaLor.Utilities
         {
             Log(format, args);
         }
-        public void LogMessage(LogLevel level, string message)
+        public void LogMessage(PellaRen.Components.OfflineTracker.LogLevel level, string message)
         {
             LogMessage(SfcLogger.TranslateLogLevel(level), message);
         }
-        public void LogMessage(LogLevel level, string format, params object[] args)
+        public void LogMessage(PellaRen.Components.OfflineTracker.LogLevel level, string format, params object[] args)
         {
             LogMessage(SfcLogger.TranslateLogLevel(level), format, args);
         }
