@@ -20,14 +20,6 @@ namespace WelsaLor.Utilities
 
         private TcpListener _listener;
 
-        /// <summary>
-        /// True once the listener accepts connections.
-        /// </summary>
-        public bool IsListening
-        {
-            get { return _listener != null; }
-        }
-
         public void Start()
         {
             if (port == 0)
