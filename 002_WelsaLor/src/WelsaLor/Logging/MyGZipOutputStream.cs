@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 using ICSharpCode.SharpZipLib.GZip;
 using ICSharpCode.SharpZipLib.Zip.Compression;
 using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
@@ -167,7 +167,7 @@ namespace WelsaLor.Logging {
 
         public override void Write(byte[] buffer, int offset, int count) {
             // The CRC covers uncompressed input, so it must be updated here before deflating.
-            crc32.Update(buffer, offset, count);
+            crc32.Update(new ArraySegment<byte>(buffer, offset, count));
             base.Write(buffer, offset, count);
         }
 
