@@ -4,17 +4,21 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
+using System.Collections.Specialized;
 using MsrLib.Logging;
+using Synolix.Codec.Standard;
+using WelsaLor;
+using WelsaLor.Logging;
 using WelsaLor.SynolixConn;
+using WelsaLor.Util;
 using Xunit;
 
 namespace Enterprise.Tests.WelsaLorHosting
 {
     /// <summary>
-    /// The Figaro side of a workstation's outbound data channel over loopback: the POI proxy
-    /// handshake the workstation opens with (as its PoiProxyClientFactory writes it), then
-    /// length-framed request/response exchanges.
+    /// A workstation's outbound data channel to the Figaro front end over loopback: the POI proxy
+    /// handshake it opens with, then length-framed POS requests from the front end answered by the
+    /// workstation's dispatcher.
     /// </summary>
     public class FigaroDataChannelTests
     {
@@ -70,52 +74,59 @@ namespace Enterprise.Tests.WelsaLorHosting
             }
         }
 
-        private static byte[] ReadFully(Stream s, int count)
+        private sealed class ApprovingDispatcher : IRequestDispatcher
         {
-            var data = new byte[count];
-            for (int pos = 0; pos < count; )
+            public readonly List<RequestBase> Requests = new List<RequestBase>();
+
+            public MessageBase Dispatch(RequestBase request)
             {
-                int n = s.Read(data, pos, count - pos);
-                if (n <= 0)
-                    throw new EndOfStreamException();
-                pos += n;
+                lock (Requests)
+                    Requests.Add(request);
+                var req = (TransactionRequest)request;
+                return new TransactionResponse { Decision = "A", ErrorCode = "100", Message = "APPROVED", RequestId = req.RequestId };
             }
-            return data;
         }
 
         [Fact]
-        public void HandshakeThenRequestAndResponseRoundTrip()
+        public void PosRequestTravelsTheWorkstationDataChannelToItsDispatcherAndBack()
         {
-            Connected(out TcpClient workstation, out NetworkStream figaro);
-            using (workstation)
-            using (figaro)
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var settings = new NameValueCollection
             {
-                var ws = workstation.GetStream();
-                byte[] init = InitMessage(NoReply, "workstationId", "WS1", "laneId", "2", "receiptCulture", "en-US");
-                ws.Write(init, 0, init.Length);
+                { "server.hostname", "127.0.0.1" },
+                { "server.port", ((IPEndPoint)listener.LocalEndpoint).Port.ToString() },
+            };
+            var dispatcher = new ApprovingDispatcher();
+            var workstation = new FigaroConnectionHelper(new ConfigHelper(new NameValueCollectionConfigProvider(settings)),
+                new WelsaLorLogger("hostingtest", MsrLogLevel.Error, false), dispatcher,
+                new Dictionary<string, string> { { "workstationId", "WS1" }, { "laneId", "2" } });
+            try
+            {
+                Assert.True(listener.Server.Poll(10000000, SelectMode.SelectRead));
+                var figaro = new SynolixConnectionManager(new WelsaLor.Utilities.Logger(false));
+                figaro.ProcessNewConnection(new NetworkStream(listener.AcceptSocket(), true), "workstation");
 
-                var proxy = new PoiProxyClient(new NullLogger(), figaro);
-                proxy.Start();
-                Assert.True(proxy.WaitUntilReady(5000));
-                Assert.True(proxy.Success);
-                Assert.Equal("WS1", proxy.DeviceInfo["workstationId"]);
-                Assert.Equal("2", proxy.DeviceInfo["laneId"]);
+                SynolixConnection conn = figaro.GetConnection("WS1", 2);
+                Assert.NotNull(conn);
+                var request = new StringBuilder(StandardCodecUtil.CreateMessageHeader(2, "POS", 5))
+                    .Append('\u0002').Append("POITRANS_REQ")
+                    .Append('\u001C').Append("storeId=S100").Append('\u001C').Append("requestId=R-9").ToString();
+                byte[] reply = conn.SendRequest(Encoding.UTF8.GetBytes(request), 10000);
 
-                var conn = new SynolixConnection(figaro, "loopback", new NullLogger(), "WS1.2", "en-US", null, "WS1");
-
-                // The workstation answers each framed request with a framed response.
-                var answer = Task.Run(() =>
-                {
-                    int len = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(ReadFully(ws, 4), 0));
-                    string req = Encoding.ASCII.GetString(ReadFully(ws, len));
-                    byte[] rsp = Encoding.ASCII.GetBytes("RSP:" + req);
-                    ws.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(rsp.Length)), 0, 4);
-                    ws.Write(rsp, 0, rsp.Length);
-                });
-
-                byte[] response = conn.SendRequest(Encoding.ASCII.GetBytes("POITRANS_REQ"), 5000);
-                Assert.True(answer.Wait(5000));
-                Assert.Equal("RSP:POITRANS_REQ", Encoding.ASCII.GetString(response));
+                object cookie;
+                var response = (TransactionResponse)new StandardMessageCodex(null).Decode(reply, out cookie);
+                Assert.Equal("A", response.Decision);
+                Assert.Equal("R-9", response.RequestId);
+                var received = (TransactionRequest)Assert.Single(dispatcher.Requests);
+                Assert.Equal("S100", received.StoreId);
+                Assert.NotNull(received.FramedMessage);
+                Assert.True(received.FramedMessage.ResponseSent);
+            }
+            finally
+            {
+                workstation.CloseDataChannels();
+                listener.Stop();
             }
         }
 
