@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
+using System.Transactions;
 using global::WeldeFen;
 using Xunit;
 
@@ -56,6 +57,10 @@ namespace Enterprise.Tests.WeldeFenGui
         [Fact]
         public void AgentCallbacksOverNetTcpReachTheDispatcherEvents()
         {
+            // Mono's net.tcp factory and listener open inside a TransactionScope they never dispose,
+            // which leaves an ambient transaction on this thread; a later test's SQLite connection
+            // would enlist in it and never commit, so it is put back in the finally below.
+            var ambient = Transaction.Current;
             var address = new Uri("net.tcp://127.0.0.1:" + FreePort() + "/SusannaAgent/SusannaAgent");
             var agent = new AgentHost();
             var host = new ServiceHost(agent);
@@ -76,11 +81,13 @@ namespace Enterprise.Tests.WeldeFenGui
                 Assert.True(agent.Connected.Wait(TimeSpan.FromSeconds(20)));
                 Assert.True(agent.DccPrompting);
 
+                // Mono opens the callback's inner channel on its first call, and two first calls at
+                // once race ("not at created state"), so the second is sent once the first arrived.
                 Send(() => agent.Callback.UpdateDeviceState(DeviceState.AwaitingSwipe));
-                Send(() => agent.Callback.WriteLogEntry(LogLevel.Warning, "Lane 1 reset"));
-
                 Assert.True(states.TryTake(out var state, TimeSpan.FromSeconds(10)));
                 Assert.Equal(DeviceState.AwaitingSwipe, state);
+
+                Send(() => agent.Callback.WriteLogEntry(LogLevel.Warning, "Lane 1 reset"));
                 Assert.True(logs.TryTake(out var log, TimeSpan.FromSeconds(10)));
                 Assert.Equal("Warning:Lane 1 reset", log);
             }
@@ -89,6 +96,7 @@ namespace Enterprise.Tests.WeldeFenGui
                 // Mono's net.tcp Close can wait a long time; the test only needs the sockets gone.
                 client.Abort();
                 host.Abort();
+                Transaction.Current = ambient;
             }
         }
 
