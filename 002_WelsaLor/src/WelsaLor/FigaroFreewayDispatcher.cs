@@ -7,14 +7,11 @@ using System.Net;
 using WelsaLor.Util;
 using WelsaLor.Utilities;
 using Freeway.Clients;
-using Freeway.Clients.SoapClient;
 using Freeway.Clients.SoapWebReference;
 using WelsaLor.TOR;
 using MsrLib;
 using PellaRen.Components.Tor;
-using PellaRen.Components.Saf.FreeWay;
 using PellaRen.AssetManagement.Client;
-using PellaRen.AssetManagement.Common;
 using WelsaLor.MPCMapping;
 
 namespace WelsaLor

@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using MsrLib;
 using WelsaLor.Logging;
 using WelsaLor.Util;
-using WelsaLor.SusannaPal;
+using WelsaLor.SynolixPal;
 using System.Linq;
 
 namespace WelsaLor

@@ -1,7 +1,4 @@
 using Freeway.Clients.SoapWebReference;
-using FreewayMsrLib;
-using WelsaLor.CardStor;
-using WelsaLor.CardStor.CalretecFreeway;
 using WelsaLor.Logging;
 using WelsaLor.MPCMapping;
 using WelsaLor.Utilities;

@@ -5,8 +5,6 @@ using System.IO;
 using System.Diagnostics;
 using System.Threading;
 using MsrLib.Logging;
-using Freeway.Protocol.Logging;
-using WelsaLor.Components;
 
 namespace WelsaLor.Logging {
     /// <summary>

@@ -1,4 +1,3 @@
-using PellaRen.Components.Utilities;
 using MsrLib;
 using MsrLib.Logging;
 using System;

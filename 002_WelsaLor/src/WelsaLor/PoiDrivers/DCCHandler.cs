@@ -1,8 +1,6 @@
 using System;
 using System.Configuration;
 using Freeway.Clients.SoapWebReference;
-using PellaRen.Components.Utilities;
-using PellaRen.Components.Utilities.ApplicationConfiguration;
 using MsrLib;
 using MsrLib.Enums;
 using MsrLib.Logging;
