@@ -71,8 +71,9 @@ namespace WelsaLor
                 };
             }
 
-            // The void is not saved as a transaction and is logged for end of day at once.
-            ResponseMessage res = _processor.RunFreewayRequest(req, saveTransaction: false, skipFCWS: true, logEodImmediate: true);
+            // The void is never forced offline and skips the site-code lookup, as
+            // VoidFailedTransaction does.
+            ReplyMessage res = _processor.RunFreewayRequest(req, forceOffline: false, bypassSiteCodeLookup: true);
 
             // Any decision other than ACCEPT leaves Reversed false, so a later call will try
             // again.

@@ -32,5 +32,8 @@ namespace MsrLib
         OnlineDeclineTryContact = Online | 0x0400,
         OnlineDeclineTryElevateCVM = Online | 0x0800,
         OnlineDeclineBadMac = Online | 0x1000,
+
+        KeychangeSucceeded = Online | Approved | 0x2000,
+        KeychangeDeclined = Online | 0x2000,
     }
 }

@@ -170,6 +170,10 @@ namespace MsrLib {
         /// device is completing referral event
         /// </summary>
         Referral = 0x000206,
+        /// <summary>
+        /// the chip card gave its transaction certificate after the payment
+        /// </summary>
+        ChipTransactionComplete = 0x000207,
 
         /// <summary>
         /// device has data to signature

@@ -15,6 +15,8 @@ using WelsaLor.Utilities;
 
 namespace WelsaLor.TOR
 {
+    using LogLevel = PellaRen.Components.OfflineTracker.LogLevel;
+
     /// <summary>
     /// Process-wide wrapper over the component TorQueue that holds requests whose online call
     /// failed so they can be reversed later, and answers whether the lane must go offline.

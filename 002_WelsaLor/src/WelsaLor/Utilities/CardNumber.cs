@@ -38,7 +38,7 @@ namespace WelsaLor.Utilities
             {
                 // With no given type, the card type is guessed from whether the number looks like
                 // a token.
-                if(!string.IsNullOrEmpty(Token)) CardType = Token.IsToken()?"token":"credit";
+                if(!string.IsNullOrEmpty(Token)) CardType = StringEx.IsToken(Token)?"token":"credit";
             }
             else
             {

@@ -11,5 +11,6 @@ namespace MsrLib.Enums
         Unspecified = 0,
         Required = 1,
         NoCvm = 2,
+        CvmRequired = Required,
     }
 }
