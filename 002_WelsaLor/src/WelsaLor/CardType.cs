@@ -6,10 +6,12 @@ namespace WelsaLor
 {
     /// <summary>
     /// The card type that scanned payments (bar and QR codes read by the terminal) carry, from the
-    /// "scannedCardType" setting; "scanned" when it is not set.
+    /// "scannedCardType" setting ("scanned" when it is not set), and the one-time-use token card type.
     /// </summary>
     public static class CardType
     {
+        public const string OtuToken = "otutoken";
+
         private const string ScannedCardTypeSetting = "scannedCardType";
         private const string DefaultScannedCardType = "scanned";
 
