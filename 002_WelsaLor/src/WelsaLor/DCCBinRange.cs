@@ -4,11 +4,11 @@ using System.Collections.Generic;
 namespace WelsaLor
 {
 	/// <summary>
-	/// The DCC BIN ranges that DCCBinRangeManager loads as text: one range a line, "low-high" or
-	/// "low,high" of six-digit BINs (both ends included), or a single BIN. Blank lines and lines
-	/// starting with '#' are skipped. Null text gives no ranges, so no BIN is found.
+	/// The DCC BIN ranges read from the BIN range file. Each line holds a low and a high BIN
+	/// (separated by a comma, dash, tab or space) or a single BIN; getBin tells whether a 6-digit
+	/// BIN falls in one of them. Null or empty data gives no ranges.
 	/// </summary>
-	public class DCCBinRange
+	internal class DCCBinRange
 	{
 		private readonly List<KeyValuePair<string, string>> _ranges = new List<KeyValuePair<string, string>>();
 
@@ -16,28 +16,23 @@ namespace WelsaLor
 
 		public DCCBinRange(string bins)
 		{
-			if (bins == null)
+			if (string.IsNullOrEmpty(bins))
 				return;
-
-			foreach (string raw in bins.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+			foreach (var line in bins.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
 			{
-				string line = raw.Trim();
-				if (line.Length == 0 || line.StartsWith("#"))
+				var parts = line.Split(new[] { ',', '-', '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+				if (parts.Length == 0)
 					continue;
-
-				string[] ends = line.Split(new[] { '-', ',' }, 2);
-				string low = ends[0].Trim();
-				string high = ends.Length > 1 ? ends[1].Trim() : low;
+				// A shorter BIN stands for every BIN it begins: "41" runs from 410000 to 419999.
+				string low = parts[0].PadRight(6, '0').Substring(0, 6);
+				string high = parts[parts.Length > 1 ? 1 : 0].PadRight(6, '9').Substring(0, 6);
 				_ranges.Add(new KeyValuePair<string, string>(low, high));
 			}
 		}
 
-		/// <summary>
-		/// True when the six-digit BIN falls in one of the ranges.
-		/// </summary>
 		public bool getBin(string bin)
 		{
-			foreach (KeyValuePair<string, string> range in _ranges)
+			foreach (var range in _ranges)
 			{
 				if (string.CompareOrdinal(bin, range.Key) >= 0 && string.CompareOrdinal(bin, range.Value) <= 0)
 					return true;
