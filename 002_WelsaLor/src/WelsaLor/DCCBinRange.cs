@@ -8,7 +8,7 @@ namespace WelsaLor
 	/// (separated by a comma, dash, tab or space) or a single BIN; getBin tells whether a 6-digit
 	/// BIN falls in one of them. Null or empty data gives no ranges.
 	/// </summary>
-	internal class DCCBinRange
+	public class DCCBinRange
 	{
 		private readonly List<KeyValuePair<string, string>> _ranges = new List<KeyValuePair<string, string>>();
 
