@@ -1028,35 +1028,35 @@ namespace WelsaLor
             SAFSetOfflineField(treq, req);
 
             // Figure out the payment mode if not explicitly parsed
-            if (psd.PaymentMode == MsrLib.PaymentMode.unknown)
+            if (psd.PaymentMode == MsrLib.PaymentMode.Unspecified)
             {
                 switch (treq.TransactionType)
                 {
                     case TransactionType.Purchase:
                     case TransactionType.Cashout:
-                        psd.PaymentMode = MsrLib.PaymentMode.chargePurchase;
+                        psd.PaymentMode = MsrLib.PaymentMode.Purchase;
                         break;
                     case TransactionType.Return:
                     case TransactionType.Activate:
                     case TransactionType.Reload:
                     case TransactionType.Issue:
                     case TransactionType.Payment:
-                        psd.PaymentMode = MsrLib.PaymentMode.credit;
+                        psd.PaymentMode = MsrLib.PaymentMode.Return;
                         break;
                     case TransactionType.Void:
-                        psd.PaymentMode = MsrLib.PaymentMode.unknown;
+                        psd.PaymentMode = MsrLib.PaymentMode.Unspecified;
                         break;
                     case TransactionType.Inquiry:
                     case TransactionType.Deactivate:
-                        psd.PaymentMode = MsrLib.PaymentMode.unknown;
+                        psd.PaymentMode = MsrLib.PaymentMode.Unspecified;
                         break;
                     default:
-                        psd.PaymentMode = MsrLib.PaymentMode.unknown;
+                        psd.PaymentMode = MsrLib.PaymentMode.Unspecified;
                         break;
                 }
             }
 
-            if (psd.PaymentMode == MsrLib.PaymentMode.credit)
+            if (psd.PaymentMode == MsrLib.PaymentMode.Return)
             {
                 MakeRefund(req, treq);
             }

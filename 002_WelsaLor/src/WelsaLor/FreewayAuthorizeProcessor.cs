@@ -772,7 +772,7 @@ namespace WelsaLor
             req.offlineControl.originalSubmitDate = originalSubmitDate.ToString("o");
             req.offlineControl.paymentKey = treq.PaymentKey;
 
-            if (psd != null && psd.PaymentMode == PaymentMode.Refund)
+            if (psd != null && psd.PaymentMode == PaymentMode.Return)
             {
                     this.MakeRefund(req, treq);
             }

@@ -125,7 +125,6 @@ namespace MsrLib {
         CardVerify      = 3,
         Cash            = 4,
         Credit          = Purchase,
-        Refund          = Return,
     }
 
 

@@ -33,7 +33,7 @@ namespace WelsaLor.PoiDrivers
                 case "ricc":
                     // Contactless with CVM required follows the contactless-only setting;
                     // otherwise contactless is always offered.
-                    showDCC = (e.CvmOption == MsrLib.Enums.CvmRequiredSetting.CvmRequired ? dccContactlessOnlyAllowedWhenCvmRequired : true);
+                    showDCC = (e.CvmOption == MsrLib.Enums.CvmRequiredSetting.Required ? dccContactlessOnlyAllowedWhenCvmRequired : true);
                     break;
                 case "icc":
                     // A missing setting falls back to "840", so only an explicitly empty value

@@ -104,7 +104,7 @@ namespace WelsaLor.PoiDrivers
             // Only "ricc" gets the form-factor check; "rfid" passes straight to the subclass rule.
             if (e.EntryMode == "ricc")
             {
-                bool reqCvm = (e.CvmOption == CvmRequiredSetting.CvmRequired);
+                bool reqCvm = (e.CvmOption == CvmRequiredSetting.Required);
                 if (dccContactlessOnlyAllowedWhenCvmRequired && !reqCvm)
                 {
                     return false;

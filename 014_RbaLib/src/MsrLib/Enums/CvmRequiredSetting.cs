@@ -11,6 +11,5 @@ namespace MsrLib.Enums
         Unspecified = 0,
         Required = 1,
         NoCvm = 2,
-        CvmRequired = Required,
     }
 }
