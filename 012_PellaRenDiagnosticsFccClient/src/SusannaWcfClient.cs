@@ -4,10 +4,11 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Configuration;
 using PellaRen.Diagnostics.Framework;
+using WelsaLor;
 
 namespace PellaRen.Diagnostics.FccClient
 {
-    public class SusannaWcfClient : IDisposable
+    public class SusannaWcfClient : IDisposable, ISusannaCallBacks
     {
         private const string _bindingName = "SusannaAgentBinding";
         public ISusannaAgent Agent { get; }
@@ -21,7 +22,8 @@ namespace PellaRen.Diagnostics.FccClient
             // matters when no address is set.
             var settingsEndpoint = ConfigurationManager.AppSettings["susannaEndpoint"] ?? exampleEndpoint;
             var endpoint = new EndpointAddress(settingsEndpoint);
-            this.Factory = new ChannelFactory<ISusannaAgent>(binding, endpoint);
+            // The agent's contract is duplex, so the channel carries this client as its callback.
+            this.Factory = new DuplexChannelFactory<ISusannaAgent>(new InstanceContext(this), binding, endpoint);
             this.Agent = this.Factory.CreateChannel();
         }
 
@@ -45,6 +47,15 @@ namespace PellaRen.Diagnostics.FccClient
 
             return binding;
         }
+
+        // The diagnostics only ask the agent; what it pushes back to a connected client is not used.
+        public void UpdateDeviceState(DeviceState state) { }
+        public void WriteLogEntry(LogLevel level, string log) { }
+        public void UpdateSignature(object blob) { }
+        public void DisplayDCC(string[] whatever) { }
+        public void DisplayFileWriteProgress(int total, int written) { }
+        public void UpdateDCCPrompt() { }
+        public void DisplayOnDeviceSettings(string[] dccInfo) { }
 
         #region IDisposable Support
         public void Dispose()
