@@ -174,7 +174,7 @@ namespace OperaServiceLibrary
         {
             get
             {
-                using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(LastAutoRecovertyREGKey))
+                using (RegistryKey regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(LastAutoRecovertyREGKey))
                 {
                     if (regKey == null)
                     {
@@ -198,12 +198,12 @@ namespace OperaServiceLibrary
             }
             set
             {
-                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(LastAutoRecovertyREGKey, true);
+                RegistryKey regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(LastAutoRecovertyREGKey, true);
                 if (regKey == null)
                 {
                     // CreateSubKey needs write access to HKLM. If it fails, the exception reaches
                     // PreformRecovery's handler.
-                    regKey = Registry.LocalMachine.CreateSubKey(LastAutoRecovertyREGKey);
+                    regKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(LastAutoRecovertyREGKey);
                 }
                 regKey.SetValue(LastAutoRecovertyREGValue, value.ToString());
                 regKey.Close();

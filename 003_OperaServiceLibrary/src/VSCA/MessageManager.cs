@@ -21,43 +21,6 @@ using OperaServiceLibrary.Data.CSM;
 
 namespace OperaServiceLibrary.VSCA
 {
-    #region Structs
-    /// <summary>
-    /// Snapshot of one payment used by the duplicate-payment check: mode, invoice, gateway request
-    /// id, masked PAN, amount and the response that was sent back for it.
-    /// </summary>
-    internal struct PaymentInfo
-    {
-        public TransMode      trxnMode;
-        public string         invoice;
-        public string         requestID;
-        public string         panMasked;
-        public decimal        amount;
-        public VscaPaymentRespMessage response;
-
-        public void Clear()
-        {
-            trxnMode = TransMode.INVALID;
-            invoice = string.Empty;
-            requestID = string.Empty;
-            panMasked = string.Empty;
-            amount = 0;
-            response = null;
-        }
-
-        /// <summary>
-        /// Copies every field except response; the caller sets response separately after copying.
-        /// </summary>
-        public void Copy(PaymentInfo source)
-        {
-            trxnMode = source.trxnMode;
-            invoice = source.invoice;
-            requestID = source.requestID;
-            panMasked = source.panMasked;
-            amount = source.amount;
-        }
-    }
-    #endregion
 
     internal class MessageManager
     {

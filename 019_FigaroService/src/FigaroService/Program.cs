@@ -101,7 +101,7 @@ namespace FigaroService
 				"default", Environment.ExpandEnvironmentVariables(ConfigurationManagerEx.GetStringSetting("logFileName", "")));
 			UnhandledExceptionReceiver.LoadConfiguration();
 			UnhandledExceptionReceiver.SetMsrLogger(logger);
-			((IDBAutoRecovery)new DBAutoRecovery()).PreformRecovery();
+			(Environment.OSVersion.Platform == PlatformID.Win32NT ? (IDBAutoRecovery)new DBAutoRecovery() : new NullDBRecovery()).PreformRecovery();
 			return logger;
 		}
 
