@@ -77,7 +77,7 @@ namespace OperaServiceLibrary {
 		/// processor sees both the flag and the specific internal type.
 		/// </summary>
 		public POSResponse RunSpecialRequest(POSRequest preq, POSInternalRequestType requestType) {
-			preq.RequestType = POSRequestType.InternalRequest;
+			preq.RequestType = POSRequestType.Internal;
 			preq.InternalRequestType = requestType.ToString();
 
 			return requestProcessor.RunRequest(preq, context, requestType);

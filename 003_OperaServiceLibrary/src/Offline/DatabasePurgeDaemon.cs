@@ -30,7 +30,7 @@ namespace OperaServiceLibrary.Offline
                 var ms = minutes * 60 * 1000;
                 // A due time of 0 fires the first purge immediately on a thread-pool thread. The
                 // timer must stay referenced by this field to keep firing.
-                _offlineTimer = new Timer(PurgeDaemonFunc, POSInternalRequestType.DatabasePurgeMessage, 0, ms);
+                _offlineTimer = new Timer(PurgeDaemonFunc, POSInternalRequestType.DatabasePurge, 0, ms);
                 this._logger.LogMessage(MsrLogLevel.Notice, "Database Purge timer started, will check every {0} minutes ({1} ms)", minutes, ms);
             }
             else

@@ -4,7 +4,7 @@ using Atlas.Utilities;
 using PellaRen.StoreAndForwardComponent;
 using Hermes;
 using Newtonsoft.Json;
-using OperaServiceLibrary.Data.Database;
+using static OperaServiceLibrary.Data.Database;
 using WelsaLor;
 using WelsaLor.Util;
 using WelsaLor.Utilities;
@@ -194,7 +194,7 @@ namespace OperaServiceLibrary.Offline
 
                 // Follow-ups and reauthorizations must point at the parent request id, not the id
                 // stored with the original request.
-                if (safRequest.parentRequestIdType != RequestIdType.none)
+                if (safRequest.parentRequestIdType != RequestIdType.None)
                 {
                     requestStateInfo.treq.RequestId = safRequest.parentRequestId;
                 }

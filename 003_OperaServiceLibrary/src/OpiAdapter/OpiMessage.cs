@@ -13,7 +13,7 @@ using MsrLib.Logging;
 using System.Xml.Serialization;
 using ZENLEVIO.DorneMex.Common;
 using OperaServiceLibrary.Data;
-using OperaServiceLibrary.Data.Database;
+using static OperaServiceLibrary.Data.Database;
 using OperaServiceLibrary.ReceiptData;
 using OperaServiceLibrary.OpiAdapter.OpiEntryModeCalculation;
 using System.Linq;

@@ -10,7 +10,7 @@ using System.Threading;
 using System.Xml;
 using System.Xml.Serialization;
 using MsrLib.Logging;
-using OperaServiceLibrary.Data.Database;
+using static OperaServiceLibrary.Data.Database;
 using OperaServiceLibrary.Utility;
 using WelsaLor;
 using WelsaLor.PoiDrivers;
