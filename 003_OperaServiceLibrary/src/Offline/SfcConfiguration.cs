@@ -56,10 +56,10 @@ namespace OperaServiceLibrary.Offline
             {
                 if (DatabaseType == DatabaseType.Sqlite)
                 {
-                    // With an empty root the path becomes "\Offline.db", the root of the current
+                    // With an empty root the path becomes "\Offline.db" ("/Offline.db" off Windows), the root of the current
                     // drive. Environment variables such as %ProgramData% are expanded.
                     var sqlitePath = ExpandEnvironmentVariables(ConfigurationManagerEx.GetStringSetting("SqliteDatabaseRootPath", "") ?? "");
-                    return @"Data Source=" + sqlitePath + @"\Offline.db";
+                    return @"Data Source=" + sqlitePath + System.IO.Path.DirectorySeparatorChar + "Offline.db";
                 }
                 else
                 {

@@ -97,6 +97,9 @@ namespace FigaroService
 		{
 			// Environment variables in the configured log file name are expanded; an unset setting
 			// gives an empty name.
+			// The counter categories must exist before the counters are opened (under Mono they do
+			// not outlive the process that made them).
+			FigaroPerfCounterInstallHelper.EnsureCountersRegistered();
 			Logger logger = new Logger(FigaroServicePerfCounterHelper.GetInstance(), debug,
 				"default", Environment.ExpandEnvironmentVariables(ConfigurationManagerEx.GetStringSetting("logFileName", "")));
 			UnhandledExceptionReceiver.LoadConfiguration();
@@ -186,7 +189,12 @@ namespace FigaroService
 		{
 			// Ctrl+C or closing the console stops the service and marks the event handled so the
 			// process is not killed before the stop runs.
-			ConsoleEvents.ConsoleEvent += (_unused, e) => { svc.SimulateStop(); e.Handled = true; };
+			// kernel32's console handler is not there under Mono: Ctrl+C comes through CancelKeyPress.
+			try {
+				ConsoleEvents.ConsoleEvent += (_unused, e) => { svc.SimulateStop(); e.Handled = true; };
+			} catch (DllNotFoundException) {
+				Console.CancelKeyPress += (_unused, e) => { svc.SimulateStop(); e.Cancel = true; };
+			}
 
 			svc.SimulateStart(args);
 		}

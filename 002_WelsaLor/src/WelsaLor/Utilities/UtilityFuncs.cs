@@ -26,5 +26,24 @@ namespace WelsaLor.Utilities
                 return 0.00m;
             return Math.Ceiling(amount / roundTo) * roundTo - amount;
         }
+
+        /// <summary>
+        /// The MAC address of the first network interface that is up and not loopback, as hex
+        /// digits, joined by '-' when formatted is set (00-1A-2B-3C-4D-5E); empty when there is none.
+        /// </summary>
+        public static string GetMacAddress(bool formatted)
+        {
+            foreach (var nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+            {
+                if (nic.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up
+                    || nic.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback)
+                    continue;
+                var bytes = nic.GetPhysicalAddress().GetAddressBytes();
+                if (bytes.Length == 0)
+                    continue;
+                return formatted ? BitConverter.ToString(bytes) : BitConverter.ToString(bytes).Replace("-", "");
+            }
+            return string.Empty;
+        }
     }
 }
