@@ -1,12 +1,7 @@
 using System;
 using WelsaLor;
-using WelsaLor.Disaster;
-using WelsaLor.NVP;
-using WelsaLor.PosiTouch;
 using WelsaLor.Utilities;
-using WelsaLor.VSCA;
 using System.ServiceModel;
-using HermesDB;
 using Atlas.Utilities;
 using System.Configuration.Install;
 using System.Data.SQLite;

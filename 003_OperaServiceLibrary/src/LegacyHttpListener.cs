@@ -7,7 +7,6 @@ using System.Web;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using OperaServiceLibrary.Http;
-using WelsaLor.SusannaConn;
 
 namespace OperaServiceLibrary
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Net.Sockets;
-using WelsaLor.SusannaConn;
 using WelsaLor.Utilities;
 using System.IO;
 

@@ -1,18 +1,13 @@
 using System;
 using Atlas.Utilities;
-using HermesDB;
 using WelsaLor;
-using WelsaLor.NVP;
-using WelsaLor.PosiTouch;
 using WelsaLor.Utilities;
-using WelsaLor.VSCA;
 using OperaServiceLibrary.PosiTouch;
 using Atlas.Http;
 using System.Data.SQLite;
 using MsrLib.Logging;
 
 namespace OperaServiceLibrary {
-  using Aucxml;
 	using static OperaServiceLibrary.Data.Database;
 
 	/// <summary>

@@ -7,12 +7,8 @@ using System.Reflection;
 using System.Linq;
 using System.Text.RegularExpressions;
 using WelsaLor;
-using WelsaLor.SusannaConn;
 using WelsaLor.Utilities;
 using System.ServiceModel;
-using WelsaLor.PosiTouch;
-using WelsaLor.VSCA;
-using WelsaLor.Disaster;
 using Atlas.Utilities;
 using PellaRen.StoreAndForwardComponent;
 using OperaServiceLibrary.Offline;
@@ -21,7 +17,6 @@ using System.Security.Authentication;
 using MsrLib.Logging;
 
 namespace OperaServiceLibrary {
-	using Aucxml;
 	using System.Web;
 	using Atlas.Http;
 	using OperaServiceLibrary.Http;

@@ -1,6 +1,5 @@
 using System;
 using WelsaLor;
-using WelsaLor.SusannaConn;
 using WelsaLor.Utilities;
 
 namespace OperaServiceLibrary

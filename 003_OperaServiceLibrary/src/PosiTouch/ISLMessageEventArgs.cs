@@ -1,5 +1,4 @@
 using System;
-using PellaRen.Core;
 
 namespace OperaServiceLibrary.PosiTouch
 {

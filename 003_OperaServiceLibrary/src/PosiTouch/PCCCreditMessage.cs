@@ -1,8 +1,4 @@
-using FCCServiceLibrary;
 using PellaRen.Common;
-using PellaRen.Messages;
-using SecurityProcessing.v4_3;
-using DataAccess.Utility;
 
 namespace OperaServiceLibrary.PosiTouch
 {

@@ -4,15 +4,11 @@ using System.Xml.Serialization;
 using System.Globalization;
 using System.Net.Sockets;
 
-using PellaRen.FreewayMsrLib;
 
 using WelsaLor;
-using WelsaLor.Utilities.XmowDataChannel;
 using WelsaLor.Meta;
 using WelsaLor.ResourceStrings;
-using WelsaLor.Extension;
 using WelsaLor.Utilities;
-using WelsaLor.Evertec;
 
 namespace OperaServiceLibrary.PosiTouch
 {

@@ -2,7 +2,6 @@ using System.Data;
 using System.Data.SqlClient;
 using ZENLEVIO.DorneMex.Common;
 using ZENLEVIO.DorneMex.Common.SqlServer;
-using FP.Interfaces.Database;
 
 namespace OperaServiceLibrary.PosiTouch
 {

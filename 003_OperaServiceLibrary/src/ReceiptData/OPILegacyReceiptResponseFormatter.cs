@@ -1,10 +1,6 @@
-using Invenco.Interfaces;
 using OperaServiceLibrary.OpiAdapter;
 using WelsaLor;
-using WelsaLor.CardData;
 using WelsaLor.Exceptions;
-using WelsaLor.POSRequests;
-using WelsaLor.POSResponses;
 using WelsaLor.ReceiptData;
 using WelsaLor.ResourceStrings;
 using WelsaLor.Utilities;

@@ -1,5 +1,4 @@
 using WelsaLor;
-using WelsaLor.POSResponses;
 using WelsaLor.Utilities;
 using WelsaLor.Util;
 using System;

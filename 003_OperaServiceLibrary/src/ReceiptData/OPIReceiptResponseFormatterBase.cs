@@ -1,13 +1,10 @@
 using OperaServiceLibrary.OpiAdapter;
 using WelsaLor;
-using WelsaLor.POSRequests;
-using WelsaLor.POSResponses;
 using WelsaLor.ReceiptData;
 using WelsaLor.ResourceStrings;
 using WelsaLor.Util;
 using WelsaLor.Utilities;
 using System;
-using Invenco.Interfaces;
 
 namespace OperaServiceLibrary.ReceiptData
 {

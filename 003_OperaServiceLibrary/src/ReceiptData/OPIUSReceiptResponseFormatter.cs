@@ -1,4 +1,3 @@
-using PellaRen.ResponseParser;
 using OperaServiceLibrary.OpiAdapter;
 using WelsaLor;
 using WelsaLor.ReceiptData;
@@ -9,8 +8,6 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Globalization;
 using System.Text;
-using DataAccess.Utility;
-using FCCServiceLibrary;
 
 namespace OperaServiceLibrary.ReceiptData
 {

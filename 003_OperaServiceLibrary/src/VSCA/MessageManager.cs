@@ -11,13 +11,11 @@ using System.Xml;
 using System.Xml.Serialization;
 using MsrLib.Logging;
 using static OperaServiceLibrary.Data.Database;
-using OperaServiceLibrary.Utility;
 using WelsaLor;
 using WelsaLor.PoiDrivers;
 using WelsaLor.TransFlow;
 using WelsaLor.TransFlow.Events;
 using WelsaLor.Utilities;
-using OperaServiceLibrary.Data.CSM;
 
 namespace OperaServiceLibrary.VSCA
 {
