@@ -1030,7 +1030,36 @@ namespace WelsaLor
         NoShow,
 
         [EnumValue("DelayedCharges")]
-        DelayedCharges
+        DelayedCharges,
+
+        // Names of the older POS request API, still set by the hotel (OPI, MI), PosiTouch and VSCA
+        // front ends of the FCC server; each one is the request type it is equal to.
+        Authorization = Auth,
+        Authorize = Auth,
+        SingleShotAuthorization = Auth,
+        AuthCapture = Sale,
+        POSPurchase = Sale,
+        CollectionWithoutAuthorization = Sale,
+        Credit = Refund,
+        POSReturn = Refund,
+        ReturnWithoutAuthorization = Refund,
+        VOID = Void,
+        CARD_READ = CardRead,
+        ABORT_CARD_READ = Abort,
+        GetToken = CreateToken,
+        Token = CreateToken,
+        Settlement = EodSettlement,
+        GetLog = QueryRequest,
+        CardQuery = QueryRequest,
+        GetRequestInfo = Internal,
+        ReVerify = FreewayFollowup,
+        Tender = FreewayFollowup,
+
+        /// <summary>
+        /// A PosiTouch debit sale: run as a Sale, told apart where the media type is reported.
+        /// </summary>
+        [EnumValue("Debit")]
+        Debit = DelayedCharges + 1
     }
 
     public interface IAuthorizeProcessor

@@ -40,6 +40,7 @@ namespace WelsaLor
                         break;
                     }
                 case POSRequestType.Sale:
+                case POSRequestType.Debit:
                     {
                         req = POSInternalRequestType.Sale;
                         break;

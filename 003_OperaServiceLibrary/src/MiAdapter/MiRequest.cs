@@ -112,7 +112,7 @@ namespace OperaServiceLibrary.MiAdapter
                     : requestIsVoid
                         ? POSRequestType.ReturnWithoutAuthorization
                         : POSRequestType.SingleShotAuthorization,
-                SafMode = PosRequestSafMode.OnlineOnly,
+                SafMode = PosRequestSafMode.No,
                 StoreId = request.SiteCode,
                 TerminalId = TerminalId,
                 TokenType = shouldUseGenericTokenType ? TokenType : null,
@@ -135,7 +135,7 @@ namespace OperaServiceLibrary.MiAdapter
                 InvoiceNumber = request.PosTransactionId,
                 MerchantReferenceCode = request.PosTransactionId,
                 RequestType = POSRequestType.Token,
-                SafMode = PosRequestSafMode.OnlineOnly,
+                SafMode = PosRequestSafMode.No,
                 StoreId = request.SiteCode,
                 TerminalId = TerminalId,
                 TokenType = TokenType,
@@ -222,7 +222,7 @@ namespace OperaServiceLibrary.MiAdapter
                     : requestIsVoid
                         ? POSRequestType.ReturnWithoutAuthorization
                         : POSRequestType.SingleShotAuthorization,
-                SafMode = PosRequestSafMode.OnlineOnly,
+                SafMode = PosRequestSafMode.No,
                 StoreId = request.SiteCode,
                 TerminalId = TerminalId,
                 TokenType = shouldUseGenericTokenType ? TokenType : null,

@@ -33,23 +33,17 @@ namespace OperaServiceLibrary.Offline
         }
 
         /// <summary>
-        /// Maps the POS enum onto the store-and-forward one; Enforced becomes Forced, and any other
-        /// value falls to Default.
+        /// Maps the POS enum onto the store-and-forward one; a request the POS stores itself is
+        /// held offline, and any other value is forwardable.
         /// </summary>
         private static SafMode TranslateSafMode(PosRequestSafMode posMode)
         {
             switch (posMode)
             {
-                case PosRequestSafMode.Standard:
-                    return SafMode.Standard;
-                case PosRequestSafMode.Enforced:
-                    return SafMode.Forced;
-                case PosRequestSafMode.PostAuth:
-                    return SafMode.PostAuth;
-                case PosRequestSafMode.Immediate:
-                    return SafMode.Immediate;
-                default: // PosRequestSafMode.Default
-                    return SafMode.Default;
+                case PosRequestSafMode.PosStored:
+                    return SafMode.OfflineOnly;
+                default:
+                    return SafMode.Forwardable;
             }
         }
 

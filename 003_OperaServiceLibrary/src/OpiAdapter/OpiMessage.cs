@@ -651,7 +651,7 @@ namespace OperaServiceLibrary.OpiAdapter
 				InvoiceDate = posRequest.InvoiceDate,
 				Currency = posRequest.Currency,
 				RequestType = POSRequestType.Void,
-				SafMode = PosRequestSafMode.Collect
+				SafMode = PosRequestSafMode.Forced
 			};
 
 
@@ -786,7 +786,7 @@ namespace OperaServiceLibrary.OpiAdapter
 				Currency = opiRequest.TransCurrency.ToString(),
 				TokenType = OpiTokenType,
 				ForceLegacyReceipt = true,
-				SafMode = PosRequestSafMode.Collect,
+				SafMode = PosRequestSafMode.Forced,
 				SellingSystemName = opiRequest.POSInfo,
 				SellingSystemMiddlewareName = opiRequest.ProxyInfo,
 			};
@@ -903,7 +903,7 @@ namespace OperaServiceLibrary.OpiAdapter
 					if (opiRequest.TransType == TransType.Void)
 					{
 						posRequest.ConvertToRefundIfSettled = true;
-						posRequest.SafMode = PosRequestSafMode.Collect;
+						posRequest.SafMode = PosRequestSafMode.Forced;
 					}
 					// A void without a guest number gets an InvoiceNumber of "1", so the field is
 					// never empty.
