@@ -3,7 +3,6 @@ using System;
 using System.Diagnostics;
 using System.Text;
 using System.Xml.Serialization;
-using EventLog = HermesDB.EventLog;
 
 namespace OperaServiceLibrary.PosiTouch
 {

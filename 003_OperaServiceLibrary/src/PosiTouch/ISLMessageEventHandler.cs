@@ -1,0 +1,4 @@
+namespace OperaServiceLibrary.PosiTouch
+{
+    public delegate void ISLMessageEventHandler(object sender, ISLMessageEventArgs e);
+}
