@@ -1,8 +1,7 @@
 using System;
 using System.Threading;
 using System.IO;
-using RBA_Lib;
-using RbaUtil;
+using static RbaLib.RbaUtil;
 using MsrLib;
 using MsrLib.Logging;
 
@@ -171,7 +170,7 @@ namespace RbaLib
 		/// first.
 		/// </summary>
 		static bool _alwaysUseDefaultConfiguration = true;
-		static CpxEncoding Encoding = CpxEncoding.Instance;
+		static System.Text.Encoding Encoding = CpxEncoding.Instance;
 
 		static String SixteenSpaces = new String(' ', 16);
 		static char[] FS_array = new char[] { (char)0x1C };
@@ -331,7 +330,7 @@ namespace RbaLib
 			_deviceLock.ReleaseMutex();
 		}
 
-		private void RunBackgroundScript(string scriptName, CpxScriptCommand[] script)
+		private void RunBackgroundScript(string scriptName, params CpxScriptCommand[] script)
 		{
 			// A null script becomes a null engine script, which makes this behave like
 			// StopEngineScript.
@@ -585,7 +584,7 @@ namespace RbaLib
 		/// These are registered in the global atom table when the class is first used, so each name
 		/// has to be unique across that table.
 		/// </summary>
-		public static readonly MsrLibAtom
+		public static readonly Atom
 			setting_TestMacFailures = MsrLibAtomTable.GlobalAtomTable.AddAtom("testMacFailures"),
 			setting_SendInvalidMac = MsrLibAtomTable.GlobalAtomTable.AddAtom("sendInvalidMac"),
 			setting_SendInvalidPin = MsrLibAtomTable.GlobalAtomTable.AddAtom("sendInvalidPin"),

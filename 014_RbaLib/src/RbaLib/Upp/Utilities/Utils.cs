@@ -17,10 +17,13 @@ namespace RbaLib.Upp.Utilities
         /// </summary>
         public static readonly Encoding UppEncoding = GetUppEncoding();
 
+        /// <summary>FS, between the fields of a message.</summary>
+        public const char UppDataFs = '\x1C';
+
         /// <summary>
         /// Enum values that are not defined collapse to default(TEnum) instead of passing through.
         /// </summary>
-        public static TEnum GetEnumValue<TEnum>(TEnum src)
+        public static TEnum GetEnumValue<TEnum>(this TEnum src)
             where TEnum : struct
         {
             if (Enum.IsDefined(typeof(TEnum), src))
@@ -78,12 +81,12 @@ namespace RbaLib.Upp.Utilities
             return Encoding.GetEncoding(28591);
         }
 
-        internal static SecretString AsciiToSecretString(String source)
+        internal static SecretString AsciiToSecretString(this String source)
         {
             return (SecretString)Encoding.ASCII.GetBytes(source);
         }
 
-        public static string FormatApplicationVersion(string version)
+        public static string FormatApplicationVersion(this string version)
         {
             // A single-digit major version gets a leading zero: "1.2" becomes "01.2".
             if (version.Split(new[] { "." }, StringSplitOptions.None)[0].Length == 1)
@@ -94,7 +97,7 @@ namespace RbaLib.Upp.Utilities
             return version;
         }
 
-        public static bool IsValidPinData(string pinData)
+        public static bool IsValidPinData(this string pinData)
         {
             return (!String.IsNullOrEmpty(pinData)) && pinData.Length > 20;
         }
@@ -119,7 +122,7 @@ namespace RbaLib.Upp.Utilities
             return version.ToString();
         }
 
-        public static MsrOperationResult GetOperationResult(AuthorizationStatus status)
+        public static MsrOperationResult GetOperationResult(this AuthorizationStatus status)
         {
             // Approved statuses are checked before the switch, so they map to Success whatever
             // case they might also fall under.
