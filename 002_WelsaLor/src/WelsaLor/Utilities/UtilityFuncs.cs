@@ -45,5 +45,18 @@ namespace WelsaLor.Utilities
             }
             return string.Empty;
         }
+
+        /// <summary>
+        /// The first IPv4 address of this host, as text; empty when it has none.
+        /// </summary>
+        public static string GetHostIpAddress()
+        {
+            foreach (var address in System.Net.Dns.GetHostAddresses(System.Net.Dns.GetHostName()))
+            {
+                if (address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                    return address.ToString();
+            }
+            return string.Empty;
+        }
     }
 }
