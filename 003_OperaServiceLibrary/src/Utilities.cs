@@ -11,14 +11,14 @@ namespace OperaServiceLibrary
     {
         internal static string LogRequest(LogEntry entry, TransactionRequest req, string name)
         {
-            string xml = ScrubbingSerializer.SerializeToXml(req);
+            string xml = ScrubbingSerializer.SerializeToXml(req, ObjectLogMode.PrettyPrint);
             entry.LogMessage(name, xml);
             return xml;
         }
 
         public static string LogRequest(LogEntry entry, RequestMessage req)
         {
-            string xml = ScrubbingSerializer.SerializeToXml(req);
+            string xml = ScrubbingSerializer.SerializeToXml(req, ObjectLogMode.PrettyPrint);
             entry.LogMessage("RequestMessage", xml);
             return xml;
         }
@@ -30,7 +30,7 @@ namespace OperaServiceLibrary
         public static string LogRequest(LogEntry entry, POSRequest req)
         {
             POSRequestType savePOSRequestType = req.RequestType;
-            string xml = ScrubbingSerializer.SerializeToXml(req);
+            string xml = ScrubbingSerializer.SerializeToXml(req, ObjectLogMode.PrettyPrint);
             entry.LogMessage("PosRequest", xml);
             req.RequestType = savePOSRequestType;
             return xml;
@@ -38,64 +38,64 @@ namespace OperaServiceLibrary
 
         internal static string LogRequest(LogEntry entry, FosseRequest req)
         {
-            string xml = ScrubbingSerializer.SerializeToXml(req);
+            string xml = ScrubbingSerializer.SerializeToXml(req, ObjectLogMode.PrettyPrint);
             entry.LogMessage("FosseRequest", xml);
             return xml;
         }
 
         internal static string LogRequest(LogEntry entry, FosseTokenRequest req)
         {
-            string xml = ScrubbingSerializer.SerializeToXml(req);
+            string xml = ScrubbingSerializer.SerializeToXml(req, ObjectLogMode.PrettyPrint);
             entry.LogMessage("FosseTokenRequest", xml);
             return xml;
         }
 
         internal static string LogRequest(LogEntry entry, FspmsRequest req)
         {
-            string xml = ScrubbingSerializer.SerializeToXml(req);
+            string xml = ScrubbingSerializer.SerializeToXml(req, ObjectLogMode.PrettyPrint);
             entry.LogMessage("FspmsRequest", xml);
             return xml;
         }
 
         public static void LogResponse(LogEntry entry, POSResponse rsp)
         {
-            string xml = ScrubbingSerializer.SerializeToXml(rsp);
+            string xml = ScrubbingSerializer.SerializeToXml(rsp, ObjectLogMode.PrettyPrint);
             entry.LogMessage("PosResponse", xml);
         }
 
         public static void LogResponse(LogEntry entry, TransactionResponse rsp)
         {
-            string xml = ScrubbingSerializer.SerializeToXml(rsp);
+            string xml = ScrubbingSerializer.SerializeToXml(rsp, ObjectLogMode.PrettyPrint);
             entry.LogMessage("TransactionResponse", xml);
         }
 
         public static void LogResponse(LogEntry entry, FosseResponse rsp)
         {
-            string xml = ScrubbingSerializer.SerializeToXml(rsp);
+            string xml = ScrubbingSerializer.SerializeToXml(rsp, ObjectLogMode.PrettyPrint);
             entry.LogMessage("FosseResponse", xml);
         }
 
         public static void LogResponse(LogEntry entry, FosseTokenResponse rsp)
         {
-            string xml = ScrubbingSerializer.SerializeToXml(rsp);
+            string xml = ScrubbingSerializer.SerializeToXml(rsp, ObjectLogMode.PrettyPrint);
             entry.LogMessage("FosseTokenResponse", xml);
         }
 
         public static void LogResponse(LogEntry entry, FspmsResponse rsp)
         {
-            string xml = ScrubbingSerializer.SerializeToXml(rsp);
+            string xml = ScrubbingSerializer.SerializeToXml(rsp, ObjectLogMode.PrettyPrint);
             entry.LogMessage("FspmsResponse", xml);
         }
 
         public static void LogResponse(LogEntry entry, FspmsSettlementRequest rsp)
         {
-            string xml = ScrubbingSerializer.SerializeToXml(rsp);
+            string xml = ScrubbingSerializer.SerializeToXml(rsp, ObjectLogMode.PrettyPrint);
             entry.LogMessage("FspmsSettlementRequest", xml);
         }
 
         public static void LogResponse(LogEntry entry, FspmsSettlementResponse rsp)
         {
-            string xml = ScrubbingSerializer.SerializeToXml(rsp);
+            string xml = ScrubbingSerializer.SerializeToXml(rsp, ObjectLogMode.PrettyPrint);
             entry.LogMessage("FspmsSettlementResponse", xml);
         }
 

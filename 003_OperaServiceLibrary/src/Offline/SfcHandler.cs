@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using Atlas.Utilities;
 using PellaRen.StoreAndForwardComponent;
+using Enums = PellaRen.StoreAndForwardComponent.Enums;
 using Hermes;
 using Newtonsoft.Json;
 using static OperaServiceLibrary.Data.Database;
@@ -216,7 +217,7 @@ namespace OperaServiceLibrary.Offline
                         dispatcher, "Transaction", requestStateInfo.treq, true);
                     // For an auth with auto-void chaining, every previous request id in the chain
                     // is authorized in turn until the response carries none.
-                    if (requestStateInfo.treq.TransactionType == TransactionType.Auth &&
+                    if (requestStateInfo.treq.TransactionType == TransactionType.Purchase &&
                         !string.IsNullOrEmpty(requestStateInfo.trsp.PrevRequestId) &&
                         requestStateInfo.treq.AutoVoidChain)
                     {

@@ -207,7 +207,7 @@ namespace OperaServiceLibrary.PosiTouch
 
         public static string GetMediaType(string cardNumber)
         {
-            BinMap binMap = BinMapManager.GetBinMap();
+            IBinMap binMap = BinMapManager.GetBinMap();
 
             return binMap?.LookupPrefix(cardNumber)?.PosiTouchValue;
         }
