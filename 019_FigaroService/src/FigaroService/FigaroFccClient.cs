@@ -23,7 +23,7 @@ namespace FigaroService
 			_defaultLogger = defaultLogger;
 			try
 			{
-				_assetMgmtClient = new DeviceServiceAssetManagementClient( defaultLogger, RemoteApplication.DeviceService );
+				_assetMgmtClient = new DeviceServiceAssetManagementClient( defaultLogger, RemoteApplication.DeviceService, null );
 			}
 			catch ( Exception ex )
 			{
