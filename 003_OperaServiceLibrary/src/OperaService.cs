@@ -98,7 +98,7 @@ namespace OperaServiceLibrary {
 			LogSinks.Logger = logger;
 			if (ConfigurationManagerEx.GetBooleanSetting("logToDatabase", false)) {
 				logger.LogDatabase = LogDatabase;
-				logger.AddSink(LogSinkType.DatabaseLog, null);
+				logger.AddSink(LogSinkType.Database, null);
 			}
 			LogSinks.Start();
 

@@ -272,7 +272,7 @@ namespace OperaServiceLibrary.PosiTouch
                     ((POSMessageBase)fccrequest.request).LaneId = lanediv;
                 }
             }
-            fccrequest.request.ReceiptFormat = ReceiptDataFormat.Unknown;
+            fccrequest.request.ReceiptFormat = ReceiptDataFormat.None;
             return fccrequest;
         }
         /// <summary>

@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.IO;
 
+using WelsaLor;
 using WelsaLor.Utilities;
 
 namespace OperaServiceLibrary.PosiTouch

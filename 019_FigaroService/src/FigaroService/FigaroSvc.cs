@@ -126,7 +126,7 @@ namespace FigaroService
 
 			// Created before the payment service starts, and disposed in StopService only after
 			// active requests finish.
-			TORQueue.CreateInstance( logger );
+			TORQueue.CreateInstance( (PellaRen.Components.OfflineTracker.ISfcLogger)logger );
 
 			operaService = new OperaService( logger, _dmpRegistrar.amaInstance, _stopLock, args );
 			
