@@ -434,6 +434,7 @@ namespace OperaServiceLibrary
 			return new TransactionRequest
 			{
 				TransactionType = TransactionType.Void,
+				IsRefund = true,
 				RequestId = requestId,
 				ClientId = treq.ClientId,
 				StoreId = treq.StoreId,
@@ -608,8 +609,19 @@ namespace OperaServiceLibrary
 			{
 				transactionType = TransactionType.Unknown;
 			}
+			// Auth only, capture only or sale; kinds without a mode keep the request's default, a sale.
+			TransactionMode transactionMode;
+			try
+			{
+				transactionMode = rsi.rw.ToTransactionMode();
+			}
+			catch (NotSupportedException)
+			{
+				transactionMode = TransactionMode.SaleMode;
+			}
 			return new TransactionRequest
 			{
+				TransactionMode = transactionMode,
 				TransactionType = transactionType,
 				RequestId = preq.RequestId,
 				ClientId = preq.ClientId,
