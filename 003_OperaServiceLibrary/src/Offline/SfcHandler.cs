@@ -2,9 +2,10 @@ using System;
 using System.Text;
 using Atlas.Utilities;
 using PellaRen.StoreAndForwardComponent;
+using Enums = PellaRen.StoreAndForwardComponent.Enums;
 using Hermes;
 using Newtonsoft.Json;
-using OperaServiceLibrary.Data.Database;
+using static OperaServiceLibrary.Data.Database;
 using WelsaLor;
 using WelsaLor.Util;
 using WelsaLor.Utilities;
@@ -194,7 +195,7 @@ namespace OperaServiceLibrary.Offline
 
                 // Follow-ups and reauthorizations must point at the parent request id, not the id
                 // stored with the original request.
-                if (safRequest.parentRequestIdType != RequestIdType.none)
+                if (safRequest.parentRequestIdType != RequestIdType.None)
                 {
                     requestStateInfo.treq.RequestId = safRequest.parentRequestId;
                 }
@@ -216,7 +217,7 @@ namespace OperaServiceLibrary.Offline
                         dispatcher, "Transaction", requestStateInfo.treq, true);
                     // For an auth with auto-void chaining, every previous request id in the chain
                     // is authorized in turn until the response carries none.
-                    if (requestStateInfo.treq.TransactionType == TransactionType.Auth &&
+                    if (requestStateInfo.treq.TransactionType == TransactionType.Purchase &&
                         !string.IsNullOrEmpty(requestStateInfo.trsp.PrevRequestId) &&
                         requestStateInfo.treq.AutoVoidChain)
                     {
