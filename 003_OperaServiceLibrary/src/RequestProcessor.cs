@@ -694,7 +694,9 @@ namespace OperaServiceLibrary
 				CheckAccountNumber = preq.CheckAccountNumber,
 				CheckNumber = preq.CheckNumber,
 				CheckMicr = preq.CheckMicr,
-				CheckType = preq.CheckType,
+				// No check type on the POS request is a personal check, the type the gateway request
+				// leaves out.
+				CheckType = preq.CheckType == WelsaLor.CheckType.unspecified ? WelsaLor.CheckType.Personal : preq.CheckType,
 				Items = preq.Items,
 				Offline = preq.Offline,
 				AutoVoidChain = preq.AutoVoidChain
