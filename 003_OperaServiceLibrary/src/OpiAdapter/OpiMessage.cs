@@ -13,7 +13,7 @@ using MsrLib.Logging;
 using System.Xml.Serialization;
 using ZENLEVIO.DorneMex.Common;
 using OperaServiceLibrary.Data;
-using OperaServiceLibrary.Data.Database;
+using static OperaServiceLibrary.Data.Database;
 using OperaServiceLibrary.ReceiptData;
 using OperaServiceLibrary.OpiAdapter.OpiEntryModeCalculation;
 using System.Linq;
@@ -651,7 +651,7 @@ namespace OperaServiceLibrary.OpiAdapter
 				InvoiceDate = posRequest.InvoiceDate,
 				Currency = posRequest.Currency,
 				RequestType = POSRequestType.Void,
-				SafMode = PosRequestSafMode.Collect
+				SafMode = PosRequestSafMode.Forced
 			};
 
 
@@ -786,7 +786,7 @@ namespace OperaServiceLibrary.OpiAdapter
 				Currency = opiRequest.TransCurrency.ToString(),
 				TokenType = OpiTokenType,
 				ForceLegacyReceipt = true,
-				SafMode = PosRequestSafMode.Collect,
+				SafMode = PosRequestSafMode.Forced,
 				SellingSystemName = opiRequest.POSInfo,
 				SellingSystemMiddlewareName = opiRequest.ProxyInfo,
 			};
@@ -903,7 +903,7 @@ namespace OperaServiceLibrary.OpiAdapter
 					if (opiRequest.TransType == TransType.Void)
 					{
 						posRequest.ConvertToRefundIfSettled = true;
-						posRequest.SafMode = PosRequestSafMode.Collect;
+						posRequest.SafMode = PosRequestSafMode.Forced;
 					}
 					// A void without a guest number gets an InvoiceNumber of "1", so the field is
 					// never empty.

@@ -1,8 +1,6 @@
 using System;
 using System.Configuration;
 using Freeway.Clients.SoapWebReference;
-using PellaRen.Components.Utilities;
-using PellaRen.Components.Utilities.ApplicationConfiguration;
 using MsrLib;
 using MsrLib.Enums;
 using MsrLib.Logging;
@@ -106,7 +104,7 @@ namespace WelsaLor.PoiDrivers
             // Only "ricc" gets the form-factor check; "rfid" passes straight to the subclass rule.
             if (e.EntryMode == "ricc")
             {
-                bool reqCvm = (e.CvmOption == CvmRequiredSetting.CvmRequired);
+                bool reqCvm = (e.CvmOption == CvmRequiredSetting.Required);
                 if (dccContactlessOnlyAllowedWhenCvmRequired && !reqCvm)
                 {
                     return false;
