@@ -1,6 +1,3 @@
-using PellaRen.AssetManagement.Lib;
-using PellaRen.Components.Saf;
-using PellaRen.Components.TorClient;
 using MsrLib;
 using MsrLib.Logging;
 using WelsaLor.Compatibility;

@@ -11,16 +11,13 @@ using MsrLib.Logging;
 using MsrLib.SigCap;
 using WelsaLor.ResourceStrings;
 using WelsaLor.TransFlow;
-using WelsaLor.TraceLogging;
 using ICSharpCode.SharpZipLib.Core;
 using WelsaLor.TransFlow.Events;
 using WelsaLor.TransFlow.Offline;
 using WelsaLor.Offline;
-using PellaRen.DorneMex.Common;
 using PellaRen.StoreAndForwardComponent;
 using Newtonsoft.Json;
 using WelsaLor.ReceiptData;
-using PellaRen.Components.Saf.OfflineHandler.Models;
 
 namespace WelsaLor.PoiDrivers
 {

@@ -6,9 +6,7 @@ using System.Linq;
 
 using MsrLib;
 
-using PellaRen.AssetManagement.Client.Entities.Messaging;
 using WelsaLor.Extensions;
-using WelsaLor.Properties;
 using WelsaLor.ResourceStrings;
 using WelsaLor.Utilities;
 

@@ -1,7 +1,6 @@
 using MsrLib;
 using WelsaLor.ReceiptData;
 using WelsaLor.TransFlow;
-using WelsaLor.UserPreferences;
 using WelsaLor.Utilities;
 
 namespace WelsaLor.PoiDrivers

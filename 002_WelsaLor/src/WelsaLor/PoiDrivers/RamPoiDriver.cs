@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using MsrLib;
-using PellaRen.Components.Utilities.ApplicationConfiguration;
 using WelsaLor;
 using WelsaLor.ReceiptData;
 using MsrLib.Logging;

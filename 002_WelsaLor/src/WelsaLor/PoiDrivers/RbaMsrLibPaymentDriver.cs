@@ -1,6 +1,4 @@
 using System;
-using PellaRen.Components.Utilities;
-using PellaRen.Components.Utilities.ApplicationConfiguration;
 using MsrLib;
 using MsrLib.Enums;
 using MsrLib.Logging;

@@ -3,9 +3,6 @@ using MsrLib.Rba;
 using System.Security.Cryptography.X509Certificates;
 using MsrLib.Logging;
 using WelsaLor.ResourceStrings;
-using MsrLib.Exceptions;
-using MsrLib.Apos;
-using static MsrLib.MsrLibDefaults;
 
 namespace WelsaLor.PoiDrivers
 {

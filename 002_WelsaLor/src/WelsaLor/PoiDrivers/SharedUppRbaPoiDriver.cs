@@ -9,7 +9,6 @@ using MsrLib.Rba;
 using WelsaLor.Extensions;
 using WelsaLor.ReceiptData;
 using WelsaLor.ResourceStrings;
-using WelsaLor.SessionData;
 using WelsaLor.TransFlow;
 using WelsaLor.Util;
 

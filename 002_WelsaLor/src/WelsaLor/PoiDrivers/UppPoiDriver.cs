@@ -3,22 +3,11 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
-using PellaRen.Components.OfflineTracker.Interfaces;
-using PellaRen.Interfaces.OfflineTracker;
-using Ninject;
-using Synolix.SelfServiceCommon.Data;
-using Synolix.SelfServiceCommon.Data.Interfaces;
-using Synolix.SelfServiceCommon.Interfaces;
 using MsrLib;
 using MsrLib.Rba;
 using WelsaLor;
-using WelsaLor.DataProvider;
 using WelsaLor.ReceiptData;
-using WelsaLor.SafComponentSupport;
 using WelsaLor.TransFlow;
-using WelsaLor.UserPreferences;
-using WelsaLor.UserPreferences.LaneRelated;
-using WelsaLor.UserPreferences.PIN;
 using WelsaLor.Util;
 using WelsaLor.Utilities;
 
@@ -96,6 +85,20 @@ namespace WelsaLor.PoiDrivers
             }
             else
                 return GetDccPromptOptionsWithLabels(req, req.PromptStyle == DccPromptStyle.Lodging ? "DCC_A1.K3Z" : "DCC_R2.K3Z");
+        }
+
+        const int IOCTL_UPP_READ_FIND_FILE = 0x01810035;
+
+        /// <summary>
+        /// Asks the device for the file; a reply starting with '0' means found, an empty reply
+        /// means not found.
+        /// </summary>
+        protected override bool FileExists(string fileName)
+        {
+            var reply = _dev.Ioctl(IOCTL_UPP_READ_FIND_FILE, fileName) as object[];
+            if (reply == null || reply.Length == 0)
+                return false;
+            return (char)reply[0] == '0';
         }
 
         /// <summary>

@@ -1,8 +1,6 @@
-using PellaRen.HermesDB.Logging;
 using Freeway.Clients.SoapWebReference;
 using MsrLib;
 using MsrLib.Logging;
-using WelsaLor.MsrDevice;
 using WelsaLor.Transactions.PaymentFlow;
 using WelsaLor.Utilities;
 using System;

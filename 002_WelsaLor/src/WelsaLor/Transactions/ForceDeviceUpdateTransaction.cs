@@ -1,6 +1,4 @@
-using WelsaLor.OfflineTracking;
 using WelsaLor.ResourceStrings;
-using WelsaLor.SusannaPal;
 using System;
 
 namespace WelsaLor.Transactions

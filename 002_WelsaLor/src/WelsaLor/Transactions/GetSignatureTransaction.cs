@@ -1,4 +1,3 @@
-using PellaRen.HermesDB.Logging;
 using MsrLib;
 using WelsaLor.ResourceStrings;
 using WelsaLor.Utilities;

@@ -1,4 +1,3 @@
-using PellaRen.HermesDB.Logging;
 using Freeway.Clients.SoapWebReference;
 using MsrLib;
 using WelsaLor.Utilities;

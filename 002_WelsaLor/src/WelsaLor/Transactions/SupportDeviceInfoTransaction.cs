@@ -1,9 +1,6 @@
-using PellaRen.HermesDB.Logging;
 using MsrLib;
-using WelsaLor.Configuration;
 using WelsaLor.PoiDrivers;
 using WelsaLor.ResourceStrings;
-using WelsaLor.VX820;
 using System;
 using System.Linq;
 

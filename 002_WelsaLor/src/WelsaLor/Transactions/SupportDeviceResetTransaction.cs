@@ -1,6 +1,5 @@
 using WelsaLor.PoiDrivers;
 using WelsaLor.ResourceStrings;
-using WelsaLor.VX820;
 using System;
 
 namespace WelsaLor.Transactions

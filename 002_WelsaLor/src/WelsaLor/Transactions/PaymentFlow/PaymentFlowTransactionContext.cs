@@ -1,6 +1,4 @@
 using System;
-using PellaRen.FreewayMsrLib.Messages;
-using WelsaLor.Grpc;
 using WelsaLor.PoiDrivers;
 
 namespace WelsaLor.Transactions.PaymentFlow
