@@ -35,7 +35,7 @@ namespace WelsaLor
         /// Answers with the outcome of another response; its transaction cookie is carried over
         /// only when copyTranCookie is set.
         /// </summary>
-        public static TResponse CreateErrorResponse<TResponse>(this IRequestBase<TResponse> request, ResponseBase source, bool copyTranCookie)
+        public static TResponse CreateErrorResponse<TResponse>(this IRequestBase<TResponse> request, ResponseBase source, bool copyTranCookie = true)
             where TResponse : ResponseBase
         {
             var response = request.CreateErrorResponse(source.Decision, source.ErrorCode, source.Message);

@@ -136,7 +136,7 @@ namespace WelsaLor.TransFlow
 
             public string CurrentStateName { get; set; } = "NotStarted";
 
-            FlowEventManager<TransactionEvent> _eventMgr = new FlowEventManager<TransactionEvent>();
+            FlowEventManager<TransactionEvent> _eventMgr = new FlowEventManager<TransactionEvent>(0);
 
             public MockPaymentFlowEngine(MockTransactionFlowManager owner)
             {

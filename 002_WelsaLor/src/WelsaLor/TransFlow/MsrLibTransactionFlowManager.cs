@@ -388,6 +388,22 @@ namespace WelsaLor.TransFlow
             return request.CreateAcceptResponse<EndTransResponse>();
         }
 
+        protected override CompleteSignatureResponse CompleteSignatureImpl_Retry(CompleteSignatureRequest request)
+        {
+            return _engine.CompleteSignature(request);
+        }
+
+        protected override bool TryCancelSyncOperation()
+        {
+            lock (StateChangeSyncRoot)
+            {
+                if (!_syncActive)
+                    return false;
+                _syncCancel.Cancel();
+                return true;
+            }
+        }
+
         public override void DeviceDisconnected()
         {
             LogMessage(MsrLogLevel.Debug, "Device disconnected");

@@ -4,7 +4,7 @@ namespace WelsaLor.TransFlow
 {
     [XmlRoot("signOffResponse")]
     [XmlType("signOffResponse")]
-    public class SignOffResponse : TransactionStateResponseBase
+    public class SignOffResponse : TransactionSessionResponseBase
     {
     }
 }

@@ -4,7 +4,7 @@ namespace WelsaLor.TransFlow
 {
     [XmlRoot("signOnResponse")]
     [XmlType("signOnResponse")]
-    public class SignOnResponse : TransactionStateResponseBase
+    public class SignOnResponse : TransactionSessionResponseBase
     {
     }
 }

@@ -51,5 +51,15 @@ namespace WelsaLor.TransFlow
         {
             return request.CreateErrorResponse(failedStepResponse, false);
         }
+
+        /// <summary>
+        /// Like a failed prerequisite: a failed step's outcome, with its cookie, answers the request;
+        /// after a step that succeeded, null tells ExecuteHandler to run the request in the new state.
+        /// </summary>
+        public static TResponse ConvertFailure<TResponse>(this IRequestBase<TResponse> request, ResponseBase stepResponse)
+            where TResponse : ResponseBase
+        {
+            return stepResponse.Decision != "A" ? request.CreateErrorResponse(stepResponse) : null;
+        }
     }
 }

@@ -5,6 +5,6 @@ namespace WelsaLor.TransFlow
     /// </summary>
     public interface ITransactionFlowRequest
     {
-        int tranCookie { get; }
+        int tranCookie { get; set; }
     }
 }

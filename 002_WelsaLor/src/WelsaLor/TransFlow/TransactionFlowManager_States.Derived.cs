@@ -99,8 +99,7 @@ namespace WelsaLor.TransFlow
             public override BeginPaymentResponse BeginPayment(BeginPaymentRequest request)
             {
                 // Only commands at or before the same stage may be repeated. Once the client has
-                // waited for events, another BeginPayment ends the payment, and its outcome is
-                // returned as a failure.
+                // waited for events, another BeginPayment ends the payment first.
                 if (_lastPaymentCommand > PaymentFlowState.BeginPayment)
                     return request.ConvertFailure<BeginPaymentResponse>(EndPayment());
 
@@ -140,8 +139,8 @@ namespace WelsaLor.TransFlow
             }
 
             /// <summary>
-            /// Ends the payment and returns TransActive as a failure response. ExecuteHandler
-            /// returns that response and does not retry the command in the new state.
+            /// Ends the payment; a failed end answers the command, otherwise ExecuteHandler runs the
+            /// command again in TransActive.
             /// </summary>
             private TResponse PerformTransitioningEndPayment<TResponse>(IRequestBase<TResponse> request) where TResponse : ResponseBase
             {

@@ -19,7 +19,7 @@ namespace WelsaLor.TransFlow
             /// </summary>
             private static readonly Dictionary<TransactionState, Func<TransactionFlowManager, CommandHandler>> Router = new Dictionary<TransactionState, Func<TransactionFlowManager, CommandHandler>>()
             {
-                {TransactionState.Offline, o => new Offline(o)},
+                {TransactionState.Offline, o => new States.Offline(o)},
                 {TransactionState.Idle, o => new Idle(o)},
                 {TransactionState.TransActive, o => new TransActive(o)},
                 {TransactionState.CardRead, o => new CardRead(o)},
