@@ -265,7 +265,7 @@ namespace WelsaLor
             {
                 case TransactionRequestType.GetSignature:
                     var device = GetCurrentDevice();
-                    return device != null && device.IsFeatureSupported(MsrDeviceFeature.SigCapture);
+                    return device != null && device.IsFeatureSupported(MsrDeviceFeature.SigCap);
                 case TransactionRequestType.RunDccAndCapture:
                     // Throws when no device is attached, since CurrentPoiDriver is null then.
                     return CurrentPoiDriver.CanDccPrompt;

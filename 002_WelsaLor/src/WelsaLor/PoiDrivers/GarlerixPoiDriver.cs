@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using MsrLib;
 using MsrLib.Garlerix;
 using MsrLib.Logging;
+using MsrLib.DataUtil;
 using System.Security.Cryptography.X509Certificates;
 using WelsaLor.ResourceStrings;
 using System.Security.Cryptography;
