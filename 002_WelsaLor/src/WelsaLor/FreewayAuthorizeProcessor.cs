@@ -2,37 +2,17 @@ using Atlas.MsrLibPal;
 using PellaRen.Components.OfflineTracker;
 using PellaRen.Components.Tor;
 using Freeway.Clients;
-using Freeway.Clients.IMarshaStateProvider;
 using Freeway.Clients.SoapWebReference;
-using HermesDB.Entities;
 using MsrLib;
 using MsrLib.Bluetooth;
 using MsrLib.Logging;
-using MsrLib.Msr3.MsrDriver;
-using MsrLib.DorneMex;
-using MsrLib.DorneMex.CallBacks;
-using MsrLib.DorneMex.PedCommands;
-using MsrLib.DorneMex.Signature;
-using MsrLib.DorneMex.Versioning;
-using WelsaLor.ConversionHub;
 using WelsaLor.GiftCardUtilities;
 using WelsaLor.GiftCardUtilities.ValueLink;
 using WelsaLor.Logging;
 using WelsaLor.MPCMapping;
-using WelsaLor.Persistence;
-using WelsaLor.DorneMex;
 using WelsaLor.TOR;
 using WelsaLor.Util;
 using WelsaLor.Utilities;
-using WelsaLor.WhoisMapping;
-using WelsaLor.XmlSchemas.Assets;
-using WelsaLor.XmlSchemas.Get;
-using WelsaLor.XmlSchemas.Set;
-using WelsaLor.XmlSchemas.Status;
-using SusannaDmp.Data;
-using SusannaDmp.Data.Persistence;
-using SusannaDmp.Log;
-using SusannaDmp.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -44,9 +24,6 @@ using System.Net.NetworkInformation;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Web.Hosting;
-using PellaRen.Saf;
-using PellaRen.AssetManagement.Client.Hermes;
-using PellaRen.AssetManagement.Client.Susanna;
 using PellaRen.StoreAndForwardComponent;
 
 namespace WelsaLor
@@ -795,7 +772,7 @@ namespace WelsaLor
             req.offlineControl.originalSubmitDate = originalSubmitDate.ToString("o");
             req.offlineControl.paymentKey = treq.PaymentKey;
 
-            if (psd != null && psd.PaymentMode == PaymentMode.Refund)
+            if (psd != null && psd.PaymentMode == PaymentMode.Return)
             {
                     this.MakeRefund(req, treq);
             }
