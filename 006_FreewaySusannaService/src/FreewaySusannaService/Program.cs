@@ -10,6 +10,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using Mono.Unix;
+using Mono.Unix.Native;
 
 public delegate bool CtrlHandler(HandlerEvent evt);
 
@@ -149,8 +151,15 @@ public static class Program
         SetLogger(svc);
         _ctrlHandler = ConsoleEventHandler;
         // Registered before the service starts, so Ctrl+C or closing the console stops the service
-        // through SimulateStop.
-        SetConsoleCtrlHandler(Marshal.GetFunctionPointerForDelegate(_ctrlHandler), true);
+        // through SimulateStop. Without kernel32 (Mono on Unix), SIGINT and SIGTERM do it; the
+        // signals are then released, so a second one ends the process.
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            SetConsoleCtrlHandler(Marshal.GetFunctionPointerForDelegate(_ctrlHandler), true);
+        else
+        {
+            var signals = new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
+            new System.Threading.Thread(() => { UnixSignal.WaitAny(signals); foreach (var s in signals) s.Dispose(); ConsoleEventHandler(HandlerEvent.ControlC); }) { IsBackground = true }.Start();
+        }
 
         // With a debugger attached or -debug, the service runs in this process instead of under
         // the service control manager.

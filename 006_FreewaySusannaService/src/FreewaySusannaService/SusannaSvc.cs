@@ -17,7 +17,7 @@ using System.Threading;
 using MsrLib.Logging;
 using WelsaLor;
 using WelsaLor.Logging;
-using WelsaLor.SusannaPal;
+using WelsaLor.SynolixPal;
 using WelsaLor.TOR;
 using WelsaLor.Util;
 using WelsaLor.Utilities;
@@ -124,7 +124,7 @@ namespace FreewaySusannaService
 
         private void DoForceWrite(bool? allowServiceInterruption)
         {
-            var pal = SusannaPalManager.Instance;
+            var pal = SynolixPalManager.Instance;
             // A request that arrives while the PAL manager is not active is dropped, not queued.
             if (pal == null)
             {
