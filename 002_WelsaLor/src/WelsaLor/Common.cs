@@ -674,28 +674,30 @@ namespace WelsaLor
         string GetDCCAndCapture(string result);
     }
 
+    // One-way: the lanes call back from their own threads while the client's calls run, and a
+    // callback waiting for its reply on the same net.tcp session can take the client's request instead (Mono).
     [ServiceContract(Namespace = "http://pellaren.com/susanna/1.0/")]
     public interface ISusannaCallBacks
     {
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void UpdateDeviceState(DeviceState state);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void WriteLogEntry(LogLevel level, string log);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void UpdateSignature(object blob);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void DisplayDCC(string[] whatever);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void DisplayFileWriteProgress(int total, int written);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void UpdateDCCPrompt();
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void DisplayOnDeviceSettings(string[] dccInfo);
     }
 
