@@ -1,12 +1,7 @@
 using System;
 using WelsaLor;
-using WelsaLor.Disaster;
-using WelsaLor.NVP;
-using WelsaLor.PosiTouch;
 using WelsaLor.Utilities;
-using WelsaLor.VSCA;
 using System.ServiceModel;
-using HermesDB;
 using Atlas.Utilities;
 using System.Configuration.Install;
 using System.Data.SQLite;
@@ -77,7 +72,7 @@ namespace OperaServiceLibrary {
 		/// processor sees both the flag and the specific internal type.
 		/// </summary>
 		public POSResponse RunSpecialRequest(POSRequest preq, POSInternalRequestType requestType) {
-			preq.RequestType = POSRequestType.InternalRequest;
+			preq.RequestType = POSRequestType.Internal;
 			preq.InternalRequestType = requestType.ToString();
 
 			return requestProcessor.RunRequest(preq, context, requestType);
