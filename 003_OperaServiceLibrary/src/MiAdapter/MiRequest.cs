@@ -181,22 +181,22 @@ namespace OperaServiceLibrary.MiAdapter
                                             emptyTransactionIdentifier && !mltokenIsValid;
 
             // GCS amounts are in minor units: 12345 becomes 123.45.
-            var chargeAmount = GcsField(FspmsAuthorizationGcsField.ChargeAmountCurrency) == null
+            var chargeAmount = GcsField(FspmsAuthorizationGcsField.AuthorizationAmount) == null
                 ? (decimal?) null
-                : (decimal.Parse(GcsField(FspmsAuthorizationGcsField.ChargeAmountCurrency))/100.00m);
+                : (decimal.Parse(GcsField(FspmsAuthorizationGcsField.AuthorizationAmount))/100.00m);
 
             // The nightly rate is later formatted to two decimals, so 9900 is sent as "99.00".
-            var hotelRoomRate = GcsField(FspmsAuthorizationGcsField.NightlyRateCurrency) == null
+            var hotelRoomRate = GcsField(FspmsAuthorizationGcsField.RoomRate) == null
                 ? (decimal?) null
-                : (decimal.Parse(GcsField(FspmsAuthorizationGcsField.NightlyRateCurrency))/100.00m);
+                : (decimal.Parse(GcsField(FspmsAuthorizationGcsField.RoomRate))/100.00m);
 
             return new POSRequest
             {
-                BillTo_Street1 = GcsField(FspmsAuthorizationGcsField.BillingAddress1),
-                BillTo_Street2 = GcsField(FspmsAuthorizationGcsField.BillingAddress2),
-                BillTo_City = GcsField(FspmsAuthorizationGcsField.BillingCity),
-                BillTo_State = GcsField(FspmsAuthorizationGcsField.BillingState),
-                BillTo_PostalCode = GcsField(FspmsAuthorizationGcsField.BillingZip),
+                BillTo_Street1 = GcsField(FspmsAuthorizationGcsField.AvsStreetInformationLine1),
+                BillTo_Street2 = GcsField(FspmsAuthorizationGcsField.AvsStreetInformationLine2),
+                BillTo_City = GcsField(FspmsAuthorizationGcsField.AvsCity),
+                BillTo_State = GcsField(FspmsAuthorizationGcsField.AvsState),
+                BillTo_PostalCode = GcsField(FspmsAuthorizationGcsField.AvsZipCode),
                 CardDataBlockString = request.TransactionRequest.EncryptedCardData,
                 CardNumber = emptyTransactionIdentifier ? request.TransactionRequest.MerchantLinkToken : null,
                 //if we use a mltoken the format will determine CardType 
@@ -204,13 +204,13 @@ namespace OperaServiceLibrary.MiAdapter
                 ChargeAmount = chargeAmount,
                 ClientEnvironment = ClientEnvironment,
                 ClientVersion = request.TransactionRequest.VersionNumber,
-                Currency = GcsField(FspmsAuthorizationGcsField.Currency),
-                EnableAVS = GcsField(FspmsAuthorizationGcsField.EnableAVS),
-                ExpiryDate = emptyTransactionIdentifier ? GcsField(FspmsAuthorizationGcsField.CardExpiration) : null,
-                Hotel_RenterName = GcsField(FspmsAuthorizationGcsField.RenterName),
+                Currency = GcsField(FspmsAuthorizationGcsField.CurrencyIndicator),
+                EnableAVS = GcsField(FspmsAuthorizationGcsField.AvsRequest),
+                ExpiryDate = emptyTransactionIdentifier ? GcsField(FspmsAuthorizationGcsField.ExpirationDate) : null,
+                Hotel_RenterName = GcsField(FspmsAuthorizationGcsField.GuestName),
                 Hotel_CheckInDate = GcsField(FspmsAuthorizationGcsField.CheckInDate),
                 Hotel_CheckOutDate = GcsField(FspmsAuthorizationGcsField.CheckOutDate),
-                Hotel_FolioNumber = GcsField(FspmsAuthorizationGcsField.FolioNumberFullPAN),
+                Hotel_FolioNumber = GcsField(FspmsAuthorizationGcsField.FolioNumber),
                 Hotel_RoomRate = hotelRoomRate.HasValue ? $"{hotelRoomRate:0.00}" : null,
                 IndustryType = IndustryType,
                 InvoiceNumber = request.PosTransactionId,
@@ -226,7 +226,7 @@ namespace OperaServiceLibrary.MiAdapter
                 StoreId = request.SiteCode,
                 TerminalId = TerminalId,
                 TokenType = shouldUseGenericTokenType ? TokenType : null,
-                VerbalAuthCode = GcsField(FspmsAuthorizationGcsField.VerbalAuthCode),
+                VerbalAuthCode = GcsField(FspmsAuthorizationGcsField.ApprovalCode),
                 //if we use a mltoken that's in range, we reset the token type 
                 WorkstationId = request.LaneId
             };
