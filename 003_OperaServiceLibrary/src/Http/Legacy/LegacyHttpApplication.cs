@@ -37,7 +37,7 @@ namespace OperaServiceLibrary.Http.Legacy
                         { 
                             Name="LegacyHttpApplication",
                             Path = path.Name,
-                            MatchMode = PathMatchMode.PathIsPrefix,
+                            MatchMode = PathMatchMode.PrefixMatch,
                             HandlerType = legacyApp.ClassType,
                             SslOnly = true
                         });
