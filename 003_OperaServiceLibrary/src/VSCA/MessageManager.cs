@@ -578,7 +578,7 @@ namespace OperaServiceLibrary.VSCA
             // Set before BeginRead so a FINISH during the card read cancels the device instead of
             // the gateway.
             CurrentState = States.Payment;
-            WaitEventResponse response = _dynamicPOI.BeginRead(TransType.SALE, capture.IsManualEntry);
+            WaitEventResponse response = _dynamicPOI.BeginRead(TransType.Payment, capture.IsManualEntry);
             if (response.Decision == "A" && response.EventType == TransactionEventType.BEGIN_READ)
             {
                 if (response.EventData?.Card == null)
@@ -595,12 +595,12 @@ namespace OperaServiceLibrary.VSCA
                 }
                 else
                 {
-                    if (IsDuplicatePayment(_session.Invoice, TransMode.SALE, response.EventData.Card.PanMasked, capture.Amount))
+                    if (IsDuplicatePayment(_session.Invoice, TransMode.Sale, response.EventData.Card.PanMasked, capture.Amount))
                         return BuildDuplicatePaymentResponse();
 
                     // tell EPM to run the transaction, don't suppress signature if above floor limit
                     bool suppressSignature = capture.Amount < _quickServeFloorLimit;
-                    return RunDPoiBeginPayment(paymentResponse, _session.Invoice, capture.Amount, TransMode.SALE, suppressSignature);
+                    return RunDPoiBeginPayment(paymentResponse, _session.Invoice, capture.Amount, TransMode.Sale, suppressSignature);
                 }
             }
             else
@@ -631,7 +631,7 @@ namespace OperaServiceLibrary.VSCA
 
             }
 
-            WaitEventResponse response = _dynamicPOI.BeginRead(TransType.CREDIT, credit.IsManualEntry);
+            WaitEventResponse response = _dynamicPOI.BeginRead(TransType.Refund, credit.IsManualEntry);
             if (response.Decision == "A" && response.EventType == TransactionEventType.BEGIN_READ)
             {
                 if (response.EventData?.Card == null)
@@ -641,10 +641,10 @@ namespace OperaServiceLibrary.VSCA
                 }
 
                 // Check if this transaction is a duplicate and then submit it
-                if (IsDuplicatePayment(_session.Invoice, TransMode.REFUND, response.EventData.Card.PanMasked, credit.Amount))
+                if (IsDuplicatePayment(_session.Invoice, TransMode.Refund, response.EventData.Card.PanMasked, credit.Amount))
                     return BuildDuplicatePaymentResponse();
                 // Refunds always suppress the signature.
-                return RunDPoiBeginPayment(responseMsg, _session.Invoice, credit.Amount, TransMode.REFUND, true);
+                return RunDPoiBeginPayment(responseMsg, _session.Invoice, credit.Amount, TransMode.Refund, true);
             }
             BuildDpoalsaNiaResponse(responseMsg, response);
             return responseMsg.ToXML(false);

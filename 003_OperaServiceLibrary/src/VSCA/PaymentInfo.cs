@@ -18,7 +18,7 @@ namespace OperaServiceLibrary.VSCA
             this.panMasked = null;
             this.requestID = null;
             this.response = null;
-            this.trxnMode = TransMode.TRXN_MODE_UNKNOWN;
+            this.trxnMode = TransMode.Unspecified;
         }
 
         public void Copy(PaymentInfo other)

@@ -112,6 +112,11 @@ namespace WelsaLor.Utilities
             }
         }
 
-        protected abstract void ProcessConnection(HttpRequestContext context);
+        /// <summary>
+        /// A listener that overrides ProcessWorkItem to keep the stream need not override this.
+        /// </summary>
+        protected virtual void ProcessConnection(HttpRequestContext context)
+        {
+        }
     }
 }
