@@ -48,7 +48,7 @@ namespace PellaRen.Windows
         /// Returns the native result; callers here ignore it, so a failed write leaves an empty or
         /// partial file without any message.
         /// </summary>
-        private static Boolean Write(SafeHandle fileHandle, Option options, ExceptionInfo exceptionInfo)
+        public static Boolean Write(SafeHandle fileHandle, Option options, ExceptionInfo exceptionInfo)
         {
             Process processHandle = Process.GetCurrentProcess();
             IntPtr processHandleLocal = processHandle.Handle;
@@ -104,14 +104,14 @@ namespace PellaRen.Windows
             }
         }
 
-        enum ExceptionInfo
+        public enum ExceptionInfo
         {
             None,
             Present,
         }
 
         [Flags]
-        enum Option : uint
+        public enum Option : uint
         {
             // From DbgHelp.h
             Normal = 0x00000000,
