@@ -346,25 +346,25 @@ namespace WeldeFen {
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
     public interface ISusannaAgentCallback {
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/susanna/1.0/ISusannaAgent/UpdateDeviceState", ReplyAction="http://pellaren.com/susanna/1.0/ISusannaAgent/UpdateDeviceStateResponse")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://pellaren.com/susanna/1.0/ISusannaAgent/UpdateDeviceState")]
         void UpdateDeviceState(global::WeldeFen.DeviceState state);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/susanna/1.0/ISusannaAgent/WriteLogEntry", ReplyAction="http://pellaren.com/susanna/1.0/ISusannaAgent/WriteLogEntryResponse")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://pellaren.com/susanna/1.0/ISusannaAgent/WriteLogEntry")]
         void WriteLogEntry(global::WeldeFen.LogLevel level, string log);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/susanna/1.0/ISusannaAgent/UpdateSignature", ReplyAction="http://pellaren.com/susanna/1.0/ISusannaAgent/UpdateSignatureResponse")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://pellaren.com/susanna/1.0/ISusannaAgent/UpdateSignature")]
         void UpdateSignature(object blob);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/susanna/1.0/ISusannaAgent/DisplayDCC", ReplyAction="http://pellaren.com/susanna/1.0/ISusannaAgent/DisplayDCCResponse")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://pellaren.com/susanna/1.0/ISusannaAgent/DisplayDCC")]
         void DisplayDCC(string[] whatever);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/susanna/1.0/ISusannaAgent/DisplayFileWriteProgress", ReplyAction="http://pellaren.com/susanna/1.0/ISusannaAgent/DisplayFileWriteProgressResponse")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://pellaren.com/susanna/1.0/ISusannaAgent/DisplayFileWriteProgress")]
         void DisplayFileWriteProgress(int total, int written);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/susanna/1.0/ISusannaAgent/UpdateDCCPrompt", ReplyAction="http://pellaren.com/susanna/1.0/ISusannaAgent/UpdateDCCPromptResponse")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://pellaren.com/susanna/1.0/ISusannaAgent/UpdateDCCPrompt")]
         void UpdateDCCPrompt();
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/susanna/1.0/ISusannaAgent/DisplayOnDeviceSettings", ReplyAction="http://pellaren.com/susanna/1.0/ISusannaAgent/DisplayOnDeviceSettingsResponse")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://pellaren.com/susanna/1.0/ISusannaAgent/DisplayOnDeviceSettings")]
         void DisplayOnDeviceSettings(string[] dccInfo);
     }
 }

@@ -677,25 +677,25 @@ namespace WelsaLor
     [ServiceContract(Namespace = "http://pellaren.com/susanna/1.0/")]
     public interface ISusannaCallBacks
     {
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void UpdateDeviceState(DeviceState state);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void WriteLogEntry(LogLevel level, string log);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void UpdateSignature(object blob);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void DisplayDCC(string[] whatever);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void DisplayFileWriteProgress(int total, int written);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void UpdateDCCPrompt();
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void DisplayOnDeviceSettings(string[] dccInfo);
     }
 

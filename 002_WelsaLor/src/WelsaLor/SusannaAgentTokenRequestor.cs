@@ -261,7 +261,7 @@ namespace WelsaLor
         /// </summary>
         public void CardRead_Event(object sender, MsrOperationEventArgs e)
         {
-            if (e.EventType == MsrEventType.MsrOperationEventType_) {
+            if (e.EventType == MsrEventType.CardRead) {
                 // Set some properties of the class that may be accessed by other methods
                 EntryMode = e.EntryMode;
                 Result = e.Result;
@@ -471,14 +471,14 @@ namespace WelsaLor
             }
             // This is checked separately from the operation branch, so an event of that type only
             // reaches this block.
-            if ((e as MsrOperationEventArgs).EventType == MsrEventType.MsrApplicationErrorEventType_)
+            if ((e as MsrOperationEventArgs).EventType == MsrEventType.OperationFailed)
             {
                 Result = e.Result;
                 if (e.Result.Value == MsrOperationResult.UserCancel)
                 {
                     UpdateUIDeviceState(DeviceState.UserCancel);
                 }
-                else if (e.Result.Value != MsrOperationResult.CardPresent)
+                else if (e.Result.Value != MsrOperationResult.Success)
                 {
                     UpdateUIDeviceState(DeviceState.Error);
                 }

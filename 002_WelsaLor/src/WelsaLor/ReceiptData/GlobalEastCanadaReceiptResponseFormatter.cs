@@ -126,7 +126,7 @@ namespace WelsaLor.ReceiptData
                     psd.MaskedForReceipt = psd.MaskedCardNumber;
                 }
             }
-            else if (((!trsp.IsFromSusanna) && treq.Offline) ||
+            else if (((!trsp.IsFromSynolix) && treq.Offline) ||
                    (!string.IsNullOrEmpty(preq.RequestId) && !string.IsNullOrEmpty(preq.MaskedCardNumber)))
             {
                 psd.MaskedCardNumber = MaskUtil.GetMaskedPan(preq.MaskedCardNumber, '*', 6, 4);

@@ -150,7 +150,7 @@ namespace WelsaLor.ReceiptData
             }
         }
 
-        public void WriteSignatureLine(string noSigReason)
+        public void WriteSignatureLine(string noSigReason = null)
         {
             StringBuilder sb = WriteLeftMargin();
 
@@ -270,7 +270,7 @@ namespace WelsaLor.ReceiptData
             }
         }
 
-        public void WriteLine(string left, string mid, string right)
+        public void WriteLine(string left, string mid = null, string right = null)
         {
             StringBuilder sb = new StringBuilder(_effectiveWidth);
 

@@ -199,7 +199,7 @@ namespace WelsaLor.ReceiptData
                         // note: a Fiserv host seems to send larger PANs that can't be masked correctly at this point
                         else
                             rd.MaskedCard = MaskUtil.GetMaskedPan(trsp.MaskedCardNumber, 'X', Math.Min(12, trsp.MaskedCardNumber.Length));
-                    } else if ( (!trsp.IsFromSusanna && treq.Offline) || (!string.IsNullOrEmpty(preq.RequestId) && !string.IsNullOrEmpty(preq.MaskedCardNumber)) )
+                    } else if ( (!trsp.IsFromSynolix && treq.Offline) || (!string.IsNullOrEmpty(preq.RequestId) && !string.IsNullOrEmpty(preq.MaskedCardNumber)) )
                     {
                         // On this branch the approved amount is overwritten with the requested
                         // amount and the entry mode forced to "keyed", so the amount logic below

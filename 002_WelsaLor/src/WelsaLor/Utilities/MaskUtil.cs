@@ -14,6 +14,14 @@ namespace WelsaLor.Utilities
             return GetMaskedPan(mpan, prelen, postlen, maskChar, false);
         }
 
+        /// <summary>
+        /// Masks all but the last 4 digits, as printed on receipts.
+        /// </summary>
+        public static string GetMaskedPan(string mpan, char maskChar)
+        {
+            return GetMaskedPan(mpan, 0, 4, maskChar, false);
+        }
+
 
         /// <summary>
         /// Returns a "masked" Pan with the number of digits shows being determined by prelen and postlen.
