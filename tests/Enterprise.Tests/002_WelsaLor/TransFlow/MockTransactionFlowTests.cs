@@ -104,6 +104,17 @@ namespace Enterprise.Tests.WelsaLorTransFlow
         }
 
         [Fact]
+        public void SigningOffMidPaymentEndsThePaymentAndThenSignsOff()
+        {
+            var mgr = SignedOn(out int cookie);
+            mgr.DispatchBeginPayment(new BeginPaymentRequest { tranCookie = cookie });
+            Assert.Equal(TransactionState.PaymentFlow, mgr.CurrentState.State);
+
+            Assert.Equal("A", mgr.DispatchSignOff(new SignOffRequest()).Decision);
+            Assert.Equal(TransactionState.Offline, mgr.CurrentState.State);
+        }
+
+        [Fact]
         public void SteppingOutsideATransactionIsAnInvalidTransition()
         {
             var mgr = new MockTransactionFlowManager(true);
