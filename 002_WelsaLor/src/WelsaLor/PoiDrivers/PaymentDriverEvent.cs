@@ -135,7 +135,7 @@ namespace WelsaLor.PoiDrivers
             {
                 responseData = new PaymentProcessorResponseData
                                {
-                                   HostResponseData = new HostResponseData {AuthorizationResult = AuthorizationStatus.NotApproved},
+                                   HostResponseData = new HostResponseData {AuthorizationResult = AuthorizationStatus.None},
                                    IsApproved = false
                                };
             }

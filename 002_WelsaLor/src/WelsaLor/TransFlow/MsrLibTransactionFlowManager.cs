@@ -461,7 +461,7 @@ namespace WelsaLor.TransFlow
             HostResponseData = new HostResponseData()
             {
                 ApprovedAmount = 0m,
-                AuthorizationResult = AuthorizationStatus.Declined,
+                AuthorizationResult = AuthorizationStatus.None,
                 Message = "Declined - No processor"
             }
         };
