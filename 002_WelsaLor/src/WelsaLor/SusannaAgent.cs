@@ -20,7 +20,7 @@ namespace WelsaLor
     /// Class wraps Sumanna to WCF interface
     /// </summary>
     /// 
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class SusannaAgent : ISusannaAgent
     {
         IMsrCardReadOperation _cardReadOp;
