@@ -1,5 +1,6 @@
 using ICSharpCode.SharpZipLib.Zip;
 using MsrLib.Logging;
+using PellaRen.Windows;
 using WelsaLor.Logging;
 using System;
 using System.Configuration;
