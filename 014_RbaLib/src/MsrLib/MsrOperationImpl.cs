@@ -125,6 +125,7 @@ namespace MsrLib {
         CardVerify      = 3,
         Cash            = 4,
         Credit          = Purchase,
+        Debit           = Return,
     }
 
 
