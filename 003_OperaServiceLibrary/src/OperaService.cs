@@ -154,7 +154,7 @@ namespace OperaServiceLibrary {
 		/// RequestProcessor. Port settings default to 0.
 		/// </summary>
 		public void Start() {
-			var connMgr = new SusannaConnectionManager(logger);
+			var connMgr = new WelsaLor.SynolixConn.SynolixConnectionManager(logger);
 			RequestProcessor.connMgr = connMgr;
 
 			var listenAddress = GetListenAddress();

@@ -24,7 +24,7 @@ namespace OperaServiceLibrary
 	{
 		internal static Logger logger;
 		internal static DeviceServiceAssetManagementClient amaClient;
-		internal static SusannaConnectionManager connMgr;
+		internal static WelsaLor.SynolixConn.SynolixConnectionManager connMgr;
 
 		/// <summary>
 		/// Rows older than this many days are deleted by the daily purge request.

@@ -1,6 +1,7 @@
 using System;
 using WelsaLor;
 using WelsaLor.Utilities;
+using WelsaLor.SynolixConn;
 
 namespace OperaServiceLibrary
 {
@@ -9,9 +10,9 @@ namespace OperaServiceLibrary
     /// </summary>
     class SusannaConnectionListener : TcpListenerService
     {
-        private SusannaConnectionManager _connmgr;
+        private SynolixConnectionManager _connmgr;
 
-        public SusannaConnectionListener(SusannaConnectionManager connmgr)
+        public SusannaConnectionListener(SynolixConnectionManager connmgr)
         {
             _connmgr = connmgr;
         }

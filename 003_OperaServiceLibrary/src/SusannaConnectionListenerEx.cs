@@ -1,6 +1,7 @@
 using System;
 using WelsaLor;
 using WelsaLor.Utilities;
+using WelsaLor.SynolixConn;
 
 namespace OperaServiceLibrary
 {
@@ -10,9 +11,9 @@ namespace OperaServiceLibrary
     /// </summary>
     class SusannaConnectionListenerEx : TcpListenerServiceEx
     {
-        private SusannaConnectionManager _connmgr;
+        private SynolixConnectionManager _connmgr;
 
-        public SusannaConnectionListenerEx(SusannaConnectionManager connmgr) : base("TLSSusannaConnection")
+        public SusannaConnectionListenerEx(SynolixConnectionManager connmgr) : base("TLSSusannaConnection")
         {
             _connmgr = connmgr;
         }

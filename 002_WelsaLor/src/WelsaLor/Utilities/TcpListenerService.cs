@@ -118,5 +118,19 @@ namespace WelsaLor.Utilities
         protected virtual void ProcessConnection(HttpRequestContext context)
         {
         }
+
+        /// <summary>
+        /// Voids an approved transaction whose reply could not be delivered: the void is posted
+        /// through the same handler and its outcome logged as a write error.
+        /// </summary>
+        protected void VoidTransactionFromReplyAndRequest(HttpRequestContext context, object reply, object request)
+        {
+            object voidRequest = ConvertEx.ConvertPosResponceToVoidPostRequest(reply, request);
+            if (voidRequest != null)
+            {
+                object voidReply = Post(context, voidRequest);
+                context.OnWriteError(voidRequest, voidReply);
+            }
+        }
     }
 }
