@@ -80,5 +80,59 @@ namespace Enterprise.Tests.OperaServiceLibrary.Core
                 listener.Close();
             }
         }
+            [Fact]
+        public void ApprovedSaleWhoseReplyCannotBeWrittenIsVoided()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+
+            var clientGone = new System.Threading.ManualResetEventSlim();
+            var posted = new System.Collections.Generic.List<object>();
+            var voided = new System.Threading.ManualResetEventSlim();
+            var listener = new NvpTcpListener
+            {
+                ListenAddress = IPAddress.Loopback,
+                port = port,
+                entryTitle = "NvpTransaction",
+                Post = (ctx, request) =>
+                {
+                    lock (posted)
+                        posted.Add(request);
+                    if (posted.Count > 1)
+                    {
+                        voided.Set();
+                        return new POSResponse { Decision = "A", RequestId = "R-2" };
+                    }
+                    // The POS gives up (resets the connection) before the approval is written.
+                    clientGone.Wait(5000);
+                    System.Threading.Thread.Sleep(200);
+                    return new POSResponse { Decision = "A", RequestId = "R-2", Message = "APPROVED" };
+                }
+            };
+            listener.Start();
+            try
+            {
+                var client = new TcpClient();
+                client.Connect(IPAddress.Loopback, port);
+                byte[] request = Frame("000000000EXAMPLECO       02 \u0002POS_REQ\u001crequestType=Sale\u001cstoreId=S100\u001cchargeAmount=12.50");
+                client.GetStream().Write(request, 0, request.Length);
+                System.Threading.Thread.Sleep(200);
+                client.Client.LingerState = new LingerOption(true, 0);
+                client.Close();
+                clientGone.Set();
+
+                Assert.True(voided.Wait(5000));
+                var voidRequest = (POSRequest)posted[1];
+                Assert.Equal(POSRequestType.Void, voidRequest.RequestType);
+                Assert.Equal("R-2", voidRequest.RequestId);
+                Assert.Equal("S100", voidRequest.StoreId);
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
     }
 }
