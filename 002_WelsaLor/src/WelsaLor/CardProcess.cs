@@ -17,6 +17,8 @@ namespace WelsaLor
         show = 2,
 
         hide = 3,
+
+        none = 4,
     }
 
     /// <summary>

@@ -127,7 +127,10 @@ namespace WelsaLor
         sigbin2,
 
         [EnumValue("suppressed")]
-        suppressed
+        suppressed,
+
+        [EnumValue("auto")]
+        Auto,
     }
 
     public enum DonationPromptMethod
@@ -514,7 +517,13 @@ namespace WelsaLor
         TransactionComplete,
 
         [EnumMember]
-        CardNumberEntryPrompt
+        CardNumberEntryPrompt,
+
+        [EnumMember]
+        EnterCardInfoPrompt,
+
+        [EnumMember]
+        EnterTransactionAmountPrompt,
     }
 
     /// <summary>

@@ -160,7 +160,7 @@ namespace WelsaLor
                 }
                 
                 
-                if (opResult == MsrOperationRunResult.Canceled || opResult == MsrOperationRunResult.TimedOut)
+                if (opResult == MsrOperationRunResult.Canceled || opResult == MsrOperationRunResult.Timeout)
                 {
                     _tr.UpdateUIDeviceState(DeviceState.LaneTimeout);
                     _tr.UpdateUIDeviceState(DeviceState.Closed);

@@ -35,5 +35,11 @@ namespace MsrLib
 
         KeychangeSucceeded = Online | Approved | 0x2000,
         KeychangeDeclined = Online | 0x2000,
+        Declined = 0x4000,
+        DeferredAccepted = 0x8000,
+        NotApproved = 0x10000,
+        OnlineAccepted = 0x20000,
+        Referral = 0x40000,
+        SAF_Pending = 0x80000,
     }
 }

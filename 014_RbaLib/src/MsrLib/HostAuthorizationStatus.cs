@@ -17,5 +17,7 @@ namespace MsrLib
         OnlineDeclineInvalidPIN = 5,
         OnlineDeclineTryContact = 6,
         OnlineDeclineTryElevateCVM = 7,
+        Complete = 8,
+        Referred = 9,
     }
 }

@@ -91,6 +91,9 @@ namespace MsrLib {
     public enum ValidationMode {
         None,
         FreewayMac,
+        Automatic,
+        Disabled,
+        Mac,
     }
 
     /// <summary>
@@ -107,6 +110,7 @@ namespace MsrLib {
         AlphaKeyboard = 7,
         ReferralEvent = 8,
         BarcodeScanner = 9,
+        PinPad = 10,
     }
 
     /// <summary>
@@ -214,6 +218,24 @@ namespace MsrLib {
         ObserverStep = 0x000801,
         ObserverComplete = 0x000802,
 
+        AppSlotSelected = 0x000A01,
+        AuthorizeLater = 0x000A02,
+        Cancel = 0x000A03,
+        Fallback = 0x000A04,
+        HostAuthorization = 0x000A05,
+        HostReferral = 0x000A06,
+        IccCardStateChange = 0x000A07,
+        Input = 0x000A08,
+        OperationComplete = 0x000A09,
+        PaymentOperationComplete = 0x000A0A,
+        ProgressReportEvent = 0x000A0B,
+        ReceivedSigCapData = 0x000A0C,
+        ReceivedWorkingKey = 0x000A0D,
+        SigCapDataObjectAvailable = 0x000A0E,
+        SignatureCapture = 0x000A0F,
+        SignatureVerify = 0x000A10,
+        TimedOut = 0x000A11,
+        VerifySignatureNow = 0x000A12,
     }
 
     /// <summary>
@@ -252,6 +274,7 @@ namespace MsrLib {
         CardRead = 4,
         UserInput = 5,
         Display = 6,
+        GetPayment = 7,
     }
 
     /// <summary>
@@ -309,6 +332,7 @@ namespace MsrLib {
         Accept,
         Decline,
         Retry,
+        SignatureVerified,
     }
 
     /// <summary>

@@ -111,6 +111,33 @@ namespace MsrLib {
         ChipNotAccepted = 46,
         InputTimeout = 47,
         IncompatibleReader = 48,
+        Aborting = 49,
+        AppFamilyRetryTransaction = 50,
+        CashbackInserted = 51,
+        CashbackKeyedIn = 52,
+        CashbackRemoved = 53,
+        CashbackSwiped = 54,
+        CashbackTapped = 55,
+        InsertError = 56,
+        InsertSwipeSelectionNeeded = 57,
+        InsertTapSwipeSelectionNeeded = 58,
+        MagSwipeSelectionNeeded = 59,
+        MsrAppFamilyDebitError = 60,
+        ProcessingRequest = 61,
+        ReadyForInsert = 62,
+        ReadyForSwipe = 63,
+        ReadyForTap = 64,
+        TapError = 65,
+        TapInsertSelectionNeeded = 66,
+        TapSwipeSelectionNeeded = 67,
+        TransactionSelectionNeeded = 68,
+        UnableToProcess = 69,
+        WaitingForCardRemoval = 70,
+        WaitingForCardTypeSelection = 71,
+        WaitingForCashBackSelection = 72,
+        WaitingForLanguageSelection = 73,
+        WaitingForPinEntry = 74,
+        WaitingForSignatureData = 75,
     }
 
     /// <summary>
@@ -125,6 +152,10 @@ namespace MsrLib {
         CardVerify      = 3,
         Cash            = 4,
         Credit          = Purchase,
+        AVS             = 5,
+        Debit           = 6,
+        Generic         = 7,
+        ManualEntry     = 8,
     }
 
 
@@ -232,6 +263,13 @@ namespace MsrLib {
         TermsAndConditions,
         SignedTermsAndConditions,
         Menu,
+        Alpha,
+        ButtonOnly,
+        Custom,
+        Escape,
+        Normal,
+        SignatureOrString,
+        SignatureOrStringNoClear,
     }
 
     public enum UserInputPrompt : int {
@@ -239,19 +277,23 @@ namespace MsrLib {
         Custom,
         Tip,
         Cashback,
+        CustomPrompt,
     }
 
     public enum UserInputFormat : int {
         Default = 0,
         Custom,
         Freeform,
-        Currency
+        Currency,
+        Money,
     }
 
     public enum LineDisplayMode : int{
         Unspecified = 0,
         Fixed,
         Scrolling,
+        Flow,
+        ProtectedLines,
     }
     public enum LineItemDisplayMode : int{
         Unspecified = 0,

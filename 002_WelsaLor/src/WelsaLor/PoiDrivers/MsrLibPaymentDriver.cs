@@ -573,7 +573,7 @@ namespace WelsaLor.PoiDrivers
                     // Will return false if POS decides to ignore DCC with dccOptout or timeout
                     // But will return true if POS responds with optOut or optIn
 
-                    DccPromptStyle dccPromptStyle = newPaymentOptions.IndustryType?.ToLower().Equals("hotel") ?? false ? DccPromptStyle.Portrait : DccPromptStyle.Normal;
+                    DccPromptStyle dccPromptStyle = newPaymentOptions.IndustryType?.ToLower().Equals("hotel") ?? false ? DccPromptStyle.Lodging : DccPromptStyle.Retail;
                     var dccPromptRequest = new DccPromptRequest(newPaymentOptions.Amount.GetValueOrDefault(), dccPromptStyle, d.RateDetails);
                     d.ShowDccPrompt(newPaymentOptions, dccPromptRequest);
                 }

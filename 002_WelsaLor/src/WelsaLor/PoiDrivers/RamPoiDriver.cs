@@ -90,7 +90,7 @@ namespace WelsaLor.PoiDrivers
                 case "numeric":
                     return UserInputMode.Numeric;
                 case "alpha":
-                    return UserInputMode.AlphaNumeric;
+                    return UserInputMode.Alphanumeric;
                 default:
                     return UserInputMode.Custom;
             }

@@ -274,7 +274,7 @@ namespace WelsaLor.PoiDrivers
 			}
 
 			options.CustomFormat = req.formatId;
-			options.LineDisplayMode = LineDisplayMode.Flow;
+			options.LineDisplayMode = MsrLib.LineDisplayMode.Flow;
 			options.CustomFormParameters = GetCustomFormParameters(req);
 			options.DisplayLines = req.GetDisplayData().scrollingLines;
 			// Lines are appended unless the display data asks for a clear. Missing display data or

@@ -385,7 +385,7 @@ namespace WelsaLor.TransFlow
                 GotoState(FlowState.CardRead, EventRaising.Enabled);
 
                 var options = GetPaymentOptions(request);
-                _isRefund = options.PaymentMode == PaymentMode.Refund;
+                _isRefund = options.PaymentMode == PaymentMode.Return;
                 _isVerify = request.TransType == TransType.Verify;
 
                 // Unlike the payment task, this continuation is not forced to run synchronously.
@@ -611,16 +611,16 @@ namespace WelsaLor.TransFlow
             switch (type)
             {
                 case TransType.Payment:
-                    return PaymentMode.Payment;
+                    return PaymentMode.Purchase;
 
                 case TransType.Refund:
-                    return PaymentMode.Refund;
+                    return PaymentMode.Return;
 
                 case TransType.Verify:
-                    return PaymentMode.Verify;
+                    return PaymentMode.CardVerify;
 
                 default:
-                    return PaymentMode.None;
+                    return PaymentMode.Unspecified;
             }
         }
 
@@ -632,16 +632,16 @@ namespace WelsaLor.TransFlow
             switch (mode)
             {
                 case TransMode.Auth:
-                    return (tenderAmount == 0.00m) ? PaymentMode.Verify : PaymentMode.Payment;
+                    return (tenderAmount == 0.00m) ? PaymentMode.CardVerify : PaymentMode.Purchase;
 
                 case TransMode.Sale:
-                    return PaymentMode.Payment;
+                    return PaymentMode.Purchase;
 
                 case TransMode.Refund:
-                    return PaymentMode.Refund;
+                    return PaymentMode.Return;
 
                 default:
-                    return PaymentMode.None;
+                    return PaymentMode.Unspecified;
             }
         }
 
@@ -863,7 +863,7 @@ namespace WelsaLor.TransFlow
             cardEvent.EntryMode = e.EntryMode;
 
             // Set fallback card entry mode if fallback swipe was detected
-            if (e.FallbackReason != FallbackMode.NotInFallbackMode)
+            if (e.FallbackReason != FallbackMode.NoFallback)
             {
                 cardEvent.EntryMode = "fswipe";
             }
@@ -1441,7 +1441,7 @@ namespace WelsaLor.TransFlow
             {
                 return new PoiDrivers.PaymentProcessorResponseData
                 {
-                    HostResponseData = new HostResponseData { AuthorizationResult = AuthorizationStatus.OfflineApproved },      // This null payment processor is only used by the interface test app
+                    HostResponseData = new HostResponseData { AuthorizationResult = AuthorizationStatus.OfflineApproval },      // This null payment processor is only used by the interface test app
                 };
             }
 

@@ -41,7 +41,7 @@ namespace WelsaLor.TransFlow
             var displayOptions = new DisplayOptions
             {
                 AppendDisplayLines = updateData != null ? updateData.ClearDisplay == false : false,
-                LineDisplayMode = LineDisplayMode.Scrolling,
+                LineDisplayMode = MsrLib.LineDisplayMode.Scrolling,
                 DisplayLines = updateLines
             };
             return displayOptions;
@@ -59,7 +59,7 @@ namespace WelsaLor.TransFlow
             return new UpdateDisplayOptions
             {
                 ClearLineDisplay = updateData?.ClearDisplay ?? false,
-                LineDisplayMode = LineDisplayMode.Scrolling,
+                LineDisplayMode = MsrLib.LineDisplayMode.Scrolling,
                 DisplayLines = updateData?.scrollingLines
             };
         }

@@ -23,7 +23,7 @@ namespace WelsaLor.TransFlow
                 displayLines = new string[0];
             return new DisplayOptions()
             {
-                LineDisplayMode = LineDisplayMode.ProtectedLines,
+                LineDisplayMode = MsrLib.LineDisplayMode.ProtectedLines,
                 CustomFormParameters = GetCustomFormParameters(updateData),
                 DisplayLines = displayLines,
                 CustomForm = "LNDISP.K3Z",
@@ -36,7 +36,7 @@ namespace WelsaLor.TransFlow
             return new UpdateDisplayOptions()
             {
                 ClearLineDisplay = updateData?.ClearDisplay ?? false,
-                LineDisplayMode = LineDisplayMode.ProtectedLines,
+                LineDisplayMode = MsrLib.LineDisplayMode.ProtectedLines,
                 CustomFormParameters = GetCustomFormParameters(updateData),
                 DisplayLines = updateData?.scrollingLines
             };

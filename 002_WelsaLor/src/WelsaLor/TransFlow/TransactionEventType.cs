@@ -19,5 +19,7 @@ namespace WelsaLor.TransFlow
         PaymentApproved,
         [XmlEnum("paymentDeclined")]
         PaymentDeclined,
+        [XmlEnum("selectMenuOption")]
+        SelectMenuOption,
     }
 }

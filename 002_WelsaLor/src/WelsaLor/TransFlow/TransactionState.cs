@@ -18,5 +18,6 @@ namespace WelsaLor.TransFlow
         Offline,
         OperationFailed,
         DeviceDisconnected,
+        StartTrans,
     }
 }

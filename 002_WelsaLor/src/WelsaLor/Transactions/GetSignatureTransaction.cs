@@ -65,7 +65,7 @@ namespace WelsaLor.Transactions
 
                 // A cancellation is treated the same as a timeout and reported as
                 // Transaction_Timeout.
-                if (opResult == MsrOperationRunResult.Aborted || opResult == MsrOperationRunResult.TimedOut)
+                if (opResult == MsrOperationRunResult.Aborted || opResult == MsrOperationRunResult.Timeout)
                 {
                     sigResponse.SigCaptured = false;
                     sigResponse.ErrorCode = ErrorCode.Transaction_Timeout;

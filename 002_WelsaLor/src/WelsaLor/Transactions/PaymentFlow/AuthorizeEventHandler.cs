@@ -83,7 +83,7 @@ namespace WelsaLor.Transactions.PaymentFlow
             }
             
             // Any fallback reason overrides the entry mode chosen above with "fswipe".
-            if (e.FallbackReason != FallbackMode.none)
+            if (e.FallbackReason != FallbackMode.None)
             {
                 transactionContext.Response.EntryMode = "fswipe";
             }

@@ -437,7 +437,7 @@ namespace WelsaLor.Transactions.PaymentFlow
                 // A timeout flagged by an event handler is treated the same as an aborted or
                 // timed-out Run. Every such exit returns a lane timeout 3030 and triggers the
                 // reversal tracker if one exists.
-                if (runResult == MsrOperationRunResult.Aborted || runResult == MsrOperationRunResult.TimeOut || transactionContext.TimeoutError)
+                if (runResult == MsrOperationRunResult.Aborted || runResult == MsrOperationRunResult.Timeout || transactionContext.TimeoutError)
                 {
                     transactionContext.TimeoutError = true;
                     transactionContext.Lane.FillErrorResponse(transactionContext.Response, "R", "3030", ResourceStrings.ResourceStrings.Lane_Timeout);

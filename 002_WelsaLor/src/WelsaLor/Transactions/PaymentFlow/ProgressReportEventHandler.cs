@@ -106,7 +106,7 @@ namespace WelsaLor.Transactions.PaymentFlow
                 case MsrProgressReportStep.InsertTapSwipeSelectionNeeded:
                     newState = DeviceState.CardInsertTapOrSwipePrompt;
                     break;
-                case MsrProgressReportStep.UnknownAID:
+                case MsrProgressReportStep.UnknownAid:
                     newState = DeviceState.UnknownAID;
                     break;
                 case MsrProgressReportStep.CardBlocked:
@@ -120,13 +120,13 @@ namespace WelsaLor.Transactions.PaymentFlow
                 case MsrProgressReportStep.Aborting:
                     newState = DeviceState.WaitingForDevice;
                     break;
-                case MsrProgressReportStep.TransactionCancelled:
+                case MsrProgressReportStep.Cancelled:
                     newState = DeviceState.TransactionCancelled;
                     break;
-                case MsrProgressReportStep.TransactionVoided:
+                case MsrProgressReportStep.TransactionVoid:
                     newState = DeviceState.TransactionVoided;
                     break;
-                case MsrProgressReportStep.Completed:
+                case MsrProgressReportStep.Complete:
                     newState = DeviceState.Completed;
                     break;
                 // These app family steps, and any step added later, deliberately leave the UI
