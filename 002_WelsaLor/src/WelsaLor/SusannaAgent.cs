@@ -156,7 +156,7 @@ namespace WelsaLor
                 // touching an operation that has already finished.
                 using (CancellationTokenRegistration ctRegitration = _tr._transreq.CancellationToken.Register(AbortOperation, op))
                 {
-                    opResult = op.Run(progTimeoutMilliseconds);
+                    opResult = op.Run(null, progTimeoutMilliseconds, true);
                 }
                 
                 

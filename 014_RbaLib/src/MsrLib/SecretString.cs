@@ -54,11 +54,11 @@ namespace MsrLib
 		public char this[int index] { get { return (char)_data[index]; } }
 
 		/// <summary>
-		/// The buffer itself, not a copy: what the caller changes in it changes this string.
+		/// A copy of the bytes, held for a using block: disposing it wipes the copy.
 		/// </summary>
-		public byte[] GetBuffer()
+		public SecretBuffer GetBuffer()
 		{
-			return _data;
+			return new SecretBuffer((byte[])_data.Clone());
 		}
 
 		public string ToNativeString()

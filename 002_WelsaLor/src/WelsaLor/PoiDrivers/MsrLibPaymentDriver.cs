@@ -262,7 +262,7 @@ namespace WelsaLor.PoiDrivers
             Thread.CurrentThread.Name = $"{nameof(MsrLibPaymentDriver)}.{nameof(RunOperation)}";
             try
             {
-                _payop.Run();
+                _payop.Run(null, Timeout.Infinite, true);
                 _payop.Dispose();
 
                 VerifySignatureIfRequired();

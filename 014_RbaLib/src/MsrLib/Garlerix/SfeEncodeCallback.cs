@@ -6,5 +6,5 @@ namespace MsrLib.Garlerix
     /// Encodes the sensitive fields of a submitted form (name and secret value of each) into the
     /// text handed to the caller in place of the clear values.
     /// </summary>
-    public delegate string SfeEncodeCallback(List<KeyValuePair<string, SecretString>> sensitiveData);
+    public delegate string SfeEncodeCallback(IList<KeyValuePair<string, SecretString>> sensitiveData);
 }
