@@ -1,3 +1,5 @@
+using MsrLib;
+
 namespace WelsaLor
 {
     /// <summary>
@@ -10,6 +12,14 @@ namespace WelsaLor
         {
             Format = format;
             Data = data;
+        }
+
+        /// <summary>
+        /// Encodes the device's signature points in the requested format.
+        /// </summary>
+        public static SerializedSignatureData Create(ISigCapData sigCapData, SignatureFormatType format)
+        {
+            return new SerializedSignatureData(format, SignatureUtil.SerializeSignature(sigCapData, format));
         }
 
         public SignatureFormatType Format { get; private set; }

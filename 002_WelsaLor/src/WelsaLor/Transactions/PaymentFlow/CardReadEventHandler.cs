@@ -70,7 +70,7 @@ namespace WelsaLor.Transactions.PaymentFlow
                     {
                         // Store the masked PAN here, as it is considered out-of-scope to undo our mask once
                         // the card is swiped.
-                        string maskedPan = e.GetMaskedPan(firstNum: 6, lastNum: 4, maskChar: '0');
+                        string maskedPan = e.GetMaskedPan(6, 4, '0');
                         transactionContext.TransactionState.MaskedCardNumber = maskedPan;
                         HandleDccRequest(transactionContext, handler, e, options);
                     }
@@ -322,7 +322,7 @@ namespace WelsaLor.Transactions.PaymentFlow
         /// </summary>
         private static BinMapEntry GetBinMapEntry(PaymentFlowTransactionContext transactionContext, MsrOperationEventArgs e) {
             try {
-                string firstSix = e.GetMaskedPan(firstNum: 6, lastNum: 0, maskChar: 'X');
+                string firstSix = e.GetMaskedPan(6, 0, 'X');
                 return BinMapManager.GetBinMap(transactionContext.Lane.Logger)?.LookupPrefix(firstSix);
             }
             catch(Exception ex) {

@@ -261,7 +261,7 @@ namespace WelsaLor.Transactions.PaymentFlow
         private static void FillDonationValue(PromptForDonationRequest donationreq, PaymentFlowTransactionContext transactionContext, decimal roundupValue)
         {
             string donationChoices = transactionContext.Lane.Config.GetStringSetting("donation.definedChoiceValues");
-            decimal flatAmountValue = transactionContext.Lane.Config.GetDecimalSetting("donation.flatAmountValue");
+            decimal flatAmountValue = transactionContext.Lane.Config.GetDecimalSetting("donation.flatAmountValue", 0m);
             if (string.IsNullOrWhiteSpace(donationChoices))
             {
                 // With no choices configured, the defaults are 1, 2 and 3.
@@ -330,7 +330,7 @@ namespace WelsaLor.Transactions.PaymentFlow
             promptMethod = transactionContext.Lane.Config.GetEnumSetting(
                 "donation.promptMethod",
                 DonationPromptMethod.definedchoice);
-            decimal roundTo = transactionContext.Lane.Config.GetDecimalSetting("donation.roundFormat");
+            decimal roundTo = transactionContext.Lane.Config.GetDecimalSetting("donation.roundFormat", 0m);
             roundedValue = UtilityFuncs.RoundUpCalculation(
                 roundTo,
                 transactionContext.Request.TransactionAmount);
@@ -345,7 +345,7 @@ namespace WelsaLor.Transactions.PaymentFlow
                 else
                 {
                     // Grab min, unsigned and check it first
-                    decimal minAmount = transactionContext.Lane.Config.GetDecimalSetting("donation.minTransAmount");
+                    decimal minAmount = transactionContext.Lane.Config.GetDecimalSetting("donation.minTransAmount", 0m);
                     // A minimum of zero or below means no minimum. Otherwise totals under it are
                     // not prompted; for example, a minimum of 5 with a total of 4.99 shows no
                     // prompt.
