@@ -1,15 +1,13 @@
-using System.ComponentModel;
 using System.Xml.Serialization;
 
 namespace WelsaLor
 {
+    /// <summary>
+    /// A form entry answer that carries a signature (sigFormat, signature); drivers return it
+    /// where a FormEntryResponse is expected.
+    /// </summary>
     [XmlRoot("sigCapResponse"), XmlType("sigCapResponse")]
-    public class SigCapResponse : ResponseBase
+    public class SigCapResponse : FormEntryResponse
     {
-        [XmlElement("sigFormat"), DefaultValue(SignatureFormatType.unspecified)]
-        public SignatureFormatType sigFormat { get; set; }
-
-        [XmlElement("signature")]
-        public string signature { get; set; }
     }
 }

@@ -110,9 +110,9 @@ namespace WelsaLor.PoiDrivers
             }
             else
             {
-                opts.Prompt = req.promptType;
+                opts.Prompt = (UserInputPrompt)req.promptType;
                 opts.CustomPrompt = req.promptId;
-                opts.Format = req.formatType;
+                opts.Format = (UserInputFormat)req.formatType;
             }
             opts.CustomFormat = req.formatId;
             opts.CustomFormParameters = this.GetCustomFormParameters(req);

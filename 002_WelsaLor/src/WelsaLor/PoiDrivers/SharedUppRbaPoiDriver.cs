@@ -259,12 +259,12 @@ namespace WelsaLor.PoiDrivers
 			}
 			else
 			{
-				options.Prompt = req.promptType;
+				options.Prompt = (UserInputPrompt)req.promptType;
 				options.MinInputLength = req.minLength;
 				options.MaxInputLength = req.maxLength;
 				options.CustomPrompt = req.promptId;
-				options.Format = req.formatType;
-				options.SecurityMode = req.securityMode;
+				options.Format = (UserInputFormat)req.formatType;
+				options.SecurityMode = (SecurityMode)req.securityMode;
 				if (!string.IsNullOrEmpty(req.maskChar))
 				{
 					// Only the first character of maskChar is used. An empty or null value leaves
@@ -564,7 +564,7 @@ namespace WelsaLor.PoiDrivers
 			// Gets one slot when there is no text, so only the button override is sent, and two
 			// slots when the text follows the button override for the same id.
 			FormParameter[] parameters = new FormParameter[string.IsNullOrEmpty(placeHolder.value) ? 1 : 2];
-			parameters[0] = new FormButtonOverride(placeHolder.id, placeHolder.buttonState);
+			parameters[0] = new FormButtonOverride(placeHolder.id, (FormButtonState)Enum.Parse(typeof(FormButtonState), placeHolder.buttonState.ToString(), true));
 			if (!string.IsNullOrEmpty(placeHolder.value))
 			{
 				parameters[1] = new FormTextOverride(placeHolder.id, placeHolder.value, true, true);
