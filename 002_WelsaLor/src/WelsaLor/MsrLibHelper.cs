@@ -43,7 +43,7 @@ namespace WelsaLor
 				// earlier event.
 				op.Event += (sender, e) =>
 				{
-					if (result.Event == null || e.EventType != MsrOperationEventType.Info)
+					if (result.Event == null || e.EventType != MsrEventType.Info)
 					{
 						result.Event = e;
 					}

@@ -237,7 +237,7 @@ namespace WelsaLor
             if (genericLane != null && genericLane.GetType() == typeof(SynolixLane))
             {
                 SynolixLane lane = (SynolixLane)genericLane;
-                IMsrCardReadOperation op = lane.GetPaymentOperation();
+                IMsrOperation op = lane.GetPaymentOperation();
 
                 // A lane with no operation in progress still reports OperatorCancel to the UI.
                 op?.RequestAbort("Operator canceled from UI");
@@ -360,7 +360,7 @@ namespace WelsaLor
         public string GetDeviceInfo()
         {
             // Only lane 0 is inspected. A null result means no device is attached there.
-            IMsrDeviceInstance device = MsrLibKernel.GetLane(0).GetCurrentDevice();
+            IMsrDeviceInstance device = MsrLibKernel.GetLane(0, false).GetCurrentDevice();
 
             if (device == null)
             {
@@ -406,7 +406,7 @@ namespace WelsaLor
                             }
                             DeviceInfo deviceInfo = new DeviceInfo(child.LaneId, enumeratorString, child.DeviceType, child.SerialNumber, child.IPAddress, child.Port, child.MacAddress, child.WorkstationId);
                             // Child lanes of a composite are looked up by their own LaneId.
-                            var reportedLane = MsrLibKernel.GetLane(child.LaneId);
+                            var reportedLane = MsrLibKernel.GetLane(child.LaneId, false);
                             if (reportedLane == null)
                             {
                                 deviceInfo.Connected = false;
@@ -447,7 +447,7 @@ namespace WelsaLor
                         DeviceInfo deviceInfo = new DeviceInfo(lane.LaneId, enumeratorString, lane.DeviceType, lane.SerialNumber, lane.IPAddress, lane.Port, lane.MacAddress, lane.WorkstationId);
                         // Standalone lanes are looked up through the daemon's virtual ID built
                         // from workstation and lane, not by their raw LaneId.
-                        var reportedLane = MsrLibKernel.GetLane(_daemon.GetvirtualLaneID(deviceInfo.WorkstationId, deviceInfo.LaneId));
+                        var reportedLane = MsrLibKernel.GetLane(_daemon.GetvirtualLaneID(deviceInfo.WorkstationId, deviceInfo.LaneId), false);
                         if (reportedLane == null)
                         {
                             deviceInfo.Connected = false;

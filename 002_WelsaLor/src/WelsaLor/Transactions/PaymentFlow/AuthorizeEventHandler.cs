@@ -137,7 +137,7 @@ namespace WelsaLor.Transactions.PaymentFlow
             HostResponseData freewayResponse;
             FigaroAuthorizeResponseData authResponse;
 
-            Boolean deferredServiceDecision = (e.EventType == MsrOperationEventType.BankcardApprovedEvent);
+            Boolean deferredServiceDecision = (e.EventType == MsrEventType.BankcardApprovedEvent);
 
             // Contactless debit is refused before any masking or gateway call.
             if(e.CardType == "debit" && e.EntryMode == "rfid")
