@@ -1,5 +1,6 @@
 using WelsaLor.ResourceStrings;
 using System;
+using WelsaLor.SynolixPal;
 
 namespace WelsaLor.Transactions
 {
