@@ -6,7 +6,7 @@ namespace WelsaLor.Utilities
     /// The logger as the request processing code sees it: level messages, and whole log entries
     /// handed over once they are complete.
     /// </summary>
-    public interface ILoggerInterface
+    public interface ILoggerInterface : IMsrLogger
     {
         void EndMessage(LogEntry message);
 
