@@ -1199,8 +1199,8 @@ namespace WelsaLor.TransFlow
 
                 // Select EMV tags to show on receipt for payment
                 var tagsToShow = evt.EventType == PaymentDriverEventType.PaymentApproved
-                    ? LaneEmvReceiptConstants.ApprovedEmvTags
-                    : LaneEmvReceiptConstants.DeclinedEmvTags;      // Filter based on the event type (approved/declined)
+                    ? SynolixLane.ApprovedEmvTags
+                    : SynolixLane.DeclinedEmvTags;      // Filter based on the event type (approved/declined)
 
                 data.ChipData = new ChipData(e.ChipData.Where(x => tagsToShow.Contains(x.TagId)));
 
