@@ -160,7 +160,7 @@ namespace WelsaLor
                 }
                 
                 
-                if (opResult == MsrOperationRunResult.CancelSignaled || opResult == MsrOperationRunResult.Timeout)
+                if (opResult == MsrOperationRunResult.Canceled || opResult == MsrOperationRunResult.Timeout)
                 {
                     _tr.UpdateUIDeviceState(DeviceState.LaneTimeout);
                     _tr.UpdateUIDeviceState(DeviceState.Closed);
@@ -237,7 +237,7 @@ namespace WelsaLor
             if (genericLane != null && genericLane.GetType() == typeof(SynolixLane))
             {
                 SynolixLane lane = (SynolixLane)genericLane;
-                IMsrPaymentOperation op = lane.GetPaymentOperation();
+                IMsrOperation op = lane.GetPaymentOperation();
 
                 // A lane with no operation in progress still reports OperatorCancel to the UI.
                 op?.RequestAbort("Operator canceled from UI");

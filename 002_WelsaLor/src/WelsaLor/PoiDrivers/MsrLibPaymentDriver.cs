@@ -262,7 +262,7 @@ namespace WelsaLor.PoiDrivers
             Thread.CurrentThread.Name = $"{nameof(MsrLibPaymentDriver)}.{nameof(RunOperation)}";
             try
             {
-                _payop.Run();
+                _payop.Run(null, Timeout.Infinite, true);
                 _payop.Dispose();
 
                 VerifySignatureIfRequired();
@@ -573,7 +573,7 @@ namespace WelsaLor.PoiDrivers
                     // Will return false if POS decides to ignore DCC with dccOptout or timeout
                     // But will return true if POS responds with optOut or optIn
 
-                    DccPromptStyle dccPromptStyle = newPaymentOptions.IndustryType?.ToLower().Equals("hotel") ?? false ? DccPromptStyle.Portrait : DccPromptStyle.Normal;
+                    DccPromptStyle dccPromptStyle = newPaymentOptions.IndustryType?.ToLower().Equals("hotel") ?? false ? DccPromptStyle.Lodging : DccPromptStyle.Retail;
                     var dccPromptRequest = new DccPromptRequest(newPaymentOptions.Amount.GetValueOrDefault(), dccPromptStyle, d.RateDetails);
                     d.ShowDccPrompt(newPaymentOptions, dccPromptRequest);
                 }
