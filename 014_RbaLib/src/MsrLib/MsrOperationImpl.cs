@@ -152,14 +152,10 @@ namespace MsrLib {
         CardVerify      = 3,
         Cash            = 4,
         Credit          = Purchase,
-<<<<<<< HEAD
-        Debit           = Return,
-=======
         AVS             = 5,
         Debit           = 6,
         Generic         = 7,
         ManualEntry     = 8,
->>>>>>> hpoi2
     }
 
 
