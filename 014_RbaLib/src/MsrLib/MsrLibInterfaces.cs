@@ -236,6 +236,9 @@ namespace MsrLib {
         SignatureVerify = 0x000A10,
         TimedOut = 0x000A11,
         VerifySignatureNow = 0x000A12,
+        Info = 0x000A13,
+        BankcardApprovedEvent = 0x000A14,
+        DeclineCardRead = 0x000A15,
     }
 
     /// <summary>
