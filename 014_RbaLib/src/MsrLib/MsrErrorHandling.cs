@@ -173,6 +173,10 @@ namespace MsrLib {
         UnableToProcess,
         Unknown,
         CardPresent,
+        Approved,
+        Available,
+        Declined,
+        Failed,
     }
 
 
