@@ -437,8 +437,8 @@ namespace Enterprise.Tests.RbaLib
 
                 lock (events)
                 {
-                    Assert.Equal(new[] { "Authorize", "PaymentComplete" },
-                        events.Where(e => e.EventType != MsrEventType.DeviceIdle).Select(e => e.EventType.ToString()));
+                    Assert.Equal(new[] { (int)MsrEventType.Authorize, (int)MsrEventType.PaymentComplete },
+                        events.Where(e => e.EventType != MsrEventType.DeviceIdle).Select(e => (int)e.EventType).ToArray());
                     MsrOperationEventArgs authorize = events[0];
                     Assert.Equal("credit", authorize.CardType);
                     Assert.Equal(12.34m, authorize.TransactionAmount);
