@@ -239,6 +239,7 @@ namespace MsrLib {
         Info = 0x000A13,
         BankcardApprovedEvent = 0x000A14,
         DeclineCardRead = 0x000A15,
+        PaymentDeclined = 0x000A16,
     }
 
     /// <summary>

@@ -642,7 +642,7 @@ namespace WelsaLor.PoiDrivers
             LogMessage(MsrLogLevel.Trace, "Transaction authorized by chip");
 
             var CardSwipeEvent = FreewayAuthorizeProcessor.CreateCardSwipeEventsFromOperationEvent(_paymentStateData, _device, e);
-            var response = _gateway.Authorize(_paymentStateData, CardSwipeEvent, forceSaf: true, forceOffline: forceOffline);
+            var response = _gateway.Authorize(_paymentStateData, CardSwipeEvent, allowSaf: true, forceOffline: forceOffline);
             _gatewayResponse = response;
         }
 
@@ -728,7 +728,7 @@ namespace WelsaLor.PoiDrivers
 
             PaymentProcessorResponseData response;
             if (referralResult.Status == PaymentReferralStatus.PosStored)
-                response = _gateway.PosStoreApproveOffline(referralResult, isOfflineChipApproval: SupportsOfflineChipApproval);
+                response = _gateway.PosStoreApproveOffline(referralResult, useEmvChipApproval: SupportsOfflineChipApproval);
             else
                 response = _gateway.ApproveOffline(referralResult, forceOffline);
 
@@ -786,7 +786,7 @@ namespace WelsaLor.PoiDrivers
             // Chip data on a device that supports offline chip approval. A host outage is then
             // handled below and in the OperationComplete handler, not by calling the POS.
             bool forcedOnline = !string.IsNullOrEmpty(CardSwipeEvent.EmvData) && SupportsOfflineChipApproval;
-            var response = _gateway.Authorize(_paymentStateData, CardSwipeEvent, !forcedOnline);
+            var response = _gateway.Authorize(_paymentStateData, CardSwipeEvent, !forcedOnline, false);
             _gatewayResponse = response;
             HostResponseData hrd = response.HostResponseData;
             // The referral event defaults to enabled when the host response leaves it unset.
@@ -827,7 +827,7 @@ namespace WelsaLor.PoiDrivers
 
                 if (wantResends || _paymentRequest.SafMode != StoreAndForwardMode.Yes)
                 {
-                    hrd.SetAuthorizationResultFromFreewayData(true, "ACCEPT", "100", isOnline: !SupportsOfflineChipApproval);
+                    hrd.SetAuthorizationResultFromFreewayData(true, "ACCEPT", "100", force8a00approvals: !SupportsOfflineChipApproval);
                     _payop.PaymentState.HostAuthorizationStatus = HostAuthorizationStatus.Complete;
                 }
                 else
@@ -922,7 +922,7 @@ namespace WelsaLor.PoiDrivers
                         if (state == FlowState.ReadingCard)
                             GotoState(FlowState.ReadFailed, nameof(HandleFailureEvent));
                         var trsp = TranslateOperationFailure(new ResponseBase(), e);
-                        _gatewayResponse = _gateway.Decline("error", trsp);
+                        _gatewayResponse = _gateway.Abort("error", trsp.Decision, trsp.ErrorCode, trsp.Message);
                         _gatewayResponseEvent = e;
                         break;
                     default:
@@ -1025,7 +1025,7 @@ namespace WelsaLor.PoiDrivers
                 FillPaymentOperationData(evt);
 
                 SignatureResult result = await _pfcb.VerifySignatureAsync(evt, _abortingFlow.Token);
-                sigcb?.SignatureVerified(result);
+                sigcb?.SignatureVerified(result == SignatureResult.Accepted ? SignatureVerificationResult.Accept : SignatureVerificationResult.Decline);
                 // A rejected signature replaces the result with an abort response with code 3151
                 // and drops the device event.
                 if (result != SignatureResult.Accepted)

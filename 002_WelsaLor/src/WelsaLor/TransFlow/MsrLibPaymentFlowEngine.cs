@@ -684,7 +684,7 @@ namespace WelsaLor.TransFlow
             }
 
             // Handle Visa's Pin/Sig behavior
-            if (msrlibData.PinVerified != true && msrlibData.SignatureRequired == null && msrlibData.EventType == MsrOperationEventArgs.MsrEventType.PaymentDeclined)
+            if (msrlibData.PinVerified != true && msrlibData.SignatureRequired == null && msrlibData.EventType == MsrEventType.PaymentDeclined)
             {
                 return PaymentCvm.Unknown;
             }

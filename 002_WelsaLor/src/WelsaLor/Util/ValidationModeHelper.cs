@@ -27,7 +27,7 @@ namespace WelsaLor.Util
         /// </summary>
         /// <param name="paymentOptions"></param>
         /// <param name="posRequest"></param>
-        internal static void FillRequestSupplementalData(PaymentOptions paymentOptions, POSRequest posRequest)
+        internal static void FillRequestSupplementalData(this PaymentOptions paymentOptions, POSRequest posRequest)
         {
             FillRequestSupplementalData(paymentOptions, posRequest.StoreId, posRequest.TerminalId, posRequest.InvoiceNumber);
         }
