@@ -124,7 +124,7 @@ namespace FreewaySusannaService
 
         private void DoForceWrite(bool? allowServiceInterruption)
         {
-            var pal = SynolixPalManager.Instance;
+            var pal = SusannaPalManager.Instance;
             // A request that arrives while the PAL manager is not active is dropped, not queued.
             if (pal == null)
             {
