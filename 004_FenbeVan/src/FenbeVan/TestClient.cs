@@ -305,13 +305,13 @@ namespace FenbeVan
                 new DirectPoiActionSetting("/poi/beginTrans", () => new WelsaLor.TransFlow.BeginTransRequest(), typeof(WelsaLor.TransFlow.BeginTransRequest), typeof(WelsaLor.TransFlow.BeginTransResponse)),
                 new DirectPoiActionSetting("/poi/updateDisplay", () => new WelsaLor.TransFlow.UpdateDisplayRequest(), typeof(WelsaLor.TransFlow.UpdateDisplayRequest), typeof(WelsaLor.TransFlow.UpdateDisplayResponse)),
                 new DirectPoiActionSetting("/poi/endTrans", () => new WelsaLor.TransFlow.EndTransRequest(), typeof(WelsaLor.TransFlow.EndTransRequest), typeof(WelsaLor.TransFlow.EndTransResponse)),
-                new DirectPoiActionSetting("/poi/beginRead", () => new WelsaLor.BeginReadRequest(), typeof(WelsaLor.BeginReadRequest), typeof(WelsaLor.BeginReadResponse)),
-                new DirectPoiActionSetting("/poi/abortFlow", () => new WelsaLor.AbortFlowRequest(), typeof(WelsaLor.AbortFlowRequest), typeof(WelsaLor.AbortFlowResponse)),
-                new DirectPoiActionSetting("/poi/beginPayment", () => new WelsaLor.BeginPaymentRequest(), typeof(WelsaLor.BeginPaymentRequest), typeof(WelsaLor.BeginPaymentResponse)),
-                new DirectPoiActionSetting("/poi/completeReferral", () => new WelsaLor.CompleteReferralRequest(), typeof(WelsaLor.CompleteReferralRequest), typeof(WelsaLor.CompleteReferralResponse)),
-                new DirectPoiActionSetting("/poi/completeSignature", () => new WelsaLor.CompleteSignatureRequest(), typeof(WelsaLor.CompleteSignatureRequest), typeof(WelsaLor.CompleteSignatureResponse)),
-                new DirectPoiActionSetting("/poi/waitEvent", () => new WelsaLor.WaitEventRequest(), typeof(WelsaLor.WaitEventRequest), typeof(WelsaLor.WaitEventResponse)),
-                new DirectPoiActionSetting("/poi/endPayment", () => new WelsaLor.EndPaymentRequest(), typeof(WelsaLor.EndPaymentRequest), typeof(WelsaLor.EndPaymentResponse)),
+                new DirectPoiActionSetting("/poi/beginRead", () => new WelsaLor.TransFlow.BeginReadRequest(), typeof(WelsaLor.TransFlow.BeginReadRequest), typeof(WelsaLor.TransFlow.BeginReadResponse)),
+                new DirectPoiActionSetting("/poi/abortFlow", () => new WelsaLor.TransFlow.AbortFlowRequest(), typeof(WelsaLor.TransFlow.AbortFlowRequest), typeof(WelsaLor.TransFlow.AbortFlowResponse)),
+                new DirectPoiActionSetting("/poi/beginPayment", () => new WelsaLor.TransFlow.BeginPaymentRequest(), typeof(WelsaLor.TransFlow.BeginPaymentRequest), typeof(WelsaLor.TransFlow.BeginPaymentResponse)),
+                new DirectPoiActionSetting("/poi/completeReferral", () => new WelsaLor.TransFlow.CompleteReferralRequest(), typeof(WelsaLor.TransFlow.CompleteReferralRequest), typeof(WelsaLor.TransFlow.CompleteReferralResponse)),
+                new DirectPoiActionSetting("/poi/completeSignature", () => new WelsaLor.TransFlow.CompleteSignatureRequest(), typeof(WelsaLor.TransFlow.CompleteSignatureRequest), typeof(WelsaLor.TransFlow.CompleteSignatureResponse)),
+                new DirectPoiActionSetting("/poi/waitEvent", () => new WelsaLor.TransFlow.WaitEventRequest(), typeof(WelsaLor.TransFlow.WaitEventRequest), typeof(WelsaLor.TransFlow.WaitEventResponse)),
+                new DirectPoiActionSetting("/poi/endPayment", () => new WelsaLor.TransFlow.EndPaymentRequest(), typeof(WelsaLor.TransFlow.EndPaymentRequest), typeof(WelsaLor.TransFlow.EndPaymentResponse)),
 
 			});
 			lstDirectPoiAction.SelectedIndex = 0;
