@@ -93,6 +93,7 @@ namespace FreewayGateway
                     processorResponseMessage = message ?? "APPROVED",
                     processorTransactionID = reason == null ? requestId.Substring(requestId.Length - 12) : null,
                     reconciliationID = reason == null ? requestId.Substring(requestId.Length - 16) : null,
+                    partialAmount = "N",
                 };
             if (auth && capture && reason == null)
                 reply.ccCaptureReply = new CCCaptureReply
@@ -102,6 +103,7 @@ namespace FreewayGateway
                     processorResponseCode = processorCode,
                     processorResponseMessage = "APPROVED",
                     reconciliationID = reply.ccAuthReply.reconciliationID,
+                    partialAmount = "N",
                 };
             if (credit)
                 reply.ccCreditReply = new CCCreditReply
@@ -179,7 +181,7 @@ namespace FreewayGateway
                 return Fail(reply, ReasonUnknownRequestId);
             reply.decision = Accept;
             reply.reasonCode = ReasonSuccess;
-            reply.ccCaptureReply = new CCCaptureReply { reasonCode = ReasonSuccess, amount = rm.purchaseTotals?.chargeAmount ?? t.Amount };
+            reply.ccCaptureReply = new CCCaptureReply { reasonCode = ReasonSuccess, amount = rm.purchaseTotals?.chargeAmount ?? t.Amount, partialAmount = "N" };
             return reply;
         }
 
@@ -208,6 +210,7 @@ namespace FreewayGateway
                 prevRequestID = prevRequestId ?? originalRequestId,
                 processorResponseCode = "00",
                 processorResponseMessage = t != null ? "REVERSED" : "NOTHING TO REVERSE",
+                partialAmount = "N",
             };
             return reply;
         }

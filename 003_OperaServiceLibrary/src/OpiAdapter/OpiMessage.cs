@@ -751,13 +751,13 @@ namespace OperaServiceLibrary.OpiAdapter
 		{
 			switch (cp) {
 				case CardPresent.MOTO:
-					return CommerceType.CNP_MOTO;
+					return CommerceType.MOTO;
 
 				case CardPresent.RecurringMOTO:
 				case CardPresent.InstallmentMOTO:
-					return CommerceType.CNP_Recurring;
+					return CommerceType.Recurring;
 				default:
-					return CommerceType.Unknown;
+					return CommerceType.unspecified;
 			}
 		}
 

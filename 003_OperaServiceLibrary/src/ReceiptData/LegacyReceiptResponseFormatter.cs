@@ -211,7 +211,7 @@ namespace OperaServiceLibrary.ReceiptData
             {
                 // When the card type field is missing, the type defaults to "credit" for the
                 // issuer lookup.
-                string cardType = cardDataBlock[CardDataField.CardType] ?? "credit";
+                string cardType = cardDataBlock[CardDataField.cardType] ?? "credit";
 
                 string mcn = trsp.MaskedCardNumber;
                 tr.ResponseCardData = cardDataBlock;

@@ -132,7 +132,7 @@ namespace OperaServiceLibrary.ReceiptData
             if (!string.IsNullOrEmpty(posResponse.ResponseCardDataString))
             {
                 // The parsed result is not kept; only the lookup into the card data runs here.
-                GlobalControlData.Parse(posResponse.ResponseCardData[CardDataField.colGlobalControlData]);
+                GlobalControlData.Parse(posResponse.ResponseCardData[CardDataField.hostControlData]);
             }
             else
             {
@@ -206,7 +206,7 @@ namespace OperaServiceLibrary.ReceiptData
             {
                 // A margin type in the card data takes precedence; the handler lookup by currency
                 // pair is used only when the card data is absent or has no value.
-                marginType = cardDataBlock[CardDataField.colECBRateMargin];
+                marginType = cardDataBlock[CardDataField.dccMarginType];
             }
             
             if (string.IsNullOrEmpty(marginType))
@@ -235,7 +235,7 @@ namespace OperaServiceLibrary.ReceiptData
 
             if (!string.IsNullOrEmpty(posResponse.ResponseCardDataString))
             {
-                GlobalControlData.Parse(posResponse.ResponseCardData[CardDataField.colGlobalControlData]);
+                GlobalControlData.Parse(posResponse.ResponseCardData[CardDataField.hostControlData]);
             }
             else
             {

@@ -182,7 +182,7 @@ namespace OperaServiceLibrary.ReceiptData
                 // an empty parse supplies blank bank response, sequence and trace values.
                 var controlData =
                     String.IsNullOrEmpty(posResponse.ResponseCardDataString) ? GlobalControlData.Parse(string.Empty) :
-                    GlobalControlData.Parse(posResponse.ResponseCardData[CardDataField.TransactionControl]);
+                    GlobalControlData.Parse(posResponse.ResponseCardData[CardDataField.hostControlData]);
 
                 string cardType = GetCardType(posResponse);
 
@@ -309,7 +309,7 @@ namespace OperaServiceLibrary.ReceiptData
             // This is the same parse as in PopulateReceiptData, repeated for each copy.
             var controlData =
                 String.IsNullOrEmpty(posResponse.ResponseCardDataString) ? GlobalControlData.Parse(string.Empty) :
-                GlobalControlData.Parse(posResponse.ResponseCardData[CardDataField.TransactionControl]);
+                GlobalControlData.Parse(posResponse.ResponseCardData[CardDataField.hostControlData]);
 
             rf.WriteConditionalLine(null, MerchantNameShort);
             rf.WriteConditionalLine(null, MerchantName);

@@ -226,7 +226,7 @@ namespace OperaServiceLibrary.ReceiptData
         {
             // When there is no response card data string, parsing an empty string yields empty
             // fields, so the card data dictionary is never indexed.
-            var tokenData = string.IsNullOrEmpty(posResponse.ResponseCardDataString) ? GlobalControlData.Parse(String.Empty) : GlobalControlData.Parse((string)posResponse.ResponseCardData[WelsaLor.CardDataField.GlobalControlData]);
+            var tokenData = string.IsNullOrEmpty(posResponse.ResponseCardDataString) ? GlobalControlData.Parse(String.Empty) : GlobalControlData.Parse((string)posResponse.ResponseCardData[WelsaLor.CardDataField.hostControlData]);
             // A signature line is printed only when it is enabled overall. Refunds need the
             // separate refund setting on as well.
             bool SignatureLineDisplay = ((opiRequest.TransType != TransType.Refund || this._receiptSettings.PrintRefundSignatureLine) && this._receiptSettings.PrintSignatureLine);

@@ -34,26 +34,23 @@ namespace OperaServiceLibrary.ReceiptData
         {
             // A format carried on the response takes priority. Otherwise the "opireceiptFormatter"
             // setting decides, and an unknown format falls through to the legacy layout.
-            this.ReceiptFormat = (posResponse.ReceiptFormat != ReceiptDataFormat.Unknown)
+            this.ReceiptFormat = (posResponse.ReceiptFormat != ReceiptDataFormat.unspecified)
                                 ? posResponse.ReceiptFormat
-                                : GetEnumSetting("opireceiptFormatter", ReceiptDataFormat.Unknown, this.configProvider);
+                                : GetEnumSetting("opireceiptFormatter", ReceiptDataFormat.unspecified, this.configProvider);
 
             OPIReceiptResponseFormatter formatter;
             switch (this.ReceiptFormat)
             {
-                case ReceiptDataFormat.US:
+                case ReceiptDataFormat.us:
                     formatter = new OPIUSReceiptResponseFormatter(this.context);
                     break;
-                case ReceiptDataFormat.CA_E:
+                case ReceiptDataFormat.gpehcan:
                     formatter = new OPIGlobalEastCanadaReceiptResponseFormatter(this.context, this.context.Logger);
                     break;
-                case ReceiptDataFormat.FR:
-                case ReceiptDataFormat.DE:
-                case ReceiptDataFormat.NL:
-                case ReceiptDataFormat.IT:
+                case ReceiptDataFormat.europe:
                     formatter = new OPIEuropeReceiptResponseFormatter(this.context);
                     break;
-                case ReceiptDataFormat.Unknown:
+                case ReceiptDataFormat.unspecified:
                 default:
                     formatter = new OPILegacyReceiptResponseFormatter(this.context);
                     break;

@@ -209,7 +209,7 @@ namespace OperaServiceLibrary.ReceiptData
         {
             // If the card data string is empty, parsing is skipped and all control values stay
             // empty.
-            GlobalControlData gcd = string.IsNullOrEmpty(posResponse.ResponseCardDataString) ? GlobalControlData.Parse("") : GlobalControlData.Parse(posResponse.ResponseCardData[CardDataField.GlobalControlData]);
+            GlobalControlData gcd = string.IsNullOrEmpty(posResponse.ResponseCardDataString) ? GlobalControlData.Parse("") : GlobalControlData.Parse(posResponse.ResponseCardData[CardDataField.hostControlData]);
             // Signature lines print only when the setting is on. For refunds they also need the
             // separate refund signature setting.
             bool isSignatureRequired = (opiRequest.TransType == TransType.Refund && !_receiptSettings.PrintRefundSignatureLine) == false && _receiptSettings.PrintSignatureLine;

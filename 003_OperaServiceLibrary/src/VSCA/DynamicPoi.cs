@@ -254,7 +254,7 @@ namespace OperaServiceLibrary.VSCA
                 // payment result follows, so a second wait is needed and both events are returned.
                 var frEventResp = WaitEventResponse();
                 list.Add(frEventResp);
-                if (frEventResp.EventType == TransactionEventType.Signature)
+                if (frEventResp.EventType == TransactionEventType.PaymentSignature)
                 {
                     // We are getting the actual pamynet response here.
                     var eventResp = WaitEventResponse();
@@ -275,7 +275,7 @@ namespace OperaServiceLibrary.VSCA
             }
         }
 
-        internal WaitEventResponse CompleteReferral(PaymentReferralStatus result, string approvalCode, decimal? approvedAmount)
+        internal WaitEventResponse CompleteReferral(PaymentReferralStatus result, string approvalCode = null, decimal? approvedAmount = null)
         {
             WaitEventResponse eventResp = null;
             var req = new CompleteReferralRequest
@@ -401,7 +401,7 @@ namespace OperaServiceLibrary.VSCA
                             resp.EventType = TransactionEventType.PaymentReferral;
                             break;
                         case "paymentSignature":
-                            resp.EventType = TransactionEventType.Signature;
+                            resp.EventType = TransactionEventType.PaymentSignature;
                             break;
                         default:
                             // Event types not in this list are dropped. Setting resp to null keeps
@@ -539,13 +539,13 @@ namespace OperaServiceLibrary.VSCA
             {
                 TenderAmount = amount,
                 TransMode = trxnMode,
-                SignatureFormat = SignatureFormatType.NoSignature,
+                SignatureFormat = SignatureFormatType.none,
                 tranCookie = _tranCookie,
                 Template = new ServerRequestTemplate
                 {
                     POSRequest = CreateNewPosRequest(invoice, merchRefCode, reqType),
                 },
-                SafMode = (amount <= _floorLimit) ? StoreAndForwardMode.StoreAndForward : StoreAndForwardMode.Online,
+                SafMode = (amount <= _floorLimit) ? StoreAndForwardMode.Yes : StoreAndForwardMode.No,
                 SuppressSignature = suppressSignature,
             };
 

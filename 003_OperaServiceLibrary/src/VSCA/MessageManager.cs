@@ -579,7 +579,7 @@ namespace OperaServiceLibrary.VSCA
             // the gateway.
             CurrentState = States.Payment;
             WaitEventResponse response = _dynamicPOI.BeginRead(TransType.Payment, capture.IsManualEntry);
-            if (response.Decision == "A" && response.EventType == TransactionEventType.BEGIN_READ)
+            if (response.Decision == "A" && response.EventType == TransactionEventType.PaymentCard)
             {
                 if (response.EventData?.Card == null)
                 {
@@ -632,7 +632,7 @@ namespace OperaServiceLibrary.VSCA
             }
 
             WaitEventResponse response = _dynamicPOI.BeginRead(TransType.Refund, credit.IsManualEntry);
-            if (response.Decision == "A" && response.EventType == TransactionEventType.BEGIN_READ)
+            if (response.Decision == "A" && response.EventType == TransactionEventType.PaymentCard)
             {
                 if (response.EventData?.Card == null)
                 {
@@ -785,19 +785,19 @@ namespace OperaServiceLibrary.VSCA
             {
                 switch (waitEvent.EventType)
                 {
-                    case TransactionEventType.SIGNATURE:
+                    case TransactionEventType.PaymentSignature:
                         BuildPaymentSignatureResponse(pmtResponse, waitEvent);
                         break;
 
                     // Referrals are always declined on the device. The payment is not saved for
                     // the duplicate check, and the events after it are ignored.
-                    case TransactionEventType.REFERRAL:
-                        WaitEventResponse response = _dynamicPOI.CompleteReferral(PaymentReferralStatus.STATUS_DECLINED);
+                    case TransactionEventType.PaymentReferral:
+                        WaitEventResponse response = _dynamicPOI.CompleteReferral(PaymentReferralStatus.Declined);
                         BuildDpoalsaNiaResponse(pmtResponse, response);
                         if (_checkDuplicatePayment) _newPayment.Clear();
                         return pmtResponse.ToXML(false);
 
-                    case TransactionEventType.FINANCIAL_TRANSACTION_RESULT:
+                    case TransactionEventType.PaymentApproved:
                         BuildDpoalsaNiaResponse(pmtResponse, waitEvent);
                         // On a partial approval the device shows what was approved and the amount
                         // still due.
@@ -874,14 +874,14 @@ namespace OperaServiceLibrary.VSCA
                 pr.Result = "CAPTURED";
                 pr.ResultCode = 4;
             }
-            else if(waitEvent.EventType == TransactionEventType.FINANCIAL_TRANSACTION_RESULT)
+            else if(waitEvent.EventType == TransactionEventType.PaymentApproved)
             {
                 CurrentState = States.PaymentApproved;
                 pr.ResponseText = "APPROVED";
                 pr.Result = "CAPTURED";
                 pr.ResultCode = 4;
             }
-            else if (waitEvent.EventType == TransactionEventType.COMMAND_STATUS)
+            else if (waitEvent.EventType == TransactionEventType.PaymentDeclined)
             {
                 CurrentState = States.PaymentDeclineError;
                 string statusMessage = "DECLINED";
@@ -1012,7 +1012,7 @@ namespace OperaServiceLibrary.VSCA
             // call it an image even if it is not one  
             SignatureEventData sigData = waitEvent?.EventData?.Signature;
             // Only IMAGE signatures are passed on, always labelled image/png.
-            if (sigData != null && sigData.SignatureFormat == SignatureFormatType.IMAGE)
+            if (sigData != null && sigData.SignatureFormat == SignatureFormatType.png)
             {
                 pmtResponse.SignatureData = sigData.Signature;
                 pmtResponse.SignatureMimeType = "image/png";

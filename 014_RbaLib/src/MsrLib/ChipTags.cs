@@ -908,5 +908,31 @@ namespace MsrLib
         /// it needs no lock.
         /// </summary>
         private static readonly int[] FreewayTags;
+
+        // The tag ids under their hex names, as 003's receipt formatters call them.
+        public const int TAG50 = 0x50;
+        public const int TAG5F2A = 0x5F2A;
+        public const int TAG5F34 = 0x5F34;
+        public const int TAG82 = 0x82;
+        public const int TAG84 = 0x84;
+        public const int TAG8A = 0x8A;
+        public const int TAG95 = 0x95;
+        public const int TAG9A = 0x9A;
+        public const int TAG9B = 0x9B;
+        public const int TAG9C = 0x9C;
+        public const int TAG9F02 = 0x9F02;
+        public const int TAG9F03 = 0x9F03;
+        public const int TAG9F07 = 0x9F07;
+        public const int TAG9F0D = 0x9F0D;
+        public const int TAG9F0E = 0x9F0E;
+        public const int TAG9F0F = 0x9F0F;
+        public const int TAG9F10 = 0x9F10;
+        public const int TAG9F12 = 0x9F12;
+        public const int TAG9F1A = 0x9F1A;
+        public const int TAG9F26 = 0x9F26;
+        public const int TAG9F27 = 0x9F27;
+        public const int TAG9F34 = 0x9F34;
+        public const int TAG9F36 = 0x9F36;
+        public const int TAG9F37 = 0x9F37;
     }
 }

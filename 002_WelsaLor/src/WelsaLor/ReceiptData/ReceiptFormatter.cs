@@ -299,7 +299,7 @@ namespace WelsaLor.ReceiptData
             WriteLeftMargin().Append(sb.ToString());
         }
 
-        public void WriteConditionalLine(string left, string mid, string right)
+        public void WriteConditionalLine(string left, string mid, string right = null)
         {
             // Null parts concatenate as empty strings, so the line is skipped only when all three
             // are null or empty.

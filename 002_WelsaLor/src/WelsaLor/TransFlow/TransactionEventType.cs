@@ -21,5 +21,7 @@ namespace WelsaLor.TransFlow
         PaymentDeclined,
         [XmlEnum("selectMenuOption")]
         SelectMenuOption,
+        [XmlEnum("infoCard")]
+        InfoCard,
     }
 }

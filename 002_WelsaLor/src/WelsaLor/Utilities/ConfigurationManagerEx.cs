@@ -38,9 +38,9 @@ namespace WelsaLor.Utilities
 		/// Return a configuration setting boolean. "true" ignoring case is true otherwise it is false
 		/// </summary>
 		/// <returns></returns>
-		public static bool GetBooleanSetting(string index, bool defValue)
+		public static bool GetBooleanSetting(string index, bool defaultValue)
 		{
-			return GetStringSetting(index, defValue?"true":"false").Equals("true", StringComparison.OrdinalIgnoreCase);
+			return GetStringSetting(index, defaultValue?"true":"false").Equals("true", StringComparison.OrdinalIgnoreCase);
 		}
 
 		/// <summary>

@@ -7,5 +7,6 @@ namespace WelsaLor.Utilities
     {
         OneLine,
         PrettyPrint,
+        ScrubbedXml,
     }
 }
