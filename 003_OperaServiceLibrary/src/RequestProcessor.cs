@@ -127,6 +127,7 @@ namespace OperaServiceLibrary
 				case POSInternalRequestType.GoOffline:
 				case POSInternalRequestType.GoOnline:
 					forceOffline = rsi.rw.req == POSInternalRequestType.GoOffline;
+					FCCOfflineTrackerTool.SetOverrideOfflineStatus(forceOffline, logger);
 					Approve(rsi, forceOffline ? "Offline" : "Online");
 					break;
 				case POSInternalRequestType.ReplayOffline:
