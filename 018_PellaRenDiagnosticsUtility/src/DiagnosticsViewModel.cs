@@ -59,7 +59,8 @@ namespace PellaRen.Diagnostics.Utility
                 dialog.FileName = Environment.MachineName + "_Diagnostics_" + DateTime.Now.ToString("yyyy-M-dd_HH-mm-ss");
                 if (dialog.ShowDialog() != DialogResult.OK)
                     return;
-                File.WriteAllText(dialog.FileName, ToXml());
+                // The XML comes from a StringWriter and so declares utf-16; the file is written in it.
+                File.WriteAllText(dialog.FileName, ToXml(), System.Text.Encoding.Unicode);
             }
         }
 
