@@ -1,5 +1,6 @@
 using System.IO;
 using System.Xml;
+using Freeway.Clients.SoapWebReference;
 using WelsaLor.Utilities;
 using Xunit;
 
@@ -36,6 +37,18 @@ namespace Enterprise.Tests.WelsaLorLogging
             Assert.Contains("<accountNumber>****************</accountNumber>", logged);
             Assert.Contains("<expirationMonth>12</expirationMonth>", logged);
             Assert.Contains("holder=\"JANE DOE\"", logged);
+        }
+
+        [Fact]
+        public void GatewayRequestIsLoggedWithItsCardNumberMasked()
+        {
+            var rm = new RequestMessage { card = new Card { accountNumber = "4111111111111111", expirationMonth = "12" } };
+
+            string logged = ScrubbingSerializer.SerializeToXml(rm, ObjectLogMode.OneLine);
+
+            Assert.DoesNotContain("4111111111111111", logged);
+            Assert.Contains("accountNumber>****************</", logged);
+            Assert.Contains("expirationMonth>12</", logged);
         }
 
         [Fact]

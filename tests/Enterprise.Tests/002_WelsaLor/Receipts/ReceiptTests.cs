@@ -7,9 +7,9 @@ using Xunit;
 namespace Enterprise.Tests.WelsaLorReceipts
 {
     /// <summary>
-    /// A US receipt rendered from a transaction's request and response (job 8).
+    /// Receipts rendered from a transaction's request and response in the US and global formats (job 8).
     /// </summary>
-    public class UsReceiptTests
+    public class ReceiptTests
     {
         private sealed class NullLogger : IMsrLogger
         {
@@ -26,16 +26,19 @@ namespace Enterprise.Tests.WelsaLorReceipts
             public string MerchantCurrencyCode => "USD";
             public bool PrintSignatureLine => true;
             public string SignatureDisclaimer => "CARDHOLDER AGREES TO PAY";
-            public bool ShowTiponReceipt => false;
+            public bool ShowTiponReceipt => true;
         }
 
-        private static string Render(string decision, string errorCode)
+        private static string Render(string decision, string errorCode, decimal? tip = null, string format = "us")
         {
             var preq = new POSRequest { TerminalId = "T1", ReceiptWidth = 40 };
             var prsp = new POSResponse { Decision = decision, ErrorCode = errorCode, SignatureRequired = true };
             var treq = new TransactionRequest { TransactionType = TransactionType.Purchase, TransactionAmount = 12.50m, CardType = "credit" };
-            var trsp = new TransactionResponse { ApprovedAmount = 12.50m, ApprovalCode = "OK1234", MaskedCardNumber = "411111XXXXXX1111", EntryMode = "swiped" };
-            new UsReceiptResponseFormatter(new Settings(), new NullLogger()).PopulateReceiptData(preq, prsp, treq, trsp);
+            var trsp = new TransactionResponse { ApprovedAmount = 12.50m, TipAmount = tip, ApprovalCode = "OK1234", MaskedCardNumber = "411111XXXXXX1111", EntryMode = "swiped" };
+            StructuredReceiptResponseFormatter formatter = format == "global"
+                ? new GlobalReceiptResponseFormatter(new Settings(), new NullLogger())
+                : (StructuredReceiptResponseFormatter)new UsReceiptResponseFormatter(new Settings(), new NullLogger());
+            formatter.PopulateReceiptData(preq, prsp, treq, trsp);
             return prsp.ReceiptText;
         }
 
@@ -46,6 +49,20 @@ namespace Enterprise.Tests.WelsaLorReceipts
             Assert.Contains("\n" + new string(' ', 16) + "APPROVED\n", text);
             Assert.Contains("************1111", text);
             Assert.Contains("X ______", text);
+        }
+
+        [Theory]
+        [InlineData("us", "APPROVED")]
+        [InlineData("global", "ACCEPTED")]
+        public void ApprovedSaleWithTipShowsSubtotalTipTotalAndMaskedCardInEitherFormat(string format, string approved)
+        {
+            string text = Render("A", "100", 2.00m, format);
+            Assert.Contains(approved, text);
+            Assert.Matches(@"Subtotal:.*10\.50", text);
+            Assert.Matches(@"(Tip|Gratuity):\s+\S*2\.00", text);
+            Assert.Matches(@"Total:.*12\.50", text);
+            Assert.Contains("************1111", text);
+            Assert.DoesNotContain("411111", text);
         }
 
         [Fact]
