@@ -59,7 +59,7 @@ namespace Enterprise.Tests.WelsaLorReceipts
             string text = Render("A", "100", 2.00m, format);
             Assert.Contains(approved, text);
             Assert.Matches(@"Subtotal:.*10\.50", text);
-            Assert.Matches(@"(Tip|Gratuity):\s+\S*2\.00", text);
+            Assert.Matches(@"(Tip|Gratuity):\D*\b2\.00", text);
             Assert.Matches(@"Total:.*12\.50", text);
             Assert.Contains("************1111", text);
             Assert.DoesNotContain("411111", text);
