@@ -435,8 +435,8 @@ namespace OperaServiceLibrary {
 		}
 
 		/// <summary>
-		/// Dispatches by listener title. Titles without a case here, such as IslTransaction and
-		/// ClientConnection, throw ArgumentException.
+		/// Dispatches by listener title. Titles without a case here, such as ClientConnection, throw
+		/// ArgumentException.
 		/// </summary>
 		private object ProcessMessage(HttpRequestContext context, object message) {
 			switch (context.Title) {
@@ -450,6 +450,8 @@ namespace OperaServiceLibrary {
 				case "PosiTouch":
 					var posi = new PosiTouchFCCMessage(context);
 					return posi.DoIt(message);
+				case "IslTransaction":
+					return new IslMessage(context).DoIt(message);
 				default:
 					throw new ArgumentException();
 			}
