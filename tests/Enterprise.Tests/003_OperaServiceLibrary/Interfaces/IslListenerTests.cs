@@ -77,5 +77,52 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
                 listener.Close();
             }
         }
+
+        [Fact]
+        public void SaleIsApprovedByTheGatewayAndItsReplyVoidsIt()
+        {
+            using (new FigaroGatewayHost())
+            {
+                int port = FigaroGatewayHost.FreePort();
+                var listener = new MicrosSimListener
+                {
+                    logger = new Logger(false),
+                    ListenAddress = IPAddress.Loopback,
+                    port = port,
+                    Post = FigaroGatewayHost.ServicePost(),
+                    entryTitle = "IslTransaction"
+                };
+                listener.Start();
+                try
+                {
+                    using (var client = new TcpClient())
+                    {
+                        client.Connect(IPAddress.Loopback, port);
+                        var stream = client.GetStream();
+                        var fields = new string[25];
+                        fields[0] = "S1"; fields[1] = "T1"; fields[2] = "4111111111111111"; fields[3] = "1230";
+                        fields[4] = "15.75"; fields[5] = ""; fields[6] = "CHK42"; fields[9] = "1";
+                        string sale = Frame("01WS", "0001 ISLPAY2", fields);
+                        byte[] request = Encoding.ASCII.GetBytes(sale + "\u0004");
+                        stream.Write(request, 0, request.Length);
+
+                        string reply = ReadReply(stream);
+                        string[] replyFields = reply.TrimEnd((char)3).Split(FS);
+                        Assert.Equal("1", replyFields[2]);
+                        Assert.Equal("15.75", replyFields[5]);
+                        Assert.NotEmpty(replyFields[4]);
+
+                        // The void the listener sends when an approved reply cannot be written.
+                        request = Encoding.ASCII.GetBytes(ConvertEx.ConvertMicrosMessageToVoid(reply, sale) + "\u0004");
+                        stream.Write(request, 0, request.Length);
+                        Assert.Equal("1", ReadReply(stream).Split(FS)[2]);
+                    }
+                }
+                finally
+                {
+                    listener.Close();
+                }
+            }
+        }
     }
 }
