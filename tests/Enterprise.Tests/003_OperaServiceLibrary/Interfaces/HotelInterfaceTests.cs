@@ -15,8 +15,8 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
     /// The hotel interfaces of the HTTPS host (OPI, MI) answer from RequestProcessor and the gateway
     /// stand-in on loopback. The applications are served through the host's own router
     /// (ApplicationContainer with the shipped HttpsConfig.xml) by the host's server class, over
-    /// plain HTTP: the TLS listener takes its certificate from the machine store only, which a test
-    /// cannot fill under Mono (the store drops the private key). The service runs in its own
+    /// plain HTTP: the TLS listener takes its certificate from the machine store only, and under Mono
+    /// X509Store.Add drops the private key (only certmgr as root stores one). The service runs in its own
     /// AppDomain, whose config file points freewayUrl and the SQLite folder at this test's own.
     /// </summary>
     public sealed class HotelInterfaceTests : IClassFixture<HotelInterfaceTests.Service>
