@@ -734,8 +734,8 @@ namespace WelsaLor
         }
 
         /// <summary>
-        /// Stops the file watcher and HTTP server before shutting down the device library, and
-        /// stops the loggers last so shutdown messages are still written.
+        /// Stops the file watcher, HTTP server and Figaro links before shutting down the device
+        /// library, and stops the loggers last so shutdown messages are still written.
         /// </summary>
         public void Stop()
         {
@@ -744,6 +744,11 @@ namespace WelsaLor
             if (_httpServer != null)
             {
                 _httpServer.Stop();
+            }
+
+            lock (_figaroConnections)
+            {
+                CleanupExistingConnections();
             }
 
             _mainLogger.LogMessage(MsrLogLevel.Debug, "Shutting down MsrLib...");
