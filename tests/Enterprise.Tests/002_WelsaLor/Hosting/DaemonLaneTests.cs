@@ -32,6 +32,8 @@ namespace Enterprise.Tests.WelsaLorHosting
         private readonly SusannaDaemon _daemon;
         private readonly Thread _terminal;
         private readonly int _httpPort;
+        private readonly TcpListener _figaro = new TcpListener(IPAddress.Loopback, 0);
+        private bool _stopped;
 
         private static int FreePort()
         {
@@ -47,6 +49,7 @@ namespace Enterprise.Tests.WelsaLorHosting
             _savedLaneConfig = File.Exists(_laneConfigPath) ? File.ReadAllText(_laneConfigPath) : null;
             File.WriteAllText(_laneConfigPath, LaneConfig);
 
+            _figaro.Start();
             _httpPort = FreePort();
             int proxyPort = FreePort();
             var settings = new NameValueCollection
@@ -56,9 +59,8 @@ namespace Enterprise.Tests.WelsaLorHosting
                 { "mwePort", proxyPort.ToString() },
                 { "listenAddress", "127.0.0.1" },
                 { "listenPort", _httpPort.ToString() },
-                // Nobody listens there: the lane's Figaro link keeps trying until the daemon stops.
                 { "server.hostname", "127.0.0.1" },
-                { "server.port", FreePort().ToString() },
+                { "server.port", ((IPEndPoint)_figaro.LocalEndpoint).Port.ToString() },
             };
             _daemon = new SusannaDaemon(new WelsaLorLogger("daemontest", MsrLogLevel.Warning, true), settings);
             _daemon.Start();
@@ -76,12 +78,21 @@ namespace Enterprise.Tests.WelsaLorHosting
             Assert.True(attached.WaitOne(30000), "the terminal was not attached");
         }
 
-        public void Dispose()
+        private void StopDaemon()
         {
+            if (_stopped)
+                return;
+            _stopped = true;
             _daemon.Stop();
             // The kernel facade keeps its initialized flag across Uninitialize; clear it so a later
             // Initialize registers the drivers again.
             typeof(MsrLibKernel).GetField("_initialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        }
+
+        public void Dispose()
+        {
+            StopDaemon();
+            _figaro.Stop();
             Assert.True(_terminal.Join(10000), "the terminal's connection outlived the daemon");
             if (_savedLaneConfig != null)
                 File.WriteAllText(_laneConfigPath, _savedLaneConfig);
@@ -129,6 +140,22 @@ namespace Enterprise.Tests.WelsaLorHosting
 
             var unknown = Assert.Throws<WebException>(() => Post<DevInfoResponse>("/wsid/POS9/lane/0/poi/devInfo", "<devInfoRequest/>"));
             Assert.Equal(404, Status(unknown));
+        }
+
+        [Fact]
+        public void StoppingTheDaemonClosesTheLanesFigaroLink()
+        {
+            using (Socket link = _figaro.AcceptSocket())
+            {
+                link.ReceiveTimeout = 10000;
+                StopDaemon();
+
+                // The link's opening handshake may still be unread; the end of the stream follows it.
+                var buffer = new byte[4096];
+                while (link.Receive(buffer) > 0)
+                {
+                }
+            }
         }
     }
 }
