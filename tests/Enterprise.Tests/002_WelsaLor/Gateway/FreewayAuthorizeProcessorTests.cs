@@ -15,7 +15,8 @@ using LogLevel = PellaRen.Components.OfflineTracker.LogLevel;
 namespace Enterprise.Tests.WelsaLorGateway
 {
     // A card sale authorised by FreewayAuthorizeProcessor against the gateway stand-in on
-    // loopback, as the payment flow's Authorize step calls it with the card read.
+    // loopback, as the payment flow's Authorize step calls it with the card read, when the
+    // gateway's answer comes too late (approval and decline: TransactionDispatcherSaleTests).
     public sealed class FreewayAuthorizeProcessorTests : IDisposable
     {
         private readonly GatewayServer _gateway;
@@ -49,7 +50,7 @@ namespace Enterprise.Tests.WelsaLorGateway
             return port;
         }
 
-        private FreewayAuthorizeProcessor Processor(int timeoutSeconds = 35)
+        private FreewayAuthorizeProcessor Processor(int timeoutSeconds)
         {
             var settings = new NameValueCollection
             {
@@ -76,36 +77,6 @@ namespace Enterprise.Tests.WelsaLorGateway
         };
 
         private static string Future => (DateTime.Now.Year % 100 + 2).ToString("00") + "12";
-
-        [Fact]
-        public void SwipedSaleIsApprovedWithTheGatewaysAuthorisationCode()
-        {
-            FreewayAuthorizeProcessor processor = Processor();
-            TransactionRequest treq = Sale(12.34m);
-
-            FigaroAuthorizeResponseData result = processor.AuthorizePayment(treq, null, Swipe("4111111111111111", Future), false);
-
-            Assert.Equal("ACCEPT", result.Decision);
-            Assert.NotNull(result.RequestId);
-            Assert.Equal(Authorizer.AuthorizationCode(result.RequestId), result.HostResponseData.ApprovalCode);
-            Assert.True(processor.DidAuthorize);
-            // Only an approval leaves a reversal tracker on the request.
-            Assert.NotNull(treq.ReversalTracker);
-        }
-
-        [Fact]
-        public void ExpiredCardIsDeclined()
-        {
-            FreewayAuthorizeProcessor processor = Processor();
-            TransactionRequest treq = Sale(12.34m);
-
-            FigaroAuthorizeResponseData result = processor.AuthorizePayment(treq, null, Swipe("4111111111111111", "0112"), false);
-
-            Assert.Equal("REJECT", result.Decision);
-            Assert.Equal(Authorizer.ReasonExpired, result.ReasonCode);
-            Assert.False(processor.DidAuthorize);
-            Assert.Null(treq.ReversalTracker);
-        }
 
         [Fact]
         public void TimedOutSaleIsQueuedForReversalAndReversedOnceTheGatewayAnswers()

@@ -513,16 +513,16 @@ namespace WelsaLor.Transactions.PaymentFlow
                 }
 
                 // It is important that the PaymentState gets updated before any events that might
-                // end the operation (end transaction, signature verified, etc), EXCEPT AppSlotSelected
+                // end the operation (end transaction, signature verified, etc), EXCEPT CardRead
                 // because the DMP Review Request should occur AFTER the App Slots Selected have been stored
-                if (e.EventType != MsrEventType.AppSlotSelected)
+                if (e.EventType != MsrEventType.CardRead)
                 {
                     transactionContext.TransactionState.Update(transactionContext.PaymentOperation, e);
                 }
 
                 switch (e.EventType)
                 {
-                    case MsrEventType.AppSlotSelected:
+                    case MsrEventType.CardRead:
                         //cancel other pending transaction's business logic if necessary upon card read            
                         if (transactionContext.CompositeLaneCancelLock != null && !transactionContext.CompositeLaneCancelLock.TryLockAndCancel(transactionContext.Lane))
                         {
@@ -530,7 +530,7 @@ namespace WelsaLor.Transactions.PaymentFlow
                         }
                         CardReadEventHandler.OnPaymentEvent(transactionContext, e);
                         break;
-                    case MsrEventType.IccCardStateChange:
+                    case MsrEventType.BinmapLookupRequest:
                         //cancel other pending transaction's business logic if necessary upon card read            
                         if (transactionContext.CompositeLaneCancelLock != null && !transactionContext.CompositeLaneCancelLock.TryLockAndCancel(transactionContext.Lane))
                         {
@@ -541,10 +541,10 @@ namespace WelsaLor.Transactions.PaymentFlow
                     case MsrEventType.ReceivedSigCapData:
                         PaymentFlowSignatureDataEvent.OnPaymentEvent(transactionContext, e.SigCapData);
                         break;
-                    case MsrEventType.ReceivedWorkingKey:
+                    case MsrEventType.KeyExchange:
                         KeyExchangeEventHandler.OnPaymentEvent(transactionContext, e);
                         break;
-                    case MsrEventType.AuthorizeLater:
+                    case MsrEventType.Authorize:
                         // don't proceed with this if we've locked out already
                         if (transactionContext.CompositeLaneCancelLock != null && !transactionContext.CompositeLaneCancelLock.TryLockAndCancel(transactionContext.Lane))
                         {
@@ -552,7 +552,7 @@ namespace WelsaLor.Transactions.PaymentFlow
                         }
                         AuthorizeEventHandler.OnPaymentEvent(transactionContext, e);
                         break;
-                    case MsrEventType.PaymentOperationComplete:
+                    case MsrEventType.PaymentComplete:
                         PaymentCompleteEventHandler.OnPaymentEvent(transactionContext, e);
                         break;
                     case MsrEventType.OperationFailed:
@@ -564,7 +564,7 @@ namespace WelsaLor.Transactions.PaymentFlow
                     case MsrEventType.DeviceIdle:
                         DeviceIdleEventHandler.OnPaymentEvent(transactionContext.Lane);
                         break;
-                    case MsrEventType.ProgressReportEvent:
+                    case MsrEventType.ProgressReport:
                         ProgressReportEventHandler.OnPaymentEvent(transactionContext.Lane, e);
                         break;
                     default:

@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Specialized;
+using System.Configuration;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using FreewayGateway;
+using MsrLib;
+using MsrLib.Mock;
+using MsrLib.Logging;
+using WelsaLor;
+using WelsaLor.TOR;
+using WelsaLor.Transactions;
+using Xunit;
+
+namespace Enterprise.Tests.WelsaLorGateway
+{
+    /// <summary>
+    /// A card sale as the checkout side runs it: TransactionDispatcher on a payment lane whose
+    /// terminal is the kernel's mock device, the lane's payment flow authorising the card read
+    /// with the gateway stand-in named by the freewayUrl setting.
+    /// </summary>
+    public sealed class TransactionDispatcherSaleTests : IDisposable
+    {
+        private const int LaneId = 82;
+
+        private readonly GatewayServer _gateway;
+        private readonly SynolixLane _lane;
+        private readonly MockMsrDevice _mock;
+
+        public TransactionDispatcherSaleTests()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            _gateway = new GatewayServer(port);
+            _gateway.Start();
+            // The lane reads its settings from the application configuration.
+            SetAppSetting("freewayUrl", _gateway.BaseUrl + "Freeway/");
+            SetAppSetting("laneTimeout", "10");
+            SetAppSetting("binMapURL", _gateway.BaseUrl + "Map/BinMap2.txt");
+            TORQueue.CreateInstance(NullMsrLogger.NullLogger);
+
+            // The lane the daemon's lane factory makes, with the mock terminal attached to it.
+            MsrDeviceLaneFactory factory = MsrLibKernel.LaneFactory;
+            MsrLibKernel.LaneFactory = cp => new SynolixLane(cp);
+            _lane = (SynolixLane)MsrLibKernel.GetLane(LaneId, true);
+            MsrLibKernel.LaneFactory = factory;
+            _lane.SetLaneOpen(true);
+            _mock = MsrLibKernel.CreateMockDevice(LaneId, new MsrDeviceProperties { DevicePath = "MOCKDEVICE" });
+        }
+
+        public void Dispose()
+        {
+            _mock.SetDeviceRemoved();
+            SetAppSetting("freewayUrl", null);
+            SetAppSetting("laneTimeout", null);
+            SetAppSetting("binMapURL", null);
+            _gateway.Dispose();
+        }
+
+        /// <summary>
+        /// The setting is put into the application settings as if it stood in the config file.
+        /// Mono's web-service client (the program's SOAP proxies) switches the process to the web
+        /// configuration system, which keeps one settings collection; it is switched here first.
+        /// </summary>
+        private static void SetAppSetting(string key, string value)
+        {
+            new CardStorService().Dispose();
+            NameValueCollection settings = ConfigurationManager.AppSettings;
+            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings, false);
+            if (value == null)
+                settings.Remove(key);
+            else
+                settings[key] = value;
+        }
+
+        /// <summary>
+        /// The terminal's side: the card is swiped once the payment begins, the authorisation
+        /// follows the card read, and the payment completes after the host's answer.
+        /// </summary>
+        private void Terminal(string track2, decimal amount)
+        {
+            _mock.BeginPayment += (s, e) => ThreadPool.QueueUserWorkItem(_ =>
+            {
+                var card = new MockOperationEventData();
+                card._data.Track2 = (SecretString)track2;
+                card._data.EntryMode = "swiped";
+                card._data.CardType = "credit";
+                _mock.RaiseCardReadEvent(card);
+            });
+            _mock.ContinuePayment += (s, e) =>
+            {
+                var auth = new MockOperationEventData();
+                auth._data.Track2 = (SecretString)track2;
+                auth._data.EntryMode = "swiped";
+                auth._data.CardType = "credit";
+                auth._data.TransactionAmount = amount;
+                _mock.RaiseAuthorizeEvent(auth);
+            };
+            _mock.AuthorizeCompleted += (s, e) =>
+            {
+                var done = new MockOperationEventData { Result = e.HostResponseData.IsApproved ? MsrOperationResult.Success : MsrOperationResult.Declined };
+                done._data.OperationComplete = true;
+                done._data.TransactionAmount = amount;
+                _mock.RaisePaymentCompleteEvent(done);
+            };
+        }
+
+        private TransactionResponse Sale(string track2, decimal amount)
+        {
+            Terminal(track2, amount);
+            var request = new TransactionRequest
+            {
+                ClientId = "1",
+                StoreId = "100",
+                TerminalId = "7",
+                LaneId = LaneId,
+                TransactionAmount = amount,
+                TransactionType = TransactionType.Purchase,
+                TransactionMode = TransactionMode.SaleMode,
+            };
+            return TransactionDispatcher.Dispatch(request, _lane);
+        }
+
+        private static string Future => (DateTime.Now.Year % 100 + 2).ToString("00") + "12";
+
+        [Fact]
+        public void CardSaleIsApprovedWithTheGatewaysAuthorisationCode()
+        {
+            TransactionResponse rsp = Sale(";4111111111111111=" + Future + "101?", 12.34m);
+
+            Assert.Equal("A", rsp.Decision);
+            Assert.NotNull(rsp.RequestId);
+            Assert.Equal(Authorizer.AuthorizationCode(rsp.RequestId), rsp.ApprovalCode);
+            Assert.Equal(12.34m, rsp.ApprovedAmount);
+        }
+
+        [Fact]
+        public void SaleWithAnExpiredCardIsDeclined()
+        {
+            TransactionResponse rsp = Sale(";4111111111111111=0112101?", 12.34m);
+
+            Assert.Equal("R", rsp.Decision);
+            Assert.Equal(Authorizer.ReasonExpired, rsp.ErrorCode);
+            Assert.Null(rsp.ApprovalCode);
+        }
+    }
+}
