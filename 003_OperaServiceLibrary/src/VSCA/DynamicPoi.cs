@@ -675,6 +675,9 @@ namespace OperaServiceLibrary.VSCA
 
                 responseData.RawMessage = rawMessage;
                 responseData.TransportData = new Hashtable();
+                // Closing the response frees its connection; unclosed, the third request to the
+                // terminal waits for ever on the two-connection limit under Mono.
+                resp.Close();
             }
             finally
             {

@@ -691,7 +691,7 @@ namespace OperaServiceLibrary.VSCA
                 response.Result = "VOIDED";
                 response.ResultCode = 7;
                 // clear only if current reversal
-                if (requestId == _lastPayment.requestID)
+                if (_checkDuplicatePayment && requestId == _lastPayment.requestID)
                     _lastPayment.Clear();
             }
             else
@@ -836,7 +836,7 @@ namespace OperaServiceLibrary.VSCA
                 TerminationStatus    = "SUCCESS",
                 TransDate            = DateTime.Now.ToString("yyyy.MM.dd"),
                 TransTime            = DateTime.Now.ToString("HH.mm.ss"),
-                TROUTD               = int.Parse(DateTime.Now.ToString("yyMMddHHmm")),
+                TROUTD               = long.Parse(DateTime.Now.ToString("yyMMddHHmm")),
                 Counter              = counter,
                 AmountOriginal       = originalAmount,
                 DuplicateTransaction = "0"
@@ -915,7 +915,7 @@ namespace OperaServiceLibrary.VSCA
                     // Saved for a reversal if FINISH arrives before RequestComplete, and for voids
                     // of the current payment.
                     _lastAppprovedRequestId = posResponse.RequestId;
-                    _newPayment.requestID = posResponse.RequestId;
+                    if (_checkDuplicatePayment) _newPayment.requestID = posResponse.RequestId;
                     pr.AmountApproved = posResponse.ApprovedAmount;
                     // Example: original 100.00 with 60.00 approved gives AmountDue 40.00.
                     pr.AmountDue = pr.AmountOriginal - pr.AmountApproved;

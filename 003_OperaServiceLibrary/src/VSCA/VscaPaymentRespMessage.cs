@@ -7,7 +7,7 @@ using System.Xml.Serialization;
 namespace OperaServiceLibrary.VSCA
 {
     /// <summary>
-    /// Full payment response; numeric fields like TROUTD and CARD_ABBRV are ints, so non-numeric
+    /// Full payment response; numeric fields like TROUTD and CARD_ABBRV are numbers, so non-numeric
     /// text in them makes deserialization fail.
     /// </summary>
     [Serializable]
@@ -33,7 +33,7 @@ namespace OperaServiceLibrary.VSCA
         /// </summary>
         [XmlElement("TROUTD")]
         [Category("\t2-Important")]
-        public int TROUTD { get; set; }
+        public long TROUTD { get; set; }
 
         /// <summary>
         /// Reference transaction ID
