@@ -458,9 +458,9 @@ namespace WelsaLor
         [XmlElement("receiptFormat")]
         public ReceiptDataFormat ReceiptFormat { get; set; }
         /// <summary>
-        /// None means no automatic receipt, and the element is then omitted.
+        /// None means no automatic receipt; the element is then omitted, as it is when no format is set.
         /// </summary>
-        public bool ShouldSerializeReceiptFormat() { return ReceiptFormat != ReceiptDataFormat.None; }
+        public bool ShouldSerializeReceiptFormat() { return ReceiptFormat != ReceiptDataFormat.None && ReceiptFormat != ReceiptDataFormat.unspecified; }
 
         [FieldName("receiptEol")]
         [XmlElement("receiptEol")]

@@ -17,6 +17,7 @@ namespace WelsaLor
             var response = request.CreateErrorResponseObject();
             response.LaneId = request.LaneId;
             response.Decision = "A";
+            response.ErrorCode = "0";
             return response;
         }
 

@@ -119,7 +119,7 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
         // Runs once 002 has two one-line mends (another part's folder): POSRequest's
         // ShouldSerializeReceiptFormat leaves the XmlIgnore'd unspecified format out (writing it
         // throws), and CreateAcceptResponse sets ErrorCode "0", which VSCA reads as success.
-        [Fact(Skip = "needs 002: POSRequest.ShouldSerializeReceiptFormat skips unspecified; CreateAcceptResponse sets ErrorCode \"0\"")]
+        [Fact]
         public void ACaptureReadsTheCardOnTheLaneAndAnswersTheRegisterWithTheApproval()
         {
             var logger = new WelsaLor.Utilities.Logger(false);
