@@ -9,7 +9,9 @@ namespace FenbeVan
     /// <summary>
     /// Runs a Direct-POI payment one step at a time through the owning TestClient, which sends
     /// each request and shows it and its response. The cookie from beginTrans goes into every
-    /// later session request.
+    /// later session request. beginPayment is a sale whose template is the TestClient's new POS
+    /// request (the credentials box's IDs and a fresh merchant reference code). Each waitEvent
+    /// acknowledges the last event received by its sequence number, so the next one is returned.
     /// </summary>
     public partial class TransactionFlowForm : Form
     {
@@ -35,15 +37,16 @@ namespace FenbeVan
             new FlowStep("/poi/signOn", f => new SignOnRequest()),
             new FlowStep("/poi/beginTrans", f => new BeginTransRequest()),
             new FlowStep("/poi/beginRead", f => new BeginReadRequest { tranCookie = f._tranCookie }),
-            new FlowStep("/poi/waitEvent", f => new WaitEventRequest { tranCookie = f._tranCookie }),
-            new FlowStep("/poi/beginPayment", f => new BeginPaymentRequest { tranCookie = f._tranCookie, TenderAmount = f.GetAmount() }),
-            new FlowStep("/poi/waitEvent", f => new WaitEventRequest { tranCookie = f._tranCookie }),
+            new FlowStep("/poi/waitEvent", f => new WaitEventRequest { tranCookie = f._tranCookie, SequenceNumber = f._eventSequenceNumber }),
+            new FlowStep("/poi/beginPayment", f => new BeginPaymentRequest { tranCookie = f._tranCookie, TenderAmount = f.GetAmount(), TransMode = TransMode.Sale, Template = new ServerRequestTemplate { POSRequest = f.Client.CreateNewPosRequest() } }),
+            new FlowStep("/poi/waitEvent", f => new WaitEventRequest { tranCookie = f._tranCookie, SequenceNumber = f._eventSequenceNumber }),
             new FlowStep("/poi/endPayment", f => new EndPaymentRequest { tranCookie = f._tranCookie }),
             new FlowStep("/poi/endTrans", f => new EndTransRequest()),
             new FlowStep("/poi/signOff", f => new SignOffRequest()),
         };
 
         private int _tranCookie;
+        private int _eventSequenceNumber;
         private bool _busy;
 
         public TransactionFlowForm()
@@ -109,7 +112,13 @@ namespace FenbeVan
             }
             var sessionResponse = response as TransactionSessionResponseBase;
             if (sessionResponse != null && step.Action == "/poi/beginTrans")
+            {
                 _tranCookie = sessionResponse.tranCookie;
+                _eventSequenceNumber = 0;
+            }
+            var waitEvent = response as WaitEventResponse;
+            if (waitEvent != null)
+                _eventSequenceNumber = waitEvent.SequenceNumber;
             Log("< " + response.GetType().Name + DescribeResponse(response));
             if (lstSteps.SelectedIndex < lstSteps.Items.Count - 1)
                 lstSteps.SelectedIndex++;
@@ -117,9 +126,11 @@ namespace FenbeVan
 
         private static string DescribeResponse(object response)
         {
+            // A decoded response keeps the received event tag in _Xml_EventType; EventType is not
+            // set from XML.
             var waitEvent = response as WaitEventResponse;
             if (waitEvent != null)
-                return " " + waitEvent.EventType;
+                return " " + waitEvent._Xml_EventType;
             var sessionResponse = response as TransactionSessionResponseBase;
             if (sessionResponse != null)
                 return " tranCookie=" + sessionResponse.tranCookie;
