@@ -477,18 +477,18 @@ namespace WelsaLor.PoiDrivers
                 case MsrEventType.CardRead:
                     HandleCardReadEvent(e);
                     break;
-                case MsrEventType.HostAuthorization:
+                case MsrEventType.Authorize:
                     AuthorizeOnline(e);
                     _cardEventData = e;
                     // we don't wait for the auth response from the device, we put up our own "card was read" event
                     break;
-                case MsrEventType.HostReferral:
+                case MsrEventType.Referral:
                     // The referral carries the card event saved when host authorization was
                     // requested.
                     CallForAuthorization(ConvertReferralType(e.ReferralType), e.GetEventCallbacks<IAuthorizeEventCallbacks>(), _cardEventData);
                     // in this case we DO wait for the authcb to be consumed
                     break;
-                case MsrEventType.OperationComplete:
+                case MsrEventType.PaymentComplete:
                     LogMessage(MsrLogLevel.Trace, string.Format("{0}(): HostAuthorizationStatus is {1}", GetCurrentMethod(), _payop.PaymentState.HostAuthorizationStatus));
                     // Complete is also set by AuthorizeOnline when a forced-online chip
                     // transaction could not reach the host. The chip then authorizes offline here,
@@ -532,8 +532,8 @@ namespace WelsaLor.PoiDrivers
                     }
                     HandleFailureEvent(e);
                     break;
-                case MsrEventType.SignatureCapture:
-                case MsrEventType.SignatureVerify:
+                case MsrEventType.SignatureData:
+                case MsrEventType.VerifySignature:
                     HandleSignatureEvent(e);
                     break;
                 default:

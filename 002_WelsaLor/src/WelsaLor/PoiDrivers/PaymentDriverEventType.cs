@@ -1,7 +1,8 @@
 namespace WelsaLor.PoiDrivers
 {
     /// <summary>
-    /// The event a payment driver reports to the flow engine.
+    /// The event a payment driver reports to the flow engine. The receipt names are the payment
+    /// result under the name the gateway response gives it.
     /// </summary>
     public enum PaymentDriverEventType
     {
@@ -10,7 +11,7 @@ namespace WelsaLor.PoiDrivers
         VerifySignature,
         PaymentApproved,
         PaymentDeclined,
-        ReceiptApproved,
-        ReceiptDeclined,
+        ReceiptApproved = PaymentApproved,
+        ReceiptDeclined = PaymentDeclined,
     }
 }

@@ -100,7 +100,7 @@ namespace WelsaLor.Util
             else
             {
                 logger.LogMessage(MsrLogLevel.Warn, "Invalid ValidationMode configured ({0}), disabling setting.", setting);
-                return ValidationMode.Disabled;
+                return ValidationMode.None;
             }
         }
 
