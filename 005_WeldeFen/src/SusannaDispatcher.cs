@@ -83,6 +83,9 @@ namespace WeldeFen
             catch (Exception ex)
             {
                 if (!(WriteLog is null)) WriteLog(LogLevel.Warning, "Lost connection to sever (" + ex.Message + ")");
+                // Mono leaves the channel Opened after a failed send, so the client is dropped and
+                // the next CanCall reconnects, as it does for a faulted channel.
+                _agent = null;
                 _status.BackgroundImage = Properties.Resources.redsmall;
                 _lblstatus.Text = ResourceStrings.Not_Active;
                 _lblstatus.ForeColor = Color.Blue;
