@@ -1,0 +1,93 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using MsrLib;
+using MsrLib.Mock;
+using WelsaLor;
+using WelsaLor.PoiDrivers;
+using WelsaLor.TransFlow;
+using Xunit;
+
+namespace Enterprise.Tests.FreewaySusannaService
+{
+    /// <summary>
+    /// The payment a lane runs for beginPayment: the payment driver takes the terminal's events as
+    /// the kernel raises them, sends the authorisation to the gateway and reports its answer.
+    /// </summary>
+    public class LanePaymentTests
+    {
+        /// <summary>The gateway's side: approves every authorisation and counts them.</summary>
+        private class ApprovingGateway : AlsaNiaProcessor
+        {
+            public int Authorized;
+
+            public PaymentProcessorResponseData Authorize(PaymentStateData psd, CardSwipeEvents e, bool allowSaf, bool forceOffline)
+            {
+                Authorized++;
+                return FinalAuthorizationResult;
+            }
+
+            public PaymentProcessorResponseData FinalAuthorizationResult { get; } = new PaymentProcessorResponseData
+            {
+                IsApproved = true,
+                HostResponseData = new HostResponseData { AuthorizationResult = AuthorizationStatus.OnlineApproval, ApprovedAmount = 12.34m, ApprovalCode = "123456" }
+            };
+
+            public PaymentProcessorResponseData ApproveOffline(PaymentReferralResult referralResult, bool forceOffline) => throw new NotSupportedException();
+            public PaymentProcessorResponseData PosStoreApproveOffline(PaymentReferralResult referralResult, bool useEmvChipApproval) => throw new NotSupportedException();
+            public PaymentProcessorResponseData Abort(string reversalReasonCode, string decisionCode, string errorCode, string errorMessage) => throw new NotSupportedException();
+            public void Followup() { }
+            public void UpdateFollowupSigCap(string signature) { }
+            public void UpdateFollowupMsrResults(MsrOperationEventArgs e, bool supportsOfflineChipApproval) { }
+            public void UpdateOfflineChipData(CardSwipeEvents e) { }
+            public bool DidTransaction => Authorized > 0;
+            public string LastTransactionId => null;
+            public PaymentProcessorResponseData KeyExchange(PaymentStateData psd, CardSwipeEvents e) => throw new NotSupportedException();
+            public DccRateResponseData GetDccRate(PaymentStateData psd, CardSwipeEvents e) => null;
+            public bool HasCredentialsForKeyExchange => false;
+        }
+
+        private class NoPos : AlsaNiaDriverCallbacks
+        {
+            public Task<PaymentReferralResult> CallForAuthorizationAsync(PaymentDriverEvent referralData, CancellationToken cancellationToken) => throw new NotSupportedException();
+            public Task<SignatureResult> VerifySignatureAsync(PaymentDriverEvent verifySignatureData, CancellationToken cancellationToken) => throw new NotSupportedException();
+        }
+
+        [Fact]
+        public void ASwipedSaleIsAuthorisedByTheGatewayAndReportedApproved()
+        {
+            MsrLibKernel.GetLane(7, true).SetLaneOpen(true);
+            MockMsrDevice mock = MsrLibKernel.CreateMockDevice(7, new MsrDeviceProperties { DevicePath = "MOCKLANE7" });
+            // The terminal's side: after the card read it asks for authorisation, after the host's
+            // answer the payment is complete.
+            mock.ContinuePayment += (s, e) =>
+            {
+                var auth = new MockOperationEventData();
+                auth._data.TransactionAmount = 12.34m;
+                mock.RaiseAuthorizeEvent(auth);
+            };
+            mock.AuthorizeCompleted += (s, e) =>
+            {
+                var done = new MockOperationEventData { Result = MsrOperationResult.Success };
+                done._data.OperationComplete = true;
+                done._data.TransactionAmount = 12.34m;
+                mock.RaisePaymentCompleteEvent(done);
+            };
+            var gateway = new ApprovingGateway();
+            var driver = new MsrLibPaymentDriver(mock.DeviceInstance, gateway);
+
+            Task<PaymentDriverEvent> result = driver.RunPaymentAsync(
+                new PaymentDriverPaymentOptions { PaymentMode = PaymentMode.Purchase, Amount = 12.34m, SuppressSignature = true }, new NoPos());
+            var card = new MockOperationEventData();
+            card._data.Track2 = (SecretString)";4111111111111111=29121010000012300000?";
+            card._data.EntryMode = "swiped";
+            mock.RaiseCardReadEvent(card);
+
+            Assert.True(result.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Equal(1, gateway.Authorized);
+            Assert.NotNull(result.Result);
+            Assert.Equal(PaymentDriverEventType.PaymentApproved, result.Result.EventType);
+            Assert.True(result.Result.PaymentResponseData.IsApproved);
+        }
+    }
+}
