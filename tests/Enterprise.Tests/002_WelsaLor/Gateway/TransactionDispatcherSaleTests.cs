@@ -100,13 +100,20 @@ namespace Enterprise.Tests.WelsaLorGateway
                 auth._data.TransactionAmount = amount;
                 _mock.RaiseAuthorizeEvent(auth);
             };
-            _mock.AuthorizeCompleted += (s, e) =>
+            _mock.AuthorizeCompleted += (s, e) => ThreadPool.QueueUserWorkItem(_ =>
             {
+                if (e.HostResponseData.IsApproved)
+                {
+                    // The signature the terminal took, passed on for information as the RBA driver does.
+                    var sig = new MockOperationEventData { SigCapData = new MsrLib.SigCap.SimpleSigCapData(new[] { new SigCapPoint(10, 20), new SigCapPoint(20, 10) }) };
+                    sig._data.NotificationType = MsrEventNotificationType.Informational;
+                    _mock.RaiseSignatureEvent(sig, false);
+                }
                 var done = new MockOperationEventData { Result = e.HostResponseData.IsApproved ? MsrOperationResult.Success : MsrOperationResult.Declined };
                 done._data.OperationComplete = true;
                 done._data.TransactionAmount = amount;
                 _mock.RaisePaymentCompleteEvent(done);
-            };
+            });
         }
 
         private TransactionResponse Sale(string track2, decimal amount)
@@ -136,6 +143,7 @@ namespace Enterprise.Tests.WelsaLorGateway
             Assert.NotNull(rsp.RequestId);
             Assert.Equal(Authorizer.AuthorizationCode(rsp.RequestId), rsp.ApprovalCode);
             Assert.Equal(12.34m, rsp.ApprovedAmount);
+            Assert.True(rsp.SigCaptured);
         }
 
         [Fact]

@@ -538,7 +538,7 @@ namespace WelsaLor.Transactions.PaymentFlow
                         }
                         CardReadEventHandler.HandleBinmapLookupRequest(transactionContext, e);
                         break;
-                    case MsrEventType.ReceivedSigCapData:
+                    case MsrEventType.SignatureData:
                         PaymentFlowSignatureDataEvent.OnPaymentEvent(transactionContext, e.SigCapData);
                         break;
                     case MsrEventType.KeyExchange:
@@ -558,7 +558,7 @@ namespace WelsaLor.Transactions.PaymentFlow
                     case MsrEventType.OperationFailed:
                         OperationFailedEventHandler.OnPaymentEvent(transactionContext, e);
                         break;
-                    case MsrEventType.VerifySignatureNow:
+                    case MsrEventType.VerifySignature:
                         VerifySignatureEventHandler.OnPaymentEvent(e);
                         break;
                     case MsrEventType.DeviceIdle:
