@@ -91,7 +91,7 @@ namespace WelsaLor.PoiDrivers
 				{
 					switch (eventResult.Event.EventType)
 					{
-						case MsrEventType.Input:
+						case MsrEventType.UserInput:
 							var input = eventResult.Event.InputData?.GetSecuredString();
 							if (!string.IsNullOrEmpty(input))
 							{

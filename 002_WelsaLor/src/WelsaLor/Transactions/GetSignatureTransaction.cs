@@ -106,7 +106,7 @@ namespace WelsaLor.Transactions
         }
 
         /// <summary>
-        /// Only SigCapDataObjectAvailable is acted on. Other event types leave the response
+        /// Only the signature data event is acted on. Other event types leave the response
         /// unchanged.
         /// </summary>
         private static void OnSigOpEvent(object a, MsrLib.MsrOperationEventArgs e, TransactionResponse sigResponse)
@@ -116,7 +116,7 @@ namespace WelsaLor.Transactions
                 case MsrEventType.Fallback:
                     // Not expected.
                     break;
-                case MsrEventType.SigCapDataObjectAvailable:
+                case MsrEventType.SignatureData:
                     var sigCapData = e.SigCapData;
                     var sigEncoder = new MsrLib.SigCap.SigCapDataEncoding308200();
                     var encodedSigCap = sigEncoder.Encode(sigCapData);

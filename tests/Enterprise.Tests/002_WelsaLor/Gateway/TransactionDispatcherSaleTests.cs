@@ -155,5 +155,17 @@ namespace Enterprise.Tests.WelsaLorGateway
             Assert.Equal(Authorizer.ReasonExpired, rsp.ErrorCode);
             Assert.Null(rsp.ApprovalCode);
         }
+
+        [Fact]
+        public void SignatureRequestAnswersWithTheTerminalsSignature()
+        {
+            _mock.SetFeatureStatus(MsrDeviceFeature.SigCap, MsrDeviceFeatureStatus.Supported);
+            var request = new TransactionRequest { ClientId = "1", StoreId = "100", TerminalId = "7", LaneId = LaneId, GetSignature = true };
+            TransactionResponse rsp = TransactionDispatcher.Dispatch(request, _lane);
+
+            Assert.True(rsp.SigCaptured);
+            Assert.Equal(SignatureFormatType.sde308200, rsp.SignatureFormat);
+            Assert.NotEmpty(Convert.FromBase64String(rsp.Signature));
+        }
     }
 }
