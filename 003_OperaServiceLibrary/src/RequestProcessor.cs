@@ -4,9 +4,11 @@ using System.Globalization;
 using Hermes;
 using MsrLib.Logging;
 using OperaServiceLibrary.Offline;
+using OperaServiceLibrary.ReceiptData;
 using PellaRen.StoreAndForwardComponent;
 using WelsaLor;
 using WelsaLor.Offline;
+using WelsaLor.ReceiptData;
 using WelsaLor.Util;
 using WelsaLor.Utilities;
 using static OperaServiceLibrary.Data.Database;
@@ -494,12 +496,49 @@ namespace OperaServiceLibrary
 			prsp.ForeignCurrencyAlpha = trsp.ForeignCurrencyAlpha;
 			prsp.DCCDisclaimer = trsp.DCCDisclaimer;
 
+			try
+			{
+				// A requested receipt format gets the receipt text of the response.
+				ReceiptResponseFormatter(rsi.preq.ReceiptFormat)?.PopulateReceiptData(rsi.preq, prsp, rsi.treq, trsp);
+			}
+			catch (Exception ex)
+			{
+				entry?.LogMessage(ex);
+			}
+
 			entry?.AddAttribute("decision", prsp.Decision);
 			entry?.AddAttribute("errorCode", prsp.ErrorCode);
 
 			if (updateDatabase && !string.IsNullOrEmpty(prsp.TransactionId))
 			{
 				rsi.tor = FccDatabase.UpdateRequestInfoAndGetTor(rsi, true);
+			}
+		}
+
+		/// <summary>
+		/// The receipt formatter of a requested format, with FigaroService's receipt settings; none
+		/// when no receipt is asked for.
+		/// </summary>
+		private static IReceiptResponseFormatter ReceiptResponseFormatter(ReceiptDataFormat format)
+		{
+			var settings = new FigaroReceiptSettings();
+			switch (format)
+			{
+				case ReceiptDataFormat.unspecified:
+				case ReceiptDataFormat.None:
+					return null;
+				case ReceiptDataFormat.legacy:
+					return new LegacyReceiptResponseFormatter(settings);
+				case ReceiptDataFormat.europe:
+				case ReceiptDataFormat.uk:
+				case ReceiptDataFormat.global1:
+					return new GlobalReceiptResponseFormatter(settings, logger);
+				case ReceiptDataFormat.global2:
+					return new GlobalReceiptResponseFormatter(settings, logger, true);
+				case ReceiptDataFormat.gpehcan:
+					return new GlobalEastCanadaReceiptResponseFormatter(settings, logger);
+				default:
+					return new UsReceiptResponseFormatter(settings, logger);
 			}
 		}
 

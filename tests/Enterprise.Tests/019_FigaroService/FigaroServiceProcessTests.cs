@@ -130,11 +130,12 @@ namespace Enterprise.Tests.FigaroService
         }
 
         [Fact]
-        public void SalesOverXmlAndNvpAreApprovedByTheGatewayAndARepeatedReferenceIsADuplicate()
+        public void SalesOverXmlAndNvpAreApprovedByTheGatewayWithTheirReceiptAndARepeatedReferenceIsADuplicate()
         {
-            var sale = Sale("MRC-1", "4111111111111111", 12.34m);
+            var sale = Sale("MRC-1", "4111111111111111", 12.34m, "<receiptFormat>us</receiptFormat>");
             Assert.Equal("A", (string)sale.Element("Decision"));
             Assert.Equal(Authorizer.AuthorizationCode((string)sale.Element("RequestId")), (string)sale.Element("ApprovalCode"));
+            Assert.Contains("************1111", (string)sale.Element("ReceiptText"));
 
             var again = Sale("MRC-1", "4111111111111111", 12.34m);
             Assert.Equal("A", (string)again.Element("Decision"));

@@ -100,20 +100,28 @@ namespace Enterprise.Tests.WelsaLorGateway
                 auth._data.TransactionAmount = amount;
                 _mock.RaiseAuthorizeEvent(auth);
             };
-            _mock.AuthorizeCompleted += (s, e) => ThreadPool.QueueUserWorkItem(_ =>
+            // The payment ends once the terminal's last event has been taken: the signature after
+            // an approval, else the host's answer (the kernel holds one pending event at a time).
+            Action<bool> complete = approved =>
             {
-                if (e.HostResponseData.IsApproved)
-                {
-                    // The signature the terminal took, passed on for information as the RBA driver does.
-                    var sig = new MockOperationEventData { SigCapData = new MsrLib.SigCap.SimpleSigCapData(new[] { new SigCapPoint(10, 20), new SigCapPoint(20, 10) }) };
-                    sig._data.NotificationType = MsrEventNotificationType.Informational;
-                    _mock.RaiseSignatureEvent(sig, false);
-                }
-                var done = new MockOperationEventData { Result = e.HostResponseData.IsApproved ? MsrOperationResult.Success : MsrOperationResult.Declined };
+                var done = new MockOperationEventData { Result = approved ? MsrOperationResult.Success : MsrOperationResult.Declined };
                 done._data.OperationComplete = true;
                 done._data.TransactionAmount = amount;
                 _mock.RaisePaymentCompleteEvent(done);
-            });
+            };
+            _mock.AuthorizeCompleted += (s, e) =>
+            {
+                if (!e.HostResponseData.IsApproved)
+                {
+                    complete(false);
+                    return;
+                }
+                // The signature the terminal took, passed on for information as the RBA driver does.
+                var sig = new MockOperationEventData { SigCapData = new MsrLib.SigCap.SimpleSigCapData(new[] { new SigCapPoint(10, 20), new SigCapPoint(20, 10) }) };
+                sig._data.NotificationType = MsrEventNotificationType.Informational;
+                _mock.RaiseSignatureEvent(sig, true);
+            };
+            _mock.SignatureVerifyCompleted += (s, e) => complete(true);
         }
 
         private TransactionResponse Sale(string track2, decimal amount)
