@@ -4,6 +4,7 @@ namespace OperaServiceLibrary.OpiAdapter
 {
     /// <summary>
     /// OPI TransType: the kind of transaction in a TransactionRequest/TokenRequest, written as its two-digit code.
+    /// Void 08 and Refund 03 are the codes OpiMessage names; the others were chosen.
     /// </summary>
     public enum TransType
     {
@@ -12,9 +13,9 @@ namespace OperaServiceLibrary.OpiAdapter
         [XmlEnum("01")]
         Purchase,
         [XmlEnum("02")]
-        Refund,
+        SaleAdjustment,
         [XmlEnum("03")]
-        Void,
+        Refund,
         [XmlEnum("04")]
         PreAuthorization,
         [XmlEnum("05")]
@@ -24,7 +25,7 @@ namespace OperaServiceLibrary.OpiAdapter
         [XmlEnum("07")]
         ReleaseAuthorization,
         [XmlEnum("08")]
-        SaleAdjustment,
+        Void,
         [XmlEnum("09")]
         ManualAuthorization,
         [XmlEnum("10")]
