@@ -92,8 +92,9 @@ namespace MsrLib {
         None,
         FreewayMac,
         Automatic,
-        Disabled,
-        Mac,
+        // Other names 002 uses for the same modes.
+        Disabled = None,
+        Mac = FreewayMac,
     }
 
     /// <summary>
