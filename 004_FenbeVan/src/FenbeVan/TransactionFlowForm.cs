@@ -10,7 +10,7 @@ namespace FenbeVan
     /// Runs a Direct-POI payment one step at a time through the owning TestClient, which sends
     /// each request and shows it and its response. The cookie from beginTrans goes into every
     /// later session request. beginPayment is a sale whose template is the TestClient's new POS
-    /// request (the credentials box's IDs and a fresh merchant reference code). Each waitEvent
+    /// request (the credentials box's IDs, a fresh merchant reference code, the amount). Each waitEvent
     /// acknowledges the last event received by its sequence number, so the next one is returned.
     /// </summary>
     public partial class TransactionFlowForm : Form
@@ -38,7 +38,7 @@ namespace FenbeVan
             new FlowStep("/poi/beginTrans", f => new BeginTransRequest()),
             new FlowStep("/poi/beginRead", f => new BeginReadRequest { tranCookie = f._tranCookie }),
             new FlowStep("/poi/waitEvent", f => new WaitEventRequest { tranCookie = f._tranCookie, SequenceNumber = f._eventSequenceNumber }),
-            new FlowStep("/poi/beginPayment", f => new BeginPaymentRequest { tranCookie = f._tranCookie, TenderAmount = f.GetAmount(), TransMode = TransMode.Sale, Template = new ServerRequestTemplate { POSRequest = f.Client.CreateNewPosRequest() } }),
+            new FlowStep("/poi/beginPayment", f => new BeginPaymentRequest { tranCookie = f._tranCookie, TenderAmount = f.GetAmount(), TransMode = TransMode.Sale, Template = new ServerRequestTemplate { POSRequest = f.CreatePaymentTemplate() } }),
             new FlowStep("/poi/waitEvent", f => new WaitEventRequest { tranCookie = f._tranCookie, SequenceNumber = f._eventSequenceNumber }),
             new FlowStep("/poi/endPayment", f => new EndPaymentRequest { tranCookie = f._tranCookie }),
             new FlowStep("/poi/endTrans", f => new EndTransRequest()),
@@ -64,6 +64,17 @@ namespace FenbeVan
         private decimal GetAmount()
         {
             return decimal.Parse(txtAmount.Text, NumberStyles.Number, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// The server's sale is made from the template, so the template carries the amount as
+        /// its charge amount (tenderAmount only sets up the device).
+        /// </summary>
+        private POSRequest CreatePaymentTemplate()
+        {
+            var posRequest = Client.CreateNewPosRequest();
+            posRequest.ChargeAmount = GetAmount();
+            return posRequest;
         }
 
         private void SetBusy(bool busy)
