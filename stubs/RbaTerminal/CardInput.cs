@@ -1,8 +1,9 @@
 // Stands in for the customer at an RBA payment terminal: the cards presented, one line a sale, read
 // from a file or stdin. A line holds track data (%track1? and/or ;track2?, or a bare PAN=YYMM...) or
 // a keyed PAN and expiry (YYMM), and may add pin=NNNN, cashback=<cents>, tap (contactless instead of
-// a swipe); the word cancel alone means the customer presses cancel. Empty lines and # comments are
-// skipped.
+// a swipe); the word cancel alone means the customer presses cancel. At a prompt the next line is the
+// customer's answer instead: keys=<text> typed on the keypad, button=<id> pressed on a form, accept
+// on a terms screen (cancel declines). Empty lines and # comments are skipped.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -22,6 +23,9 @@ namespace RbaTerminal
         public bool Tap;
         public bool Keyed;
         public bool Cancel;
+        public string Keys;
+        public string Button;
+        public bool Accept;
 
         private static readonly Regex Track1Re = new Regex(@"%([^?]*)\?");
         private static readonly Regex Track2Re = new Regex(@";([^?]*)\?|\b(\d{12,19}[=D]\d*)");
@@ -50,13 +54,16 @@ namespace RbaTerminal
                 string t = token.ToLowerInvariant();
                 if (t == "tap") card.Tap = true;
                 else if (t == "cancel") card.Cancel = true;
+                else if (t == "accept") card.Accept = true;
+                else if (t.StartsWith("keys=")) card.Keys = token.Substring(5);
+                else if (t.StartsWith("button=")) card.Button = token.Substring(7);
                 else if (t.StartsWith("pin=")) card.Pin = token.Substring(4);
                 else if (t.StartsWith("cashback=")) card.CashbackCents = int.Parse(token.Substring(9));
                 else if (Regex.IsMatch(token, @"^\d{12,19}$")) card.Pan = token;
                 else if (Regex.IsMatch(token, @"^\d{4}$")) card.Expiry = token;
                 else throw new FormatException("card input: unknown word '" + token + "'");
             }
-            if (card.Cancel)
+            if (card.Cancel || card.Accept || card.Keys != null || card.Button != null)
                 return card;
             if (card.Track1 == null && card.Track2 == null)
             {

@@ -64,6 +64,12 @@ namespace RbaTerminal
         }
 
         /// <summary>Sends one message; true once it is ACKed, false after three tries without.</summary>
+        /// <summary>Ends the connection (the terminal reboots).</summary>
+        public void Close()
+        {
+            _stream.Close();
+        }
+
         public bool Send(string payload)
         {
             byte[] frame = Frame(payload);

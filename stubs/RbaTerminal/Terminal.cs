@@ -4,7 +4,9 @@
 // the terminal's state, and drives the sale: once the amount is known it presents the next card
 // from its input (first in a "19." Spin-the-BIN request when that mode is on) in a "50."
 // authorisation request, takes the host's "50." answer, captures a signature when its cards.dat
-// entry asks for one, and ends the transaction with "10.x". Other messages are ACKed and logged.
+// entry asks for one, and ends the transaction with "10.x". Outside a sale it answers prompts from
+// the next input line (21./27. keyed entry, 24. forms, 25. terms), stores 62. files, signs for a
+// 20. and reboots on 97. Other messages are ACKed and logged.
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -38,6 +40,7 @@ namespace RbaTerminal
         private volatile bool _signing;
         private readonly BlockingCollection<string> _stbReplies = new BlockingCollection<string>();
         private int _stbCounter;
+        private int _fileSize;
 
         public Terminal(TerminalState state, CardSource cards, Action<string> log)
         {
@@ -124,6 +127,12 @@ namespace RbaTerminal
                     _signing = true;
                     ThreadPool.QueueUserWorkItem(_ => Signature(false));
                     break;
+                case "21.":
+                case "27.":
+                case "24.":
+                case "25.":
+                    ThreadPool.QueueUserWorkItem(_ => Prompt(id, m));
+                    break;
                 case "22.":
                     Reply("22." + _s.AppName + FS + _s.RbaVersion);
                     break;
@@ -157,6 +166,14 @@ namespace RbaTerminal
                     break;
                 case "60.":
                     Reply("60." + WriteConfig(m.Substring(3)));
+                    break;
+                case "62.":
+                    Reply(FileSegment(m));
+                    break;
+                case "97.":
+                    lock (_s) _s.RebootCount++;
+                    _log("Rebooting");
+                    _link.Close();
                     break;
                 case "61.":
                     Reply("61." + ReadConfig(m.Substring(3)));
@@ -488,6 +505,84 @@ namespace RbaTerminal
             _log(afterAuthorisation ? "Signature captured after authorisation" : "Signature captured");
             Reply("20.0");
             _signing = false;
+            // Outside a sale the terminal then resets (post-transaction behaviour 0, unless the state is
+            // saved on 20.x) once the result form has stayed up for its seconds.
+            bool reset;
+            int seconds;
+            lock (_s)
+            {
+                reset = !_s.InTransaction && _s.GetConfig("7", "23") == "0" && _s.GetConfig("9", "6") != "1";
+                int.TryParse(_s.GetConfig("7", "22"), out seconds);
+            }
+            if (reset)
+            {
+                Thread.Sleep(Math.Max(0, seconds) * 1000);
+                WaitIdle();
+                Reply("10.0");
+            }
+        }
+
+        /// <summary>
+        /// 62. + segment type (1 first, 2 next, 0 last, 3 only) + '8' + number (2) + "0000" + unpack + fast
+        /// flag, the first also the file name and FS, then the data (255 escapes the next byte). Each
+        /// segment is answered 62.0; the last with the file's size. The file itself is not kept.
+        /// </summary>
+        private string FileSegment(string m)
+        {
+            if (m.Length < 13 || "1203".IndexOf(m[3]) < 0)
+                return "62.1";
+            string data = m.Substring(13);
+            if (m[3] == '1' || m[3] == '3')
+            {
+                _fileSize = 0;
+                data = data.Substring(data.IndexOf(FS) + 1);
+            }
+            for (int i = 0; i < data.Length; i++)
+            {
+                if (data[i] == '\xff')
+                    i++;
+                _fileSize++;
+            }
+            return m[3] == '0' || m[3] == '3' ? "62.0" + _fileSize.ToString(CultureInfo.InvariantCulture) : "62.0";
+        }
+
+        /// <summary>
+        /// The customer answers a prompt with the next input line: 21./27. keyed entry (21.0 + the keys,
+        /// 21.1 cancelled), 24. form (24.0 + the button id, ESC when cancelled, CR with no button) and 25.
+        /// terms (25.0@ accepted, signed first on 25.1; 25.0B declined).
+        /// </summary>
+        private void Prompt(string id, string m)
+        {
+            Card answer = _cards.Next();
+            if (answer == null)
+            {
+                _log("No input for the " + id + " prompt");
+                return;
+            }
+            WaitIdle();
+            switch (id)
+            {
+                case "24.":
+                    Reply("24.0" + (answer.Cancel ? "\x1b" : answer.Button ?? "\r"));
+                    break;
+                case "25.":
+                    if (answer.Cancel)
+                    {
+                        Reply("25.0B");
+                        break;
+                    }
+                    if (m.Length > 3 && m[3] == '1')
+                    {
+                        lock (_s)
+                            _s.CaptureSignature(_s.Serial);
+                        _log("Terms signed");
+                    }
+                    Reply("25.0@");
+                    break;
+                default:
+                    Reply(answer.Cancel ? id + "1" : id + "0" + (answer.Keys ?? ""));
+                    break;
+            }
         }
 
         /// <summary>The result form stays up for the configured seconds, then the terminal resets: 10.0.</summary>

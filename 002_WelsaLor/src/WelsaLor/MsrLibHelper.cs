@@ -39,11 +39,11 @@ namespace WelsaLor
 			using (CancellationTokenRegistration cancelRegistration = cancelToken.Register(AbortOperation, op))
 			{
 				var result = new SingleEventOperationResult();
-				// Keeps the first event, then any later non-Info event; an Info never replaces an
-				// earlier event.
+				// Keeps the first event, then any later event that is not informational; an informational
+				// one (such as the closing DeviceIdle) never replaces an earlier event.
 				op.Event += (sender, e) =>
 				{
-					if (result.Event == null || e.EventType != MsrEventType.Info)
+					if (result.Event == null || e.NotificationType != MsrEventNotificationType.Informational)
 					{
 						result.Event = e;
 					}

@@ -98,7 +98,7 @@ namespace WelsaLor.PoiDrivers
             tipAmount = 0.00M;
 
             UserInputOptions UIopts = new UserInputOptions();
-            UIopts.Mode = UserInputMode.ButtonOnly;
+            UIopts.Mode = UserInputMode.CustomForm;
 
             UIopts.CustomForm = this.TipPromptCustomForm;
             if (this.HasLabelBasedForms)
@@ -162,10 +162,10 @@ namespace WelsaLor.PoiDrivers
 
             //enter amount of tip in dollars
             UserInputOptions UIopts = new UserInputOptions();
-            UIopts.Prompt = UserInputPrompt.CustomPrompt;
+            UIopts.Prompt = UserInputPrompt.Custom;
             UIopts.CustomPrompt = this.TipOtherAmountPrompt;
-            UIopts.Mode = UserInputMode.Normal;
-            UIopts.Format = UserInputFormat.Money;
+            UIopts.Mode = UserInputMode.Numeric;
+            UIopts.Format = UserInputFormat.Currency;
 
             MsrOperationEventArgs msrEvent = null;
             SingleEventOperationResult results = null;
@@ -253,7 +253,7 @@ namespace WelsaLor.PoiDrivers
             // and NoTerms.
             switch (result)
             {
-                case MsrOperationResult.Cancel:
+                case MsrOperationResult.UserCancel:
                     return SetDecisionErrorMessage(rsp, "E", "3137", errorMessage);
                 case MsrOperationResult.Decline:
                     return SetDecisionErrorMessage(rsp, "R", "3124", errorMessage);

@@ -155,7 +155,7 @@ namespace WelsaLor.PoiDrivers
 			UserInputOptions uio = new UserInputOptions
 			{
 				CustomForm = formName,
-				Mode = UserInputMode.Custom
+				Mode = UserInputMode.CustomForm
 			};
 
 			var pfp = new List<FormParameter>();
@@ -253,7 +253,7 @@ namespace WelsaLor.PoiDrivers
 			options.Mode = GetInputMode(req);
 			// Custom mode passes just the form name. Prompt, length, format and mask settings
 			// apply only to numeric and alpha entry.
-			if (options.Mode == UserInputMode.Custom)
+			if (options.Mode == UserInputMode.CustomForm)
 			{
 				options.CustomForm = req.formId;
 			}
@@ -298,9 +298,9 @@ namespace WelsaLor.PoiDrivers
 				case "numeric":
 					return UserInputMode.Numeric;
 				case "alpha":
-					return UserInputMode.Alpha;
+					return UserInputMode.Alphanumeric;
 				default:
-					return UserInputMode.Custom;
+					return UserInputMode.CustomForm;
 			}
 		}
 
@@ -308,7 +308,7 @@ namespace WelsaLor.PoiDrivers
 		{
 			UserInputOptions options = new UserInputOptions
 			{
-				Mode = req.signatureConfirmation ? UserInputMode.SignatureOrString : UserInputMode.SignatureOrStringNoClear
+				Mode = req.signatureConfirmation ? UserInputMode.SignedTermsAndConditions : UserInputMode.TermsAndConditions
 			};
 			// An empty formId is sent as null, not as an empty name.
 			options.CustomForm = string.IsNullOrEmpty(req.formId) ? null : req.formId;
