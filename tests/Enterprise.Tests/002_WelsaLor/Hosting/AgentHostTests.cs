@@ -118,7 +118,8 @@ namespace Enterprise.Tests.WelsaLorHosting
                 // Mono's net.tcp Close can wait a long time; the test only needs the sockets gone.
                 factory.Abort();
                 agent.Stop();
-                AppDomain.Unload(domain);
+                // The domain is left to the end of the run: Mono may crash later on a listener
+                // thread of a WCF host whose domain was unloaded.
                 Transaction.Current = ambient;
                 File.Delete(config);
             }
