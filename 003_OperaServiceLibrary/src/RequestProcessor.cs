@@ -34,6 +34,11 @@ namespace OperaServiceLibrary
 		private static readonly int PurgeDays = ConfigurationManagerEx.GetIntSetting("databasePurgeDays", 90);
 
 		/// <summary>
+		/// How long a POI agent may take over a card sale (reading the card and the authorization), in ms.
+		/// </summary>
+		private static readonly int PoiAgentTimeout = ConfigurationManagerEx.GetIntSetting("clientTimeout", 300000);
+
+		/// <summary>
 		/// Set by a GoOffline request and cleared by GoOnline: while set, every payment request is
 		/// sent with ForceOffline, so it follows the offline rules.
 		/// </summary>
@@ -266,7 +271,12 @@ namespace OperaServiceLibrary
 			rsi.treq = MakeTransactionRequest(rsi);
 
 			var dispatcher = new FigaroFreewayDispatcher(new ConfigHelper(new BasicConfigProvider()), amaClient, logger, rsi.entry);
-			if (rsi.rw.IsFreewayFollowupRequest)
+			var agent = preq.IsFreewayRequest ? null : connMgr?.GetConnection(preq.WorkstationId, 0);
+			if (agent != null)
+			{
+				rsi.trsp = AuthorizeOnPoiAgent(rsi, agent);
+			}
+			else if (rsi.rw.IsFreewayFollowupRequest)
 			{
 				rsi.isFreewayRequest = true;
 				rsi.trsp = dispatcher.PerformFollowupRequest(rsi.treq, false);
@@ -404,6 +414,23 @@ namespace OperaServiceLibrary
 			{
 				throw new FigaroException(ErrorCode.DatabaseAccessFailure, "Offline store failed: " + rc);
 			}
+		}
+
+		/// <summary>
+		/// A request without card data or request id is run by the POI agent connected for its
+		/// workstation: the lane reads the card on its terminal and asks the gateway itself.
+		/// </summary>
+		private static TransactionResponse AuthorizeOnPoiAgent(RequestStateInfo rsi, WelsaLor.SynolixConn.SynolixConnection agent)
+		{
+			rsi.entry.AddAttribute("poiAgent", agent.ToString());
+			var request = new System.IO.MemoryStream();
+			new Synolix.Codec.Standard.TransactionRequestCodec().Encode(request, rsi.treq,
+				new Synolix.Codec.Standard.StandardCookieData { HeaderData = Synolix.Codec.Standard.StandardCodecUtil.CreateMessageHeader(0, "POS", 1) });
+			object cookie;
+			var reply = new Synolix.Codec.Standard.StandardMessageCodex(null).Decode(agent.SendRequest(request.ToArray(), PoiAgentTimeout), out cookie);
+			var trsp = reply as TransactionResponse ?? throw new FigaroException(ErrorCode.InternalError, "POI agent answered " + reply);
+			rsi.entry.AddAttribute("TransactionDecision", trsp.Decision);
+			return trsp;
 		}
 
 		/// <summary>

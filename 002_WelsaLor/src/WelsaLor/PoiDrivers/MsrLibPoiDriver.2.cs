@@ -650,19 +650,19 @@ namespace WelsaLor.PoiDrivers
         public override MsrLib.PaymentOptions GetPaymentOptions(TransactionRequest req, bool clearLines, SynolixLane lane)
         {
             MsrLib.PaymentOptions payment = new MsrLib.PaymentOptions();
-            // General stuff.
-            payment.Amount = req.TransactionAmount;
+            // General stuff. The drivers send the tender amount to the device.
+            payment.Amount = payment.TenderAmount = req.TransactionAmount;
             switch (req.TransactionType)
             {
                 case TransactionType.Purchase:
                     // An auth-only purchase of zero runs as an AVS check. Any other purchase runs
-                    // as a debit.
-                    payment.PaymentMode = req.TransactionMode == TransactionMode.AuthOnly && req.TransactionAmount == 0.00M ? PaymentMode.AVS : PaymentMode.Debit;
+                    // as a purchase (the mode the drivers take).
+                    payment.PaymentMode = req.TransactionMode == TransactionMode.AuthOnly && req.TransactionAmount == 0.00M ? PaymentMode.AVS : PaymentMode.Purchase;
                     break;
                 case TransactionType.Cashout:
                 case TransactionType.NoShow:
                 case TransactionType.DelayedCharges:
-                    payment.PaymentMode = PaymentMode.Debit;
+                    payment.PaymentMode = PaymentMode.Purchase;
                     break;
                 case TransactionType.Return:
                 case TransactionType.Activate:
