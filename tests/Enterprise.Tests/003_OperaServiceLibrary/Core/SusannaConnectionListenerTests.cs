@@ -23,10 +23,55 @@ namespace Enterprise.Tests.OperaServiceLibrary.Core
     {
         private sealed class ApprovingDispatcher : IRequestDispatcher
         {
+            public TransactionRequest Received;
+
             public MessageBase Dispatch(RequestBase request)
             {
-                var req = (TransactionRequest)request;
-                return new TransactionResponse { Decision = "A", ErrorCode = "100", Message = "APPROVED", RequestId = req.RequestId };
+                var req = Received = (TransactionRequest)request;
+                return new TransactionResponse { Decision = "A", ErrorCode = "100", Message = "APPROVED", RequestId = req.RequestId ?? "R-1", ApprovalCode = "LANE01", ApprovedAmount = req.TransactionAmount };
+            }
+        }
+
+        /// <summary>
+        /// A POS sale without card data is run by the POI agent of its workstation: RequestProcessor
+        /// sends it on the agent's connection and answers with the lane's decision.
+        /// </summary>
+        [Fact]
+        public void CardPresentSaleIsRunByTheWorkstationsPoiAgent()
+        {
+            using (new Interfaces.FigaroGatewayHost())
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                var settings = new NameValueCollection
+                {
+                    { "server.hostname", "127.0.0.1" },
+                    { "server.port", ((IPEndPoint)listener.LocalEndpoint).Port.ToString() },
+                };
+                var dispatcher = new ApprovingDispatcher();
+                var workstation = new FigaroConnectionHelper(new ConfigHelper(new NameValueCollectionConfigProvider(settings)),
+                    new WelsaLorLogger("opera-susanna-test", MsrLogLevel.Error, false), dispatcher,
+                    new Dictionary<string, string> { { "workstationId", "WS7" } });
+                try
+                {
+                    Assert.True(listener.Server.Poll(10000000, SelectMode.SelectRead));
+                    RequestProcessor.connMgr = new SynolixConnectionManager(new WelsaLor.Utilities.Logger(false));
+                    RequestProcessor.connMgr.ProcessNewConnection(new NetworkStream(listener.AcceptSocket(), true), "workstation");
+
+                    var rsp = new RequestProcessor(null).RunRequest(new POSRequest { RequestType = POSRequestType.Sale, ChargeAmount = 12.34m,
+                        StoreId = "S1", TerminalId = "T1", WorkstationId = "WS7", PromptForTip = true }, null, null);
+
+                    Assert.Equal("A", rsp.Decision);
+                    Assert.Equal("LANE01", rsp.ApprovalCode);
+                    Assert.Equal(12.34m, dispatcher.Received.TransactionAmount);
+                    Assert.True(dispatcher.Received.PromptForTip);
+                }
+                finally
+                {
+                    RequestProcessor.connMgr = null;
+                    workstation.CloseDataChannels();
+                    listener.Stop();
+                }
             }
         }
 
