@@ -70,7 +70,9 @@ namespace WelsaLor.Utilities
             if (_listener == listener)
                 listener.BeginAcceptSocket(OnAccept, listener);
 
-            ThreadPool.QueueUserWorkItem(o => Serve(socket));
+            // A thread of its own per connection: listeners name the thread that serves it, and a
+            // pool thread's name can be set only once.
+            new Thread(() => Serve(socket)) { IsBackground = true }.Start();
         }
 
         private void Serve(Socket socket)
