@@ -36,13 +36,6 @@ namespace FreewayGateway
         private readonly Dictionary<string, string> _requestIdByTorKey = new Dictionary<string, string>();
         private long _sequence;
 
-        /// <summary>Request ids of the authorisations reversed by a void or a timeout reversal.</summary>
-        public bool IsReversed(string requestId)
-        {
-            lock (_lock)
-                return _byRequestId.TryGetValue(requestId ?? "", out Transaction t) && t.Reversed;
-        }
-
         public ReplyMessage Decide(RequestMessage rm, DateTime now)
         {
             string requestId = NextRequestId(now);

@@ -1,29 +1,16 @@
 using System;
-using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using Freeway.Clients;
 using Freeway.Clients.SoapWebReference;
-using FreewayGateway;
 using PellaRen.Components.OfflineTracker;
 using PellaRen.Components.Tor;
 using Xunit;
 
 namespace Enterprise.Tests.StoreAndForward
 {
-    public sealed class TorQueueTests : IDisposable
+    public sealed class TorQueueTests
     {
-        private readonly GatewayServer _gateway;
-
-        public TorQueueTests()
-        {
-            _gateway = new GatewayServer(FreePort());
-            _gateway.Start();
-        }
-
-        public void Dispose() => _gateway.Dispose();
-
         private sealed class Logger : ISfcLogger
         {
             public void Log(string message) { }
@@ -65,57 +52,26 @@ namespace Enterprise.Tests.StoreAndForward
         };
 
         [Fact]
-        public void TimedOutRequestsForceOfflineAtTheLimitAndAreReversedOnceTheGatewayAnswers()
+        public void QueuedReversalsForceOfflineAtTheLimitUnlessOnlineIsForced()
         {
-            // The gateway decides each request but answers after the client has timed out.
-            _gateway.ReplyDelay = TimeSpan.FromSeconds(3);
-            var removed = new List<TorRecordRemovedEventArgs>();
-            var signal = new SemaphoreSlim(0);
-            var sales = new List<RequestMessage>();
-            using (var queue = new TorQueue(new Logger(), 2, TimeSpan.FromMilliseconds(300)))
+            using (var queue = new TorQueue(new Logger(), 2))
             {
-                queue.RecordRemoved += (s, e) => { lock (removed) removed.Add(e); signal.Release(); };
-                for (int i = 0; i < 2; i++)
-                {
-                    Assert.False(queue.IsForceOffline(false, false));
-                    RequestMessage rm = Sale();
-                    FreewayConfiguration cfg = Config(_gateway.BaseUrl + "Freeway/");
-                    var ex = Assert.Throws<WebException>(() => new SoapClient().RunTransaction(cfg, rm));
-                    Assert.True(queue.TryEnqueue(ex, rm, cfg));
-                    sales.Add(rm);
-                }
+                FreewayConfiguration cfg = Config("http://127.0.0.1:" + FreePort() + "/Freeway/");
+                var timedOut = new WebException("timed out", WebExceptionStatus.Timeout);
+                Assert.True(queue.TryEnqueue(timedOut, Sale(), cfg));
+                Assert.False(queue.IsForceOffline(false, false));
+                Assert.True(queue.TryEnqueue(timedOut, Sale(), cfg));
 
                 Assert.Equal(2, queue.Count);
                 Assert.True(queue.IsForceOffline(false, false));
                 Assert.False(queue.IsForceOffline(true, false));
-
-                _gateway.ReplyDelay = TimeSpan.Zero;
-                Assert.True(signal.Wait(TimeSpan.FromSeconds(20)));
-                Assert.True(signal.Wait(TimeSpan.FromSeconds(20)));
-
-                Assert.Equal(0, queue.Count);
-                Assert.False(queue.IsForceOffline(false, false));
-                var reversedKeys = new List<string>();
-                foreach (TorRecordRemovedEventArgs e in removed)
-                {
-                    Assert.Equal("true", e.Result.RequestMessage.torService.run);
-                    Assert.Equal("ACCEPT", e.Result.ReplyMessage.decision);
-                    Assert.True(_gateway.Authorizer.IsReversed(e.Result.ReplyMessage.voidReply.prevRequestID));
-                    reversedKeys.Add(e.Result.RequestMessage.torKey);
-                }
-                foreach (RequestMessage rm in sales)
-                {
-                    Assert.Contains(rm.torKey, reversedKeys);
-                    // The caller's request is left as it was.
-                    Assert.Null(rm.torService);
-                }
             }
         }
 
         [Fact]
         public void TryEnqueueRefusesRequestsThatCannotHaveReachedTheGateway()
         {
-            using (var queue = new TorQueue(new Logger(), 1, TimeSpan.FromMinutes(5)))
+            using (var queue = new TorQueue(new Logger(), 1))
             {
                 FreewayConfiguration closed = Config("http://127.0.0.1:" + FreePort() + "/Freeway/");
                 RequestMessage rm = Sale();

@@ -37,7 +37,6 @@ namespace PellaRen.Components.Tor
 
         private readonly ISfcLogger _logger;
         private readonly int _forceOfflineLimit;
-        private readonly TimeSpan _retryInterval;
         private readonly List<TorRecord> _records = new List<TorRecord>();
         private readonly object _lock = new object();
         private readonly object _passLock = new object();
@@ -47,15 +46,9 @@ namespace PellaRen.Components.Tor
         public event EventHandler<TorRecordRemovedEventArgs> RecordRemoved;
 
         public TorQueue(ISfcLogger logger, int forceOfflineLimit)
-            : this(logger, forceOfflineLimit, DefaultRetryInterval)
-        {
-        }
-
-        internal TorQueue(ISfcLogger logger, int forceOfflineLimit, TimeSpan retryInterval)
         {
             _logger = logger;
             _forceOfflineLimit = forceOfflineLimit;
-            _retryInterval = retryInterval;
             _timer = new Timer(Retry, null, Timeout.Infinite, Timeout.Infinite);
         }
 
@@ -103,7 +96,7 @@ namespace PellaRen.Components.Tor
                 count = _records.Count;
                 if (count == 1)
                 {
-                    _timer.Change(_retryInterval, Timeout.InfiniteTimeSpan);
+                    _timer.Change(DefaultRetryInterval, Timeout.InfiniteTimeSpan);
                 }
             }
             _logger?.LogMessage(LogLevel.Info, "TorQueue: request {0} queued for reversal after {1}; count = {2}", request.torKey, exception.Status, count);
@@ -200,7 +193,7 @@ namespace PellaRen.Components.Tor
                 {
                     if (!_disposed && _records.Count > 0)
                     {
-                        _timer.Change(_retryInterval, Timeout.InfiniteTimeSpan);
+                        _timer.Change(DefaultRetryInterval, Timeout.InfiniteTimeSpan);
                     }
                 }
             }
