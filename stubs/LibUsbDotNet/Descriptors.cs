@@ -6,19 +6,15 @@ namespace LibUsbDotNet.Descriptors
     /// </summary>
     public enum ClassCodeType : byte
     {
-        PerInterface = 0x00,
         Data = 0x0A,
     }
 
     public class UsbInterfaceDescriptor
     {
-        internal UsbInterfaceDescriptor(byte interfaceNumber, ClassCodeType cls)
+        internal UsbInterfaceDescriptor(ClassCodeType cls)
         {
-            InterfaceID = interfaceNumber;
             Class = cls;
         }
-
-        public byte InterfaceID { get; private set; }
 
         public ClassCodeType Class { get; private set; }
     }

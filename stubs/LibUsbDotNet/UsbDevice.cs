@@ -126,7 +126,7 @@ namespace LibUsbDotNet
                                 var ed = (LibUsbNative.EndpointDescriptor)Marshal.PtrToStructure(id.endpoint + e * epSize, typeof(LibUsbNative.EndpointDescriptor));
                                 endpoints.Add(new UsbEndpointInfo(new UsbEndpointDescriptor(ed.bEndpointAddress, (short)ed.wMaxPacketSize)));
                             }
-                            interfaces.Add(new UsbInterfaceInfo(new UsbInterfaceDescriptor(id.bInterfaceNumber, (ClassCodeType)id.bInterfaceClass), endpoints));
+                            interfaces.Add(new UsbInterfaceInfo(new UsbInterfaceDescriptor((ClassCodeType)id.bInterfaceClass), endpoints));
                         }
                     }
                     configs.Add(new UsbConfigInfo(cd.bConfigurationValue, interfaces));
