@@ -41,7 +41,7 @@ namespace RbaLib
         
 
         /// <summary>
-        /// Prompt numbers passed to GetPromptMacIndex. Their order is English then French for each
+        /// Slots of the registered secure prompts. Their order is English then French for each
         /// prompt.
         /// </summary>
         private const int PromptMacTipAmountEnglish = 0;
@@ -399,7 +399,7 @@ namespace RbaLib
             var no = GetCpxText(PINPadMessageID.NO);
             var corr = GetCpxText(PINPadMessageID.CORR);
 
-            // Builds a 32-character line with YES at column 0, CORR at column 6 and NO at column
+            // Builds a 16-character line with YES at column 0, CORR at column 6 and NO at column
             // 13. Texts longer than the space left between these columns overlap.
             yes.CopyTo(0, yesno, 0, yes.Length);
             no.CopyTo(0, yesno, 13, no.Length);
@@ -422,7 +422,7 @@ namespace RbaLib
                 var savings = GetCpxText(PINPadMessageID.SAV);
                 //place in builder
                 chequing.CopyTo(0, builder, 0, chequing.Length);
-                // Places the two account labels at column 0 and column 13 of a 32-character line,
+                // Places the two account labels at column 0 and column 13 of a 16-character line,
                 // matching the yes/no layout.
                 savings.CopyTo(0, builder, 13, savings.Length);
                     
