@@ -2,6 +2,9 @@
 // services the callers run: authorisation (with capture), credit, follow-on capture, void, timeout
 // reversal (torService) and token creation. A card passes when its number is Luhn-valid, it has
 // not expired and the amount is above zero; approvals get an authorisation code and request id.
+// A token it issued stands for the card it holds for it (TokenVault), one it never issued is
+// declined; a request naming an earlier order (orderRequestID) with no card is decided on that
+// order's card, and an unknown order is refused.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -29,6 +32,7 @@ namespace FreewayGateway
         {
             public string Amount;
             public bool Reversed;
+            public string Pan, Month, Year, TrackExpiry;
         }
 
         private readonly object _lock = new object();
@@ -68,7 +72,39 @@ namespace FreewayGateway
                 return Fail(reply, ReasonInvalidField);
 
             string pan = CardData.FindPan(rm.card?.accountNumber, rm.pos?.track2, rm.pos?.track1);
-            string reason = CheckCard(rm, pan, now, out string message);
+            string month = rm.card?.expirationMonth, year = rm.card?.expirationYear;
+            string trackExpiry = CardData.FindTrackExpiry(rm.pos?.track2, rm.pos?.track1);
+            string reason = null, message = null;
+            if (pan == null && !string.IsNullOrEmpty(rm.orderRequestID))
+            {
+                Transaction order;
+                lock (_lock)
+                    _byRequestId.TryGetValue(rm.orderRequestID, out order);
+                if (order == null || order.Reversed)
+                {
+                    reason = ReasonUnknownRequestId;
+                    message = "UNKNOWN REQUEST ID";
+                }
+                else
+                {
+                    pan = order.Pan; month = order.Month; year = order.Year; trackExpiry = order.TrackExpiry;
+                }
+            }
+            else if (TokenVault.TryGet(pan, out TokenVault.Card held))
+            {
+                pan = held.Pan;
+                if (held.ExpMonth > 0)
+                {
+                    month = held.ExpMonth.ToString(CultureInfo.InvariantCulture);
+                    year = held.ExpYear.ToString(CultureInfo.InvariantCulture);
+                }
+            }
+            else if (rm.card?.cardType != null && rm.card.cardType.EndsWith("token", StringComparison.OrdinalIgnoreCase))
+            {
+                reason = ReasonInvalidAccount;
+                message = "UNKNOWN TOKEN";
+            }
+            reason = reason ?? CheckCard(pan, month, year, trackExpiry, now, out message);
             if (reason == null && (auth || credit) && !IsPositive(rm.purchaseTotals?.chargeAmount))
             {
                 reason = ReasonInvalidField;
@@ -119,8 +155,7 @@ namespace FreewayGateway
             if (token && reason == null)
             {
                 reply.tokenCreateReply = new TokenCreateReply { reasonCode = ReasonSuccess };
-                reply.tokenInformation = TokenInformationFor(pan, rm.card?.expirationMonth, rm.card?.expirationYear,
-                    CardData.FindTrackExpiry(rm.pos?.track2, rm.pos?.track1));
+                reply.tokenInformation = TokenInformationFor(pan, month, year, trackExpiry);
             }
 
             reply.decision = reason == null ? Accept : Reject;
@@ -129,13 +164,13 @@ namespace FreewayGateway
             {
                 reply.receiptData = new ReceiptData { pan = CardData.Mask(pan) };
                 if (auth || credit)
-                    Remember(requestId, amount, rm.torKey);
+                    Remember(requestId, new Transaction { Amount = amount, Pan = pan, Month = month, Year = year, TrackExpiry = trackExpiry }, rm.torKey);
             }
             return reply;
         }
 
         /// <summary>Null when the card passes, else the reason code with its message.</summary>
-        private static string CheckCard(RequestMessage rm, string pan, DateTime now, out string message)
+        private static string CheckCard(string pan, string expMonth, string expYear, string trackExpiry, DateTime now, out string message)
         {
             message = null;
             if (!CardData.LuhnValid(pan))
@@ -143,8 +178,7 @@ namespace FreewayGateway
                 message = "INVALID ACCOUNT NUMBER";
                 return ReasonInvalidAccount;
             }
-            string trackExpiry = CardData.FindTrackExpiry(rm.pos?.track2, rm.pos?.track1);
-            if (!CardData.TryGetExpiry(rm.card?.expirationMonth, rm.card?.expirationYear, trackExpiry, out int month, out int year))
+            if (!CardData.TryGetExpiry(expMonth, expYear, trackExpiry, out int month, out int year))
             {
                 message = "INVALID EXPIRATION DATE";
                 return ReasonInvalidField;
@@ -222,11 +256,11 @@ namespace FreewayGateway
             return reply;
         }
 
-        private void Remember(string requestId, string amount, string torKey)
+        private void Remember(string requestId, Transaction t, string torKey)
         {
             lock (_lock)
             {
-                _byRequestId[requestId] = new Transaction { Amount = amount };
+                _byRequestId[requestId] = t;
                 if (!string.IsNullOrEmpty(torKey))
                     _requestIdByTorKey[torKey] = requestId;
             }

@@ -1,6 +1,7 @@
 // Part of the Freeway gateway stand-in: remembers the card behind each token the stand-in issued
 // (runTransaction token creation, CardStor Submit, Tempoe Tokenize), so the Tardis service can
-// turn a token back into its card. Tokens derive from the card alone, so one vault serves all.
+// turn a token back into its card and a payment on a token is decided on that card. Tokens derive
+// from the card alone, so one vault serves all.
 using System.Collections.Concurrent;
 
 namespace FreewayGateway

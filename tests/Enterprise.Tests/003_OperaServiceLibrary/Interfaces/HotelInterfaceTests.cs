@@ -109,11 +109,16 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
 
         private const string OpiNs = " xmlns=\"http://oracle.hgbu.com/OraclePaymentInterface\"";
 
+        private XElement OpiTokenRequest(string sequenceNo) => Post("/OPI/", "<TokenRequest" + OpiNs + "><SequenceNo>" + sequenceNo +
+            "</SequenceNo><TransType>17</TransType><SiteId>S1</SiteId><CardInfo><Record>1</Record><PAN>" + Pan + "</PAN><ExpiryDate>" +
+            Future.Substring(2) + Future.Substring(0, 2) + "</ExpiryDate></CardInfo><TokenType>99</TokenType></TokenRequest>");
+
         [Fact]
         public void OpiSaleOnTheGatewaysTokenIsApproved()
         {
+            string token = (string)OpiTokenRequest("000100").Element("CardInfo").Element("TransToken");
             var rsp = Post("/OPI/", "<TransactionRequest" + OpiNs + "><SequenceNo>000101</SequenceNo><TransType>01</TransType>" +
-                "<TransAmount>1234</TransAmount><TransCurrency>840</TransCurrency><TransToken>" + CardData.Token(Pan, null) +
+                "<TransAmount>1234</TransAmount><TransCurrency>840</TransCurrency><TransToken>" + token +
                 "</TransToken><ExpiryDate>" + Future.Substring(2) + Future.Substring(0, 2) + "</ExpiryDate>" +
                 "<TransDateTime>2024-05-01T10:00:00</TransDateTime><CardPresent>0</CardPresent><SiteId>S1</SiteId>" +
                 "<WSNo>WS1</WSNo><GuestNo>1001</GuestNo><IndustryCode>1</IndustryCode></TransactionRequest>");
@@ -126,9 +131,7 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
         [Fact]
         public void OpiTokenRequestReturnsTheGatewaysTokenForTheCard()
         {
-            var rsp = Post("/OPI/", "<TokenRequest" + OpiNs + "><SequenceNo>000102</SequenceNo><TransType>17</TransType>" +
-                "<SiteId>S1</SiteId><CardInfo><Record>1</Record><PAN>" + Pan + "</PAN><ExpiryDate>" + Future.Substring(2) + Future.Substring(0, 2) +
-                "</ExpiryDate></CardInfo><TokenType>99</TokenType></TokenRequest>");
+            var rsp = OpiTokenRequest("000102");
 
             Assert.Equal("00", (string)rsp.Element("RespCode"));
             Assert.Equal(CardData.Token(Pan, null), (string)rsp.Element("CardInfo").Element("TransToken"));
