@@ -1,5 +1,6 @@
 // Stand-in for the asset-management server (AMA) that RemoteUpdateService and the
-// PellaRen.AssetManagement.Client library call: device activation, the command channel
+// PellaRen.AssetManagement.Client library call: device activation (by key, or by store and
+// terminal id at <activationUrl>ActivateMiddleware), the command channel
 // (check, list, status reports), ecosystem events, and a blob store for payloads and uploads.
 // It listens on loopback only and keeps everything it is sent, in memory and under its data folder.
 using System;
@@ -19,6 +20,8 @@ namespace AssetManagementServer
         private readonly object _sync = new object();
         private readonly HttpListener _listener = new HttpListener();
         private readonly HashSet<string> _activationKeys;
+        /// <summary>The "storeId:terminalId" pairs that activate at ActivateMiddleware.</summary>
+        private readonly HashSet<string> _storeTerminals;
         private readonly string _dataDirectory;
         private Thread _thread;
 
@@ -26,7 +29,7 @@ namespace AssetManagementServer
         private readonly Dictionary<string, string> _registrations = new Dictionary<string, string>();
         private readonly List<JObject> _pendingCommands = new List<JObject>();
 
-        public AmaStandIn(string prefix, string dataDirectory, IEnumerable<string> activationKeys)
+        public AmaStandIn(string prefix, string dataDirectory, IEnumerable<string> activationKeys, IEnumerable<string> storeTerminals = null)
         {
             var uri = new Uri(prefix);
             if (!uri.IsLoopback)
@@ -38,6 +41,7 @@ namespace AssetManagementServer
             _dataDirectory = Directory.CreateDirectory(dataDirectory).FullName;
             Directory.CreateDirectory(BlobDirectory);
             _activationKeys = new HashSet<string>(activationKeys ?? Enumerable.Empty<string>());
+            _storeTerminals = new HashSet<string>(storeTerminals ?? Enumerable.Empty<string>());
             _listener.Prefixes.Add(Prefix);
         }
 
@@ -49,9 +53,6 @@ namespace AssetManagementServer
         public List<JObject> CommandEvents { get; } = new List<JObject>();
 
         public List<JObject> EcosystemEvents { get; } = new List<JObject>();
-
-        /// <summary>Every request line, e.g. "GET /cmd/commands/check/…".</summary>
-        public List<string> Requests { get; } = new List<string>();
 
         public void Start()
         {
@@ -66,14 +67,6 @@ namespace AssetManagementServer
             lock (_sync)
             {
                 _pendingCommands.Add(command);
-            }
-        }
-
-        public void AddActivationKey(string key)
-        {
-            lock (_sync)
-            {
-                _activationKeys.Add(key);
             }
         }
 
@@ -116,10 +109,6 @@ namespace AssetManagementServer
             var request = context.Request;
             var path = request.Url.AbsolutePath;
             var body = ReadBody(request);
-            lock (_sync)
-            {
-                Requests.Add(request.HttpMethod + " " + request.Url.PathAndQuery);
-            }
             Log(request.HttpMethod + " " + request.Url.PathAndQuery);
 
             var segments = path.Trim('/').Split('/');
@@ -127,7 +116,7 @@ namespace AssetManagementServer
 
             if (method == "POST" && segments[0] == "activation")
             {
-                Activate(context.Response, Encoding.UTF8.GetString(body));
+                Activate(context.Response, Encoding.UTF8.GetString(body), segments.Length > 1 && segments[1] == "ActivateMiddleware");
             }
             else if (segments[0] == "blob" && segments.Length > 1)
             {
@@ -183,23 +172,36 @@ namespace AssetManagementServer
             }
         }
 
-        private void Activate(HttpListenerResponse response, string body)
+        /// <summary>
+        /// Activation by key (a JSON string), or by store and terminal id (a JSON object with
+        /// storeId, terminalId and an optional clientId).
+        /// </summary>
+        private void Activate(HttpListenerResponse response, string body, bool byStoreAndTerminal)
         {
             string key;
             try
             {
-                key = JsonConvert.DeserializeObject<string>(body);
+                if (byStoreAndTerminal)
+                {
+                    var ids = JObject.Parse(body);
+                    key = (string)ids["storeId"] + ":" + (string)ids["terminalId"];
+                }
+                else
+                {
+                    key = JsonConvert.DeserializeObject<string>(body);
+                }
             }
             catch (JsonException)
             {
-                Respond(response, 400, "text/plain", "The activation key is sent as a JSON string");
+                Respond(response, 400, "text/plain", byStoreAndTerminal
+                    ? "The store and terminal ids are sent as a JSON object" : "The activation key is sent as a JSON string");
                 return;
             }
 
             lock (_sync)
             {
-                // An unknown key gets an empty 200, as the client expects.
-                if (key == null || !_activationKeys.Contains(key))
+                // An unknown key or store/terminal pair gets an empty 200, as the client expects.
+                if (key == null || !(byStoreAndTerminal ? _storeTerminals : _activationKeys).Contains(key))
                 {
                     Respond(response, 200, "application/json", "");
                     return;
@@ -208,7 +210,7 @@ namespace AssetManagementServer
                 var machineKey = Guid.NewGuid().ToString();
                 var passwordKey = Guid.NewGuid().ToString("N");
                 _registrations[machineKey] = passwordKey;
-                Keep("registrations.jsonl", new JObject { ["machineKey"] = machineKey, ["activationKey"] = key });
+                Keep("registrations.jsonl", new JObject { ["machineKey"] = machineKey, [byStoreAndTerminal ? "storeTerminal" : "activationKey"] = key });
                 Respond(response, 200, "application/json", JsonConvert.SerializeObject(new { machineKey, passwordKey }));
             }
         }

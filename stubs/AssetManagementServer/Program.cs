@@ -1,6 +1,7 @@
 // Stand-in for the asset-management server (see AmaStandIn): start it on loopback from the command
 // line, e.g. mono AssetManagementServer.exe --prefix http://127.0.0.1:8765/ --data ama-data --key KEY1
-// [--commands commands.json]. Commands can also be queued while it runs: POST /admin/commands.
+// [--store-terminal STORE:TERMINAL] [--commands commands.json]. Commands can also be queued while it
+// runs: POST /admin/commands.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,6 +17,7 @@ namespace AssetManagementServer
             var prefix = "http://127.0.0.1:8765/";
             var data = "ama-data";
             var keys = new List<string>();
+            var storeTerminals = new List<string>();
             string commandsFile = null;
 
             for (int i = 0; i + 1 < args.Length; i += 2)
@@ -25,6 +27,7 @@ namespace AssetManagementServer
                     case "--prefix": prefix = args[i + 1]; break;
                     case "--data": data = args[i + 1]; break;
                     case "--key": keys.Add(args[i + 1]); break;
+                    case "--store-terminal": storeTerminals.Add(args[i + 1]); break;
                     case "--commands": commandsFile = args[i + 1]; break;
                     default:
                         Console.Error.WriteLine("Unknown option " + args[i]);
@@ -32,7 +35,7 @@ namespace AssetManagementServer
                 }
             }
 
-            using (var server = new AmaStandIn(prefix, data, keys))
+            using (var server = new AmaStandIn(prefix, data, keys, storeTerminals))
             {
                 if (commandsFile != null)
                 {
