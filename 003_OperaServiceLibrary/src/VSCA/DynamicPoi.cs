@@ -543,7 +543,7 @@ namespace OperaServiceLibrary.VSCA
                 tranCookie = _tranCookie,
                 Template = new ServerRequestTemplate
                 {
-                    POSRequest = CreateNewPosRequest(invoice, merchRefCode, reqType),
+                    POSRequest = CreateNewPosRequest(invoice, merchRefCode, amount, reqType),
                 },
                 SafMode = (amount <= _floorLimit) ? StoreAndForwardMode.Yes : StoreAndForwardMode.No,
                 SuppressSignature = suppressSignature,
@@ -552,7 +552,11 @@ namespace OperaServiceLibrary.VSCA
             return req;
         }
 
-        private POSRequest CreateNewPosRequest(string invoice, string merchRefCode, POSRequestType reqType)
+        /// <summary>
+        /// The lane makes the gateway's sale from this template, so it carries the amount as its
+        /// charge amount (the tender amount only sets up the device).
+        /// </summary>
+        private POSRequest CreateNewPosRequest(string invoice, string merchRefCode, decimal amount, POSRequestType reqType)
         {
             var acReq = new POSRequest
             {
@@ -561,6 +565,7 @@ namespace OperaServiceLibrary.VSCA
                 RegisterNumber = _registerNumber,
                 InvoiceNumber = invoice,
                 InvoiceDate = DateTime.Now.ToString(),
+                ChargeAmount = amount,
                 RequestType = reqType,
                 ClientEnvironment = _clientEnviroment,
                 MerchantReferenceCode = merchRefCode,

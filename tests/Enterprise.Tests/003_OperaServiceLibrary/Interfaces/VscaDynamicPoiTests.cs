@@ -85,7 +85,8 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
                     case "beginPayment":
                         var payment = Read<BeginPaymentRequest>(ctx);
                         rsp = _t._lane.DispatchBeginPayment(payment);
-                        var reply = new POSResponse { Decision = "A", ApprovalCode = "AP1234", ApprovedAmount = payment.TenderAmount, RequestId = "RQ77", TransactionId = "5150", CardType = "visa" };
+                        // The gateway's sale is made from the template: it approves the template's amount.
+                        var reply = new POSResponse { Decision = "A", ApprovalCode = "AP1234", ApprovedAmount = payment.Template.POSRequest.ChargeAmount ?? 0m, RequestId = "RQ77", TransactionId = "5150", CardType = "visa" };
                         _t._lane.PostEventFromUI(new TransactionEvent(TransactionEventType.PaymentApproved, new TransactionEventData
                         {
                             Card = Card,
