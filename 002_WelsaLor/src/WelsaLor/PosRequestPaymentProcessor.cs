@@ -87,11 +87,16 @@ namespace WelsaLor
         }
 
         /// <summary>
-        /// Voids the transaction this processor authorized; with none authorized there is nothing
-        /// to reverse and null is returned.
+        /// Voids the transaction this processor authorized (as a POS Void of its request id) and
+        /// answers with the decision and error given. A declined authorization has nothing to
+        /// reverse: its decline stays the answer. With none authorized null is returned.
         /// </summary>
         public PaymentProcessorResponseData Abort(string reversalReasonCode, string decisionCode, string errorCode, string errorMessage)
         {
+            if (_finalAuthorizationResult != null && !_finalAuthorizationResult.IsApproved)
+            {
+                return _finalAuthorizationResult;
+            }
             if (string.IsNullOrEmpty(_lastTransactionId))
             {
                 return null;
@@ -99,12 +104,13 @@ namespace WelsaLor
 
             _logger.LogMessage(MsrLogLevel.Info, "Reversing {0}: reason {1}, decision {2}, error {3} {4}", _lastTransactionId, reversalReasonCode, decisionCode, errorCode, errorMessage);
             TransactionRequest treq = CreateTransactionRequest(TransactionType.Void);
+            treq.IsRefund = true;
             treq.RequestId = _lastTransactionId;
-            TransactionResponse trsp = _dispatcher.AuthorizePayment(treq, true);
+            _dispatcher.AuthorizePayment(treq, true);
             return new PaymentProcessorResponseData
             {
-                IsApproved = trsp.Decision == "A",
-                ResponseObject = ToPosResponse(trsp)
+                IsApproved = false,
+                ResponseObject = ToPosResponse(new TransactionResponse { RequestId = _lastTransactionId, Decision = decisionCode, ErrorCode = errorCode, Message = errorMessage })
             };
         }
 

@@ -1,7 +1,14 @@
 using System;
+using System.Collections.Specialized;
+using System.Configuration;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using FreewayGateway;
 using MsrLib;
+using MsrLib.Logging;
 using MsrLib.Mock;
 using WelsaLor;
 using WelsaLor.PoiDrivers;
@@ -88,6 +95,65 @@ namespace Enterprise.Tests.FreewaySusannaService
             Assert.NotNull(result.Result);
             Assert.Equal(PaymentDriverEventType.PaymentApproved, result.Result.EventType);
             Assert.True(result.Result.PaymentResponseData.IsApproved);
+        }
+
+        [Fact]
+        public void ALaneDeclineKeepsTheGatewaysReason()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            using (var gateway = new GatewayServer(port))
+            {
+                gateway.Start();
+                // The step-by-step payment's processor reaches the gateway named by freewayUrl.
+                new CardStorService().Dispose();
+                NameValueCollection settings = ConfigurationManager.AppSettings;
+                typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings, false);
+                settings["freewayUrl"] = gateway.BaseUrl + "Freeway/";
+                try
+                {
+                    MsrLibKernel.GetLane(8, true).SetLaneOpen(true);
+                    MockMsrDevice mock = MsrLibKernel.CreateMockDevice(8, new MsrDeviceProperties { DevicePath = "MOCKLANE8" });
+                    // The terminal asks to authorise an expired card and, declined by the host,
+                    // fails the payment as the RBA driver does.
+                    mock.ContinuePayment += (s, e) =>
+                    {
+                        var auth = new MockOperationEventData();
+                        auth._data.Track2 = (SecretString)";4012888888881881=20011010000000000000?";
+                        auth._data.EntryMode = "swiped";
+                        auth._data.CardType = "credit";
+                        auth._data.TransactionAmount = 12.34m;
+                        mock.RaiseAuthorizeEvent(auth);
+                    };
+                    mock.AuthorizeCompleted += (s, e) =>
+                    {
+                        var failed = new MockOperationEventData { Result = MsrOperationResult.HostDecline };
+                        failed._data.OperationComplete = true;
+                        mock.FailOperation(failed);
+                    };
+                    var template = new POSRequest { RequestType = POSRequestType.Sale, ChargeAmount = 12.34m, MerchantReferenceCode = "LANEDECLINE" };
+                    var driver = new MsrLibPaymentDriver(mock.DeviceInstance, new PosRequestPaymentProcessor(template, null, NullMsrLogger.NullLogger));
+
+                    Task<PaymentDriverEvent> result = driver.RunPaymentAsync(
+                        new PaymentDriverPaymentOptions { PaymentMode = PaymentMode.Purchase, Amount = 12.34m, SuppressSignature = true }, new NoPos());
+                    var card = new MockOperationEventData();
+                    card._data.Track2 = (SecretString)";4012888888881881=20011010000000000000?";
+                    card._data.EntryMode = "swiped";
+                    mock.RaiseCardReadEvent(card);
+
+                    Assert.True(result.Wait(TimeSpan.FromSeconds(20)));
+                    Assert.Equal(PaymentDriverEventType.PaymentDeclined, result.Result.EventType);
+                    var reply = (POSResponse)result.Result.PaymentResponseData.ResponseObject;
+                    Assert.Equal("R", reply.Decision);
+                    Assert.Equal("202", reply.ErrorCode);
+                }
+                finally
+                {
+                    settings.Remove("freewayUrl");
+                }
+            }
         }
     }
 }
