@@ -26,7 +26,8 @@ namespace RbaTerminal
             "              SerialNumber; --prop adds or replaces one)\n" +
             "  --serial    unit serial number (default 12345678); --rba-version: unit data field 8 (default 2300)\n" +
             "  --pen       report a signature pen (the driver then asks for signatures)\n" +
-            "  --spin-the-bin  Spin-the-BIN mode: each card is offered in a 19. request before the 50.\n" +
+            "  --spin-the-bin  Spin-the-BIN mode: each card is offered in a 19. request and held until the host\n" +
+            "              answers it, before the 50. (a card read before the amount is known needs this)\n" +
             "  --ack-timeout  ms to wait for an ACK before sending again (default 15000)\n" +
             "  --once      exit when the connection ends instead of dialling again";
 

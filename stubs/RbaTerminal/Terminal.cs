@@ -559,6 +559,13 @@ namespace RbaTerminal
                 _log("No input for the " + id + " prompt");
                 return;
             }
+            // A form the customer answers with a card (a line display form has no button to press)
+            // stays on the screen; the card is kept for the sale.
+            if (id == "24." && (answer.Track1 != null || answer.Track2 != null))
+            {
+                _heldCard = answer;
+                return;
+            }
             WaitIdle();
             switch (id)
             {
