@@ -22,8 +22,8 @@ namespace RbaTerminal
             "                %B4111111111111111^DOE/JOHN^2512101?;4111111111111111=2512101?   both tracks\n" +
             "                4111111111111111 2512                         keyed PAN and expiry (YYMM)\n" +
             "              optional words: pin=1234  cashback=<cents>  tap; a line 'cancel' presses cancel\n" +
-            "  --poi-proxy send the POI proxy init message first (properties Host, DevicePath, Driver=rba,\n" +
-            "              SerialNumber; --prop adds or replaces one)\n" +
+            "  --poi-proxy send the POI proxy init message first (properties Host, DevicePath, Driver=rba;\n" +
+            "              --prop adds or replaces one)\n" +
             "  --serial    unit serial number (default 12345678); --rba-version: unit data field 8 (default 2300)\n" +
             "  --pen       report a signature pen (the driver then asks for signatures)\n" +
             "  --spin-the-bin  Spin-the-BIN mode: each card is offered in a 19. request before the 50.\n" +
@@ -76,7 +76,6 @@ namespace RbaTerminal
             if (!props.ContainsKey("Host")) props["Host"] = Environment.MachineName;
             if (!props.ContainsKey("DevicePath")) props["DevicePath"] = "RBA-" + state.Serial;
             if (!props.ContainsKey("Driver")) props["Driver"] = "rba";
-            if (!props.ContainsKey("SerialNumber")) props["SerialNumber"] = state.Serial;
 
             TextReader input = cardsPath == "-" ? Console.In : new StreamReader(cardsPath);
             var cards = new CardSource(input, Log);

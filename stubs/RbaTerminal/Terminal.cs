@@ -5,10 +5,11 @@
 // from its input (first in a "19." Spin-the-BIN request when that mode is on) in a "50."
 // authorisation request, takes the host's "50." answer, captures a signature when its cards.dat
 // entry asks for one, and ends the transaction with "10.x". Outside a sale it answers prompts from
-// the next input line (21./27. keyed entry, 24. forms, 25. terms), stores 62. files, signs for a
-// 20. and reboots on 97. Other messages are ACKed and logged.
+// the next input line (21./27. keyed entry, 24. forms, 25. terms), keeps 62. files by name and finds
+// them for 63., signs for a 20. and reboots on 97. Other messages are ACKed and logged.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using System.Threading;
@@ -40,7 +41,8 @@ namespace RbaTerminal
         private volatile bool _signing;
         private readonly BlockingCollection<string> _stbReplies = new BlockingCollection<string>();
         private int _stbCounter;
-        private int _fileSize;
+        private string _fileName;
+        private List<byte> _file = new List<byte>();
 
         public Terminal(TerminalState state, CardSource cards, Action<string> log)
         {
@@ -169,6 +171,10 @@ namespace RbaTerminal
                     break;
                 case "62.":
                     Reply(FileSegment(m));
+                    break;
+                case "63.":
+                    lock (_s) value = _s.FindFile(m.Substring(3));
+                    Reply("63." + value);
                     break;
                 case "97.":
                     lock (_s) _s.RebootCount++;
@@ -524,8 +530,8 @@ namespace RbaTerminal
 
         /// <summary>
         /// 62. + segment type (1 first, 2 next, 0 last, 3 only) + '8' + number (2) + "0000" + unpack + fast
-        /// flag, the first also the file name and FS, then the data (255 escapes the next byte). Each
-        /// segment is answered 62.0; the last with the file's size. The file itself is not kept.
+        /// flag, the first also the file name and FS, then the data (255 escapes the next byte: 255, or the
+        /// byte + 32). Each segment is answered 62.0; the last with the file's size, and the file is kept.
         /// </summary>
         private string FileSegment(string m)
         {
@@ -534,16 +540,23 @@ namespace RbaTerminal
             string data = m.Substring(13);
             if (m[3] == '1' || m[3] == '3')
             {
-                _fileSize = 0;
-                data = data.Substring(data.IndexOf(FS) + 1);
+                int fs = data.IndexOf(FS);
+                _fileName = fs < 0 ? "" : data.Substring(0, fs);
+                _file = new List<byte>();
+                data = data.Substring(fs + 1);
             }
             for (int i = 0; i < data.Length; i++)
             {
-                if (data[i] == '\xff')
-                    i++;
-                _fileSize++;
+                if (data[i] == '\xff' && i + 1 < data.Length)
+                    _file.Add(data[++i] == '\xff' ? (byte)255 : (byte)(data[i] - 32));
+                else
+                    _file.Add((byte)data[i]);
             }
-            return m[3] == '0' || m[3] == '3' ? "62.0" + _fileSize.ToString(CultureInfo.InvariantCulture) : "62.0";
+            if (m[3] != '0' && m[3] != '3')
+                return "62.0";
+            lock (_s) _s.Files[TerminalState.FileName(_fileName)] = _file.ToArray();
+            _log("File " + _fileName + " written (" + _file.Count + " bytes)");
+            return "62.0" + _file.Count.ToString(CultureInfo.InvariantCulture);
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 // Stands in for the memory of an RBA payment terminal: its identity (unit data, health counters),
 // its configuration parameters (group/index -> value, read by 61. and written by 60.), its variables
-// (read by 29. and set by 28.), its PIN key with key serial number, and the transaction in progress.
+// (read by 29. and set by 28.), the files written to it (62., found by 63.), its PIN key with key
+// serial number, and the transaction in progress.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -41,6 +42,8 @@ namespace RbaTerminal
 
         public readonly Dictionary<string, string> Variables = new Dictionary<string, string>();
         private readonly Dictionary<string, string> _config = new Dictionary<string, string>();
+        // Files written by 62., by name.
+        public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
 
         // PIN encryption key (TDES) and the key serial number that counts up with each PIN block.
         public byte[] PinKey = Hex("0123456789ABCDEFFEDCBA9876543210");
@@ -128,6 +131,37 @@ namespace RbaTerminal
             return string.Join("\x1c", Num(SwipeCount), "0", "0", "0", Num(SignatureCount), Num(RebootCount), Product, Serial,
                 OsVersion, RbaVersion, SecurityModuleVersion, TdaVersion, EftlVersion, EftpVersion, Num(RamFreeKb), Num(RomFreeKb),
                 AssemblyDate, "", Pen ? "OK" : "UNSUPPORTED_DEVICE", AppName, Manufacturer, DigitizerVersion);
+        }
+
+        /// <summary>
+        /// 63. find file (path, then FS and a hash id when a hash is asked for): "0" + size, and with hash
+        /// id 1 FS and the file's CRC-32 in hex; "1" when the terminal holds no file of that name.
+        /// </summary>
+        public string FindFile(string request)
+        {
+            string[] f = request.Split('\x1c');
+            byte[] file;
+            if (!Files.TryGetValue(FileName(f[0]), out file))
+                return "1";
+            return "0" + Num(file.Length) + (f.Length > 1 && f[1] == "1" ? "\x1c" + Crc32(file).ToString("X8") : "");
+        }
+
+        /// <summary>A file's name without its folder: "/HOST/WELCOME.TXT" is WELCOME.TXT.</summary>
+        public static string FileName(string path)
+        {
+            return path.Substring(path.LastIndexOfAny(new[] { '/', '\\' }) + 1);
+        }
+
+        private static uint Crc32(byte[] data)
+        {
+            uint crc = 0xFFFFFFFF;
+            foreach (byte b in data)
+            {
+                crc ^= b;
+                for (int k = 0; k < 8; k++)
+                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
+            }
+            return ~crc;
         }
 
         private static string Num(int n)
