@@ -36,6 +36,9 @@ namespace FreewayGateway
         private readonly Dictionary<string, string> _requestIdByTorKey = new Dictionary<string, string>();
         private long _sequence;
 
+        /// <summary>The rate table of the currency conversion service; none makes every card ineligible.</summary>
+        public DccRates DccRates { get; set; }
+
         /// <summary>Request ids of the authorisations reversed by a void or a timeout reversal.</summary>
         public bool IsReversed(string requestId)
         {
@@ -56,6 +59,9 @@ namespace FreewayGateway
             }
             if (IsRun(rm.voidService?.run))
                 return Reverse(reply, rm.orderRequestID, rm.orderRequestID, false);
+
+            if (IsRun(rm.dccService?.run))
+                return DccRates.Answer(DccRates, reply, rm);
 
             bool auth = IsRun(rm.ccAuthService?.run);
             bool credit = IsRun(rm.ccCreditService?.run);
@@ -95,6 +101,8 @@ namespace FreewayGateway
                     reconciliationID = reason == null ? requestId.Substring(requestId.Length - 16) : null,
                     partialAmount = "N",
                 };
+            if (auth && reason == null && rm.dcc?.enabled == "Y")
+                reply.dccReply = DccRates?.Quote(pan, amount);
             if (auth && capture && reason == null)
                 reply.ccCaptureReply = new CCCaptureReply
                 {

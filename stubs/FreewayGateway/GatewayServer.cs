@@ -2,8 +2,8 @@
 // that answers the SOAP runTransaction call of SoapClient (RequestMessage -> ReplyMessage, decided
 // by Authorizer), the CardStor Submit and Tempoe Tokenize SOAP calls of the wsdl proxies
 // (TokenServices), the Tardis DecryptToken call of TardisLib (TardisService), and
-// GET /Freeway/HealthCheck.ashx. SOAP calls are told apart by the element in
-// the SOAP body, so any POST path works.
+// GET /Freeway/HealthCheck.ashx and /DCC/BinRanges.txt (the BINs of the DCC rate table). SOAP
+// calls are told apart by the element in the SOAP body, so any POST path works.
 using System;
 using System.IO;
 using System.Net;
@@ -76,6 +76,11 @@ namespace FreewayGateway
                 if (ctx.Request.HttpMethod == "GET" && path.EndsWith("/HealthCheck.ashx", StringComparison.OrdinalIgnoreCase))
                 {
                     Write(ctx, 200, "text/plain", "OK");
+                    return;
+                }
+                if (ctx.Request.HttpMethod == "GET" && path.EndsWith("/DCC/BinRanges.txt", StringComparison.OrdinalIgnoreCase))
+                {
+                    Write(ctx, 200, "text/plain", Authorizer.DccRates?.BinRanges() ?? "");
                     return;
                 }
                 if (ctx.Request.HttpMethod != "POST")
