@@ -716,6 +716,7 @@ namespace OperaServiceLibrary
 				PromptForTip = preq.PromptForTip,
 				TipPrompts = preq.TipPrompts,
 				PercentTip = preq.PercentTip,
+				PromptForDcc = "Y".Equals(preq.UseDCC, StringComparison.OrdinalIgnoreCase),
 				CashBackAmount = preq.CashbackAmount,
 				RegisterNumber = preq.RegisterNumber,
 				Recurring = preq.Recurring,
