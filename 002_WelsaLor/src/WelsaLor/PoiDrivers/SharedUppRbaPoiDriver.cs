@@ -92,6 +92,7 @@ namespace WelsaLor.PoiDrivers
 					switch (eventResult.Event.EventType)
 					{
 						case MsrEventType.UserInput:
+						case MsrEventType.FormButton:
 							var input = eventResult.Event.InputData?.GetSecuredString();
 							if (!string.IsNullOrEmpty(input))
 							{
