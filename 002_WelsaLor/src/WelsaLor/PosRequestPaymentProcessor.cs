@@ -1,3 +1,5 @@
+using System.Globalization;
+using Freeway.Clients.SoapWebReference;
 using MsrLib;
 using MsrLib.Logging;
 using WelsaLor.PoiDrivers;
@@ -152,30 +154,24 @@ namespace WelsaLor
 
         public DccRateResponseData GetDccRate(PaymentStateData psd, CardSwipeEvents e)
         {
-            // The template's UseDCC decides whether a rate is asked for at all.
-            if (!"Y".Equals(_posRequest.UseDCC, System.StringComparison.OrdinalIgnoreCase))
-            {
-                return null;
-            }
-
+            // The rate is asked for in a dccService request of its own, on the card's BIN and the
+            // amount (the flow engine turns the template's UseDCC off when the device offers DCC).
             TransactionRequest treq = CreateTransactionRequest(GetTransactionType(RequestType));
-            treq.DCCInquiryOnly = true;
-            treq.PromptForDcc = true;
-            FigaroAuthorizeResponseData ard = _dispatcher.AuthorizePayment(treq, psd, e, true);
-            if (!ard.useDCC)
+            decimal amount = e.TransactionAmount ?? treq.TransactionAmount;
+            ReplyMessage reply = _dispatcher.RunFreewayRequest(new RequestMessage
             {
-                return null;
-            }
-
-            return new DccRateResponseData
-            {
-                rate = ard.exchangeRate,
-                margin = ard.margin,
-                foreignAmount = ard.foreignAmount,
-                foreignCurrency = ard.foreignCurrency,
-                foreignCurrencyAlpha = ard.foreignCurrencyAlpha,
-                foreignCurrencyScale = ard.foreignCurrencyScale,
-            };
+                clientId = treq.ClientId,
+                storeId = treq.StoreId,
+                terminalId = treq.TerminalId,
+                dccService = new DccService
+                {
+                    run = "true",
+                    amount = amount.ToString($"F{ CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalDigits }", CultureInfo.InvariantCulture),
+                    bin = psd.MaskedCardNumber.Substring(0, 6),
+                },
+                pos = new Pos { encMode = e.EncMode, trackKsn = e.TrackKsn, msrType = e.MsrType, track2e = e.Track2e },
+            }, true);
+            return new DccRateResponseData(amount, reply);
         }
 
         #endregion
