@@ -548,11 +548,19 @@ namespace RbaTerminal
 
         /// <summary>
         /// The customer answers a prompt with the next input line: 21./27. keyed entry (21.0 + the keys,
-        /// 21.1 cancelled), 24. form (24.0 + the button id, ESC when cancelled, CR with no button) and 25.
-        /// terms (25.0@ accepted, signed first on 25.1; 25.0B declined).
+        /// 21.1 cancelled), 24. form (24.0 + the button id, ESC when cancelled, CR with no button; on the
+        /// DCC form F takes the foreign currency, L the local one) and 25. terms (25.0@ accepted, signed
+        /// first on 25.1; 25.0B declined).
         /// </summary>
         private void Prompt(string id, string m)
         {
+            // The currency conversion form shows the driver's variables: home currency, foreign
+            // currency, rate, margin and foreign amount.
+            if (m.StartsWith("24.DCC_", StringComparison.Ordinal))
+                lock (_s)
+                    _log(string.Format(CultureInfo.InvariantCulture, "DCC offer: {0} {1:0.00} or {2} {3} (rate {4}, margin {5}%)",
+                        _s.GetVariable("000001"), _s.AmountCents / 100m, _s.GetVariable("000002"), _s.GetVariable("000005"),
+                        _s.GetVariable("000003"), _s.GetVariable("000004")));
             Card answer = _cards.Next();
             if (answer == null)
             {
