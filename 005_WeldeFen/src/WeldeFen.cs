@@ -32,6 +32,11 @@ namespace WeldeFen
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
+            // Mono answers InvokeRequired with false for a control that has no window yet, so the
+            // dispatcher's callbacks would make the windows of these hidden controls on their own
+            // thread, where they take no clicks: the windows are made here, on the form's thread.
+            foreach (Control c in new Control[] { btnUSD, btnForeign, btnDccOnDevice, pbSignature, prgBar })
+                _ = c.Handle;
             _dispatcher = new SusannaDispatcher(btnStatus, lblConnected, pbSignature, lblStatus, btnUSD, btnForeign, numLane, chkDccPrompting, btnWriteRBA, prgBar, btnDccOnDevice, this);
             // WriteLog is raised without a null check, so it is subscribed before connecting; Faulted
             // is attached to the channel at connect time.
