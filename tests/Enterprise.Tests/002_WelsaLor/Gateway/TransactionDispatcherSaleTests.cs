@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Specialized;
 using System.Configuration;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -124,7 +125,7 @@ namespace Enterprise.Tests.WelsaLorGateway
             _mock.SignatureVerifyCompleted += (s, e) => complete(true);
         }
 
-        private TransactionResponse Sale(string track2, decimal amount)
+        private TransactionResponse Sale(string track2, decimal amount, bool dcc = false)
         {
             Terminal(track2, amount);
             var request = new TransactionRequest
@@ -136,6 +137,7 @@ namespace Enterprise.Tests.WelsaLorGateway
                 TransactionAmount = amount,
                 TransactionType = TransactionType.Purchase,
                 TransactionMode = TransactionMode.SaleMode,
+                PromptForDcc = dcc,
             };
             return TransactionDispatcher.Dispatch(request, _lane);
         }
@@ -152,6 +154,54 @@ namespace Enterprise.Tests.WelsaLorGateway
             Assert.Equal(Authorizer.AuthorizationCode(rsp.RequestId), rsp.ApprovalCode);
             Assert.Equal(12.34m, rsp.ApprovedAmount);
             Assert.True(rsp.SigCaptured);
+        }
+
+        /// <summary>The agent's client (WeldeFen): takes the foreign currency when the lane shows the DCC offer.</summary>
+        private class ForeignCurrencyChooser : ISusannaCallBacks
+        {
+            public string[] Offer;
+            public void DisplayDCC(string[] lines)
+            {
+                Offer = lines;
+                // The cardholder answers after the lane has started waiting for the buttons.
+                ThreadPool.QueueUserWorkItem(_ => { Thread.Sleep(1500); new SusannaAgent().UseDCC(true); });
+            }
+            public void UpdateDeviceState(DeviceState state) { }
+            public void WriteLogEntry(LogLevel level, string log) { }
+            public void UpdateSignature(object blob) { }
+            public void DisplayFileWriteProgress(int total, int written) { }
+            public void UpdateDCCPrompt() { }
+            public void DisplayOnDeviceSettings(string[] dccInfo) { }
+        }
+
+        [Fact]
+        public void SaleWithDccAcceptedIsApprovedWithTheForeignAmountAndRate()
+        {
+            _gateway.Authorizer.DccRates = DccRates.Parse("401200 978 EUR 2 0.9134 3.5");
+            string bins = Path.GetTempFileName();
+            File.Delete(bins);
+            SetAppSetting("binRangeFile", bins);
+            SetAppSetting("binRangeURL", _gateway.BaseUrl + "DCC/BinRanges.txt");
+            var ui = new ForeignCurrencyChooser();
+            SusannaAgent.dispatcher = ui;
+            try
+            {
+                TransactionResponse rsp = Sale(";4012000033330026=" + Future + "101?", 12.34m, dcc: true);
+
+                Assert.Equal("A", rsp.Decision);
+                Assert.Equal(12.34m, rsp.ApprovedAmount);
+                Assert.Contains("EUR", ui.Offer[5]);
+                Assert.Equal("11.67", rsp.ForeignAmount);
+                Assert.Equal("0.945369", rsp.ExchangeRate);
+                Assert.Equal("EUR", rsp.ForeignCurrencyAlpha);
+            }
+            finally
+            {
+                SusannaAgent.dispatcher = null;
+                SetAppSetting("binRangeFile", null);
+                SetAppSetting("binRangeURL", null);
+                File.Delete(bins);
+            }
         }
 
         [Fact]
