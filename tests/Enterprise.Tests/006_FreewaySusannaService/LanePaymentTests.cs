@@ -98,6 +98,32 @@ namespace Enterprise.Tests.FreewaySusannaService
         }
 
         [Fact]
+        public void ACardReadBeforeBeginPaymentGetsItsAmount()
+        {
+            MsrLibKernel.GetLane(9, true).SetLaneOpen(true);
+            MockMsrDevice mock = MsrLibKernel.CreateMockDevice(9, new MsrDeviceProperties { DevicePath = "MOCKLANE9" });
+            // The terminal goes on with the payment options the lane gives it after the card read.
+            var amount = new TaskCompletionSource<decimal>();
+            mock.ContinuePayment += (s, e) => amount.TrySetResult(e.Options.TenderAmount);
+            var engine = new MsrLibPaymentFlowEngine(1, mock.DeviceInstance, null);
+
+            engine.BeginRead(new BeginReadRequest { TransType = TransType.Payment });
+            var card = new MockOperationEventData();
+            card._data.Track2 = (SecretString)";4111111111111111=29121010000012300000?";
+            card._data.EntryMode = "swiped";
+            mock.RaiseCardReadEvent(card);
+            engine.BeginPayment(new BeginPaymentRequest
+            {
+                TransMode = TransMode.Sale,
+                TenderAmount = 12.34m,
+                Template = new ServerRequestTemplate { POSRequest = new POSRequest { RequestType = POSRequestType.Sale, ChargeAmount = 12.34m } }
+            });
+
+            Assert.True(amount.Task.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Equal(12.34m, amount.Task.Result);
+        }
+
+        [Fact]
         public void ALaneDeclineKeepsTheGatewaysReason()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);

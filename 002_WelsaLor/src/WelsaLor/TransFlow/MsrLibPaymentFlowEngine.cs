@@ -136,6 +136,7 @@ namespace WelsaLor.TransFlow
                 EnableCardReadEvent = false,
                 PaymentMode = GetPaymentMode(request.TransMode, request.TenderAmount),
                 Amount = request.TenderAmount,
+                TenderAmount = request.TenderAmount,
                 ForcedEntryMode = request.ForcedEntryMode,
                 SignatureFormat = request.SignatureFormat,
                 SuppressSignature = request.SuppressSignature,
