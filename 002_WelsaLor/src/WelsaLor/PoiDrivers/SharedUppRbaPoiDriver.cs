@@ -112,6 +112,7 @@ namespace WelsaLor.PoiDrivers
 							result = DccElectionStatus.Error; //timeout
 							break;
 
+						case MsrEventType.KeyPressed when eventResult.Event.Key == MsrDeviceKeys.Cancel:
 						case MsrEventType.Cancel:
 							result = DccElectionStatus.Canceled;
 							break;
