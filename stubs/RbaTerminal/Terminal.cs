@@ -38,6 +38,10 @@ namespace RbaTerminal
         private BlockingCollection<string> _inbox = new BlockingCollection<string>();
         private RbaLink _link;
         private Card _heldCard;
+
+        // The forms this terminal holds that have no button (line display, messages, file transfer
+        // progress): the customer has nothing to press on them, so they take no input and get no reply.
+        private static readonly HashSet<string> DisplayForms = new HashSet<string> { "LNDISP.K3Z", "MSG.K3Z", "MSGTHICK.K3Z", "FILEOSD.K3Z" };
         private volatile bool _signing;
         private readonly BlockingCollection<string> _stbReplies = new BlockingCollection<string>();
         private int _stbCounter;
@@ -574,17 +578,12 @@ namespace RbaTerminal
                     _log(string.Format(CultureInfo.InvariantCulture, "DCC offer: {0} {1:0.00} or {2} {3} (rate {4}, margin {5}%)",
                         _s.GetVariable("000001"), _s.AmountCents / 100m, _s.GetVariable("000002"), _s.GetVariable("000005"),
                         _s.GetVariable("000003"), _s.GetVariable("000004")));
+            if (id == "24." && DisplayForms.Contains(m.Substring(3).Split(FS)[0]))
+                return;
             Card answer = _cards.Next();
             if (answer == null)
             {
                 _log("No input for the " + id + " prompt");
-                return;
-            }
-            // A form the customer answers with a card (a line display form has no button to press)
-            // stays on the screen; the card is kept for the sale.
-            if (id == "24." && (answer.Track1 != null || answer.Track2 != null))
-            {
-                _heldCard = answer;
                 return;
             }
             WaitIdle();

@@ -303,6 +303,7 @@ namespace WelsaLor
             tr.ForeignCurrencyAlpha = ard.foreignCurrencyAlpha;
             tr.ForeignCurrencyScale = ard.foreignCurrencyScale;
             tr.Margin = ard.margin;
+            tr.DccElected = ard.useDCC;
             // Only the first letter of the decision is kept. For example, ACCEPT gives "A" and
             // REJECT gives "R". An empty decision would fail here.
             tr.Decision = ard.Decision.Substring(0, 1);
@@ -1540,6 +1541,7 @@ namespace WelsaLor
                 ard.foreignCurrencyScale = rsp.dccReply.foreignCurrencyScale;
                 ard.foreignAmount = rsp.dccReply.foreignAmount;
                 ard.margin = rsp.dccReply.margin;
+                ard.useDCC = true;
             }
 
             // The receipt PAN, when present, replaces the masked number taken from the token.

@@ -247,6 +247,7 @@ namespace WelsaLor
                 ForeignCurrencyAlpha = trsp.ForeignCurrencyAlpha,
                 ForeignCurrencyScale = trsp.ForeignCurrencyScale,
                 Margin = trsp.Margin,
+                DCCAccepted = trsp.DccElected,
                 SignatureFormat = SignatureFormat,
             };
         }
