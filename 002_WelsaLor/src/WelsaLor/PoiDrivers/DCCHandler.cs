@@ -4,6 +4,7 @@ using Freeway.Clients.SoapWebReference;
 using MsrLib;
 using MsrLib.Enums;
 using MsrLib.Logging;
+using WelsaLor.Transactions.PaymentFlow;
 using WelsaLor.Utilities;
 
 namespace WelsaLor.PoiDrivers
@@ -262,8 +263,46 @@ namespace WelsaLor.PoiDrivers
         {
             DccElectionStatus retVal = DccElectionStatus.None;
             var dev = SynolixDispatcher.GetPoiDriver(this._device);
-            if (dev.CanDccPrompt) retVal = dev.DccPrompt(promptRequest);
+            if (dev.CanDccPrompt)
+            {
+                // The agent's client shows the offer while the terminal asks, and takes its
+                // buttons away once the terminal's prompt is over.
+                UpdateUI(ui => ui.DisplayOnDeviceSettings(CardReadEventHandler.GetDccUiMessage(promptRequest.TransactionAmount,
+                    RateDetails.rate, RateDetails.margin, RateDetails.foreignCurrencyAlpha, RateDetails.foreignAmount,
+                    System.Globalization.RegionInfo.CurrentRegion.ISOCurrencySymbol)));
+                try
+                {
+                    retVal = dev.DccPrompt(promptRequest);
+                }
+                finally
+                {
+                    UpdateUI(ui => ui.UpdateDCCPrompt());
+                }
+            }
             return retVal;
+        }
+
+        /// <summary>
+        /// Dropped when no UI is connected; a disposed or aborted channel is only logged.
+        /// </summary>
+        private void UpdateUI(Action<ISusannaCallBacks> update)
+        {
+            var dispatcher = SusannaAgent.getDispatcher();
+            if (dispatcher == null)
+                return;
+
+            try
+            {
+                update(dispatcher);
+            }
+            catch (ObjectDisposedException)
+            {
+                _logger.LogMessage(MsrLogLevel.Error, "Dispatcher was disposed!");
+            }
+            catch (System.ServiceModel.CommunicationObjectAbortedException e)
+            {
+                _logger.LogMessage(MsrLogLevel.Error, "3102" + e.Message);
+            }
         }
 
         protected DCCBinRange GetBinRange()

@@ -11,6 +11,19 @@ namespace Enterprise.Tests.WelsaLorPaymentFlow
     /// </summary>
     public class DccPromptTests
     {
+        /// <summary>The agent's client (WeldeFen): records the callbacks in order.</summary>
+        private class AgentClient : ISusannaCallBacks
+        {
+            public readonly System.Collections.Generic.List<string> Calls = new System.Collections.Generic.List<string>();
+            public void DisplayOnDeviceSettings(string[] dccInfo) { Calls.Add(string.Join("|", dccInfo)); }
+            public void UpdateDCCPrompt() { Calls.Add("over"); }
+            public void DisplayDCC(string[] lines) { }
+            public void UpdateDeviceState(DeviceState state) { }
+            public void WriteLogEntry(LogLevel level, string log) { }
+            public void UpdateSignature(object blob) { }
+            public void DisplayFileWriteProgress(int total, int written) { }
+        }
+
         [Fact]
         public void CancelOnTheDccFormKeepsTheHomeCurrency()
         {
@@ -25,9 +38,23 @@ namespace Enterprise.Tests.WelsaLorPaymentFlow
             DCCHandler handler = DCCHandlers.Get(mock.DeviceInstance, false, false);
             handler.RateDetails = new DccRateResponseData { foreignCurrencyAlpha = "EUR", rate = "0.945369", margin = "3.5", foreignAmount = "11.67" };
 
-            handler.ShowDccPrompt(new PaymentOptions { Amount = 12.34m }, new DccPromptRequest(12.34m, DccPromptStyle.Retail, handler.RateDetails));
+            var ui = new AgentClient();
+            SusannaAgent.dispatcher = ui;
+            try
+            {
+                handler.ShowDccPrompt(new PaymentOptions { Amount = 12.34m }, new DccPromptRequest(12.34m, DccPromptStyle.Retail, handler.RateDetails));
+            }
+            finally
+            {
+                SusannaAgent.dispatcher = null;
+            }
 
             Assert.Equal(DccElectionStatus.Canceled, handler.ElectionStatus);
+            // The agent's client showed the offer while the terminal asked, then was told the prompt was over.
+            Assert.Equal(2, ui.Calls.Count);
+            Assert.Contains("0.945369", ui.Calls[0]);
+            Assert.Contains("EUR 11.67", ui.Calls[0]);
+            Assert.Equal("over", ui.Calls[1]);
         }
     }
 }
