@@ -5,8 +5,9 @@
 // from its input (first in a "19." Spin-the-BIN request when that mode is on) in a "50."
 // authorisation request, takes the host's "50." answer, captures a signature when its cards.dat
 // entry asks for one, and ends the transaction with "10.x". Outside a sale it answers prompts from
-// the next input line (21./27. keyed entry, 24. forms, 25. terms), keeps 62. files by name and finds
-// them for 63., signs for a 20. and reboots on 97. Other messages are ACKed and logged.
+// the next input line (21./27. keyed entry, 24. forms, 25. terms), keeps 62. files by name, finds
+// them for 63. and reads them out for 65., signs for a 20. and reboots on 97. Other messages are
+// ACKed and logged.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -179,6 +180,10 @@ namespace RbaTerminal
                 case "63.":
                     lock (_s) value = _s.FindFile(m.Substring(3));
                     Reply("63." + value);
+                    break;
+                case "65.":
+                    lock (_s) value = _s.GetFile(m.Substring(3));
+                    Reply("65." + value);
                     break;
                 case "97.":
                     lock (_s) _s.RebootCount++;

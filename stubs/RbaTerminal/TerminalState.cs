@@ -1,7 +1,7 @@
 // Stands in for the memory of an RBA payment terminal: its identity (unit data, health counters),
 // its configuration parameters (group/index -> value, read by 61. and written by 60.), its variables
-// (read by 29. and set by 28.), the files written to it (62., found by 63.), its PIN key with key
-// serial number, and the transaction in progress.
+// (read by 29. and set by 28.), the files written to it (62., found by 63. and read by 65.), its PIN
+// key with key serial number, and the transaction in progress.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -44,6 +44,10 @@ namespace RbaTerminal
         private readonly Dictionary<string, string> _config = new Dictionary<string, string>();
         // Files written by 62., by name.
         public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
+        // The file a 65. read goes through (its path as asked) and the block last sent.
+        private string _readPath;
+        private int _readBlock;
+        private const int FileBlockSize = 2048;
 
         // PIN encryption key (TDES) and the key serial number that counts up with each PIN block.
         public byte[] PinKey = Hex("0123456789ABCDEFFEDCBA9876543210");
@@ -144,6 +148,31 @@ namespace RbaTerminal
             if (!Files.TryGetValue(FileName(f[0]), out file))
                 return "1";
             return "0" + Num(file.Length) + (f.Length > 1 && f[1] == "1" ? "\x1c" + Crc32(file).ToString("X8") : "");
+        }
+
+        /// <summary>
+        /// 65. get file: record type (1 from the start, 0 the next block), format (0 plain text, 1 base64),
+        /// path. Answered "0" + number of blocks, FS block number, FS the file's CRC-32 in hex, FS format,
+        /// FS the block (up to FileBlockSize bytes of the file); "1" when the terminal holds no file of
+        /// that name (or no read of it is under way), "2" when plain text is asked of a file that is not text.
+        /// </summary>
+        public string GetFile(string request)
+        {
+            byte[] file;
+            string path = request.Length < 3 ? "" : request.Substring(2);
+            if (!Files.TryGetValue(FileName(path), out file) || request[0] != '1' && path != _readPath)
+                return "1";
+            _readBlock = request[0] == '1' ? 1 : _readBlock + 1;
+            _readPath = path;
+            int blocks = Math.Max(1, (file.Length + FileBlockSize - 1) / FileBlockSize), start = (_readBlock - 1) * FileBlockSize;
+            if (_readBlock > blocks)
+                return "1";
+            bool base64 = request[1] == '1';
+            if (!base64 && Array.Exists(file, b => b < 32 && b != '\t' && b != '\r' && b != '\n'))
+                return "2";
+            int length = Math.Min(FileBlockSize, file.Length - start);
+            return "0" + Num(blocks) + "\x1c" + Num(_readBlock) + "\x1c" + Crc32(file).ToString("X8") + "\x1c" + (base64 ? "1" : "0") + "\x1c" +
+                   (base64 ? Convert.ToBase64String(file, start, length) : RbaLink.Encoding.GetString(file, start, length));
         }
 
         /// <summary>A file's name without its folder: "/HOST/WELCOME.TXT" is WELCOME.TXT.</summary>
