@@ -35,6 +35,9 @@ namespace Atlas.PalEngine
 
         private class PalPackageContextCollection : List<PalProfileEngine.PalPackageContext>, IDisposable
         {
+            /// <summary>A package of the profile that could not be opened; the executor reports it as not written.</summary>
+            public PackageNotWrittenEventArgs LoadError;
+
             public void Dispose()
             {
                 foreach (PalPackageContext ctx in this)
@@ -222,7 +225,10 @@ namespace Atlas.PalEngine
                         pkgctx.Dispose();
 
                     preopenedContexts.Dispose();
+                    preopenedContexts.Clear();
                     LogMessage("Error processing package {0}: {1}", entries[i].PackageDirectoryName, ex);
+                    preopenedContexts.LoadError = new PackageNotWrittenEventArgs(_deviceFactory.DeviceId, ex.Message,
+                        new PackageResult(entries[i].PackageDirectoryName, entries[i].PackageDirectoryName, "", "", PalPackageDbInfo.NotInstalled, null));
                     return false;
                 }
             }
@@ -255,7 +261,7 @@ namespace Atlas.PalEngine
             Dictionary<string, List< int > > duplicatePackages = new Dictionary<string, List< int > >();
 
             if (!GenerateVariantCollisionData(entries, preopenedContexts, duplicatePackages, forbiddenEntries))
-                return null;
+                return preopenedContexts;
 
             PalPackageContextCollection usableConfigs = new PalPackageContextCollection();
             for (int i = 0; i < entries.Length; ++i)
@@ -386,6 +392,13 @@ namespace Atlas.PalEngine
             {
                 using (packages)
                 {
+                    if (packages.LoadError != null)
+                    {
+                        if (PackageNotWritten != null)
+                            PackageNotWritten(packages.LoadError);
+                        return false;
+                    }
+
                     string deviceId = _deviceFactory.DeviceId;
 
                     foreach (PalProfileEngine.PalPackageContext ctx in packages)
@@ -525,7 +538,7 @@ namespace Atlas.PalEngine
             PalPackageContextCollection preopenedContexts = LoadProfilePackages(profileManifest, offSchedule, verbose);
             if (preopenedContexts == null) return null;
 
-            if (preopenedContexts.Count == 0)
+            if (preopenedContexts.Count == 0 && preopenedContexts.LoadError == null)
             {
                 if (verbose)
                     LogMessage("All packages from {0} are up-to-date.", PalEngineUtil.GetLocationName(profileManifest.BaseUri));

@@ -37,6 +37,9 @@ namespace Enterprise.Tests.WelsaLorPal
             protected override bool IsServiceInterruptionAllowed() { return true; }
             protected override int GetPalCheckInterval() { return 0; }
             protected override IPalUiControl GetUiControl() { return null; }
+
+            public readonly List<PackageNotWrittenEventArgs> NotWritten = new List<PackageNotWrittenEventArgs>();
+            protected override void OnPackageNotWritten(PackageNotWrittenEventArgs eventArgs) { NotWritten.Add(eventArgs); }
         }
 
         private static MockMsrDevice CreateTerminal(string serial, Dictionary<string, byte[]> written)
@@ -106,6 +109,31 @@ namespace Enterprise.Tests.WelsaLorPal
                 Assert.Empty(written);
                 Assert.Equal("not_installed", db.GetInstalledVersion(deviceId, "welcome").Variant);
             });
+        }
+
+        [Fact]
+        public void MissingPackageIsReportedAsNotWrittenAndNothingIsWritten()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "pal-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "profile.txt"), "nosuchpkg\n");
+            try
+            {
+                var written = new Dictionary<string, byte[]>();
+                MockMsrDevice mock = CreateTerminal("PAL" + Guid.NewGuid().ToString("N").Substring(0, 8), written);
+                var manager = new TestLanePalManager(mock.DeviceEndpoint, Path.Combine(dir, "profile.txt"), Path.Combine(dir, "device"));
+
+                Assert.True(manager.ForceCheckNow(true, true, "test"));
+
+                Assert.Empty(written);
+                PackageNotWrittenEventArgs report = Assert.Single(manager.NotWritten);
+                Assert.Equal("nosuchpkg", report.PackageData.PackageName);
+                Assert.Equal(MsrLibPalDeviceAdapterFactory.GetPoiDeviceIdentifier(mock.DeviceInstance), report.DeviceId);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
         }
 
         [Fact]
