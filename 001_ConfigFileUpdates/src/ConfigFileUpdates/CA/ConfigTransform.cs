@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
@@ -196,8 +197,8 @@ namespace ConfigFileUpdates.CA
                     // The transform set is used to update the AppSetting if it already exists,
                     // and the transform insertifmissing is used to add it if it doesn't exist already.
 
-                    transform.AppendLine($"    <add key=\"{keyValue.Key}\" value=\"{keyValue.Value}\" xdt:Transform=\"SetAttributes\" xdt:Locator=\"Condition(translate(@key,'ABCDEFGHIJKLMNOPQRSTUVWXYZ','abcdefghijklmnopqrstuvwxyz')='{keyValue.Key.ToLowerInvariant()}')\" />");
-                    transform.AppendLine($"    <add key=\"{keyValue.Key}\" value=\"{keyValue.Value}\" xdt:Transform=\"InsertIfMissing\" xdt:Locator=\"Condition(translate(@key,'ABCDEFGHIJKLMNOPQRSTUVWXYZ','abcdefghijklmnopqrstuvwxyz')='{keyValue.Key.ToLowerInvariant()}')\" />");
+                    transform.AppendLine($"    <add key=\"{keyValue.Key}\" value=\"{SecurityElement.Escape(keyValue.Value)}\" xdt:Transform=\"SetAttributes\" xdt:Locator=\"Condition(translate(@key,'ABCDEFGHIJKLMNOPQRSTUVWXYZ','abcdefghijklmnopqrstuvwxyz')='{keyValue.Key.ToLowerInvariant()}')\" />");
+                    transform.AppendLine($"    <add key=\"{keyValue.Key}\" value=\"{SecurityElement.Escape(keyValue.Value)}\" xdt:Transform=\"InsertIfMissing\" xdt:Locator=\"Condition(translate(@key,'ABCDEFGHIJKLMNOPQRSTUVWXYZ','abcdefghijklmnopqrstuvwxyz')='{keyValue.Key.ToLowerInvariant()}')\" />");
                 }
                 while (enumerator.MoveNext());
 
