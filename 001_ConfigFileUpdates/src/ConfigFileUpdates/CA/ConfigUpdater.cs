@@ -291,8 +291,8 @@ namespace ConfigFileUpdates.CA
                     {
                         if (appSetting.Value != null)
                         {
-                            // Add throws when the initial rules already contain the same key.
-                            rules.AppSettings_Insert.Add(appSetting.Key, appSetting.Value);
+                            // A preserved value replaces the same key from the initial rules.
+                            rules.AppSettings_Insert[appSetting.Key] = appSetting.Value;
                         }
                         else
                         {
