@@ -62,6 +62,8 @@ namespace Atlas.MsrLibPal
 
             var retval = (Hashtable)_device.Ioctl(IOCTL_RBA_WRITE_FILE, miowriteparams);
             var status = (int)retval["status"];
+            if (status != 0)
+                throw new InvalidOperationException("RBA file write failed with status " + status);
             // Only a successful firmware write (status 0) warns the engine that the device will
             // reboot.
             if (status == 0 && cmd.IsFirmware)

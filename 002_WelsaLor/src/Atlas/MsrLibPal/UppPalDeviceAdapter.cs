@@ -66,6 +66,8 @@ namespace Atlas.MsrLibPal
                 data["events"] = _uiControl.GetRbaFileWriteProgressObject();
 
             var result = (Hashtable) _device.Ioctl(IOCTL_UPP_WRITE_FILE, data);
+            if ((int) result[(object)"status"] != 0)
+                throw new InvalidOperationException("UPP file write failed with status " + result[(object)"status"]);
             // Only a successful firmware write (status 0) tells the engine to expect a reboot;
             // other files never do.
             if ((int) result[(object)"status"] == 0 && cmd.IsFirmware)
