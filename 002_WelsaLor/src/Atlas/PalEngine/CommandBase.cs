@@ -138,12 +138,41 @@ namespace Atlas.PalEngine
         public bool IsValidForFirmwareVersion(string deviceFirmwareVersion)
         {
             deviceFirmwareVersion = deviceFirmwareVersion == null ? null : deviceFirmwareVersion.TrimStart('0');
-            if (this.MinVer != null && StringComparer.Ordinal.Compare(deviceFirmwareVersion, this.MinVer) < 0)
+            if (this.MinVer != null && CompareVersions(deviceFirmwareVersion, this.MinVer) < 0)
                 return false;
-            if (this.MaxVer != null && StringComparer.Ordinal.Compare(deviceFirmwareVersion, this.MaxVer) > 0)
+            if (this.MaxVer != null && CompareVersions(deviceFirmwareVersion, this.MaxVer) > 0)
                 return false;
-            if (this.NotVer != null && StringComparer.Ordinal.Compare(deviceFirmwareVersion, this.NotVer) == 0)
+            if (this.NotVer != null && CompareVersions(deviceFirmwareVersion, this.NotVer) == 0)
                 return false;
+            return true;
+        }
+
+        private static int CompareVersions(string a, string b)
+        {
+            if (a == null || b == null)
+                return StringComparer.Ordinal.Compare(a, b);
+            string[] pa = a.Split('.');
+            string[] pb = b.Split('.');
+            for (int i = 0; i < pa.Length && i < pb.Length; i++)
+            {
+                string x = pa[i].TrimStart('0');
+                string y = pb[i].TrimStart('0');
+                int c = (IsDigits(x) && IsDigits(y) && x.Length != y.Length)
+                    ? x.Length.CompareTo(y.Length)
+                    : StringComparer.Ordinal.Compare(x, y);
+                if (c != 0)
+                    return c;
+            }
+            return pa.Length.CompareTo(pb.Length);
+        }
+
+        private static bool IsDigits(string s)
+        {
+            foreach (char ch in s)
+            {
+                if (ch < '0' || ch > '9')
+                    return false;
+            }
             return true;
         }
 
