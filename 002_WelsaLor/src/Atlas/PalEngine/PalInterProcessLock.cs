@@ -50,7 +50,7 @@ namespace Atlas.PalEngine
 
         ~PalInterProcessLock()
         {
-            if(_isUnixPlatform) {
+            if(_isUnixPlatform && _stream != null) {
                 _stream.Close();
             }
         }
@@ -136,10 +136,12 @@ namespace Atlas.PalEngine
                 if (haveLock && _isUnixPlatform)
                 {
                     haveLock = false;
+                    bool tried = false;
                     // The mutex wait has already used part of the timer, so the file retries only
                     // get what remains.
-                    while (!haveLock && (timer.RemainingMilliseconds > 0))
+                    while (!haveLock && (!tried || timeoutInMilliseconds == Timeout.Infinite || timer.RemainingMilliseconds > 0))
                     {
+                        tried = true;
                         try
                         {
                             // try to lock the file
