@@ -294,9 +294,14 @@ namespace Atlas.PalEngine
                 cmd.ManifestLineNumber = reader.LineNumber;
                 cmd.ManifestText       = line;
 
-                // Cast throws if a line's command type doesn't fit C, e.g. a verify line in a
-                // manifest.
-                commandList.Add((C)cmd);
+                // A line whose command type doesn't fit C, e.g. a verify line in a
+                // manifest, is rejected.
+                C typed = cmd as C;
+                if (typed == null) {
+                    logger.LogMessage("*** ERROR *** Line {0}: invalid command", reader.LineNumber);
+                    return null;
+                }
+                commandList.Add(typed);
             }
 
             // May be empty if the file has headers only followed by ENDHEADER.
