@@ -303,7 +303,9 @@ namespace Atlas.PalEngine
 
                         /* If this is a member of a collision set, don't throw it away.  We will post
                          * an error about the rejected set shortly.  */
-                        if (usableConfigs.Count > 0)
+                        if ((pkgctx.Manifest != null) && (pkgctx.Manifest.Variant != null) &&
+                            duplicatePackages.ContainsKey(pkgctx.Manifest.Name) &&
+                            (duplicatePackages[pkgctx.Manifest.Name].Count > 1))
                         {
                             GenerateDuplicateVariantErrorMessage(pkgctx, entries, preopenedContexts, duplicatePackages);
                             usableConfigs.Add(pkgctx);
