@@ -52,9 +52,10 @@ namespace Atlas.PalEngine
 
         public bool Exists(string name)
         {
+            name = name.Replace('\\', '/');
             foreach (ZipArchiveEntry entry in arc.Entries)
             {
-                if (entry.Name.Equals(name))
+                if (entry.FullName.Equals(name))
                     return true;
             }
             return false;
