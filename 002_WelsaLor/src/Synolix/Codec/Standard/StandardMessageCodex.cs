@@ -225,8 +225,14 @@ namespace Synolix.Codec.Standard
                     Logger.LogMessage(MsrLogLevel.Debug, "CreateErrorResponse() called, CodecCookie is null or wrong type! ({0})", (cookie == null) ? "null" : cookie.GetType().FullName);
                 return null;
             }
-            // Keeps the reply's function code but switches to encoding an error body. This throws
-            // when the registered Encoder is null, as it is for the _RSP and POS entries.
+            // Keeps the reply's function code but switches to encoding an error body. No reply
+            // is made when the registered Encoder is null, as it is for the _RSP and POS entries.
+            if(cd.ResponseCodec == null)
+            {
+                if(Logger != null)
+                    Logger.LogMessage(MsrLogLevel.Debug, "CreateErrorResponse() called, no reply codec is registered for this message.");
+                return null;
+            }
             cd.ResponseCodec = new ErrorResponseCodec(cd.ResponseCodec.FunctionCode);
             return CreateErrorResponse(ex);
         }
