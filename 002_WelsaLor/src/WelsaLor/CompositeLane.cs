@@ -104,7 +104,14 @@ namespace WelsaLor
 					Abort(masterCts);
 					foreach (var task in allTasks)
 					{
-						await task;
+						try
+						{
+							await task;
+						}
+						catch (Exception ex)
+						{
+							Logger.LogMessage(MsrLogLevel.Error, ex.Message);
+						}
 						requests[task].ReversalTracker?.Reverse();
 					}
 				}
@@ -194,7 +201,14 @@ namespace WelsaLor
 				Abort(masterCts);
 				foreach (var task in allTasks)
 				{
-					await task;
+					try
+					{
+						await task;
+					}
+					catch (Exception ex)
+					{
+						Logger.LogMessage(MsrLogLevel.Error, ex.Message);
+					}
 					requests[task].ReversalTracker?.Reverse();
 				}
 			}
