@@ -104,6 +104,7 @@ namespace WelsaLor.DataChannels
             {
                 LogMessage("Error connecting to server: {0}", ex);
                 Die();
+                OnDataChannelFailed();
             }
         }
 
