@@ -174,6 +174,9 @@ namespace WelsaLor.DataChannels
                     return;
                 _closed = true;
             }
+            Timer restartTimer = _restartConnectionTimer;
+            if (restartTimer != null)
+                restartTimer.Dispose();
             // Detaching the factory first cancels any connect in progress, so no new linked
             // channel appears during the teardown.
             AttachToFactory(null);
@@ -463,6 +466,8 @@ namespace WelsaLor.DataChannels
         private void RestartConnection(object dummy)
         {
             _restartConnectionTimer = null;
+            if (_closed)
+                return;
             try
             {
                 StartNewConnection();
