@@ -124,7 +124,7 @@ namespace WelsaLor.DataChannels
 
             public void Dispose()
             {
-                _stream.Dispose();
+                _stream?.Dispose();
             }
 
             public int EndRead(IAsyncResult asyncResult)
