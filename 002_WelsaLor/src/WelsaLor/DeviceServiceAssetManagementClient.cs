@@ -155,9 +155,8 @@ namespace WelsaLor
 			}
 			catch (ActivationException)
             {
-                // An ActivationException ends the call quietly with no success message, so callers
-                // cannot tell it apart from success except through that log.
-                return;
+                // An ActivationException is passed on to the caller with no success message.
+                throw;
 			}
 		}
 	}
