@@ -71,21 +71,13 @@ namespace WelsaLor
 
         public ReplyMessage RunFreewayRequest(RequestMessage rm, bool alwaysGoOnline)
         {
-            try
+            // This check runs before the request is sent, so a request carrying a voidService
+            // never reaches the gateway. Void requests must go through RunFreewayVoid.
+            if (rm.voidService != null)
             {
-                return RunFreewayRequestInternal(rm, alwaysGoOnline);
+                throw new ApplicationException(ResourceStrings.ResourceStrings.Use_RunFreewayVoid_Instead_Of_RunFreewayRequest);
             }
-            finally
-            {
-                // This check runs in the finally block, after the request has already been sent,
-                // so a request carrying a voidService still reaches the gateway, but the caller
-                // gets this exception instead of the reply. Void requests must go through
-                // RunFreewayVoid.
-                if (rm.voidService != null)
-                {
-                    throw new ApplicationException(ResourceStrings.ResourceStrings.Use_RunFreewayVoid_Instead_Of_RunFreewayRequest);
-                }
-            }
+            return RunFreewayRequestInternal(rm, alwaysGoOnline);
         }
 
         private ReplyMessage RunFreewayRequestInternal(RequestMessage rm, bool alwaysGoOnline)
@@ -1324,13 +1316,16 @@ namespace WelsaLor
         }
 
         /// <summary>
-        /// When OriginalSubmitDate cannot be parsed, TryParse leaves date as DateTime.MinValue, not
-        /// the current time, and that value is what gets sent.
+        /// When OriginalSubmitDate cannot be parsed, the current time is used, and that value is
+        /// what gets sent.
         /// </summary>
         private void SAFSetOfflineField(TransactionRequest tranreq, RequestMessage freewayreq)
         {
             DateTime date = DateTime.Now;
-            DateTime.TryParse(tranreq.OriginalSubmitDate, out date);
+            if (!DateTime.TryParse(tranreq.OriginalSubmitDate, out date))
+            {
+                date = DateTime.Now;
+            }
 
             if (tranreq.Offline)
             {

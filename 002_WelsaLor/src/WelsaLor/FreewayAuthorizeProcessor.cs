@@ -761,10 +761,12 @@ namespace WelsaLor
             // completely when the device supplied an AVS street or zip.
             GetHotelData(req, treq);
 
-            // If OriginalSubmitDate does not parse, TryParse sets the value to DateTime.MinValue
-            // rather than leaving it at now.
-            DateTime originalSubmitDate = DateTime.Now;
-            DateTime.TryParse(treq.OriginalSubmitDate, out originalSubmitDate);
+            // If OriginalSubmitDate does not parse, the current time is sent.
+            DateTime originalSubmitDate;
+            if (!DateTime.TryParse(treq.OriginalSubmitDate, out originalSubmitDate))
+            {
+                originalSubmitDate = DateTime.Now;
+            }
             if (req.offlineControl == null)
                 req.offlineControl = new OfflineControl();
             req.offlineControl.safSystemId = "W";
