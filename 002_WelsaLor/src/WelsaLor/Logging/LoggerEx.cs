@@ -171,13 +171,18 @@ namespace WelsaLor.Logging {
             }
             IConsoleLogger cl = ConsoleLogger;
             if (cl != null) { cl.LogMessage(_subname, message); }
-            // Creating an event source needs admin rights. Without them, a Critical message can
-            // throw here before it reaches the file.
-            if (level == MsrLogLevel.Critical && !EventLog.SourceExists(evtLogsrc)) {
-                EventLog.CreateEventSource(evtLogsrc, evtLogType);
+            // Creating an event source needs admin rights. Without them, the event log entry is
+            // skipped and the message still reaches the file.
+            try {
+                if (level == MsrLogLevel.Critical && !EventLog.SourceExists(evtLogsrc)) {
+                    EventLog.CreateEventSource(evtLogsrc, evtLogType);
+                }
+                if (level == MsrLogLevel.Critical) {
+                    EventLog.WriteEntry(evtLogsrc, message, EventLogEntryType.Error, evtLogID);
+                }
             }
-            if (level == MsrLogLevel.Critical) {
-                EventLog.WriteEntry(evtLogsrc, message, EventLogEntryType.Error, evtLogID);
+            catch {
+                // event log unavailable; the message is still queued for the file below
             }
             var msg = new QueuedMessage(message);
             lock (_logMessageQueue) {
