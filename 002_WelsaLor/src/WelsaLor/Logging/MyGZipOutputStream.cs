@@ -182,6 +182,7 @@ namespace WelsaLor.Logging {
         }
 
         Crc32 crc32;
+        bool _finished;
 
         public long DataIn { get { return deflater_.TotalIn; } }
         public long DataOut { get { return deflater_.TotalOut; } }
@@ -192,6 +193,9 @@ namespace WelsaLor.Logging {
         /// output, so it follows the compressed data.
         /// </summary>
         public override void Finish() {
+            if (_finished)
+                return;
+            _finished = true;
             base.Finish();
 
             //Uint32 (file size)
