@@ -140,8 +140,12 @@ namespace OperaServiceLibrary.Offline
                 if (expYear < 100)
                 {
                     // Two-digit years take the current century. Example: 27 in 2025 becomes 2027.
-                    // A month outside 1–12 makes the DateTime constructor throw.
                     expYear += (DateTime.Now.Year) / 100 * 100;
+                }
+                // A month outside 1–12 returns MinValue.
+                if (expMonth < 1 || expMonth > 12)
+                {
+                    return DateTime.MinValue;
                 }
                 return new DateTime(expYear, expMonth, 1);
             }

@@ -116,7 +116,11 @@ namespace WelsaLor.TransFlow.Offline
                 {
                     yr += DateTime.Now.Year / 100 * 100;
                 }
-                // A month outside 1-12 throws rather than returning MinValue.
+                // A month outside 1-12 returns MinValue.
+                if (mth < 1 || mth > 12)
+                {
+                    return DateTime.MinValue;
+                }
                 return new DateTime(yr, mth, 1);
             }
         }
