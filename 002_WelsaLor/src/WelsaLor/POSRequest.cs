@@ -425,7 +425,7 @@ namespace WelsaLor
         {
             get {
                 if (!String.IsNullOrEmpty(CardNumber) && CardNumber.Length >= 12)
-                    return "XXXXXXXXXXX" + CardNumber.Substring(12);
+                    return "XXXXXXXXXXX" + CardNumber.Substring(CardNumber.Length - 4);
                 return null;
             }
         }
