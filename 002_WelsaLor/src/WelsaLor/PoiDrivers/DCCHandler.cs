@@ -223,9 +223,9 @@ namespace WelsaLor.PoiDrivers
                         paymentOptions.ForceCardType = "credit";
                         paymentOptions.DccCurrencyCode = RateDetails.foreignCurrency;
                         int scale = 2;
-                        // A failed parse sets scale to 0, not the default 2, because TryParse
+                        // A failed parse falls back to the default scale of 2, since TryParse
                         // overwrites the out value.
-                        int.TryParse(RateDetails.foreignCurrencyScale, out scale);
+                        if (!int.TryParse(RateDetails.foreignCurrencyScale, out scale)) scale = 2;
                         paymentOptions.DccCurrencyScale = scale;
 
                         decimal res = 0M;
