@@ -116,7 +116,7 @@ namespace WelsaLor.PoiDrivers
                 return req.CreateErrorResponse("E", "3144", "Public key is wrong type");
             }
 
-            var mockFormEntryInfo = new MockFormEntryInfo();
+            var mockFormEntryInfo = GetMockFormEntryInfo(logger, req, dev);
             if (mockFormEntryInfo.UseResponse != null)
             {
                 return mockFormEntryInfo.UseResponse;
