@@ -245,7 +245,7 @@ namespace WelsaLor.PoiDrivers
             {
                 if (_abortingFlow.IsCancellationRequested) return;
                 LogMessage(MsrLogLevel.Trace, "Initiating signature verification process for non-sigcap device");
-                VerifySignatureAsync(null, null).Wait();
+                VerifySignatureAsync(null, null).GetAwaiter().GetResult();
             }
             catch (OperationCanceledException)
             {
@@ -395,7 +395,7 @@ namespace WelsaLor.PoiDrivers
                 {
                     case FlowState.NotStarted:
                         StartPaymentOperation(nameof(RunPaymentAsync), paymentRequest);
-                        newState = FlowState.ProcessingPayment;
+                        newState = CurrentState == FlowState.Complete ? FlowState.Complete : FlowState.ProcessingPayment;
                         break;
                     // The card has not been read yet. The options are stashed and applied by
                     // HandleCardReadEvent once the read arrives.
@@ -693,7 +693,7 @@ namespace WelsaLor.PoiDrivers
             PaymentReferralResult referralResult;
             try
             {
-                referralResult = task.Result;
+                referralResult = task.GetAwaiter().GetResult();
             }
             catch (OperationCanceledException)
             {
