@@ -122,7 +122,7 @@ namespace WelsaLor.ReceiptData
                 else
                 {
                     psd.MaskedCardNumber = MaskUtil.GetMaskedPan(trsp.MaskedCardNumber, '*',
-                                                                 trsp.MaskedCardNumber.Length - 4, 0);
+                                                                 0, 4);
                     psd.MaskedForReceipt = psd.MaskedCardNumber;
                 }
             }

@@ -196,9 +196,8 @@ namespace WelsaLor.ReceiptData
                         if (trsp.MaskedCardNumber.IndexOf("x", StringComparison.OrdinalIgnoreCase) >= 0)
                             rd.MaskedCard = trsp.MaskedCardNumber.Replace('X', '*').Replace('x', '*');
 
-                        // note: a Fiserv host seems to send larger PANs that can't be masked correctly at this point
                         else
-                            rd.MaskedCard = MaskUtil.GetMaskedPan(trsp.MaskedCardNumber, 'X', Math.Min(12, trsp.MaskedCardNumber.Length));
+                            rd.MaskedCard = MaskUtil.GetMaskedPan(trsp.MaskedCardNumber, 'X');
                     } else if ( (!trsp.IsFromSynolix && treq.Offline) || (!string.IsNullOrEmpty(preq.RequestId) && !string.IsNullOrEmpty(preq.MaskedCardNumber)) )
                     {
                         // On this branch the approved amount is overwritten with the requested
