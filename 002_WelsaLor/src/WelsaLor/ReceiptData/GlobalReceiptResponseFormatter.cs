@@ -303,9 +303,8 @@ namespace WelsaLor.ReceiptData
                     rd.ExchangeRate, rd.Margin?.ToString(),
                     out formattedAmount, out formattedCardholderAmount, out formattedMarkup);
 
-                // The rate reads as one unit of the current region's currency, e.g. "1 EUR =
-                // 1.0850".
-                rf.WriteLine(ResourceStrings.Exchange_Rate + ":", null, string.Format("1 {1} = {0}", formattedCardholderAmount, System.Globalization.RegionInfo.CurrentRegion.ISOCurrencySymbol));
+                // The rate reads as one unit of the merchant currency, e.g. "1 EUR = 1.0850".
+                rf.WriteLine(ResourceStrings.Exchange_Rate + ":", null, string.Format("1 {1} = {0}", formattedCardholderAmount, _receiptSettings.MerchantCurrencyCode));
 
                 string bar = string.Empty;
                 // Margin type "2" and "3" add an over-ECB or under-ECB suffix. Any other value, or

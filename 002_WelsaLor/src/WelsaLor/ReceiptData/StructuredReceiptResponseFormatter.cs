@@ -466,9 +466,8 @@ namespace WelsaLor.ReceiptData
 
       if (!rd.DccElected) return;
 
-      // The home currency shown is the current region's ISO symbol, which follows the thread's
-      // current culture rather than the merchant currency code.
-      rf.WriteKeyValue(ResourceStrings.ResourceStrings.Exchange_Rate, string.Format("1 {0} = {1}", RegionInfo.CurrentRegion.ISOCurrencySymbol, displayExchangeRate));
+      // The home currency shown is the merchant currency code from the receipt settings.
+      rf.WriteKeyValue(ResourceStrings.ResourceStrings.Exchange_Rate, string.Format("1 {0} = {1}", _receiptSettings.MerchantCurrencyCode, displayExchangeRate));
       rf.WriteKeyValue(ResourceStrings.ResourceStrings.Rate_includes, string.Format("{0}% {1}", displayMargin, ResourceStrings.ResourceStrings.Margin.ToLower()));
       rf.WriteKeyValue(ResourceStrings.ResourceStrings.Transaction_Currency, transactionCurrency);
 
