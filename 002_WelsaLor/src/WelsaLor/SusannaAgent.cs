@@ -543,6 +543,14 @@ namespace WelsaLor
                 {
                     _logger.LogMessage(MsrLogLevel.Error, "3102" + ex.Message);
                 }
+                catch (CommunicationException ex)
+                {
+                    _logger.LogMessage(MsrLogLevel.Error, "3102" + ex.Message);
+                }
+                catch (TimeoutException ex)
+                {
+                    _logger.LogMessage(MsrLogLevel.Error, "3102" + ex.Message);
+                }
 
             }
         }

@@ -107,7 +107,7 @@ namespace WelsaLor
 
         /// <summary>
         /// A disposed dispatcher is replaced by a fresh one, but the state update that failed is
-        /// not retried. An aborted channel is only logged. Any other exception reaches the caller.
+        /// not retried. A failed or timed-out channel is only logged.
         /// </summary>
         public void UpdateUIDeviceState(DeviceState state)
         {
@@ -116,8 +116,10 @@ namespace WelsaLor
                     _dispatcher.UpdateDeviceState(state);
                 } catch (System.ObjectDisposedException) {
                     _dispatcher = SusannaAgent.getDispatcher();
-                } catch (CommunicationObjectAbortedException abortErr) {
+                } catch (CommunicationException abortErr) {
                     _logger.LogMessage(MsrLogLevel.Warning, "3102" + abortErr.Message);
+                } catch (TimeoutException timeoutErr) {
+                    _logger.LogMessage(MsrLogLevel.Warning, "3102" + timeoutErr.Message);
                 }
             }
 
