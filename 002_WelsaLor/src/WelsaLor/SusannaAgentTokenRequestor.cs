@@ -94,7 +94,6 @@ namespace WelsaLor
         internal void ClearCachedTokenInfo()
         {
             token = null;
-            _tokentype = null;
             _errorcode = null;
             _expiryDate = null;
             _nameOnCard = null;
