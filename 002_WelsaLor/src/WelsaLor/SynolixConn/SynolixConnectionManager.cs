@@ -174,6 +174,7 @@ namespace WelsaLor.SynolixConn
         /// <param name="socket">The SocketConnection to be processed</param>
         public void ProcessNewConnection(Stream socket, string endpointDesc)
         {
+            bool adopted = false;
             try
             {
                 PoiProxyClient client = new PoiProxyClient(logger, socket);
@@ -226,6 +227,7 @@ namespace WelsaLor.SynolixConn
                     sc = new SynolixConnection(socket, endpointDesc, logger, connkey, receiptCulture, receiptFormat, workstationId);
                     sc.ConnectionLost += RemoveConnection;
                     synolixDict[connkey] = sc;
+                    adopted = true;
                 }
 
                 logger?.LogMessage(null, "Info", string.Format("{0} '{1}' {2} (Total:{3})", connType, connkey, endpointDesc, synolixDict.Count));
@@ -236,6 +238,10 @@ namespace WelsaLor.SynolixConn
             catch (Exception ex)
             {
                 logger?.LogMessage(null, ex);
+                if (!adopted)
+                {
+                    socket.Close();
+                }
             }
 
         }
