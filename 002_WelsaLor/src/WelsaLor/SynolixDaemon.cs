@@ -147,14 +147,17 @@ namespace WelsaLor
         /// </summary>
         private int RegisterVirtualWorkstation(string virtualWorkstationId, int virtualLaneId)
         {
-            bool isNew;
-            int internalLaneId = _virtualWorkstationMap.RegisterVirtualWorkstation(virtualWorkstationId, virtualLaneId, out isNew);
-            if (isNew)
+            lock (_figaroConnections)
             {
-                _mainLogger.LogMessage(MsrLogLevel.Info, "New virtual workstation: {0}.{1} -> lane {2}", virtualWorkstationId, virtualLaneId, internalLaneId);
-                SetupFigaroConnection(_cfg, virtualWorkstationId, virtualLaneId, new VirtualWorkstationDispatcher(_dispatcher, internalLaneId));
+                bool isNew;
+                int internalLaneId = _virtualWorkstationMap.RegisterVirtualWorkstation(virtualWorkstationId, virtualLaneId, out isNew);
+                if (isNew)
+                {
+                    _mainLogger.LogMessage(MsrLogLevel.Info, "New virtual workstation: {0}.{1} -> lane {2}", virtualWorkstationId, virtualLaneId, internalLaneId);
+                    SetupFigaroConnection(_cfg, virtualWorkstationId, virtualLaneId, new VirtualWorkstationDispatcher(_dispatcher, internalLaneId));
+                }
+                return internalLaneId;
             }
-            return internalLaneId;
         }
 
         /// <summary>
@@ -510,12 +513,15 @@ namespace WelsaLor
                 // This also replaces the cached ID that later calls to the workstation ID lookup
                 // return.
                 _workstationId = workstationId;
-                var keyList = _virtualWorkstationMap.GetKeyList();
-                _virtualWorkstationMap.Clear();
-                CleanupExistingConnections();
-                foreach (WorkstationAndLane wsl in keyList)
+                lock (_figaroConnections)
                 {
-                    RegisterVirtualWorkstation(workstationId, wsl.LaneId);
+                    var keyList = _virtualWorkstationMap.GetKeyList();
+                    _virtualWorkstationMap.Clear();
+                    CleanupExistingConnections();
+                    foreach (WorkstationAndLane wsl in keyList)
+                    {
+                        RegisterVirtualWorkstation(workstationId, wsl.LaneId);
+                    }
                 }
             }
         }
