@@ -610,6 +610,7 @@ namespace WelsaLor
             {
                 return new TransactionRequest()
                 {                    
+                    LaneId = v1req.LaneId,
                     StoreId = v1req.StoreId,
                     TerminalId = v1req.TerminalId,
                     CustomerId = v1req.CustomerId,
