@@ -267,8 +267,9 @@ namespace WelsaLor
                     var device = GetCurrentDevice();
                     return device != null && device.IsFeatureSupported(MsrDeviceFeature.SigCap);
                 case TransactionRequestType.RunDccAndCapture:
-                    // Throws when no device is attached, since CurrentPoiDriver is null then.
-                    return CurrentPoiDriver.CanDccPrompt;
+                    // Not supported when no device is attached, since CurrentPoiDriver is null then.
+                    var poiDriver = CurrentPoiDriver;
+                    return poiDriver != null && poiDriver.CanDccPrompt;
                 default:
                     return true;
             }
