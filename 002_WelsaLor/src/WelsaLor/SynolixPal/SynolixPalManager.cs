@@ -279,7 +279,7 @@ namespace WelsaLor.SynolixPal
         private TimeSpan GetDeviceConfigCheckInterval()
         {
             // The default is midnight, a time of day of 00:00:00.
-            return _cfg.GetTypedSetting<TimeSpan>(ConfigKey_getDeviceConfigCheckInterval, ParseUtil.SmartParseTime, DateTime.Parse("12:00 AM").TimeOfDay);
+            return _cfg.GetTypedSetting<TimeSpan>(ConfigKey_getDeviceConfigCheckInterval, ParseUtil.SmartParseTime, DateTime.Parse("12:00 AM", CultureInfo.InvariantCulture).TimeOfDay);
         }
 
 
