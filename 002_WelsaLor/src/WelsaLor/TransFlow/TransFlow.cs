@@ -233,8 +233,11 @@ namespace WelsaLor.TransFlow
             // rest of the class.
             if (e == null)
                 throw new ArgumentNullException("e");
-            _eventQueue.Enqueue(e);
-            _eventReady.Set();
+            lock (WaitSyncRoot)
+            {
+                _eventQueue.Enqueue(e);
+                _eventReady.Set();
+            }
         }
 
         public void PostNotificationEvent(T e)
