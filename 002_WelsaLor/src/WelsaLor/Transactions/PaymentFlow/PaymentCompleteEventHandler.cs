@@ -52,7 +52,7 @@ namespace WelsaLor.Transactions.PaymentFlow
                         || sendFollowUpForAll)
                     {
                         if (e.IsMerchantApproval.GetValueOrDefault() == false
-                            && !transactionContext.Response.OriginalChipData.Equals(transactionContext.Response.ChipData))
+                            && !String.Equals(transactionContext.Response.OriginalChipData, transactionContext.Response.ChipData))
                         {
                             UpdateFollowupMsrResults(transactionContext, e);
                         }
