@@ -481,7 +481,7 @@ namespace WelsaLor.Transactions.PaymentFlow
                 // The masked track 2 is expected to contain '='. Fewer than 12 characters before
                 // it, or exactly seven zeros after it, is treated as a bad read and the operation
                 // is aborted.
-                int piercedLen = e.Track2Masked.Substring(0, e.Track2Masked.IndexOf('=')).Length;
+                int piercedLen = e.Track2Masked.Substring(0, Math.Max(e.Track2Masked.IndexOf('='), 0)).Length;
                 string last7 = e.Track2Masked.Substring(e.Track2Masked.IndexOf('=') + 1);
                 if (piercedLen < 12 || last7.Equals("0000000"))
                 {
