@@ -228,10 +228,11 @@ namespace WelsaLor.Util
 			try
 			{
 				object o = p.GetSetting(name);
-				// Unlike the int and bool getters, a value that cannot be parsed gives the default
+				// Unlike the int and bool getters, a string that cannot be parsed gives the default
 				// here, and nothing is thrown.
 				if (o == null) { return defaultValue; }
 				if (o is decimal) { return (decimal)o; }
+				if (o is int || o is double) { return Convert.ToDecimal(o); }
 				var o2 = o as string;
 				decimal result;
 				if (o2 != null && decimal.TryParse(o2, out result)) { return result; }
