@@ -90,9 +90,16 @@ namespace WelsaLor.Util
 
 		static int ReadBlock(Stream s, byte[] buffer)
 		{
-			// A GZipStream may return fewer bytes than asked for, and such a read is treated as an
-			// error here.
-			int r = s.Read(buffer, 0, TarBlockSize);
+			// A GZipStream may return fewer bytes than asked for, so reads repeat until the block is
+			// full; only the stream ending first is treated as an error here.
+			int r = 0;
+			while (r < TarBlockSize)
+			{
+				int n = s.Read(buffer, r, TarBlockSize - r);
+				if (n <= 0)
+					break;
+				r += n;
+			}
 			if (r != TarBlockSize)
 			{
 				throw new InvalidOperationException("Error: short read (" + r + ") while reading file header");
