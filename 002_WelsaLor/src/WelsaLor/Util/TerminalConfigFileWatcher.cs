@@ -153,8 +153,11 @@ namespace WelsaLor.Util
             // Initialized is set only once the existing sessions have been scanned. A logon event
             // that comes before then only records its session ID.
             Singleton = new TerminalConfigFileWatcher(cfg, susanna, logger, registrationCallback);
-            Singleton.ProcessLogonEvents();
-            Initialized = true;
+            lock (LogonCaptureLock)
+            {
+                Singleton.ProcessLogonEvents();
+                Initialized = true;
+            }
         }
         #endregion
 
