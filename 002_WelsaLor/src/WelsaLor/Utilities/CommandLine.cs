@@ -131,7 +131,7 @@ namespace WelsaLor.Utilities
         /// </summary>
         public int GetInt32(string index)
         {
-            return Convert.ToInt32((string)this[index]);
+            return Convert.ToInt32(this[index]);
         }
 
         /// <summary>
