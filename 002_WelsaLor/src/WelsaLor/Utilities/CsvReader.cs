@@ -32,9 +32,10 @@ namespace WelsaLor.Utilities
 
         public static DataTable ReadFile(string filename, Encoding encoding, char delimiter)
         {
-            // The reader and file stream are never disposed here, so the file handle stays open
-            // until collected; read sharing lets others read meanwhile.
-            return ReadFile(new StreamReader(new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Inheritable), encoding ?? Encoding.UTF8), delimiter);
+            // The reader and file stream are disposed once reading ends, closing the file handle;
+            // read sharing lets others read meanwhile.
+            using (StreamReader sr = new StreamReader(new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Inheritable), encoding ?? Encoding.UTF8))
+                return ReadFile(sr, delimiter);
         }
 
         public static DataTable ReadFile(Stream s, char delimiter)
@@ -54,7 +55,8 @@ namespace WelsaLor.Utilities
 
         public static DataTable ReadFile(string filename, Encoding encoding, CsvReader reader)
         {
-            return ReadFile(new StreamReader(new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Inheritable), encoding ?? Encoding.UTF8), reader);
+            using (StreamReader sr = new StreamReader(new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Inheritable), encoding ?? Encoding.UTF8))
+                return ReadFile(sr, reader);
         }
 
         public static DataTable ReadFile(Stream s, CsvReader reader)
