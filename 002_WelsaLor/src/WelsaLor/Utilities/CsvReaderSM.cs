@@ -142,7 +142,12 @@ namespace WelsaLor.Utilities
                     case ReaderState.QuoteJustSeen:
                         {
                             // The character right after an opening quote is taken literally, even
-                            // a quote, a separator or a newline.
+                            // a separator or a newline; a quote is handled as a possible close.
+                            if (c == QuoteCharacter)
+                            {
+                                _state = ReaderState.QuoteJustSeenInQuotes;
+                                break;
+                            }
                             _currentField.Append(c);
                             _state = ReaderState.InQuotes;
                             break;
