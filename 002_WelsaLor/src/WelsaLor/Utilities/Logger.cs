@@ -502,6 +502,8 @@ namespace WelsaLor.Utilities
                 message.LogMessage(contents);
                 EndMessage(message);
             }
+            else
+                message.LogMessage(type, contents);
         }
         public void LogMessage(string type, string[] attributes, string message)
         {
