@@ -49,10 +49,10 @@ namespace WelsaLor.Utilities
                             string IPAddr = Regex.Replace(netstatrow[2], @"\[(.*?)\]", "1.1.1.1").ToString();
                             try
                             {
-                                // PIDs must fit in Int16; larger ones throw, and the row is
+                                // PIDs are read as Int32; rows that fail to convert are
                                 // printed as unconvertible.
-                                processPorts.Add(new NetstatPort(netstatrow[1] == "UDP" ? GetProcessName(Convert.ToInt16(netstatrow[4])) : GetProcessName(Convert.ToInt16(netstatrow[5]))
-                                    , netstatrow[1] == "UDP" ? Convert.ToInt16(netstatrow[4]) : Convert.ToInt16(netstatrow[5])
+                                processPorts.Add(new NetstatPort(netstatrow[1] == "UDP" ? GetProcessName(Convert.ToInt32(netstatrow[4])) : GetProcessName(Convert.ToInt32(netstatrow[5]))
+                                    , netstatrow[1] == "UDP" ? Convert.ToInt32(netstatrow[4]) : Convert.ToInt32(netstatrow[5])
                                     , IPAddr.Contains("1.1.1.1") ? string.Format("{0}v6", netstatrow[1]) : string.Format("{0}v4", netstatrow[1])
                                     , Convert.ToInt32(IPAddr.Split(new char[] { ':' })[1])));
                             }
