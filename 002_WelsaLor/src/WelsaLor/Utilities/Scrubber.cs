@@ -34,12 +34,13 @@ namespace WelsaLor.Utilities
                 cardNumberStart += cardField.Length;
                 int cardNumberEnd = message.IndexOf("</", cardNumberStart);
                 // Shorter values, or a missing "</", leave the message unchanged. For example,
-                // 4111111111111111 becomes 411111XXXXXX1111: always six X's between the first 6
-                // and last 4.
+                // 4111111111111111 becomes 411111XXXXXX1111: always six X's before the last 4,
+                // keeping up to the first 6 so that at least six digits are hidden.
                 if (cardNumberEnd - cardNumberStart >= 10)      // For security, card number must contain at least 10 digits
 				{
 					string accountNumber = message.Substring(cardNumberStart, cardNumberEnd - cardNumberStart);
-					message = message.Substring(0, cardNumberStart) + accountNumber.Substring(0, 6) + "XXXXXX" + accountNumber.Substring(accountNumber.Length - 4) + message.Substring(cardNumberEnd);
+					int leadingDigits = Math.Min(6, accountNumber.Length - 10);
+					message = message.Substring(0, cardNumberStart) + accountNumber.Substring(0, leadingDigits) + "XXXXXX" + accountNumber.Substring(accountNumber.Length - 4) + message.Substring(cardNumberEnd);
 				}
             }
 
