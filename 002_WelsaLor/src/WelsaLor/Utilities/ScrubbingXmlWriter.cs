@@ -1,5 +1,6 @@
 using System.Xml;
 using System;
+using System.Collections.Generic;
 
 namespace WelsaLor.Utilities
 {
@@ -32,6 +33,7 @@ namespace WelsaLor.Utilities
         private ScrubMode _scrubMode_save;
         private ScrubMode _scrubMode;
         private bool _inAttribute;
+        private readonly Stack<KeyValuePair<ElementScrubPolicy, ScrubMode>> _elementStack = new Stack<KeyValuePair<ElementScrubPolicy, ScrubMode>>();
 
         public ScrubbingXmlWriter(XmlWriter inner, ScrubPolicy rules)
         {
@@ -44,6 +46,7 @@ namespace WelsaLor.Utilities
         /// </summary>
         private void SetupScrubbingForElement(String elementNs, String elementName)
         {
+            _elementStack.Push(new KeyValuePair<ElementScrubPolicy, ScrubMode>(_currentElementPolicy, _scrubMode));
             if (_rules == null)
             {
                 return;
@@ -80,13 +83,22 @@ namespace WelsaLor.Utilities
         }
 
         /// <summary>
-        /// Closing any element clears the policy, so a parent's text that follows a child element
-        /// is written unmasked.
+        /// Closing an element restores the parent's policy and mode, so a parent's text that
+        /// follows a child element is scrubbed by the parent's rules.
         /// </summary>
         private void EndScrubbingForElement()
         {
-            _currentElementPolicy = null;
-            _scrubMode = ScrubMode.NoScrub;
+            if (_elementStack.Count > 0)
+            {
+                KeyValuePair<ElementScrubPolicy, ScrubMode> parent = _elementStack.Pop();
+                _currentElementPolicy = parent.Key;
+                _scrubMode = parent.Value;
+            }
+            else
+            {
+                _currentElementPolicy = null;
+                _scrubMode = ScrubMode.NoScrub;
+            }
             _scrubMode_save = _scrubMode;
         }
 
