@@ -135,6 +135,11 @@ namespace WelsaLor.Utilities
                 }
                 if (strip)
                 {
+                    if (arr[i].EndsWith("/>"))
+                    {
+                        // A self-closing element takes only one piece
+                        --i;
+                    }
                     continue;
                 }
                 if( arr[i].Contains( "p2:nil" ) )
