@@ -35,7 +35,7 @@ namespace WelsaLor.Utilities {
                 if (st < 0) {
                     break;
                 }
-                index = str.IndexOf(last, st);
+                index = str.IndexOf(last, st + first.Length);
                 if (index < 0) {
                     break;
                 }
