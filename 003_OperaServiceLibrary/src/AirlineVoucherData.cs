@@ -17,7 +17,7 @@ namespace OperaServiceLibrary
             if (fields.Length < 2)
                 throw new InvalidAirlineVoucher("Invalid number of fields");
             SetCardData(fields[0]);
-            _expDate = fields[1];
+            SetExpDate(fields[1]);
         }
 
         public string SwipeData => ";" + _cardData + "=" + _expDate + "?";
