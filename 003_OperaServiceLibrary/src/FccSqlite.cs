@@ -176,6 +176,7 @@ namespace OperaServiceLibrary
                         // update WppTransaction
                         _fccSqliteDatabaseManager.ExecuteNonQuery(dbTransaction, @"update WppTransaction
 		                    set requestId = @requestId,
+			                    token = @token,
                                 expiryDate = ifnull(@expiryDate, expiryDate),
 			                    maskedCardNumber = ifnull(@maskedCardNumber, maskedCardNumber),
 			                    cardType = ifnull(@cardType, cardType),
