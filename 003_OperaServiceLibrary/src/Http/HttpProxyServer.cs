@@ -76,7 +76,7 @@ namespace OperaServiceLibrary.Http
 
         protected virtual bool IsDestinationServerAllowed(Uri uri)
         {
-            if (uri.DnsSafeHost.IndexOf('.') < 0) return true;
+            if (uri.HostNameType == UriHostNameType.Dns && uri.DnsSafeHost.IndexOf('.') < 0) return true;
 
             IPAddress addr;
             if (IPAddress.TryParse(uri.DnsSafeHost, out addr) && IsLocalAddress(addr)) return true;
@@ -399,20 +399,32 @@ namespace OperaServiceLibrary.Http
         private void ForwardResponse(HttpLogEntry le,
             SimpleHttpResponse rsp, HttpWebResponse webrsp)
         {
+            // The body is relayed as read, not in chunks.
+            webrsp.Headers.Remove("Transfer-Encoding");
             rsp.WriteHeaders(
                 webrsp.StatusCode.ToString("D"),
                 webrsp.StatusDescription,
                 webrsp.Headers);
 
-            byte[] body = new byte[webrsp.ContentLength];
+            byte[] body;
             using (var s = webrsp.GetResponseStream())
             {
-                int rd = s.Read(body, 0, body.Length);
-                while (rd < body.Length)
+                if (webrsp.ContentLength < 0)
                 {
-                    int shrd = s.Read(body, rd, (body.Length - rd));
-                    if (shrd <= 0) throw new IOException("Unexpected EOF");
-                    rd += shrd;
+                    var ms = new MemoryStream();
+                    s.CopyTo(ms);
+                    body = ms.ToArray();
+                }
+                else
+                {
+                    body = new byte[webrsp.Method == "HEAD" ? 0 : webrsp.ContentLength];
+                    int rd = s.Read(body, 0, body.Length);
+                    while (rd < body.Length)
+                    {
+                        int shrd = s.Read(body, rd, (body.Length - rd));
+                        if (shrd <= 0) throw new IOException("Unexpected EOF");
+                        rd += shrd;
+                    }
                 }
             }
             rsp.ResponseBody = body;
