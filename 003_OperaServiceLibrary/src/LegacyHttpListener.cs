@@ -94,7 +94,7 @@ namespace OperaServiceLibrary
           }
 
           //look for encoding
-          System.Collections.Specialized.NameValueCollection values = System.Web.HttpUtility.ParseQueryString(headerDict["content-type"].Replace(" ", "").Replace(";", "&").Replace("'", ""));
+          System.Collections.Specialized.NameValueCollection values = System.Web.HttpUtility.ParseQueryString((headerDict["content-type"] ?? "").Replace(" ", "").Replace(";", "&").Replace("'", ""));
           stringEncoding = System.Text.Encoding.GetEncoding((values["encoding"] != null) ? values["encoding"] : "utf-8");
 
           int offset = 0;
