@@ -75,6 +75,9 @@ namespace OperaServiceLibrary {
 
 			//not logging the connection strings
 			config = XmlDocumentEx.RemoveNode(config, "/configuration/connectionStrings");
+			//not logging the basic authentication passwords
+			config = XmlDocumentEx.RemoveNode(config, "/configuration/appSettings/add[@key='legacyHttpsListener.pass']");
+			config = XmlDocumentEx.RemoveNode(config, "/configuration/appSettings/add[@key='httpStreamProxy.pass']");
 
 			// An unknown or out-of-range level name falls back to Info and logs the parse error.
 			var logLevel = ConfigurationManagerEx.GetStringSetting("MainLogLevel", MsrLogLevel.Info.ToString());
