@@ -659,7 +659,7 @@ namespace OperaServiceLibrary.OpiAdapter
 			FilterPipeFromStoreID(posRequest);
 
 			if(!string.IsNullOrEmpty(posRequest.ExpiryDate))
-				posRequest2.ExpiryDate = posRequest.ExpiryDate.Substring(2, 2) + posRequest.ExpiryDate.Substring(0, 2);
+				posRequest2.ExpiryDate = posRequest.ExpiryDate;
 			POSResponse posResponse = _ib.RunRequest(posRequest2);
 			// Error code 247 on the void is accepted along with an approval. Any other outcome
 			// aborts the caller's request with an exception.
@@ -1804,11 +1804,11 @@ namespace OperaServiceLibrary.OpiAdapter
 							if (DisplayEmptyCardInfo == "true")
 								opiTokenResponseCardInfo.Add(TranslateToOpiTokenResponseCardInfo(opiTokenRequestCardInfo, posResponse));
 
-							// For bulk tokenization, a failure is recorded only while nothing has
-							// been recorded yet. After an approval, later failures are therefore
-							// no longer recorded. Error code 3027 counts as offline, and every
+							// For bulk tokenization, a failure is recorded only while no failure
+							// has been recorded yet. A failure after an approval is still
+							// recorded. Error code 3027 counts as offline, and every
 							// other code counts as an error.
-							if (tokenResponse == TokenFailureState.NoTransactionsRan) { 
+							if ((tokenResponse & (TokenFailureState.OfflineFailure | TokenFailureState.OtherError)) == TokenFailureState.NoTransactionsRan) { 
 								if (posResponse.ErrorCode == "3027") {
 									tokenResponse |= TokenFailureState.OfflineFailure;
 								}
