@@ -126,7 +126,7 @@ namespace OperaServiceLibrary.OpiAdapter
                     _opiSqliteDatabaseManager.ExecuteNonQuery(transaction, "update Opi set freewayRequestId = @RequestID, authorizedAmount = @approvedAmount where OriginalId = @OriginalId;",
                         new SQLiteParameter("@OriginalId", originalRRN),
                         new SQLiteParameter("@RequestID", newRequestId),
-                        new SQLiteParameter("@approvedAmount", approvedAmount)
+                        new SQLiteParameter("@approvedAmount", approvedAmount.ToString("0.00", CultureInfo.InvariantCulture))
                     );
                     transaction.Commit();
                 }
