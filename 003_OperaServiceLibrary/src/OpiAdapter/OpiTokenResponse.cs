@@ -35,7 +35,7 @@ namespace OperaServiceLibrary.OpiAdapter
             }
         }
         /// <summary>
-        /// Getter-only alias; XmlSerializer can write it but not read it back. It is emitted only
+        /// Alias of IssuerId; reading it back sets IssuerId. It is emitted only
         /// when IssuerIDSpecified holds.
         /// </summary>
         public IssuerId IssuerID
@@ -43,6 +43,10 @@ namespace OperaServiceLibrary.OpiAdapter
             get
             {
                 return this.IssuerId;
+            }
+            set
+            {
+                this.IssuerId = value;
             }
         }
         [XmlIgnore]
