@@ -98,14 +98,14 @@ namespace OperaServiceLibrary.PosiTouch
 
         /// <summary>
         /// Encodes a field for the wire: empty or null becomes "*" and spaces become "_", matching
-        /// how the reader decodes them. A space in position 0 is left as is, since only IndexOf
-        /// &gt; 0 triggers the replace.
+        /// how the reader decodes them. A space in any position, including position 0, is
+        /// replaced.
         /// </summary>
         private static string AdjustField(string s)
         {
             if (String.IsNullOrEmpty(s))
                 return "*";
-            else if (s.IndexOf(' ') > 0)
+            else if (s.IndexOf(' ') >= 0)
                 return s.Replace(' ', '_');
             else
                 return s;
