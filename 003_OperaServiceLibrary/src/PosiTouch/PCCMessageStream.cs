@@ -2,6 +2,7 @@ using WelsaLor;
 using System;
 using System.IO;
 using System.Threading;
+using System.Collections.Generic;
 using WelsaLor.Utilities;
 namespace OperaServiceLibrary.PosiTouch
 {
@@ -27,9 +28,13 @@ namespace OperaServiceLibrary.PosiTouch
         void rdr_EventReceived(object sender, ISLMessageEventArgs e)
         {
             this.lastRdrEvent = e;
+            if (e.EventType == ISLMessageEventType.NewMessage)
+                this.readyEvents.Enqueue(e);
         }
 
         private ISLMessageEventArgs lastRdrEvent = null;
+        private readonly Queue<ISLMessageEventArgs> readyEvents = new Queue<ISLMessageEventArgs>();
+        private IAsyncResult pendingRead = null;
         private byte[] msgbuf = new byte[512];
         #region IMessageStream Members
 
@@ -77,9 +82,10 @@ namespace OperaServiceLibrary.PosiTouch
         public IStreamMessage GetMessage(WaitHandle abortSignal)
         {
             this.lastRdrEvent = null;
-            do
+            while (this.readyEvents.Count == 0)
             {
-                IAsyncResult iar_read = this._stream.BeginRead(this.msgbuf, 0, this.msgbuf.Length, null, this);
+                IAsyncResult iar_read = this.pendingRead ?? this._stream.BeginRead(this.msgbuf, 0, this.msgbuf.Length, null, this);
+                this.pendingRead = iar_read;
                 WaitHandle[] wh;
                 if (abortSignal == null)
                     wh = new WaitHandle[] { iar_read.AsyncWaitHandle };
@@ -107,14 +113,15 @@ namespace OperaServiceLibrary.PosiTouch
                 {
                     return null;
                 }
+                this.pendingRead = null;
                 int len = this._stream.EndRead(iar_read);
                 if (len == 0)
                 {
                     return null;
                 }
                 this.rdr.PumpData(this, this.msgbuf, 0, len);
-            } while (this.lastRdrEvent == null || this.lastRdrEvent.EventType != ISLMessageEventType.NewMessage);
-            IStreamMessage msg = this.lastRdrEvent.Message;
+            }
+            IStreamMessage msg = this.readyEvents.Dequeue().Message;
             msg.SourceStream = this;
             return msg;
         }
