@@ -220,7 +220,7 @@ namespace OperaServiceLibrary.PosiTouch
                     fccrequest.request.ExpiryDate = Utilities.ExtractExpirationExpMMYY(this.m.Fields[Track2Idx]);
                 }
             }
-            else if (!string.IsNullOrEmpty(fccrequest.request.ExpiryDate))
+            else if (!string.IsNullOrEmpty(this.m.Fields[ExpDateIdx]))
             {
                 fccrequest.request.ExpiryDate = this.m.Fields[ExpDateIdx];
             }
