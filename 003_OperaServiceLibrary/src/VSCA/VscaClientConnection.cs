@@ -56,9 +56,10 @@ namespace OperaServiceLibrary.VSCA
 
                 lock (_lockIt)
                 {
-                    // The send completes asynchronously; completion and errors are not observed
-                    // here.
-                    result = Socket.SendAsync(dataComplete);
+                    // A pending send completes asynchronously and its errors are not observed here;
+                    // a send that completes synchronously reports its own result.
+                    bool pending = Socket.SendAsync(dataComplete);
+                    result = pending || dataComplete.SocketError == SocketError.Success;
                 }
             }
 

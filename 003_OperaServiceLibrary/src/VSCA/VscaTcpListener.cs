@@ -264,8 +264,6 @@ namespace OperaServiceLibrary.VSCA
                 {
                     LogMaskedResponse(remoteEndPoint, valuePayment);
 
-                    // SendAsync returns false when the send finished synchronously, so a completed
-                    // send can also lead to a reversal.
                     var isSuccess = state.SendData(Encoding.ASCII.GetBytes(valuePayment));
 
                     if (!isSuccess)
