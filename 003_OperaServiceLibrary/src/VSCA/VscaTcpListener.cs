@@ -149,12 +149,13 @@ namespace OperaServiceLibrary.VSCA
             _allDone.Set();
             VscaClientConnection state = null;
             Socket listener = null;
+            Socket socket = null;
             IPEndPoint remoteEndPoint = null;
 
             try
             {
                 listener = (Socket)ar.AsyncState;
-                var socket = listener.EndAccept(ar);
+                socket = listener.EndAccept(ar);
                 remoteEndPoint = (IPEndPoint)socket.RemoteEndPoint;
 
                 lock (_managedIPAddress)
@@ -193,12 +194,11 @@ namespace OperaServiceLibrary.VSCA
             catch (Exception e)
             {
                 LogError(e);
-                // Closing the listener here also stops all further accepts.
-                if (listener != null)
+                // Only the accepted client socket is closed; the listener keeps accepting.
+                if (socket != null)
                 {
-                    listener.Shutdown(SocketShutdown.Both);
-                    listener.Close();
-                    listener = null;
+                    socket.Close();
+                    socket = null;
                 }
             }
         }
@@ -224,10 +224,6 @@ namespace OperaServiceLibrary.VSCA
                     Logger.LogMessage(MsrLogLevel.Verbose, "[VSCA] Disconnected {0}:{1}", remoteEndPoint?.Address, remoteEndPoint?.Port);
                     return;
                 }
-                // The next receive is posted before this one is ended, so callbacks may overlap on
-                // the same buffer.
-                state.Socket.BeginReceive(state.Buffer, 0, state.BufferSize, SocketFlags.None, ReceiveCallback, state);
-
                 try
                 {
                     readBytes = state.Socket.EndReceive(ar);
@@ -254,6 +250,9 @@ namespace OperaServiceLibrary.VSCA
                         input = sr.ReadToEnd().TrimEnd();
                     }
                 }
+
+                // The next receive is posted only after this chunk has been read from the buffer.
+                state.Socket.BeginReceive(state.Buffer, 0, state.BufferSize, SocketFlags.None, ReceiveCallback, state);
 
                 Logger.LogMessage(MsrLogLevel.Info,"[VSCA] Request from [{0}:{1}]: {2}", remoteEndPoint.Address, remoteEndPoint.Port, input);
 
