@@ -33,7 +33,7 @@ namespace Atlas.PalEngine
 
         ~PalInterProcessLock()
         {
-            if(_isUnixPlatform)
+            if(_isUnixPlatform && _stream != null)
             {
                 _stream.Close();
             }
@@ -73,9 +73,11 @@ namespace Atlas.PalEngine
                 if (!isTimedOut && _isUnixPlatform)
                 {
                     isTimedOut = true;
+                    bool tried = false;
                     // File Locking is based on advisory record locking (flock) in Unix(i.e. Ubuntu)
-                    while (isTimedOut && timeout.RemainingMilliseconds > 0)
+                    while (isTimedOut && (!tried || timeoutInMilliseconds == Timeout.Infinite || timeout.RemainingMilliseconds > 0))
                     {
+                        tried = true;
                         try
                         {
                             _stream.Lock(0, 1);
