@@ -597,6 +597,11 @@ namespace PellaRen.AssetManagement.Client
 				}
 				catch (Exception e)
 				{
+					if (assetManagementResponse.PendingCommand == command)
+					{
+						assetManagementResponse.PendingCommand = null;
+						assetManagementResponse.CommandPayload = null;
+					}
 					var commandEventMessage = new CommandEventMessage { ResponseText = $"Download failed. ({e.Message})" };
 					ReportCommandEvent(remoteApplication, null, command.Id, CommandEvent.DownloadFailed, commandEventMessage,
 						logger);
