@@ -81,7 +81,7 @@ namespace PellaRen.AssetManagement.Client
         {
             if (Common.IsUnixPlatform)
             {
-                _stream.Close();
+                _stream?.Close();
             }
         }
 
