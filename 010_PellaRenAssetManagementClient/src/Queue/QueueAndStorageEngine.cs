@@ -26,8 +26,7 @@ namespace PellaRen.AssetManagement.Client.Queue {
 
         #region IDisposable Members
         /// <summary>
-        /// Only the first call disposes; Cache and Replayer are not disposed here, and the
-        /// replayer's timer keeps running.
+        /// Only the first call disposes; Cache is not disposed here.
         /// </summary>
         public void Dispose() {
             lock (_disposeLock) {
@@ -35,6 +34,8 @@ namespace PellaRen.AssetManagement.Client.Queue {
                     return;
                 _disposing = true;
             }
+            Replayer?.Dispose();
+            Replayer = null;
             Queue?.Dispose();
             Queue = null;
         }
