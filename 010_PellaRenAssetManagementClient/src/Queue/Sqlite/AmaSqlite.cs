@@ -165,7 +165,7 @@ namespace PellaRen.AssetManagement.Client.Queue.Sqlite
 					var parameters = new[]
 					{
 						new SQLiteParameter("@url", absoluteUriPath), new SQLiteParameter("@file", blob), new SQLiteParameter("@hash", hash),
-						new SQLiteParameter("@now", QueueUtility.GetCurrentUtcTime().ToString(TimestampFormat))
+						new SQLiteParameter("@now", QueueUtility.GetCurrentUtcTime().ToString(TimestampFormat, CultureInfo.InvariantCulture))
 					};
 					// The update path also sets dateUtc to now, which restarts the age that
 					// PurgeOldFiles uses.
@@ -205,7 +205,7 @@ namespace PellaRen.AssetManagement.Client.Queue.Sqlite
 						new SQLiteParameter("@httpMethod", message.HttpMethod.Method), new SQLiteParameter("@mediaType", message.MediaType.ToString()),
 						new SQLiteParameter("@duplicateCheckKey", message.DuplicateCheckKey), new SQLiteParameter("@deviceId", message.DeviceId),
 						new SQLiteParameter("@eventTypeId", message.EventType == null ? (object)DBNull.Value : (object)message.EventType.Value),
-						new SQLiteParameter("@now", QueueUtility.GetCurrentUtcTime().ToString(TimestampFormat)), new SQLiteParameter("@version", message.Version),
+						new SQLiteParameter("@now", QueueUtility.GetCurrentUtcTime().ToString(TimestampFormat, CultureInfo.InvariantCulture)), new SQLiteParameter("@version", message.Version),
 						new SQLiteParameter("@skipCount", message.SkipCount)
 					};
 					// A message with a non-empty DuplicateCheckKey replaces any queued row with
@@ -308,7 +308,7 @@ namespace PellaRen.AssetManagement.Client.Queue.Sqlite
 				// minutes later, and Peek will not pick this message as the next due message
 				// before then.
 				var retryAfter = QueueUtility.GetCurrentUtcTime() + TimeSpan.FromMinutes(AssetManagementSettings.GetSettings().QueueRetryMinutes);
-				var parameters = new[] { new SQLiteParameter("@id", message.Id), new SQLiteParameter("@retryAfter", retryAfter.ToString(TimestampFormat)) };
+				var parameters = new[] { new SQLiteParameter("@id", message.Id), new SQLiteParameter("@retryAfter", retryAfter.ToString(TimestampFormat, CultureInfo.InvariantCulture)) };
 				var cmd = new StringBuilder("update AmaMessage set retryCount = retryCount + 1, retryAfterDtUtc = @retryAfter where Id = @id;");
 				Database.ExecuteScalar(null, cmd.ToString(), parameters);
 			}
@@ -433,7 +433,7 @@ namespace PellaRen.AssetManagement.Client.Queue.Sqlite
 				{
 						new SQLiteParameter("@previousMessage", message.Message), new SQLiteParameter("@eventTypeId", message.EventType),
 						new SQLiteParameter("@duplicateCheckKey", message.DuplicateCheckKey), new SQLiteParameter("@version", message.Version),
-						new SQLiteParameter("@now", QueueUtility.GetCurrentUtcTime().ToString(TimestampFormat))
+						new SQLiteParameter("@now", QueueUtility.GetCurrentUtcTime().ToString(TimestampFormat, CultureInfo.InvariantCulture))
 					};
 				// This is an upsert operation
 				using (var transaction = Database.BeginTransaction())
