@@ -81,7 +81,7 @@ namespace PellaRen.AssetManagement.Client {
             /// </summary>
             public void DisableAutoActivation(bool disable) {
                 AssertLocked();
-                using (var rk = _hklm64.OpenSubKey(RegistrationRegistryKey, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.SetValue)) {
+                using (var rk = _hklm64.OpenSubKey(RegistrationRegistryKey, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.SetValue | RegistryRights.QueryValues)) {
                     // The Guid is stored through its ToString form, which is what the string
                     // comparisons below match against.
                     if (disable)
@@ -104,7 +104,7 @@ namespace PellaRen.AssetManagement.Client {
 
             public string GetRegistrationId() {
                 AssertLocked();
-                using (var rk = _hklm64.OpenSubKey(RegistrationRegistryKey, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.SetValue))
+                using (var rk = _hklm64.OpenSubKey(RegistrationRegistryKey, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.SetValue | RegistryRights.QueryValues))
                     return rk.GetValue(RegistrationIdRegistryValue)?.ToString();
             }
 
