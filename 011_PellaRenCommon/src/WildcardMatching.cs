@@ -19,10 +19,10 @@ namespace PellaRen.Common
             }
 
             //Clean up for Regular Expression match
-            pattern = pattern.Replace("?", "(.)");
+            pattern = Regex.Escape(pattern).Replace(@"\?", "(.)");
             // ? matches exactly one character and * any run. The anchors below require the whole
             // target to match.
-            pattern = pattern.Replace("*", "(.*)");
+            pattern = pattern.Replace(@"\*", "(.*)");
 
             return Regex.IsMatch(target, "^" + pattern + "$", RegexOptions.IgnoreCase);
         }
