@@ -71,7 +71,14 @@ namespace PellaRen.Diagnostics.FccClient
                 // The channel is closed before its factory.
                 if (this.Agent is IClientChannel channel)
                 {
-                    channel.Close();
+                    if (channel.State == CommunicationState.Faulted)
+                    {
+                        channel.Abort();
+                    }
+                    else
+                    {
+                        channel.Close();
+                    }
                 }
 
                 if (this.Factory != null)
