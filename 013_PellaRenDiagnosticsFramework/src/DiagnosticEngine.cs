@@ -56,8 +56,8 @@ namespace PellaRen.Diagnostics.Framework
         }
 
         /// <summary>
-        /// Gathers sets from assemblies already loaded, then from DLLs in the diagnostics folder,
-        /// so a plug-in DLL that is also already loaded yields its sets twice.
+        /// Gathers sets from assemblies already loaded, then from DLLs in the diagnostics folder
+        /// that are not already loaded from the same path.
         /// </summary>
         public static IList<IDiagnosticSet> LoadReports()
         {
@@ -66,6 +66,7 @@ namespace PellaRen.Diagnostics.Framework
             // assembly with interface is already loaded, fill the reports list with all
             // instances of the classes that implement this interface
             var loadedAssemblies = AppDomain.CurrentDomain.GetAssemblies();
+            var loadedPaths = new HashSet<string>(loadedAssemblies.Where(a => !a.IsDynamic).Select(a => a.Location), StringComparer.OrdinalIgnoreCase);
             foreach (var assembly in loadedAssemblies)
             {
                 reports.AddRange(FillInterfaces<IDiagnosticSet>(assembly));
@@ -84,9 +85,19 @@ namespace PellaRen.Diagnostics.Framework
                 var dllFiles = Directory.GetFiles(diagnosticsFolder, "*.dll", SearchOption.TopDirectoryOnly);
                 foreach (var dllFile in dllFiles)
                 {
-                    // LoadFile loads each file by path, so one that fails to load throws here and
-                    // stops the scan of the remaining files.
-                    Assembly assembly = Assembly.LoadFile(dllFile);
+                    // LoadFile loads each file by path; files already loaded or not managed
+                    // assemblies are skipped.
+                    if (loadedPaths.Contains(Path.GetFullPath(dllFile)))
+                        continue;
+                    Assembly assembly;
+                    try
+                    {
+                        assembly = Assembly.LoadFile(dllFile);
+                    }
+                    catch (BadImageFormatException)
+                    {
+                        continue;
+                    }
                     reports.AddRange(FillInterfaces<IDiagnosticSet>(assembly));
                 }
             }
@@ -118,9 +129,9 @@ namespace PellaRen.Diagnostics.Framework
 
             foreach (var type in exportedTypes)
             {
-                // Abstract classes are not filtered here, and every match needs a public
+                // Abstract classes are skipped, and every match needs a public
                 // parameterless constructor or CreateInstance throws.
-                if (type.IsInterface || !targetType.IsAssignableFrom(type))
+                if (type.IsInterface || type.IsAbstract || !targetType.IsAssignableFrom(type))
                     continue;
 
                 yield return (T)Activator.CreateInstance(type);
