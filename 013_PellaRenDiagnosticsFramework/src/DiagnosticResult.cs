@@ -14,10 +14,21 @@ namespace PellaRen.Diagnostics.Framework
         public string Result { get; set; }
         public string Message { get; set; }
         /// <summary>
-        /// Only set by the constructor taking children; otherwise it stays null, and as a get-only
-        /// property XmlSerializer writes no children.
+        /// Only set by the constructor taking children; otherwise it stays null. XmlSerializer
+        /// writes the children through ChildResultsForXml.
         /// </summary>
-        public IList<DiagnosticResult> ChildResults { get; }
+        [XmlIgnore]
+        public IList<DiagnosticResult> ChildResults { get; private set; }
+
+        /// <summary>
+        /// Concrete-typed view of ChildResults used by XmlSerializer in ToXml.
+        /// </summary>
+        [XmlArray("ChildResults")]
+        public List<DiagnosticResult> ChildResultsForXml
+        {
+            get { return ChildResults == null ? null : new List<DiagnosticResult>(ChildResults); }
+            set { ChildResults = value; }
+        }
 
         /// <summary>
         /// Needed by XmlSerializer in ToXml.
