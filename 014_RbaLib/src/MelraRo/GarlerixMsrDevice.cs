@@ -2413,7 +2413,7 @@ namespace MelraRo
         {
           _paymentCompleteEventData = paymentCompleteEventData;
         }
-        else
+        else if (paymentCompleteEventData != null)
         {
           OnOperationEvent(paymentCompleteEventData);
         }
