@@ -188,7 +188,7 @@ namespace MelraRo
 							if (fe.Name.StartsWith("Emv.Tag.")) this.HasEmvData = true;
 							if (fe.Value != null)
 								AllItems[fe.Name] = fe.Value;
-							if (fe.Value.Length > 0)
+							if (fe.Value != null && fe.Value.Length > 0)
 								Items[fe.Name] = fe.Value;
 						}
 						break;
