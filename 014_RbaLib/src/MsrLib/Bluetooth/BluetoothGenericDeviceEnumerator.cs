@@ -187,7 +187,10 @@ namespace MsrLib.Bluetooth
                 _socketDevice = newDevice;
                 // Clears the signal left from the start (created set) or from an old
                 // disconnection, so the loop waits for this device.
-                _deviceDisconnected.Reset();
+                if (_deviceDisconnected != null)
+                {
+                    _deviceDisconnected.Reset();
+                }
                 return newDevice;
             }
         }
