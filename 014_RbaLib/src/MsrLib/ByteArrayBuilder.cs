@@ -256,12 +256,11 @@ namespace MsrLib
 					b = 0;
 				else
 				{
-					// Each step takes two digits; the one taken first becomes the high nybble.
-					// Example: 34 gives (4<<4)|3 = 0x43, which is the reverse of the order the doc
-					// comment suggests.
-					b = (byte)((value % 10) << 4);
+					// Each step takes two digits; the one taken first becomes the low nybble.
+					// Example: 34 gives 4|(3<<4) = 0x34.
+					b = (byte)(value % 10);
 					value /= 10;
-					b |= (byte)(value % 10);
+					b |= (byte)((value % 10) << 4);
 					value /= 10;
 				}
 				char_bytes[digit] = b;
@@ -293,9 +292,9 @@ namespace MsrLib
 					b = 0;
 				else
 				{
-					b = (byte)((value % 10) << 4);
+					b = (byte)(value % 10);
 					value /= 10;
-					b |= (byte)(value % 10);
+					b |= (byte)((value % 10) << 4);
 					value /= 10;
 				}
 				char_bytes[digit] = b;
