@@ -496,9 +496,15 @@ namespace MsrLib
             if (s.CanSeek && length > s.Length - s.Position)
                 throw new InvalidDataException("TLV length exceeds the available data");
             byte[] value = new byte[length];
-            // The number of bytes Read returns is not checked, so a short read leaves trailing
-            // zeros in the value.
-            s.Read(value, 0, value.Length);
+            // Read is repeated until the value is full; a stream that ends early raises an error.
+            int total = 0;
+            while (total < value.Length)
+            {
+                int n = s.Read(value, total, value.Length - total);
+                if (n <= 0)
+                    throw new EndOfStreamException();
+                total += n;
+            }
             return new ChipDataElement(tagId, value);
         }
 
