@@ -105,8 +105,8 @@ namespace MsrLib {
             public int    biSize;
             public int    biWidth;
             public int    biHeight;
-            public int    biPlanes;
-            public int    biBitCount;
+            public short  biPlanes;
+            public short  biBitCount;
             public int    biCompression;
             public int    biSizeImage;
             public int    biXPelsPerMeter;
@@ -329,8 +329,8 @@ namespace MsrLib {
                 new RGBQUAD(0, 0, 0)
             };
             IntPtr bits;
-            // Usage 1 means the color table holds palette indices, not RGB values.
-            this.dib_section = CreateDIBSection(this.hdc, ref bitmapInfo, 1, out bits, IntPtr.Zero, 0);
+            // Usage 0 means the color table holds RGB values, not palette indices.
+            this.dib_section = CreateDIBSection(this.hdc, ref bitmapInfo, 0, out bits, IntPtr.Zero, 0);
             if(this.dib_section == null || this.dib_section.IsInvalid) {
                 // The DC is closed here because the constructor throws and Dispose will never be
                 // called.
