@@ -14,7 +14,6 @@ namespace MsrLib
 	/// </summary>
 	internal class HidDeviceEnumerator : IMsrDeviceEnumerator
 	{
-		DeviceNotify dn;
 		IUsbUtils uu;
 
 		ManualResetEvent _threadReady;
@@ -66,7 +65,7 @@ namespace MsrLib
 				_threadReady.Set();
 				return;
 			}
-			dn = DeviceNotify.CreateNoWindow(new DevBroadcastDeviceInterface(USB.HID.HidDevice.HidGuid, null), DeviceNotifyFlags.None);
+			DeviceNotify dn = DeviceNotify.CreateNoWindow(new DevBroadcastDeviceInterface(USB.HID.HidDevice.HidGuid, null), DeviceNotifyFlags.None);
 			dn.EventReceived += new DevBroadcastEventHandler(dn_EventReceived);
 			_threadReady.Set();
 			try
@@ -82,8 +81,7 @@ namespace MsrLib
 			}
 			finally
 			{
-				dn = null;
-				_shutdown = null;
+				Interlocked.CompareExchange<ManualResetEvent>(ref _shutdown, null, term_event);
 			}
 		}
 
