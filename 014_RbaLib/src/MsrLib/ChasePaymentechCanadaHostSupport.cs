@@ -271,6 +271,8 @@ namespace MsrLib
 					return this.InteracSequenceNumber;
 				case 131078:
 				case 163844:
+					if (arg is int)
+						this.InteracSeqNum = (int)arg;
 					return this.InteracSequenceNumber;
 				default:
 					return base.Ioctl(code, arg);

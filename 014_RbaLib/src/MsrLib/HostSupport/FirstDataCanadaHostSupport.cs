@@ -252,13 +252,18 @@ namespace MsrLib.HostSupport
         {
             switch (code)
             {
-                // Both pairs of codes return the same formatted sequence number.
+                // Both pairs return the formatted sequence number; the second pair first sets the
+                // counter when an int argument is given.
                 case 131077:
                 case 147460:
                     return this.InteracSequenceNumber;
 
                 case 131078:
                 case 163844:
+                    if (arg is int)
+                    {
+                        this.InteracSeqNum = (int)arg;
+                    }
                     return this.InteracSequenceNumber;
             }
             return base.Ioctl(code, arg);
