@@ -98,8 +98,10 @@ namespace MsrLib.IoKit
             {
                 runLoop.Stop();
                 // Joining first lets the thread unregister the callback and close the manager
-                // before the handle is disposed.
-                _eventThread.Join();
+                // before the handle is disposed. The stop is repeated until the thread exits,
+                // since a stop issued before the run loop is running has no effect.
+                while (!_eventThread.Join(1))
+                    runLoop.Stop();
 
                 // Close and dispose of the underlying OS reference
                 _handle.Dispose();
