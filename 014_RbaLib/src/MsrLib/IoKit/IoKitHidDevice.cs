@@ -160,6 +160,8 @@ namespace MsrLib.IoKit
 
 				if ( !_inputQueueSem.WaitOne() )
 					throw new Exception( "_inputQueueSem.WaitOne() returned false!" );
+
+				CheckDeviceConnected();
 			}
 			finally
 			{
