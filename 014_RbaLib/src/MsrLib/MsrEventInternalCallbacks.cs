@@ -231,8 +231,8 @@ namespace MsrLib
 
         /// <summary>
         /// Runs a and then the completion handlers. If either throws, the state is rolled back, the
-        /// event is aborted, and the original exception is rethrown. An exception thrown during
-        /// that abort is only logged.
+        /// event is aborted unless a was given (an abort already in progress), and the original
+        /// exception is rethrown. An exception thrown during that abort is only logged.
         /// </summary>
         protected void TryRaiseEventComplete(Action a, MsrEventState rollbackState)
         {
@@ -251,7 +251,8 @@ namespace MsrLib
 
                 try
                 {
-                    this.Abort("Internal library error");
+                    if (a == null)
+                        this.Abort("Internal library error");
                 }
                 catch (Exception e2)
                 {
