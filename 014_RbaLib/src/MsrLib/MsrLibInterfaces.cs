@@ -209,7 +209,7 @@ namespace MsrLib {
         MenuItemSelected = 0x000503,
 
         KeyExchangeFailed   = 0x000602,
-        KeyExchangeSuccess  = 0x000602,
+        KeyExchangeSuccess  = 0x000601,
 
         /// <summary>
         /// Pair with MsrProgressReportStep for the stage being reported.
