@@ -227,9 +227,10 @@ namespace MsrLib
         /// </summary>
         public static void Uninitialize()
         {
-            // Does not clear the initialized flag, so a later Initialize call on this facade
-            // returns without registering anything again.
+            // Clears the initialized flag, so a later Initialize call on this facade
+            // registers the factories and enumerators again.
             kernel.Uninitialize();
+            _initialized = false;
         }
 
         /// <summary>
