@@ -700,7 +700,8 @@ namespace MsrLib
             {
                 f = _pendingEvent;
                 _pendingEvent = null;
-                _eventWaitingSignal.Reset();
+                if (!_disposed)
+                    _eventWaitingSignal.Reset();
 
                 if (f == null)
                 {
