@@ -129,6 +129,7 @@ namespace MsrLib
         private void ClientConnected(IAsyncResult iar)
         {
 			Socket sock = (Socket)iar.AsyncState;
+			bool acceptIssued = false;
 
 			try
 			{
@@ -136,7 +137,10 @@ namespace MsrLib
 
 				// Issue another accept
 				if (sock == _socket)
+				{
+					acceptIssued = true;
 					sock.BeginAccept(ClientConnected, sock);
+				}
 				
 				client.NoDelay = true;
 
@@ -148,7 +152,21 @@ namespace MsrLib
             catch (Exception ex)
             {
                 if (_socket == sock)
+                {
                     _callbacks.Logger.LogMessage(MsrLogLevel.Warning, "Unhandled exception in EndAccept(): {0}", ex);
+
+                    // Keep accepting further clients
+                    if (!acceptIssued)
+                    {
+                        try
+                        {
+                            sock.BeginAccept(ClientConnected, sock);
+                        }
+                        catch (ObjectDisposedException)
+                        {
+                        }
+                    }
+                }
             }
         }
 
