@@ -196,7 +196,7 @@ namespace RamLib
             LoadLanguageFiles();
 
             // lane open
-            SetLaneOpen(true);
+            SetLaneOpen(laneOpen);
         }
 
         /// <summary>
