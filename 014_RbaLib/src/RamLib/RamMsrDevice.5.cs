@@ -34,9 +34,7 @@ namespace RamLib
 
             if (!String.IsNullOrEmpty(appVersion))
                 result.LowestApplicationVersion = RamUtil.StringToByteArray(appVersion);
-            // Unlike the lookups around it, this reads the contact dictionary directly, so an AID
-            // without a contact 0x9F09 entry throws KeyNotFoundException.
-            result.TerminalApplicationVersion = RamUtil.StringToByteArray(aidData.ContactTags["0x9F09"]);
+            result.TerminalApplicationVersion = RamUtil.StringToByteArray(RamUtil.FindRbaTagData("0x9F09", contactData));
 
 
             string appVersionCless = RamUtil.FindRbaTagData("RamSpecific.MinimumAppVersion", contactlessData);
@@ -638,8 +636,14 @@ namespace RamLib
             while (true)
             {
                 // The same command object is sent again on each loop, so the device keeps its own
-                // read position. A null response here throws NullReferenceException.
+                // read position. A null response is logged and the read returns null.
                 response = SendMessageWaitReply(cmd);
+
+                if (response == null)
+                {
+                    LogMessage(level, "ReadFile(): Unable to read file at path '{0}'", path);
+                    return null;
+                }
 
                 if (response.IsSuccess)
                 {

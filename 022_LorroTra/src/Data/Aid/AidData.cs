@@ -231,9 +231,7 @@ namespace LorroTra.Data.Aid
             var aidAppVerStr = RamUtil.FindRbaTagData("RamSpecific.MinimumAppVersion", contTags);
             if (!string.IsNullOrEmpty(aidAppVerStr))
                 aidAppVer = aidAppVerStr.StringToByteArray();
-            // Unlike the other lookups this one indexes the contact tags directly, so an AID
-            // without 9F09 throws KeyNotFoundException.
-            termAppVer = aidData._contactTags["0x9F09"].StringToByteArray();
+            termAppVer = RamUtil.FindRbaTagData("0x9F09", contTags).StringToByteArray();
 
             var aidAppVerClessStr = RamUtil.FindRbaTagData("RamSpecific.MinimumAppVersion", contlessTags);
             if (!string.IsNullOrEmpty(aidAppVerClessStr))
