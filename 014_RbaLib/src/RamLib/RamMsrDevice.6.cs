@@ -87,7 +87,8 @@ namespace RamLib
 		public byte[] SendRawMessage(byte[] message, Predicate<byte[]> replyFilter, int timeoutMs)
 		{
 			IRamCommand cmd = new RawRamCommand(message);
-			return SendMessageWaitReply(cmd, replyFilter, timeoutMs).Data;
+			IRamResponse resp = SendMessageWaitReply(cmd, replyFilter, timeoutMs);
+			return resp == null ? null : resp.Data;
 		}
 		
 		private bool IsAsyncCommandInProgress
