@@ -168,7 +168,7 @@ namespace RamLib
 
                 // The buffer is sized from the clamped length, so the 1025 check applies to what
                 // is actually sent.
-                int datalen = pathLength + length + 8;
+                int datalen = pathLength + length + 7;
 
                 if (datalen > 1025)
                 {
@@ -305,7 +305,7 @@ namespace RamLib
                     result.IccReaderSoftwareVersion = Encoding.ASCII.GetString(response.Data, 23, 4).Trim();
                     result.SecurityComponentVersion = Encoding.ASCII.GetString(response.Data, 27, 4).Trim();
                     result.SecurityComponentCrc = Encoding.ASCII.GetString(response.Data, 38, 4).Trim();
-                    result.EmvLevel2Version = Encoding.ASCII.GetString(response.Data, 46, 11).Trim();
+                    result.EmvLevel2Version = Encoding.ASCII.GetString(response.Data, 42, 11).Trim();
                     result.EmvLevel2Crc = Encoding.ASCII.GetString(response.Data, 53, 4).Trim();
                     // The fields from here on are not trimmed, so any padding spaces stay in the
                     // strings.
@@ -425,10 +425,10 @@ namespace RamLib
                     result.DateTimeCanBeSet = (response.Data[8] & 0x02) == 0x02;
                     result.DateTimeCanBeRead = (response.Data[8] & 0x01) == 0x01;
 
-                    // The variable part starts at byte 8, which was also read above for the date
-                    // and time bits. If that byte is non-zero, it is taken as the start of a list
+                    // The variable part starts at byte 9, after the date and time bits in byte 8.
+                    // If that byte is non-zero, it is taken as the start of a list
                     // of two-char display formats that ends with a 0x00 byte.
-                    int index = 8;
+                    int index = 9;
 
                     // When the first byte is zero, DisplayFormats stays null rather than empty,
                     // and the index does not move past that zero here.
