@@ -992,8 +992,8 @@ namespace RamLib
                     requestResult.FreeBlocks += response.Data[10] << 8;
                     requestResult.FreeBlocks += response.Data[11];
 
-                    requestResult.TotalMB = (requestResult.TotalBlocks / MaxDataFileLength) / MaxDataFileLength;
-                    requestResult.AvailableMB = (requestResult.FreeBlocks / MaxDataFileLength) / MaxDataFileLength;
+                    requestResult.TotalMB = ((decimal)requestResult.TotalBlocks * requestResult.BlockSizeInBytes / MaxDataFileLength) / MaxDataFileLength;
+                    requestResult.AvailableMB = ((decimal)requestResult.FreeBlocks * requestResult.BlockSizeInBytes / MaxDataFileLength) / MaxDataFileLength;
 
                     return requestResult;
                 }
