@@ -139,8 +139,8 @@ namespace RamLib
         private int GetAmountInMinorUnits(decimal amount)
         {
             // With no chip data or options, only the terminal default exponent or the value 2 can
-            // apply. po is null here, so reaching the DCC step would fail if the terminal default
-            // were missing.
+            // apply. po is null here, so the DCC step is skipped if the terminal default is
+            // missing.
             var exponentFactor = this.GetPreferredExponentFactor(null, null);
             return (int)(amount * exponentFactor);
         }
@@ -162,7 +162,7 @@ namespace RamLib
                 var terminalCurrencyExponentFromChipData = _terminalDefaults.GetNumericValue(ChipTags.TransactionCurrencyExponent);
                 if (terminalCurrencyExponentFromChipData == null)
                 {
-                    var exponent = po.DccCurrencyScale;
+                    var exponent = po?.DccCurrencyScale;
                     if (exponent == null)
                     {
                         return 2;
@@ -543,11 +543,12 @@ namespace RamLib
                     _transactionContext.PaymentOptions.ChipData = ParseDolData(response.Data, ContactlessOnlineDolTags);
                     LogChipData("Contactless Online DOL", _transactionContext.PaymentOptions.ChipData);
                     PopulateEmvResponse();
-                    // Unlike the other chip branches, this one raises the card read event even
-                    // after tearing down an aborted operation.
+                    // As in the other chip branches, an aborted operation is torn down and no
+                    // card read event is raised.
                     if (this.CurrentOperation.IsAborted)
                     {
                         TearDownPaymentOperation(true);
+                        return true;
                     }
                     TryRaisePaymentCardReadEvent(DoAuthorization);
                     return true;
