@@ -518,12 +518,11 @@ namespace RbaLib
                     // Get next script to run. Do nothing if no script is pending.
                     for (; ; )
                     {
-                        if (_newScript == null)
+                        var curScript = _newScript;
+                        if (curScript == null)
                             break;
 
-                        var curScript = _newScript;
-
-                        _owner.log.LogMessage(MsrLogLevel.Verbose, "Engine: Executing script '{0}'", _newScript.ScriptName);
+                        _owner.log.LogMessage(MsrLogLevel.Verbose, "Engine: Executing script '{0}'", curScript.ScriptName);
 
                         // The sentinel frame with a null script sits at the bottom of the stack.
                         // Popping it is how the engine knows the top-level script has finished.
@@ -539,6 +538,8 @@ namespace RbaLib
                         _lastOwner = DeviceOwner.BackgroundScript;
                         if (whichevent == 0)
                             break;  // Shutdown requested
+                        // Index 1 here only means the lock was taken, not that a new script was requested.
+                        whichevent = WaitHandle.WaitTimeout;
 
                         // Cancel the existing command before running the new command. This will cause this script to be blocked until
                         // the device is actually available, but the engine thread will still be able to process device messages during
