@@ -1102,8 +1102,8 @@ namespace RbaLib
 				{
 					throw new MsrLib.MsrFailureException("Cancel command failed!");
 				}
-				// This throws when SendMessage returns true.
-				if (SendMessage("ER."))
+				// This throws when SendMessage returns false.
+				if (!SendMessage("ER."))
 				{
 					throw new MsrLib.MsrFailureException("ER command failed!");
 				}
