@@ -50,7 +50,6 @@ namespace RbaLib {
 							throw new Exception("RID " + aidName + " must be defined before you can define AID " + sectionName);
 
 						// Initialize the AIDPropertiesEx from the values in this section.
-						currentAid = new AIDPropertiesEx();
 						currentAid.AID = sectionName;
 
 						// Add the AID to the RID's list.
@@ -267,8 +266,9 @@ namespace RbaLib {
                 this.response = mi.Message;
 
                 // Signal the event.  The alive variable's value is "yes" if the event exists, and "no" if it doesn't.
+                ManualResetEvent e = this.evt;
                 if(Interlocked.Exchange(ref this.alive, 0) != 0)
-                    this.evt.Set();
+                    e.Set();
 
                 mi.Handled = true;
                 return true;
