@@ -194,12 +194,15 @@ namespace RbaLib.Ram
                 throw new NotSupportedException("Bin List functionality not supported on this version");
             }
 
-            // The list is always cleared before the ranges are written, whatever the value of
-            // Supplemental.
-            device.SendConfigMessage(
-                new BinListClearCommand(),
-                "Unable to clear BIN List, aborting Bin write",
-                "BIN List successfully cleared.");
+            // A full list is cleared before the ranges are written; a supplemental list adds to
+            // the existing ranges.
+            if (!Supplemental)
+            {
+                device.SendConfigMessage(
+                    new BinListClearCommand(),
+                    "Unable to clear BIN List, aborting Bin write",
+                    "BIN List successfully cleared.");
+            }
 
             // Materialized once so that the "section i of n" messages report a fixed total.
             SubmitBinRangesCommand[] commands = SubmitBinRangesCommand.CreateBinRangeCommands(Bins).ToArray();
