@@ -554,7 +554,7 @@ namespace RbaLib.Ram.Encoding
 			// As a last try, a character with no table entry is decomposed with compatibility
 			// decomposition and its combining marks are dropped. If exactly one base character
 			// remains, for example 'ṡ' leaving 's', that character is looked up again.
-			if (!normalized)
+			if (!normalized && !char.IsSurrogate(c))
 			{
 				//we didn't find a supported char, so try decomposing it and see if we have a combination we can use
 				var src = new String(new Char[] { c });
