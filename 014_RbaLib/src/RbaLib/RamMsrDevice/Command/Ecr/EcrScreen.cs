@@ -187,15 +187,15 @@ namespace RbaLib.RamMsrDevice.Command.Ecr {
 		private NotificationEcrScreen(byte[] data) : base(0, 0x00, data) { }
 
 		public static NotificationEcrScreen BuildNotificationEcrScreen(LineEntry title, LineEntry[] lineEntries) {
-			// A missing title is accepted only if there are lines. However, title.ToBytes() below
-			// runs even when title is null, and a null lineEntries array throws on its Length
+			// A missing title is accepted only if there are lines. A null title is sent as an empty
+			// title, and a null lineEntries array throws on its Length
 			// check.
 			if (title == null || String.IsNullOrEmpty(title.Text))
 				if (lineEntries.Length == 0)
 					throw new MsrFailureException("All ECR forms require either a title or at least one line of text",
 						MsrOperationResult.InvalidForm);
 			var dataBytes = new List<byte>();
-			dataBytes.AddRange(title.ToBytes());
+			dataBytes.AddRange((title ?? new LineEntry(Font.Large, String.Empty)).ToBytes());
 			AddEntriesToCommandBytes(dataBytes, lineEntries);
 			return new NotificationEcrScreen(dataBytes.ToArray());
 		}
@@ -302,7 +302,7 @@ public static NotificationEcrScreen BuildNotificationEcrScreen(string[] text) {
 			// the button list.
 			var cmdTimeout = (timeout.HasValue) ? timeout.Value : (UInt16)0xFFFF;
 			var dataBytes = new List<byte>();
-			dataBytes.AddRange(title.ToBytes());
+			dataBytes.AddRange((title ?? new LineEntry(Font.Large, String.Empty)).ToBytes());
 			AddEntriesToCommandBytes(dataBytes, lineEntries);
 			AddEntriesToCommandBytes(dataBytes, buttonEntries);
 			dataBytes.Add((byte)(cmdTimeout >> 8));
