@@ -168,6 +168,8 @@ namespace RbaLib
                 if (mangledTagId != cde.TagId)
                 {
                     cdeList[i] = cde.CloneWithNewTagId(mangledTagId);
+                    cdeMap.Remove(cde.TagId);
+                    cdeMap[mangledTagId] = cdeList[i];
                 }
             }
         }
