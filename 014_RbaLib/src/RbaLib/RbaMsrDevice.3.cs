@@ -991,7 +991,7 @@ namespace RbaLib
 				string sredData = card_info_tokens[2];
 				int splitPos = sredData.IndexOf(':');
 				if (splitPos >= 0) {
-					evfields.TrackKsn = sredData.Substring(splitPos);
+					evfields.TrackKsn = sredData.Substring(splitPos + 1);
 					evfields.TrackBothEncrypted = sredData.Substring(0, splitPos);
 				}
 				else {
