@@ -81,9 +81,12 @@ namespace RbaLib
                 // Only the first matching reply signals the event. Exchanging alive to 0 also
                 // tells DestroyEvent that a Set() is on its way, so the event must not be closed
                 // under it.
+                // The event is read before alive is claimed, because DestroyEvent clears alive
+                // before it clears evt.
+                ManualResetEvent current_evt = this.evt;
                 if (Interlocked.Exchange(ref this.alive, 0) != 0)
                 {
-                    this.evt.Set();
+                    current_evt.Set();
                 }
                 mi.Handled = true;
                 return true;
