@@ -42,7 +42,8 @@ namespace RbaLib.Upp.Configuration.PaymentSettings
         public bool Equals(PaymentSettingsConfig other) =>
             other != null &&
             DefaultCurrencyExponent == other.DefaultCurrencyExponent &&
-            CashbackSettings == other.CashbackSettings;
+            CashbackSettings == other.CashbackSettings &&
+            EqualityComparer<EmvConfigurationFilesConfig>.Default.Equals(EmvConfigurationFiles, other.EmvConfigurationFiles);
 
         public override int GetHashCode()
         {
