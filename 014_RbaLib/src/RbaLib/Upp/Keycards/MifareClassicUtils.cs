@@ -54,6 +54,7 @@ namespace RbaLib.Upp.Keycards
                     // need 2 blocks.
                     uint blocksToRead = bytesToRead / 16;
                     if (bytesToRead % 16 != 0) { blocksToRead++; }
+                    if (blocksToRead == 0) { throw new ArgumentOutOfRangeException("Requested read must be at least 1 byte", "bytesToRead"); }
                     var commands = new List<IMerchantCommandRequest>();
                     while (true)
                     {
