@@ -71,7 +71,7 @@ namespace RbaLib.Upp.Messages.MerchantWriteResponseCommands
 		/// <exception cref="FormatException">Sector index [" + asciiSectorIndex + "] is not a hexidecimal integer value</exception>
 		/// <exception cref="FormatException">Block index [" + asciiBlockIndex + "] is not a hexidecimal integer value</exception>
 		/// <exception cref="FormatException">Block data is not valid: [" + asciiData + "]</exception>
-		public WriteMifareClassicCommandResponse Parse(WriteCommandResponse src)
+		public static WriteMifareClassicCommandResponse Parse(WriteCommandResponse src)
 		{
 			if (src == null)
 				throw new ArgumentNullException("src");
