@@ -114,14 +114,15 @@ namespace RbaLib.Upp.Messages
             }
 
             ExitKeyId keyId;
-            // The exit key is read from offset 4 as a single byte; a four-byte reply has no key
-            // and yields Unknown without a warning, and any bytes after offset 4 are ignored.
-            if (data.Length > MinimumSize)
+            // The exit key is read from offset 5, after the field separator, as a single byte; a reply
+            // of five bytes or fewer has no key and yields Unknown without a warning, and any bytes
+            // after offset 5 are ignored.
+            if (data.Length > MinimumSize + 1)
             {
-                keyId = Utils.GetEnumValue((ExitKeyId)data[MinimumSize]);
+                keyId = Utils.GetEnumValue((ExitKeyId)data[MinimumSize + 1]);
                 if (keyId == ExitKeyId.Unknown)
                 {
-                    logger.LogMessage(MsrLogLevel.Warning, "Warning: Unknown exit key ID: {0}", (char)data[MinimumSize]);
+                    logger.LogMessage(MsrLogLevel.Warning, "Warning: Unknown exit key ID: {0}", (char)data[MinimumSize + 1]);
                 }
             }
             else
