@@ -115,10 +115,10 @@ namespace RbaLib.Upp
             this.CanGetTagDataMessage = IsCompatible(this.SemanticVersion, new Version(5, 8, 4));
 
             // Device have set dcc emv tags support
-            if (this.SemanticVersion.Major == 5)
+            if (this.SemanticVersion.Major == 5 && this.CanGetTagDataMessage)
             {
-                // Every major-5 semantic version turns on set-tags with suspend at application
-                // selection, whatever its minor.
+                // Major-5 semantic versions that can get tag data turn on set-tags with suspend at
+                // application selection.
                 this.SupportsSetDccEmvTags = true;
                 this.DccSuspendStep = UppEmvTransactionStep.SetTagsApplicationSelection;
             }
@@ -206,9 +206,10 @@ namespace RbaLib.Upp
             // For example, raw 7.82.15 becomes semantic 7.8.15 with kernel id 2.
             int semanticMinorVersion = deviceVersion.Minor / 10;
 
-            // Revision is dropped, and a missing build (-1) makes this three-argument constructor
-            // throw ArgumentOutOfRangeException.
-            return new Version(deviceVersion.Major, semanticMinorVersion, deviceVersion.Build);
+            // Revision is dropped, and a missing build (-1) stays missing.
+            return deviceVersion.Build < 0
+                ? new Version(deviceVersion.Major, semanticMinorVersion)
+                : new Version(deviceVersion.Major, semanticMinorVersion, deviceVersion.Build);
         }
 
         /// <summary>
