@@ -60,6 +60,7 @@ namespace RbaLib.Upp
                     // operation.
                     LogMessage(MsrLogLevel.Debug1, "Unexpected card status: {0}", cardStatusMessage.Status);
                 }
+                return;
             }
             else if (message.MessageId == UppMessageId.FormEntryRequest)
             {
