@@ -112,8 +112,8 @@ namespace RbaLib.Upp
                 return;
             }
 
-            // If one of the two AIDs is missing, no message is sent and no state change happens,
-            // so the state machine stays in this state.
+            // If one of the two AIDs is missing, the choice is left to the device by sending a
+            // selection request with no AID.
             if ((debitAid != null) && (creditAid != null))
             {
                 transactionContext.DebitAID = debitAid;
@@ -125,6 +125,11 @@ namespace RbaLib.Upp
 
                 DisplaySelectCardTypeForm(transactionContext);
                 StateMachine.SetStateInDispatch(UppStateId.WaitForEmvCardTypeSelectionResponse);
+            }
+            else
+            {
+                CommManager.SendMessage(EmvExternalAidSelectionRequest.Serialize(ConfigurationManager.DeviceEncoding));
+                StateMachine.SetStateInDispatch(UppStateId.WaitForEmvAidSelectionResponse);
             }
         }
         #endregion //EMV Suspend Step V
