@@ -251,7 +251,7 @@ namespace RbaLib.Upp.Utilities
             var pan = res.ChipData.GetStringValue(0x5A);
             if (!String.IsNullOrEmpty(pan))
             {
-                res.PanMasked = pan;
+                res.PanMasked = MsrPaymentUtil.GetMaskedPan(pan, 'X', 6, 4);
             }
 
             // Chip amounts are scaled by the currency exponent: with exponent 2, a 9F02 value of
