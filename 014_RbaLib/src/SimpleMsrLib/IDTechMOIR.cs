@@ -95,6 +95,11 @@ namespace SimpleMsrLib {
 								responseDataLength -= 2;
 							if (responseDataLength > 0)
 								responseState = MoirResponseReadState.ReadingPayload;
+							else if (responseDataLength == 0 && wereNoStatusBytesReturned) {
+								response.StatusCode = 0x9000;
+								response.Success = true;
+								responseState = MoirResponseReadState.WaitLrc;
+							}
 							else if (responseDataLength == 0)
 								responseState = MoirResponseReadState.WaitStatus1;
 							else
