@@ -753,7 +753,7 @@ namespace SimpleMsrLib {
 		/// </summary>
 		public virtual Version GetVersionNumber(string firmwareVersion, bool throwOnError) {
 			if (_version != null) return _version;
-			Match regexMatch = Regex.Match(firmwareVersion, VersionRegex());
+			Match regexMatch = Regex.Match(firmwareVersion ?? String.Empty, VersionRegex());
 			if (regexMatch.Success) {
 				_version = new Version(regexMatch.Groups[0].Value);
 				return _version;
