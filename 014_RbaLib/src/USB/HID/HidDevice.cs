@@ -298,9 +298,9 @@ namespace USB.HID {
 			buffer[0] = reportId;
 			// A failed request yields null rather than an exception.
 			if ( !GetFeatureReport( buffer, out read ) ) return null;
-			// The result is trimmed to read + 1 bytes, counting the report-ID byte. For example, a
-			// 65-byte buffer with read = 10 returns 11 bytes.
-			if ( read + 1 != buffer.Length ) {
+			// The result is trimmed to read + 1 bytes, counting the report-ID byte, unless that would
+			// reach the whole buffer. For example, a 65-byte buffer with read = 10 returns 11 bytes.
+			if ( read + 1 < buffer.Length ) {
 				byte[] newBuf = new byte[read + 1];
 				Array.Copy( buffer, 0, newBuf, 0, read + 1 );
 				return newBuf;
