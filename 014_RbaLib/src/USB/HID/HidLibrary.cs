@@ -228,7 +228,8 @@ namespace USB.HID
 			// values passed here are placeholders; the real ones come back from EndInvoke.
 			IoControlProc proc = IoControl;
 			int err;
-			IAsyncResult iar = proc.BeginInvoke(ioctl, inBuffer, inOffset, inCount, outBuffer, outOffset, outSize, out err, out err, callback, state);
+			AsyncCallback cb = callback == null ? null : (AsyncCallback)(ar => callback(new AsyncResultWrapper<IoControlProc>(proc, ar)));
+			IAsyncResult iar = proc.BeginInvoke(ioctl, inBuffer, inOffset, inCount, outBuffer, outOffset, outSize, out err, out err, cb, state);
 			return new AsyncResultWrapper<IoControlProc>(proc, iar);
 		}
 
