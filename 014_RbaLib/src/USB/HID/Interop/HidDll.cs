@@ -143,15 +143,15 @@ namespace USB.HID.Interop
 		);
 
 		/// <summary>
-		/// Takes the device handle and the preparsed data together; callers need both open for the
-		/// call to succeed.
+		/// Takes the report type and the preparsed data; the caps length is passed by reference
+		/// and receives the number of entries returned.
 		/// </summary>
 		[DllImport("hid", SetLastError = true)]
 		public static extern bool HidP_GetButtonCaps
 		(
-			IntPtr HidDeviceObject,
+			HidReportType ReportType,
 			out HidValueCaps ButtonCaps,
-			uint ButtonCapsLength,
+			ref uint ButtonCapsLength,
 			IntPtr PreparsedData
 		);
 		
