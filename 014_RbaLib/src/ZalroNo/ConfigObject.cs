@@ -892,9 +892,10 @@ namespace ZalroNo
             {
                 // This is a prefix match whose length comes from the configured AID. A configured
                 // "A0000000031010" matches a card AID "A0000000031010" followed by any suffix. If
-                // the card AID is shorter than the configured AID, Substring throws. The first
+                // the card AID is shorter than the configured AID, that entry is skipped. The first
                 // match wins, so a shorter AID listed earlier hides longer ones.
-                if (RIDList[ridIndex].AIDList[i].AID == aid.Substring(0, (int)(RIDList[ridIndex].AIDList[i].AID.Length)))
+                if (aid.Length >= RIDList[ridIndex].AIDList[i].AID.Length &&
+                    RIDList[ridIndex].AIDList[i].AID == aid.Substring(0, (int)(RIDList[ridIndex].AIDList[i].AID.Length)))
                 {
                     return i;
                 }
