@@ -537,9 +537,8 @@ namespace PellaRen.RemoteUpdateCore.Jobs
         }
 
         /// <summary>
-        /// For "z90a-0E-E7.dat.palpkg", the prefix is "z90a" and the hardware id is "dat", the text
-        /// between the first and second dot. The text after the first '-' is not used as the
-        /// hardware id.
+        /// For "z90a-0E-E7.dat.palpkg", the prefix is "z90a" and the hardware id is "0E-E7", the
+        /// text after the first '-' in the part before the first dot.
         /// </summary>
         internal static bool DecomposePackageName(string palName, out string prefix, out string hardwareId, bool excludeFilesWithExtensions = false)
         {
@@ -578,7 +577,7 @@ namespace PellaRen.RemoteUpdateCore.Jobs
             }
 
             prefix = fromHardwareId[0];
-            hardwareId = firstSplit[1];
+            hardwareId = firstSplit[0].Substring(prefix.Length + 1);
             return true;
         }
 
