@@ -159,10 +159,10 @@ namespace PellaRen.RemoteUpdateCore.MiddlewareMetadata
 
       foreach (var existingIdentifier in existingTargets)
       {
-        // Unlike the other callers, this result is not checked for null, so a target without a
-        // handler case makes Collect throw before any target is collected.
+        // A target without a handler case has no extras; it is reported later by the per-target
+        // catch in Collect.
         var middlewareMetadata = GetMetadataHandler(existingIdentifier, null, null);
-        if (middlewareMetadata.ExtraMiddlewareComponents != null)
+        if (middlewareMetadata != null && middlewareMetadata.ExtraMiddlewareComponents != null)
         {
           foreach (var extraIdentifier in middlewareMetadata.ExtraMiddlewareComponents)
           {
@@ -278,7 +278,12 @@ namespace PellaRen.RemoteUpdateCore.MiddlewareMetadata
       var backupParams = new string[0];
 
       //With default dates take the two newest backups, otherwise take the backups within the dates
-      if (defaultDateRange)
+      if (!Directory.Exists(configFileInfo.DirectoryName))
+      {
+        WriteLogEntry(logger, blobHandler, LogLevel.Debug, middlewareMetadata.FriendlyName,
+          middlewareMetadata.FriendlyName + $" configuration directory does not exist: {configFileInfo.DirectoryName}");
+      }
+      else if (defaultDateRange)
       {
         WriteLogEntry(logger, blobHandler, LogLevel.Debug, middlewareMetadata.FriendlyName,
           "Default dates identified, retrieving last two backup configs for: " + middlewareMetadata.FriendlyName);
