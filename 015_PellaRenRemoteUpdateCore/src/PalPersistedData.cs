@@ -74,11 +74,24 @@ namespace PellaRen.RemoteUpdateCore
 
             if (_palPersistedData != null)
             {
-                // Each top-level child is written into the same object, so with several children
-                // only the last one's key, values and keys remain.
+                // A single top-level child is written into the object itself; several children are
+                // each written into their own object under "keys".
+                var children = new List<ExpandoObject>();
                 foreach (IHierarchicalPersistedData key in _palPersistedData.GetChildren())
                 {
-                    GetRegistryKey(exData, key);
+                    var child = new ExpandoObject();
+                    GetRegistryKey(child, key);
+                    children.Add(child);
+                }
+
+                if (children.Count == 1)
+                {
+                    exData = children[0];
+                }
+                else if (children.Count > 1)
+                {
+                    dynamic root = exData;
+                    root.keys = children;
                 }
             }
 
