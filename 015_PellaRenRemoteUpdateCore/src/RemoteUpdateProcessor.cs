@@ -115,7 +115,15 @@ namespace PellaRen.RemoteUpdateCore
                     // Blocks until a job arrives or the token is cancelled; cancellation throws
                     // OperationCanceledException, which ends the loop below.
                     BlockingCollection<IJob>.TakeFromAny(_priorityQueues, out job, _cancelToken.Token);
-                    RunJob(job);
+                    try
+                    {
+                        RunJob(job);
+                    }
+                    catch (Exception e)
+                    {
+                        // A failed report of the outcome ends only this job, not the loop.
+                        _logger.LogError($"[Report Failed] {job.FriendlyName}: {e}");
+                    }
                 }
             }
             catch (OperationCanceledException)
