@@ -226,8 +226,8 @@ namespace PellaRen.RemoteUpdateCore.Storage
             var contentDispositionHeader = webHeaders?.Get("Content-Disposition");
             if (!string.IsNullOrEmpty(contentDispositionHeader))
             {
-                // Splits on both ';' and ',' and keeps the text after the first '='. Quotes are
-                // not stripped, so filename="a.zip" yields the name with its quotes. Entries such
+                // Splits on both ';' and ',' and keeps the text after the first '='. Surrounding
+                // quotes are stripped, so filename="a.zip" yields a.zip. Entries such
                 // as filename* fail the exact "filename" check and are skipped.
                 var headerParts = contentDispositionHeader.Split(';', ',');
                 foreach (var headerPart in headerParts)
@@ -238,7 +238,7 @@ namespace PellaRen.RemoteUpdateCore.Storage
                         if (filename[0].Trim() == "filename")
                         {
                             if (filename.Length > 1 && filename[1].Trim().Length > 0)
-                                return filename[1].Trim();
+                                return filename[1].Trim().Trim('"');
                         }
                     }
                 }
