@@ -162,8 +162,8 @@ namespace PellaRen.StoreAndForwardComponent
                     {
                         Thread.Sleep(throttleMS);
                     }
-                    // Every early return or continue after a successful Lock still reaches the
-                    // Unlock in the outer finally.
+                    // Every early return or continue after a successful Lock still releases the
+                    // lock with Unlock.
                     if (!_handler.Lock())
                     {
                         _logger.LogMessage(PellaRen.Components.OfflineTracker.LogLevel.Warning, "Lock not acquired, aborting replay.");
@@ -175,6 +175,7 @@ namespace PellaRen.StoreAndForwardComponent
                     // A null record skips this check and goes on to LockRecord.
                     if ((candidateRecord != null) && shutdownRequestTypes.Contains(candidateRecord.requestTypeId))
                     {
+                        _handler.Unlock();
                         continue;
                     }
 
