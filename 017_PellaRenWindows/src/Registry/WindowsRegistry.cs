@@ -160,11 +160,12 @@ namespace PellaRen.Windows.Registry
 
         public IEnumerable<KeyValuePair<string, string>> GetValuesAsStrings()
         {
-            // OpenSubKey returns null when the key does not exist, so enumerating a missing path
-            // fails inside this loop; the key stays open until enumeration finishes or is
+            // OpenSubKey returns null when the key does not exist, so a missing path yields no
+            // values; the key stays open until enumeration finishes or is
             // disposed.
             using (var rk = GetHive(_hive).OpenSubKey(StripHive(Path)))
             {
+                if (rk == null) yield break;
                 var names = rk.GetValueNames();
                 foreach (var name in names)
                 {
@@ -179,6 +180,7 @@ namespace PellaRen.Windows.Registry
         {
             using (var rk = GetHive(_hive).OpenSubKey(StripHive(Path)))
             {
+                if (rk == null) yield break;
                 var names = rk.GetValueNames();
                 foreach (var name in names)
                 {
@@ -191,6 +193,7 @@ namespace PellaRen.Windows.Registry
         {
             using (var rk = GetHive(_hive).OpenSubKey(StripHive(Path)))
             {
+                if (rk == null) yield break;
                 var subKeys = rk.GetSubKeyNames();
                 foreach (var subKeyName in subKeys)
                 {
