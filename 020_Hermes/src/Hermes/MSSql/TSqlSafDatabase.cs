@@ -198,7 +198,7 @@ namespace Hermes.MSSql
                 VarBinaryParameter("@requestData", requestData),
                 IntParameter("@parentRequestIdType", (int)parentRequestIdType),
                 VarCharParameter("@parentRequestId", parentRequestId),
-                DateTimeParameter("@retryAfter", ClampToSqlDatetimeRange(initial_result.RetryAfter.Value)),
+                DateTimeParameter_ExplicitNull("@retryAfter", ClampToSqlDatetimeRange(initial_result.RetryAfter)),
                 IntParameter("@responseStatusId", (int)initial_result.ResponseStatus),
                 VarCharParameter("@realRequestId", initial_result.RealRequestId),
                 IntParameter("@responseDataFormat", initial_result.ResponseDataFormat),
