@@ -16,8 +16,8 @@ namespace Enterprise.Tests.Hermes
             var script = sw.ToString();
 
             var names = Regex.Matches(script, @"^-- (\S+)\r?$", RegexOptions.Multiline).Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
-            Assert.Equal(new[] { "SchemaVersion.sql", "LastOnline.sql", "SafTrans.sql", "SafTransResult.sql", "CbrCache.sql", "SetSchemaVersion_1" },
-                names.Take(6));
+            Assert.Equal(new[] { "CreateSchema", "CreateRole", "SchemaVersion.sql", "LastOnline.sql", "SafTrans.sql", "SafTransResult.sql", "CbrCache.sql", "SetSchemaVersion_1" },
+                names.Take(8));
             Assert.Equal(18, names.Count(n => n.EndsWith(".sql")) - 5);
             Assert.Equal("SetProcsVersion_3", names.Last());
 

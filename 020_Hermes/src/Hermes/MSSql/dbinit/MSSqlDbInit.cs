@@ -104,6 +104,8 @@ namespace Hermes.MSSql.dbinit
         {
             // we just need this concatenation
             var allScripts = new List<SQLScriptBatcher.SqlScript>();
+            allScripts.Add(LiteralScript.Create("CreateSchema", "CREATE SCHEMA hermes"));
+            allScripts.Add(LiteralScript.Create("CreateRole", "CREATE ROLE r_hermes"));
             allScripts.AddRange(scripts.schema.SchemaScripts.Instance.GetBlankDbScripts());
             allScripts.AddRange(scripts.schema.SchemaScripts.Instance.GetV0Scripts());
             allScripts.AddRange(scripts.procs.ProcScripts.Instance.GetScripts());
