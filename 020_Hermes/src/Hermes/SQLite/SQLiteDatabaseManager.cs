@@ -313,7 +313,9 @@ namespace Hermes.SQLite {
             }
 
             SQLiteDatabaseManager CreateNewConnection() {
-                return new SQLiteDatabaseManager(new SQLiteConnection(_connectionString));
+                SQLiteConnection conn = new SQLiteConnection(_connectionString);
+                conn.Open();
+                return new SQLiteDatabaseManager(conn);
             }
 
             public void StartFlushTimer() {
