@@ -226,7 +226,7 @@ create unique index cbrcache_match_IX on cbrcache (timeBlock, searchHash);
             mgr.SetPragma(null, "application_id", 1395017216L);
             mgr.SetPragma(null, "auto_vacuum", "incremental");
             EnableWal();
-            EnableForeignKeys();
+            mgr.SetPragma(null, "foreign_keys", false);
             int? lastFail = null;
             try
             {
@@ -267,6 +267,7 @@ create unique index cbrcache_match_IX on cbrcache (timeBlock, searchHash);
                     }
                     trans.Commit();
                 }
+                EnableForeignKeys();
             }
             catch
             {
@@ -388,6 +389,7 @@ where
                 case SafCompletionStatus.Pending:
                     switch (responseStatusId)
                     {
+                        case SafResponseStatus.NoResponse:
                         case SafResponseStatus.OfflineIncomplete:
                         case SafResponseStatus.OfflineComplete:
                             realRequestId = null;
@@ -496,7 +498,7 @@ where
 
                         case SafCompletionStatus.Complete:
                             trans.Commit();
-                            realRequestId = (string)row["realRequestId"];
+                            realRequestId = NullableConvert.String(row["realRequestId"]);
                             return SafErrorCode.NoError;
 
                         // When the record is voiding, the SAF id of the cancel request that names

@@ -26,7 +26,7 @@ BEGIN
         SET @result = 2
     ELSE IF @statusId = 1
     BEGIN
-        IF @responseStatusId IN (2, 5)
+        IF @responseStatusId IN (1, 2, 5)
             SET @result = 3
         ELSE IF @responseStatusId = 3
         BEGIN
