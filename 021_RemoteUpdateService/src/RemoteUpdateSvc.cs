@@ -19,6 +19,7 @@ using System.Configuration;
 using ConfigurationManager = System.Configuration.ConfigurationManager;
 using System.ServiceProcess;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Extensions.Options;
 
 namespace RemoteUpdateService
@@ -121,6 +122,13 @@ namespace RemoteUpdateService
                     })
                     .Build()
                     .RunAsync(_cancelToken.Token);
+                _host.ContinueWith(t =>
+                {
+                    // A failure after startup ends the process so the recovery actions apply.
+                    defaultLogger.LogCritical(t.Exception, "A critical failure was encountered running the service.");
+                    CrashDumpGenerator.CreateDumpFile();
+                    Environment.Exit(1);
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
