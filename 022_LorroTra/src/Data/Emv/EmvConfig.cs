@@ -75,8 +75,8 @@ namespace LorroTra.Data.Emv
             // (0x1100) the key records; both are required below.
             var contactTerminalXmlNode = xmlContact.SelectSingleNode("//tlvtree/node/node[@tag='0x1000']");
             var publicKeyXmlNode = xmlContact.SelectSingleNode("//tlvtree/node/node[@tag='0x1100']");
-            // The application defaults node is optional here and is not checked for null before
-            // ParseDefaults reads its children.
+            // The application defaults node is optional here; when it is missing the defaults
+            // start empty.
             var aidXmlNode = xmlContact.SelectSingleNode("//tlvtree/node/node[@tag='0x1300']/node[@tag='0x1301']");
             XmlNode contactlessPaypassXmlNode = null;
             XmlNode contactlessTerminalXmlNode = null;
@@ -99,7 +99,7 @@ namespace LorroTra.Data.Emv
 
             // Contact defaults are read first so that contactless terminal values with the same
             // tag overwrite them.
-            var terminalDefaults = ParseDefaults(aidXmlNode);
+            var terminalDefaults = aidXmlNode != null ? ParseDefaults(aidXmlNode) : new Dictionary<string, string>();
             if (contactlessTerminalXmlNode != null)
                 ParseDefaults(contactlessTerminalXmlNode, terminalDefaults);
 
