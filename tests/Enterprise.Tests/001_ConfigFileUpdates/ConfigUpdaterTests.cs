@@ -92,6 +92,21 @@ namespace Enterprise.Tests.ConfigFileUpdates
         }
 
         [Fact]
+        public void PersistedUrlWithQueryParametersIsKeptAsItWas()
+        {
+            File.WriteAllText(Path.Combine(_target, "app.config"),
+                "<configuration><appSettings><add key=\"gatewayUrl\" value=\"http://127.0.0.1:9443/Freeway/?store=1&amp;lane=2\" /></appSettings></configuration>");
+            File.WriteAllText(Path.Combine(_source, "app.config"),
+                "<configuration><appSettings><add key=\"gatewayUrl\" value=\"http://127.0.0.1/\" /></appSettings></configuration>");
+            var file = new ConfigFile { IsPrimary = true, UpdateRule = ConfigUpdateRule.Allow, PersistAppSettings = new[] { "gatewayUrl" } };
+
+            new Updater(_source, _target, file, path => new ConfigUpdateRules(path, path + ".transform")).Execute();
+
+            var settings = AppSettings(XDocument.Load(Path.Combine(_target, "app.config")).Root.Element("appSettings"));
+            Assert.Equal(new Dictionary<string, string> { ["gatewayUrl"] = "http://127.0.0.1:9443/Freeway/?store=1&lane=2" }, settings);
+        }
+
+        [Fact]
         public void AmaRulesWriteTheirSectionToItsOwnFileAndKeepOtherConfigSources()
         {
             File.WriteAllText(Path.Combine(_target, "app.config"),
