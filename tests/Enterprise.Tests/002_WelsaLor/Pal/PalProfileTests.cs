@@ -137,6 +137,36 @@ namespace Enterprise.Tests.WelsaLorPal
         }
 
         [Fact]
+        public void FileTheTerminalFailsToWriteIsReportedAsNotWrittenAndNotRecorded()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "pal-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "welcome"));
+            File.WriteAllText(Path.Combine(dir, "profile.txt"), "welcome\n");
+            File.WriteAllText(Path.Combine(dir, "welcome", "manifest.dat"), "NAME=welcome\nVERSION=1.0.0.6\nENDHEADER\nifile WELCOME.TXT\n");
+            File.WriteAllText(Path.Combine(dir, "welcome", "WELCOME.TXT"), "hello");
+            var props = new MsrDeviceProperties { DevicePath = "MOCKDEVICE", Driver = "rba", AppSerialNumber = "PAL" + Guid.NewGuid().ToString("N").Substring(0, 8) };
+            MockMsrDevice mock = MockMsrDevice.Create(1, props, NullMsrLogger.NullLogger);
+            // The terminal answers the file write with a failed status (the driver then aborts the download).
+            mock.OnIoctl = (code, arg) => new Hashtable { ["status"] = 9 };
+            string deviceId = MsrLibPalDeviceAdapterFactory.GetPoiDeviceIdentifier(mock.DeviceInstance);
+            var db = new RegistryPalAgentDb();
+            try
+            {
+                var manager = new TestLanePalManager(mock.DeviceEndpoint, Path.Combine(dir, "profile.txt"), Path.Combine(dir, "device"));
+
+                Assert.False(manager.ForceCheckNow(true, true, "test"));
+
+                Assert.Equal("welcome", Assert.Single(manager.NotWritten).PackageData.PackageName);
+                Assert.Equal("not_installed", db.GetInstalledVersion(deviceId, "welcome").Variant);
+            }
+            finally
+            {
+                db.DeleteDeviceData(deviceId);
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
         public void PackageWritesItsFileRebootsTheTerminalAndIsRecordedAsInstalled()
         {
             string dir = Path.Combine(Path.GetTempPath(), "pal-" + Guid.NewGuid().ToString("N"));
