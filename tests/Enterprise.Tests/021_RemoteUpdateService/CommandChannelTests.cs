@@ -13,8 +13,10 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PellaRen.AssetManagement.Client;
 using PellaRen.RemoteUpdateCore;
+using PellaRen.RemoteUpdateCore.Ama;
 using PellaRen.RemoteUpdateCore.Commands;
 using PellaRen.RemoteUpdateCore.Configuration;
+using PellaRen.RemoteUpdateCore.Exceptions;
 using PellaRen.RemoteUpdateCore.Jobs;
 using PellaRen.RemoteUpdateCore.Models;
 using Xunit;
@@ -156,6 +158,68 @@ namespace Enterprise.Tests.RemoteUpdate
 
             Assert.Equal((int)CommandEvent.ValidationFailure, (int)report["eventTypeId"]);
             Assert.Contains("Signature verification failed", (string)report["responseText"]);
+        }
+
+        /// <summary>The asset-management server while the network is down: every call fails.</summary>
+        private sealed class UnreachableAma : IAmaEndpoint
+        {
+            private static System.Net.WebException Down() => new System.Net.WebException("Unable to connect to the remote server");
+            public int CheckForCommands() => throw Down();
+            public List<Command> GetCommands() => throw Down();
+            public void ReportStarted(string commandId) => throw Down();
+            public void ReportSuccess(string commandId) => throw Down();
+            public void ReportFailure(string commandId, string message) => throw Down();
+            public void ReportDownloadFailed(string commandId, string message) => throw Down();
+            public void ReportValidationFailed(string commandId, string message) => throw Down();
+            public void ReportCommandUnsupported(string commandId, string message) => throw Down();
+            public void ReportServiceStart() => throw Down();
+            public void ReportServiceStop() => throw Down();
+        }
+
+        private sealed class TestJob : ACommandJob
+        {
+            private readonly Exception _failure;
+            public readonly ManualResetEventSlim Ran = new ManualResetEventSlim();
+
+            public TestJob(string id, Exception failure) : base(new Command { Id = id })
+            {
+                _failure = failure;
+            }
+
+            public override IJob[] Run(CancellationToken tokenSource)
+            {
+                Ran.Set();
+                if (_failure != null)
+                    throw _failure;
+                return null;
+            }
+        }
+
+        [Fact]
+        public void FailedCommandsThatCannotBeReported_LeaveTheProcessorRunningTheNextJobs()
+        {
+            var processor = (RemoteUpdateProcessor)FormatterServices.GetUninitializedObject(typeof(RemoteUpdateProcessor));
+            void Set(string field, object value) =>
+                typeof(RemoteUpdateProcessor).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(processor, value);
+            var cancel = new CancellationTokenSource();
+            var jobs = new BlockingCollection<IJob>();
+            var maintenanceJobs = new BlockingCollection<IJob>();
+            Set("_cancelToken", cancel);
+            Set("_logger", NullLogger<PellaRen.RemoteUpdateCore.RemoteUpdateService>.Instance);
+            Set("_amaEndpoint", new UnreachableAma());
+            Set("_jobs", jobs);
+            Set("_maintenanceJobs", maintenanceJobs);
+            Set("_priorityQueues", new[] { jobs, maintenanceJobs });
+            jobs.Add(new TestJob("outage-1", new IOException("The disk is full")));
+            jobs.Add(new TestJob("outage-2", new PayloadDownloadFailedException("Payload download failed for command outage-2", new IOException("timed out"))));
+            var next = new TestJob("outage-3", null);
+            jobs.Add(next);
+
+            var processing = processor.RunAsync();
+
+            Assert.True(next.Ran.Wait(10000), "the processor stopped after a report failed");
+            cancel.Cancel();
+            Assert.True(processing.Wait(10000));
         }
 
         /// <summary>
