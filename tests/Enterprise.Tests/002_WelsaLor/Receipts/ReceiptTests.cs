@@ -20,7 +20,8 @@ namespace Enterprise.Tests.WelsaLorReceipts
 
         private sealed class Settings : IReceiptSettings
         {
-            public IBinMap GetBinMap(string cardType) { return null; }
+            // Gift cards of one network; other numbers have no issuer.
+            public IBinMap GetBinMap(string cardType) { return new BinMap(new[] { new BinMapEntry { Start = "6036", End = "6037", IssuerName = "GIFT" } }, false); }
             public bool CertificationMode => false;
             public bool DisplayPreAuthTransType => false;
             public string MerchantCurrencyCode => "USD";
@@ -29,12 +30,12 @@ namespace Enterprise.Tests.WelsaLorReceipts
             public bool ShowTiponReceipt => true;
         }
 
-        private static string Render(string decision, string errorCode, decimal? tip = null, string format = "us")
+        private static string Render(string decision, string errorCode, decimal? tip = null, string format = "us", string maskedCardNumber = "411111XXXXXX1111")
         {
             var preq = new POSRequest { TerminalId = "T1", ReceiptWidth = 40 };
             var prsp = new POSResponse { Decision = decision, ErrorCode = errorCode, SignatureRequired = true };
             var treq = new TransactionRequest { TransactionType = TransactionType.Purchase, TransactionAmount = 12.50m, CardType = "credit" };
-            var trsp = new TransactionResponse { ApprovedAmount = 12.50m, TipAmount = tip, ApprovalCode = "OK1234", MaskedCardNumber = "411111XXXXXX1111", EntryMode = "swiped" };
+            var trsp = new TransactionResponse { ApprovedAmount = 12.50m, TipAmount = tip, ApprovalCode = "OK1234", MaskedCardNumber = maskedCardNumber, EntryMode = "swiped" };
             StructuredReceiptResponseFormatter formatter = format == "global"
                 ? new GlobalReceiptResponseFormatter(new Settings(), new NullLogger())
                 : (StructuredReceiptResponseFormatter)new UsReceiptResponseFormatter(new Settings(), new NullLogger());
@@ -71,6 +72,14 @@ namespace Enterprise.Tests.WelsaLorReceipts
             string text = Render("D", "200");
             Assert.Contains("DECLINED", text);
             Assert.DoesNotContain("X ______", text);
+        }
+
+        [Fact]
+        public void GiftCardNumberTheHostSendsUnmaskedShowsOnlyItsLastFourDigits()
+        {
+            string text = Render("A", "100", maskedCardNumber: "6036281234567890123");
+            Assert.Contains(new string('X', 15) + "0123", text);
+            Assert.DoesNotContain("603628", text);
         }
     }
 }
