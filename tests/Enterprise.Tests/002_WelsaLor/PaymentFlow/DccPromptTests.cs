@@ -56,5 +56,26 @@ namespace Enterprise.Tests.WelsaLorPaymentFlow
             Assert.Contains("EUR 11.67", ui.Calls[0]);
             Assert.Equal("over", ui.Calls[1]);
         }
+
+        [Fact]
+        public void TakingTheForeignCurrencyChargesTheForeignAmountToTheCentWhenTheRateHasNoScale()
+        {
+            MsrLibKernel.GetLane(85, true).SetLaneOpen(true);
+            MockMsrDevice mock = MsrLibKernel.CreateMockDevice(85, new MsrDeviceProperties { DevicePath = "MOCKLANE85", Driver = "rba" });
+            mock.OnIoctl = (code, arg) => null;
+            // The cardholder presses the foreign-currency button.
+            mock.GetUserInput = (s, e) => e.EventData = new MockOperationEventData
+            {
+                EventType = MsrEventType.FormButton, InputData = new SecuredString("F", SecurityMode.None)
+            };
+            DCCHandler handler = DCCHandlers.Get(mock.DeviceInstance, false, false);
+            handler.RateDetails = new DccRateResponseData { foreignCurrencyAlpha = "EUR", rate = "0.945369", margin = "3.5", foreignAmount = "11.67" };
+            var options = new PaymentOptions { Amount = 12.34m };
+
+            handler.ShowDccPrompt(options, new DccPromptRequest(12.34m, DccPromptStyle.Retail, handler.RateDetails));
+
+            Assert.Equal(DccElectionStatus.Accepted, handler.ElectionStatus);
+            Assert.Equal(11.67m, options.Amount);
+        }
     }
 }
