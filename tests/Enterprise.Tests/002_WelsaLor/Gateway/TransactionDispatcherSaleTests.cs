@@ -11,8 +11,10 @@ using MsrLib;
 using MsrLib.Mock;
 using MsrLib.Logging;
 using WelsaLor;
+using WelsaLor.Compatibility;
 using WelsaLor.TOR;
 using WelsaLor.Transactions;
+using WelsaLor.Util;
 using Xunit;
 
 namespace Enterprise.Tests.WelsaLorGateway
@@ -154,6 +156,25 @@ namespace Enterprise.Tests.WelsaLorGateway
             Assert.Equal(Authorizer.AuthorizationCode(rsp.RequestId), rsp.ApprovalCode);
             Assert.Equal(12.34m, rsp.ApprovedAmount);
             Assert.True(rsp.SigCaptured);
+        }
+
+        [Fact]
+        public void V1SaleFromTheFrontEndIsRunOnTheLaneItNames()
+        {
+            Terminal(";4111111111111111=" + Future + "101?", 12.34m);
+            var request = new TransactionRequestV1
+            {
+                StoreId = "100",
+                TerminalId = "7",
+                LaneId = LaneId,
+                TransactionAmount = 12.34m,
+                TransactionType = TransactionType.Purchase,
+                TransactionMode = TransactionMode.SaleMode,
+            };
+            var rsp = (TransactionResponseV1)new SynolixDispatcher(new ConfigHelper(new NullConfigProvider())).Dispatch(request);
+
+            Assert.Equal("A", rsp.Decision);
+            Assert.Equal(12.34m, rsp.ApprovedAmount);
         }
 
         /// <summary>The agent's client (WeldeFen): takes the foreign currency when the lane shows the DCC offer.</summary>
