@@ -40,6 +40,24 @@ namespace Enterprise.Tests.WelsaLorLogging
         }
 
         [Fact]
+        public void TextOfAMaskedElementAfterAChildElementIsMaskedToo()
+        {
+            var policy = new ScrubPolicy();
+            policy.AddElement("track");
+            var sw = new StringWriter();
+            using (var xw = new ScrubbingXmlWriter(XmlWriter.Create(sw, new XmlWriterSettings { OmitXmlDeclaration = true }), policy))
+            {
+                xw.WriteStartElement("track");
+                xw.WriteString("4111");
+                xw.WriteElementString("sep", "");
+                xw.WriteString("111111111111");
+                xw.WriteEndElement();
+            }
+
+            Assert.Equal("<track>****<sep />************</track>", sw.ToString());
+        }
+
+        [Fact]
         public void GatewayRequestIsLoggedWithItsCardNumberMasked()
         {
             var rm = new RequestMessage { card = new Card { accountNumber = "4111111111111111", expirationMonth = "12" } };
