@@ -42,5 +42,14 @@ namespace Enterprise.Tests.WelsaLorBinMap
             Assert.Equal(CardBrand.Discover, BinMapManager.GetCardBrand(map.LookupPrefix("6011000000000004")));
             Assert.Equal(CardBrand.Giftcard, BinMapManager.GetCardBrand(map.LookupPrefix("6200000000000000")));
         }
+
+        [Fact]
+        public void AnEmptyQuotedFieldInTheMapFileEndsAtItsClosingQuote()
+        {
+            IBinMap map = ReadMap("4\t5\t16\t16\tY\t\"\"\tVISA\t1\n51\t56\t16\t16\tY\tcredit\tMC\t2\n");
+
+            Assert.Equal(CardBrand.Visacard, BinMapManager.GetCardBrand(map.LookupPrefix("4111111111111111")));
+            Assert.Equal(CardBrand.Mastercard, BinMapManager.GetCardBrand(map.LookupPrefix("5500XXXXXXXX0004")));
+        }
     }
 }
