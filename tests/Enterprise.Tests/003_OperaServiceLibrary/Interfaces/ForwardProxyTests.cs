@@ -53,7 +53,11 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
                 {
                     var ctx = _backend.GetContext();
                     byte[] body = Encoding.ASCII.GetBytes("binrange for " + ctx.Request.Url.PathAndQuery);
-                    ctx.Response.ContentLength64 = body.Length;
+                    // A file sent in chunks carries no Content-Length.
+                    if (ctx.Request.Url.AbsolutePath.EndsWith(".txt"))
+                        ctx.Response.SendChunked = true;
+                    else
+                        ctx.Response.ContentLength64 = body.Length;
                     ctx.Response.OutputStream.Write(body, 0, body.Length);
                     ctx.Response.Close();
                 }
@@ -73,10 +77,10 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
             return port;
         }
 
-        private HttpWebResponse Get(string url)
+        private HttpWebResponse Get(string url, IWebProxy proxy = null)
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
-            request.Proxy = new WebProxy($"http://127.0.0.1:{_proxyPort}/");
+            request.Proxy = proxy ?? new WebProxy($"http://127.0.0.1:{_proxyPort}/");
             request.Timeout = 10000;
             try
             {
@@ -100,12 +104,35 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
         }
 
         [Fact]
+        public void AReplyWithoutContentLengthIsRelayed()
+        {
+            using (var response = Get($"http://127.0.0.1:{_backendPort}/BinRanges.txt", new LoopbackProxy(_proxyPort)))
+            using (var reader = new StreamReader(response.GetResponseStream()))
+            {
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal("binrange for /BinRanges.txt", reader.ReadToEnd());
+            }
+        }
+
+        [Fact]
         public void AHostOutsideTheWhitelistIsRefused()
         {
             using (var response = Get("http://not-listed.example.test/"))
             {
                 Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
             }
+        }
+
+        /// <summary>
+        /// Sends loopback destinations through the proxy too; WebProxy lets them bypass it.
+        /// </summary>
+        private class LoopbackProxy : IWebProxy
+        {
+            private readonly Uri _proxy;
+            public LoopbackProxy(int port) { _proxy = new Uri($"http://127.0.0.1:{port}/"); }
+            public ICredentials Credentials { get; set; }
+            public Uri GetProxy(Uri destination) => _proxy;
+            public bool IsBypassed(Uri host) => false;
         }
 
         private class TestHttpLogger : HttpLogger
