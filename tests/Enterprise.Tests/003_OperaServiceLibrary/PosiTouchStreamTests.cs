@@ -45,5 +45,32 @@ namespace Enterprise.Tests.OperaServiceLibrary
                 listener.Stop();
             }
         }
+
+        [Fact]
+        public void TwoCommandLinesArrivingTogetherAreReadInTurn()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                using (var pos = new TcpClient())
+                {
+                    pos.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                    using (var server = listener.AcceptTcpClient())
+                    {
+                        IMessageStream stream = new PCCMessageManager().GetStream(server.GetStream());
+                        var request = Encoding.ASCII.GetBytes("AT&UM4 1001 12.50\rAT&UM4 1002 7.25\r");
+                        pos.GetStream().Write(request, 0, request.Length);
+
+                        Assert.Equal(new[] { "&UM4", "1001", "12.50", "" }, ((PCCMessage)stream.GetMessage(null)).Fields);
+                        Assert.Equal(new[] { "&UM4", "1002", "7.25", "" }, ((PCCMessage)stream.GetMessage(null)).Fields);
+                    }
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
     }
 }
