@@ -138,6 +138,18 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
         }
 
         [Fact]
+        public void OpiTokenRequestWhoseSecondCardIsDeclinedIsApprovedInPart()
+        {
+            string card = "<ExpiryDate>" + Future.Substring(2) + Future.Substring(0, 2) + "</ExpiryDate></CardInfo>";
+            var rsp = Post("/OPI/", "<TokenRequest" + OpiNs + "><SequenceNo>000103</SequenceNo><TransType>17</TransType><SiteId>S1</SiteId>" +
+                "<CardInfo><Record>1</Record><PAN>" + Pan + "</PAN>" + card +
+                "<CardInfo><Record>2</Record><PAN>4111111111111112</PAN>" + card + "<TokenType>99</TokenType></TokenRequest>");
+
+            Assert.Equal("10", (string)rsp.Element("RespCode"));
+            Assert.Equal(CardData.Token(Pan, null), (string)rsp.Element("CardInfo").Element("TransToken"));
+        }
+
+        [Fact]
         public void MiSaleIsApprovedWithTheGatewaysAuthorizationCode()
         {
             var rsp = Post("/MI/", "<TVMGW vid=\"1\" sys=\"PMS\"><Site>S1</Site><Lane>L1</Lane><POSTranID>MI0001</POSTranID>" +
