@@ -1,4 +1,5 @@
 using System;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -134,6 +135,42 @@ namespace Enterprise.Tests.Hermes
             var rec = _db.GetRecord(child);
             Assert.Equal((RequestIdType.Real, "REALP"), (rec.parentRequestIdType, rec.parentRequestId));
             Assert.Equal(SafErrorCode.Ok, _db.LockRecord(child, out _, out _));
+        }
+
+        [Fact]
+        public void UpgradeFromVersion1KeepsTheStoredResponses()
+        {
+            var path = Path.Combine(_dir, "v1.db");
+            using (var conn = new SQLiteConnection("Data Source=" + path))
+            using (var cmd = conn.CreateCommand())
+            {
+                conn.Open();
+                cmd.CommandText = @"
+create table saftrans (id integer primary key not null, safRequestId text not null, requestTypeId integer not null,
+    noVoidCode integer not null, k integer not null default(0), requestData blob not null, statusId integer not null,
+    lockInstanceId integer not null default(0), lockDtUtc text not null default('1970-01-01 00:00:00'),
+    responseStatusId integer not null, parentRequestIdTypeId integer not null, parentRequestId text,
+    rejectCount integer not null default(0), retryAfterDtUtc text, eventCounter integer not null default(0), ackDtUtc text,
+    createDtUtc text not null default(current_timestamp), updateDtUtc text not null default(current_timestamp));
+create index saftrans_parent_IX on saftrans (parentRequestId);
+create index saftrans_ackDtUtc_IX on saftrans (ackDtUtc);
+create index saftrans_createDtUtc_IX on saftrans (createDtUtc);
+create index saftrans_updateDtUtc_IX on saftrans (updateDtUtc);
+create table saftransresult (id integer primary key not null, responseData blob not null, realRequestId text not null,
+    constraint fk_saftransresult_saftrans foreign key (id) references saftrans (id) on delete cascade);
+insert into saftrans (id, safRequestId, requestTypeId, noVoidCode, requestData, statusId, responseStatusId, parentRequestIdTypeId)
+    values (1, 'A', 7, 0, x'01', 2, 4, 0);
+insert into saftransresult (id, responseData, realRequestId) values (1, x'02', 'R1');
+pragma user_version = 1;";
+                cmd.ExecuteNonQuery();
+            }
+
+            using (var db = SafDatabaseFactory.OpenSqliteDatabase(new NullLogger(), "Data Source=" + path))
+            {
+                db.InitializeDatabase();
+                var record = db.GetRecordBySafRequestId(Type, "A");
+                Assert.Equal((SafCompletionStatus.Complete, "R1"), (record.completionStatus, record.realRequestId));
+            }
         }
 
         [Fact]
