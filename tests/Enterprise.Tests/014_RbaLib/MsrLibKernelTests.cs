@@ -72,5 +72,15 @@ namespace Enterprise.Tests.RbaLib
                 MsrLibKernel.ChangeSetting("usb079B0028_is_rba", false);
             }
         }
+
+        [Fact]
+        public void InitializeAfterUninitializeRegistersTheDriversAgain()
+        {
+            MsrLibKernel.Initialize();
+            MsrLibKernel.Uninitialize();
+            MsrLibKernel.Initialize();
+
+            Assert.Equal("RbaMsrDevice", DriverFor("rba", null, null));
+        }
     }
 }
