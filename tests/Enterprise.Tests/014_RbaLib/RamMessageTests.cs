@@ -1,11 +1,15 @@
+using System.Collections.Generic;
+using System.Runtime.Serialization;
 using MsrLib;
 using RamLib;
+using RbaLib.Ram;
 using Xunit;
 
 namespace Enterprise.Tests.RbaLib
 {
     /// <summary>
-    /// The RAM driver's reply parsing: data first, the status word SW1 SW2 last.
+    /// The RAM driver's reply parsing: data first, the status word SW1 SW2 last; and its reading of
+    /// the AIDs of EMV.INI.
     /// </summary>
     public class RamMessageTests
     {
@@ -37,6 +41,19 @@ namespace Enterprise.Tests.RbaLib
             Assert.Equal(2049, status.FreeBlocks);
 
             Assert.False(RamMsrDevice.StandardRamCommands.DfsStatusResponse.Parse(new RamMsrDevice.RamResponse(new byte[] { 0x8E, 0x00 })).Success);
+        }
+
+        [Fact]
+        public void AidWithoutItsOwnAppVersionTakesTheTerminalDefault()
+        {
+            var ram = (RamMsrDevice)FormatterServices.GetUninitializedObject(typeof(RamMsrDevice));
+            var aids = new Dictionary<string, AidTagData>();
+            byte priority = 0;
+            ram.ParseAid("AID:A0000000031010:0x9F33", "E0F8C8", RamMsrDevice.INI_CONTACT_AID, aids, ref priority, false);
+
+            AidData aid = ram.ParseAid(aids["A0000000031010"], new Dictionary<string, string> { { "0x9F09", "008C" } });
+
+            Assert.Equal(new byte[] { 0x00, 0x8C }, aid.TerminalApplicationVersion);
         }
     }
 }
