@@ -55,5 +55,23 @@ namespace Enterprise.Tests.RbaLib
 
             Assert.Equal(new byte[] { 0x00, 0x8C }, aid.TerminalApplicationVersion);
         }
+
+        [Fact]
+        public void CapabilitiesListsStartAfterTheDateTimeByte()
+        {
+            // byte 8: date/time can be set and read; then display format "L1", print width 0,
+            // keypad code 0D, extended capabilities (LED), a skipped byte, the serial, no remote serial
+            var data = new List<byte> { 0, 0, 0, 0, 0, 0, 0, 0, 0x03, (byte)'L', (byte)'1', 0x00, 0x00, 0x0D, 0x00, 0x02, 0x00 };
+            data.AddRange(System.Text.Encoding.ASCII.GetBytes("SN12345678"));
+            data.AddRange(new byte[] { 0x00, 0x90, 0x00 });
+
+            var caps = RamMsrDevice.StandardRamCommands.ReadCapabilitiesResponse.Parse(new RamMsrDevice.RamResponse(data.ToArray()));
+
+            Assert.True(caps.DateTimeCanBeSet);
+            Assert.Equal(new[] { "L1" }, caps.DisplayFormats);
+            Assert.Equal(new[] { "0D" }, caps.KeypadKeyCodes);
+            Assert.True(caps.LedIndicatorPresent);
+            Assert.Equal("SN12345678", caps.SerialNumber);
+        }
     }
 }
