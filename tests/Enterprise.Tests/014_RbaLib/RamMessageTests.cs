@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.Serialization;
 using MsrLib;
+using MsrLib.Logging;
 using RamLib;
 using RbaLib.Ram;
 using Xunit;
@@ -72,6 +74,47 @@ namespace Enterprise.Tests.RbaLib
             Assert.Equal(new[] { "0D" }, caps.KeypadKeyCodes);
             Assert.True(caps.LedIndicatorPresent);
             Assert.Equal("SN12345678", caps.SerialNumber);
+        }
+
+        private sealed class RecordingConfigManager : IRamConfigurationManager
+        {
+            public readonly List<RamMsrDevice.IRamCommand> Sent = new List<RamMsrDevice.IRamCommand>();
+            public RamMsrDevice.Compatibility CompatibilityMode { get; } = new RamMsrDevice.Compatibility("2306", "iCMP");
+            public RamMsrDevice.IRamResponse SendConfigMessage(RamMsrDevice.IRamCommand cmd, string failureMsg, string successMsg)
+            {
+                Sent.Add(cmd);
+                return new RamMsrDevice.RamResponse(new byte[] { 0x90, 0x00 });
+            }
+            public RamMsrDevice.IRamResponse SendConfigMessage(RamMsrDevice.IRamCommand cmd, string failureMsg) { return SendConfigMessage(cmd, failureMsg, null); }
+            public RamMsrDevice.IRamResponse SendMessageWaitReply(RamMsrDevice.IRamCommand cmd) { return SendConfigMessage(cmd, null, null); }
+            public TextReader OpenConfigFile(string filename, out byte[] hash) { throw new System.NotSupportedException(); }
+            public bool WriteFile(string path, byte[] data, bool deleteIfExists) { throw new System.NotSupportedException(); }
+            public byte[] ReadFile(string path) { throw new System.NotSupportedException(); }
+            public byte[] ReadFile(string path, MsrLogLevel level) { throw new System.NotSupportedException(); }
+            public void SetAidAutoSelectMode() { }
+            public void SetExtendedUIOptions() { }
+            public void SetContactlessOptions() { }
+            public void WriteEmvToDevice(Dictionary<string, string> terminalDefaults, List<AidData> aids, List<RamPublicKeyConfiguration> publicKeyConfig) { }
+            public AidData ParseAid(AidTagData aidData, Dictionary<string, string> terminalDefaults) { throw new System.NotSupportedException(); }
+            public void ParseAid(string key, string value, string section, Dictionary<string, AidTagData> aidElements, ref byte priority, bool isContactless) { }
+            public void Log(MsrLogLevel level, string format) { }
+            public void Log(MsrLogLevel level, string format, params object[] args) { }
+        }
+
+        [Theory]
+        [InlineData("false", true)]
+        [InlineData("true", false)]
+        public void OnlyAFullBinListClearsTheTerminalsRangesBeforeWritingItsOwn(string supplemental, bool cleared)
+        {
+            var list = new BinList();
+            list.Load(new StringReader("[Meta]\nVersion=1\nSupplemental=" + supplemental + "\n[BinIndex:01]\nTrack2Data=150601\n"));
+            var device = new RecordingConfigManager();
+
+            list.WriteToDevice(device);
+
+            Assert.Equal(cleared, device.Sent[0] is RamMsrDevice.StandardRamCommands.BinListClearCommand);
+            Assert.IsType<RamMsrDevice.StandardRamCommands.SubmitBinRangesCommand>(device.Sent[device.Sent.Count - 1]);
+            Assert.Equal(cleared ? 2 : 1, device.Sent.Count);
         }
     }
 }
