@@ -72,6 +72,17 @@ namespace Enterprise.Tests.RbaLib
         }
 
         [Fact]
+        public void TermsAndConditionsResponseGivesTheExitKey()
+        {
+            // "25." + signature status '0' (ok) + FS + exit key '@' (accept).
+            var parsed = UppMessageParser.ParseMessage(Enc, Bytes("25.0\x1C@"), new LogShim());
+
+            var response = Assert.IsType<TermsAndConditionsResponse>(parsed);
+            Assert.Equal(TermsAndConditionsResponse.SignatureOnAcceptStatus.Ok, response.SignatureStatus);
+            Assert.Equal(TermsAndConditionsResponse.ExitKeyId.Accept, response.KeyId);
+        }
+
+        [Fact]
         public void CardReadRequestListsTheEnabledReaders()
         {
             byte[] request = CardReadRequest.Serialize(Enc, "Swipe or insert card", "CARD.K3Z",
