@@ -83,6 +83,16 @@ namespace Enterprise.Tests.RbaLib
         }
 
         [Fact]
+        public void FirmwareVersionWithoutBuildGivesSemanticVersionAndKernel()
+        {
+            // Raw 7.82 with no build part: semantic 7.8, kernel id 2.
+            var compatibility = new UppCompatibilityChecker(new Version(7, 82));
+
+            Assert.Equal(new Version(7, 8), compatibility.SemanticVersion);
+            Assert.Equal(2, compatibility.KernelId);
+        }
+
+        [Fact]
         public void CardReadRequestListsTheEnabledReaders()
         {
             byte[] request = CardReadRequest.Serialize(Enc, "Swipe or insert card", "CARD.K3Z",
