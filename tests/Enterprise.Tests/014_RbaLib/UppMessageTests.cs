@@ -93,6 +93,20 @@ namespace Enterprise.Tests.RbaLib
         }
 
         [Fact]
+        public void ChipReadEventMasksTheCardNumber()
+        {
+            var card = new CardReadData { CardSource = UppCardSource.EmvContact };
+            card.EmvTags.AddElement(ChipDataElement.CreateBcd(0x5A, "4761739001010119"));
+            card.EmvTags.AddElement(ChipDataElement.CreateBcd(0x5F36, "02"));
+
+            var fields = OperationEventUtils.BuildEmvEventFields(MsrOperationType.Payment, MsrEventType.CardRead,
+                MsrEventNotificationType.Informational, MsrOperationResult.Unspecified, UppCardSource.EmvContact, string.Empty,
+                new PaymentOptions { PaymentMode = PaymentMode.Purchase, Amount = 12.34m }, null, FallbackMode.None, card, FormFactor.Chip, null);
+
+            Assert.Equal("476173XXXXXX0119", fields.PanMasked);
+        }
+
+        [Fact]
         public void CardReadRequestListsTheEnabledReaders()
         {
             byte[] request = CardReadRequest.Serialize(Enc, "Swipe or insert card", "CARD.K3Z",
