@@ -72,6 +72,41 @@ namespace Enterprise.Tests.RbaLib
         }
 
         [Fact]
+        public void TermsAndConditionsResponseGivesTheExitKey()
+        {
+            // "25." + signature status '0' (ok) + FS + exit key '@' (accept).
+            var parsed = UppMessageParser.ParseMessage(Enc, Bytes("25.0\x1C@"), new LogShim());
+
+            var response = Assert.IsType<TermsAndConditionsResponse>(parsed);
+            Assert.Equal(TermsAndConditionsResponse.SignatureOnAcceptStatus.Ok, response.SignatureStatus);
+            Assert.Equal(TermsAndConditionsResponse.ExitKeyId.Accept, response.KeyId);
+        }
+
+        [Fact]
+        public void FirmwareVersionWithoutBuildGivesSemanticVersionAndKernel()
+        {
+            // Raw 7.82 with no build part: semantic 7.8, kernel id 2.
+            var compatibility = new UppCompatibilityChecker(new Version(7, 82));
+
+            Assert.Equal(new Version(7, 8), compatibility.SemanticVersion);
+            Assert.Equal(2, compatibility.KernelId);
+        }
+
+        [Fact]
+        public void ChipReadEventMasksTheCardNumber()
+        {
+            var card = new CardReadData { CardSource = UppCardSource.EmvContact };
+            card.EmvTags.AddElement(ChipDataElement.CreateBcd(0x5A, "4761739001010119"));
+            card.EmvTags.AddElement(ChipDataElement.CreateBcd(0x5F36, "02"));
+
+            var fields = OperationEventUtils.BuildEmvEventFields(MsrOperationType.Payment, MsrEventType.CardRead,
+                MsrEventNotificationType.Informational, MsrOperationResult.Unspecified, UppCardSource.EmvContact, string.Empty,
+                new PaymentOptions { PaymentMode = PaymentMode.Purchase, Amount = 12.34m }, null, FallbackMode.None, card, FormFactor.Chip, null);
+
+            Assert.Equal("476173XXXXXX0119", fields.PanMasked);
+        }
+
+        [Fact]
         public void CardReadRequestListsTheEnabledReaders()
         {
             byte[] request = CardReadRequest.Serialize(Enc, "Swipe or insert card", "CARD.K3Z",

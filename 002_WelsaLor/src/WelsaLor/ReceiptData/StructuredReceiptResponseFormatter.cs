@@ -196,9 +196,8 @@ namespace WelsaLor.ReceiptData
                         if (trsp.MaskedCardNumber.IndexOf("x", StringComparison.OrdinalIgnoreCase) >= 0)
                             rd.MaskedCard = trsp.MaskedCardNumber.Replace('X', '*').Replace('x', '*');
 
-                        // note: a Fiserv host seems to send larger PANs that can't be masked correctly at this point
                         else
-                            rd.MaskedCard = MaskUtil.GetMaskedPan(trsp.MaskedCardNumber, 'X', Math.Min(12, trsp.MaskedCardNumber.Length));
+                            rd.MaskedCard = MaskUtil.GetMaskedPan(trsp.MaskedCardNumber, 'X');
                     } else if ( (!trsp.IsFromSynolix && treq.Offline) || (!string.IsNullOrEmpty(preq.RequestId) && !string.IsNullOrEmpty(preq.MaskedCardNumber)) )
                     {
                         // On this branch the approved amount is overwritten with the requested
@@ -467,9 +466,8 @@ namespace WelsaLor.ReceiptData
 
       if (!rd.DccElected) return;
 
-      // The home currency shown is the current region's ISO symbol, which follows the thread's
-      // current culture rather than the merchant currency code.
-      rf.WriteKeyValue(ResourceStrings.ResourceStrings.Exchange_Rate, string.Format("1 {0} = {1}", RegionInfo.CurrentRegion.ISOCurrencySymbol, displayExchangeRate));
+      // The home currency shown is the merchant currency code from the receipt settings.
+      rf.WriteKeyValue(ResourceStrings.ResourceStrings.Exchange_Rate, string.Format("1 {0} = {1}", _receiptSettings.MerchantCurrencyCode, displayExchangeRate));
       rf.WriteKeyValue(ResourceStrings.ResourceStrings.Rate_includes, string.Format("{0}% {1}", displayMargin, ResourceStrings.ResourceStrings.Margin.ToLower()));
       rf.WriteKeyValue(ResourceStrings.ResourceStrings.Transaction_Currency, transactionCurrency);
 
