@@ -298,15 +298,15 @@ namespace LorroTra.Data.Transaction
             
             string authResponseList = DefaultAuthorizationResponseCodeList;
             // Uses the host's raw 0x8A bytes, not the approval fallback, so with no 0x8A the
-            // default list is kept; Replace changes every "01" or "00" in the hex string, not just
+            // default list is kept; Replace changes every "3031" or "3030" in the hex string, not just
             // whole codes.
             switch (HexUtil.HexFromBytes(responseCodeBytes))
             {
                 case "3032": // ASCII 02
-                    authResponseList = authResponseList.Replace("01", "02");
+                    authResponseList = authResponseList.Replace("3031", "3032");
                     break;
                 case "3130": // ASCII 10
-                    authResponseList = authResponseList.Replace("00", "10");
+                    authResponseList = authResponseList.Replace("3030", "3130");
                     break;
             }
             tlvDictionary.Add(Parameter.TLV_AUTHORIZATION_RESPONSE_CODE_LIST, authResponseList);
