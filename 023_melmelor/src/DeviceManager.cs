@@ -154,6 +154,11 @@ namespace melmelor
         /// </summary>
         int progressHandlerCount = 0;
 
+        /// <summary>
+        /// The delegate handed to the driver for progress; it raises onProgressCallbackEvent.
+        /// </summary>
+        private onProgressHandlerDel nativeProgressDel;
+
         public void getBatteryStatus(DeviceResponseHandler devResp)
         {
             // Keep the proxy from Attach in scope for the native call; its delegates are what the
@@ -237,6 +242,11 @@ namespace melmelor
             onConnectedCallbackEvent?.Invoke();
         }
 
+        private void raiseProgressEvent(ProgressMessage msg, IntPtr additionalMsg)
+        {
+            onProgressCallbackEvent?.Invoke(msg, additionalMsg);
+        }
+
         /// <summary>
         /// Fires the status event before clearing the fields, so handlers run while the delegates
         /// are still referenced.
@@ -316,11 +326,13 @@ namespace melmelor
             onProgressCallbackEvent += nativeProgHandlerObj.del1;
             registeredProgressHandlers.Add(nativeProgHandlerObj);
 
-            // Only the first handler's delegate goes to the driver; later handlers are reached
-            // through onProgressCallbackEvent only if that delegate raises it.
+            // One shared delegate goes to the driver; it raises onProgressCallbackEvent so every
+            // registered handler is reached.
             if (progressHandlerCount == 0)
             {
-                nativeRegisterProgressHandler(nativeProgHandlerObj.del1);
+                if (nativeProgressDel == null)
+                    nativeProgressDel = raiseProgressEvent;
+                nativeRegisterProgressHandler(nativeProgressDel);
             }
 
             progressHandlerCount++;
@@ -332,9 +344,8 @@ namespace melmelor
             {
                 if (nativeProgHandlerObj.getProgressHandlerObject().Equals(progressHandler))
                 {
-                    // Unregistering the handler whose delegate went to the driver does not
-                    // re-register another, and the count can reach zero again, causing a new
-                    // native registration on the next add.
+                    // The driver keeps the shared delegate; the count can reach zero again,
+                    // causing a new native registration on the next add.
                     onProgressCallbackEvent -= nativeProgHandlerObj.del1;
                     registeredProgressHandlers.Remove(nativeProgHandlerObj);
                     progressHandlerCount--;
