@@ -127,7 +127,7 @@ protected static extern void nativeShutDownModeTimeCommand(int time, DeviceManag
 [DllImport("RUANative.dll", CallingConvention = CallingConvention.StdCall)]
 protected static extern void nativeWriteText(int row, int column, DisplayTextCharset charset, string text, DeviceManager.onProgressCallbackDel cbFunction, DeviceManager.onResponseCallbackDel cbFunction1);
 [DllImport("RUANative.dll", CallingConvention = CallingConvention.StdCall)]
-protected static extern void nativeShowMenuOptions(string menuTitle, List<string> menuOptions, DisplayTextCharset charset, int size, DeviceManager.onProgressCallbackDel cbFunction, DeviceManager.onResponseCallbackDel cbFunction1);
+protected static extern void nativeShowMenuOptions(string menuTitle, string[] menuOptions, DisplayTextCharset charset, int size, DeviceManager.onProgressCallbackDel cbFunction, DeviceManager.onResponseCallbackDel cbFunction1);
 
 [DllImport("RUANative.dll", CallingConvention = CallingConvention.StdCall)]
 protected static extern void nativeEnableFirmwareUpdateMode(DeviceManager.onProgressCallbackDel cbFunction, DeviceManager.onResponseCallbackDel cbFunction1);
@@ -732,7 +732,7 @@ public void showMenuOptions(string menuTitle, List<string> menuOptions, DisplayT
     nativeDeviceResponseHandler proxy = nativeDeviceResponseHandler.Attach(devResp);
     // The item count sent to the driver is taken from menuOptions.Count when the task runs.
     Task task = Task.Run( ()=>
-    nativeShowMenuOptions(menuTitle, menuOptions, charset, menuOptions.Count, proxy.onProgressCallbackDel, proxy.onResponseCallbackDel));
+    nativeShowMenuOptions(menuTitle, menuOptions.ToArray(), charset, menuOptions.Count, proxy.onProgressCallbackDel, proxy.onResponseCallbackDel));
 }
 
 public override void enableFirmwareUpdateMode(DeviceResponseHandler devResp)
