@@ -32,7 +32,7 @@ namespace melmelor
         ///callback.
         public DeviceManager.onResponseCallbackDel onResponseCallbackDel;
         /// <summary>
-        /// Filled by one native reply, handed to the application, then cleared.
+        /// Filled by one native reply, handed to the application, then replaced by a new map.
         /// </summary>
         private Dictionary<Parameter, Object> response = new Dictionary<Parameter, Object>();
 
@@ -185,12 +185,12 @@ namespace melmelor
                 }
             }
 			
-			// The response goes to the application only while a handler is present; then the map
-			// is emptied for reuse and the wrapper is released, so one reply ends the request.
+			// The response goes to the application only while a handler is present; then a new map
+			// replaces it and the wrapper is released, so one reply ends the request.
 			if (responseHandler != null)
 			{
 				responseHandler.onResponse(response);
-				response.Clear();
+				response = new Dictionary<Parameter, Object>();
 				Detach(responseHandler);
 			}
             
