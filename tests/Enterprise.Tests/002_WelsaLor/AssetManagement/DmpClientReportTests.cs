@@ -10,7 +10,7 @@ using Xunit;
 namespace Enterprise.Tests.WelsaLorAssetManagement
 {
     /// <summary>
-    /// The service's start and stop reports (job 7) sent by the DMP client to the asset-management
+    /// The service's start and stop reports sent by the DMP client to the asset-management
     /// stand-in, as FreewaySusannaService sends them.
     /// </summary>
     public class DmpClientReportTests : IClassFixture<AmaFixture>

@@ -7,7 +7,7 @@ using Xunit;
 namespace Enterprise.Tests.WelsaLorReceipts
 {
     /// <summary>
-    /// Receipts rendered from a transaction's request and response in the US and global formats (job 8).
+    /// Receipts rendered from a transaction's request and response in the US and global formats.
     /// </summary>
     public class ReceiptTests
     {
