@@ -109,12 +109,12 @@ namespace RbaLib
                 // This branch assumes 0xFF21 exists and splits into at least four colon-separated
                 // parts: part 0 is the track KSN and part 3 is the encrypted track data. A missing
                 // element or a shorter value throws.
-                string a808Parts = cd[0xFF21].StringValue;
+                string encryptedTrackData = cd[0xFF21].StringValue;
                 flds.Track2Masked = MsrLib.ChipTags.Track2EquivalentFormatter.Instance.GetStringValue(cd[0x2057]);
-                string[] a808 = a808Parts.Split(new char[] { ':' });
+                string[] encryptedTrackParts = encryptedTrackData.Split(new char[] { ':' });
                 flds.MsrType = "ingenicorba";
-                flds.TrackKsn = a808[0];
-                flds.TrackBothEncrypted = a808[3];
+                flds.TrackKsn = encryptedTrackParts[0];
+                flds.TrackBothEncrypted = encryptedTrackParts[3];
                 flds.Encrypted = true;
                 flds.EncryptionMode = MsrLib.EncryptionMode.TripleDES;
             }
