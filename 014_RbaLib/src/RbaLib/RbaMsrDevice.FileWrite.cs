@@ -185,14 +185,14 @@ namespace RbaLib
             /// </summary>
             public string ToString(string format, IFormatProvider prov)
             {
-                string tmp_group = this.GroupId;
-                string tmp_index = this.IndexId;
-                if (format == "0" && tmp_group != null && tmp_index != null)
+                string group = this.GroupId;
+                string index = this.IndexId;
+                if (format == "0" && group != null && index != null)
                 {
-                    tmp_group = tmp_group.PadLeft(4, '0');
-                    tmp_index = tmp_index.PadLeft(4, '0');
+                    group = group.PadLeft(4, '0');
+                    index = index.PadLeft(4, '0');
                 }
-                return tmp_group + "_" + tmp_index;
+                return group + "_" + index;
             }
         }
 

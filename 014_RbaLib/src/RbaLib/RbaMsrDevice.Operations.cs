@@ -1118,12 +1118,12 @@ namespace RbaLib
 
                 // The status digit maps straight to the WriteConfigResult value ('0' gives 0). A
                 // non-digit gives a value outside the enum without any error.
-                char wcr = message[3];
+                char statusDigit = message[3];
                 owner.log.LogMessage(MsrLogLevel.Debug3,
                                    "Write Configuration request for {0} = '{1}' returned status {2}",
-                                   paramId.ToString(), value, wcr);
+                                   paramId.ToString(), value, statusDigit);
 
-                result = (WriteConfigResult)(wcr - '0');
+                result = (WriteConfigResult)(statusDigit - '0');
                 return true;
             }
         }
