@@ -228,14 +228,14 @@ namespace RbaLib
 			{
 				tlvElements.Add(e138);
 
-				string g = e138.StringValue;
-				if (g == "08" || g == "10")
+				string authResponseCode = e138.StringValue;
+				if (authResponseCode == "08" || authResponseCode == "10")
 				{
 					// Tag 138 values "08" and "10" also add tag 57113 as text: the fixed
 					// "Y1Z1Y2Z2Y3Z3" prefix, then the tag 138 value, then "050104". For "08" this
 					// gives "Y1Z1Y2Z2Y3Z308050104".
-					string u = String.Format("Y1Z1Y2Z2Y3Z3{0}050104", g);
-					tlvElements.Add(ChipDataElement.CreateText(57113, u));
+					string tag57113Text = String.Format("Y1Z1Y2Z2Y3Z3{0}050104", authResponseCode);
+					tlvElements.Add(ChipDataElement.CreateText(57113, tag57113Text));
 				}
 			}
 
@@ -578,12 +578,12 @@ namespace RbaLib
 				string prompt = GetCpxText(PINPadMessageID.CONFIRM_AMOUNT);
 				string amount = use_amount.ToString("C");
 				string ynLine = GetYesNoLine(enable_correct);
-				int l10_timeout = _configuration.B2ConfigObject.Terminal.StandardEntryTimeout;
+				int entryTimeout = _configuration.B2ConfigObject.Terminal.StandardEntryTimeout;
 				// The TIMEOUT command is sent before the prompt, so the device timer covers the
 				// prompt that follows. The value is written as invariant digits.
-				string l10 = "TIMEOUT." + l10_timeout.ToString("D", CultureInfo.InvariantCulture);
+				string timeoutCmd = "TIMEOUT." + entryTimeout.ToString("D", CultureInfo.InvariantCulture);
 				string cmd = BuildCpx58Mode01(title, prompt, amount, ynLine, waitForKeypress: true);
-				return new CpxEngineScript("ConfirmAmount", ConfirmAmountInputHandler, new CpxScriptCommand[] { new CpxScriptCommand(l10), new CpxScriptCommand(cmd, -1) });
+				return new CpxEngineScript("ConfirmAmount", ConfirmAmountInputHandler, new CpxScriptCommand[] { new CpxScriptCommand(timeoutCmd), new CpxScriptCommand(cmd, -1) });
 			}
 
 			private void ConfirmAmountInputHandler(IMessageHandlerApi engine, CpxMessage message, ref CpxMessageResult result)
@@ -684,11 +684,11 @@ namespace RbaLib
 				string end = CpxBlankLine;
 				string ynLine = new string(sblLine1);
 
-				int l10_timeout = _configuration.B2ConfigObject.Terminal.StandardEntryTimeout;
-				string l10 = "TIMEOUT." + l10_timeout.ToString("D", CultureInfo.InvariantCulture);
+				int entryTimeout = _configuration.B2ConfigObject.Terminal.StandardEntryTimeout;
+				string timeoutCmd = "TIMEOUT." + entryTimeout.ToString("D", CultureInfo.InvariantCulture);
 				string cmd = BuildCpx58Mode01(title, prompt, end, ynLine, waitForKeypress: true);
 
-				return new CpxEngineScript("AccountType", AccountTypeInputHandler, new CpxScriptCommand[] { new CpxScriptCommand(l10), new CpxScriptCommand(cmd, -1) });
+				return new CpxEngineScript("AccountType", AccountTypeInputHandler, new CpxScriptCommand[] { new CpxScriptCommand(timeoutCmd), new CpxScriptCommand(cmd, -1) });
 			}
 
 			private void AccountTypeInputHandler(IMessageHandlerApi engine, CpxMessage message, ref CpxMessageResult result)

@@ -691,11 +691,11 @@ namespace RbaLib
                         if (c == '[') sb.Append('['); // the escaped '['
                         else
                         {
-                            int ico = i;
+                            int nameStart = i;
                             i = s.IndexOf(']', i);
                             if (i < 0)
                                 throw new ApplicationException("Unclosed '['");
-                            string v = s.Substring(ico, i-ico);
+                            string v = s.Substring(nameStart, i-nameStart);
                             // A negative result means the name is not a known control character,
                             // so the Unicode form is tried next.
                             int cc = RbaUtil.GetControlChar(v);
