@@ -826,7 +826,7 @@ namespace RbaLib
 
             char paymentChar = GetPaymentTypeChar(_paymentOptions.ForceCardType);
             // '9' is sent as 'B', which in turn becomes 'H' when the AMEX PIN key applies.
-            if (paymentChar == '9')
+            if (paymentChar == NO_FORCED_CARD_TYPE)
                 paymentChar = 'B';
             if ((paymentChar == 'B') && (_useAmexPin == true))
                 paymentChar = 'H';

@@ -42,7 +42,7 @@ namespace RbaLib
                 string bin = pan.Substring(4, 6);
                 cardType = _binMap.GetCardType(bin, svcCode, _forceCardType, (_msrFallback != FallbackMode.NoFallback) || (flds.EntryMode == "rfid"), out hasChipOrContactlessData);
 
-                if ((_forceCardType == '9') || ((cardType == '-') && (flds.EntryMode == "swiped")))
+                if ((_forceCardType == NO_FORCED_CARD_TYPE) || ((cardType == CHIP_CARD_TYPE) && (flds.EntryMode == "swiped")))
                 {
                     // Force payment if configured, or if driver thinks the swiped or fallback card is invalid
                     // For all other cases we will use the requested card type.
@@ -59,7 +59,7 @@ namespace RbaLib
                 _selectedCardType = _forceCardType;
             }
 
-            if ((_selectedCardType == '-') && (flds.EntryMode == "swiped"))
+            if ((_selectedCardType == CHIP_CARD_TYPE) && (flds.EntryMode == "swiped"))
             {
                 // Chip read has already displayed a message with long-form error text
                 // so sending 87.100 will avoid showing any error text on the LCD.

@@ -35,7 +35,7 @@ namespace RbaLib
 			ClearTransactionData();
 			
 			// HACK - forcing credit card modes
-			_forceCardType = rbacfg_non_credit_enabled ? '9' : 'B';
+			_forceCardType = rbacfg_non_credit_enabled ? NO_FORCED_CARD_TYPE : 'B';
 			
 			// This returned object will be updated asynchronously
 			_paymentState = new PaymentState();

@@ -191,11 +191,11 @@ namespace RbaLib
                     (entryModeCode == 'd') || // EMV contact chip
                     (entryModeCode == 'h');   // rfid, 2nd tap
                 char cardTypeFromBin = _binMap.GetCardType(cardBin, serviceCode, _forceCardType, correctEntryMode, out isCorrectCard);
-                if (_forceCardType == '9')
+                if (_forceCardType == NO_FORCED_CARD_TYPE)
                 { // any card type
                     data.use_card_type = cardTypeFromBin;
                 }
-                else if ((cardTypeFromBin == '-') && ((entryModeCode == 'B') || (entryModeCode == 'D') || (entryModeCode == 'H')))
+                else if ((cardTypeFromBin == CHIP_CARD_TYPE) && ((entryModeCode == 'B') || (entryModeCode == 'D') || (entryModeCode == 'H')))
                 {
                     data.use_card_type = cardTypeFromBin;
                 }
@@ -211,7 +211,7 @@ namespace RbaLib
 
             // A card type of '-' skips the card-read event and fallback clearing, and goes
             // straight to the reply.
-            if (data.use_card_type != '-')
+            if (data.use_card_type != CHIP_CARD_TYPE)
             {
                 // A fallback swipe of a card the BIN map does not mark as a chip card ends
                 // fallback mode, so later reads are not reported as fallback.
@@ -280,7 +280,7 @@ namespace RbaLib
             MsrOperationEventFields csef = new MsrOperationEventFields();
 
             // Card type '9' means "any card", so no card type name is set on the event.
-            if (data.use_card_type != '9')
+            if (data.use_card_type != NO_FORCED_CARD_TYPE)
             {
                 csef.CardType = GetPaymentTypeName(data.use_card_type);
             }
@@ -304,7 +304,7 @@ namespace RbaLib
                     LogMessage(MsrLogLevel.Warning, "OnGuard requires track 2 but only track1 was read");
                     // Setting type '0' and returning false makes the caller send a reply with card
                     // type 0 instead of raising a card-read event.
-                    data.use_card_type = '0';
+                    data.use_card_type = INVALID_CARD_TYPE;
                     return false;
                 }
 
@@ -323,7 +323,7 @@ namespace RbaLib
 
                 if (!td.Success)
                 {
-                    data.use_card_type = '0';
+                    data.use_card_type = INVALID_CARD_TYPE;
                     return false;
                 }
             }
@@ -397,7 +397,7 @@ namespace RbaLib
             else
             {
                 LogMessage(MsrLogLevel.Warning, "*** Unknown encryption mode ****");
-                data.use_card_type = '0';
+                data.use_card_type = INVALID_CARD_TYPE;
                 return false;
             }
 
