@@ -16,7 +16,7 @@ namespace RbaLib
         {
 
             string[] healthData = GetHealthData();
-            string cdfVersion = healthData[9];
+            string cdfVersion = healthData[HealthStats_RbaVersion_Idx];
 
 
             List<int> additional_filenames;
@@ -101,7 +101,7 @@ namespace RbaLib
 
         private void GetExtendedDiagnosticData(List<MsrDeviceAttribute> lst, string[] healthData)
         {
-            var cdf_version = healthData[9];
+            var cdf_version = healthData[HealthStats_RbaVersion_Idx];
 
             var config_settings = GetAllSettings(out List<RbaConfigParam> cfg_list, cdf_version, out List<int> additional_filenames);
 

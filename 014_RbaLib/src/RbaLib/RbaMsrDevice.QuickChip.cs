@@ -983,7 +983,7 @@ namespace RbaLib
                 }
                 if (!usingAppVersionVariable)
                 {
-                    AddVersionAttribute(list, fp, MsrDeviceAttribute.AppVersion, s[9]);
+                    AddVersionAttribute(list, fp, MsrDeviceAttribute.AppVersion, s[HealthStats_RbaVersion_Idx]);
                 }
                 AddVersionAttribute(list, fp, MsrDeviceAttribute.SecurityModuleVersion, s[UNIT_DATA_EFTP_VERSION]);
                 AddVersionAttribute(list, fp, MsrDeviceAttribute.TdaVersion, s[UNIT_DATA_BATTERY_LEVEL]);
