@@ -531,7 +531,7 @@ namespace RbaLib
             StringBuilder sb = new StringBuilder();
             // Request format is 33.10.0000, FS, 'T', FS, then the tag codes joined by ':', then a
             // closing FS.
-            sb.Append("33.10.0000").Append('\x1C').Append('T').Append('\x1C');
+            sb.Append("33.10.0000").Append(FS).Append('T').Append(FS);
             bool first = true;
             foreach (int t in tags)
             {
@@ -551,7 +551,7 @@ namespace RbaLib
                     tagCode = u.ToString("X8");
                 sb.Append(tagCode);
             }
-            sb.Append('\x1C');
+            sb.Append(FS);
             SendMessage(sb.ToString());
         }
 
@@ -637,7 +637,7 @@ namespace RbaLib
             List<ChipDataElement> elements = new List<ChipDataElement>();
             elements.Add(selectedAid);
             // Field "1" means an AID follows, and "0" in SendNoAidChangesMessage means no change.
-            sb.Append("33.12.0000").Append('\x1C').Append("1").Append('\x1C');
+            sb.Append("33.12.0000").Append(FS).Append("1").Append(FS);
             sb.Append(RbaChipDataFormatter.FormatChipData(elements));
             SendMessage(sb.ToString());
         }
@@ -645,7 +645,7 @@ namespace RbaLib
         private void SendNoAidChangesMessage()
         {
             StringBuilder sb = new StringBuilder();
-            sb.Append("33.12.0000").Append('\x1C').Append("0").Append('\x1C');
+            sb.Append("33.12.0000").Append(FS).Append("0").Append(FS);
             SendMessage(sb.ToString());
         }
 
@@ -789,7 +789,7 @@ namespace RbaLib
             if (chipParameters != null && chipParameters.Count > 0)
             {
                 StringBuilder cmd = new StringBuilder();
-                cmd.Append("33.09.0000\x1C").Append('T').Append('\x1C').Append(RbaChipDataFormatter.FormatChipData(chipParameters));
+                cmd.Append("33.09.0000\x1C").Append('T').Append(FS).Append(RbaChipDataFormatter.FormatChipData(chipParameters));
                 string response = SendMessageWaitReply(cmd.ToString(), DefaultTimeout, Is3309Response);
 
                 // Field 0 contains the reply ID. We know it's valid because we called SendMessageWaitReply()

@@ -1027,7 +1027,7 @@ namespace RbaLib
             string hashAlgorithm = request.HashAlgorithm;
             if (hashAlgorithm != null)
             {
-                msg.Append('\x1C');
+                msg.Append(FS);
                 if (hashAlgorithm.Length >= 0 && hashAlgorithm[0] == '*')
                 {
                     msg.Append(hashAlgorithm, 1, hashAlgorithm.Length - 1);

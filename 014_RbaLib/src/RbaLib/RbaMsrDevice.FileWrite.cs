@@ -653,8 +653,8 @@ namespace RbaLib
 
     #endregion
 
-        internal static readonly char[] FS_array = new char[]{(char) 0x1c};
-        internal static readonly char[] GS_array = new char[]{(char) 0x1d};
+        internal static readonly char[] FS_array = new char[]{FS};
+        internal static readonly char[] GS_array = new char[]{GS};
 
         private static readonly string blank_line = new string(' ', 20);
 
@@ -976,8 +976,8 @@ namespace RbaLib
             }
             cmd.Append(prompt);
             format = GetEffectiveFormat(options.Format, options.CustomFormat, english_prompt);
-            cmd.Append((char)0x1c).Append(format);
-            cmd.Append((char)0x1c).Append(options.CustomForm);
+            cmd.Append(FS).Append(format);
+            cmd.Append(FS).Append(options.CustomForm);
             return cmd.ToString();
         }
         private string BuildFormRequest(FormDisplayOptions options)
