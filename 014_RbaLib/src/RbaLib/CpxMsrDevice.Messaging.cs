@@ -173,7 +173,7 @@ namespace RbaLib
 		static System.Text.Encoding Encoding = CpxEncoding.Instance;
 
 		static String SixteenSpaces = new String(' ', 16);
-		static char[] FS_array = new char[] { (char)0x1C };
+		static char[] FS_array = new char[] { FS };
 
 		static byte[] pos_entrymode_emv = new byte[] { 0x05 };
 

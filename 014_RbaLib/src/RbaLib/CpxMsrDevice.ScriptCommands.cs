@@ -595,7 +595,7 @@ namespace RbaLib
             else
                 sb.Append((char)('0' + lines.Length)).Append('1');
             foreach (var line in lines)
-                sb.Append(PadTo(line, 16, 'C')).Append('\x1C');
+                sb.Append(PadTo(line, 16, 'C')).Append(FS);
             // Drops the separator after the last line, so the lines are joined by FS with none
             // trailing; this assumes lines is not empty.
             --sb.Length;
