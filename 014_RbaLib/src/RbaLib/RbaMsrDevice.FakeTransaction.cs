@@ -1120,8 +1120,7 @@ namespace RbaLib
             }
             if (sigCapType == '0')
             {
-                ISigCapData data = GetSigCapData();
-                eventData.SigCapData = data;
+                eventData.SigCapData = GetSigCapData();
                 eventData.EventType = MsrEventType.SignatureData;
                 eventData.NotificationType = MsrEventNotificationType.Informational;
             }

@@ -608,8 +608,7 @@ namespace RbaLib
             {
                 // The setting is treated as a bit set of KludgeOptions. An empty or blank value
                 // keeps the kludges already in place, and a non-numeric value throws.
-                KludgeOptions kludge = (KludgeOptions)Int32.Parse(kludgeconfig);
-                _kludges = kludge;
+                _kludges = (KludgeOptions)Int32.Parse(kludgeconfig);
             }
             log.LogMessage(MsrLogLevel.Information, "Initialize(): Enabled kludges: {0}", _kludges);
 

@@ -263,8 +263,7 @@ namespace RbaLib
                 sb.Append("TPROMPT" + s + "," + s);
             }
 
-            bool sr = SendMessage(sb.ToString());
-            if (!sr)
+            if (!SendMessage(sb.ToString()))
                 throw new Exception("Unable to restore prompts!");
             _restorePrompts = new List<string>();
         }
@@ -813,8 +812,7 @@ namespace RbaLib
 
         bool SendMessageWaitReplyBase(byte[] message, int timeoutMs, Predicate<string> msghandler, SendMessageOptions opts)
         {
-            SendMessageWaitReplyHandler h = new SendMessageWaitReplyHandler(this, message, timeoutMs, msghandler, opts);
-            return h.SendAndWait();
+            return new SendMessageWaitReplyHandler(this, message, timeoutMs, msghandler, opts).SendAndWait();
         }
 
         internal string SendMessageWaitReply(string message, int timeoutMs, Predicate<string> testFunction)
