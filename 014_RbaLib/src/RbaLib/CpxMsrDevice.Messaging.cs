@@ -452,14 +452,12 @@ namespace RbaLib
 
 		private bool SendMessageWaitReplyBase(String message, Int32 timeoutMs, Predicate<byte[]> msghandler)
 		{
-			var x = new SendMessageWaitReplyHandler(this, message, timeoutMs, msghandler);
-			return x.SendAndWait();
+			return new SendMessageWaitReplyHandler(this, message, timeoutMs, msghandler).SendAndWait();
 		}
 
 		private bool SendMessageWaitReplyBase(byte[] message, Int32 timeoutMs, Predicate<byte[]> msghandler)
 		{
-			var x = new SendMessageWaitReplyHandler(this, message, timeoutMs, msghandler);
-			return x.SendAndWait();
+			return new SendMessageWaitReplyHandler(this, message, timeoutMs, msghandler).SendAndWait();
 		}
 
 		private byte[] SendMessageWaitReply(String message, Int32 timeoutMs, Predicate<byte[]> testFunction)

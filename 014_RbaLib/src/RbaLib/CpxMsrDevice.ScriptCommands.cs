@@ -787,8 +787,7 @@ namespace RbaLib
             if (name.StartsWith("PP."))
             {
                 string key = name.Substring("PP.".Length);
-                var val = GetCpxText(key);
-                return val;
+                return GetCpxText(key);
             }
             if (name == "amount")
                 return _origPaymentAmount;
