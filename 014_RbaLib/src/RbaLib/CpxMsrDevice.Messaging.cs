@@ -173,7 +173,7 @@ namespace RbaLib
 		static System.Text.Encoding Encoding = CpxEncoding.Instance;
 
 		static String SixteenSpaces = new String(' ', 16);
-		static char[] FS_array = new char[] { (char)0x1C };
+		static char[] FS_array = new char[] { FS };
 
 		static byte[] pos_entrymode_emv = new byte[] { 0x05 };
 
@@ -452,14 +452,12 @@ namespace RbaLib
 
 		private bool SendMessageWaitReplyBase(String message, Int32 timeoutMs, Predicate<byte[]> msghandler)
 		{
-			var x = new SendMessageWaitReplyHandler(this, message, timeoutMs, msghandler);
-			return x.SendAndWait();
+			return new SendMessageWaitReplyHandler(this, message, timeoutMs, msghandler).SendAndWait();
 		}
 
 		private bool SendMessageWaitReplyBase(byte[] message, Int32 timeoutMs, Predicate<byte[]> msghandler)
 		{
-			var x = new SendMessageWaitReplyHandler(this, message, timeoutMs, msghandler);
-			return x.SendAndWait();
+			return new SendMessageWaitReplyHandler(this, message, timeoutMs, msghandler).SendAndWait();
 		}
 
 		private byte[] SendMessageWaitReply(String message, Int32 timeoutMs, Predicate<byte[]> testFunction)
