@@ -512,20 +512,20 @@ namespace WelsaLor.PoiDrivers
         /// <summary>
         /// To set other keys for donation prompt.
         /// </summary>
-        /// <param name="array1"></param>
+        /// <param name="donationPlaceholders"></param>
         /// <param name="req"></param>
         /// <param name="lane"></param>
         /// <returns></returns>
-        private protected FormPlaceholder[] GetFinalCollectionOfFormPlaceholder(FormPlaceholder[] array1, TransactionRequest req, SynolixLane lane)
+        private protected FormPlaceholder[] GetFinalCollectionOfFormPlaceholder(FormPlaceholder[] donationPlaceholders, TransactionRequest req, SynolixLane lane)
         {
             // The donation-specific placeholders come first in the combined array and the payment
             // label/value pairs are appended after them. The inputs themselves are not modified.
             List<KeyValuePair<int, string>> placeholderlist = GetPaymentPlaceHolderKeyValue(req, lane);
-            FormPlaceholder[] array2 = SeperateLabelAndValue(placeholderlist);
-            FormPlaceholder[] clubedArray = new FormPlaceholder[array1.Length + array2.Length];
+            FormPlaceholder[] paymentPlaceholders = SeperateLabelAndValue(placeholderlist);
+            FormPlaceholder[] clubedArray = new FormPlaceholder[donationPlaceholders.Length + paymentPlaceholders.Length];
 
-            Array.Copy(array1, clubedArray, array1.Length);
-            Array.Copy(array2, 0, clubedArray, array1.Length, array2.Length);
+            Array.Copy(donationPlaceholders, clubedArray, donationPlaceholders.Length);
+            Array.Copy(paymentPlaceholders, 0, clubedArray, donationPlaceholders.Length, paymentPlaceholders.Length);
 
             return clubedArray;
         }
@@ -583,7 +583,7 @@ namespace WelsaLor.PoiDrivers
 
         protected virtual object RoundUpGetDonationPlaceHolders(PromptForDonationRequest req, TransactionRequest tranreq, SynolixLane lane)
         {
-            FormPlaceholder[] array1 = new FormPlaceholder[]
+            FormPlaceholder[] donationPlaceholders = new FormPlaceholder[]
              {
                  new FormPlaceholder()
                  { id = "PROMPTLINE1", value = "<?ivPROMPT387?>" },
@@ -595,12 +595,12 @@ namespace WelsaLor.PoiDrivers
                  { id = "btnCHARITYRN", buttonState= ButtonState.show },
              };
 
-            return GetFinalCollectionOfFormPlaceholder(array1, tranreq, lane);
+            return GetFinalCollectionOfFormPlaceholder(donationPlaceholders, tranreq, lane);
         }
 
         protected virtual object FlatGetDonationPlaceHolders(PromptForDonationRequest req, TransactionRequest tranreq, SynolixLane lane)
         {
-            FormPlaceholder[] array1 = new FormPlaceholder[]
+            FormPlaceholder[] donationPlaceholders = new FormPlaceholder[]
                        {
                  new FormPlaceholder()
                  { id = "PROMPTLINE1", value = "<?ivPROMPT388?>" },
@@ -612,7 +612,7 @@ namespace WelsaLor.PoiDrivers
                  { id = "btnCHARITYRN", buttonState= ButtonState.show },
                        };
 
-            return GetFinalCollectionOfFormPlaceholder(array1, tranreq, lane);
+            return GetFinalCollectionOfFormPlaceholder(donationPlaceholders, tranreq, lane);
         }
 
         protected virtual object PresetGetDonationPlaceHolders(PromptForDonationRequest req, TransactionRequest tranreq, SynolixLane lane)
@@ -620,7 +620,7 @@ namespace WelsaLor.PoiDrivers
             // Each preset button appears twice: once with its label text and once with its
             // visibility. A button whose Text is null is hidden, and Other and Cancel are always
             // shown.
-            FormPlaceholder[] array1 = new FormPlaceholder[]
+            FormPlaceholder[] donationPlaceholders = new FormPlaceholder[]
                        {
              new FormPlaceholder()
              { id = "btnCHARITYAO", buttonState= ButtonState.show },
@@ -640,7 +640,7 @@ namespace WelsaLor.PoiDrivers
              { id = "btnCHARITYA3", buttonState=  req.Value3.Text == null? ButtonState.none : ButtonState.show}
                        };
 
-            return GetFinalCollectionOfFormPlaceholder(array1, tranreq, lane);
+            return GetFinalCollectionOfFormPlaceholder(donationPlaceholders, tranreq, lane);
         }
 
         #endregion
