@@ -191,12 +191,12 @@ namespace WelsaLor.SynolixConn
 
                 var nvc = _devInfo = new NameValueCollection();
 
-                var num = br.ReadInt32();
+                var itemCount = br.ReadInt32();
 
                 var sb = new StringBuilder();
-                sb.AppendFormat("({0} items)", num);
+                sb.AppendFormat("({0} items)", itemCount);
 
-                for (int i = 0; i < num; i++)
+                for (int i = 0; i < itemCount; i++)
                 {
                     var key = ReadString(br);
                     var val = ReadString(br);
