@@ -29,9 +29,9 @@ namespace WelsaLor.PoiDrivers
                 if (val.HasValue)
                     return val.Value;
                 // Only the exact value "1" counts as true.
-                var flag = ((string)GetConfigurationValue("0014", "0011")) == "1";
-                _dev.UserData[_hasLabelBasedForms] = flag;
-                return flag;
+                var hasLabelBasedForms = ((string)GetConfigurationValue("0014", "0011")) == "1";
+                _dev.UserData[_hasLabelBasedForms] = hasLabelBasedForms;
+                return hasLabelBasedForms;
             }
         }
 
