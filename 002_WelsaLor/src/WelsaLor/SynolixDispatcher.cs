@@ -166,11 +166,11 @@ namespace WelsaLor
         {
             // The DCC prompt flag is overridden only when dcc.PromptForDCCOverride is present in
             // config. When the setting is absent, the request's own PromptForDcc stands.
-            bool? flag = _syscfg.GetBoolSetting("dcc.PromptForDCCOverride");
-            if (flag.HasValue)
+            bool? promptForDccOverride = _syscfg.GetBoolSetting("dcc.PromptForDCCOverride");
+            if (promptForDccOverride.HasValue)
             {
                 //dcc prompt was bit set
-                treq.PromptForDcc = flag.Value;
+                treq.PromptForDcc = promptForDccOverride.Value;
             }
             bool sysCfgCreateTokenDisable = _syscfg.GetBoolSetting("DisableCreateTokenRequests", false);
             // A token-only request is refused with decision "R" when DisableCreateTokenRequests is
