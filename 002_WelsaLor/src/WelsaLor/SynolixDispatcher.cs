@@ -565,11 +565,11 @@ namespace WelsaLor
                 string returnValue;
                 // Convert.ToInt16 with base 16 accepts the "0x" prefix the callers add. A non-hex
                 // input throws, and the callers' catch absorbs it.
-                int temp = Convert.ToInt16(tag9F34, 16);
+                int cvmCode = Convert.ToInt16(tag9F34, 16);
                 // Only the low six bits of the first CVM byte select the method, so the upper two
                 // flag bits are ignored. For example, "0x42" gives 0x02, which maps to PIN, and
                 // "0x1E" maps to Signature. Values not listed, including 0x3F, count as Signature.
-                switch (temp & 0x3F)
+                switch (cvmCode & 0x3F)
                 {
                     case 0x00:
                         returnValue = "Fail CVM Processing";
