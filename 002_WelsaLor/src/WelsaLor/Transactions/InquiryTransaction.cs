@@ -127,25 +127,25 @@ namespace WelsaLor.Transactions
                 // the PAN=data form.
                 if (cardReadResponse.Track2e.Contains("="))
                 {
-                    var tmp = cardReadResponse.Track2m.Split(new char[] { '=' });
+                    var track2Fields = cardReadResponse.Track2m.Split(new char[] { '=' });
 
                     if (String.IsNullOrEmpty(tr.ExpiryDate))
-                        tr.ExpiryDate = tmp[1].Substring(2, 2) + tmp[1].Substring(0, 2); // Return expDate as 4digits YYMM
+                        tr.ExpiryDate = track2Fields[1].Substring(2, 2) + track2Fields[1].Substring(0, 2); // Return expDate as 4digits YYMM
 
                     if (String.IsNullOrEmpty(tr.MaskedCardNumber))
-                        tr.MaskedCardNumber = MaskUtil.GetMaskedPan(tmp[0], 'X', 6, 4);
+                        tr.MaskedCardNumber = MaskUtil.GetMaskedPan(track2Fields[0], 'X', 6, 4);
                 }
             }
             else if (cardReadResponse.Track2 != null)
             {
                 if (cardReadResponse.Track2.Contains("="))
                 {
-                    var tmp = cardReadResponse.Track2.Split(new char[] { '=' });
+                    var track2Fields = cardReadResponse.Track2.Split(new char[] { '=' });
                     if (String.IsNullOrEmpty(tr.ExpiryDate))
-                        tr.ExpiryDate = tmp[1].Substring(2, 2) + tmp[1].Substring(0, 2); // Return expDate as 4digits YYMM
+                        tr.ExpiryDate = track2Fields[1].Substring(2, 2) + track2Fields[1].Substring(0, 2); // Return expDate as 4digits YYMM
 
                     if (String.IsNullOrEmpty(tr.MaskedCardNumber))
-                        tr.MaskedCardNumber = MaskUtil.GetMaskedPan(tmp[0], 'X', 6, 4);
+                        tr.MaskedCardNumber = MaskUtil.GetMaskedPan(track2Fields[0], 'X', 6, 4);
                 }
             }
 
