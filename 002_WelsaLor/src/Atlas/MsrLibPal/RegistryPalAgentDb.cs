@@ -221,10 +221,10 @@ namespace Atlas.MsrLibPal
                     int version = (int)(packageKey.GetValue(VersionValueName, 0));
                     string variant = (string)(packageKey.GetValue(VariantValueName, null));
                     object value = packageKey.GetValue(ValidatedValueName, null);
-                    bool temp;
+                    bool parsedValidated;
                     bool? validated = null;
-                    if (value != null && bool.TryParse(value.ToString(), out temp))
-                        validated = temp;
+                    if (value != null && bool.TryParse(value.ToString(), out parsedValidated))
+                        validated = parsedValidated;
                     string type = (string)(packageKey.GetValue(TypeValueName, null));
 
                     return new PalPackageDbInfo(new PalPackageVersion(version), variant, type, validated);
