@@ -28,10 +28,10 @@ namespace WelsaLor.Util
 		{ 
 			// Values longer than 254 characters are cut off, since the API is given a
 			// 255-character buffer including the terminator.
-			System.Text.StringBuilder temp = new System.Text.StringBuilder(255);
+			System.Text.StringBuilder valueBuffer = new System.Text.StringBuilder(255);
 
-			GetPrivateProfileString(section, key, "", temp, 255, path); 
-			return temp.ToString(); 
+			GetPrivateProfileString(section, key, "", valueBuffer, 255, path); 
+			return valueBuffer.ToString(); 
 		} 
 
 		public object GetSetting(string key)
