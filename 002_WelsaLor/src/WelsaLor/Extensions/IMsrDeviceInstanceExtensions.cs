@@ -22,10 +22,10 @@ namespace WelsaLor.Extensions
                 // Keeps the rightmost eight characters, for example "AB1234567890" becomes
                 // "34567890".
                 register = StringUtil.LimitStringRight(register, 8);
-                int temp;
+                int registerAsNumber;
                 // NumberStyles.None rejects signs, spaces and separators, so only plain digits
                 // pass.
-                if (int.TryParse(register, NumberStyles.None, CultureInfo.InvariantCulture, out temp))
+                if (int.TryParse(register, NumberStyles.None, CultureInfo.InvariantCulture, out registerAsNumber))
                 {
                     return register;
                 }
