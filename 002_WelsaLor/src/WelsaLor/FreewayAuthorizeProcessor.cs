@@ -251,67 +251,67 @@ namespace WelsaLor
         /// Flattens the driver event into CardSwipeEvents. The serial number is filled only when a
         /// device instance is given.
         /// </summary>
-        public static CardSwipeEvents CreateCardSwipeEventsFromOperationEvent(PaymentStateData psd, IMsrDeviceInstance dev, MsrOperationEventArgs e2)
+        public static CardSwipeEvents CreateCardSwipeEventsFromOperationEvent(PaymentStateData psd, IMsrDeviceInstance dev, MsrOperationEventArgs operationEvent)
         {
             CardSwipeEvents ev = new CardSwipeEvents();
             if (dev != null) ev.SerialNumber = MsrLibPalDeviceAdapterFactory.GetPoiDeviceIdentifier(dev);
-            ev.AccountType = e2.GetAccountTypeString();
-            ev.AvsStreet = e2.AvsStreet;
-            ev.AvsZip = e2.AvsZip;
+            ev.AccountType = operationEvent.GetAccountTypeString();
+            ev.AvsStreet = operationEvent.AvsStreet;
+            ev.AvsZip = operationEvent.AvsZip;
             // A scanned entry with no card type from the driver takes the configured scanned card
             // type.
-            if (String.IsNullOrEmpty(e2.CardType) && e2.EntryMode == "scanned")
+            if (String.IsNullOrEmpty(operationEvent.CardType) && operationEvent.EntryMode == "scanned")
             {
                 ev.CardType = CardType.GetScannedCardType(ConfigurationManager.AppSettings);
             }
             else
             {
-                ev.CardType = e2.CardType;
+                ev.CardType = operationEvent.CardType;
             }
 
-            ev.TokenType = e2.TokenType;
-            ev.DebitSequenceNumber = e2.PosSeqNum;
-            ev.EmvData = e2.GetChipDataString();
-            ev.EncMode = e2.GetEncryptionModeString();
-            ev.EntryMode = e2.GetEntryModeString();
-            ev.FallbackReason = e2.GetFallbackReasonString();
-            ev.HostControlData = e2.HostControlData;
-            ev.IssuerScriptResults = e2.IssuerScriptResults;
+            ev.TokenType = operationEvent.TokenType;
+            ev.DebitSequenceNumber = operationEvent.PosSeqNum;
+            ev.EmvData = operationEvent.GetChipDataString();
+            ev.EncMode = operationEvent.GetEncryptionModeString();
+            ev.EntryMode = operationEvent.GetEntryModeString();
+            ev.FallbackReason = operationEvent.GetFallbackReasonString();
+            ev.HostControlData = operationEvent.HostControlData;
+            ev.IssuerScriptResults = operationEvent.IssuerScriptResults;
             ev.LanguageCode = psd.Language;
-            ev.MacValue = e2.Mac;
-            ev.MacKey = e2.MacKey;
-            ev.MagicCookie = e2.MagicCookie;
-            ev.MsrControlData = e2.GetMsrDeviceDataString();
-            ev.MsrType = e2.MsrType;
-            ev.PinBlock = e2.PinBlock;
-            ev.PinKsn = e2.PinKsn;
-            ev.Track1 = e2.GetTrack1String();
-            ev.Track1e = e2.Track1Encrypted;
-            ev.Track1len = e2.GetTrack1PlaintextLengthString();
-            ev.Track1Masked = e2.Track1Masked;
-            ev.Track2 = e2.GetTrack2String();
-            ev.Track2e = e2.Track2Encrypted;
-            ev.Track2len = e2.GetTrack2PlaintextLengthString();
-            ev.Track2Masked = e2.Track2Masked;
-            ev.Track3 = e2.Track3;
-            ev.Tracke = e2.TrackBothEncrypted;
-            ev.TrackKsn = e2.TrackKsn;
-            ev.NameOnCard = e2.NameOnCard;
+            ev.MacValue = operationEvent.Mac;
+            ev.MacKey = operationEvent.MacKey;
+            ev.MagicCookie = operationEvent.MagicCookie;
+            ev.MsrControlData = operationEvent.GetMsrDeviceDataString();
+            ev.MsrType = operationEvent.MsrType;
+            ev.PinBlock = operationEvent.PinBlock;
+            ev.PinKsn = operationEvent.PinKsn;
+            ev.Track1 = operationEvent.GetTrack1String();
+            ev.Track1e = operationEvent.Track1Encrypted;
+            ev.Track1len = operationEvent.GetTrack1PlaintextLengthString();
+            ev.Track1Masked = operationEvent.Track1Masked;
+            ev.Track2 = operationEvent.GetTrack2String();
+            ev.Track2e = operationEvent.Track2Encrypted;
+            ev.Track2len = operationEvent.GetTrack2PlaintextLengthString();
+            ev.Track2Masked = operationEvent.Track2Masked;
+            ev.Track3 = operationEvent.Track3;
+            ev.Tracke = operationEvent.TrackBothEncrypted;
+            ev.TrackKsn = operationEvent.TrackKsn;
+            ev.NameOnCard = operationEvent.NameOnCard;
             // The gateway expects "Y" for an SCA upgrade response. Otherwise the field is sent
             // empty rather than "N".
-            ev.ScaUpgrade = e2.IsScaUpgradeResponse ? "Y" : string.Empty;
-            ev.TransactionAmount = e2.TransactionAmount;
-            ev.TipAmount = e2.TipAmount;
-            ev.CashBackAmount = e2.CashBackAmount;
+            ev.ScaUpgrade = operationEvent.IsScaUpgradeResponse ? "Y" : string.Empty;
+            ev.TransactionAmount = operationEvent.TransactionAmount;
+            ev.TipAmount = operationEvent.TipAmount;
+            ev.CashBackAmount = operationEvent.CashBackAmount;
 
             return ev;
         }
-        public FigaroAuthorizeResponseData AuthorizePayment(TransactionRequest treq, PaymentStateData psd, IMsrPaymentOperation op, MsrOperationEventArgs e2, bool allowGen1ChipTc)
+        public FigaroAuthorizeResponseData AuthorizePayment(TransactionRequest treq, PaymentStateData psd, IMsrPaymentOperation op, MsrOperationEventArgs operationEvent, bool allowGen1ChipTc)
         {
-            CardSwipeEvents ev = CreateCardSwipeEventsFromOperationEvent(psd, op.DeviceInstance, e2);
+            CardSwipeEvents ev = CreateCardSwipeEventsFromOperationEvent(psd, op.DeviceInstance, operationEvent);
             // Must run before the request is built, because it can replace treq.TerminalId.
             ApplySimpleMsrOverrideTerminalIdIfNecessary(op.DeviceInstance, treq);
-            return AuthorizePaymentSwiped(treq, psd, ev, e2, allowGen1ChipTc);
+            return AuthorizePaymentSwiped(treq, psd, ev, operationEvent, allowGen1ChipTc);
         }
 
         public FigaroAuthorizeResponseData AuthorizePayment(TransactionRequest treq, PaymentStateData psd, CardSwipeEvents cse, bool allowGen1ChipTc)
@@ -729,7 +729,7 @@ namespace WelsaLor
         /// Builds the full auth/capture/refund message. Later steps overwrite fields set by earlier
         /// ones, so keep the order of the card-type and token overrides.
         /// </summary>
-        private FigaroAuthorizeResponseData AuthorizePaymentSwiped(TransactionRequest treq, PaymentStateData psd, CardSwipeEvents e, MsrOperationEventArgs e2, bool allowGen1ChipTc)
+        private FigaroAuthorizeResponseData AuthorizePaymentSwiped(TransactionRequest treq, PaymentStateData psd, CardSwipeEvents e, MsrOperationEventArgs operationEvent, bool allowGen1ChipTc)
         {
             bool forceAuth = false;
             RequestMessage req = new RequestMessage
@@ -800,7 +800,7 @@ namespace WelsaLor
 
                     // A TC cryptogram can also be forced below by a successful
                     // ChipTransactionComplete event, whatever allowGen1ChipTc is.
-                    if (allowGen1ChipTc && e2?.ChipData != null && MsrUtil.IsChipTC(e2.ChipData))
+                    if (allowGen1ChipTc && operationEvent?.ChipData != null && MsrUtil.IsChipTC(operationEvent.ChipData))
                     {
                         req.ccAuthService.authType = "chiptc";
                     }
@@ -828,11 +828,11 @@ namespace WelsaLor
                         req.ccAuthService.transType = "deactivate";
                     }
 
-                    if (e2 != null)
+                    if (operationEvent != null)
                     {
-                        if (e2.Result != null
-                            && e2.EventType == MsrEventType.ChipTransactionComplete
-                            && e2.Result == MsrOperationResult.Success)
+                        if (operationEvent.Result != null
+                            && operationEvent.EventType == MsrEventType.ChipTransactionComplete
+                            && operationEvent.Result == MsrOperationResult.Success)
                         {
                             req.ccAuthService.authType = "chiptc";
                         }
@@ -918,9 +918,9 @@ namespace WelsaLor
 
             if (e != null && e.EntryMode == "scanned")
             {
-                if (e2 != null && !string.IsNullOrEmpty(e2.Track2Encrypted))                
+                if (operationEvent != null && !string.IsNullOrEmpty(operationEvent.Track2Encrypted))                
                 {
-                    req.card.accountNumber = e2.Track2Encrypted;
+                    req.card.accountNumber = operationEvent.Track2Encrypted;
                 }
                 else if (!string.IsNullOrEmpty(e.Track2))
                 {
@@ -956,7 +956,7 @@ namespace WelsaLor
             // With DCC enabled, the POS amount is always used instead of the device's amount.
             if (treq.DccOptions == null || treq.DccOptions.enabled == "N")
             {
-                req.purchaseTotals.chargeAmount = (e2?.TransactionAmount ?? treq.TransactionAmount).ToString($"F{ CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalDigits }", CultureInfo.InvariantCulture);
+                req.purchaseTotals.chargeAmount = (operationEvent?.TransactionAmount ?? treq.TransactionAmount).ToString($"F{ CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalDigits }", CultureInfo.InvariantCulture);
             }
             else
             {
@@ -972,9 +972,9 @@ namespace WelsaLor
                 req.purchaseTotals.tipAmount = ((decimal)treq.TipAmount).ToString($"F{ CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalDigits }", CultureInfo.InvariantCulture);
             }
             // Device cash-back wins over the POS value here.
-            if (e2?.CashBackAmount > 0)
+            if (operationEvent?.CashBackAmount > 0)
             {
-                req.purchaseTotals.cashBackAmount = ((decimal)e2?.CashBackAmount).ToString($"F{ CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalDigits }", CultureInfo.InvariantCulture);
+                req.purchaseTotals.cashBackAmount = ((decimal)operationEvent?.CashBackAmount).ToString($"F{ CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalDigits }", CultureInfo.InvariantCulture);
             }
             else if (treq.CashBackAmount != null && treq.CashBackAmount > 0)
             {
@@ -1012,10 +1012,10 @@ namespace WelsaLor
 
             // Override Token variables (we don't allow a card reader to have a token)
             // Applies to OTU Tokens as well as reloadable tokens (LSM)
-            if (e2 != null && e != null && e2.CardType == "token")
+            if (operationEvent != null && e != null && operationEvent.CardType == "token")
             {
-                req.card.accountNumber = e2.GetTrack2String();
-                req.card.cardType = e2.TokenType ?? e.CardType;
+                req.card.accountNumber = operationEvent.GetTrack2String();
+                req.card.cardType = operationEvent.TokenType ?? e.CardType;
                 req.pos.entryMode = null;
                 req.pos.track2 = null;
             }
