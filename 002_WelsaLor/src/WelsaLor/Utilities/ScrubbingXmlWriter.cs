@@ -114,12 +114,12 @@ namespace WelsaLor.Utilities
         static readonly char[] _maskchars;
         static ScrubbingXmlWriter()
         {
-            char[] array = new char[4096];
-            for (int i = 0; i < array.Length; i++)
+            char[] maskChars = new char[4096];
+            for (int i = 0; i < maskChars.Length; i++)
             {
-                array[i] = '*';
+                maskChars[i] = '*';
             }
-            _maskchars = array;
+            _maskchars = maskChars;
         }
 
         /// <summary>
