@@ -254,9 +254,9 @@ namespace Synolix.Codec.Standard
             // Other codes pass through unchanged.
             if(s != null && s.EndsWith("_REQ"))
             {
-                var s3 = new StringBuilder(s, 0, s.Length-2, s.Length);
-                s3.Append("SP");
-                return s3.ToString();
+                var rspCode = new StringBuilder(s, 0, s.Length-2, s.Length);
+                rspCode.Append("SP");
+                return rspCode.ToString();
             }
             return s;
         }
