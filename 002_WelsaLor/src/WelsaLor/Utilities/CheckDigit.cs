@@ -39,7 +39,7 @@ namespace WelsaLor.Utilities
 			char ret = '0';
 			for(int i=0;i<check.Length;++i)
 			{
-				int index=(int)(check[i]-'0');
+				int index=check[i]-'0';
 				if(index<0||index>9)throw new InvalidOperationException();
 				// The row is the running digit and the column the next input digit; the cell
 				// becomes the new running digit.
