@@ -60,7 +60,7 @@ namespace WelsaLor.Utilities
             // The first entry must have the longest Start, since it sizes the array; the loader
             // sorts by descending length to make that true, and a longer later entry would index
             // past the end.
-            int maxlen = (int)lst[0].Start.Length;
+            int maxlen = lst[0].Start.Length;
             _ranges = new PromoCardsCheckEntry[maxlen + 1][];
 
             // A slot stays null when no range has that prefix length; the lookups skip null slots.
