@@ -21,10 +21,10 @@ namespace Synolix.Codec.Standard{
                 return false ;
             }
             int start = 0, end = s.Length - 1 ;
-            if( s[0] == '\u000F' ) {
+            if( s[0] == StandardCodecUtil.SI_char ) {
                 ++start ;
             }
-            if( s[s.Length - 1] == '\u000E' ) {
+            if( s[s.Length - 1] == StandardCodecUtil.SO_char ) {
                 --end ;
             }
             // Passes the inclusive index of the last character to split, not an exclusive end.
@@ -48,7 +48,7 @@ namespace Synolix.Codec.Standard{
             for( int i = 0 ; i < obj.Length ; i++ ) {
                 // Every element, the last included, gets a trailing separator, and no enclosing
                 // markers are written.
-                sb.Append( _elementCodec.Encode(obj[i]) ).Append( '\u001D' ) ;
+                sb.Append( _elementCodec.Encode(obj[i]) ).Append( StandardCodecUtil.GS_char ) ;
             }
             return sb.ToString();
         }
