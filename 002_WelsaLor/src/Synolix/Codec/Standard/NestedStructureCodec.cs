@@ -22,10 +22,10 @@ namespace Synolix.Codec.Standard {
             }
             // Both markers are required; text without them is refused rather than read as a flat
             // pair list.
-            if( s[0] != '\u000F' ) {
+            if( s[0] != StandardCodecUtil.SI_char ) {
                 return false ;
             }
-            if( s[s.Length - 1] != '\u000E' ) {
+            if( s[s.Length - 1] != StandardCodecUtil.SO_char ) {
                 return false ;
             }
             List<KeyValuePair<string, string>> nvpList =
@@ -47,9 +47,9 @@ namespace Synolix.Codec.Standard {
             List<KeyValuePair<string, string>> fields = codec.EncodePairs( obj ) ;
 
             StringWriter object_text = new StringWriter() ;
-            object_text.Write( '\u000F' ) ;
+            object_text.Write( StandardCodecUtil.SI_char ) ;
             StandardCodecUtil.WriteKeyValuePairs( object_text, fields ) ;
-            object_text.Write( '\u000E' ) ;
+            object_text.Write( StandardCodecUtil.SO_char ) ;
             return object_text.ToString() ;
         }
     }
