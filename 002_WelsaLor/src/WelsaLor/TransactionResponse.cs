@@ -416,8 +416,7 @@ namespace WelsaLor
 		/// </summary>
 		public string ToJsonString()
 		{
-			var result = JsonConvert.SerializeObject(this);
-			return result;
+			return JsonConvert.SerializeObject(this);
 		}
     }
 }
