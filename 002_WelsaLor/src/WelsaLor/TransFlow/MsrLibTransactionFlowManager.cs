@@ -20,8 +20,7 @@ namespace WelsaLor.TransFlow
 
         protected override PaymentDriverPaymentOptions GetPaymentOptions(BeginPaymentRequest request)
         {
-            var options = base.GetPaymentOptions(request);
-            return options;
+            return base.GetPaymentOptions(request);
         }
 
         protected override MsrLibPaymentDriver CreatePaymentEngine(IMsrDeviceInstance device, AlsaNiaProcessor gateway)
