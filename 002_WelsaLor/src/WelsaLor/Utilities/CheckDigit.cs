@@ -54,8 +54,7 @@ namespace WelsaLor.Utilities
 		/// <param name="checkPos"></param>
         public string Check(string number, int checkPos)
         {
-			string value=number.Substring(0,checkPos)+new string(Lookup(number),1)+number.Substring(checkPos);
-	        return value;
+	        return number.Substring(0,checkPos)+new string(Lookup(number),1)+number.Substring(checkPos);
         }
 
         /// <summary>
