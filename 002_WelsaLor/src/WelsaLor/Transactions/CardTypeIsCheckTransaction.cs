@@ -254,8 +254,7 @@ namespace WelsaLor.Transactions
                     {
                         lane.UpdateUIDeviceState(DeviceState.LaneTimeout);
                         lane.UpdateUIDeviceState(DeviceState.Closed);
-                        var errorResponse = lane.FillErrorResponse(decisionResponse.Decision, "3030", decisionResponse.Message);
-                        return errorResponse;
+                        return lane.FillErrorResponse(decisionResponse.Decision, "3030", decisionResponse.Message);
                     }
                 }
             }
