@@ -83,8 +83,7 @@ namespace WelsaLor.Transactions.PaymentFlow
                 // And perform the transaction
                 try
                 {
-                    TransactionResponse response = RunPayment(transactionContext);
-                    return response;
+                    return RunPayment(transactionContext);
                 }
                 catch (MsrDeviceDisconnectedException)
                 {
