@@ -553,8 +553,7 @@ namespace WelsaLor
                 return null;
             }
 
-            TransactionResponseOperaFigaro response = CompatFigaro.ConvertToOperaFigaroResponse(transactionResponse);
-            return response;
+            return CompatFigaro.ConvertToOperaFigaroResponse(transactionResponse);
         }
 
         private abstract class Compat
