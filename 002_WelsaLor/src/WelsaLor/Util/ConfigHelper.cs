@@ -233,9 +233,9 @@ namespace WelsaLor.Util
 				if (o == null) { return defaultValue; }
 				if (o is decimal) { return (decimal)o; }
 				if (o is int || o is double) { return Convert.ToDecimal(o); }
-				var o2 = o as string;
+				var sv = o as string;
 				decimal result;
-				if (o2 != null && decimal.TryParse(o2, out result)) { return result; }
+				if (sv != null && decimal.TryParse(sv, out result)) { return result; }
 				return defaultValue;
 			}
 			catch (Exception ex)
