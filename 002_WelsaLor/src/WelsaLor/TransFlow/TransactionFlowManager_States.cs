@@ -276,12 +276,12 @@ namespace WelsaLor.TransFlow
             {
                 if (request.tranCookie == 0)
                 {
-                    var rsp1 = this.BeginTrans();
-                    if (Failed(rsp1))
-                        return request.ConvertFailure<TResponse>(rsp1);
+                    var beginTransResponse = this.BeginTrans();
+                    if (Failed(beginTransResponse))
+                        return request.ConvertFailure<TResponse>(beginTransResponse);
 
                     // new BeginTrans - still call through but set the cookie first
-                    request.tranCookie = rsp1.tranCookie;
+                    request.tranCookie = beginTransResponse.tranCookie;
 
                     return ifBadCookie(request);
                 }
