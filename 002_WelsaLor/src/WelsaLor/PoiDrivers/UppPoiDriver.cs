@@ -551,31 +551,31 @@ namespace WelsaLor.PoiDrivers
             // the padding loop then runs zero times and nothing is trimmed.
             placeHolderPair?.ForEach(item =>
             {
-                var pFormPlaceholder1 = new FormPlaceholder();
-                pFormPlaceholder1.id = string.Format("{0}{1}", placeHolderLabelText, index);
+                var labelPlaceholder = new FormPlaceholder();
+                labelPlaceholder.id = string.Format("{0}{1}", placeHolderLabelText, index);
                 // The key is an integer prompt number and is wrapped as a prompt token. The value
                 // is passed through as literal text.
-                pFormPlaceholder1.value = string.Format("<?ivPROMPT{0}?>", item.Key);
-                pfp.Add(pFormPlaceholder1);
+                labelPlaceholder.value = string.Format("<?ivPROMPT{0}?>", item.Key);
+                pfp.Add(labelPlaceholder);
 
-                var pFormPlaceholder2 = new FormPlaceholder();
-                pFormPlaceholder2.id = string.Format("{0}{1}", placeHolderValueText, index);
-                pFormPlaceholder2.value = item.Value;
-                pfp.Add(pFormPlaceholder2);
+                var valuePlaceholder = new FormPlaceholder();
+                valuePlaceholder.id = string.Format("{0}{1}", placeHolderValueText, index);
+                valuePlaceholder.value = item.Value;
+                pfp.Add(valuePlaceholder);
                 index++;
             });
 
             for (int _tindex = index; _tindex <= _maxOrbitalPlaceHolderCount; _tindex++)
             {
-                var tpFormPlaceholder1 = new FormPlaceholder();
-                tpFormPlaceholder1.id = string.Format("{0}{1}", placeHolderLabelText, _tindex);
-                tpFormPlaceholder1.value = " ";
-                pfp.Add(tpFormPlaceholder1);
+                var blankLabelPlaceholder = new FormPlaceholder();
+                blankLabelPlaceholder.id = string.Format("{0}{1}", placeHolderLabelText, _tindex);
+                blankLabelPlaceholder.value = " ";
+                pfp.Add(blankLabelPlaceholder);
 
-                var tpFormPlaceholder2 = new FormPlaceholder();
-                tpFormPlaceholder2.id = string.Format("{0}{1}", placeHolderValueText, _tindex);
-                tpFormPlaceholder2.value = " ";
-                pfp.Add(tpFormPlaceholder2);
+                var blankValuePlaceholder = new FormPlaceholder();
+                blankValuePlaceholder.id = string.Format("{0}{1}", placeHolderValueText, _tindex);
+                blankValuePlaceholder.value = " ";
+                pfp.Add(blankValuePlaceholder);
             }
 
             return pfp.ToArray();
