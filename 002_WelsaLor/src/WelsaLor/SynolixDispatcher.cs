@@ -166,11 +166,11 @@ namespace WelsaLor
         {
             // The DCC prompt flag is overridden only when dcc.PromptForDCCOverride is present in
             // config. When the setting is absent, the request's own PromptForDcc stands.
-            bool? flag = _syscfg.GetBoolSetting("dcc.PromptForDCCOverride");
-            if (flag.HasValue)
+            bool? promptForDccOverride = _syscfg.GetBoolSetting("dcc.PromptForDCCOverride");
+            if (promptForDccOverride.HasValue)
             {
                 //dcc prompt was bit set
-                treq.PromptForDcc = flag.Value;
+                treq.PromptForDcc = promptForDccOverride.Value;
             }
             bool sysCfgCreateTokenDisable = _syscfg.GetBoolSetting("DisableCreateTokenRequests", false);
             // A token-only request is refused with decision "R" when DisableCreateTokenRequests is
@@ -553,8 +553,7 @@ namespace WelsaLor
                 return null;
             }
 
-            TransactionResponseOperaFigaro response = CompatFigaro.ConvertToOperaFigaroResponse(transactionResponse);
-            return response;
+            return CompatFigaro.ConvertToOperaFigaroResponse(transactionResponse);
         }
 
         private abstract class Compat
@@ -565,11 +564,11 @@ namespace WelsaLor
                 string returnValue;
                 // Convert.ToInt16 with base 16 accepts the "0x" prefix the callers add. A non-hex
                 // input throws, and the callers' catch absorbs it.
-                int temp = Convert.ToInt16(tag9F34, 16);
+                int cvmCode = Convert.ToInt16(tag9F34, 16);
                 // Only the low six bits of the first CVM byte select the method, so the upper two
                 // flag bits are ignored. For example, "0x42" gives 0x02, which maps to PIN, and
                 // "0x1E" maps to Signature. Values not listed, including 0x3F, count as Signature.
-                switch (temp & 0x3F)
+                switch (cvmCode & 0x3F)
                 {
                     case 0x00:
                         returnValue = "Fail CVM Processing";

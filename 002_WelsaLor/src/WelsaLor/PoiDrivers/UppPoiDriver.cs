@@ -512,20 +512,20 @@ namespace WelsaLor.PoiDrivers
         /// <summary>
         /// To set other keys for donation prompt.
         /// </summary>
-        /// <param name="array1"></param>
+        /// <param name="donationPlaceholders"></param>
         /// <param name="req"></param>
         /// <param name="lane"></param>
         /// <returns></returns>
-        private protected FormPlaceholder[] GetFinalCollectionOfFormPlaceholder(FormPlaceholder[] array1, TransactionRequest req, SynolixLane lane)
+        private protected FormPlaceholder[] GetFinalCollectionOfFormPlaceholder(FormPlaceholder[] donationPlaceholders, TransactionRequest req, SynolixLane lane)
         {
             // The donation-specific placeholders come first in the combined array and the payment
             // label/value pairs are appended after them. The inputs themselves are not modified.
             List<KeyValuePair<int, string>> placeholderlist = GetPaymentPlaceHolderKeyValue(req, lane);
-            FormPlaceholder[] array2 = SeperateLabelAndValue(placeholderlist);
-            FormPlaceholder[] clubedArray = new FormPlaceholder[array1.Length + array2.Length];
+            FormPlaceholder[] paymentPlaceholders = SeperateLabelAndValue(placeholderlist);
+            FormPlaceholder[] clubedArray = new FormPlaceholder[donationPlaceholders.Length + paymentPlaceholders.Length];
 
-            Array.Copy(array1, clubedArray, array1.Length);
-            Array.Copy(array2, 0, clubedArray, array1.Length, array2.Length);
+            Array.Copy(donationPlaceholders, clubedArray, donationPlaceholders.Length);
+            Array.Copy(paymentPlaceholders, 0, clubedArray, donationPlaceholders.Length, paymentPlaceholders.Length);
 
             return clubedArray;
         }
@@ -551,31 +551,31 @@ namespace WelsaLor.PoiDrivers
             // the padding loop then runs zero times and nothing is trimmed.
             placeHolderPair?.ForEach(item =>
             {
-                var pFormPlaceholder1 = new FormPlaceholder();
-                pFormPlaceholder1.id = string.Format("{0}{1}", placeHolderLabelText, index);
+                var labelPlaceholder = new FormPlaceholder();
+                labelPlaceholder.id = string.Format("{0}{1}", placeHolderLabelText, index);
                 // The key is an integer prompt number and is wrapped as a prompt token. The value
                 // is passed through as literal text.
-                pFormPlaceholder1.value = string.Format("<?ivPROMPT{0}?>", item.Key);
-                pfp.Add(pFormPlaceholder1);
+                labelPlaceholder.value = string.Format("<?ivPROMPT{0}?>", item.Key);
+                pfp.Add(labelPlaceholder);
 
-                var pFormPlaceholder2 = new FormPlaceholder();
-                pFormPlaceholder2.id = string.Format("{0}{1}", placeHolderValueText, index);
-                pFormPlaceholder2.value = item.Value;
-                pfp.Add(pFormPlaceholder2);
+                var valuePlaceholder = new FormPlaceholder();
+                valuePlaceholder.id = string.Format("{0}{1}", placeHolderValueText, index);
+                valuePlaceholder.value = item.Value;
+                pfp.Add(valuePlaceholder);
                 index++;
             });
 
             for (int _tindex = index; _tindex <= _maxOrbitalPlaceHolderCount; _tindex++)
             {
-                var tpFormPlaceholder1 = new FormPlaceholder();
-                tpFormPlaceholder1.id = string.Format("{0}{1}", placeHolderLabelText, _tindex);
-                tpFormPlaceholder1.value = " ";
-                pfp.Add(tpFormPlaceholder1);
+                var blankLabelPlaceholder = new FormPlaceholder();
+                blankLabelPlaceholder.id = string.Format("{0}{1}", placeHolderLabelText, _tindex);
+                blankLabelPlaceholder.value = " ";
+                pfp.Add(blankLabelPlaceholder);
 
-                var tpFormPlaceholder2 = new FormPlaceholder();
-                tpFormPlaceholder2.id = string.Format("{0}{1}", placeHolderValueText, _tindex);
-                tpFormPlaceholder2.value = " ";
-                pfp.Add(tpFormPlaceholder2);
+                var blankValuePlaceholder = new FormPlaceholder();
+                blankValuePlaceholder.id = string.Format("{0}{1}", placeHolderValueText, _tindex);
+                blankValuePlaceholder.value = " ";
+                pfp.Add(blankValuePlaceholder);
             }
 
             return pfp.ToArray();
@@ -583,7 +583,7 @@ namespace WelsaLor.PoiDrivers
 
         protected virtual object RoundUpGetDonationPlaceHolders(PromptForDonationRequest req, TransactionRequest tranreq, SynolixLane lane)
         {
-            FormPlaceholder[] array1 = new FormPlaceholder[]
+            FormPlaceholder[] donationPlaceholders = new FormPlaceholder[]
              {
                  new FormPlaceholder()
                  { id = "PROMPTLINE1", value = "<?ivPROMPT387?>" },
@@ -595,12 +595,12 @@ namespace WelsaLor.PoiDrivers
                  { id = "btnCHARITYRN", buttonState= ButtonState.show },
              };
 
-            return GetFinalCollectionOfFormPlaceholder(array1, tranreq, lane);
+            return GetFinalCollectionOfFormPlaceholder(donationPlaceholders, tranreq, lane);
         }
 
         protected virtual object FlatGetDonationPlaceHolders(PromptForDonationRequest req, TransactionRequest tranreq, SynolixLane lane)
         {
-            FormPlaceholder[] array1 = new FormPlaceholder[]
+            FormPlaceholder[] donationPlaceholders = new FormPlaceholder[]
                        {
                  new FormPlaceholder()
                  { id = "PROMPTLINE1", value = "<?ivPROMPT388?>" },
@@ -612,7 +612,7 @@ namespace WelsaLor.PoiDrivers
                  { id = "btnCHARITYRN", buttonState= ButtonState.show },
                        };
 
-            return GetFinalCollectionOfFormPlaceholder(array1, tranreq, lane);
+            return GetFinalCollectionOfFormPlaceholder(donationPlaceholders, tranreq, lane);
         }
 
         protected virtual object PresetGetDonationPlaceHolders(PromptForDonationRequest req, TransactionRequest tranreq, SynolixLane lane)
@@ -620,7 +620,7 @@ namespace WelsaLor.PoiDrivers
             // Each preset button appears twice: once with its label text and once with its
             // visibility. A button whose Text is null is hidden, and Other and Cancel are always
             // shown.
-            FormPlaceholder[] array1 = new FormPlaceholder[]
+            FormPlaceholder[] donationPlaceholders = new FormPlaceholder[]
                        {
              new FormPlaceholder()
              { id = "btnCHARITYAO", buttonState= ButtonState.show },
@@ -640,7 +640,7 @@ namespace WelsaLor.PoiDrivers
              { id = "btnCHARITYA3", buttonState=  req.Value3.Text == null? ButtonState.none : ButtonState.show}
                        };
 
-            return GetFinalCollectionOfFormPlaceholder(array1, tranreq, lane);
+            return GetFinalCollectionOfFormPlaceholder(donationPlaceholders, tranreq, lane);
         }
 
         #endregion

@@ -39,7 +39,7 @@ namespace WelsaLor.Utilities
 			char ret = '0';
 			for(int i=0;i<check.Length;++i)
 			{
-				int index=(int)(check[i]-'0');
+				int index=check[i]-'0';
 				if(index<0||index>9)throw new InvalidOperationException();
 				// The row is the running digit and the column the next input digit; the cell
 				// becomes the new running digit.
@@ -54,8 +54,7 @@ namespace WelsaLor.Utilities
 		/// <param name="checkPos"></param>
         public string Check(string number, int checkPos)
         {
-			string value=number.Substring(0,checkPos)+new string(Lookup(number),1)+number.Substring(checkPos);
-	        return value;
+	        return number.Substring(0,checkPos)+new string(Lookup(number),1)+number.Substring(checkPos);
         }
 
         /// <summary>
