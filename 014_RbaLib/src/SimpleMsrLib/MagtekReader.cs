@@ -84,8 +84,8 @@ namespace SimpleMsrLib
 					{
 						throw new IndexOutOfRangeException($"Asked for track {trackId}; valid values are 1,2,3");
 					}
-					int num = (trackId - 1) * 2;
-					return (TrackStatus)(byte)((_data >> num) & 3);
+					int bitOffset = (trackId - 1) * 2;
+					return (TrackStatus)(byte)((_data >> bitOffset) & 3);
 				}
 				set
 				{
@@ -93,11 +93,11 @@ namespace SimpleMsrLib
 					{
 						throw new IndexOutOfRangeException($"Asked for track {trackId}; valid values are 1,2,3");
 					}
-					int num = (trackId - 1) * 2;
+					int bitOffset = (trackId - 1) * 2;
 					// Clears the track's two bits first so the new status replaces, not merges
 					// with, the old one.
-					_data &= (byte)(~(3 << num));
-					_data |= (byte)((byte)value << num);
+					_data &= (byte)(~(3 << bitOffset));
+					_data |= (byte)((byte)value << bitOffset);
 				}
 			}
 
@@ -281,12 +281,12 @@ namespace SimpleMsrLib
 		public void ResetReader()
 		{
 			InitCache();
-			byte[] array = new byte[dev.FeatureReportByteLength];
+			byte[] req = new byte[dev.FeatureReportByteLength];
 			// The feature report is laid out as [1]=command, [2]=payload length, [3..]=payload;
 			// byte 0 stays zero.
-			array[1] = 2;
-			array[2] = 0;
-			if (!dev.SetFeatureReport(array))
+			req[1] = 2;
+			req[2] = 0;
+			if (!dev.SetFeatureReport(req))
 			{
 				throw new HidDeviceException("ResetReader(): HidD_SetFeature failed!", DeviceDriverHelper.GetExceptionForLastError());
 			}
@@ -306,11 +306,11 @@ namespace SimpleMsrLib
 
 		public byte[] RawGetProperty(byte prop)
 		{
-			byte[] array = new byte[dev.FeatureReportByteLength];
-			array[1] = 0;
-			array[2] = 1;
-			array[3] = prop;
-			if (!dev.SetFeatureReport(array))
+			byte[] req = new byte[dev.FeatureReportByteLength];
+			req[1] = 0;
+			req[2] = 1;
+			req[3] = prop;
+			if (!dev.SetFeatureReport(req))
 			{
 				throw new HidDeviceException($"GetProperty(0x{prop:x2}): HidD_SetFeature failed!", DeviceDriverHelper.GetExceptionForLastError());
 			}
@@ -326,18 +326,18 @@ namespace SimpleMsrLib
 			}
 			// Reply layout: [1]=result code, [2]=data length, [3..]=data; the copy assumes the
 			// length fits in the report.
-			byte[] array2 = new byte[featureReport[2]];
-			Array.Copy(featureReport, 3, array2, 0, featureReport[2]);
-			return array2;
+			byte[] propertyValue = new byte[featureReport[2]];
+			Array.Copy(featureReport, 3, propertyValue, 0, featureReport[2]);
+			return propertyValue;
 		}
 
 		public byte[] RawGetProperty(PropertyCode prop)
 		{
-			byte[] array = new byte[dev.FeatureReportByteLength];
-			array[1] = 0;
-			array[2] = 1;
-			array[3] = MapProperty(prop);
-			if (!dev.SetFeatureReport(array))
+			byte[] req = new byte[dev.FeatureReportByteLength];
+			req[1] = 0;
+			req[2] = 1;
+			req[3] = MapProperty(prop);
+			if (!dev.SetFeatureReport(req))
 			{
 				throw new HidDeviceException($"GetProperty({prop}): HidD_SetFeature failed!", DeviceDriverHelper.GetExceptionForLastError());
 			}
@@ -352,9 +352,9 @@ namespace SimpleMsrLib
 			{
 				throw new HidDeviceException($"GetProperty({prop}): Reader reported status {resultCode}");
 			}
-			byte[] array2 = new byte[featureReport[2]];
-			Array.Copy(featureReport, 3, array2, 0, featureReport[2]);
-			return array2;
+			byte[] propertyValue = new byte[featureReport[2]];
+			Array.Copy(featureReport, 3, propertyValue, 0, featureReport[2]);
+			return propertyValue;
 		}
 
 		public void RawSetProperty(PropertyCode prop, byte value)
@@ -368,11 +368,11 @@ namespace SimpleMsrLib
 
 		public void RawSetProperty(PropertyCode prop, byte[] value)
 		{
-			byte[] array = new byte[dev.FeatureReportByteLength];
+			byte[] req = new byte[dev.FeatureReportByteLength];
 			// Payload length counts the property id byte plus the value bytes.
-			array[2] = (byte)(1 + value.Length);
-			value.CopyTo(array, 3);
-			SetPropertyCommon(prop, array);
+			req[2] = (byte)(1 + value.Length);
+			value.CopyTo(req, 3);
+			SetPropertyCommon(prop, req);
 		}
 
 		private void SetPropertyCommon(PropertyCode prop, byte[] req)
@@ -448,9 +448,9 @@ namespace SimpleMsrLib
 		{
 			if (refresh || IsVolatileProperty(prop) || !_bytecache[(int)prop].HasValue)
 			{
-				byte[] array = RawGetProperty(prop);
+				byte[] propertyValue = RawGetProperty(prop);
 				// Only the first byte of the reply is kept; an empty reply throws here.
-				_bytecache[(int)prop] = array[0];
+				_bytecache[(int)prop] = propertyValue[0];
 			}
 			return _bytecache[(int)prop].Value;
 		}
@@ -543,9 +543,9 @@ namespace SimpleMsrLib
 		/// </summary>
 		private void StartStripeRead()
 		{
-			byte[] array = new byte[dev.InputReportByteLength];
-			StripeReadAsyncState asyncState = new StripeReadAsyncState(dev, array);
-			IAsyncResult asyncResult = stripeReadAsyncResult = dev.BeginReadInputReport(array, 0, array.Length, null, asyncState);
+			byte[] buffer = new byte[dev.InputReportByteLength];
+			StripeReadAsyncState asyncState = new StripeReadAsyncState(dev, buffer);
+			IAsyncResult asyncResult = stripeReadAsyncResult = dev.BeginReadInputReport(buffer, 0, buffer.Length, null, asyncState);
 			if (asyncResult.CompletedSynchronously)
 			{
 				StripeReadCompleted(asyncResult, timedOut: false);
@@ -589,14 +589,14 @@ namespace SimpleMsrLib
 		{
 			CardSwipedEventFields fields = new CardSwipedEventFields();
 			fields.RawData = new ArraySegment<byte>(data, 4, 334);
-			Encoding aSCII = Encoding.ASCII;
+			Encoding ascii = Encoding.ASCII;
 			if (data[4] > 0)
 			{
-				fields.Track1 = aSCII.GetString(data, 8, data[4]);
+				fields.Track1 = ascii.GetString(data, 8, data[4]);
 			}
 			if (data[5] > 0)
 			{
-				fields.Track2 = aSCII.GetString(data, 118, data[5]);
+				fields.Track2 = ascii.GetString(data, 118, data[5]);
 			}
 			CardSwipedEventArgs cardSwipedEventArgs = new CardSwipedEventArgs(fields);
 			// Reports long enough to hold byte 338 carry an insert flag in bit 0: set raises
