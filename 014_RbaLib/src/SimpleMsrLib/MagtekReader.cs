@@ -284,7 +284,7 @@ namespace SimpleMsrLib
 			byte[] req = new byte[dev.FeatureReportByteLength];
 			// The feature report is laid out as [1]=command, [2]=payload length, [3..]=payload;
 			// byte 0 stays zero.
-			req[1] = 2;
+			req[1] = (byte)CommandCode.ResetDevice;
 			req[2] = 0;
 			if (!dev.SetFeatureReport(req))
 			{
@@ -296,7 +296,7 @@ namespace SimpleMsrLib
 				throw new HidDeviceException("ResetReader(): HidD_GetFeature failed!", DeviceDriverHelper.GetExceptionForLastError());
 			}
 			ResultCode resultCode = (ResultCode)featureReport[1];
-			if (resultCode != 0)
+			if (resultCode != ResultCode.Success)
 			{
 				throw new HidDeviceException($"ResetReader(): Reader reported status {resultCode}");
 			}
@@ -307,7 +307,7 @@ namespace SimpleMsrLib
 		public byte[] RawGetProperty(byte prop)
 		{
 			byte[] req = new byte[dev.FeatureReportByteLength];
-			req[1] = 0;
+			req[1] = (byte)CommandCode.GetProperty;
 			req[2] = 1;
 			req[3] = prop;
 			if (!dev.SetFeatureReport(req))
@@ -320,7 +320,7 @@ namespace SimpleMsrLib
 				throw new HidDeviceException($"GetProperty(0x{prop:x2}): HidD_GetFeature failed!", DeviceDriverHelper.GetExceptionForLastError());
 			}
 			ResultCode resultCode = (ResultCode)featureReport[1];
-			if (resultCode != 0)
+			if (resultCode != ResultCode.Success)
 			{
 				throw new HidDeviceException($"GetProperty(0x{prop:x2}): Reader reported status {resultCode}");
 			}
@@ -334,7 +334,7 @@ namespace SimpleMsrLib
 		public byte[] RawGetProperty(PropertyCode prop)
 		{
 			byte[] req = new byte[dev.FeatureReportByteLength];
-			req[1] = 0;
+			req[1] = (byte)CommandCode.GetProperty;
 			req[2] = 1;
 			req[3] = MapProperty(prop);
 			if (!dev.SetFeatureReport(req))
@@ -348,7 +348,7 @@ namespace SimpleMsrLib
 				throw new HidDeviceException($"GetProperty({prop}): HidD_GetFeature failed!", DeviceDriverHelper.GetExceptionForLastError());
 			}
 			ResultCode resultCode = (ResultCode)featureReport[1];
-			if (resultCode != 0)
+			if (resultCode != ResultCode.Success)
 			{
 				throw new HidDeviceException($"GetProperty({prop}): Reader reported status {resultCode}");
 			}
@@ -377,7 +377,7 @@ namespace SimpleMsrLib
 
 		private void SetPropertyCommon(PropertyCode prop, byte[] req)
 		{
-			req[1] = 1;
+			req[1] = (byte)CommandCode.SetProperty;
 			req[3] = MapProperty(prop);
 			if (!dev.SetFeatureReport(req))
 			{
@@ -389,7 +389,7 @@ namespace SimpleMsrLib
 				throw new HidDeviceException($"SetProperty({prop}): HidD_GetFeature failed!", DeviceDriverHelper.GetExceptionForLastError());
 			}
 			ResultCode resultCode = (ResultCode)featureReport[1];
-			if (resultCode != 0)
+			if (resultCode != ResultCode.Success)
 			{
 				throw new HidDeviceException($"SetProperty({prop}): Reader reported status {resultCode}");
 			}
@@ -590,13 +590,13 @@ namespace SimpleMsrLib
 			CardSwipedEventFields fields = new CardSwipedEventFields();
 			fields.RawData = new ArraySegment<byte>(data, 4, 334);
 			Encoding ascii = Encoding.ASCII;
-			if (data[4] > 0)
+			if (data[Track1LengthOffset] > 0)
 			{
-				fields.Track1 = ascii.GetString(data, 8, data[4]);
+				fields.Track1 = ascii.GetString(data, 8, data[Track1LengthOffset]);
 			}
-			if (data[5] > 0)
+			if (data[Track2LengthOffset] > 0)
 			{
-				fields.Track2 = ascii.GetString(data, 118, data[5]);
+				fields.Track2 = ascii.GetString(data, 118, data[Track2LengthOffset]);
 			}
 			CardSwipedEventArgs cardSwipedEventArgs = new CardSwipedEventArgs(fields);
 			// Reports long enough to hold byte 338 carry an insert flag in bit 0: set raises
