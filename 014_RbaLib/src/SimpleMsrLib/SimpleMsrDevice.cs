@@ -300,14 +300,14 @@ namespace SimpleMsrLib
 		/// Runs only when the card read event completes; a nonzero changed tender amount replaces
 		/// both the payment amount and the final amount before authorization is sent.
 		/// </summary>
-		private void cb_EventComplete(MsrEventInternalCallbacks obj)
+		private void cb_EventComplete(MsrEventInternalCallbacks eventCallbacks)
 		{
-			CardReadEventCallbacks obj2 = (CardReadEventCallbacks)obj;
-			if (obj2.EventState != MsrEventState.Complete)
+			CardReadEventCallbacks cardReadCallbacks = (CardReadEventCallbacks)eventCallbacks;
+			if (cardReadCallbacks.EventState != MsrEventState.Complete)
 			{
 				return;
 			}
-			PaymentOptions newPaymentOptions = obj2.NewPaymentOptions;
+			PaymentOptions newPaymentOptions = cardReadCallbacks.NewPaymentOptions;
 			if (newPaymentOptions != null && newPaymentOptions.TenderAmount != decimal.Zero)
 			{
 				if (newPaymentOptions.TenderAmount != trans.TenderAmount)
@@ -316,7 +316,7 @@ namespace SimpleMsrLib
 					_paymentState.FinalPaymentAmount = trans.TenderAmount = newPaymentOptions.TenderAmount;
 				}
 			}
-			MsrOperationEventFields msrOperationEventFields = (MsrOperationEventFields)obj2.UserData;
+			MsrOperationEventFields msrOperationEventFields = (MsrOperationEventFields)cardReadCallbacks.UserData;
 			msrOperationEventFields.EventCallbacks = null;
 			msrOperationEventFields.EventType = MsrEventType.Authorize;
 			msrOperationEventFields.NotificationType = MsrEventNotificationType.ResponseRequired;
