@@ -653,11 +653,11 @@ namespace MsrLib
 										LogMessage(MsrLogLevel.Debug4, "FindDevice: {0} is already attached to lane {1}", path, existingLane);
 										continue;
 									}
-									object obj = null;
+									object openedDevice = null;
 									try
 									{
-										obj = device.OpenDevice();
-										if (obj == null)
+										openedDevice = device.OpenDevice();
+										if (openedDevice == null)
 										{
 											LogMessage(MsrLogLevel.Warning, "Unable to open device: {0}", device);
 										}
@@ -669,7 +669,7 @@ namespace MsrLib
 												// Ownership of the opened object has passed to the
 												// driver, so clearing it keeps the finally block
 												// from destroying it.
-												obj = null;
+												openedDevice = null;
 												// If we're locked onto a specific lane, we can stop now
 												if (laneId >= 0 || SingleDeviceMode)
 													return;
@@ -689,8 +689,8 @@ namespace MsrLib
 									{
 										// Destroying the object also tells the tracker the path is
 										// detached, undoing the earlier PrepareToAttach.
-										if (obj != null)
-											DestroyDeviceObject(obj, path);
+										if (openedDevice != null)
+											DestroyDeviceObject(openedDevice, path);
 									}
 								}
 							}
@@ -828,10 +828,10 @@ namespace MsrLib
 					device.Dispose();
 					return false;
 				}
-				object obj = null;
+				object openedDevice = null;
 				try
 				{
-					obj = device.OpenDevice();
+					openedDevice = device.OpenDevice();
 					var cp = CreateCreateParams(device);
 					cp.IsNewlyAttached = true;
 					var adp = new AttachToDeviceParams(entry, cp);
@@ -848,12 +848,12 @@ namespace MsrLib
 					// From here the queued or completed attach owns the device, so the finally
 					// block must not destroy it; if OpenDevice or later setup throws, the object
 					// is destroyed and the path released.
-					obj = null;
+					openedDevice = null;
 					return result;
 				}
 				finally
 				{
-					DestroyDeviceObject(obj, device.DevicePath);
+					DestroyDeviceObject(openedDevice, device.DevicePath);
 				}
 			}
 		}
