@@ -24,17 +24,17 @@ namespace MsrLib {
             int bufferLength = buffer.Length;
 
             // allocate 20 bytes
-            int[] array = new int[5];
+            int[] hashWords = new int[5];
 
             // Compute the hash.
             using (HashAlgorithm ha = new SHA1Managed())
             {
                 ha.TransformBlock (buffer, 0, bufferLength, null, 0);
                 ha.TransformFinalBlock (Empty, 0, 0);
-                Buffer.BlockCopy(ha.Hash, 0, array, 0, 20);
+                Buffer.BlockCopy(ha.Hash, 0, hashWords, 0, 20);
             }
 
-            return new FileHash(array);
+            return new FileHash(hashWords);
         }
 
         public struct FileHash : IEquatable<FileHash>, IComparable<FileHash>
