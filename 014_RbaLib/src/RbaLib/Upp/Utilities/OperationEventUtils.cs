@@ -404,7 +404,7 @@ namespace RbaLib.Upp.Utilities
             if (barcodeData == null)
                 throw new ArgumentNullException(nameof(barcodeData));
 
-            var result1 = new MsrOperationEventFields
+            var eventFields = new MsrOperationEventFields
             {
                 EventType = eventType,
                 OperationType = operationType,
@@ -422,14 +422,14 @@ namespace RbaLib.Upp.Utilities
 
             if (barcodeData.IsEncrypted)
             {
-                result1.Track2Encrypted = barcodeData.Content.ToNativeString();
+                eventFields.Track2Encrypted = barcodeData.Content.ToNativeString();
             }
             else
             {
-                result1.Track2 = barcodeData.Content;
+                eventFields.Track2 = barcodeData.Content;
             }
 
-            return result1;
+            return eventFields;
         }
 
         internal static MsrOperationEventFields BuildTokenEventFields(
@@ -459,7 +459,7 @@ namespace RbaLib.Upp.Utilities
             if (String.IsNullOrEmpty(entryMode))
                 throw new ArgumentNullException(nameof(entryMode));
 
-            var result1 = new MsrOperationEventFields
+            var eventFields = new MsrOperationEventFields
             {
                 EventType = eventType,
                 OperationType = operationType,
@@ -475,7 +475,7 @@ namespace RbaLib.Upp.Utilities
                 TokenType = tokenType
             };
 
-            return result1;
+            return eventFields;
         }
 
         internal static MsrOperationEventFields CreateFailureResult(MsrOperationResult res)
