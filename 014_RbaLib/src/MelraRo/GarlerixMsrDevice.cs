@@ -967,8 +967,8 @@ namespace MelraRo
       {
         while (!WasDeviceRemoved)
         {
-          IDictionary arg2 = pl.CreateFileWriteRequest(_r_filename);
-          DoFileWrite(arg2);
+          IDictionary writeRequest = pl.CreateFileWriteRequest(_r_filename);
+          DoFileWrite(writeRequest);
           if (!_r_triggered.WaitOne(60000)) // allow up to 60 seconds
           {
             throw new Exception("Timed out waiting for next R command");
