@@ -1161,7 +1161,7 @@ namespace MelraRo
         var idx_segnum = bab.Length;
         bab.Append("000"); // filled in later
         bab.Append(Filename);
-        bab.Append((Byte)0x1c);
+        bab.Append(FS);
 
         int payload_size = MaxPDataSize;
         if (payload_size > Contents.Length - _offset)
