@@ -75,7 +75,7 @@ namespace MelraRo
 		/// The smallest point is one flag bit plus two 6-bit deltas, so fewer bits left cannot hold
 		/// a point.
 		/// </summary>
-		private const int MIN_BITS_PER_SYMBOL = 6 + 6 + 1;
+		private const int MIN_BITS_PER_SYMBOL = DRAW_X_SIZE_BITS + DRAW_Y_SIZE_BITS + 1;
 		private const int MIN_BYTES_PER_SYMBOL = 2;
 
 		private readonly int xRes, yRes, xSize, ySize;
@@ -110,7 +110,7 @@ namespace MelraRo
 			// Points start after the ID and length bytes plus the header length, clamped so a bad
 			// length cannot index past the buffer.
 			this.offset = hasHeader ? Math.Min(2 + buffer[OFFSET_HDRLEN], buffer.Length) : buffer.Length;
-			this.bitsLeft = 8;
+			this.bitsLeft = BITS_PER_BYTE;
 
 			this._x = 0;
 			this._y = 0;
@@ -144,7 +144,7 @@ namespace MelraRo
 			var result = (buffer[offset] >> (localOffset = --bitsLeft));
 			if (localOffset == 0)
 			{
-				bitsLeft = 8;
+				bitsLeft = BITS_PER_BYTE;
 				++offset;
 			}
 			return (result & 1) != 0;
@@ -185,7 +185,7 @@ namespace MelraRo
 				size -= this.bitsLeft;
 				byte mask = BitsLeftToMask(this.bitsLeft);
 				result = buffer[offset] & mask;
-				bitsLeft = 8;
+				bitsLeft = BITS_PER_BYTE;
 				offset++;
 			}
 			while (size >= BITS_PER_BYTE)
