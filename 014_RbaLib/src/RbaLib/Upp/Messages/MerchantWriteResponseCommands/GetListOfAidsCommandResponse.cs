@@ -55,7 +55,7 @@ namespace RbaLib.Upp.Messages.MerchantWriteResponseCommands
 			var aidList = new List<string>();
 			// With 12 characters of data, this yields two entries: characters 0 to 5 and
 			// characters 6 to 11.
-			var aidCount = data.Length / 6;
+			var aidCount = data.Length / AidLength;
 			for (var i = 0; i < aidCount; i++)
 				aidList.Add(data.Substring(i * AidLength, AidLength));
 
