@@ -136,7 +136,7 @@ namespace RbaLib.Upp.Messages
                 // and "FORM".
                 var textWithFormInfo =
                     messageEncoding
-                        .GetString(data, 5, data.Length - MinimumSize)
+                        .GetString(data, MinimumSize, data.Length - MinimumSize)
                         .Split(new char[] { '\x001C' });
 
                 text = textWithFormInfo[0];
