@@ -413,7 +413,7 @@ namespace MsrLib
                 var sb = new StringBuilder(len);
                 for (int i = 0; i < value.Length; ++i)
                 {
-                    byte b = (byte)value[i];
+                    byte b = value[i];
                     char c = GetFirstDigit(b);
                     if (c > '9')
                     {
