@@ -212,7 +212,7 @@ namespace MsrLib
 
 		public int UsagePage
 		{
-			get { return (ushort)Capabilities.UsagePage; }
+			get { return Capabilities.UsagePage; }
 		}
 
 		public bool GetFeatureReport(byte[] buffer, out int nRead)
