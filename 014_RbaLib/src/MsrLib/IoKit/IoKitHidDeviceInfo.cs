@@ -27,7 +27,7 @@ namespace MsrLib.IoKit
 		/// </summary>
 		public IHidDevice Open()
 		{
-			IOHIDDeviceRef newDev = (IOHIDDeviceRef)_dev.Copy();
+			IOHIDDeviceRef newDev = _dev.Copy();
 			try
 			{
 				int openVal = newDev.OpenDevice( IOHIDOptionsType.kIOHIDOptionsTypeSeizeDevice );
