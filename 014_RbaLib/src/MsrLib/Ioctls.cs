@@ -47,7 +47,7 @@ namespace MsrLib
             return (Nonstandard ? Ioctls.DriverSpecific : 0) |
                 ((int)DeviceType << 16) |
                 ((int)Direction << 14) |
-                ((int)Function << 2);
+                (Function << 2);
         }
     }
 
@@ -126,7 +126,7 @@ namespace MsrLib
             // 0x0001000A.
             return (((int)DriverType << 22) |
                     ((int)ObjectType << 16) |
-                    ((int)Function << 2) |
+                    (Function << 2) |
                     ((int)Direction));
         }
     }
