@@ -116,7 +116,7 @@ namespace MsrLib
                 byte nxt = br.ReadByte();
                 while (nxt >= 0x80)
                 {
-                    ret = (ret << 7) | ((byte)nxt & 0x7F);
+                    ret = (ret << 7) | (nxt & 0x7F);
                     nxt = br.ReadByte();
                 }
                 ret = (ret << 7) | nxt;
