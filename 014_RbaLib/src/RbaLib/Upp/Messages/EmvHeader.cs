@@ -347,7 +347,7 @@ namespace RbaLib.Upp.Messages
 
 			// Return the message header even with the status being EmvStatus.Unknown.
 			// Base classes could perform logic with whatever this ended up being.
-			return new EmvHeader( status, ( int )( packetNumberByte - '0' ), packetType );
+			return new EmvHeader( status, packetNumberByte - '0', packetType );
 		}
 	}
 }
