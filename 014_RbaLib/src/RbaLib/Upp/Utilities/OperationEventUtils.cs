@@ -581,11 +581,11 @@ namespace RbaLib.Upp.Utilities
             ChipDataElement elem;
             if ((elem = src.FindByTagId(0x9F44)) != null)
             {
-                return (int)elem.GetTagInfo(true).GetNumericValue(elem);
+                return elem.GetTagInfo(true).GetNumericValue(elem);
             }
             if ((elem = src.FindByTagId(0x5F36)) != null)
             {
-                return (int)elem.GetTagInfo(true).GetNumericValue(elem);
+                return elem.GetTagInfo(true).GetNumericValue(elem);
             }
             return config.DefaultCurrencyExponent;
         }
