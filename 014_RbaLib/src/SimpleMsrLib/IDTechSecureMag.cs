@@ -442,7 +442,7 @@ namespace SimpleMsrLib {
 						}
 					}
 					if (state != previousState) {
-						DebugWriter.WriteLine("After {0}, state changed from {1} to {2}", i, (ResponseReadState)previousState, (ResponseReadState)state);
+						DebugWriter.WriteLine("After {0}, state changed from {1} to {2}", i, previousState, state);
 						previousState = state;
 					}
 				}
