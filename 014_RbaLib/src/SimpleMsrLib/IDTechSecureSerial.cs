@@ -906,7 +906,7 @@ namespace SimpleMsrLib
             buf[index++] = STX;
             buf[index++] = (byte)'R';
             buf[index++] = 0x22;
-            buf[index++] = (byte)ETX;
+            buf[index++] = ETX;
             buf[index] = GetLrc(buf, 0, index);
             index++;
             
