@@ -62,7 +62,7 @@ namespace SimpleMsrLib
 
         public override int CopyTo(byte[] dest, int offset)
         {
-            dest[offset] = (byte)_value;
+            dest[offset] = _value;
             return 1;
         }
     }
