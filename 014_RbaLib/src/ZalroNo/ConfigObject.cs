@@ -895,7 +895,7 @@ namespace ZalroNo
                 // the card AID is shorter than the configured AID, that entry is skipped. The first
                 // match wins, so a shorter AID listed earlier hides longer ones.
                 if (aid.Length >= RIDList[ridIndex].AIDList[i].AID.Length &&
-                    RIDList[ridIndex].AIDList[i].AID == aid.Substring(0, (int)(RIDList[ridIndex].AIDList[i].AID.Length)))
+                    RIDList[ridIndex].AIDList[i].AID == aid.Substring(0, RIDList[ridIndex].AIDList[i].AID.Length))
                 {
                     return i;
                 }
