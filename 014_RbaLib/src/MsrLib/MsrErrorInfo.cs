@@ -66,7 +66,7 @@ namespace MsrLib
         /// appropriately developer-decorated.  This is to avoid allocation of a new instance for every such
         /// operation that fails.
         /// </summary>
-        public static readonly MsrErrorInfo MsrDeviceNotAttached = new MsrErrorInfo(0x20000001, "No MSR device attached", null);
+        public static readonly MsrErrorInfo MsrDeviceNotAttached = new MsrErrorInfo(MsrErrors.MsrDeviceNotAttached, "No MSR device attached", null);
     }
     #endregion
 }
