@@ -20,10 +20,9 @@ namespace MsrLib {
     internal static class MsrErrors {
 
         /// <summary>
-        /// 0x2000_0001 = 536870913, which fits in an int; unchecked only lets the conversion
-        /// compile.
+        /// 0x2000_0001 = 536870913, which fits in an int.
         /// </summary>
-        public const int MsrDeviceNotAttached = unchecked((int)0x2000_0001);
+        public const int MsrDeviceNotAttached = 0x2000_0001;
 
     }
 
