@@ -252,12 +252,12 @@ namespace RbaLib
                 macBlock = GetPersistedKeyMacBlock (keyData).MacBlock;
             }
 
-            var s = VerifyMac (macBlock, keyData.Mac);
+            var macResult = VerifyMac (macBlock, keyData.Mac);
             // With a forced MAC key desync the failure is ignored on purpose, so the corrupted key
             // stays loaded and the mismatch shows up later against the host.
-            if (s != null && !forceMacKeyDesync) {
+            if (macResult != null && !forceMacKeyDesync) {
                 logger.LogMessage (MsrLogLevel.Error,
-                    "LoadKeys(): MAC Verification failed! " + s);
+                    "LoadKeys(): MAC Verification failed! " + macResult);
 
                 // Only fire this event for key exchanges, because we don't want
                 // to ask for keys after e.g. a stored payment load.
@@ -265,7 +265,7 @@ namespace RbaLib
                     // Notify the user.
                     var eventFields = new MsrOperationEventFields ();
                     eventFields.EventType = MsrEventType.KeyExchangeFailed;
-                    eventFields.ErrorMessage = "MAC result " + s;
+                    eventFields.ErrorMessage = "MAC result " + macResult;
                     eventFields.NotificationType =
                         MsrEventNotificationType.Informational;
                     currentOperation.PostAsyncEvent (eventFields);
@@ -373,18 +373,18 @@ namespace RbaLib
                 }
 
                 var macBlock = mc.GetTransactionResponseMacBlock (_paymentState);
-                var s = VerifyMac (macBlock, result.Mac);
+                var macResult = VerifyMac (macBlock, result.Mac);
                 // Debugging assist: If testMacFailure is enabled, just
                 // pretend we failed MAC verification, to test error handling
                 // elsewhere.
                 if (this.TestMacFailure ()) {
                     logger.LogMessage (MsrLogLevel.Warning, "testMacFailure is set, forcing MAC failure");
-                    s = "(forced failure)";
+                    macResult = "(forced failure)";
                 }
 
-                if (s != null) {
+                if (macResult != null) {
                     logger.LogMessage (MsrLogLevel.Error,
-                        "Host response MAC mismatch! " + s);
+                        "Host response MAC mismatch! " + macResult);
 
                     // Restore original keys and just give up.
                     if (_curKeyData != null) {
