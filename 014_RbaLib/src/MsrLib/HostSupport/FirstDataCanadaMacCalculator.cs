@@ -62,8 +62,8 @@ namespace MsrLib.HostSupport
 				.Append(' ');
 			AppendProcessingCode(sb, bb).Append(' ');
 			// Amount in cents, zero-padded to 12 digits, e.g. 12.34 becomes "000000001234".
-			decimal tmp = (bb.FinalPaymentAmount.Value * 100M);
-			sb.Append(tmp.ToString("000000000000", CultureInfo.InvariantCulture)).Append(' ');
+			decimal amountInCents = (bb.FinalPaymentAmount.Value * 100M);
+			sb.Append(amountInCents.ToString("000000000000", CultureInfo.InvariantCulture)).Append(' ');
 			sb.Append(bb.InteracSequenceNumber.Substring(6, 6)).Append(' ');
 			sb.Append(bb.InteracSequenceNumber);
 			return sb.ToByteArray();
@@ -91,8 +91,8 @@ namespace MsrLib.HostSupport
 			bool approved = (bb.HostAuthorizationStatus == HostAuthorizationStatus.OnlineApproval);
 
 			AppendProcessingCode(sb, bb).Append(' ');
-			decimal tmp = (approved ? bb.ApprovedAmount : bb.FinalPaymentAmount.Value) * 100M;
-			sb.Append(tmp.ToString("000000000000", CultureInfo.InvariantCulture)).Append(' ');
+			decimal amountInCents = (approved ? bb.ApprovedAmount : bb.FinalPaymentAmount.Value) * 100M;
+			sb.Append(amountInCents.ToString("000000000000", CultureInfo.InvariantCulture)).Append(' ');
 			sb.Append(bb.InteracSequenceNumber.Substring(6, 6)).Append(' ');
 			sb.Append(bb.InteracSequenceNumber).Append(' ');
 			if (approved)
