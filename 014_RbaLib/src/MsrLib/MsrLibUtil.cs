@@ -303,9 +303,9 @@ namespace MsrLib
 
             // The low six bits hold the method code; the top two bits are masked off so they do
             // not change the result.
-            int x = cvmres[0] & 0x3F;
+            int cvmCode = cvmres[0] & 0x3F;
 
-            switch (x)
+            switch (cvmCode)
             {
                 case 1:
                 case 2:
