@@ -21,9 +21,9 @@ namespace RbaLib {
             return createParams =>
             {
                 IMsrDeviceDriver ret = null;
-                var x = fact (createParams);
-                if (x != null) {
-                    ret = CreateMsrDeviceObject (x, createParams);
+                var stream = fact (createParams);
+                if (stream != null) {
+                    ret = CreateMsrDeviceObject (stream, createParams);
                 }
                 return ret;
             };
