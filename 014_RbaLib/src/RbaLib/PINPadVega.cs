@@ -64,16 +64,16 @@ namespace RbaLib
                         continue;
                     foreach (var aid in rid.AIDList)
                     {
-                        var t = new List<ChipDataElement>();
-                        AddHex(t, 0x9F06, aid.AID);
-                        AddHex(t, 0x9F09, aid.AppVersion);
-                        t.Add(ChipDataElement.CreateBin(0x9F1B, aid.FloorLimit, 4));
-                        AddHex(t, 0xDF01, aid.TACDefault);
-                        AddHex(t, 0xDF02, aid.TACDenial);
-                        AddHex(t, 0xDF03, aid.TACOnline);
-                        AddHex(t, 0x97, aid.DefaultTDOL);
-                        AddHex(t, 0x9F49, aid.DefaultDDOL);
-                        tlv.Add(new ChipDataElement(0xFF01, CpxTlvParser.EncodeTlvData(t)));
+                        var aidTags = new List<ChipDataElement>();
+                        AddHex(aidTags, 0x9F06, aid.AID);
+                        AddHex(aidTags, 0x9F09, aid.AppVersion);
+                        aidTags.Add(ChipDataElement.CreateBin(0x9F1B, aid.FloorLimit, 4));
+                        AddHex(aidTags, 0xDF01, aid.TACDefault);
+                        AddHex(aidTags, 0xDF02, aid.TACDenial);
+                        AddHex(aidTags, 0xDF03, aid.TACOnline);
+                        AddHex(aidTags, 0x97, aid.DefaultTDOL);
+                        AddHex(aidTags, 0x9F49, aid.DefaultDDOL);
+                        tlv.Add(new ChipDataElement(0xFF01, CpxTlvParser.EncodeTlvData(aidTags)));
                     }
                 }
             }
@@ -84,13 +84,13 @@ namespace RbaLib
                 {
                     if (IsCapkExpired(key.ExpiryDate))
                         continue;
-                    var t = new List<ChipDataElement>();
-                    AddHex(t, 0x9F06, key.RID);
-                    AddHex(t, 0x9F22, key.Index);
-                    AddHex(t, 0xDF04, key.Modulus);
-                    AddHex(t, 0xDF05, key.Exponent);
-                    AddHex(t, 0xDF06, key.Hash);
-                    tlv.Add(new ChipDataElement(0xFF02, CpxTlvParser.EncodeTlvData(t)));
+                    var capkTags = new List<ChipDataElement>();
+                    AddHex(capkTags, 0x9F06, key.RID);
+                    AddHex(capkTags, 0x9F22, key.Index);
+                    AddHex(capkTags, 0xDF04, key.Modulus);
+                    AddHex(capkTags, 0xDF05, key.Exponent);
+                    AddHex(capkTags, 0xDF06, key.Hash);
+                    tlv.Add(new ChipDataElement(0xFF02, CpxTlvParser.EncodeTlvData(capkTags)));
                 }
             }
 
