@@ -158,8 +158,7 @@ namespace MsrLib
             var data = new DevBroadcastPortW();
             data.MarshalFromNative(pNativeData);
 
-            var result = new DevBroadcastPort(type, rawData, data.dbcp_name);
-            return result;
+            return new DevBroadcastPort(type, rawData, data.dbcp_name);
         }
 
         private DevBroadcastDeviceInterface MarshalNativeToManaged_DevBroadcastDeviceInterface(DevBroadcastType type, byte[] rawData, IntPtr pNativeData)
@@ -167,8 +166,7 @@ namespace MsrLib
             var data = new DevBroadcastDeviceInterfaceW();
             data.MarshalFromNative(pNativeData);
 
-            var result = new DevBroadcastDeviceInterface(type, rawData, data.dbcc_classguid, data.dbcc_name);
-            return result;
+            return new DevBroadcastDeviceInterface(type, rawData, data.dbcc_classguid, data.dbcc_name);
         }
 
         private DevBroadcastUserDefined MarshalNativeToManaged_DevBroadcastUserDefined(DevBroadcastType type, byte[] rawData, IntPtr pNativeData)
@@ -176,8 +174,7 @@ namespace MsrLib
             var data = new DevBroadcastUserDefinedW();
             data.MarshalFromNative(pNativeData);
 
-            var result = new DevBroadcastUserDefined(type, rawData, data.dubd_szName);
-            return result;
+            return new DevBroadcastUserDefined(type, rawData, data.dubd_szName);
         }
 
         #endregion
