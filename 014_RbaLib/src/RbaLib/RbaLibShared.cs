@@ -277,12 +277,12 @@ namespace RbaLib
                 }
                 return gotAck;
             }
-            catch (Exception e1) {
+            catch (Exception ex) {
                 // A throwing write tears down the comm manager, so every later send fails fast at
                 // the null check.
                 CleanUp ();
-                _lastError = GetErrorCodeForException (e1);
-                _lastMessage = e1.Message;
+                _lastError = GetErrorCodeForException (ex);
+                _lastMessage = ex.Message;
                 return false;
             }
         }
