@@ -510,8 +510,8 @@ namespace RbaLib
             try {
                 mac = this.CalculateMac (keyMacData.MacBlock);
             }
-            catch (Exception e2) {
-                Logger.LogMessage (MsrLogLevel.Error, "Error computing MAC for new keys: {0}", e2);
+            catch (Exception ex) {
+                Logger.LogMessage (MsrLogLevel.Error, "Error computing MAC for new keys: {0}", ex);
                 return;
             }
             
