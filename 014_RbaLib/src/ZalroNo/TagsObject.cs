@@ -201,14 +201,14 @@ namespace ZalroNo
 				if (tagID == Element.t9F26_CRYPTOGRAM &&
 					(item = GetTagItem(Element.t9F26_CRYPTOGRAM)) is TagItem && tagValue != item.TagValue)		// only do this when the new value is different from the old value
 				{
-					TagItem item2 = new TagItem(Element.t9F26_1ST_CRYPTOGRAM, GetStringValue(Element.t9F26_CRYPTOGRAM));		// save the previous value of this tag as a 1st one.
-					this._tagList.Add(item2);
+					TagItem firstItem = new TagItem(Element.t9F26_1ST_CRYPTOGRAM, GetStringValue(Element.t9F26_CRYPTOGRAM));		// save the previous value of this tag as a 1st one.
+					this._tagList.Add(firstItem);
 				}
 				if (tagID == Element.t9F27_CRYPTO_INFO_DATA &&
 					(item = GetTagItem(Element.t9F27_CRYPTO_INFO_DATA)) is TagItem && tagValue != item.TagValue)	// only do this when the new value is different from the old value
 				{
-					TagItem item2 = new TagItem(Element.t9F27_1ST_CRYPTO_INFO_DATA, GetStringValue(Element.t9F27_CRYPTO_INFO_DATA));	// save the previous value of this tag as a 1st one.
-					this._tagList.Add(item2);
+					TagItem firstItem = new TagItem(Element.t9F27_1ST_CRYPTO_INFO_DATA, GetStringValue(Element.t9F27_CRYPTO_INFO_DATA));	// save the previous value of this tag as a 1st one.
+					this._tagList.Add(firstItem);
 				}
 				// The item here is the looked-up item, or the same tag found again by the checks
 				// above.
