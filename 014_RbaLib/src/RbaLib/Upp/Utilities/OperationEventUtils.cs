@@ -404,7 +404,7 @@ namespace RbaLib.Upp.Utilities
             if (barcodeData == null)
                 throw new ArgumentNullException(nameof(barcodeData));
 
-            var result1 = new MsrOperationEventFields
+            var eventFields = new MsrOperationEventFields
             {
                 EventType = eventType,
                 OperationType = operationType,
@@ -422,14 +422,14 @@ namespace RbaLib.Upp.Utilities
 
             if (barcodeData.IsEncrypted)
             {
-                result1.Track2Encrypted = barcodeData.Content.ToNativeString();
+                eventFields.Track2Encrypted = barcodeData.Content.ToNativeString();
             }
             else
             {
-                result1.Track2 = barcodeData.Content;
+                eventFields.Track2 = barcodeData.Content;
             }
 
-            return result1;
+            return eventFields;
         }
 
         internal static MsrOperationEventFields BuildTokenEventFields(
@@ -459,7 +459,7 @@ namespace RbaLib.Upp.Utilities
             if (String.IsNullOrEmpty(entryMode))
                 throw new ArgumentNullException(nameof(entryMode));
 
-            var result1 = new MsrOperationEventFields
+            var eventFields = new MsrOperationEventFields
             {
                 EventType = eventType,
                 OperationType = operationType,
@@ -475,7 +475,7 @@ namespace RbaLib.Upp.Utilities
                 TokenType = tokenType
             };
 
-            return result1;
+            return eventFields;
         }
 
         internal static MsrOperationEventFields CreateFailureResult(MsrOperationResult res)
@@ -581,11 +581,11 @@ namespace RbaLib.Upp.Utilities
             ChipDataElement elem;
             if ((elem = src.FindByTagId(0x9F44)) != null)
             {
-                return (int)elem.GetTagInfo(true).GetNumericValue(elem);
+                return elem.GetTagInfo(true).GetNumericValue(elem);
             }
             if ((elem = src.FindByTagId(0x5F36)) != null)
             {
-                return (int)elem.GetTagInfo(true).GetNumericValue(elem);
+                return elem.GetTagInfo(true).GetNumericValue(elem);
             }
             return config.DefaultCurrencyExponent;
         }
