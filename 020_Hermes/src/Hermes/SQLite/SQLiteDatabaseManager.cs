@@ -33,11 +33,11 @@ namespace Hermes.SQLite {
 
         static int CountChar(string s, char c) {
             if (s == null) { return 0; }
-            int num = 0;
+            int count = 0;
             for (int i = 0; i < s.Length; i++) {
-                if (s[i] == c) { num++; }
+                if (s[i] == c) { count++; }
             }
-            return num;
+            return count;
         }
 
         /// <summary>
@@ -64,11 +64,11 @@ namespace Hermes.SQLite {
 
             // The quote count sets the exact buffer size, since each quote adds one character, and
             // the common case with no quotes skips the builder.
-            int num = CountChar(s, '\'');
-            if (num == 0) { return ("'" + s + "'"); }
+            int quoteCount = CountChar(s, '\'');
+            if (quoteCount == 0) { return ("'" + s + "'"); }
 
             // Sniped from .Net's ToStringWithQuotes and StringBuilder.Replace core logic
-            StringBuilder builder = new StringBuilder(s.Length + 2 + num);
+            StringBuilder builder = new StringBuilder(s.Length + 2 + quoteCount);
             builder.Append('\'');
             builder.Append(s);
             // The replace starts at index 1 so that the opening quote just added is not doubled.
