@@ -462,7 +462,7 @@ namespace OperaServiceLibrary.OpiAdapter
 			ns.Add("", SPI_NAMESPACE2_v18dot2);
 			StringWriter utf8 = new Utf8StringWriter();
 			XmlSerializer ser2 = new XmlSerializer(obj.GetType());
-			ser2.Serialize(utf8, (T)obj, ns);
+			ser2.Serialize(utf8, obj, ns);
 			return utf8.ToString();
 		}
 
