@@ -461,8 +461,8 @@ namespace OperaServiceLibrary.OpiAdapter
 			ns.Add("", "");
 			ns.Add("", SPI_NAMESPACE2_v18dot2);
 			StringWriter utf8 = new Utf8StringWriter();
-			XmlSerializer ser2 = new XmlSerializer(obj.GetType());
-			ser2.Serialize(utf8, obj, ns);
+			XmlSerializer serializer = new XmlSerializer(obj.GetType());
+			serializer.Serialize(utf8, obj, ns);
 			return utf8.ToString();
 		}
 
