@@ -243,8 +243,8 @@ namespace Hermes.MSSql.dbinit
         public HermesSchemaInfo GetSchemaInfo(bool check_for_no_schema)
         {
             if (check_for_no_schema) {
-                var obj = _da.ExecuteScalar(CommandType.Text, "select 1 from information_schema.tables where table_schema = 'hermes' and table_name = 'SchemaVersion'");
-                if (obj == null) {
+                var tableFound = _da.ExecuteScalar(CommandType.Text, "select 1 from information_schema.tables where table_schema = 'hermes' and table_name = 'SchemaVersion'");
+                if (tableFound == null) {
                     return null;
                 }
             }
