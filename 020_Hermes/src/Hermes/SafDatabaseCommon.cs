@@ -12,7 +12,7 @@ namespace Hermes {
         /// <summary>
         /// 15 minutes in ticks: 10,000 × 1000 × 60 × 15 = 9,000,000,000.
         /// </summary>
-        private const long TimeBlockInterval = (long)TimeSpan.TicksPerMillisecond * 1000 * 60 * 15;
+        private const long TimeBlockInterval = TimeSpan.TicksPerMillisecond * 1000 * 60 * 15;
 
         public DateTime CurrentTimeBlock;
         public DateTime PreviousTimeBlock;
