@@ -314,7 +314,7 @@ namespace Hermes.MSSql.dbinit
             switch(schemaInfo.SchemaVersion) {
                     case 0:
                     return scripts.schema.SchemaScripts.Instance.GetV0Scripts();
-                    case (int)MSSqlDbInit.CurrentSchemaVersion:
+                    case MSSqlDbInit.CurrentSchemaVersion:
                     return null;
                     default:
                     throw new Exception(string.Format("Don't know how to upgrade schema version {0}", schemaInfo.SchemaVersion));
