@@ -325,8 +325,7 @@ namespace OperaServiceLibrary
             {
                 // Without the null-conditional used elsewhere, an empty result throws here. A null
                 // date column becomes null, with the kind set to Utc.
-                DateTime? dateUTC = NullableConvert.ToDateTime(data.ExecuteDataRow(CommandType.StoredProcedure, "GetLastNonOfflineDateUTC")["dateUTC"], DateTimeKind.Utc);
-                return dateUTC;
+                return NullableConvert.ToDateTime(data.ExecuteDataRow(CommandType.StoredProcedure, "GetLastNonOfflineDateUTC")["dateUTC"], DateTimeKind.Utc);
             }
         }
 
