@@ -92,7 +92,7 @@ namespace OperaServiceLibrary {
           var finishTime = DateTimeEx.XmlNodeToDate(attributes.GetNamedItem("finishTime"));
           long? tranNo = null;
           var resvID = ConvertEx.XmlNodeToInt64(attributes.GetNamedItem("ResvNameID"));
-          string message2 = null;
+          string responseMessage = null;
 					string errorCode = null;
 					string merchTran = null;
 					string requestType = null;
@@ -111,14 +111,14 @@ namespace OperaServiceLibrary {
 					var reqDoc = new XmlDocument();
 					reqDoc.Load(requestReader);
 					requestId = reqDoc.GetElementsByTagName("RequestId").Item(0).InnerText;
-					message2 = reqDoc.GetElementsByTagName("Message").Item(0).InnerText;
+					responseMessage = reqDoc.GetElementsByTagName("Message").Item(0).InnerText;
 					errorCode = reqDoc.GetElementsByTagName("ErrorCode").Item(0).InnerText;
 					tranNo = Convert.ToInt64(reqDoc.GetElementsByTagName("TransactionId").Item(0).InnerText);
 					merchTran = reqDoc.GetElementsByTagName("MerchantReferenceCode").Item(0).InnerText;
 
 					// ProcessorTime is in seconds and stored as whole milliseconds, e.g. 1.2345
 					// becomes 1234.
-					LogDatabase.Add(timeStamp, type, tranNo, merchTran, (long)(ConvertEx.XmlNodeToDouble64(attributes.GetNamedItem("ProcessorTime")) * 1e3), requestId, finishTime, doc.InnerXml("PosRequest"), doc.InnerXml("PosResponse"), GetProcessorEntry(doc, "ClientRequest", "FreewayRequest"), GetProcessorEntry(doc, "SusannaResponse", "FreewayResponse"), message2, errorCode, requestType);
+					LogDatabase.Add(timeStamp, type, tranNo, merchTran, (long)(ConvertEx.XmlNodeToDouble64(attributes.GetNamedItem("ProcessorTime")) * 1e3), requestId, finishTime, doc.InnerXml("PosRequest"), doc.InnerXml("PosResponse"), GetProcessorEntry(doc, "ClientRequest", "FreewayRequest"), GetProcessorEntry(doc, "SusannaResponse", "FreewayResponse"), responseMessage, errorCode, requestType);
 				} else
 					LogDatabase.Add(timeStamp, type, null, null, 0, null, DateTime.MaxValue, doc.DocumentElement.InnerXml, null, null, null, null, null, null);
 			} catch (Exception ex) {
