@@ -634,7 +634,7 @@ namespace OperaServiceLibrary.OpiAdapter
 
 		public void VoidPriorRequest(POSRequest posRequest, OpiRequest opiRequest)
 		{
-			var posRequest2 = new POSRequest()
+			var voidRequest = new POSRequest()
 			{
 				RequestId = posRequest.RequestId,
 				StoreId = OpiStoreIdOverride ?? posRequest.StoreId,
@@ -659,8 +659,8 @@ namespace OperaServiceLibrary.OpiAdapter
 			FilterPipeFromStoreID(posRequest);
 
 			if(!string.IsNullOrEmpty(posRequest.ExpiryDate))
-				posRequest2.ExpiryDate = posRequest.ExpiryDate;
-			POSResponse posResponse = _ib.RunRequest(posRequest2);
+				voidRequest.ExpiryDate = posRequest.ExpiryDate;
+			POSResponse posResponse = _ib.RunRequest(voidRequest);
 			// Error code 247 on the void is accepted along with an approval. Any other outcome
 			// aborts the caller's request with an exception.
 			if (!(posResponse.Decision == "A" || posResponse.ErrorCode == "247"))
