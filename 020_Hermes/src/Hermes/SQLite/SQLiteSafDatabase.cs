@@ -1026,9 +1026,9 @@ where
                     sw.Start();
                     mgr.CallPragma(null, "incremental_vacuum", delta);
                     sw.Stop();
-                    var fcount2 = Convert.ToInt32(mgr.GetPragma(null, "freelist_count"));
+                    var fcountAfter = Convert.ToInt32(mgr.GetPragma(null, "freelist_count"));
                     Log("page_count = {0}, free_count = {1}; incremental vaccuum took {2} and now free_count = {3}",
-                        fsize, fcount, sw.Elapsed, fcount2);
+                        fsize, fcount, sw.Elapsed, fcountAfter);
                 }
             }
         }
