@@ -16,18 +16,18 @@ namespace OperaServiceLibrary.PosiTouch
         public string EntryModeName { get { return EntryModeNames[entryMode]; } }
         public PCCCreditMessage(IMessage rawmsg) : base(rawmsg)
         {
-            entryMode = int.Parse(m.Fields[2]);
+            entryMode = int.Parse(m.Fields[EntryModeIdx]);
             // Masking is done on a clone, so the live message keeps the raw card data for
             // processing while the sanitized copy is kept alongside it.
             PCCMessage sanitizedVersion = m.Clone();
 
             // A "*" in field 5 is left as is and no sanitized copy is attached.
-            if (sanitizedVersion.Fields[5] != "*")
+            if (sanitizedVersion.Fields[Track2Idx] != "*")
             {
                 if (entryMode == 0)
-                    sanitizedVersion.Fields[5] = Utilities.SanitizeCardNumber(sanitizedVersion.Fields[5]);
+                    sanitizedVersion.Fields[Track2Idx] = Utilities.SanitizeCardNumber(sanitizedVersion.Fields[Track2Idx]);
                 else
-                    sanitizedVersion.Fields[5] = Utilities.SanitizeTrackData(sanitizedVersion.Fields[5]);
+                    sanitizedVersion.Fields[Track2Idx] = Utilities.SanitizeTrackData(sanitizedVersion.Fields[Track2Idx]);
                 sanitizedVersion.IsSanitized = true;
                 m.SanitizedVersion = sanitizedVersion;
             }
@@ -37,8 +37,8 @@ namespace OperaServiceLibrary.PosiTouch
         /// Manual entry (mode 0) carries an account number. Swiped and contactless entry carry
         /// track 2 data, and the unused property returns null.
         /// </summary>
-        public string Track2 { get { if (entryMode == 0) return null; else return m.Fields[5]; } }
-        public string AccountNumber { get { if (entryMode == 0) return m.Fields[5]; else return null; } }
+        public string Track2 { get { if (entryMode == 0) return null; else return m.Fields[Track2Idx]; } }
+        public string AccountNumber { get { if (entryMode == 0) return m.Fields[Track2Idx]; else return null; } }
         public override PosMessageType MessageType
         {
             get
@@ -56,7 +56,7 @@ namespace OperaServiceLibrary.PosiTouch
             {
                 // Field 6 is MMYY. For example, "0827" gives month "08" and year "27", and an
                 // empty field gives null.
-                string d = Fields[6];
+                string d = Fields[ExpDateIdx];
                 if (d.Length == 0)
                     return null;
                 else
@@ -67,7 +67,7 @@ namespace OperaServiceLibrary.PosiTouch
         {
             get
             {
-                string d = Fields[6];
+                string d = Fields[ExpDateIdx];
                 if (d.Length == 0)
                     return null;
                 else
@@ -75,8 +75,8 @@ namespace OperaServiceLibrary.PosiTouch
             }
         }
 
-        public string TransDate { get { return m.Fields[12]; } }
-        public string TransTime { get { return m.Fields[13]; } }
+        public string TransDate { get { return m.Fields[TransDateIdx]; } }
+        public string TransTime { get { return m.Fields[TransTimeIdx]; } }
         public override PosiTouchPOSRequest CreateFCCRequest()
         {
             PosiTouchPOSRequest request = base.CreateFCCRequest();
