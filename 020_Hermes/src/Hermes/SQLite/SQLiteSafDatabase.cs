@@ -1352,16 +1352,16 @@ update cbrcache set
                         requestId = (string)dr["requestId"];
                         switch (status)
                         {
-                            case 0:
+                            case CbrCache_Status_InProgress:
                                 mgr.ExecuteNonQuery(trans, PrepareCbrReversal_ReversalComplete_Sql, new SQLiteParameter("@rowid", rowid));
                                 rowid = null;
                                 break;
 
-                            case 1:
+                            case CbrCache_Status_Completed:
                                 mgr.ExecuteNonQuery(trans, PrepareCbrReversal_ReversalPending_Sql, new SQLiteParameter("@rowid", rowid));
                                 break;
 
-                            case 2:
+                            case CbrCache_Status_ReversalRequested:
                                 break;
 
                             default:
