@@ -35,9 +35,9 @@ namespace PellaRen.StoreAndForwardComponent
                 _consecutiveOfflineEvents = counter;
                 // Counts records added in a row. Any Reject or Complete replay result resets the
                 // count to zero.
-                database.RecordAdded += (obj, e) => counter.Increment();
+                database.RecordAdded += (sender, e) => counter.Increment();
                 SfcDaemon<T, R>.Initialize(config, database, sfcHandler, forceOfflineTracker, logger);
-                SfcDaemon<T, R>.Instance.OnlineResponse += (obj, e) => counter.Reset();
+                SfcDaemon<T, R>.Instance.OnlineResponse += (sender, e) => counter.Reset();
             }
 
             // Configure and enable replay
