@@ -461,8 +461,8 @@ namespace OperaServiceLibrary.OpiAdapter
 			ns.Add("", "");
 			ns.Add("", SPI_NAMESPACE2_v18dot2);
 			StringWriter utf8 = new Utf8StringWriter();
-			XmlSerializer ser2 = new XmlSerializer(obj.GetType());
-			ser2.Serialize(utf8, (T)obj, ns);
+			XmlSerializer serializer = new XmlSerializer(obj.GetType());
+			serializer.Serialize(utf8, obj, ns);
 			return utf8.ToString();
 		}
 
@@ -634,7 +634,7 @@ namespace OperaServiceLibrary.OpiAdapter
 
 		public void VoidPriorRequest(POSRequest posRequest, OpiRequest opiRequest)
 		{
-			var posRequest2 = new POSRequest()
+			var voidRequest = new POSRequest()
 			{
 				RequestId = posRequest.RequestId,
 				StoreId = OpiStoreIdOverride ?? posRequest.StoreId,
@@ -659,8 +659,8 @@ namespace OperaServiceLibrary.OpiAdapter
 			FilterPipeFromStoreID(posRequest);
 
 			if(!string.IsNullOrEmpty(posRequest.ExpiryDate))
-				posRequest2.ExpiryDate = posRequest.ExpiryDate;
-			POSResponse posResponse = _ib.RunRequest(posRequest2);
+				voidRequest.ExpiryDate = posRequest.ExpiryDate;
+			POSResponse posResponse = _ib.RunRequest(voidRequest);
 			// Error code 247 on the void is accepted along with an approval. Any other outcome
 			// aborts the caller's request with an exception.
 			if (!(posResponse.Decision == "A" || posResponse.ErrorCode == "247"))

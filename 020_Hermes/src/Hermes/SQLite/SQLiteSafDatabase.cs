@@ -1026,9 +1026,9 @@ where
                     sw.Start();
                     mgr.CallPragma(null, "incremental_vacuum", delta);
                     sw.Stop();
-                    var fcount2 = Convert.ToInt32(mgr.GetPragma(null, "freelist_count"));
+                    var fcountAfter = Convert.ToInt32(mgr.GetPragma(null, "freelist_count"));
                     Log("page_count = {0}, free_count = {1}; incremental vaccuum took {2} and now free_count = {3}",
-                        fsize, fcount, sw.Elapsed, fcount2);
+                        fsize, fcount, sw.Elapsed, fcountAfter);
                 }
             }
         }
@@ -1352,16 +1352,16 @@ update cbrcache set
                         requestId = (string)dr["requestId"];
                         switch (status)
                         {
-                            case 0:
+                            case CbrCache_Status_InProgress:
                                 mgr.ExecuteNonQuery(trans, PrepareCbrReversal_ReversalComplete_Sql, new SQLiteParameter("@rowid", rowid));
                                 rowid = null;
                                 break;
 
-                            case 1:
+                            case CbrCache_Status_Completed:
                                 mgr.ExecuteNonQuery(trans, PrepareCbrReversal_ReversalPending_Sql, new SQLiteParameter("@rowid", rowid));
                                 break;
 
-                            case 2:
+                            case CbrCache_Status_ReversalRequested:
                                 break;
 
                             default:

@@ -243,8 +243,8 @@ namespace Hermes.MSSql.dbinit
         public HermesSchemaInfo GetSchemaInfo(bool check_for_no_schema)
         {
             if (check_for_no_schema) {
-                var obj = _da.ExecuteScalar(CommandType.Text, "select 1 from information_schema.tables where table_schema = 'hermes' and table_name = 'SchemaVersion'");
-                if (obj == null) {
+                var tableFound = _da.ExecuteScalar(CommandType.Text, "select 1 from information_schema.tables where table_schema = 'hermes' and table_name = 'SchemaVersion'");
+                if (tableFound == null) {
                     return null;
                 }
             }
@@ -314,7 +314,7 @@ namespace Hermes.MSSql.dbinit
             switch(schemaInfo.SchemaVersion) {
                     case 0:
                     return scripts.schema.SchemaScripts.Instance.GetV0Scripts();
-                    case (int)MSSqlDbInit.CurrentSchemaVersion:
+                    case MSSqlDbInit.CurrentSchemaVersion:
                     return null;
                     default:
                     throw new Exception(string.Format("Don't know how to upgrade schema version {0}", schemaInfo.SchemaVersion));
