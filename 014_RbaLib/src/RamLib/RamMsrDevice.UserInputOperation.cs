@@ -85,12 +85,12 @@ namespace RamLib
 					if (form[0].Replace("<ESC>", "").StartsWith("<") && form[0].EndsWith(">"))
 					{
 						// Capacity is Length - 1 because the header line is dropped.
-						List<string> list = new List<string>(form.Length - 1);
+						List<string> displayLines = new List<string>(form.Length - 1);
 						for (int i = 1; i < form.Length; i++)
 						{
-							list.Add(form[i]);
+							displayLines.Add(form[i]);
 						}
-						this._options.DisplayLines = list.ToArray();
+						this._options.DisplayLines = displayLines.ToArray();
 						// The header name replaces the file name so the switch below can map it to
 						// a RamFormTypes value.
 						this._options.CustomForm = form[0].TrimStart(new char[]
@@ -213,32 +213,32 @@ namespace RamLib
 			{
 				IDictionary<string, string> customFormParameters = (IDictionary<string, string>)this._options.CustomFormParameters;
 				string sourceCurrencyCode = customFormParameters["FromNumericIsoCode"];
-				decimal d = decimal.Parse(customFormParameters["FromTotalAmount"], CultureInfo.InvariantCulture);
+				decimal sourceAmount = decimal.Parse(customFormParameters["FromTotalAmount"], CultureInfo.InvariantCulture);
 				string targetCurrencyCode = customFormParameters["ToNumericIsoCode"];
-				decimal d2 = decimal.Parse(customFormParameters["ToTotalAmount"], CultureInfo.InvariantCulture);
-				decimal d3 = decimal.Parse(customFormParameters["Denominator"], CultureInfo.InvariantCulture);
-				decimal d4 = decimal.Parse(customFormParameters["Margin"], CultureInfo.InvariantCulture);
+				decimal targetAmount = decimal.Parse(customFormParameters["ToTotalAmount"], CultureInfo.InvariantCulture);
+				decimal denominator = decimal.Parse(customFormParameters["Denominator"], CultureInfo.InvariantCulture);
+				decimal margin = decimal.Parse(customFormParameters["Margin"], CultureInfo.InvariantCulture);
 				// PaymentMode is compared case-insensitively. Only "refund" selects the refund
 				// title; a missing or other value shows the sale title.
-				string text = customFormParameters.ContainsKey("PaymentMode") ? customFormParameters["PaymentMode"] : string.Empty;
-				Title title = text.ToLower().Equals("refund") ? Title.Refund : Title.Sale;
+				string paymentMode = customFormParameters.ContainsKey("PaymentMode") ? customFormParameters["PaymentMode"] : string.Empty;
+				Title title = paymentMode.ToLower().Equals("refund") ? Title.Refund : Title.Sale;
 				DccMarkupType markupDisplayType = this.GetMarkupDisplayType(customFormParameters);
 				// Each amount is passed with its own exponent, so the device shows as many
 				// decimals as the string supplied.
-				return DccConfirmation.GetChoiceScreen(title, language, d2, targetCurrencyCode, this.GetExponent(d2), d, sourceCurrencyCode, this.GetExponent(d), true, d3, this.GetExponent(d3), true, d4, this.GetExponent(d4), markupDisplayType, screenType, this._owner.CompatibilityMode);
+				return DccConfirmation.GetChoiceScreen(title, language, targetAmount, targetCurrencyCode, this.GetExponent(targetAmount), sourceAmount, sourceCurrencyCode, this.GetExponent(sourceAmount), true, denominator, this.GetExponent(denominator), true, margin, this.GetExponent(margin), markupDisplayType, screenType, this._owner.CompatibilityMode);
 			}
 
 			private DccConfirmation BuildDccConfirmForm(string language)
 			{
 				IDictionary<string, string> customFormParameters = (IDictionary<string, string>)this._options.CustomFormParameters;
 				string targetCurrencyCode = customFormParameters["ToNumericIsoCode"];
-				decimal d = decimal.Parse(customFormParameters["ToTotalAmount"], CultureInfo.InvariantCulture);
-				decimal d2 = decimal.Parse(customFormParameters["Denominator"], CultureInfo.InvariantCulture);
-				decimal d3 = decimal.Parse(customFormParameters["Margin"], CultureInfo.InvariantCulture);
-				string text = customFormParameters.ContainsKey("PaymentMode") ? customFormParameters["PaymentMode"] : string.Empty;
-				Title operationType = text.ToLower().Equals("refund") ? Title.Refund : Title.Sale;
+				decimal targetAmount = decimal.Parse(customFormParameters["ToTotalAmount"], CultureInfo.InvariantCulture);
+				decimal denominator = decimal.Parse(customFormParameters["Denominator"], CultureInfo.InvariantCulture);
+				decimal margin = decimal.Parse(customFormParameters["Margin"], CultureInfo.InvariantCulture);
+				string paymentMode = customFormParameters.ContainsKey("PaymentMode") ? customFormParameters["PaymentMode"] : string.Empty;
+				Title operationType = paymentMode.ToLower().Equals("refund") ? Title.Refund : Title.Sale;
 				DccMarkupType markupDisplayType = this.GetMarkupDisplayType(customFormParameters);
-				return DccConfirmation.GetConfirmScreen(operationType, language, d, targetCurrencyCode, this.GetExponent(d), true, d2, this.GetExponent(d2), true, d3, this.GetExponent(d3), markupDisplayType, this._owner.CompatibilityMode);
+				return DccConfirmation.GetConfirmScreen(operationType, language, targetAmount, targetCurrencyCode, this.GetExponent(targetAmount), true, denominator, this.GetExponent(denominator), true, margin, this.GetExponent(margin), markupDisplayType, this._owner.CompatibilityMode);
 			}
 
 			/// <summary>
@@ -248,11 +248,11 @@ namespace RamLib
 			/// </summary>
 			public ushort GetExponent(decimal dNumber)
 			{
-				string text = dNumber.ToString(CultureInfo.InvariantCulture);
-				int num = text.IndexOf(".");
-				if (num > 0)
+				string invariantText = dNumber.ToString(CultureInfo.InvariantCulture);
+				int pointIndex = invariantText.IndexOf(".");
+				if (pointIndex > 0)
 				{
-					return (ushort)(text.Length - num - 1);
+					return (ushort)(invariantText.Length - pointIndex - 1);
 				}
 				return 0;
 			}
@@ -283,11 +283,11 @@ namespace RamLib
 			{
 				// The timeout is sent big-endian, high byte first. For example 0x1234 goes out as
 				// 0x12, 0x34.
-				ushort num = this._owner.InfiniteTimeout;
+				ushort timeout = this._owner.InfiniteTimeout;
 				byte[] valueBytes = new byte[]
 				{
-					RamUtil.GetHighByte(num),
-					RamUtil.GetLowByte(num)
+					RamUtil.GetHighByte(timeout),
+					RamUtil.GetLowByte(timeout)
 				};
 				return new StandardRamCommands.ReadKeypadCommand(0, valueBytes);
 			}
@@ -342,22 +342,22 @@ namespace RamLib
 				{
 					return this._formCache[formName];
 				}
-				byte[] array = this._owner.ReadFile(HOST_FOLDER + formName.ToUpperInvariant(), level);
-				if (array == null)
+				byte[] formBytes = this._owner.ReadFile(HOST_FOLDER + formName.ToUpperInvariant(), level);
+				if (formBytes == null)
 				{
 					return null;
 				}
 				// The file is decoded as UTF-8 and split into lines with the line terminators
 				// removed.
-				StringReader stringReader = new StringReader(Encoding.UTF8.GetString(array));
-				List<string> list = new List<string>();
-				string item;
-				while ((item = stringReader.ReadLine()) != null)
+				StringReader stringReader = new StringReader(Encoding.UTF8.GetString(formBytes));
+				List<string> formLines = new List<string>();
+				string line;
+				while ((line = stringReader.ReadLine()) != null)
 				{
-					list.Add(item);
+					formLines.Add(line);
 				}
-				this._formCache.Add(formName, list.ToArray());
-				return list.ToArray();
+				this._formCache.Add(formName, formLines.ToArray());
+				return formLines.ToArray();
 			}
 
 			/// <summary>
@@ -396,36 +396,36 @@ namespace RamLib
 						this.FailOperation(MsrOperationResult.DeviceError, true, "No input command specified");
 						return false;
 					}
-					bool flag;
+					bool sent;
 					// The order matters. PromptForKeypress or SingleKey mode is tested first. Any
 					// other CustomForm form type, including the DCC forms, then uses the
 					// single-key handler through the SplitInputAndDisplayCommands/CustomForm
 					// branch. Only Numeric mode reaches HandleOtherInputResponse.
 					if (this._ramFormType == RamMsrDevice.RamFormTypes.PromptForKeypress || this._options.Mode == UserInputMode.SingleKey)
 					{
-						flag = this._owner.SendAsyncSimpleCommand(this._userInputCommand, new ResponseHandler(this.HandleSingleKeyInputResponse));
+						sent = this._owner.SendAsyncSimpleCommand(this._userInputCommand, new ResponseHandler(this.HandleSingleKeyInputResponse));
 					}
 					else if (this._ramFormType == RamMsrDevice.RamFormTypes.PromptForKeypressEnhanced)
 					{
-						flag = this._owner.SendAsyncSimpleCommand(this._userInputCommand, new ResponseHandler(this.HandleSingleKeyInputResponse));
+						sent = this._owner.SendAsyncSimpleCommand(this._userInputCommand, new ResponseHandler(this.HandleSingleKeyInputResponse));
 					}
 					else if (this._ramFormType == RamMsrDevice.RamFormTypes.MenuSelection)
 					{
-						flag = this._owner.SendAsyncSimpleCommand(this._userInputCommand, new ResponseHandler(this.HandleMenuInputResponse));
+						sent = this._owner.SendAsyncSimpleCommand(this._userInputCommand, new ResponseHandler(this.HandleMenuInputResponse));
 					}
 					else if (this._ramFormType == RamMsrDevice.RamFormTypes.MenuSelectionEnhanced)
 					{
-						flag = this._owner.SendAsyncSimpleCommand(this._userInputCommand, new ResponseHandler(this.HandleEnhancedMenuInputResponse));
+						sent = this._owner.SendAsyncSimpleCommand(this._userInputCommand, new ResponseHandler(this.HandleEnhancedMenuInputResponse));
 					}
 					else if (this._ramFormType == RamMsrDevice.RamFormTypes.SplitInputAndDisplayCommands || this._options.Mode == UserInputMode.CustomForm)
 					{
-						flag = this._owner.SendAsyncSimpleCommand(this._userInputCommand, new ResponseHandler(this.HandleSingleKeyInputResponse));
+						sent = this._owner.SendAsyncSimpleCommand(this._userInputCommand, new ResponseHandler(this.HandleSingleKeyInputResponse));
 					}
 					else
 					{
-						flag = this._owner.SendAsyncSimpleCommand(this._userInputCommand, new ResponseHandler(this.HandleOtherInputResponse));
+						sent = this._owner.SendAsyncSimpleCommand(this._userInputCommand, new ResponseHandler(this.HandleOtherInputResponse));
 					}
-					if (flag)
+					if (sent)
 					{
 						return true;
 					}
