@@ -457,8 +457,7 @@ namespace RamLib
 					{
 						return this.HandleCancelResponse();
 					}
-					string text = string.Format("RamUserInputOperation:UserInputKeyResponse Data is {0} bytes", resp.Data.Length);
-					this.LogMessage(MsrLogLevel.Error, text);
+					this.LogMessage(MsrLogLevel.Error, string.Format("RamUserInputOperation:UserInputKeyResponse Data is {0} bytes", resp.Data.Length));
 					this.FailOperation(MsrOperationResult.DeviceError, true, "Invalid response from device");
 					return true;
 				}
@@ -508,8 +507,7 @@ namespace RamLib
 					{
 						return this.HandleCancelResponse();
 					}
-					string text = string.Format("RamUserInputOperation:GenericInputResponse is: Code: {0} Description: {1}", resp.ResponseCode, resp.ResponseDescription);
-					this.LogMessage(MsrLogLevel.Error, text);
+					this.LogMessage(MsrLogLevel.Error, string.Format("RamUserInputOperation:GenericInputResponse is: Code: {0} Description: {1}", resp.ResponseCode, resp.ResponseDescription));
 					this.FailOperation(MsrOperationResult.DeviceError, true, "Invalid response from device");
 					return true;
 				}
@@ -553,8 +551,7 @@ namespace RamLib
 					{
 						return this.HandleCancelResponse();
 					}
-					string text = string.Format("RamUserInputOperation:GenericInputResponse is: Code: {0} Description: {1}", resp.ResponseCode, resp.ResponseDescription);
-					this.LogMessage(MsrLogLevel.Error, text);
+					this.LogMessage(MsrLogLevel.Error, string.Format("RamUserInputOperation:GenericInputResponse is: Code: {0} Description: {1}", resp.ResponseCode, resp.ResponseDescription));
 					this.FailOperation(MsrOperationResult.DeviceError, true, "Invalid response from device");
 					return true;
 				}
