@@ -555,53 +555,53 @@ namespace RamLib
     {
       switch (code)
       {
-        case 0x0101000A:
+        case IOCTL_RAM_WRITE_FILE:
           {
             return IoctlSyncWrapper(IoctlWriteFile, arg);
           }
 
-        case 0x0101002E:
+        case IOCTL_RAM_RAW_COMMAND:
           {
             return IoctlSyncWrapper(IoctlRawCommand, arg);
           }
 
-        case 0x01010035:
+        case IOCTL_RAM_LIST_FILE:
           {
             return IoctlSyncWrapper(IoctlListFile, arg);
           }
 
-        case 0x0101003A:
+        case IOCTL_RAM_DELETE_FILE:
           {
             return IoctlSyncWrapper(IoctlDeleteFile, arg);
           }
 
-        case 0x01010052:
+        case IOCTL_RAM_UPDATE_EMV_SETTINGS:
           {
             return IoctlSyncWrapper(IoctlUpdateEmvSettings, arg);
           }
 
-        case 0x0101003E:
+        case IOCTL_RAM_PRINT_MESSAGE:
           {
             return IoctlSyncWrapper(IoctlPrintMessage, arg);
           }
-        case 0x00010005:
+        case IOCTL_RAM_READ_CONFIG:
           {
             return IoctlSyncWrapper(IoctlReadConfig, arg);
           }
-        case 0x00010006:
+        case IOCTL_RAM_WRITE_CONFIG:
           {
             return IoctlSyncWrapper(IoctlWriteConfig, arg);
           }
-        case 0x01010046:
+        case IOCTL_RAM_CYCLE_OFFLINE:
           {
             return IoctlSyncWrapper(IoctlCycleOffline, arg);
           }
-        case 0x0101005F:
+        case IOCTL_RAM_READKEYPRESS:
           {
             return IoctlSyncWrapper(IoctlReadSingleKeypress, arg);
           }
 
-        case 0x00010026:
+        case Ioctls.IOCTL_DEVICE_SET_LANGUAGE:
           {
             return IoctlSyncWrapper(IoctlSetDeviceLanguage, arg);
           }
