@@ -885,7 +885,7 @@ namespace RamLib
     {
       // This waits up to DefaultTimeout for the dispatch thread, then reports busy. Every
       // device-facing ioctl runs under this lock.
-      using (EventQueue.Lock acquire = TrySeizeDispatchThread((ushort)DefaultTimeout))
+      using (EventQueue.Lock acquire = TrySeizeDispatchThread(DefaultTimeout))
       {
         if (!acquire.IsLockAcquired)
           throw new MsrDeviceBusyException("Cannot perform this IOCTL during an operation");
