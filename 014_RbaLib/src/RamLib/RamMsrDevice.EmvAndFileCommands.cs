@@ -1388,19 +1388,19 @@ namespace RamLib
                     var data = new List<byte>();
                     data.Add(0);
 
-                    int int50 = 0;
+                    int binsInCommand = 0;
                     foreach (var bin in bins)
                     {
-                        if (int50 == 50)
+                        if (binsInCommand == 50)
                         {
-                            data[0] = (byte)int50;
+                            data[0] = (byte)binsInCommand;
                             commands.Add(new SubmitBinRangesCommand(data.ToArray()));
                             data = new List<byte>();
                             data.Add(0);
-                            int50 = 0;
+                            binsInCommand = 0;
                         }
                         
-                        int50++;
+                        binsInCommand++;
                         var id = System.Text.Encoding.ASCII.GetBytes(bin.Key);
                         var idx = HexUtil.HexToBytes(bin.Value);
 
@@ -1409,9 +1409,9 @@ namespace RamLib
                         data.AddRange(idx);
                     }
 
-                    if(int50 > 0)
+                    if(binsInCommand > 0)
                     {
-                        data[0] = (byte)int50;
+                        data[0] = (byte)binsInCommand;
                         commands.Add(new SubmitBinRangesCommand(data.ToArray()));
                     }
 
