@@ -1667,7 +1667,7 @@ namespace RamLib
                     }
 
                     // header word, 5 bytes + data length + trailer byte
-                    int len = (int)Data.Length;
+                    int len = Data.Length;
                     byte[] cmd = new byte[len + 6];
                     cmd[0] = 0xFF;
                     cmd[1] = Instruction;
