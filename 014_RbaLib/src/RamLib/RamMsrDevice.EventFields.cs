@@ -199,7 +199,7 @@ namespace RamLib
         {
             if (offset + maskedTrackLength > data.Length)
                 maskedTrackLength = Math.Max(0, data.Length - offset);
-            string text = Encoding.ASCII.GetString(data, offset, maskedTrackLength);
+            string trackText = Encoding.ASCII.GetString(data, offset, maskedTrackLength);
             RamTransactionContext.RamCardData card = _transactionContext.CardData;
             bool encrypted = card.Encrypted && encryptedTrackLength > 0;
 
@@ -208,22 +208,22 @@ namespace RamLib
                 case Track.Track1:
                     if (encrypted)
                     {
-                        card.Track1Encrypted = text;
+                        card.Track1Encrypted = trackText;
                     }
                     else
                     {
-                        card.Track1 = (SecretString)text;
-                        card.NameOnCard = MsrPaymentUtil.ExtractNameFromTrack1(text);
+                        card.Track1 = (SecretString)trackText;
+                        card.NameOnCard = MsrPaymentUtil.ExtractNameFromTrack1(trackText);
                     }
                     break;
                 case Track.Track2:
                     if (encrypted)
-                        card.Track2Encrypted = text;
+                        card.Track2Encrypted = trackText;
                     else
-                        card.Track2 = (SecretString)text;
+                        card.Track2 = (SecretString)trackText;
                     break;
                 case Track.Track3:
-                    card.Track3 = text;
+                    card.Track3 = trackText;
                     break;
                 default:
                     LogMessage(MsrLogLevel.Warning, "Unknown track {0} in card data.", (int)track);
@@ -275,8 +275,8 @@ namespace RamLib
         private void PopulateScannedEntryResponse(byte[] data)
         {
             _transactionContext.CardData.EntryMode = "scanned";
-            string text = data == null ? string.Empty : Encoding.ASCII.GetString(data);
-            _transactionContext.CardData.InputData = new SecuredString(text, SecurityMode.None);
+            string barcodeText = data == null ? string.Empty : Encoding.ASCII.GetString(data);
+            _transactionContext.CardData.InputData = new SecuredString(barcodeText, SecurityMode.None);
         }
 
         /// <summary>
