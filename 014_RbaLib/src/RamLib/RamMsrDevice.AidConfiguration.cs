@@ -164,13 +164,13 @@ namespace RamLib
                     RamUtil.AddDataTag(clessChipData, (int) EmvTag.MerchantSupportedKernelIdentifiers2, RamUtil.FindRbaTagData("0xDFFF0D", contactlessData));
 
                     // TOS ID List
-                    string s = RamUtil.FindRbaTagData("0xDFFF0F", contactlessData);
-                    if (s != null)
+                    string tosIdList = RamUtil.FindRbaTagData("0xDFFF0F", contactlessData);
+                    if (tosIdList != null)
                     {
                         // The TOS ID list is stored as one string separated by NUL characters.
                         // Each non-empty entry becomes its own TOSIdList element, so the same tag
                         // can appear several times.
-                        foreach (string tosId in s.Split(new char[] {'\0'}, StringSplitOptions.RemoveEmptyEntries))
+                        foreach (string tosId in tosIdList.Split(new char[] {'\0'}, StringSplitOptions.RemoveEmptyEntries))
                             RamUtil.AddDataTag(clessChipData, (int) EmvTag.TOSIdList, tosId);
                     }
                 }
