@@ -443,40 +443,40 @@ namespace RbaLib.Upp
             {
                 // Every handled code goes through IoctlSyncWrapper, so it runs only while this
                 // call holds the dispatch thread. Unknown codes fall through to the base class.
-                case 0x0181000A:
+                case IOCTL_UPP_WRITE_FILE:
                     return IoctlSyncWrapper(IoctlWriteFile, arg);
 
-                case 0x0181002A:
+                case IOCTL_UPP_WRITE_BEEP:
                     return IoctlSyncWrapper(IoctlBeep, arg);
 
-                case 0x01810046:
+                case IOCTL_UPP_CYCLE_OFFLINE:
                     return IoctlSyncWrapper(IoctlCycleOffline, arg);
 
-                case 0x0181004E:
+                case IOCTL_UPP_WRITE_WARM_BOOT:
                     return IoctlSyncWrapper(IoctlWarmBoot, arg);
 
-                case 0x00010026:
+                case Ioctls.IOCTL_DEVICE_SET_LANGUAGE:
                     return IoctlSyncWrapper(IoctlSetDeviceLanguage, arg);
 
-                case 0x01810031:
+                case IOCTL_UPP_READ_VARIABLE:
                     return IoctlSyncWrapper(IoctlReadVariable, arg);
 
-                case 0x01810032:
+                case IOCTL_UPP_WRITE_VARIABLE:
                     return IoctlSyncWrapper(IoctlWriteVariable, arg);
 
-                case 0x01810035:
+                case IOCTL_UPP_READ_FIND_FILE:
                     return IoctlSyncWrapper(IoctlFindFile, arg);
 
-                case 0x0181003A:
+                case IOCTL_UPP_WRITE_DELETE_FILE:
                     return IoctlSyncWrapper(IoctlDeleteFile, arg);
 
-                case 0x0181003E:
+                case IOCTL_UPP_PRINT_MESSAGE:
                     return IoctlSyncWrapper(IoctlPrintMessage, arg);
 
-                case 0x01810005:
+                case IOCTL_UPP_READ_CONFIG:
                     return IoctlSyncWrapper(IoctlReadConfiguration, arg);
 
-                case 0x01810006:
+                case IOCTL_UPP_WRITE_CONFIG:
                     return IoctlSyncWrapper(IoctlWriteConfiguration, arg);
 
                 default:
