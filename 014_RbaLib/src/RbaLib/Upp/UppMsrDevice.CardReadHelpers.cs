@@ -135,8 +135,8 @@ namespace RbaLib.Upp
             // requested and contactless cashback is disabled, so the customer cannot tap a card
             // that would then fail the cashback check.
             var uppCardReader = RbaLib.Upp.Enums.UppCardReader.Magstripe;
-            var flag = !this.ConfigurationManager.EnableContactlessCashback && transactionContext.PaymentOptions.CashbackAmount.GetValueOrDefault() != decimal.Zero;
-            if (this.ConfigurationManager.IsContactlessSupported && !flag)
+            var contactlessCashbackBlocked = !this.ConfigurationManager.EnableContactlessCashback && transactionContext.PaymentOptions.CashbackAmount.GetValueOrDefault() != decimal.Zero;
+            if (this.ConfigurationManager.IsContactlessSupported && !contactlessCashbackBlocked)
                 uppCardReader |= RbaLib.Upp.Enums.UppCardReader.Contactless;
             if (this.ConfigurationManager.IsEmvSupported)
                 uppCardReader |= RbaLib.Upp.Enums.UppCardReader.EmvContact;
@@ -183,17 +183,17 @@ namespace RbaLib.Upp
 
         private bool IsDebitAid(byte[] aid)
         {
-            var flag = false;
+            var isDebitAid = false;
             if (aid == null)
-                return flag;
+                return isDebitAid;
             // The kernel setting wins over the configured list. The configured entries are joined
             // with ';' into the same format, and an empty result means no AID is debit.
             var stringSetting = MsrLib.MsrLibConfig.GetStringSetting(this._kernel, "emvDebitAidList");
             if (string.IsNullOrEmpty(stringSetting))
                 stringSetting = string.Join(";", (IEnumerable<string>)this.ConfigurationManager.EmvDebitAidList);
             if (!string.IsNullOrEmpty(stringSetting))
-                flag = MsrLib.AidListCheck.IsAidOnList(aid, stringSetting);
-            return flag;
+                isDebitAid = MsrLib.AidListCheck.IsAidOnList(aid, stringSetting);
+            return isDebitAid;
         }
 
         private void SendTransactionType(PaymentMode mode)
@@ -236,25 +236,25 @@ namespace RbaLib.Upp
                     if (newPaymentOptions != null)
                     {
                         LogMessage(MsrLogLevel.Verbose, "Applying new payment options...");
-                        var flag = false;
-                        decimal? nullable1 = newPaymentOptions.CashbackAmount;
+                        var cashbackFoldedIntoAmount = false;
+                        decimal? amountToCheck = newPaymentOptions.CashbackAmount;
                         // A changed amount is rejected whenever cashback is involved from any
                         // source: the new options, the original options or a cashback already held
                         // on the context. The check applies only when both the old and new amounts
                         // are present, and it cancels the terminal transaction before aborting.
-                        if (nullable1.HasValue || transactionContext.PaymentOptions.CashbackAmount.HasValue || transactionContext.CashbackAmount != decimal.Zero)
+                        if (amountToCheck.HasValue || transactionContext.PaymentOptions.CashbackAmount.HasValue || transactionContext.CashbackAmount != decimal.Zero)
                         {
-                            nullable1 = transactionContext.PaymentOptions.Amount;
-                            if (nullable1.HasValue)
+                            amountToCheck = transactionContext.PaymentOptions.Amount;
+                            if (amountToCheck.HasValue)
                             {
-                                nullable1 = newPaymentOptions.Amount;
-                                if (nullable1.HasValue)
+                                amountToCheck = newPaymentOptions.Amount;
+                                if (amountToCheck.HasValue)
                                 {
-                                    nullable1 = transactionContext.PaymentOptions.Amount;
+                                    amountToCheck = transactionContext.PaymentOptions.Amount;
                                     decimal? amount = newPaymentOptions.Amount;
                                     // Lifted comparison by hand: the amounts count as equal only
                                     // when both values and both HasValue flags match.
-                                    if (!(nullable1.GetValueOrDefault() == amount.GetValueOrDefault() & nullable1.HasValue == amount.HasValue))
+                                    if (!(amountToCheck.GetValueOrDefault() == amount.GetValueOrDefault() & amountToCheck.HasValue == amount.HasValue))
                                     {
                                         this.CommManager.SendMessage(SoftResetRequest.Serialize(this.ConfigurationManager.DeviceEncoding, SoftResetRequest.SoftResetType.CancelTransaction));
                                         AbortOperationInDispatch(OperationEventUtils.CreateFailureResult(MsrLib.MsrOperationResult.BadRequest, "Can't change amount during a cashback operation"));
@@ -267,44 +267,44 @@ namespace RbaLib.Upp
                         // supplies only an amount, the cashback is folded into the amount. The
                         // flag then stops the later amount copy from overwriting that combined
                         // total.
-                        nullable1 = transactionContext.PaymentOptions.CashbackAmount;
-                        decimal? nullable2;
-                        if (nullable1.HasValue)
+                        amountToCheck = transactionContext.PaymentOptions.CashbackAmount;
+                        decimal? valueToCheck;
+                        if (amountToCheck.HasValue)
                         {
-                            nullable1 = transactionContext.PaymentOptions.Amount;
-                            if (!nullable1.HasValue)
+                            amountToCheck = transactionContext.PaymentOptions.Amount;
+                            if (!amountToCheck.HasValue)
                             {
-                                nullable1 = newPaymentOptions.CashbackAmount;
-                                if (!nullable1.HasValue)
+                                amountToCheck = newPaymentOptions.CashbackAmount;
+                                if (!amountToCheck.HasValue)
                                 {
-                                    nullable1 = newPaymentOptions.Amount;
-                                    if (nullable1.HasValue)
+                                    amountToCheck = newPaymentOptions.Amount;
+                                    if (amountToCheck.HasValue)
                                     {
                                         var paymentOptions = transactionContext.PaymentOptions;
-                                        nullable1 = newPaymentOptions.Amount;
-                                        nullable2 = transactionContext.PaymentOptions.CashbackAmount;
-                                        decimal? nullable3;
+                                        amountToCheck = newPaymentOptions.Amount;
+                                        valueToCheck = transactionContext.PaymentOptions.CashbackAmount;
+                                        decimal? amountWithCashback;
                                         // If either the new amount or the existing cashback is
                                         // missing the total becomes null rather than a partial
                                         // sum. For example, a new amount of 20.00 with cashback
                                         // 5.00 stores 25.00 as the payment amount.
-                                        if (!(nullable1.HasValue & nullable2.HasValue))
+                                        if (!(amountToCheck.HasValue & valueToCheck.HasValue))
                                         {
-                                            nullable2 = new decimal?();
-                                            nullable3 = nullable2;
+                                            valueToCheck = new decimal?();
+                                            amountWithCashback = valueToCheck;
                                         }
                                         else
-                                            nullable3 = new decimal?(nullable1.GetValueOrDefault() + nullable2.GetValueOrDefault());
-                                        paymentOptions.Amount = nullable3;
-                                        flag = true;
+                                            amountWithCashback = new decimal?(amountToCheck.GetValueOrDefault() + valueToCheck.GetValueOrDefault());
+                                        paymentOptions.Amount = amountWithCashback;
+                                        cashbackFoldedIntoAmount = true;
                                     }
                                 }
                             }
                         }
                         if (newPaymentOptions.DccCurrencyScale.HasValue)
                             transactionContext.PaymentOptions.DccCurrencyScale = newPaymentOptions.DccCurrencyScale;
-                        nullable2 = newPaymentOptions.DccExchangeRate;
-                        if (nullable2.HasValue)
+                        valueToCheck = newPaymentOptions.DccExchangeRate;
+                        if (valueToCheck.HasValue)
                             transactionContext.PaymentOptions.DccExchangeRate = newPaymentOptions.DccExchangeRate;
                         if (newPaymentOptions.DccCurrencyCode != null)
                             transactionContext.PaymentOptions.DccCurrencyCode = newPaymentOptions.DccCurrencyCode;
@@ -321,21 +321,21 @@ namespace RbaLib.Upp
                         }
                         // A new amount of zero or null is treated as "no change" and never clears
                         // an existing amount.
-                        nullable2 = newPaymentOptions.Amount;
-                        if (nullable2.GetValueOrDefault() != decimal.Zero)
+                        valueToCheck = newPaymentOptions.Amount;
+                        if (valueToCheck.GetValueOrDefault() != decimal.Zero)
                         {
-                            nullable2 = newPaymentOptions.Amount;
-                            var num2 = nullable2.GetValueOrDefault();
-                            nullable2 = transactionContext.PaymentOptions.Amount;
-                            decimal num3 = nullable2.GetValueOrDefault();
-                            if (num2 != num3)
+                            valueToCheck = newPaymentOptions.Amount;
+                            var newAmount = valueToCheck.GetValueOrDefault();
+                            valueToCheck = transactionContext.PaymentOptions.Amount;
+                            decimal currentAmount = valueToCheck.GetValueOrDefault();
+                            if (newAmount != currentAmount)
                             {
                                 // This writes the default Purchase mode onto the new options after
                                 // the payment mode has already been applied above, so it does not
                                 // change the context in this pass.
                                 if (transactionContext.PaymentOptions.PaymentMode == PaymentMode.Unspecified && newPaymentOptions.PaymentMode == PaymentMode.Unspecified)
                                     newPaymentOptions.PaymentMode = PaymentMode.Purchase;
-                                if (!flag)
+                                if (!cashbackFoldedIntoAmount)
                                     transactionContext.PaymentOptions.Amount = newPaymentOptions.Amount;
                             }
                         }
@@ -346,11 +346,11 @@ namespace RbaLib.Upp
                         // New cashback is adopted only when none was set before. The context-held
                         // cashback is then zeroed so the same cashback is not counted twice in the
                         // later checks.
-                        nullable2 = transactionContext.PaymentOptions.CashbackAmount;
-                        if (!nullable2.HasValue)
+                        valueToCheck = transactionContext.PaymentOptions.CashbackAmount;
+                        if (!valueToCheck.HasValue)
                         {
-                            nullable2 = newPaymentOptions.CashbackAmount;
-                            if (nullable2.HasValue)
+                            valueToCheck = newPaymentOptions.CashbackAmount;
+                            if (valueToCheck.HasValue)
                             {
                                 transactionContext.PaymentOptions.CashbackAmount = newPaymentOptions.CashbackAmount;
                                 transactionContext.CashbackAmount = 0M;
@@ -359,15 +359,15 @@ namespace RbaLib.Upp
                         // Once cashback is set, the card read may repeat the same value but may
                         // not change it. Because of the adoption step above, this check fires only
                         // for a cashback that existed before this card read.
-                        nullable2 = transactionContext.PaymentOptions.CashbackAmount;
-                        if (nullable2.HasValue)
+                        valueToCheck = transactionContext.PaymentOptions.CashbackAmount;
+                        if (valueToCheck.HasValue)
                         {
-                            nullable2 = newPaymentOptions.CashbackAmount;
-                            if (nullable2.HasValue)
+                            valueToCheck = newPaymentOptions.CashbackAmount;
+                            if (valueToCheck.HasValue)
                             {
-                                nullable2 = transactionContext.PaymentOptions.CashbackAmount;
+                                valueToCheck = transactionContext.PaymentOptions.CashbackAmount;
                                 decimal? cashbackAmount = newPaymentOptions.CashbackAmount;
-                                if (!(nullable2.GetValueOrDefault() == cashbackAmount.GetValueOrDefault() & nullable2.HasValue == cashbackAmount.HasValue))
+                                if (!(valueToCheck.GetValueOrDefault() == cashbackAmount.GetValueOrDefault() & valueToCheck.HasValue == cashbackAmount.HasValue))
                                 {
                                     this.CommManager.SendMessage(SoftResetRequest.Serialize(this.ConfigurationManager.DeviceEncoding, SoftResetRequest.SoftResetType.CancelTransaction));
                                     AbortOperationInDispatch(OperationEventUtils.CreateFailureResult(MsrLib.MsrOperationResult.BadRequest, "Cannot change set cashback override."));
@@ -534,10 +534,10 @@ namespace RbaLib.Upp
             }
             else if (transactionContext.PaymentState != null)
                 transactionContext.PaymentState.Language = this.GetLanguageIdFromVar();
-            var str = string.Empty;
+            var forcedEntryMode = string.Empty;
             if (transactionContext.RequestType == UppRequestType.Payment)
             {
-                str = transactionContext.PaymentOptions.ForcedEntryMode ?? string.Empty;
+                forcedEntryMode = transactionContext.PaymentOptions.ForcedEntryMode ?? string.Empty;
                 if (transactionContext.PaymentOptions.ClearLinesOnStart)
                     this.ClearLineDisplay();
                 this.SendTransactionType(transactionContext.PaymentOptions.PaymentMode);
@@ -554,7 +554,7 @@ namespace RbaLib.Upp
                 this.SendCashbackAdjustedTransactionAmount(transactionContext.PaymentState.PaymentMode != PaymentMode.CardVerify ? (transactionContext.PaymentOptions.Amount.GetValueOrDefault() != 0M ? transactionContext.PaymentOptions.Amount.GetValueOrDefault() : 1M) : 0M, 0M, transactionContext.PaymentOptions.CashbackAmount, this.ConfigurationManager.DefaultCurrencyExponent);
             }
             else if (transactionContext.RequestType == UppRequestType.CardRead)
-                str = transactionContext.CardReadOptions.ForcedEntryMode ?? string.Empty;
+                forcedEntryMode = transactionContext.CardReadOptions.ForcedEntryMode ?? string.Empty;
             // Once the failed-swipe count reaches the fallback limit, or the entry is keyed, the
             // enter-card display setting is switched to its max-bad-swipe value. Otherwise it is
             // reset to EACH_TIME (0). Failing to write the setting aborts the operation.
@@ -567,7 +567,7 @@ namespace RbaLib.Upp
                     return false;
                 }
             }
-            else if (str == "keyed")
+            else if (forcedEntryMode == "keyed")
             {
                 if (this.ConfigurationManager.DisplayEnterCard != this.ConfigurationManager.DisplayEnterCardForMaxBadSwipe && !this.ConfigurationManager.SetConfigurationValue(UppConfigurationIds.DisplayEnterCard, ((int)this.ConfigurationManager.DisplayEnterCardForMaxBadSwipe).ToString()))
                 {
@@ -581,7 +581,7 @@ namespace RbaLib.Upp
                 return false;
             }
             this.CommManager.SendMessage(CardReadRequest.Serialize(this.ConfigurationManager.DeviceEncoding, prompt, formName, cardReaders));
-            this.DisplayCardReadButtons(str);
+            this.DisplayCardReadButtons(forcedEntryMode);
             // Checks run from the widest reader set to the narrowest so the most specific matching
             // audio cue plays. No cue plays for manual entry or when no reader is enabled.
             if (cardReaders.MatchesAllReaders(RbaLib.Upp.Enums.UppCardReader.Magstripe | RbaLib.Upp.Enums.UppCardReader.Contactless | RbaLib.Upp.Enums.UppCardReader.EmvContact))
