@@ -164,7 +164,7 @@ namespace RbaLib.Upp
             var isDebitAid = false;
             MsrLib.ChipDataElement element;
             // An empty tag set or a missing AID element means the card is not treated as debit.
-            if (!emvTags.Any || !emvTags.TryGetElement(132, out element))
+            if (!emvTags.Any || !emvTags.TryGetElement(ChipTags.DedicatedFileDFName, out element))
                 return isDebitAid;
             isDebitAid = this.IsDebitAid(element);
             this.LogMessage(MsrLogLevel.Verbose, "IsDebitChipCard:{0}", (object)isDebitAid);
@@ -435,7 +435,7 @@ namespace RbaLib.Upp
             if (transactionContext.CardData.CardSource.IsEmvCard())
             {
                 MsrLib.ChipDataElement element;
-                if (string.IsNullOrEmpty(transactionContext.CardData.PinData) && transactionContext.CardData.EmvTags.TryGetElement(4098, out element) && element.StringValue == "1")
+                if (string.IsNullOrEmpty(transactionContext.CardData.PinData) && transactionContext.CardData.EmvTags.TryGetElement(UppNonEmvTag.SignatureRequiredFlag, out element) && element.StringValue == "1")
                 {
                     this.LogMessage(MsrLogLevel.Verbose, "Tag D1002 is set to 1, signature is required for this payment");
                     return true;
@@ -495,7 +495,7 @@ namespace RbaLib.Upp
                 return false;
             }
             MsrLib.ChipDataElement element;
-            if (!tagData.TryGetElement(132, out element))
+            if (!tagData.TryGetElement(ChipTags.DedicatedFileDFName, out element))
                 return true;
             RbaLib.Upp.Emv.EmvAidConfiguration emvAidConfiguration;
             return !this.ConfigurationManager.EmvAidConfigurations.TryGetValue(element.StringValue, out emvAidConfiguration) || !emvAidConfiguration.AllowPINBypass;
@@ -575,7 +575,7 @@ namespace RbaLib.Upp
                     return false;
                 }
             }
-            else if (this.ConfigurationManager.DisplayEnterCard != RbaLib.Upp.Enums.UppDisplayEnterCard.EACH_TIME && !this.ConfigurationManager.SetConfigurationValue(UppConfigurationIds.DisplayEnterCard, 0.ToString()))
+            else if (this.ConfigurationManager.DisplayEnterCard != RbaLib.Upp.Enums.UppDisplayEnterCard.EACH_TIME && !this.ConfigurationManager.SetConfigurationValue(UppConfigurationIds.DisplayEnterCard, ((int)RbaLib.Upp.Enums.UppDisplayEnterCard.EACH_TIME).ToString()))
             {
                 this.AbortOperationInDispatch(OperationEventUtils.CreateFailureResult(MsrLib.MsrOperationResult.DriverError, "Failed to initialize"));
                 return false;
