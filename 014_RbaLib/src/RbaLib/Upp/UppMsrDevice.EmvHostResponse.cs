@@ -135,7 +135,7 @@ namespace RbaLib.Upp
                 var hostChipData = new EmvTagData(hostResponse.ChipData);
 
                 MsrLib.ChipDataElement convertedElement;
-                if (hostChipData.TryGetElement(0x8A, out convertedElement))
+                if (hostChipData.TryGetElement(ChipTags.AuthorisationResponseCode, out convertedElement))
                 {
                     // For an online referral the host's 8A is dropped so that the "01" halt code
                     // chosen above is the one sent to the device.
@@ -157,22 +157,22 @@ namespace RbaLib.Upp
 
                 // Only tags 89, 91, 71 and 72 are forwarded from the host chip data besides 8A.
                 // Any other host tags are not passed to the device.
-                if (hostChipData.TryGetElement(0x89, out convertedElement))
+                if (hostChipData.TryGetElement(ChipTags.AuthorisationCode, out convertedElement))
                 {
                     hostEmvTags.AddElement(convertedElement);
                 }
 
-                if (hostChipData.TryGetElement(0x91, out convertedElement))
+                if (hostChipData.TryGetElement(ChipTags.IssuerAuthenticationData, out convertedElement))
                 {
                     hostEmvTags.AddElement(convertedElement);
                 }
 
-                if (hostChipData.TryGetElement(0x71, out convertedElement))
+                if (hostChipData.TryGetElement(ChipTags.IssuerScriptTemplate1, out convertedElement))
                 {
                     hostEmvTags.AddElement(convertedElement);
                 }
 
-                if (hostChipData.TryGetElement(0x72, out convertedElement))
+                if (hostChipData.TryGetElement(ChipTags.IssuerScriptTemplate2, out convertedElement))
                 {
                     hostEmvTags.AddElement(convertedElement);
                 }
@@ -183,7 +183,7 @@ namespace RbaLib.Upp
             // authorization result. The halt code is used only when the host sent no 8A, or an
             // empty one. For example, if the host returns 8A "51" with OnlineApproval, "51" is
             // sent rather than "00".
-            if (!hostEmvTags.TryGetElement(0x8A, out haltTag) || String.IsNullOrEmpty(haltTag.StringValue))
+            if (!hostEmvTags.TryGetElement(ChipTags.AuthorisationResponseCode, out haltTag) || String.IsNullOrEmpty(haltTag.StringValue))
             {
                 // Every case of the switch assigns a halt code, so this is a last-resort default.
                 // It makes sure the 8A sent to the device always has a value.
@@ -193,7 +193,7 @@ namespace RbaLib.Upp
                 }
 
                 LogMessage(MsrLogLevel.Debug4, "Setting authorization response code (8A) to [{0}] based upon the authorization result", haltCode);
-                haltTag = new MsrLib.ChipDataElement(0x8A, Utils.UppEncoding.GetBytes(haltCode));
+                haltTag = new MsrLib.ChipDataElement(ChipTags.AuthorisationResponseCode, Utils.UppEncoding.GetBytes(haltCode));
                 hostEmvTags.AddElement(haltTag);
             }
 
@@ -212,14 +212,14 @@ namespace RbaLib.Upp
                     // Pre-increment counts this decline before the check, so with a start of 0 the
                     // first two invalid-PIN declines (counts 1 and 2) ask the device for another
                     // PIN. The third decline (count 3) falls to the max-retries path.
-                    if (++transactionContext.InvalidPinRetries < 3)
+                    if (++transactionContext.InvalidPinRetries < MaxPinRetries)
                     {
                         LogMessage(MsrLogLevel.Warning, "Invalid PIN entered, notifying UPP for retry {0}", transactionContext.InvalidPinRetries);
                         transactionContext.CardData.PinData = null;
                         // The 0x1011 element with value "55" added to the tags sent in the 35.01
                         // is what tells the device to prompt for the PIN again. PinData is cleared
                         // first so the old PIN block is not carried into the next attempt.
-                        hostEmvTags.AddElement(new MsrLib.ChipDataElement(0x1011, Utils.UppEncoding.GetBytes("55")));
+                        hostEmvTags.AddElement(new MsrLib.ChipDataElement(UppNonEmvTag.SpecialCaseAuthorization, Utils.UppEncoding.GetBytes("55")));
                     }
                     else
                     {
@@ -733,9 +733,9 @@ namespace RbaLib.Upp
             }
 
             MsrLib.ChipDataElement element;
-            if (!message.EmvTags.TryGetElement(0x8A, out element))
+            if (!message.EmvTags.TryGetElement(ChipTags.AuthorisationResponseCode, out element))
             {
-                LogMessage(MsrLogLevel.Error, "ERROR: Quick Chip: Authorization Response Code [{0:X2}] is missing, the chip declined the payment.", 0x8A);
+                LogMessage(MsrLogLevel.Error, "ERROR: Quick Chip: Authorization Response Code [{0:X2}] is missing, the chip declined the payment.", ChipTags.AuthorisationResponseCode);
                 OnEmvChipDeclined(transactionContext);
                 return;
             }
@@ -743,7 +743,7 @@ namespace RbaLib.Upp
             if (element.StringValue != "Z3")
             {
                 // Unexpected response code found.
-                LogMessage(MsrLogLevel.Error, "ERROR: Quick Chip: Authorization Response Code [{0:X2}] is {1}, not Z3. Treating as chip decline.", 0x8A, element.StringValue);
+                LogMessage(MsrLogLevel.Error, "ERROR: Quick Chip: Authorization Response Code [{0:X2}] is {1}, not Z3. Treating as chip decline.", ChipTags.AuthorisationResponseCode, element.StringValue);
                 OnEmvChipDeclined(transactionContext);
                 return;
             }
@@ -768,7 +768,7 @@ namespace RbaLib.Upp
             MsrLib.ChipDataElement encryptedPinBlock;
             // PIN data is taken from tag 99 only when no valid PIN is already held, so a PIN
             // entered earlier is never overwritten.
-            if (!Utils.IsValidPinData(transactionContext.CardData.PinData) && transactionContext.CardData.EmvTags.TryGetElement(0x99, out encryptedPinBlock))
+            if (!Utils.IsValidPinData(transactionContext.CardData.PinData) && transactionContext.CardData.EmvTags.TryGetElement(ChipTags.TransactionPersonalIdentificationNumberPINData, out encryptedPinBlock))
             {
                 transactionContext.CardData.PinData = encryptedPinBlock.StringValue;
             }
