@@ -127,7 +127,7 @@ namespace RbaLib.Upp
                     transactionContext.IsSuspended = false;
 
                     // Determine whether to decline or approve the transaction
-                    if (!transactionContext.CardData.EmvTags.TryGetElement(0x1003,
+                    if (!transactionContext.CardData.EmvTags.TryGetElement(RbaLib.Upp.Emv.UppNonEmvTag.ConfirmationResponseCode,
                         out ChipDataElement processingResult))
                     {
                         LogMessage(MsrLogLevel.Critical,

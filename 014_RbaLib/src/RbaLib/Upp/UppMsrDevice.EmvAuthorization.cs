@@ -75,7 +75,7 @@ namespace RbaLib.Upp
             }
 
             ChipDataElement encryptedPinBlock;
-            if (!Utils.IsValidPinData(transactionContext.CardData.PinData) && transactionContext.CardData.EmvTags.TryGetElement(0x99, out encryptedPinBlock))
+            if (!Utils.IsValidPinData(transactionContext.CardData.PinData) && transactionContext.CardData.EmvTags.TryGetElement(ChipTags.TransactionPersonalIdentificationNumberPINData, out encryptedPinBlock))
             {
                 transactionContext.CardData.PinData = encryptedPinBlock.StringValue;
             }

@@ -402,7 +402,7 @@ namespace RbaLib.Upp
             // instead of raising the card-read event. Tag 0x84 holds the selected application
             // identifier.
             if (IsCreditRequiredTransaction(transactionContext)
-                && transactionContext.CardData.EmvTags.TryGetElement(0x84, out var aid)
+                && transactionContext.CardData.EmvTags.TryGetElement(ChipTags.DedicatedFileDFName, out var aid)
                 && IsDebitAid(aid))
             {
                 StateMachine.SetStateInDispatch(UppStateId.EmvRestartCreditRequired);

@@ -26,7 +26,7 @@ namespace RbaLib.Upp
       // Use a per-AID online PIN key index only when the chip data carries the element with id 132
       // and that value is a configured AID whose index is not '*'; '*' means fall through to the
       // other rules below.
-      if (transactionContext.CardData.EmvTags.Any && transactionContext.CardData.EmvTags.TryGetElement(132, out chipDataElement) && this.ConfigurationManager.EmvAidConfigurations.TryGetValue(chipDataElement.StringValue, out aidConfiguration) && aidConfiguration.OnlinePinKeyIndex != '*')
+      if (transactionContext.CardData.EmvTags.Any && transactionContext.CardData.EmvTags.TryGetElement(ChipTags.DedicatedFileDFName, out chipDataElement) && this.ConfigurationManager.EmvAidConfigurations.TryGetValue(chipDataElement.StringValue, out aidConfiguration) && aidConfiguration.OnlinePinKeyIndex != '*')
       {
         this.LogMessage(MsrLogLevel.Debug1, "Using PIN key index {0} for AID {1}", aidConfiguration.OnlinePinKeyIndex, chipDataElement.StringValue.ToUpperInvariant());
         return aidConfiguration.OnlinePinKeyIndex;
@@ -164,7 +164,7 @@ namespace RbaLib.Upp
         // Element 4110 is tried first and element 24365 only when 4110 is absent or shorter than
         // two characters; the language is taken from the first two characters of whichever one
         // matched.
-        if (!(transactionContext.CardData.EmvTags.TryGetElement(4110, out chipDataElement) && chipDataElement.StringValue.Length >= 2 || transactionContext.CardData.EmvTags.TryGetElement(24365, out chipDataElement) && chipDataElement.StringValue.Length >= 2))
+        if (!(transactionContext.CardData.EmvTags.TryGetElement(UppNonEmvTag.SelectedTransactionLanguage, out chipDataElement) && chipDataElement.StringValue.Length >= 2 || transactionContext.CardData.EmvTags.TryGetElement(ChipTags.LanguagePreference, out chipDataElement) && chipDataElement.StringValue.Length >= 2))
           return;
         // Only the first two characters, lowercased, are kept, so a value such as "ENFR" becomes
         // "en".

@@ -415,7 +415,7 @@ namespace RbaLib.Upp
         {
             // First try and determine if the card clearly specified the account type
             ChipDataElement element;
-            if (transactionContext.CardData.EmvTags.TryGetElement(0x1000, out element))
+            if (transactionContext.CardData.EmvTags.TryGetElement(UppNonEmvTag.InteracAccountType, out element))
             {
                 // The card's own value wins over what the merchant chose: "0" maps to Debit and
                 // anything else to Credit. The result is written back into the payment state, so
