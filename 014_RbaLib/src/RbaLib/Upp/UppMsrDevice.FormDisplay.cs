@@ -84,8 +84,8 @@ namespace RbaLib.Upp
         return;
       // The current language is read from the device on every cue, so the chosen file always
       // follows whatever language is active.
-      GetVariableResponse sendCommand = this.CommManager.SendAndReceive<GetVariableResponse>(GetVariableRequest.Serialize(this.ConfigurationManager.DeviceEncoding, UppVariableId.CURRENT_LANGUAGE), new Predicate<byte[]>(GetVariableResponse.Filter), new Func<Encoding, byte[], IMsrLogger, GetVariableResponse>(GetVariableResponse.Parse));
-      AudioCue audioFileForCue = this.ConfigurationManager.GetAudioFileForCue(cueId, sendCommand.Value, defaultFileName);
+      GetVariableResponse currentLanguage = this.CommManager.SendAndReceive<GetVariableResponse>(GetVariableRequest.Serialize(this.ConfigurationManager.DeviceEncoding, UppVariableId.CURRENT_LANGUAGE), new Predicate<byte[]>(GetVariableResponse.Filter), new Func<Encoding, byte[], IMsrLogger, GetVariableResponse>(GetVariableResponse.Parse));
+      AudioCue audioFileForCue = this.ConfigurationManager.GetAudioFileForCue(cueId, currentLanguage.Value, defaultFileName);
       if (audioFileForCue.Enabled)
       {
         this.LogMessage(MsrLogLevel.Verbose, "Waiting for previous audio cue to complete");
@@ -106,8 +106,8 @@ namespace RbaLib.Upp
 
     private string GetLanguageIdFromVar()
     {
-      GetVariableResponse sendCommand = this.CommManager.SendAndReceive<GetVariableResponse>(GetVariableRequest.Serialize(this.ConfigurationManager.DeviceEncoding, UppVariableId.CURRENT_LANGUAGE), new Predicate<byte[]>(GetVariableResponse.Filter), new Func<Encoding, byte[], IMsrLogger, GetVariableResponse>(GetVariableResponse.Parse));
-      return this.GetLanguageIdFromIndex(sendCommand.Value);
+      GetVariableResponse currentLanguage = this.CommManager.SendAndReceive<GetVariableResponse>(GetVariableRequest.Serialize(this.ConfigurationManager.DeviceEncoding, UppVariableId.CURRENT_LANGUAGE), new Predicate<byte[]>(GetVariableResponse.Filter), new Func<Encoding, byte[], IMsrLogger, GetVariableResponse>(GetVariableResponse.Parse));
+      return this.GetLanguageIdFromIndex(currentLanguage.Value);
     }
 
     /// <summary>
@@ -168,12 +168,12 @@ namespace RbaLib.Upp
           return;
         // Only the first two characters, lowercased, are kept, so a value such as "ENFR" becomes
         // "en".
-        string lower = chipDataElement.StringValue.Substring(0, 2).ToLowerInvariant();
+        string language = chipDataElement.StringValue.Substring(0, 2).ToLowerInvariant();
         // The state is written and logged only when the language actually changes.
-        if (transactionContext.PaymentState.Language == lower)
+        if (transactionContext.PaymentState.Language == language)
           return;
-        this.LogMessage(MsrLogLevel.Debug1, "Updating the payment state language to: {0}", (object) lower);
-        transactionContext.PaymentState.Language = lower;
+        this.LogMessage(MsrLogLevel.Debug1, "Updating the payment state language to: {0}", (object) language);
+        transactionContext.PaymentState.Language = language;
       }
     }
 
@@ -281,11 +281,11 @@ namespace RbaLib.Upp
         if (clearLinesOnStart.GetValueOrDefault())
           this.ClearLineDisplay();
       }
-      string[] strArray;
+      string[] displayLines;
       LineDisplayMode lineDisplayMode;
       if (transactionContext.PaymentOptions != null)
       {
-        strArray = transactionContext.PaymentOptions.DisplayLines;
+        displayLines = transactionContext.PaymentOptions.DisplayLines;
         lineDisplayMode = transactionContext.PaymentOptions.LineDisplayMode;
       }
       else
@@ -294,16 +294,16 @@ namespace RbaLib.Upp
         // fixed mode.
         if (transactionContext.CardReadOptions == null)
           return;
-        strArray = transactionContext.CardReadOptions.DisplayLines;
+        displayLines = transactionContext.CardReadOptions.DisplayLines;
         lineDisplayMode = LineDisplayMode.Fixed;
       }
-      if (strArray == null || strArray.Length == 0)
+      if (displayLines == null || displayLines.Length == 0)
         return;
       // Any mode other than Scrolling is treated as fixed.
       if (lineDisplayMode == LineDisplayMode.Scrolling)
-        this.DisplayScrollingLines(strArray);
+        this.DisplayScrollingLines(displayLines);
       else
-        this.DisplayLines(strArray);
+        this.DisplayLines(displayLines);
     }
 
     private void UpdateFormDisplay(UpdateDisplayOptions update)
@@ -354,8 +354,8 @@ namespace RbaLib.Upp
       if (lines == null || lines.Length == 0)
         return;
       // Each string is sent separately to the scrolling variable, one message per line.
-      foreach (string str in lines)
-        this.CommManager.SendMessage(SetVariableRequest.Serialize(this.ConfigurationManager.DeviceEncoding, UppVariableId.SCROLLING_LINE_DISPLAY, str, false));
+      foreach (string line in lines)
+        this.CommManager.SendMessage(SetVariableRequest.Serialize(this.ConfigurationManager.DeviceEncoding, UppVariableId.SCROLLING_LINE_DISPLAY, line, false));
     }
 
     private void DisplayLines(string[] lines) => this.DisplayLines(lines, 0);
