@@ -427,7 +427,7 @@ namespace RbaLib.Upp
       this.DisplayMessage(message, formOverrides);
     }
 
-    private void DisplayMessageWithDelay(int message, params FormParameter[] formOverrides) => this.DisplayMessageWithDelay(message, 3000, formOverrides);
+    private void DisplayMessageWithDelay(int message, params FormParameter[] formOverrides) => this.DisplayMessageWithDelay(message, MessageDisplayDelayTime, formOverrides);
 
     private void DisplayMessageWithDelay(
       int message,
@@ -444,7 +444,7 @@ namespace RbaLib.Upp
       string debugDescription,
       params FormParameter[] formOverrides)
     {
-      this.DisplayMessageWithDelay(message, 3000, debugDescription, formOverrides);
+      this.DisplayMessageWithDelay(message, MessageDisplayDelayTime, debugDescription, formOverrides);
     }
 
     private void DisplayMessageWithDelay(
