@@ -92,11 +92,11 @@ namespace RbaLib.Upp
         // Any playback still running is cancelled, and the cancel response is waited for, before
         // the next file is started.
         this.CancelAudioCue();
-        this.LogMessage(MsrLogLevel.Debug4, "Audio cue [{0}] is enabled, attempting to play file [{1}]", (object) cueId, (object) audioFileForCue.File);
+        this.LogMessage(MsrLogLevel.Debug4, "Audio cue [{0}] is enabled, attempting to play file [{1}]", cueId, audioFileForCue.File);
         this.CommManager.SendMessage(AudioPlayRequest.Serialize(this.ConfigurationManager.DeviceEncoding, audioFileForCue.File));
       }
       else
-        this.LogMessage(MsrLogLevel.Verbose, "Audio cue [{0}] is disabled", (object) cueId);
+        this.LogMessage(MsrLogLevel.Verbose, "Audio cue [{0}] is disabled", cueId);
     }
 
     private void CancelAudioCue()
@@ -125,8 +125,8 @@ namespace RbaLib.Upp
         case "3":
           return "fr";
         default:
-          this.LogMessage(MsrLogLevel.Warning, "Unknown language index: {0}", (object) (languageIndex ?? "[null]"));
-          return (string) null;
+          this.LogMessage(MsrLogLevel.Warning, "Unknown language index: {0}", languageIndex ?? "[null]");
+          return null;
       }
     }
 
@@ -143,7 +143,7 @@ namespace RbaLib.Upp
         // An unknown id falls back to the device's default language, and to "1" when that variable
         // cannot be read.
         default:
-          this.LogMessage(MsrLogLevel.Warning, "Unknown language ID: {0}", (object) (id ?? "[null]"));
+          this.LogMessage(MsrLogLevel.Warning, "Unknown language ID: {0}", id ?? "[null]");
           GetVariableResponse variable = this.ConfigurationManager.GetVariable(UppVariableId.DEFAULT_LANGUAGE);
           if (variable.Status == GetVariableResponse.ResponseStatus.Success)
             return variable.Value;
@@ -172,7 +172,7 @@ namespace RbaLib.Upp
         // The state is written and logged only when the language actually changes.
         if (transactionContext.PaymentState.Language == language)
           return;
-        this.LogMessage(MsrLogLevel.Debug1, "Updating the payment state language to: {0}", (object) language);
+        this.LogMessage(MsrLogLevel.Debug1, "Updating the payment state language to: {0}", language);
         transactionContext.PaymentState.Language = language;
       }
     }
@@ -224,7 +224,7 @@ namespace RbaLib.Upp
       FormParameter[] parameters = this.ModifiedTextElements.GetResetFormParameters();
       if (parameters.Length != 0)
       {
-        this.LogMessage(MsrLogLevel.Debug4, "Resetting {0} form text elements", (object) parameters.Length);
+        this.LogMessage(MsrLogLevel.Debug4, "Resetting {0} form text elements", parameters.Length);
         this.CommManager.SendMessage(UpdateFormElementRequest.Serialize(this.ConfigurationManager.DeviceEncoding, parameters));
         this.LogMessage(MsrLogLevel.Verbose, "Form text elements reset");
       }
@@ -238,15 +238,15 @@ namespace RbaLib.Upp
       List<FormParameter> formParameterList = new List<FormParameter>();
       // The language button is shown only when more than one language is supported.
       if (this.ConfigurationManager.LanguageSupport.Count > 1)
-        formParameterList.Add((FormParameter) new FormButtonOverride("btnl", FormButtonState.Show));
+        formParameterList.Add(new FormButtonOverride("btnl", FormButtonState.Show));
       if (this.ConfigurationManager.BarcodeDeviceType == BarcodeDeviceType.Laser || this.ConfigurationManager.BarcodeDeviceType == BarcodeDeviceType.Imager)
       {
         // When an entry mode is forced, the scan button is hidden, and it is shown only when no
         // mode is forced.
         if (string.IsNullOrEmpty(forcedEntryMode))
-          formParameterList.Add((FormParameter) new FormButtonOverride("btns", FormButtonState.Show));
+          formParameterList.Add(new FormButtonOverride("btns", FormButtonState.Show));
         else
-          formParameterList.Add((FormParameter) new FormButtonOverride("btns", FormButtonState.Hide));
+          formParameterList.Add(new FormButtonOverride("btns", FormButtonState.Hide));
       }
       if (formParameterList.Count <= 0)
         return;
@@ -410,8 +410,8 @@ namespace RbaLib.Upp
       if (formOverrides.Length != 0)
       {
         List<FormParameter> parameters = new List<FormParameter>(formOverrides.Length + 1);
-        parameters.AddRange((IEnumerable<FormParameter>) formOverrides);
-        parameters.Add((FormParameter) promptTextOverride);
+        parameters.AddRange(formOverrides);
+        parameters.Add(promptTextOverride);
         this.DisplayForm("MSGTHICK.K3Z", (IEnumerable<FormParameter>) parameters);
       }
       else
@@ -423,7 +423,7 @@ namespace RbaLib.Upp
       string debugDescription,
       params FormParameter[] formOverrides)
     {
-      this.LogMessage(MsrLogLevel.Debug4, "Displaying {0} message", (object) debugDescription);
+      this.LogMessage(MsrLogLevel.Debug4, "Displaying {0} message", debugDescription);
       this.DisplayMessage(message, formOverrides);
     }
 
@@ -454,22 +454,22 @@ namespace RbaLib.Upp
       params FormParameter[] formOverrides)
     {
       // The logged seconds use integer division, so 2500 ms is logged as 2.
-      this.LogMessage(MsrLogLevel.Debug4, "Displaying {0} message for {1} seconds", (object) debugDescription, (object) (displayTimeMs / 1000));
+      this.LogMessage(MsrLogLevel.Debug4, "Displaying {0} message for {1} seconds", debugDescription, displayTimeMs / 1000);
       this.DisplayMessageWithDelay(message, displayTimeMs, formOverrides);
     }
 
     private void DisplaySelectCardTypeForm(UppTransactionContext transactionContext)
     {
       List<FormParameter> parameters = new List<FormParameter>();
-      parameters.Add((FormParameter) new FormTextOverride("PROMPTLINE1", 6));
-      parameters.Add((FormParameter) new FormTextOverride("btn4", 105, true));
-      parameters.Add((FormParameter) new FormTextOverride("btn6", 104, true));
-      parameters.Add((FormParameter) new FormButtonOverride("btn4", FormButtonState.Show));
-      parameters.Add((FormParameter) new FormButtonOverride("btn6", FormButtonState.Show));
+      parameters.Add(new FormTextOverride("PROMPTLINE1", 6));
+      parameters.Add(new FormTextOverride("btn4", 105, true));
+      parameters.Add(new FormTextOverride("btn6", 104, true));
+      parameters.Add(new FormButtonOverride("btn4", FormButtonState.Show));
+      parameters.Add(new FormButtonOverride("btn6", FormButtonState.Show));
       // Custom parameters are added after the defaults, so they come later in the request.
       // PaymentOptions must not be null here.
       if (transactionContext.PaymentOptions.CustomFormParameters != null)
-        parameters.AddRange((IEnumerable<FormParameter>) UppMsrDevice.GetFormParameters(transactionContext.PaymentOptions.CustomFormParameters));
+        parameters.AddRange(UppMsrDevice.GetFormParameters(transactionContext.PaymentOptions.CustomFormParameters));
       this.ModifiedTextElements.Update((IEnumerable<FormParameter>) parameters);
       this.CommManager.SendMessage(FormEntryRequest.Serialize(this.ConfigurationManager.DeviceEncoding, "EACCOUNT.K3Z", (IEnumerable<FormParameter>) parameters));
     }
@@ -483,13 +483,13 @@ namespace RbaLib.Upp
       else
         message = 10;
       List<FormParameter> parameters = new List<FormParameter>();
-      parameters.Add((FormParameter) new FormTextOverride("PROMPTLINE1", message));
-      parameters.Add((FormParameter) new FormTextOverride("btn4", 118, true));
-      parameters.Add((FormParameter) new FormTextOverride("btn6", 113, true));
-      parameters.Add((FormParameter) new FormButtonOverride("btn4", FormButtonState.Show));
-      parameters.Add((FormParameter) new FormButtonOverride("btn6", FormButtonState.Show));
+      parameters.Add(new FormTextOverride("PROMPTLINE1", message));
+      parameters.Add(new FormTextOverride("btn4", 118, true));
+      parameters.Add(new FormTextOverride("btn6", 113, true));
+      parameters.Add(new FormButtonOverride("btn4", FormButtonState.Show));
+      parameters.Add(new FormButtonOverride("btn6", FormButtonState.Show));
       if (transactionContext.PaymentOptions.CustomFormParameters != null)
-        parameters.AddRange((IEnumerable<FormParameter>) UppMsrDevice.GetFormParameters(transactionContext.PaymentOptions.CustomFormParameters));
+        parameters.AddRange(UppMsrDevice.GetFormParameters(transactionContext.PaymentOptions.CustomFormParameters));
       this.ModifiedTextElements.Update((IEnumerable<FormParameter>) parameters);
       this.CommManager.SendMessage(FormEntryRequest.Serialize(this.ConfigurationManager.DeviceEncoding, "ECONFIRM.K3Z", (IEnumerable<FormParameter>) parameters));
     }
@@ -525,17 +525,17 @@ namespace RbaLib.Upp
     private void DisplaySelectLanguageForm(UppTransactionContext transactionContext)
     {
       List<FormParameter> parameters = new List<FormParameter>();
-      parameters.Add((FormParameter) new FormButtonOverride("btn1", FormButtonState.Show));
-      parameters.Add((FormParameter) new FormButtonOverride("btn2", FormButtonState.Show));
+      parameters.Add(new FormButtonOverride("btn1", FormButtonState.Show));
+      parameters.Add(new FormButtonOverride("btn2", FormButtonState.Show));
       // The third language button is shown only when exactly three languages are supported.
       if (this.ConfigurationManager.LanguageSupport.Count == 3)
-        parameters.Add((FormParameter) new FormButtonOverride("btn3", FormButtonState.Show));
+        parameters.Add(new FormButtonOverride("btn3", FormButtonState.Show));
       else
-        parameters.Add((FormParameter) new FormButtonOverride("btn3", FormButtonState.Hide));
+        parameters.Add(new FormButtonOverride("btn3", FormButtonState.Hide));
       if (transactionContext.PaymentOptions != null && transactionContext.PaymentOptions.CustomFormParameters != null)
-        parameters.AddRange((IEnumerable<FormParameter>) UppMsrDevice.GetFormParameters(transactionContext.PaymentOptions.CustomFormParameters));
+        parameters.AddRange(UppMsrDevice.GetFormParameters(transactionContext.PaymentOptions.CustomFormParameters));
       else if (transactionContext.CardReadOptions != null && transactionContext.CardReadOptions.CustomFormParameters != null)
-        parameters.AddRange((IEnumerable<FormParameter>) UppMsrDevice.GetFormParameters(transactionContext.CardReadOptions.CustomFormParameters));
+        parameters.AddRange(UppMsrDevice.GetFormParameters(transactionContext.CardReadOptions.CustomFormParameters));
       this.ModifiedTextElements.Update((IEnumerable<FormParameter>) parameters);
       this.CommManager.SendMessage(FormEntryRequest.Serialize(this.ConfigurationManager.DeviceEncoding, "ELANG.K3Z", (IEnumerable<FormParameter>) parameters));
     }
@@ -582,8 +582,8 @@ namespace RbaLib.Upp
       // Any status other than Success aborts the whole operation with a device error.
       if (request.Status != EmvHeader.EmvStatus.Success)
       {
-        this.LogMessage(MsrLogLevel.Error, "Error in EMV AID selection notification: {0}", (object) request.Status);
-        this.AbortOperationInDispatch(OperationEventUtils.CreateFailureResult(MsrOperationResult.DeviceError, "Error in EMV AID selection notification: {0}", (object) request.Status));
+        this.LogMessage(MsrLogLevel.Error, "Error in EMV AID selection notification: {0}", request.Status);
+        this.AbortOperationInDispatch(OperationEventUtils.CreateFailureResult(MsrOperationResult.DeviceError, "Error in EMV AID selection notification: {0}", request.Status));
       }
       else if (this.ConfigurationManager.IsEmvCreditDebitSelectionOn)
       {
@@ -638,7 +638,7 @@ namespace RbaLib.Upp
         ChipDataElement emv9FTag = this.ConfigurationManager.ExternalAidSelector.SelectAid(request.CardAids);
         if (emv9FTag != null)
         {
-          this.LogMessage(MsrLogLevel.Information, "AID {0} selected, sending to POI", (object) emv9FTag.StringValue);
+          this.LogMessage(MsrLogLevel.Information, "AID {0} selected, sending to POI", emv9FTag.StringValue);
           this.CommManager.SendMessage(EmvExternalAidSelectionRequest.Serialize(this.ConfigurationManager.DeviceEncoding, emv9FTag));
         }
         else
