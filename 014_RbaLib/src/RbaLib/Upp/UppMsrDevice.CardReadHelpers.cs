@@ -92,7 +92,7 @@ namespace RbaLib.Upp
             {
                 if (transactionContext.PaymentState.OriginalPaymentAmount != decimal.Zero)
                 {
-                    AbortOperationInDispatch(OperationEventUtils.CreateFailureResult(MsrOperationResult.BadRequest, string.Format("Error: Received {0} request with non-zero transaction amount ({1})", (object)PaymentMode.CardVerify, transactionContext.PaymentState.OriginalPaymentAmount)));
+                    AbortOperationInDispatch(OperationEventUtils.CreateFailureResult(MsrOperationResult.BadRequest, string.Format("Error: Received {0} request with non-zero transaction amount ({1})", PaymentMode.CardVerify, transactionContext.PaymentState.OriginalPaymentAmount)));
                     return false;
                 }
                 return this.InitializeCreditPreferredTransaction(transactionContext);
@@ -119,7 +119,7 @@ namespace RbaLib.Upp
             else
                 if (options.ForcedEntryMode != "swiped")
             {
-                AbortOperationInDispatch(OperationEventUtils.CreateFailureResult(MsrLib.MsrOperationResult.NotSupported, "Unsupported card read entry mode: {0}", (object)options.ForcedEntryMode));
+                AbortOperationInDispatch(OperationEventUtils.CreateFailureResult(MsrLib.MsrOperationResult.NotSupported, "Unsupported card read entry mode: {0}", options.ForcedEntryMode));
                 return false;
             }
             else
@@ -167,7 +167,7 @@ namespace RbaLib.Upp
             if (!emvTags.Any || !emvTags.TryGetElement(ChipTags.DedicatedFileDFName, out element))
                 return isDebitAid;
             isDebitAid = this.IsDebitAid(element);
-            this.LogMessage(MsrLogLevel.Verbose, "IsDebitChipCard:{0}", (object)isDebitAid);
+            this.LogMessage(MsrLogLevel.Verbose, "IsDebitChipCard:{0}", isDebitAid);
             return isDebitAid;
         }
 
@@ -386,13 +386,13 @@ namespace RbaLib.Upp
                 }
                 catch (MsrLib.MsrFailureException ex)
                 {
-                    this.LogMessage(MsrLogLevel.Error, "Exception in post-CardRead processing: {0}", (object)ex);
+                    this.LogMessage(MsrLogLevel.Error, "Exception in post-CardRead processing: {0}", ex);
                     this.AbortOperationInDispatch(OperationEventUtils.CreateFailureResult(ex.OperationResult, transactionContext.CardData));
                     return false;
                 }
                 catch (Exception ex)
                 {
-                    this.LogMessage(MsrLogLevel.Error, "Exception in post-CardRead processing: {0}", (object)ex);
+                    this.LogMessage(MsrLogLevel.Error, "Exception in post-CardRead processing: {0}", ex);
                     this.AbortOperationInDispatch(OperationEventUtils.CreateFailureResult(MsrLib.MsrOperationResult.DriverError, transactionContext.CardData));
                     return false;
                 }
@@ -429,7 +429,7 @@ namespace RbaLib.Upp
                 return false;
             if (transactionContext.PaymentState.PaymentMode != PaymentMode.Purchase)
             {
-                this.LogMessage(MsrLogLevel.Verbose, "Payment mode is not {0}, signature capture is not required", (object)PaymentMode.Purchase);
+                this.LogMessage(MsrLogLevel.Verbose, "Payment mode is not {0}, signature capture is not required", PaymentMode.Purchase);
                 return false;
             }
             if (transactionContext.CardData.CardSource.IsEmvCard())

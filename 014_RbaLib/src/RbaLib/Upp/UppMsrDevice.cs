@@ -196,7 +196,7 @@ namespace RbaLib.Upp
         {
             // The callback arrives as the base callback type. Anything that is not a card read
             // callback, null included, aborts with a driver error.
-            if (!((object)obj is CardReadEventCallbacks cardReadEvent))
+            if (!(obj is CardReadEventCallbacks cardReadEvent))
             {
                 LogMessage(Logging.MsrLogLevel.Error, "ERROR: Card read event callback was null");
                 AbortOperationInDispatch(OperationEventUtils.CreateFailureResult(MsrOperationResult.DriverError,
