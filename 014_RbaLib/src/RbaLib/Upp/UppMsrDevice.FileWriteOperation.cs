@@ -385,28 +385,28 @@ namespace RbaLib.Upp
 					return false;
 				}
 
-				bool result2;
+				bool scaStarted;
 				switch (result)
 				{
 					case AuthorizationStatus.OnlineDeclineTryContact:
 						{
-							result2 = ScaOnlineDeclineTryContact(device, transactionContext, responseData);
+							scaStarted = ScaOnlineDeclineTryContact(device, transactionContext, responseData);
 							break;
 						}
 
 					case AuthorizationStatus.OnlineDeclineTryElevateCVM:
 						{
-							result2 = ScaOnlineDeclineTryElevateCVM(device, transactionContext, responseData);
+							scaStarted = ScaOnlineDeclineTryElevateCVM(device, transactionContext, responseData);
 							break;
 						}
 
 					default:
 						{
-							result2 = false;
+							scaStarted = false;
 							break;
 						}
 				}
-				return result2;
+				return scaStarted;
 			}
 
 			private static bool ScaOnlineDeclineTryContact(UppMsrDevice device, UppTransactionContext transactionContext, PaymentAuthorizeResponseData responseData)
