@@ -848,20 +848,20 @@ namespace RbaLib.Upp
                 {
                     // Set reader single mode
                     LogMessage(MsrLogLevel.Debug4, "Forcing scan mode to single");
-                    var response = CommManager.SendAndReceive<BarcodeReaderSetScanModeResponse>
+                    var scanModeResponse = CommManager.SendAndReceive<BarcodeReaderSetScanModeResponse>
                         (BarcodeReaderSetScanModeRequest.SerializeSingleBarcodeMessage(ConfigurationManager.DeviceEncoding),
                         BarcodeReaderSetScanModeResponse.Filter, BarcodeReaderSetScanModeResponse.Parse);
-                    if (response.Status != BarcodeReaderSetScanModeResponse.StatusCode.Success)
+                    if (scanModeResponse.Status != BarcodeReaderSetScanModeResponse.StatusCode.Success)
                     {
                         LogMessage(MsrLogLevel.Debug4, "Failed to set scan mode to single");
                     }
 
                     // Turn off scanner lights
                     LogMessage(MsrLogLevel.Debug4, "Turning off scanner illumination");
-                    var response2 = CommManager.SendAndReceive<BarcodeReaderSetLightResponse>
+                    var lightResponse = CommManager.SendAndReceive<BarcodeReaderSetLightResponse>
                         (BarcodeReaderSetLightRequest.SerializeLightsOff(ConfigurationManager.DeviceEncoding),
                         BarcodeReaderSetLightResponse.Filter, BarcodeReaderSetLightResponse.Parse);
-                    if (response2.Status != BarcodeReaderSetLightResponse.LightStatus.Success)
+                    if (lightResponse.Status != BarcodeReaderSetLightResponse.LightStatus.Success)
                     {
                         LogMessage(MsrLogLevel.Debug4, "Failed to turn off scanner illumination");
                     }
