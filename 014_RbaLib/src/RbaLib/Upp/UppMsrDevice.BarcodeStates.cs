@@ -484,7 +484,7 @@ namespace RbaLib.Upp
         [SuppressMessage("Style", "IDE1006:Naming Styles", Justification = "StateMachine method")]
         private void OnEnterStatePaymentBarcodeAuthorizePayment(UppTransactionContext transactionContext)
         {
-            DisplayMessage(309);
+            DisplayMessage(UppFormPrompts.AUTHORIZING);
             MsrOperationEventFields eventFields = OperationEventUtils.BuildBarcodeEventFields(MsrOperationType.Payment,
                 MsrEventType.Authorize, MsrEventNotificationType.ResponseRequired, MsrOperationResult.Unspecified,
                 transactionContext.BarcodeData, transactionContext.PaymentOptions.ForceCardType ?? String.Empty,

@@ -237,7 +237,7 @@ namespace RbaLib.Upp
                     // A failed check shows an error message and then restarts the card read
                     // instead of aborting the payment.
                     LogMessage(MsrLogLevel.Warning, "Failed MOD-10 check, restarting card read");
-                    DisplayMessageWithDelay(5, "Card Read Error"); // Display Invalid Card Read
+                    DisplayMessageWithDelay(UppFormPrompts.CARD_READ_ERROR, "Card Read Error"); // Display Invalid Card Read
                     StateMachine.SetStateInDispatch(UppStateId.PaymentStartCardRead);
                 }
             }
@@ -245,7 +245,7 @@ namespace RbaLib.Upp
 
         private void OnEnterStateAuthorizeNonEmvPayment(UppTransactionContext transactionContext)
         {
-            DisplayMessage(309); // Display Please Wait
+            DisplayMessage(UppFormPrompts.AUTHORIZING); // Display Please Wait
             var fields = OperationEventUtils.BuildSwipeEventFields(MsrOperationType.Payment, MsrEventType.Authorize,
                 MsrEventNotificationType.ResponseRequired, MsrOperationResult.Unspecified,
                 GetCardTypeValue(transactionContext.PaymentType,
@@ -369,7 +369,7 @@ namespace RbaLib.Upp
                     if (hostResponse != null)
                     {
                         valuePropAudioCue = $"Approved ${hostResponse.ApprovedAmount:0.00}";
-                        displayForms.Add(new FormPromptTextOverride("PROMPTLINE1", 207));
+                        displayForms.Add(new FormPromptTextOverride("PROMPTLINE1", UppFormPrompts.APPROVED_WITH_AMOUNT));
                         displayForms.Add(new FormPromptTextOverride("TOTAL", $"{hostResponse.ApprovedAmount:0.00}"));
                     }
                     else
@@ -380,7 +380,7 @@ namespace RbaLib.Upp
                             if (transactionContext.PaymentOptions.Amount != null)
                             {
                                 valuePropAudioCue = $"Approved ${transactionContext.PaymentOptions.Amount:0.00}";
-                                displayForms.Add(new FormPromptTextOverride("PROMPTLINE1", 207));
+                                displayForms.Add(new FormPromptTextOverride("PROMPTLINE1", UppFormPrompts.APPROVED_WITH_AMOUNT));
                                 displayForms.Add(new FormPromptTextOverride("TOTAL",
                                     $"{transactionContext.PaymentOptions.Amount:0.00}"));
                             }
@@ -389,7 +389,7 @@ namespace RbaLib.Upp
                                 LogMessage(MsrLogLevel.Warning,
                                     "Warning: Approved amount display is enabled, but there is no host response data.");
                                 valuePropAudioCue = "Approved";
-                                displayForms.Add(new FormPromptTextOverride("PROMPTLINE1", 21));
+                                displayForms.Add(new FormPromptTextOverride("PROMPTLINE1", UppFormPrompts.APPROVED));
                             }
                         }
                         else
@@ -397,14 +397,14 @@ namespace RbaLib.Upp
                             LogMessage(MsrLogLevel.Warning,
                                 "Warning: Approved amount display is enabled, but there is no host response data.");
                             valuePropAudioCue = "Approved";
-                            displayForms.Add(new FormPromptTextOverride("PROMPTLINE1", 21));
+                            displayForms.Add(new FormPromptTextOverride("PROMPTLINE1", UppFormPrompts.APPROVED));
                         }
                     }
                 }
                 else
                 {
                     valuePropAudioCue = "Approved";
-                    displayForms.Add(new FormPromptTextOverride("PROMPTLINE1", 21));
+                    displayForms.Add(new FormPromptTextOverride("PROMPTLINE1", UppFormPrompts.APPROVED));
                 }
 
                 // Card brands with a multi-sensory chime configuration use the chime form and its
@@ -464,13 +464,13 @@ namespace RbaLib.Upp
                                              AuthorizationStatus.OnlineDeclineInvalidPIN))
                 {
                     PlayAudioCue("Payment.Declined", "ENP022.OGG");
-                    DisplayMessageWithDelay(300, "Incorrect PIN");
+                    DisplayMessageWithDelay(UppFormPrompts.INCORRECT_PIN, "Incorrect PIN");
                     StateMachine.SetStateInDispatch(UppStateId.Idle);
                     return;
                 }
 
                 PlayAudioCue("Payment.Declined", "ENP022.OGG");
-                DisplayMessageWithDelay(22, "Declined"); // Display Transaction Declined
+                DisplayMessageWithDelay(UppFormPrompts.DECLINED, "Declined"); // Display Transaction Declined
                 StateMachine.SetStateInDispatch(UppStateId.Idle);
             }
         }

@@ -367,7 +367,7 @@ namespace RbaLib.Upp
             // not yet run, so it is done here from the merged tags.
             if (receivedEarly)
             {
-                DisplayMessage(309, Array.Empty<FormParameter>());
+                DisplayMessage(UppFormPrompts.AUTHORIZING, Array.Empty<FormParameter>());
 
                 MsrLib.ChipDataElement aidTag;
                 if (transactionContext.CardData.EmvTags.TryGetElement(ChipTags.DedicatedFileDFName, out aidTag))

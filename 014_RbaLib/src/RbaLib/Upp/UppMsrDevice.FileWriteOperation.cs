@@ -139,7 +139,7 @@ namespace RbaLib.Upp
 
 					if (transactionContext.PaymentOptions != null && transactionContext.PaymentState != null)
 					{
-						DisplayMessage(21, "Approved");
+						DisplayMessage(UppFormPrompts.APPROVED, "Approved");
 					}
 					transactionContext.SignatureData = new UppSignatureData(blocks);
 

@@ -461,9 +461,9 @@ namespace RbaLib.Upp
     private void DisplaySelectCardTypeForm(UppTransactionContext transactionContext)
     {
       List<FormParameter> parameters = new List<FormParameter>();
-      parameters.Add(new FormTextOverride("PROMPTLINE1", 6));
-      parameters.Add(new FormTextOverride("btn4", 105, true));
-      parameters.Add(new FormTextOverride("btn6", 104, true));
+      parameters.Add(new FormTextOverride("PROMPTLINE1", UppFormPrompts.SELECT_PAYMENT));
+      parameters.Add(new FormTextOverride("btn4", UppFormPrompts.BUTTON_DEBIT, true));
+      parameters.Add(new FormTextOverride("btn6", UppFormPrompts.BUTTON_CREDIT, true));
       parameters.Add(new FormButtonOverride("btn4", FormButtonState.Show));
       parameters.Add(new FormButtonOverride("btn6", FormButtonState.Show));
       // Custom parameters are added after the defaults, so they come later in the request.
@@ -484,8 +484,8 @@ namespace RbaLib.Upp
         message = 10;
       List<FormParameter> parameters = new List<FormParameter>();
       parameters.Add(new FormTextOverride("PROMPTLINE1", message));
-      parameters.Add(new FormTextOverride("btn4", 118, true));
-      parameters.Add(new FormTextOverride("btn6", 113, true));
+      parameters.Add(new FormTextOverride("btn4", UppFormPrompts.BUTTON_YES, true));
+      parameters.Add(new FormTextOverride("btn6", UppFormPrompts.BUTTON_NO, true));
       parameters.Add(new FormButtonOverride("btn4", FormButtonState.Show));
       parameters.Add(new FormButtonOverride("btn6", FormButtonState.Show));
       if (transactionContext.PaymentOptions.CustomFormParameters != null)
@@ -547,7 +547,7 @@ namespace RbaLib.Upp
         return;
       string form1 = string.IsNullOrEmpty(form) ? "CAMERAB.K3Z" : form;
       if (string.IsNullOrEmpty(text))
-        this.DisplayForm(form1, (FormParameter) new FormTextOverride("PROMPTLINE1", 127));
+        this.DisplayForm(form1, (FormParameter) new FormTextOverride("PROMPTLINE1", UppFormPrompts.SCAN_BARCODE));
       else
         this.DisplayForm(form1, (FormParameter) new FormTextOverride("PROMPTLINE1", text));
     }

@@ -153,7 +153,7 @@ namespace RbaLib.Upp
                 // The contactless app is blocked: disable the contactless
                 // reader and prompt the consumer to insert or swipe the card,
                 // then restart the card read.
-                DisplayMessageWithDelay(307, "Tap failed insert or swipe card");
+                DisplayMessageWithDelay(UppFormPrompts.TAP_FAILED_INSERT_OR_SWIPE, "Tap failed insert or swipe card");
                 // XOR toggles the contactless bit rather than clearing it. It only switches the
                 // reader off here because this branch is reached from a contactless read, so the
                 // bit is already set. Don't run this path twice for one read, or the second pass
@@ -226,7 +226,7 @@ namespace RbaLib.Upp
             {
                 // Contactless fallforward case.  Redisplay the insert card prompt
                 // and send the contact request
-                DisplayMessageWithDelay(100, "Insert Card");
+                DisplayMessageWithDelay(UppFormPrompts.INSERT_CARD, "Insert Card");
                 LogMessage(MsrLogLevel.Debug1, "Restarting card read after contactless fall forward");
 
                 if (transactionContext.RequestType == UppRequestType.Payment)

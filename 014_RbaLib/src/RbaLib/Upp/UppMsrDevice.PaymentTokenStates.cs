@@ -597,7 +597,7 @@ namespace RbaLib.Upp
                 {
                     LogMessage(MsrLogLevel.Verbose, "EMV Card and not in fallback mode, tell customer to insert card");
 
-                    DisplayMessageWithDelay(100, "Insert Card");
+                    DisplayMessageWithDelay(UppFormPrompts.INSERT_CARD, "Insert Card");
 
                     StateMachine.SetStateInDispatch(UppStateId.PaymentStartCardRead);
                 }
@@ -738,7 +738,7 @@ namespace RbaLib.Upp
                 {
                     LogMessage(MsrLogLevel.Warning, "Failed MOD-10 check, restarting card read");
 
-                    DisplayMessageWithDelay(5, "Card Read Error");
+                    DisplayMessageWithDelay(UppFormPrompts.CARD_READ_ERROR, "Card Read Error");
 
                     StateMachine.SetStateInDispatch(UppStateId.PaymentStartCardRead);
                 }

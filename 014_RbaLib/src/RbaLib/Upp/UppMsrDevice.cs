@@ -131,7 +131,7 @@ namespace RbaLib.Upp
         private void OnValidBarcodeScan(UppTransactionContext transactionContext, Messages.BarcodeReaderScanDataResponse response)
         {
             OnProgressReport(MsrProgressReportStep.BarcodeScanned);
-            DisplayMessage(2);
+            DisplayMessage(UppFormPrompts.PROCESSING_PLEASE_WAIT);
             LogMessage(Logging.MsrLogLevel.Debug4, $"Successful barcode scan. Symbology: {response.Symbology} Content Length: {response.Content.Length} bytes");
             transactionContext.BarcodeData = response.GetBarcodeReadData();
 
@@ -398,12 +398,12 @@ namespace RbaLib.Upp
                     {
                         // 374 and 420 are the device prompt ids shown before the contactless read
                         // restarts.
-                        OnContactlessErrorThatShouldRestart(transactionContext, response, 374, "Present one card only");
+                        OnContactlessErrorThatShouldRestart(transactionContext, response, UppFormPrompts.PRESENT_ONE_CARD_ONLY, "Present one card only");
                         break;
                     }
                 case Messages.CardReadResponse.ExitType.TooManyTaps:
                     {
-                        OnContactlessErrorThatShouldRestart(transactionContext, response, 420, "Too many taps");
+                        OnContactlessErrorThatShouldRestart(transactionContext, response, UppFormPrompts.TOO_MANY_TAPS, "Too many taps");
                         break;
                     }
                 case Messages.CardReadResponse.ExitType.InvalidFormName:
@@ -553,7 +553,7 @@ namespace RbaLib.Upp
         private void OnCardDataKeyed(UppTransactionContext transactionContext, Messages.CardReadResponse response)
         {
             OnProgressReport(MsrProgressReportStep.CardKeyed);
-            DisplayMessage(2);
+            DisplayMessage(UppFormPrompts.PROCESSING_PLEASE_WAIT);
             // Track 3 carries the encrypted data. When encryption is on but track 3 is empty, the
             // card is still accepted, only without OnGuard data.
             transactionContext.SendTransactionCancelOnAbort = false; // The keyed transaction is already terminated
@@ -678,7 +678,7 @@ namespace RbaLib.Upp
                     // The EMV card must be removed
                     transactionContext.IsEmvCardInserted = true;
 
-                    DisplayMessage(101, "Remove Card");
+                    DisplayMessage(UppFormPrompts.REMOVE_CARD, "Remove Card");
 
                     StateMachine.SetStateInDispatch(UppStateId.WaitForEmvCardRemovalOnBadCardRead);
                     return;
@@ -688,7 +688,7 @@ namespace RbaLib.Upp
         }
         private void CompleteOnBadCardRead(UppTransactionContext transactionContext)
         {
-            DisplayMessageWithDelay(5, "Card Read Error");
+            DisplayMessageWithDelay(UppFormPrompts.CARD_READ_ERROR, "Card Read Error");
             // The operation aborts only when FailOnMaxSwipeAttempts is set. For example, with a
             // limit of 3 the third failed swipe aborts, and without the flag swipes retry with no
             // limit. The error message is shown before this check, so it also appears on the abort
