@@ -728,7 +728,7 @@ namespace RamLib
                     if (reportProgressOverride != null)
                         reportProgressOverride.Invoke(startIndex);
                     else
-                        DisplayText(2, string.Format("{0}K/{1}K", startIndex/maxFilePayloadLen, numPackets));
+                        DisplayText(DisplayLine.ConfirmAmount, string.Format("{0}K/{1}K", startIndex/maxFilePayloadLen, numPackets));
                 }
             } while (startIndex < data.Length);
 
