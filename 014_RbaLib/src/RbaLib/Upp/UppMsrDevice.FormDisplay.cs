@@ -558,7 +558,7 @@ namespace RbaLib.Upp
       if (this._isDisposed)
       {
         this.LogMessage(MsrLogLevel.Warning, "UppMsrDevice.OpenDisplayOperation() called after disposal");
-        return (IMsrDisplayOperation) null;
+        return null;
       }
       this.LogMessage(MsrLogLevel.Debug4, "OpenDisplayOperation() called");
       IMsrDisplayOperation displayOperation = base.OpenDisplayOperation(options);
@@ -570,9 +570,9 @@ namespace RbaLib.Upp
       DisplayOptions options)
     {
       if (!this._isDisposed)
-        return (MsrDeviceDriverBase.MsrDeviceDisplayOperation) new UppMsrDevice.UppDisplayOperation(this, options);
+        return new UppMsrDevice.UppDisplayOperation(this, options);
       this.LogMessage(MsrLogLevel.Warning, "UppMsrDevice.CreateDisplayOperation() called after disposal");
-      return (MsrDeviceDriverBase.MsrDeviceDisplayOperation) null;
+      return null;
     }
 
     private void ProcessEmvAidSelectionNotification(
