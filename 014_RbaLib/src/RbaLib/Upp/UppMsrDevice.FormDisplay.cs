@@ -545,11 +545,11 @@ namespace RbaLib.Upp
       // The scan form is shown only for the Imager type; Laser and None do nothing.
       if (this.ConfigurationManager.BarcodeDeviceType != BarcodeDeviceType.Imager)
         return;
-      string form1 = string.IsNullOrEmpty(form) ? "CAMERAB.K3Z" : form;
+      string formName = string.IsNullOrEmpty(form) ? "CAMERAB.K3Z" : form;
       if (string.IsNullOrEmpty(text))
-        this.DisplayForm(form1, (FormParameter) new FormTextOverride("PROMPTLINE1", UppFormPrompts.SCAN_BARCODE));
+        this.DisplayForm(formName, (FormParameter) new FormTextOverride("PROMPTLINE1", UppFormPrompts.SCAN_BARCODE));
       else
-        this.DisplayForm(form1, (FormParameter) new FormTextOverride("PROMPTLINE1", text));
+        this.DisplayForm(formName, (FormParameter) new FormTextOverride("PROMPTLINE1", text));
     }
 
     public override IMsrDisplayOperation OpenDisplayOperation(DisplayOptions options)
