@@ -166,8 +166,7 @@ namespace RamLib
 				{
 					throw new ArgumentException("Mode is not set", "UserInputOptions.Mode");
 				}
-				UserInputMode mode = this._options.Mode;
-				switch (mode)
+				switch (this._options.Mode)
 				{
 				case UserInputMode.SingleKey:
 					return this.BuildSingleKeyRequest();
