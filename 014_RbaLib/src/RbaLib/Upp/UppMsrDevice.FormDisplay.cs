@@ -26,7 +26,7 @@ namespace RbaLib.Upp
       // Use a per-AID online PIN key index only when the chip data carries the element with id 132
       // and that value is a configured AID whose index is not '*'; '*' means fall through to the
       // other rules below.
-      if (transactionContext.CardData.EmvTags.Any && transactionContext.CardData.EmvTags.TryGetElement(132, out chipDataElement) && this.ConfigurationManager.EmvAidConfigurations.TryGetValue(chipDataElement.StringValue, out aidConfiguration) && aidConfiguration.OnlinePinKeyIndex != '*')
+      if (transactionContext.CardData.EmvTags.Any && transactionContext.CardData.EmvTags.TryGetElement(ChipTags.DedicatedFileDFName, out chipDataElement) && this.ConfigurationManager.EmvAidConfigurations.TryGetValue(chipDataElement.StringValue, out aidConfiguration) && aidConfiguration.OnlinePinKeyIndex != '*')
       {
         this.LogMessage(MsrLogLevel.Debug1, "Using PIN key index {0} for AID {1}", aidConfiguration.OnlinePinKeyIndex, chipDataElement.StringValue.ToUpperInvariant());
         return aidConfiguration.OnlinePinKeyIndex;
@@ -84,19 +84,19 @@ namespace RbaLib.Upp
         return;
       // The current language is read from the device on every cue, so the chosen file always
       // follows whatever language is active.
-      GetVariableResponse sendCommand = this.CommManager.SendAndReceive<GetVariableResponse>(GetVariableRequest.Serialize(this.ConfigurationManager.DeviceEncoding, UppVariableId.CURRENT_LANGUAGE), new Predicate<byte[]>(GetVariableResponse.Filter), new Func<Encoding, byte[], IMsrLogger, GetVariableResponse>(GetVariableResponse.Parse));
-      AudioCue audioFileForCue = this.ConfigurationManager.GetAudioFileForCue(cueId, sendCommand.Value, defaultFileName);
+      GetVariableResponse currentLanguage = this.CommManager.SendAndReceive<GetVariableResponse>(GetVariableRequest.Serialize(this.ConfigurationManager.DeviceEncoding, UppVariableId.CURRENT_LANGUAGE), new Predicate<byte[]>(GetVariableResponse.Filter), new Func<Encoding, byte[], IMsrLogger, GetVariableResponse>(GetVariableResponse.Parse));
+      AudioCue audioFileForCue = this.ConfigurationManager.GetAudioFileForCue(cueId, currentLanguage.Value, defaultFileName);
       if (audioFileForCue.Enabled)
       {
         this.LogMessage(MsrLogLevel.Verbose, "Waiting for previous audio cue to complete");
         // Any playback still running is cancelled, and the cancel response is waited for, before
         // the next file is started.
         this.CancelAudioCue();
-        this.LogMessage(MsrLogLevel.Debug4, "Audio cue [{0}] is enabled, attempting to play file [{1}]", (object) cueId, (object) audioFileForCue.File);
+        this.LogMessage(MsrLogLevel.Debug4, "Audio cue [{0}] is enabled, attempting to play file [{1}]", cueId, audioFileForCue.File);
         this.CommManager.SendMessage(AudioPlayRequest.Serialize(this.ConfigurationManager.DeviceEncoding, audioFileForCue.File));
       }
       else
-        this.LogMessage(MsrLogLevel.Verbose, "Audio cue [{0}] is disabled", (object) cueId);
+        this.LogMessage(MsrLogLevel.Verbose, "Audio cue [{0}] is disabled", cueId);
     }
 
     private void CancelAudioCue()
@@ -106,8 +106,8 @@ namespace RbaLib.Upp
 
     private string GetLanguageIdFromVar()
     {
-      GetVariableResponse sendCommand = this.CommManager.SendAndReceive<GetVariableResponse>(GetVariableRequest.Serialize(this.ConfigurationManager.DeviceEncoding, UppVariableId.CURRENT_LANGUAGE), new Predicate<byte[]>(GetVariableResponse.Filter), new Func<Encoding, byte[], IMsrLogger, GetVariableResponse>(GetVariableResponse.Parse));
-      return this.GetLanguageIdFromIndex(sendCommand.Value);
+      GetVariableResponse currentLanguage = this.CommManager.SendAndReceive<GetVariableResponse>(GetVariableRequest.Serialize(this.ConfigurationManager.DeviceEncoding, UppVariableId.CURRENT_LANGUAGE), new Predicate<byte[]>(GetVariableResponse.Filter), new Func<Encoding, byte[], IMsrLogger, GetVariableResponse>(GetVariableResponse.Parse));
+      return this.GetLanguageIdFromIndex(currentLanguage.Value);
     }
 
     /// <summary>
@@ -125,8 +125,8 @@ namespace RbaLib.Upp
         case "3":
           return "fr";
         default:
-          this.LogMessage(MsrLogLevel.Warning, "Unknown language index: {0}", (object) (languageIndex ?? "[null]"));
-          return (string) null;
+          this.LogMessage(MsrLogLevel.Warning, "Unknown language index: {0}", languageIndex ?? "[null]");
+          return null;
       }
     }
 
@@ -143,7 +143,7 @@ namespace RbaLib.Upp
         // An unknown id falls back to the device's default language, and to "1" when that variable
         // cannot be read.
         default:
-          this.LogMessage(MsrLogLevel.Warning, "Unknown language ID: {0}", (object) (id ?? "[null]"));
+          this.LogMessage(MsrLogLevel.Warning, "Unknown language ID: {0}", id ?? "[null]");
           GetVariableResponse variable = this.ConfigurationManager.GetVariable(UppVariableId.DEFAULT_LANGUAGE);
           if (variable.Status == GetVariableResponse.ResponseStatus.Success)
             return variable.Value;
@@ -164,16 +164,16 @@ namespace RbaLib.Upp
         // Element 4110 is tried first and element 24365 only when 4110 is absent or shorter than
         // two characters; the language is taken from the first two characters of whichever one
         // matched.
-        if (!(transactionContext.CardData.EmvTags.TryGetElement(4110, out chipDataElement) && chipDataElement.StringValue.Length >= 2 || transactionContext.CardData.EmvTags.TryGetElement(24365, out chipDataElement) && chipDataElement.StringValue.Length >= 2))
+        if (!(transactionContext.CardData.EmvTags.TryGetElement(UppNonEmvTag.SelectedTransactionLanguage, out chipDataElement) && chipDataElement.StringValue.Length >= 2 || transactionContext.CardData.EmvTags.TryGetElement(ChipTags.LanguagePreference, out chipDataElement) && chipDataElement.StringValue.Length >= 2))
           return;
         // Only the first two characters, lowercased, are kept, so a value such as "ENFR" becomes
         // "en".
-        string lower = chipDataElement.StringValue.Substring(0, 2).ToLowerInvariant();
+        string language = chipDataElement.StringValue.Substring(0, 2).ToLowerInvariant();
         // The state is written and logged only when the language actually changes.
-        if (transactionContext.PaymentState.Language == lower)
+        if (transactionContext.PaymentState.Language == language)
           return;
-        this.LogMessage(MsrLogLevel.Debug1, "Updating the payment state language to: {0}", (object) lower);
-        transactionContext.PaymentState.Language = lower;
+        this.LogMessage(MsrLogLevel.Debug1, "Updating the payment state language to: {0}", language);
+        transactionContext.PaymentState.Language = language;
       }
     }
 
@@ -224,7 +224,7 @@ namespace RbaLib.Upp
       FormParameter[] parameters = this.ModifiedTextElements.GetResetFormParameters();
       if (parameters.Length != 0)
       {
-        this.LogMessage(MsrLogLevel.Debug4, "Resetting {0} form text elements", (object) parameters.Length);
+        this.LogMessage(MsrLogLevel.Debug4, "Resetting {0} form text elements", parameters.Length);
         this.CommManager.SendMessage(UpdateFormElementRequest.Serialize(this.ConfigurationManager.DeviceEncoding, parameters));
         this.LogMessage(MsrLogLevel.Verbose, "Form text elements reset");
       }
@@ -238,15 +238,15 @@ namespace RbaLib.Upp
       List<FormParameter> formParameterList = new List<FormParameter>();
       // The language button is shown only when more than one language is supported.
       if (this.ConfigurationManager.LanguageSupport.Count > 1)
-        formParameterList.Add((FormParameter) new FormButtonOverride("btnl", FormButtonState.Show));
+        formParameterList.Add(new FormButtonOverride("btnl", FormButtonState.Show));
       if (this.ConfigurationManager.BarcodeDeviceType == BarcodeDeviceType.Laser || this.ConfigurationManager.BarcodeDeviceType == BarcodeDeviceType.Imager)
       {
         // When an entry mode is forced, the scan button is hidden, and it is shown only when no
         // mode is forced.
         if (string.IsNullOrEmpty(forcedEntryMode))
-          formParameterList.Add((FormParameter) new FormButtonOverride("btns", FormButtonState.Show));
+          formParameterList.Add(new FormButtonOverride("btns", FormButtonState.Show));
         else
-          formParameterList.Add((FormParameter) new FormButtonOverride("btns", FormButtonState.Hide));
+          formParameterList.Add(new FormButtonOverride("btns", FormButtonState.Hide));
       }
       if (formParameterList.Count <= 0)
         return;
@@ -281,11 +281,11 @@ namespace RbaLib.Upp
         if (clearLinesOnStart.GetValueOrDefault())
           this.ClearLineDisplay();
       }
-      string[] strArray;
+      string[] displayLines;
       LineDisplayMode lineDisplayMode;
       if (transactionContext.PaymentOptions != null)
       {
-        strArray = transactionContext.PaymentOptions.DisplayLines;
+        displayLines = transactionContext.PaymentOptions.DisplayLines;
         lineDisplayMode = transactionContext.PaymentOptions.LineDisplayMode;
       }
       else
@@ -294,16 +294,16 @@ namespace RbaLib.Upp
         // fixed mode.
         if (transactionContext.CardReadOptions == null)
           return;
-        strArray = transactionContext.CardReadOptions.DisplayLines;
+        displayLines = transactionContext.CardReadOptions.DisplayLines;
         lineDisplayMode = LineDisplayMode.Fixed;
       }
-      if (strArray == null || strArray.Length == 0)
+      if (displayLines == null || displayLines.Length == 0)
         return;
       // Any mode other than Scrolling is treated as fixed.
       if (lineDisplayMode == LineDisplayMode.Scrolling)
-        this.DisplayScrollingLines(strArray);
+        this.DisplayScrollingLines(displayLines);
       else
-        this.DisplayLines(strArray);
+        this.DisplayLines(displayLines);
     }
 
     private void UpdateFormDisplay(UpdateDisplayOptions update)
@@ -354,8 +354,8 @@ namespace RbaLib.Upp
       if (lines == null || lines.Length == 0)
         return;
       // Each string is sent separately to the scrolling variable, one message per line.
-      foreach (string str in lines)
-        this.CommManager.SendMessage(SetVariableRequest.Serialize(this.ConfigurationManager.DeviceEncoding, UppVariableId.SCROLLING_LINE_DISPLAY, str, false));
+      foreach (string line in lines)
+        this.CommManager.SendMessage(SetVariableRequest.Serialize(this.ConfigurationManager.DeviceEncoding, UppVariableId.SCROLLING_LINE_DISPLAY, line, false));
     }
 
     private void DisplayLines(string[] lines) => this.DisplayLines(lines, 0);
@@ -410,8 +410,8 @@ namespace RbaLib.Upp
       if (formOverrides.Length != 0)
       {
         List<FormParameter> parameters = new List<FormParameter>(formOverrides.Length + 1);
-        parameters.AddRange((IEnumerable<FormParameter>) formOverrides);
-        parameters.Add((FormParameter) promptTextOverride);
+        parameters.AddRange(formOverrides);
+        parameters.Add(promptTextOverride);
         this.DisplayForm("MSGTHICK.K3Z", (IEnumerable<FormParameter>) parameters);
       }
       else
@@ -423,11 +423,11 @@ namespace RbaLib.Upp
       string debugDescription,
       params FormParameter[] formOverrides)
     {
-      this.LogMessage(MsrLogLevel.Debug4, "Displaying {0} message", (object) debugDescription);
+      this.LogMessage(MsrLogLevel.Debug4, "Displaying {0} message", debugDescription);
       this.DisplayMessage(message, formOverrides);
     }
 
-    private void DisplayMessageWithDelay(int message, params FormParameter[] formOverrides) => this.DisplayMessageWithDelay(message, 3000, formOverrides);
+    private void DisplayMessageWithDelay(int message, params FormParameter[] formOverrides) => this.DisplayMessageWithDelay(message, MessageDisplayDelayTime, formOverrides);
 
     private void DisplayMessageWithDelay(
       int message,
@@ -444,7 +444,7 @@ namespace RbaLib.Upp
       string debugDescription,
       params FormParameter[] formOverrides)
     {
-      this.DisplayMessageWithDelay(message, 3000, debugDescription, formOverrides);
+      this.DisplayMessageWithDelay(message, MessageDisplayDelayTime, debugDescription, formOverrides);
     }
 
     private void DisplayMessageWithDelay(
@@ -454,22 +454,22 @@ namespace RbaLib.Upp
       params FormParameter[] formOverrides)
     {
       // The logged seconds use integer division, so 2500 ms is logged as 2.
-      this.LogMessage(MsrLogLevel.Debug4, "Displaying {0} message for {1} seconds", (object) debugDescription, (object) (displayTimeMs / 1000));
+      this.LogMessage(MsrLogLevel.Debug4, "Displaying {0} message for {1} seconds", debugDescription, displayTimeMs / 1000);
       this.DisplayMessageWithDelay(message, displayTimeMs, formOverrides);
     }
 
     private void DisplaySelectCardTypeForm(UppTransactionContext transactionContext)
     {
       List<FormParameter> parameters = new List<FormParameter>();
-      parameters.Add((FormParameter) new FormTextOverride("PROMPTLINE1", 6));
-      parameters.Add((FormParameter) new FormTextOverride("btn4", 105, true));
-      parameters.Add((FormParameter) new FormTextOverride("btn6", 104, true));
-      parameters.Add((FormParameter) new FormButtonOverride("btn4", FormButtonState.Show));
-      parameters.Add((FormParameter) new FormButtonOverride("btn6", FormButtonState.Show));
+      parameters.Add(new FormTextOverride("PROMPTLINE1", UppFormPrompts.SELECT_PAYMENT));
+      parameters.Add(new FormTextOverride("btn4", UppFormPrompts.BUTTON_DEBIT, true));
+      parameters.Add(new FormTextOverride("btn6", UppFormPrompts.BUTTON_CREDIT, true));
+      parameters.Add(new FormButtonOverride("btn4", FormButtonState.Show));
+      parameters.Add(new FormButtonOverride("btn6", FormButtonState.Show));
       // Custom parameters are added after the defaults, so they come later in the request.
       // PaymentOptions must not be null here.
       if (transactionContext.PaymentOptions.CustomFormParameters != null)
-        parameters.AddRange((IEnumerable<FormParameter>) UppMsrDevice.GetFormParameters(transactionContext.PaymentOptions.CustomFormParameters));
+        parameters.AddRange(UppMsrDevice.GetFormParameters(transactionContext.PaymentOptions.CustomFormParameters));
       this.ModifiedTextElements.Update((IEnumerable<FormParameter>) parameters);
       this.CommManager.SendMessage(FormEntryRequest.Serialize(this.ConfigurationManager.DeviceEncoding, "EACCOUNT.K3Z", (IEnumerable<FormParameter>) parameters));
     }
@@ -483,13 +483,13 @@ namespace RbaLib.Upp
       else
         message = 10;
       List<FormParameter> parameters = new List<FormParameter>();
-      parameters.Add((FormParameter) new FormTextOverride("PROMPTLINE1", message));
-      parameters.Add((FormParameter) new FormTextOverride("btn4", 118, true));
-      parameters.Add((FormParameter) new FormTextOverride("btn6", 113, true));
-      parameters.Add((FormParameter) new FormButtonOverride("btn4", FormButtonState.Show));
-      parameters.Add((FormParameter) new FormButtonOverride("btn6", FormButtonState.Show));
+      parameters.Add(new FormTextOverride("PROMPTLINE1", message));
+      parameters.Add(new FormTextOverride("btn4", UppFormPrompts.BUTTON_YES, true));
+      parameters.Add(new FormTextOverride("btn6", UppFormPrompts.BUTTON_NO, true));
+      parameters.Add(new FormButtonOverride("btn4", FormButtonState.Show));
+      parameters.Add(new FormButtonOverride("btn6", FormButtonState.Show));
       if (transactionContext.PaymentOptions.CustomFormParameters != null)
-        parameters.AddRange((IEnumerable<FormParameter>) UppMsrDevice.GetFormParameters(transactionContext.PaymentOptions.CustomFormParameters));
+        parameters.AddRange(UppMsrDevice.GetFormParameters(transactionContext.PaymentOptions.CustomFormParameters));
       this.ModifiedTextElements.Update((IEnumerable<FormParameter>) parameters);
       this.CommManager.SendMessage(FormEntryRequest.Serialize(this.ConfigurationManager.DeviceEncoding, "ECONFIRM.K3Z", (IEnumerable<FormParameter>) parameters));
     }
@@ -525,17 +525,17 @@ namespace RbaLib.Upp
     private void DisplaySelectLanguageForm(UppTransactionContext transactionContext)
     {
       List<FormParameter> parameters = new List<FormParameter>();
-      parameters.Add((FormParameter) new FormButtonOverride("btn1", FormButtonState.Show));
-      parameters.Add((FormParameter) new FormButtonOverride("btn2", FormButtonState.Show));
+      parameters.Add(new FormButtonOverride("btn1", FormButtonState.Show));
+      parameters.Add(new FormButtonOverride("btn2", FormButtonState.Show));
       // The third language button is shown only when exactly three languages are supported.
       if (this.ConfigurationManager.LanguageSupport.Count == 3)
-        parameters.Add((FormParameter) new FormButtonOverride("btn3", FormButtonState.Show));
+        parameters.Add(new FormButtonOverride("btn3", FormButtonState.Show));
       else
-        parameters.Add((FormParameter) new FormButtonOverride("btn3", FormButtonState.Hide));
+        parameters.Add(new FormButtonOverride("btn3", FormButtonState.Hide));
       if (transactionContext.PaymentOptions != null && transactionContext.PaymentOptions.CustomFormParameters != null)
-        parameters.AddRange((IEnumerable<FormParameter>) UppMsrDevice.GetFormParameters(transactionContext.PaymentOptions.CustomFormParameters));
+        parameters.AddRange(UppMsrDevice.GetFormParameters(transactionContext.PaymentOptions.CustomFormParameters));
       else if (transactionContext.CardReadOptions != null && transactionContext.CardReadOptions.CustomFormParameters != null)
-        parameters.AddRange((IEnumerable<FormParameter>) UppMsrDevice.GetFormParameters(transactionContext.CardReadOptions.CustomFormParameters));
+        parameters.AddRange(UppMsrDevice.GetFormParameters(transactionContext.CardReadOptions.CustomFormParameters));
       this.ModifiedTextElements.Update((IEnumerable<FormParameter>) parameters);
       this.CommManager.SendMessage(FormEntryRequest.Serialize(this.ConfigurationManager.DeviceEncoding, "ELANG.K3Z", (IEnumerable<FormParameter>) parameters));
     }
@@ -545,11 +545,11 @@ namespace RbaLib.Upp
       // The scan form is shown only for the Imager type; Laser and None do nothing.
       if (this.ConfigurationManager.BarcodeDeviceType != BarcodeDeviceType.Imager)
         return;
-      string form1 = string.IsNullOrEmpty(form) ? "CAMERAB.K3Z" : form;
+      string formName = string.IsNullOrEmpty(form) ? "CAMERAB.K3Z" : form;
       if (string.IsNullOrEmpty(text))
-        this.DisplayForm(form1, (FormParameter) new FormTextOverride("PROMPTLINE1", 127));
+        this.DisplayForm(formName, (FormParameter) new FormTextOverride("PROMPTLINE1", UppFormPrompts.SCAN_BARCODE));
       else
-        this.DisplayForm(form1, (FormParameter) new FormTextOverride("PROMPTLINE1", text));
+        this.DisplayForm(formName, (FormParameter) new FormTextOverride("PROMPTLINE1", text));
     }
 
     public override IMsrDisplayOperation OpenDisplayOperation(DisplayOptions options)
@@ -558,7 +558,7 @@ namespace RbaLib.Upp
       if (this._isDisposed)
       {
         this.LogMessage(MsrLogLevel.Warning, "UppMsrDevice.OpenDisplayOperation() called after disposal");
-        return (IMsrDisplayOperation) null;
+        return null;
       }
       this.LogMessage(MsrLogLevel.Debug4, "OpenDisplayOperation() called");
       IMsrDisplayOperation displayOperation = base.OpenDisplayOperation(options);
@@ -570,9 +570,9 @@ namespace RbaLib.Upp
       DisplayOptions options)
     {
       if (!this._isDisposed)
-        return (MsrDeviceDriverBase.MsrDeviceDisplayOperation) new UppMsrDevice.UppDisplayOperation(this, options);
+        return new UppMsrDevice.UppDisplayOperation(this, options);
       this.LogMessage(MsrLogLevel.Warning, "UppMsrDevice.CreateDisplayOperation() called after disposal");
-      return (MsrDeviceDriverBase.MsrDeviceDisplayOperation) null;
+      return null;
     }
 
     private void ProcessEmvAidSelectionNotification(
@@ -582,8 +582,8 @@ namespace RbaLib.Upp
       // Any status other than Success aborts the whole operation with a device error.
       if (request.Status != EmvHeader.EmvStatus.Success)
       {
-        this.LogMessage(MsrLogLevel.Error, "Error in EMV AID selection notification: {0}", (object) request.Status);
-        this.AbortOperationInDispatch(OperationEventUtils.CreateFailureResult(MsrOperationResult.DeviceError, "Error in EMV AID selection notification: {0}", (object) request.Status));
+        this.LogMessage(MsrLogLevel.Error, "Error in EMV AID selection notification: {0}", request.Status);
+        this.AbortOperationInDispatch(OperationEventUtils.CreateFailureResult(MsrOperationResult.DeviceError, "Error in EMV AID selection notification: {0}", request.Status));
       }
       else if (this.ConfigurationManager.IsEmvCreditDebitSelectionOn)
       {
@@ -638,7 +638,7 @@ namespace RbaLib.Upp
         ChipDataElement emv9FTag = this.ConfigurationManager.ExternalAidSelector.SelectAid(request.CardAids);
         if (emv9FTag != null)
         {
-          this.LogMessage(MsrLogLevel.Information, "AID {0} selected, sending to POI", (object) emv9FTag.StringValue);
+          this.LogMessage(MsrLogLevel.Information, "AID {0} selected, sending to POI", emv9FTag.StringValue);
           this.CommManager.SendMessage(EmvExternalAidSelectionRequest.Serialize(this.ConfigurationManager.DeviceEncoding, emv9FTag));
         }
         else
