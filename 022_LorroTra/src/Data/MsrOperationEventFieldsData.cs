@@ -192,15 +192,15 @@ namespace LorroTra.Data
 
         static byte[] GetActualTrackData(byte[] buffer, int trackNum)
         {
-            byte num;
+            byte asciiOffset;
             // Any track number other than 1 gets the 48 offset, including values outside 1 to 3.
             if (trackNum == 1)
             {
-                num = 32;
+                asciiOffset = 32;
             }
             else
             {
-                num = 48;
+                asciiOffset = 48;
             }
             // The output always has the same length as the input; an empty buffer gives an empty
             // array.
@@ -209,7 +209,7 @@ namespace LorroTra.Data
             {
                 // Each reader byte is offset into printable ASCII: track 1 adds 32, tracks 2 and 3
                 // add 48, so a track 2 byte 0x05 becomes 0x35, the digit '5'.
-                result[i] = (byte)(buffer[i] + num);
+                result[i] = (byte)(buffer[i] + asciiOffset);
             }
             return result;
         }
