@@ -14,6 +14,7 @@ using LorroTra.Data;
 using LorroTra.Data.Configuration;
 using LorroTra.Data.Dol;
 using LorroTra.Data.Emv;
+using LorroTra.Data.Ioctl;
 using LorroTra.Data.Transaction;
 using LorroTra.Handlers;
 using LorroTra.Managers;
@@ -500,13 +501,13 @@ namespace LorroTra
         {
             switch (code)
             {
-                case 29425674:
+                case RoamIoctls.IOCTL_ROAM_WRITE_FILE:
                     return IoctlWriteFile(arg);
-                case 29425710:
+                case RoamIoctls.IOCTL_ROAM_RAW_COMMAND:
                     return IoctlRawCommand(arg);
-                case 29425746:
+                case RoamIoctls.IOCTL_ROAM_UPDATE_EMV_SETTINGS:
                     return IoctlUpdateEmvSettings(arg);
-                case 29425706:
+                case RoamIoctls.IOCTL_ROAM_WRITE_BEEP:
                     return IoctlBeep(arg);
                 default:
                     return base.Ioctl(code, arg);
