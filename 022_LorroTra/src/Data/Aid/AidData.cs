@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MsrLib;
+using LorroTra.Data.Emv;
 
 namespace LorroTra.Data.Aid
 {
@@ -222,8 +223,8 @@ namespace LorroTra.Data.Aid
             uint? floorLmt = null; 
             uint? cvmLmt = null; 
             // Left at this text unless a UnionPay AID gives its own value.
-            string qpsLmt = "0xFFFFFFFF";
-            uint txnLmt = 0xFFFFFFFF; 
+            string qpsLmt = RoamEmvConstants.NoLimitDefaultStr;
+            uint txnLmt = RoamEmvConstants.NoLimitDefault; 
             byte[] termTxnQualifiers = null, ctlessCapabilities = null; 
 
             var aid = aidData._aid;
@@ -304,28 +305,28 @@ namespace LorroTra.Data.Aid
                 {
                     ctlessSelectionData.AddDataTag(0x9F66, RamUtil.FindRbaTagData("0x9F66", contlessTags));
                     // Searched only in the contactless tags, with no contact or default fallback.
-                    qpsLmt = RamUtil.FindRbaTagData("0x9F92810EL", new[] { aidData._contactlessTags }) ?? "0xFFFFFFFF"; 
+                    qpsLmt = RamUtil.FindRbaTagData(RoamEmvConstants.QpsLimit, new[] { aidData._contactlessTags }) ?? RoamEmvConstants.NoLimitDefaultStr; 
                 }
 
-                ctlessSelectionData.AddDataTag(0xDF8242, RamUtil.FindRbaTagData("0xDF8242", contlessTags));
+                ctlessSelectionData.AddDataTag(RoamEmvConstants.ReaderRiskParameterRecord, RamUtil.FindRbaTagData(RoamEmvConstants.ReaderRiskParameterRecord_String, contlessTags));
                 
                 ctlessTags = new ChipData(ctlessSelectionData);
                 
                 //Reader Data
 
-                floorLmt = RamUtil.GetUintIfKeyExists("0x9F92810F", aidData._contactlessTags) ?? 0xFFFFFFFF;
-                cvmLmt = RamUtil.GetUintIfKeyExists("0x9F92810E", aidData._contactlessTags) ?? 0xFFFFFFFF;
+                floorLmt = RamUtil.GetUintIfKeyExists(RoamEmvConstants.FloorLimit, aidData._contactlessTags) ?? RoamEmvConstants.NoLimitDefault;
+                cvmLmt = RamUtil.GetUintIfKeyExists(RoamEmvConstants.CvmLimit, aidData._contactlessTags) ?? RoamEmvConstants.NoLimitDefault;
 
                 // 9F91851C is tried as hex first and 9F92810D as decimal second. If both fail, the
                 // limit is "no limit" (0xFFFFFFFF).
                 if (
-                    !uint.TryParse(RamUtil.FindRbaTagData("0x9F91851C", new[] { aidData._contactlessTags }),
+                    !uint.TryParse(RamUtil.FindRbaTagData(RoamEmvConstants.TransactionLimitPayPass3, new[] { aidData._contactlessTags }),
                         System.Globalization.NumberStyles.HexNumber, null,
                         out txnLmt)
-                    && !uint.TryParse(RamUtil.FindRbaTagData("0x9F92810D", new[] { aidData._contactlessTags }), out txnLmt)
+                    && !uint.TryParse(RamUtil.FindRbaTagData(RoamEmvConstants.TransactionLimitPayPass2, new[] { aidData._contactlessTags }), out txnLmt)
                     )
                 {
-                    txnLmt = 0xFFFFFFFF;
+                    txnLmt = RoamEmvConstants.NoLimitDefault;
                 }
 
                 // Diners limits are capped at int.MaxValue, so 0xFFFFFFFF becomes 0x7FFFFFFF.
