@@ -104,7 +104,7 @@ namespace FenbeVan
             {
                 xs.Serialize(xw, o, ns);
             }
-            stm.TextMessage = (string)sw.ToString();
+            stm.TextMessage = sw.ToString();
 
             return stm;
         }
@@ -134,7 +134,7 @@ namespace FenbeVan
             {
                 doc.WriteTo(xw);
             }
-            stm.TextMessage = (string)sw.ToString();
+            stm.TextMessage = sw.ToString();
 
             return stm;
         }
