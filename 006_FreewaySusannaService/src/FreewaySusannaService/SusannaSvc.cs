@@ -361,7 +361,7 @@ namespace FreewaySusannaService
                 foreach (ChannelDispatcherBase cdb in serviceHostBase.ChannelDispatchers)
                 {
                     ChannelDispatcher cd = cdb as ChannelDispatcher;
-                    (cd as ChannelDispatcher).ErrorHandlers.Add(this);
+                    cd.ErrorHandlers.Add(this);
                 }
             }
 
