@@ -95,7 +95,7 @@ namespace PellaRen.RemoteUpdateCore
                 }
             }
 
-            return (string)Newtonsoft.Json.JsonConvert.SerializeObject(exData, Newtonsoft.Json.Formatting.Indented);
+            return Newtonsoft.Json.JsonConvert.SerializeObject(exData, Newtonsoft.Json.Formatting.Indented);
         }
 
         /// <summary>
