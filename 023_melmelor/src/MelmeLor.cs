@@ -89,8 +89,8 @@ namespace melmelor
         /// </summary>
         public static List<FileVersionInfo> getUnsFileVersionInfo(String filePath)
         {
-            IntPtr temp = nativeGetUnsFileVersionInfo(filePath);
-            string uns = Marshal.PtrToStringAnsi(temp);
+            IntPtr unsJsonPtr = nativeGetUnsFileVersionInfo(filePath);
+            string uns = Marshal.PtrToStringAnsi(unsJsonPtr);
             List<FileVersionInfo> unsList = FileVersionInfo.getFileVersionInfoFrmJson(uns);
             return unsList;
         }
