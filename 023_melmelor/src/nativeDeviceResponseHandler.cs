@@ -123,20 +123,20 @@ namespace melmelor
 
                 else if (par == Parameter.ReaderVersionInfo)
                 {
-                    ReaderVersionInfo value1 = ReaderVersionInfo.getreaderVersionInfoFrmJson(value);
-                    response.Add(par, value1);
+                    ReaderVersionInfo readerVersionInfo = ReaderVersionInfo.getreaderVersionInfoFrmJson(value);
+                    response.Add(par, readerVersionInfo);
                 }
 
                 else if (par == Parameter.ReaderVersionInfoExt)
                 {
-                    ReaderVersionInfoExt value1 = ReaderVersionInfoExt.getreaderVersionInfoFrmJson(value);
-                    response.Add(par, value1);
+                    ReaderVersionInfoExt readerVersionInfoExt = ReaderVersionInfoExt.getreaderVersionInfoFrmJson(value);
+                    response.Add(par, readerVersionInfoExt);
                 }
 
                 else if (par == Parameter.KeyMappingInfo)
                 {
-                    Key value1 = Key.getKeyMapInfoFrmJson(value);
-                    response.Add(par, value1);
+                    Key keyMap = Key.getKeyMapInfoFrmJson(value);
+                    response.Add(par, keyMap);
                 }
 
                 else if (par == Parameter.IsDeviceCharging)
@@ -149,24 +149,24 @@ namespace melmelor
                 else if (par == Parameter.CardInsertionStatus)
                 {
                     // Any text other than the two known states stays Unknown.
-                    CardInsertionStatus value1 = CardInsertionStatus.Unknown;
+                    CardInsertionStatus cardInsertionStatus = CardInsertionStatus.Unknown;
 
                     if (value == "CardFullyInserted")
                     {
-                        value1 = CardInsertionStatus.CardFullyInserted;
+                        cardInsertionStatus = CardInsertionStatus.CardFullyInserted;
                     }
                     else if (value == "CardFullyRemoved")
                     {
-                        value1 = CardInsertionStatus.CardFullyRemoved;
+                        cardInsertionStatus = CardInsertionStatus.CardFullyRemoved;
                     }
 
-                    response.Add(par, value1);
+                    response.Add(par, cardInsertionStatus);
                 }
 
                 else if (par == Parameter.VASData)
                 {
-                    VasData value1 = VasData.getVasDataFrmJson(value);
-                    response.Add(par, value1);
+                    VasData vasData = VasData.getVasDataFrmJson(value);
+                    response.Add(par, vasData);
                 }
 
                 else
