@@ -10,20 +10,20 @@ namespace PellaRen.AssetManagement.Client
         /// </summary>
         public static bool TryDeserializeObject<T>(string json, out T deserializedObject, bool isNullAcceptable = false)
         {
-            T temp = default(T);
-            bool value = false;
+            T deserialized = default(T);
+            bool succeeded = false;
 
             try
             {
-                temp = JsonConvert.DeserializeObject<T>(json);
-                value = (temp != null || isNullAcceptable);
+                deserialized = JsonConvert.DeserializeObject<T>(json);
+                succeeded = (deserialized != null || isNullAcceptable);
             }
             catch
             {
             }
 
-            deserializedObject = temp;
-            return value;
+            deserializedObject = deserialized;
+            return succeeded;
         }
     }
 }
