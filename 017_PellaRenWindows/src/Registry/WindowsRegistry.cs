@@ -76,24 +76,24 @@ namespace PellaRen.Windows.Registry
         /// </summary>
         private static void GetRegistryKey(ExpandoObject exData, IHierarchicalPersistedData key)
         {
-            dynamic ex = exData;
-            ex.key = key.Path;
-            ex.values = new List<ExpandoObject>();
-            ex.keys = new List<ExpandoObject>();
+            dynamic currentKey = exData;
+            currentKey.key = key.Path;
+            currentKey.values = new List<ExpandoObject>();
+            currentKey.keys = new List<ExpandoObject>();
 
             foreach (var value in key.GetValuesAsStrings())
             {
-                dynamic val = new ExpandoObject();
-                val.name = value.Key;
-                val.value = value.Value;
-                ex.values.Add(val);
+                dynamic entry = new ExpandoObject();
+                entry.name = value.Key;
+                entry.value = value.Value;
+                currentKey.values.Add(entry);
             }
 
             foreach (var subKey in key.GetChildren())
             {
                 var sub = new ExpandoObject();
                 GetRegistryKey(sub, subKey);
-                ex.keys.Add(sub);
+                currentKey.keys.Add(sub);
             }
         }
 
