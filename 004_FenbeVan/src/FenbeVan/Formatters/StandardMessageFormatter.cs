@@ -105,26 +105,26 @@ namespace FenbeVan.Formatters
             if (index >= 0)
             {
                 // skip header and use CR/LF version
-                string str = dataString.Substring(index + 1);
+                string body = dataString.Substring(index + 1);
                 // Each FS becomes a line break so the logged text has one field per line.
-                str = str.Replace(FS_str, "\r\n");
+                body = body.Replace(FS_str, "\r\n");
                 // Nothing is logged when the encoded data has no STX.
-                textStream.Write(str);
+                textStream.Write(body);
             }
         }
 
         private static string[] ReadLines(TextReader tr)
         {
             var al = new List<string>();
-            string str;
+            string line;
             // Blank lines and lines starting with '#' are dropped, so typed requests may contain
             // comments.
-            while ((str = tr.ReadLine()) != null)
+            while ((line = tr.ReadLine()) != null)
             {
                 // skip empty and comment lines
-                if (str.Length != 0 && str[0] != '#')
+                if (line.Length != 0 && line[0] != '#')
                 {
-                    al.Add(str);
+                    al.Add(line);
                 }
             }
             return al.ToArray();
@@ -143,8 +143,7 @@ namespace FenbeVan.Formatters
             // lines "A" and "B" give header, STX, "A", FS, "B".
             sb.Append(cookie.HeaderData).Append(STX_char);
             sb.Append(string.Join(FS_str, lines));
-            var str = sb.ToString();
-            var data = Encoding.UTF8.GetBytes(str);
+            var data = Encoding.UTF8.GetBytes(sb.ToString());
             outputStream.Write(data, 0, data.Length);
         }
     }
