@@ -430,10 +430,10 @@ namespace FenbeVan
 		/// </summary>
 		private object GetCurrentRequest()
 		{
-			var obj = pgRequest.SelectedObject as AutoExpandableTypeDescriptor;
-			if (obj == null)
+			var wrapper = pgRequest.SelectedObject as AutoExpandableTypeDescriptor;
+			if (wrapper == null)
 				return pgRequest.SelectedObject;
-			return obj.WrappedObject;
+			return wrapper.WrappedObject;
 		}
 
 		private IPEndPoint ParseEndPoint(string s)
@@ -510,8 +510,8 @@ namespace FenbeVan
 			{
 				// COBOL framing is "CBL1" followed by the body length as 8 decimal digits. A
 				// 250-byte body gets the header "CBL100000250".
-				var tmp = "CBL1" + raw_treq.Length.ToString("D8");
-				lenBytes = System.Text.Encoding.ASCII.GetBytes(tmp);
+				var header = "CBL1" + raw_treq.Length.ToString("D8");
+				lenBytes = System.Text.Encoding.ASCII.GetBytes(header);
 			}
 			else
 			{
@@ -550,8 +550,8 @@ namespace FenbeVan
 			{
 				// The first 4 header bytes are the "CBL1" marker. Only the 8 digits after it give
 				// the body length.
-				var str = System.Text.Encoding.ASCII.GetString(rsp_buf, 4, 8);
-				treq_len = int.Parse(str);
+				var lengthDigits = System.Text.Encoding.ASCII.GetString(rsp_buf, 4, 8);
+				treq_len = int.Parse(lengthDigits);
 			}
 			else
 				treq_len = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(rsp_buf, 0));
@@ -863,7 +863,7 @@ namespace FenbeVan
 				};
 		}
 
-		private void GetPosRequestMetadata_Xml(TestMessageCodecMeta obj)
+		private void GetPosRequestMetadata_Xml(TestMessageCodecMeta meta)
 		{
 		}
 
@@ -891,9 +891,9 @@ namespace FenbeVan
 		/// Only the NVP path carries the MessageMetadata, under the "meta" key. The XML path adds
 		/// nothing.
 		/// </summary>
-		private void GetPosRequestMetadata_Nvp(TestMessageCodecMeta obj)
+		private void GetPosRequestMetadata_Nvp(TestMessageCodecMeta meta)
 		{
-			obj.TransportData["meta"] = GetMessageMetadata();
+			meta.TransportData["meta"] = GetMessageMetadata();
 		}
 
 		private ITestMessageTransport PosRequestTransportFactory_Nvp()
@@ -919,7 +919,7 @@ namespace FenbeVan
 		/// programmatic click so that btnSubmit_Click and ProcessSubmitResult can report back. An
 		/// unknown action calls the callback with null straight away.
 		/// </summary>
-		public void SubmitDirectPoiRequest(string action, object obj, Action<object> completeCallback)
+		public void SubmitDirectPoiRequest(string action, object request, Action<object> completeCallback)
 		{
 			bool found = false;
 			foreach (DirectPoiActionSetting item in lstDirectPoiAction.Items)
@@ -940,7 +940,7 @@ namespace FenbeVan
 			_submitCompleteCallback = completeCallback;
 			tcInterface.SelectedTab = tabPoiDirect;
 			lstDirectPoiAction.Text = action;
-			SetRequestObject(obj);
+			SetRequestObject(request);
 			btnSubmit.PerformClick();
 		}
 
