@@ -42,8 +42,8 @@ namespace FenbeVan.TransactionFlow
         {
             TransactionFlowCommands cmd = (TransactionFlowCommands)lstCommands.SelectedValue;
 
-            IRequestBase obj = CreateRequest(cmd);
-            SetRequestObject(obj);
+            IRequestBase request = CreateRequest(cmd);
+            SetRequestObject(request);
 
             btnSend.Enabled = true;
         }
@@ -52,8 +52,8 @@ namespace FenbeVan.TransactionFlow
         {
             TransactionEventType evt = (TransactionEventType)lstEvents.SelectedValue;
 
-            TransactionEvent obj = CreateEvent(evt);
-            SetEventObject(obj);
+            TransactionEvent transactionEvent = CreateEvent(evt);
+            SetEventObject(transactionEvent);
 
             btnRaiseEvent.Enabled = true;
         }
@@ -128,7 +128,7 @@ namespace FenbeVan.TransactionFlow
 
             TransactionFlowCommands command = (TransactionFlowCommands)lstCommands.SelectedValue;
             // Mono's PropertyGrid hands back the wrapped object itself rather than the descriptor.
-            object obj = pgRequest.SelectedObject is AutoExpandableTypeDescriptor d ? d.WrappedObject : pgRequest.SelectedObject;
+            object request = pgRequest.SelectedObject is AutoExpandableTypeDescriptor d ? d.WrappedObject : pgRequest.SelectedObject;
 
             // The command and the wrapped request are read on the UI thread before the task
             // starts. Only the dispatch runs off it; every control update goes back through
@@ -137,7 +137,7 @@ namespace FenbeVan.TransactionFlow
             {
                 try
                 {
-                    TransactionSessionResponseBase r = SendCommand(command, obj);
+                    TransactionSessionResponseBase r = SendCommand(command, request);
 
                     this.Invoke(new Action<TransactionSessionResponseBase>((r2) =>
                     {
@@ -164,35 +164,35 @@ namespace FenbeVan.TransactionFlow
         }
 
         /// <summary>
-        /// Each cast assumes obj was built by CreateRequest for the same command. A mismatch throws
+        /// Each cast assumes request was built by CreateRequest for the same command. A mismatch throws
         /// InvalidCastException, which the caller shows on the Text tab.
         /// </summary>
-        private TransactionSessionResponseBase SendCommand(TransactionFlowCommands cmd, object obj)
+        private TransactionSessionResponseBase SendCommand(TransactionFlowCommands cmd, object request)
         {
             switch (cmd)
             {
                 case TransactionFlowCommands.SignOn:
-                    return _mgr.DispatchSignOn((SignOnRequest)obj);
+                    return _mgr.DispatchSignOn((SignOnRequest)request);
                 case TransactionFlowCommands.SignOff:
-                    return _mgr.DispatchSignOff((SignOffRequest)obj);
+                    return _mgr.DispatchSignOff((SignOffRequest)request);
                 case TransactionFlowCommands.BeginTrans:
-                    return _mgr.DispatchBeginTrans((BeginTransRequest)obj);
+                    return _mgr.DispatchBeginTrans((BeginTransRequest)request);
                 case TransactionFlowCommands.BeginRead:
-                    return _mgr.DispatchBeginRead((BeginReadRequest)obj);
+                    return _mgr.DispatchBeginRead((BeginReadRequest)request);
                 case TransactionFlowCommands.BeginPayment:
-                    return _mgr.DispatchBeginPayment((BeginPaymentRequest)obj);
+                    return _mgr.DispatchBeginPayment((BeginPaymentRequest)request);
                 case TransactionFlowCommands.UpdateDisplay:
-                    return _mgr.DispatchUpdateDisplay((UpdateDisplayRequest)obj);
+                    return _mgr.DispatchUpdateDisplay((UpdateDisplayRequest)request);
                 case TransactionFlowCommands.CompleteReferral:
-                    return _mgr.DispatchCompleteReferral((CompleteReferralRequest)obj);
+                    return _mgr.DispatchCompleteReferral((CompleteReferralRequest)request);
                 case TransactionFlowCommands.CompleteSignature:
-                    return _mgr.DispatchCompleteSignature((CompleteSignatureRequest)obj);
+                    return _mgr.DispatchCompleteSignature((CompleteSignatureRequest)request);
                 case TransactionFlowCommands.WaitEvent:
-                    return _mgr.DispatchWaitEvent((WaitEventRequest)obj);
+                    return _mgr.DispatchWaitEvent((WaitEventRequest)request);
                 case TransactionFlowCommands.AbortFlow:
-                    return _mgr.DispatchAbortFlow((AbortFlowRequest)obj);
+                    return _mgr.DispatchAbortFlow((AbortFlowRequest)request);
                 case TransactionFlowCommands.EndTrans:
-                    return _mgr.DispatchEndTrans((EndTransRequest)obj);
+                    return _mgr.DispatchEndTrans((EndTransRequest)request);
                 default:
                     throw new ArgumentOutOfRangeException();
             }
@@ -202,8 +202,8 @@ namespace FenbeVan.TransactionFlow
         {
             try
             {
-                var obj = pgEvent.SelectedObject;
-                _mgr.PostEventFromUI((TransactionEvent)(obj is AutoExpandableTypeDescriptor d ? d.WrappedObject : obj));
+                var selected = pgEvent.SelectedObject;
+                _mgr.PostEventFromUI((TransactionEvent)(selected is AutoExpandableTypeDescriptor d ? d.WrappedObject : selected));
                 // The event grid is emptied after posting, so a new event must be created before
                 // raising again.
                 SetEventObject(null);
@@ -269,12 +269,12 @@ namespace FenbeVan.TransactionFlow
 			}
 		}
 
-		private static object GetPropertyOwner(PropertyDescriptor pd, object obj)
+		private static object GetPropertyOwner(PropertyDescriptor pd, object instance)
 		{
-			var ctd = obj as ICustomTypeDescriptor;
+			var ctd = instance as ICustomTypeDescriptor;
 			if (ctd != null)
-				obj = ctd.GetPropertyOwner(pd);
-			return obj;
+				instance = ctd.GetPropertyOwner(pd);
+			return instance;
 		}
 
 		private void mnuResetPgItem_Click(object sender, EventArgs e)
