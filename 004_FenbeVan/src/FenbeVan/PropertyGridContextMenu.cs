@@ -67,22 +67,22 @@ namespace FenbeVan
 				{
 					newVal=Activator.CreateInstance(item.PropertyDescriptor.PropertyType);
 				}
-				object obj;
+				object target;
 				// A top-level property sits under a category row, so its owner is the grid's
 				// selected object rather than a parent row's value.
 				if (item.Parent.GridItemType==GridItemType.Category)
 				{
-					obj=pg.SelectedObject;
+					target=pg.SelectedObject;
 				}
 				else
 				{
-					obj=item.Parent.Value;
+					target=item.Parent.Value;
 				}
 				// Unwraps the descriptor wrapper so the setter runs against the real request
 				// object.
-				if (obj is TestClientCore.AutoExpandableTypeDescriptor)
-					obj=((TestClientCore.AutoExpandableTypeDescriptor)obj).WrappedObject;
-				item.PropertyDescriptor.SetValue(obj, newVal);
+				if (target is TestClientCore.AutoExpandableTypeDescriptor)
+					target=((TestClientCore.AutoExpandableTypeDescriptor)target).WrappedObject;
+				item.PropertyDescriptor.SetValue(target, newVal);
 				pg.Refresh();
 			}
 			catch(Exception ex)
@@ -129,28 +129,28 @@ namespace FenbeVan
 				// the checks below allow them.
 				mnuCreatePgItem.Visible = mnuResetPgItem.Visible = true;
 
-				object obj=ctx.Instance;
+				object instance=ctx.Instance;
 				// CanResetValue must be asked of the real owner, not of a custom descriptor that
 				// wraps it.
-				obj=GetPropertyOwner(item.PropertyDescriptor, obj);
+				instance=GetPropertyOwner(item.PropertyDescriptor, instance);
 				
 				// Create is offered only for properties whose converter is the auto-expandable
 				// one.
 				if (converter is TestClientCore.AutoExpandableObjectConverter)
 					mnuCreatePgItem.Enabled=true;
-				if (item.PropertyDescriptor.CanResetValue(obj))
+				if (item.PropertyDescriptor.CanResetValue(instance))
 					mnuResetPgItem.Enabled=true;
 			}
 		}
 
 		// This method handles getting the real value from ICustomTypeDescriptors
-		private static object GetPropertyOwner(PropertyDescriptor pd, object obj)
+		private static object GetPropertyOwner(PropertyDescriptor pd, object instance)
 		{
 			// Objects without ICustomTypeDescriptor are returned unchanged.
-			ICustomTypeDescriptor desc=obj as ICustomTypeDescriptor;
+			ICustomTypeDescriptor desc=instance as ICustomTypeDescriptor;
 			if (desc!=null)
-				obj=desc.GetPropertyOwner(pd);
-			return obj;
+				instance=desc.GetPropertyOwner(pd);
+			return instance;
 		}
 
 		private void mnuPgAppendArrayElement_Click(object sender, System.EventArgs e)
