@@ -297,9 +297,9 @@ namespace melmelor
         public void registerDeviceStatusHandler(DeviceStatusHandler deviceStatusHandler)
         {
             var nativeDevStatHandlerObj = new nativeDeviceStatusHandler(deviceStatusHandler);
-            onDisConnectedCallbackEvent += nativeDevStatHandlerObj.del1;
-            onConnectedCallbackEvent += nativeDevStatHandlerObj.del2;
-            onErrorCallbackEvent += nativeDevStatHandlerObj.del3;
+            onDisConnectedCallbackEvent += nativeDevStatHandlerObj.delDisconnected;
+            onConnectedCallbackEvent += nativeDevStatHandlerObj.delConnected;
+            onErrorCallbackEvent += nativeDevStatHandlerObj.delError;
             registeredNativeCallbackHandlers.Add(nativeDevStatHandlerObj);
         }
 
@@ -311,9 +311,9 @@ namespace melmelor
                 // while enumerating it would throw.
                 if (nativeDevStatHandlerObj.getDevStatHandlerObject().Equals(deviceStatusHandler))
                 {
-                    onDisConnectedCallbackEvent -= nativeDevStatHandlerObj.del1;
-                    onConnectedCallbackEvent -= nativeDevStatHandlerObj.del2;
-                    onErrorCallbackEvent -= nativeDevStatHandlerObj.del3;
+                    onDisConnectedCallbackEvent -= nativeDevStatHandlerObj.delDisconnected;
+                    onConnectedCallbackEvent -= nativeDevStatHandlerObj.delConnected;
+                    onErrorCallbackEvent -= nativeDevStatHandlerObj.delError;
                     registeredNativeCallbackHandlers.Remove(nativeDevStatHandlerObj);
                     break;
                 }
@@ -323,7 +323,7 @@ namespace melmelor
         public void registerProgressHandler(ProgressHandler progressHandler)
         {
             var nativeProgHandlerObj = new nativeProgressHandler(progressHandler);
-            onProgressCallbackEvent += nativeProgHandlerObj.del1;
+            onProgressCallbackEvent += nativeProgHandlerObj.delProgress;
             registeredProgressHandlers.Add(nativeProgHandlerObj);
 
             // One shared delegate goes to the driver; it raises onProgressCallbackEvent so every
@@ -346,7 +346,7 @@ namespace melmelor
                 {
                     // The driver keeps the shared delegate; the count can reach zero again,
                     // causing a new native registration on the next add.
-                    onProgressCallbackEvent -= nativeProgHandlerObj.del1;
+                    onProgressCallbackEvent -= nativeProgHandlerObj.delProgress;
                     registeredProgressHandlers.Remove(nativeProgHandlerObj);
                     progressHandlerCount--;
                     break;

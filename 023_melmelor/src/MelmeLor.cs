@@ -142,7 +142,7 @@ namespace melmelor
         {
             loggerInterface = new NativeLoggerInterface(customLogger);
             System.Threading.Tasks.Task taskLogger = Task.Run(() =>
-               nativeSetCustomLogger(loggerInterface.del1, loggerInterface.del2, loggerInterface.del3));
+               nativeSetCustomLogger(loggerInterface.delDebugLogMessage, loggerInterface.delInfoLogMessage, loggerInterface.delErrorLogMessage));
         }
     }
 }

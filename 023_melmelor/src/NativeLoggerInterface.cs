@@ -14,17 +14,17 @@ namespace melmelor
         /// <summary>
         /// Delegates are held in fields so they stay alive while native code holds them.
         /// </summary>
-        public MelmeLor.DebugLogMessageHandlerDel del1;
-        public MelmeLor.InfoLogMessageHandlerDel del2;
-        public MelmeLor.ErrorLogMessageHandlerDel del3;
+        public MelmeLor.DebugLogMessageHandlerDel delDebugLogMessage;
+        public MelmeLor.InfoLogMessageHandlerDel delInfoLogMessage;
+        public MelmeLor.ErrorLogMessageHandlerDel delErrorLogMessage;
 
         public NativeLoggerInterface(LoggerInterface loggerInterface)
         {
             this.loggerInterface = loggerInterface;
 
-            del1 = onNativeDebugLogMessageCalled;
-            del2 = onNativeInfoLogMessageCalled;
-            del3 = onNativeErrorLogMessageCalled;
+            delDebugLogMessage = onNativeDebugLogMessageCalled;
+            delInfoLogMessage = onNativeInfoLogMessageCalled;
+            delErrorLogMessage = onNativeErrorLogMessageCalled;
         }
 
         /// <summary>

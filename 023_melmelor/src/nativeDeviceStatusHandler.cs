@@ -22,17 +22,17 @@ namespace melmelor
         /// <summary>
         /// Delegates are held in fields so they stay alive while native code holds them.
         /// </summary>
-        public DeviceManager.onDisConnectedCallbackDel del1;
-        public DeviceManager.onConnectedCallbackDel del2;
-        public DeviceManager.onErrorCallbackDel del3;
+        public DeviceManager.onDisConnectedCallbackDel delDisconnected;
+        public DeviceManager.onConnectedCallbackDel delConnected;
+        public DeviceManager.onErrorCallbackDel delError;
 
         public nativeDeviceStatusHandler(DeviceStatusHandler devStatHandler)
         {
             statusHandler = devStatHandler;
 
-            del1 = onNativeDisconnected;
-            del2 = onNativeConnected;
-            del3 = onNativeError;
+            delDisconnected = onNativeDisconnected;
+            delConnected = onNativeConnected;
+            delError = onNativeError;
         }
 
         public void onNativeConnected()

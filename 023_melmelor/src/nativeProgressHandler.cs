@@ -20,13 +20,13 @@ namespace melmelor
         /// <summary>
         /// Held in a field so the delegate stays alive while native code holds it.
         /// </summary>
-        public DeviceManager.onProgressHandlerDel del1;
+        public DeviceManager.onProgressHandlerDel delProgress;
 
         public nativeProgressHandler(ProgressHandler progressHandler)
         {
             this.progressHandler = progressHandler;
 
-            del1 = onNativeProgress;
+            delProgress = onNativeProgress;
         }
 
         /// <summary>
