@@ -78,7 +78,7 @@ namespace melmelor
         protected static extern void nativeGetBatteryLevelWithChargingStatus(onProgressCallbackDel cbFunction, onResponseCallbackDel cbFunction1);
 
         [DllImport("RUANative.dll", CallingConvention = CallingConvention.StdCall)]
-        protected static extern int nativeRegisterProgressHandler(onProgressHandlerDel del1);
+        protected static extern int nativeRegisterProgressHandler(onProgressHandlerDel onProgressHandler);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         public delegate void onDownloadProgressCallbackDel(int current, int total);
@@ -124,17 +124,17 @@ namespace melmelor
 
         #endregion
         /// <summary>
-        /// del1 to del7 and delOnError hold the callbacks passed to native code; a second connect
+        /// The del fields hold the callbacks passed to native code; a second connect
         /// or disconnect overwrites them, so only the latest set is kept alive.
         /// </summary>
-        private onConnectedCallbackDel del1;
-        private onErrorCallbackDel del2;
+        private onConnectedCallbackDel delConnected;
+        private onErrorCallbackDel delConnectError;
         private NativePairingListener cbObj;
-        private onPairSucceededCallbackDel del3;
-        private onPairFailedCallbackDel del4;
-        private onLEDPairSequenceConfirmationCallbackDel del5;
-        private onPairCancelledCallbackDel del6;
-        private onDisConnectedCallbackDel del7;
+        private onPairSucceededCallbackDel delPairSucceeded;
+        private onPairFailedCallbackDel delPairFailed;
+        private onLEDPairSequenceConfirmationCallbackDel delLEDPairSequenceConfirmation;
+        private onPairCancelledCallbackDel delPairCancelled;
+        private onDisConnectedCallbackDel delDisconnected;
         private onErrorCallbackDel delOnError;
         /// <summary>
         /// Static lists are shared by every DeviceManager instance, while the events they feed
@@ -202,30 +202,30 @@ namespace melmelor
         public void InitializeDevice(Device device) {
           // Assign to fields before starting the task so the delegates stay reachable until native
           // code calls them back.
-          del1 = new onConnectedCallbackDel(setDeviceStatusConnected);
-          del2 = new onErrorCallbackDel(setDeviceStatusError);
-          var t = Task.Run(() => nativeActivateDevice(device.getDeviceName(), device.getDeviceAddress(), device.getCommunicationType(), del1, del2));
+          delConnected = new onConnectedCallbackDel(setDeviceStatusConnected);
+          delConnectError = new onErrorCallbackDel(setDeviceStatusError);
+          var t = Task.Run(() => nativeActivateDevice(device.getDeviceName(), device.getDeviceAddress(), device.getCommunicationType(), delConnected, delConnectError));
         }
 
         public void InitializeDeviceWithPairingListener(Device device, PairingListener pairingListener) {
-          del1 = new onConnectedCallbackDel(setDeviceStatusConnected);
-          del2 = new onErrorCallbackDel(setDeviceStatusError);
-          // The pairing callbacks are bound to cbObj, so cbObj must stay reachable as long as del3
-          // to del6 are.
+          delConnected = new onConnectedCallbackDel(setDeviceStatusConnected);
+          delConnectError = new onErrorCallbackDel(setDeviceStatusError);
+          // The pairing callbacks are bound to cbObj, so cbObj must stay reachable as long as
+          // delPairSucceeded to delPairCancelled are.
           cbObj = new NativePairingListener(pairingListener);
-          del3 = new onPairSucceededCallbackDel(cbObj.onNativePairSucceeded);
-          del4 = new onPairFailedCallbackDel(cbObj.onNativePairFailed);
-          del5 = new onLEDPairSequenceConfirmationCallbackDel(cbObj.onNativeLEDPairSequenceConfirmation);
-          del6 = new onPairCancelledCallbackDel(cbObj.onNativePairCancelled);
+          delPairSucceeded = new onPairSucceededCallbackDel(cbObj.onNativePairSucceeded);
+          delPairFailed = new onPairFailedCallbackDel(cbObj.onNativePairFailed);
+          delLEDPairSequenceConfirmation = new onLEDPairSequenceConfirmationCallbackDel(cbObj.onNativeLEDPairSequenceConfirmation);
+          delPairCancelled = new onPairCancelledCallbackDel(cbObj.onNativePairCancelled);
 
-          var t = Task.Run(() => nativeActivateDeviceWithPairingListener(device.getDeviceName(), device.getDeviceAddress(), device.getCommunicationType(), del1, del2, del3, del4, del5, del6));
+          var t = Task.Run(() => nativeActivateDeviceWithPairingListener(device.getDeviceName(), device.getDeviceAddress(), device.getCommunicationType(), delConnected, delConnectError, delPairSucceeded, delPairFailed, delLEDPairSequenceConfirmation, delPairCancelled));
         }
 
         public void disconnectDevice(Device device, Action onDisconnected = null, Action onError = null)
         {
             // The disconnect callback first raises the status event, then runs the caller's
             // action.
-            del7 = new onDisConnectedCallbackDel(
+            delDisconnected = new onDisConnectedCallbackDel(
                 () =>
                 {
                     setDeviceStatusDisconnected();
@@ -235,7 +235,7 @@ namespace melmelor
             delOnError = new onErrorCallbackDel((IntPtr msg) => { onError?.Invoke(); });
             // Called on the calling thread, unlike connect, so it blocks for as long as the native
             // call does.
-            nativeDisconnectDeviceWithError(device.getDeviceName(), device.getDeviceAddress(), device.getCommunicationType(), del7, delOnError);
+            nativeDisconnectDeviceWithError(device.getDeviceName(), device.getDeviceAddress(), device.getCommunicationType(), delDisconnected, delOnError);
         }
 
         private void setDeviceStatusConnected() {
@@ -256,14 +256,14 @@ namespace melmelor
             onErrorCallbackEvent?.Invoke(msg);
 
             //de-register all callback to prevent crash    
-            del1 = null;
-            del2 = null;
+            delConnected = null;
+            delConnectError = null;
             cbObj = null;
-            del3 = null;
-            del4 = null;
-            del5 = null;
-            del6 = null;
-            del7 = null;
+            delPairSucceeded = null;
+            delPairFailed = null;
+            delLEDPairSequenceConfirmation = null;
+            delPairCancelled = null;
+            delDisconnected = null;
             delOnError = null;
         }
 
@@ -272,14 +272,14 @@ namespace melmelor
             onDisConnectedCallbackEvent?.Invoke();
 
             //de-register all callback to prevent crash     
-            del1 = null;
-            del2 = null;
+            delConnected = null;
+            delConnectError = null;
             cbObj = null;
-            del3 = null;
-            del4 = null;
-            del5 = null;
-            del6 = null;
-            del7 = null;
+            delPairSucceeded = null;
+            delPairFailed = null;
+            delLEDPairSequenceConfirmation = null;
+            delPairCancelled = null;
+            delDisconnected = null;
             delOnError = null;
         }
 
