@@ -48,8 +48,7 @@ namespace FenbeVan
 
             XmlSerializer xs = new XmlSerializer(typeof(WelsaLor.POSRequest));
             // Trim drops leading whitespace that would otherwise break XML parsing.
-            WelsaLor.POSRequest stm2 = (WelsaLor.POSRequest)xs.Deserialize(new StringReader(s.Trim()));
-            stm.ObjectMessage = stm2;
+            stm.ObjectMessage = (WelsaLor.POSRequest)xs.Deserialize(new StringReader(s.Trim()));
 
             // The XML transport expects a string, so the raw data is the text rather than bytes.
             stm.RawMessageData = s;
@@ -100,8 +99,7 @@ namespace FenbeVan
             string s = (string)data;
 
             XmlSerializer xs = new XmlSerializer(typeof(WelsaLor.POSResponse));
-            WelsaLor.POSResponse stm2 = (WelsaLor.POSResponse)xs.Deserialize(new StringReader(s));
-            stm.ObjectMessage = stm2;
+            stm.ObjectMessage = (WelsaLor.POSResponse)xs.Deserialize(new StringReader(s));
 
             stm.TextMessage = TestMessageCodec.PrettyPrintXml(s);
             stm.RawMessageText = TestMessageCodec.HexDump(Encoding.ASCII.GetBytes(s));
