@@ -622,8 +622,8 @@ namespace FenbeVan
 			string responseXml = postXMLData(destination, txtTextRequest.Text.Trim());
 
 			//Decode the xml message
-			XmlSerializer ser1 = new XmlSerializer(typeof(POSResponse));
-			POSResponse response = (POSResponse)ser1.Deserialize(new StringReader(responseXml));
+			XmlSerializer responseSerializer = new XmlSerializer(typeof(POSResponse));
+			POSResponse response = (POSResponse)responseSerializer.Deserialize(new StringReader(responseXml));
 
 			txtTextResponse.Text = PrettyPrint(responseXml);
 			txtRawResponse.Text = HexDump(System.Text.Encoding.ASCII.GetBytes(responseXml));
