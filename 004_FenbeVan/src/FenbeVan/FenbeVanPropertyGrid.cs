@@ -50,9 +50,9 @@ namespace FenbeVan
 
             foreach (GridItem gi in item.GridItems)
             {
-                foreach (GridItem gi2 in GetDescendents(gi))
+                foreach (GridItem descendant in GetDescendents(gi))
                 {
-                    yield return gi2;
+                    yield return descendant;
                 }
             }
         }
