@@ -265,14 +265,12 @@ namespace PellaRen.RemoteUpdateCore.Storage
             {
                 if (TryDownload(uristring, workingBlobDirectoryPath, logger, out var saveFile))
                 {
-                    var file1 = file;
-
                     var operationType = CommandParser.GetOperationType(file.Operation);
                     switch(operationType)
                     {
                         case OperationType.Unpack:
                             bool verifyHashOnly = true;
-                            ValidateAndExtractPayload(saveFile, file1.Hash, file1.Signature, commandId, logger, null, verifyHashOnly);
+                            ValidateAndExtractPayload(saveFile, file.Hash, file.Signature, commandId, logger, null, verifyHashOnly);
                             return (true, null);
                         case OperationType.Execute:
                             // An Execute zip is extracted into the working directory and that
@@ -280,12 +278,12 @@ namespace PellaRen.RemoteUpdateCore.Storage
                             // its own path is returned.
                             if (CanExtract(saveFile))
                             {
-                                var executeSubdirectory = ValidateAndExtractPayload(saveFile, file1.Hash, file1.Signature, commandId, logger, subdirectoryPath: null, verifyHashOnly: false);
+                                var executeSubdirectory = ValidateAndExtractPayload(saveFile, file.Hash, file.Signature, commandId, logger, subdirectoryPath: null, verifyHashOnly: false);
                                 return (true, executeSubdirectory);
                             }
                             else
                             {
-                                ValidatePayload(saveFile, file1.Hash, file1.Signature, commandId, logger);
+                                ValidatePayload(saveFile, file.Hash, file.Signature, commandId, logger);
                                 // no need to extract - don't specify a subdirectory for execution
                                 return (true, saveFile);
                             }
@@ -293,7 +291,7 @@ namespace PellaRen.RemoteUpdateCore.Storage
                         // and they contribute no path.
                         case OperationType.Noop:
                             // no op case is only for software updates, which are captured and processed by the Software Updater Service
-                            ValidatePayload(saveFile, file1.Hash, file1.Signature, commandId, logger, verifyHashOnly: true);
+                            ValidatePayload(saveFile, file.Hash, file.Signature, commandId, logger, verifyHashOnly: true);
                             return (true, null);
                     }
                 }
