@@ -41,12 +41,12 @@ namespace melmelor
 
             for (int i = 0; i < 10; i++)
             {
-                String str = Marshal.PtrToStringAnsi(sequences[i]);
+                String sequenceText = Marshal.PtrToStringAnsi(sequences[i]);
 
                 char[] delim = { ',' };
                 // Each string must have at least four comma-separated flags; only "1" counts as
                 // on.
-                string[] seq = str.Split(delim);
+                string[] seq = sequenceText.Split(delim);
 
                 bool blueOn = (seq[0] == "1") ? true : false;
                 bool yellowOn = (seq[1] == "1") ? true : false;
