@@ -65,9 +65,9 @@ namespace LorroTra.Handlers
         /// Call-back method for device errors.
         /// </summary>
         /// <param name="str">Error message from Roam MSR Device.</param>
-        public void onError(string str)
+        public void onError(string errorMessage)
         {
-            _device.Log(MsrLogLevel.Debug, "RoamMsrDevice.onError: " + str);
+            _device.Log(MsrLogLevel.Debug, "RoamMsrDevice.onError: " + errorMessage);
             // Any error is treated as a disconnect, and the device is always detached.
             IsDisconnected = true;
             _device.Detach();
