@@ -333,9 +333,9 @@ namespace PellaRen.AssetManagement.Client
 					StatusCode = HttpStatusCode.Created
 				};
 			}
-			catch (Exception exception2)
+			catch (Exception exception)
 			{
-				LogMessage($"Error queueing asset management event '{eventName}': {exception2.Message}", logger);
+				LogMessage($"Error queueing asset management event '{eventName}': {exception.Message}", logger);
 				return new AssetManagementResponse
 				{
 					StatusCode = HttpStatusCode.Unauthorized
