@@ -10,14 +10,14 @@ namespace PellaRen.Diagnostics.Framework.Tools
         {
             // Registry.GetValue returns null when the key is missing and the given default, an
             // empty string, when only the value is missing.
-            var v = Registry.GetValue($@"{regKey}", regVal, string.Empty);
-            if (v == null)
+            var rawValue = Registry.GetValue($@"{regKey}", regVal, string.Empty);
+            if (rawValue == null)
             {
                 message.AppendLine($"{DateTime.UtcNow}: Key does not exist [{regKey}]");
             }
             // Quotes are trimmed because ImagePath is often quoted when it contains spaces;
             // arguments after the path are not removed.
-            string value = (v ?? string.Empty).ToString().Trim('"');
+            string value = (rawValue ?? string.Empty).ToString().Trim('"');
 
             if (value.Equals(string.Empty))
             {
