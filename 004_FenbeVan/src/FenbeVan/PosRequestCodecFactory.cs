@@ -127,8 +127,8 @@ namespace FenbeVan
             {
                 // E.g. a 42-byte body gives the header "CBL100000042", matching the 12-byte header
                 // the NVP transport reads.
-                string s = "CBL1" + raw_treq.Length.ToString("D8");
-                hdr = Encoding.ASCII.GetBytes(s);
+                string header = "CBL1" + raw_treq.Length.ToString("D8");
+                hdr = Encoding.ASCII.GetBytes(header);
             }
             else
             {
