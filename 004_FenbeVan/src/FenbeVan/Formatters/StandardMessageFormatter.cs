@@ -64,10 +64,10 @@ namespace FenbeVan.Formatters
         {
             var seqnum = GetSeqNum(meta);
 
-            var s = StandardCodecUtil.CreateMessageHeader(meta.LaneId, meta.InterfaceName, seqnum);
+            var header = StandardCodecUtil.CreateMessageHeader(meta.LaneId, meta.InterfaceName, seqnum);
             return new StandardCookieData()
             {
-                HeaderData = s
+                HeaderData = header
             };
         }
 
