@@ -63,15 +63,15 @@ namespace PellaRen.Common
             List<Regex> regex = new List<Regex>();
             foreach (var pal in patterns)
             {
-                var p = pal;
+                var pattern = pal;
 
-                if (string.IsNullOrEmpty(p))
+                if (string.IsNullOrEmpty(pattern))
                 {
-                    p = ".*";
+                    pattern = ".*";
                 }
                 // Patterns are case-insensitive and unanchored regex, so "log" matches
                 // "catalog.txt". An invalid pattern throws on the first MoveNext, not at the call.
-                regex.Add(new Regex(p, RegexOptions.IgnoreCase));
+                regex.Add(new Regex(pattern, RegexOptions.IgnoreCase));
             }
 
             foreach (var fileName in Directory.GetFiles(sourceDirectory, "*", searchOption))
