@@ -122,8 +122,8 @@ namespace Atlas.PalEngine
         private static bool IsUnixPlatform()
         {
             // Only the platform values 4, 6 and 128 are treated as Unix.
-            int p = (int)Environment.OSVersion.Platform;
-            return (p == 4) || (p == 6) || (p == 128);
+            int platform = (int)Environment.OSVersion.Platform;
+            return (platform == 4) || (platform == 6) || (platform == 128);
         }
 
         /// <summary>
