@@ -89,8 +89,8 @@ namespace melmelor
         /// </summary>
         public static List<FileVersionInfo> getUnsFileVersionInfo(String filePath)
         {
-            IntPtr temp = nativeGetUnsFileVersionInfo(filePath);
-            string uns = Marshal.PtrToStringAnsi(temp);
+            IntPtr unsJsonPtr = nativeGetUnsFileVersionInfo(filePath);
+            string uns = Marshal.PtrToStringAnsi(unsJsonPtr);
             List<FileVersionInfo> unsList = FileVersionInfo.getFileVersionInfoFrmJson(uns);
             return unsList;
         }
@@ -142,7 +142,7 @@ namespace melmelor
         {
             loggerInterface = new NativeLoggerInterface(customLogger);
             System.Threading.Tasks.Task taskLogger = Task.Run(() =>
-               nativeSetCustomLogger(loggerInterface.del1, loggerInterface.del2, loggerInterface.del3));
+               nativeSetCustomLogger(loggerInterface.delDebugLogMessage, loggerInterface.delInfoLogMessage, loggerInterface.delErrorLogMessage));
         }
     }
 }
