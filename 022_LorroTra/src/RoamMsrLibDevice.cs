@@ -644,6 +644,7 @@ namespace LorroTra
             catch (Exception e)
             {
                 Log(MsrLogLevel.Error, $"IoctlWriteFile Error - {e}");
+                return false;
             }
             finally
             {
@@ -661,8 +662,7 @@ namespace LorroTra
                 }
             }
 
-            // Returns true even when the update threw, because the exception is only logged. Only
-            // the temp file is deleted; the temp directory is left in place.
+            // Only the temp file is deleted; the temp directory is left in place.
             return true;
         }
 

@@ -1,9 +1,11 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using LorroTra;
+using LorroTra.Data.Ioctl;
 using MsrLib;
 using MsrLib.Logging;
 using Xunit;
@@ -13,7 +15,8 @@ namespace Enterprise.Tests.LorroTra
     /// <summary>
     /// The kernel finds the Roam reader through RoamMsrLibDeviceFactory, attaches and initialises
     /// the driver, and a card read on it gives the swiped card (the reader stand-in of
-    /// stubs/RUANative) as the kernel's card-read event.
+    /// stubs/RUANative) as the kernel's card-read event. A firmware write that fails partway
+    /// reports false.
     /// </summary>
     public class RoamDriverCardReadTests
     {
@@ -44,9 +47,9 @@ namespace Enterprise.Tests.LorroTra
             public void Stop() { }
         }
 
-        // The kernel finds and attaches the reader holding the card of cardText, and runs one
-        // card read on it; the events the operation posted come back.
-        private static List<MsrOperationEventArgs> ReadCard(string cardText)
+        // The kernel finds and attaches the reader holding the card of cardText, and hands it to
+        // use.
+        private static void WithReader(string cardText, Action<IMsrDeviceInstance> use)
         {
             string cardFile = Path.GetTempFileName();
             var kernel = new MsrLibKernelImpl();
@@ -63,21 +66,29 @@ namespace Enterprise.Tests.LorroTra
                 kernel.RegisterMsrDeviceEnumerator(enumerator, 1);
                 Assert.True(enumerator.Attached, "the kernel did not attach the Roam reader");
 
-                IMsrDeviceInstance reader = kernel.GetLane(1, true).GetCurrentDevice();
-                var events = new List<MsrOperationEventArgs>();
-                using (IMsrCardReadOperation op = reader.OpenCardReadOperation(new CardReadOptions()))
-                {
-                    op.Event += (s, e) => events.Add(e);
-                    op.Begin();
-                    Assert.Equal(MsrOperationRunResult.Complete, op.Run(null, 10000, true));
-                }
-                return events;
+                use(kernel.GetLane(1, true).GetCurrentDevice());
             }
             finally
             {
                 kernel.Uninitialize();
                 File.Delete(cardFile);
             }
+        }
+
+        // Runs one card read on the attached reader; the events the operation posted come back.
+        private static List<MsrOperationEventArgs> ReadCard(string cardText)
+        {
+            var events = new List<MsrOperationEventArgs>();
+            WithReader(cardText, reader =>
+            {
+                using (IMsrCardReadOperation op = reader.OpenCardReadOperation(new CardReadOptions()))
+                {
+                    op.Event += (s, e) => events.Add(e);
+                    op.Begin();
+                    Assert.Equal(MsrOperationRunResult.Complete, op.Run(null, 10000, true));
+                }
+            });
+            return events;
         }
 
         [Fact]
@@ -100,6 +111,19 @@ namespace Enterprise.Tests.LorroTra
 
             Assert.DoesNotContain(events, e => e.EventType == MsrEventType.CardRead);
             Assert.Equal(MsrOperationResult.UserTimeout, events.Single(e => e.EventType == MsrEventType.OperationFailed).Result);
+        }
+
+        [Fact]
+        public void FirmwareWriteThatFailsPartwayIsNotReportedAsDone()
+        {
+            // The stand-in's version report has no boot file entry, so the update throws in its
+            // version check.
+            object result = null;
+            WithReader("serial=RP75012345678\nversion=RP750x 4.2.3\n", reader =>
+                result = reader.Ioctl(RoamIoctls.IOCTL_ROAM_WRITE_FILE,
+                    new Hashtable { ["filename"] = "RP750x_4.2.4.uns", ["contents"] = new byte[] { 1, 2, 3 } }));
+
+            Assert.Equal(false, result);
         }
     }
 }
