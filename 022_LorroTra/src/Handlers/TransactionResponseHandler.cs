@@ -657,7 +657,7 @@ namespace LorroTra.Handlers
 
                 case ProgressMessage.DO_INSERT_OR_SWIPE_CARD:
                     transactionData.State = TransactionState.WaitingForCardReadResponse;
-                    transactionData.ActiveReaders = RoamCardReader.Swipe | RoamCardReader.Contactless;
+                    transactionData.ActiveReaders = RoamCardReader.Swipe | RoamCardReader.Contact;
                     PostProgressReport(GetProgressReportForCardReader(transactionData.ActiveReaders), transactionData);
                     break;
 

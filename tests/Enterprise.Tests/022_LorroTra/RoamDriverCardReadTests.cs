@@ -6,6 +6,9 @@ using System.Linq;
 using System.Threading;
 using LorroTra;
 using LorroTra.Data.Ioctl;
+using LorroTra.Data.Transaction;
+using LorroTra.Handlers;
+using melmelor;
 using MsrLib;
 using MsrLib.Logging;
 using Xunit;
@@ -16,14 +19,16 @@ namespace Enterprise.Tests.LorroTra
     /// The kernel finds the Roam reader through RoamMsrLibDeviceFactory, attaches and initialises
     /// the driver, and a card read on it gives the swiped card (the reader stand-in of
     /// stubs/RUANative) as the kernel's card-read event. A firmware write that fails partway
-    /// reports false.
+    /// reports false, and the reader's prompts set which card readers the driver counts as active.
     /// </summary>
     public class RoamDriverCardReadTests
     {
         private const string Track1 = "B4761739001010010^TEST/CARD^28121010000000000000";
         private const string Track2 = "4761739001010010=28121010000000000";
+        // The reader's HID path (MI_00), as the USB enumerator reports it.
+        private const string ReaderPath = @"\\?\hid#vid_26f1&pid_56b0&mi_00#7&1a2b3c4d&0&0000#{4d1e55b2-f16f-11cf-88cb-001111000030}";
 
-        // Reports the reader the way the USB enumerator does: its ids and its HID path (MI_00).
+        // Reports the reader the way the USB enumerator does: its ids and its HID path.
         private class ReaderEnumerator : IMsrDeviceEnumerator
         {
             private IMsrDeviceEnumeratorCallbacks _callbacks;
@@ -35,7 +40,7 @@ namespace Enterprise.Tests.LorroTra
             {
                 var props = new MsrDeviceProperties
                 {
-                    DevicePath = @"\\?\hid#vid_26f1&pid_56b0&mi_00#7&1a2b3c4d&0&0000#{4d1e55b2-f16f-11cf-88cb-001111000030}",
+                    DevicePath = ReaderPath,
                     Transport = MsrDeviceTransport.USB,
                     UsbVid = "26F1",
                     UsbPid = "56B0",
@@ -124,6 +129,17 @@ namespace Enterprise.Tests.LorroTra
                     new Hashtable { ["filename"] = "RP750x_4.2.4.uns", ["contents"] = new byte[] { 1, 2, 3 } }));
 
             Assert.Equal(false, result);
+        }
+
+        [Fact]
+        public void InsertOrSwipePromptLeavesTheSwipeAndChipReadersActive()
+        {
+            var props = new MsrDeviceProperties { DevicePath = ReaderPath };
+            var device = new RoamMsrLibDevice(new MsrDeviceCreateParams { DeviceInfo = new EnumeratedDevice(props, new object()), Logger = NullMsrLogger.NullLogger });
+
+            new TransactionResponseHandler(device).onProgress(ProgressMessage.DO_INSERT_OR_SWIPE_CARD, "");
+
+            Assert.Equal(RoamCardReader.Swipe | RoamCardReader.Contact, device.GetTransactionData().ActiveReaders);
         }
     }
 }
