@@ -41,7 +41,7 @@ namespace melmelor
     keyLocator, cardLast4Digits,
      macData,
      clearOnlyLastDigitEntered,
-    interDigitTimeout, handler);
+    interDigitTimeout, option, handler);
         }
 
         /// <summary>
