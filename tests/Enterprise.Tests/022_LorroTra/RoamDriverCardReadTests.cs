@@ -1,9 +1,14 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using LorroTra;
+using LorroTra.Data.Ioctl;
+using LorroTra.Data.Transaction;
+using LorroTra.Handlers;
+using melmelor;
 using MsrLib;
 using MsrLib.Logging;
 using Xunit;
@@ -13,14 +18,17 @@ namespace Enterprise.Tests.LorroTra
     /// <summary>
     /// The kernel finds the Roam reader through RoamMsrLibDeviceFactory, attaches and initialises
     /// the driver, and a card read on it gives the swiped card (the reader stand-in of
-    /// stubs/RUANative) as the kernel's card-read event.
+    /// stubs/RUANative) as the kernel's card-read event. A firmware write that fails partway
+    /// reports false, and the reader's prompts set which card readers the driver counts as active.
     /// </summary>
     public class RoamDriverCardReadTests
     {
         private const string Track1 = "B4761739001010010^TEST/CARD^28121010000000000000";
         private const string Track2 = "4761739001010010=28121010000000000";
+        // The reader's HID path (MI_00), as the USB enumerator reports it.
+        private const string ReaderPath = @"\\?\hid#vid_26f1&pid_56b0&mi_00#7&1a2b3c4d&0&0000#{4d1e55b2-f16f-11cf-88cb-001111000030}";
 
-        // Reports the reader the way the USB enumerator does: its ids and its HID path (MI_00).
+        // Reports the reader the way the USB enumerator does: its ids and its HID path.
         private class ReaderEnumerator : IMsrDeviceEnumerator
         {
             private IMsrDeviceEnumeratorCallbacks _callbacks;
@@ -32,7 +40,7 @@ namespace Enterprise.Tests.LorroTra
             {
                 var props = new MsrDeviceProperties
                 {
-                    DevicePath = @"\\?\hid#vid_26f1&pid_56b0&mi_00#7&1a2b3c4d&0&0000#{4d1e55b2-f16f-11cf-88cb-001111000030}",
+                    DevicePath = ReaderPath,
                     Transport = MsrDeviceTransport.USB,
                     UsbVid = "26F1",
                     UsbPid = "56B0",
@@ -44,9 +52,9 @@ namespace Enterprise.Tests.LorroTra
             public void Stop() { }
         }
 
-        // The kernel finds and attaches the reader holding the card of cardText, and runs one
-        // card read on it; the events the operation posted come back.
-        private static List<MsrOperationEventArgs> ReadCard(string cardText)
+        // The kernel finds and attaches the reader holding the card of cardText, and hands it to
+        // use.
+        private static void WithReader(string cardText, Action<IMsrDeviceInstance> use)
         {
             string cardFile = Path.GetTempFileName();
             var kernel = new MsrLibKernelImpl();
@@ -63,21 +71,29 @@ namespace Enterprise.Tests.LorroTra
                 kernel.RegisterMsrDeviceEnumerator(enumerator, 1);
                 Assert.True(enumerator.Attached, "the kernel did not attach the Roam reader");
 
-                IMsrDeviceInstance reader = kernel.GetLane(1, true).GetCurrentDevice();
-                var events = new List<MsrOperationEventArgs>();
-                using (IMsrCardReadOperation op = reader.OpenCardReadOperation(new CardReadOptions()))
-                {
-                    op.Event += (s, e) => events.Add(e);
-                    op.Begin();
-                    Assert.Equal(MsrOperationRunResult.Complete, op.Run(null, 10000, true));
-                }
-                return events;
+                use(kernel.GetLane(1, true).GetCurrentDevice());
             }
             finally
             {
                 kernel.Uninitialize();
                 File.Delete(cardFile);
             }
+        }
+
+        // Runs one card read on the attached reader; the events the operation posted come back.
+        private static List<MsrOperationEventArgs> ReadCard(string cardText)
+        {
+            var events = new List<MsrOperationEventArgs>();
+            WithReader(cardText, reader =>
+            {
+                using (IMsrCardReadOperation op = reader.OpenCardReadOperation(new CardReadOptions()))
+                {
+                    op.Event += (s, e) => events.Add(e);
+                    op.Begin();
+                    Assert.Equal(MsrOperationRunResult.Complete, op.Run(null, 10000, true));
+                }
+            });
+            return events;
         }
 
         [Fact]
@@ -100,6 +116,30 @@ namespace Enterprise.Tests.LorroTra
 
             Assert.DoesNotContain(events, e => e.EventType == MsrEventType.CardRead);
             Assert.Equal(MsrOperationResult.UserTimeout, events.Single(e => e.EventType == MsrEventType.OperationFailed).Result);
+        }
+
+        [Fact]
+        public void FirmwareWriteThatFailsPartwayIsNotReportedAsDone()
+        {
+            // The stand-in's version report has no boot file entry, so the update throws in its
+            // version check.
+            object result = null;
+            WithReader("serial=RP75012345678\nversion=RP750x 4.2.3\n", reader =>
+                result = reader.Ioctl(RoamIoctls.IOCTL_ROAM_WRITE_FILE,
+                    new Hashtable { ["filename"] = "RP750x_4.2.4.uns", ["contents"] = new byte[] { 1, 2, 3 } }));
+
+            Assert.Equal(false, result);
+        }
+
+        [Fact]
+        public void InsertOrSwipePromptLeavesTheSwipeAndChipReadersActive()
+        {
+            var props = new MsrDeviceProperties { DevicePath = ReaderPath };
+            var device = new RoamMsrLibDevice(new MsrDeviceCreateParams { DeviceInfo = new EnumeratedDevice(props, new object()), Logger = NullMsrLogger.NullLogger });
+
+            new TransactionResponseHandler(device).onProgress(ProgressMessage.DO_INSERT_OR_SWIPE_CARD, "");
+
+            Assert.Equal(RoamCardReader.Swipe | RoamCardReader.Contact, device.GetTransactionData().ActiveReaders);
         }
     }
 }
