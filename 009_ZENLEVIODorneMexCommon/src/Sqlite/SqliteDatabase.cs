@@ -92,10 +92,11 @@ namespace ZENLEVIO.DorneMex.Common.Sqlite
             {
                 var manager = new SQLiteDatabaseManager(connection);
 
-                manager.SetPragma(null, SqlitePragma.ApplicationId, FccSqliteApplicationId);
                 // Setting auto_vacuum only takes effect on a new database or after a full vacuum;
-                // it is what incremental maintenance relies on.
+                // it is what incremental maintenance relies on. It comes before application_id,
+                // whose header write makes a new file no longer new.
                 manager.SetPragma(null, SqlitePragma.AutoVacuum, "incremental");
+                manager.SetPragma(null, SqlitePragma.ApplicationId, FccSqliteApplicationId);
 
                 this.EnableWal(manager);
                 this.EnableForeignKeys(manager);

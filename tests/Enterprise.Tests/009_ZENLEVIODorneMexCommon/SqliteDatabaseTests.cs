@@ -50,6 +50,8 @@ namespace Enterprise.Tests.DorneMexCommon
                 db.Manager.ExecuteNonQuery(null, "insert into item (name) values ('a')");
                 Assert.Equal(2, db.Manager.GetUserVersion(null));
                 Assert.Equal(0x14860024L, Convert.ToInt64(db.Manager.GetPragma(null, SqlitePragma.ApplicationId)));
+                // A new file is made with incremental auto_vacuum (2), which maintenance relies on.
+                Assert.Equal(2L, Convert.ToInt64(db.Manager.GetPragma(null, SqlitePragma.AutoVacuum)));
             }
             Assert.Equal(new[] { 1, 2 }, run);
             Assert.Empty(Directory.GetFiles(_dir, "fcc-*.db"));
