@@ -417,10 +417,10 @@ namespace OperaServiceLibrary {
 		}
 
 		public string Get(string message) {
-			return (string)Post(null, message);
+			return Post(message);
 		}
 		public string Post(string message) {
-			return (string)Post(new HttpRequestContext(), message);
+			return (string)Post(new HttpRequestContext(null, "XmlTransaction"), message);
 		}
 
 		/// <summary>
