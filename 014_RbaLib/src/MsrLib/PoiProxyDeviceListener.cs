@@ -14,6 +14,8 @@ namespace MsrLib
 
         const int POI_PROXY_MSGTYPE_INIT = 0x01;
 
+        const int POI_PROXY_MAX_MSG_LENGTH = 0x10000;
+
         public PoiProxyDeviceListener(int port)
             : base(port, "poiproxy")
         {
@@ -94,7 +96,7 @@ namespace MsrLib
                     return;
                 }
                 int length = BitConverter.ToInt32(r.Data, 0);
-                if (length < 0)
+                if (length < 0 || length > POI_PROXY_MAX_MSG_LENGTH)
                 {
                     _owner._callbacks.Logger.LogMessage(MsrLogLevel.Warning, "PoiProxyDeviceListener: Invalid msg length from caller: {0}", length);
                     _s.Close();

@@ -140,5 +140,25 @@ namespace Enterprise.Tests.RbaLib
                 }
             });
         }
+
+        [Fact]
+        public void ProxyAnnouncingAnOversizedMessageIsRefused()
+        {
+            WithProxyListener((factory, port) =>
+            {
+                using (var proxy = new TcpClient())
+                {
+                    proxy.Connect(IPAddress.Loopback, port);
+                    byte[] header = new byte[12];
+                    BitConverter.GetBytes(0x504F4950524F5859UL).CopyTo(header, 0);
+                    BitConverter.GetBytes(int.MaxValue).CopyTo(header, 8);
+                    proxy.GetStream().Write(header, 0, header.Length);
+                    proxy.ReceiveTimeout = 5000;
+
+                    Assert.Equal(0, proxy.GetStream().Read(new byte[1], 0, 1));
+                    Assert.False(factory.Offered.WaitOne(0));
+                }
+            });
+        }
     }
 }
