@@ -288,7 +288,7 @@ namespace MsrLib
                 {
                     MsrOperationEventFields obj = new MsrOperationEventFields();
                     obj.Result = MsrOperationResult.Success;
-                    obj.EventType = MsrEventType.KeyExchangeFailed;
+                    obj.EventType = MsrEventType.KeyExchangeSuccess;
                     obj.OperationComplete = true;
                     obj.NotificationType = MsrEventNotificationType.Informational;
                     PostAsyncEvent(obj);
