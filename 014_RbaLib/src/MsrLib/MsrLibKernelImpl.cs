@@ -409,16 +409,16 @@ namespace MsrLib
 				// enumerator and lane restriction, so the lane ID passed here must match the one
 				// used at registration.
 				EnumeratorEntry e = new EnumeratorEntry(this, enumerator, laneId);
-				// This marks the temporary key, not the registered entry, so a FindDevice pass
-				// already holding the real entry is not stopped by it.
-				lock (e.SyncRoot)
-				{
-					e.Disposed = true;
-				}
 				int i = enumerator_registrations.IndexOf(e);
 				if (i < 0)
 					return false; // Not registered
 				e = enumerator_registrations[i];
+				// The registered entry is marked, so a FindDevice pass that copied it before this
+				// skips it.
+				lock (e.SyncRoot)
+				{
+					e.Disposed = true;
+				}
 				enumerator_registrations.RemoveAt(i);
 				LogMessage(MsrLogLevel.Verbose, "Stopping device enumerator: {0}", enumerator);
 				e.Enumerator.Stop();

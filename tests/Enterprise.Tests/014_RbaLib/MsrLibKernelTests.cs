@@ -3,13 +3,15 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using MsrLib;
+using MsrLib.Logging;
 using Xunit;
 
 namespace Enterprise.Tests.RbaLib
 {
     /// <summary>
     /// The kernel facade: Initialize registers the driver factories, and the kernel's own factory
-    /// search picks the driver for a terminal by its driver name or its USB ids.
+    /// search picks the driver for a terminal by its driver name or its USB ids; a device search
+    /// asks only the enumerators still registered.
     /// </summary>
     public class MsrLibKernelTests
     {
@@ -81,6 +83,41 @@ namespace Enterprise.Tests.RbaLib
             MsrLibKernel.Initialize();
 
             Assert.Equal("RbaMsrDevice", DriverFor("rba", null, null));
+        }
+
+        private sealed class CountingEnumerator : IMsrDeviceEnumerator
+        {
+            public Action OnFind;
+            public int Finds;
+
+            public void SetCallbackObject(IMsrDeviceEnumeratorCallbacks callbacks) { }
+            public void Start() { }
+            public void Stop() { }
+
+            public EnumeratedDeviceCollection FindDevices(bool manuallyTriggered)
+            {
+                Finds++;
+                OnFind?.Invoke();
+                return null;
+            }
+        }
+
+        [Fact]
+        public void EnumeratorUnregisteredDuringASearchIsNotAskedInIt()
+        {
+            var kernel = new MsrLibKernelImpl();
+            kernel.Logger = NullMsrLogger.NullLogger;
+            var older = new CountingEnumerator();
+            var newer = new CountingEnumerator { OnFind = () => kernel.UnregisterMsrDeviceEnumerator(older) };
+            kernel.RegisterMsrDeviceEnumerator(older);
+            kernel.RegisterMsrDeviceEnumerator(newer);
+
+            // The newest enumerator is asked first and unregisters the older one mid-search.
+            kernel.FindDevice();
+
+            Assert.Equal(1, newer.Finds);
+            Assert.Equal(0, older.Finds);
+            kernel.UnregisterMsrDeviceEnumerator(newer);
         }
     }
 }
