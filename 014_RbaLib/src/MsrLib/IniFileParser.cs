@@ -114,11 +114,11 @@ namespace MsrLib
 						// character, so the key ends before any trailing blanks in front of '='.
 						ipe.Key = input.Substring(p, v_last_nonwhitespace - p);
 
-						p = ss.Offset;
-						col = ss.Offset + 1;
-
 						while (ss.CharsLeft > 0 && Char.IsWhiteSpace(ss.PeekChar))
 							ss.ReadChar();
+
+						p = ss.Offset;
+						col = ss.Offset + 1;
 					}
 					else if (!Char.IsLetterOrDigit(c) && c != ' ' && c != '.' && c != '_' && c != '-' && c != ',')
 					{
