@@ -31,9 +31,9 @@ namespace WelsaLor.PoiDrivers
                     break;
                 case "rfid":
                 case "ricc":
-                    // Contactless with CVM required follows the contactless-only setting;
-                    // otherwise contactless is always offered.
-                    showDCC = (e.CvmOption == MsrLib.Enums.CvmRequiredSetting.Required ? dccContactlessOnlyAllowedWhenCvmRequired : true);
+                    // Contactless with CVM required is always offered; without CVM it is offered
+                    // only while the contactless-only-when-CVM-required setting is off.
+                    showDCC = (e.CvmOption == MsrLib.Enums.CvmRequiredSetting.Required ? true : !dccContactlessOnlyAllowedWhenCvmRequired);
                     break;
                 case "icc":
                     // A missing setting falls back to "840", so only an explicitly empty value

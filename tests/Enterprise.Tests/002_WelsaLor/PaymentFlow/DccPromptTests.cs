@@ -1,4 +1,5 @@
 using MsrLib;
+using MsrLib.Enums;
 using MsrLib.Mock;
 using WelsaLor;
 using WelsaLor.PoiDrivers;
@@ -76,6 +77,18 @@ namespace Enterprise.Tests.WelsaLorPaymentFlow
 
             Assert.Equal(DccElectionStatus.Accepted, handler.ElectionStatus);
             Assert.Equal(11.67m, options.Amount);
+        }
+
+        [Fact]
+        public void EntryModeLogicOffersDccOnATapThatNeedsCardholderVerification()
+        {
+            MsrLibKernel.GetLane(87, true).SetLaneOpen(true);
+            MockMsrDevice mock = MsrLibKernel.CreateMockDevice(87, new MsrDeviceProperties { DevicePath = "MOCKLANE87", Driver = "rba" });
+            var handler = new DCCEntryMode(mock.DeviceInstance, false, false);
+
+            // dcc.contactlessOnlyAllowedWhenCvmRequired is off (its default), so every tap may be offered DCC.
+            var tap = new MsrOperationEventFields { EntryMode = "rfid", CvmOption = CvmRequiredSetting.Required };
+            Assert.True(handler.ShouldDoDccLookup(MsrOperationEventArgs.Create(tap), false));
         }
     }
 }
