@@ -121,8 +121,8 @@ namespace WelsaLor.PoiDrivers
                 msrEvent = results.Event;
             }
 
-            // No event is treated as done with a zero tip, not as an error.
-            if (msrEvent == null)
+            // No event is treated as done with a zero tip, not as an error, unless the prompt timed out.
+            if (msrEvent == null && !results.Timeout)
             {
                 return TipPromptState.Done;
             }
@@ -176,7 +176,7 @@ namespace WelsaLor.PoiDrivers
                 msrEvent = results.Event;
             }
 
-            if (msrEvent == null)
+            if (msrEvent == null && !results.Timeout)
             {
                 return TipPromptState.Done;
             }
