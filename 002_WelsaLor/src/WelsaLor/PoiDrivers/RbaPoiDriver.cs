@@ -71,8 +71,8 @@ namespace WelsaLor.PoiDrivers
             };
 
             // The variables are written before the options are returned, so they are in place when
-            // the form is shown. The first currency is always "USD".
-            SetVariable("000001", "USD");
+            // the form is shown. The first currency is the merchant's, "USD" when none is set.
+            SetVariable("000001", string.IsNullOrEmpty(req.MerchantLocalCurrencyAlpha) ? "USD" : req.MerchantLocalCurrencyAlpha);
             SetVariable("000002", req.RateResponseData.foreignCurrencyAlpha);   // CustAbbrev00
             SetVariable("000003", req.RateResponseData.rate);                   // Rate00
             SetVariable("000004", req.RateResponseData.margin);                 // Margin00

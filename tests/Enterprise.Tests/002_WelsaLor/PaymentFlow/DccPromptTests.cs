@@ -1,3 +1,7 @@
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Configuration;
+using System.Reflection;
 using MsrLib;
 using MsrLib.Enums;
 using MsrLib.Mock;
@@ -77,6 +81,44 @@ namespace Enterprise.Tests.WelsaLorPaymentFlow
 
             Assert.Equal(DccElectionStatus.Accepted, handler.ElectionStatus);
             Assert.Equal(11.67m, options.Amount);
+        }
+
+        [Fact]
+        public void TheFallbackFormShowsTheMerchantsLocalCurrency()
+        {
+            MsrLibKernel.GetLane(86, true).SetLaneOpen(true);
+            MockMsrDevice mock = MsrLibKernel.CreateMockDevice(86, new MsrDeviceProperties { DevicePath = "MOCKLANE86", Driver = "rba" });
+            // The terminal has no labelled DCC form, so the driver writes the fallback form's variables.
+            var variables = new Dictionary<string, string>();
+            mock.OnIoctl = (code, arg) =>
+            {
+                if (code == 0x410032)
+                    variables[((string[])arg)[0]] = ((string[])arg)[1];
+                return null;
+            };
+            mock.GetUserInput = (s, e) => e.EventData = new MockOperationEventData
+            {
+                EventType = MsrEventType.FormButton, InputData = new SecuredString("L", SecurityMode.None)
+            };
+            DCCHandler handler = DCCHandlers.Get(mock.DeviceInstance, false, false);
+            handler.RateDetails = new DccRateResponseData { foreignCurrencyAlpha = "EUR", rate = "0.945369", margin = "3.5", foreignAmount = "11.67" };
+
+            new CardStorService().Dispose();
+            NameValueCollection settings = ConfigurationManager.AppSettings;
+            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings, false);
+            settings["dcc.LocalCurrency"] = "CAD";
+            try
+            {
+                handler.ShowDccPrompt(new PaymentOptions { Amount = 12.34m }, new DccPromptRequest(12.34m, DccPromptStyle.Retail, handler.RateDetails));
+            }
+            finally
+            {
+                settings.Remove("dcc.LocalCurrency");
+            }
+
+            Assert.Equal(DccElectionStatus.Declined, handler.ElectionStatus);
+            Assert.Equal("CAD", variables["000001"]);
+            Assert.Equal("EUR", variables["000002"]);
         }
 
         [Fact]
