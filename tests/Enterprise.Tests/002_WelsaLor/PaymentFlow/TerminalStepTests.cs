@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
@@ -30,6 +31,19 @@ namespace Enterprise.Tests.WelsaLorPaymentFlow
             }
         }
 
+        /// <summary>The agent's client (WeldeFen): records the device states it is shown.</summary>
+        private class AgentClient : ISusannaCallBacks
+        {
+            public readonly List<DeviceState> States = new List<DeviceState>();
+            public void UpdateDeviceState(DeviceState state) { States.Add(state); }
+            public void DisplayOnDeviceSettings(string[] dccInfo) { }
+            public void UpdateDCCPrompt() { }
+            public void DisplayDCC(string[] lines) { }
+            public void WriteLogEntry(LogLevel level, string log) { }
+            public void UpdateSignature(object blob) { }
+            public void DisplayFileWriteProgress(int total, int written) { }
+        }
+
         [Fact]
         public void ATipPromptThatTimesOutWithNoAnswerIsATimeout()
         {
@@ -47,6 +61,33 @@ namespace Enterprise.Tests.WelsaLorPaymentFlow
 
             var thrown = Assert.Throws<TargetInvocationException>(() => driver.GetType().GetMethod("PromptForTip").Invoke(driver, new object[] { tip }));
             Assert.IsType<TimeoutException>(thrown.InnerException);
+        }
+
+        [Fact]
+        public void TheTapOrInsertStepShowsTheTapOrInsertPrompt()
+        {
+            MsrDeviceLaneFactory factory = MsrLibKernel.LaneFactory;
+            MsrLibKernel.LaneFactory = cp => new SynolixLane(cp);
+            var lane = (SynolixLane)MsrLibKernel.GetLane(88, true);
+            MsrLibKernel.LaneFactory = factory;
+            MethodInfo onProgress = typeof(SynolixLane).Assembly.GetType("WelsaLor.Transactions.PaymentFlow.ProgressReportEventHandler")
+                .GetMethod("OnPaymentEvent", BindingFlags.Static | BindingFlags.NonPublic);
+            var ui = new AgentClient();
+            SusannaAgent.dispatcher = ui;
+            try
+            {
+                foreach (var step in new[] { MsrProgressReportStep.TapInsertSelectionNeeded, MsrProgressReportStep.TapSwipeSelectionNeeded })
+                {
+                    var e = MsrOperationEventArgs.Create(new MsrOperationEventFields { EventType = MsrEventType.ProgressReport, Progress = step });
+                    onProgress.Invoke(null, new object[] { lane, e });
+                }
+            }
+            finally
+            {
+                SusannaAgent.dispatcher = null;
+            }
+
+            Assert.Equal(new List<DeviceState> { DeviceState.CardTapOrInsertPrompt, DeviceState.CardTapOrSwipePrompt }, ui.States);
         }
     }
 }

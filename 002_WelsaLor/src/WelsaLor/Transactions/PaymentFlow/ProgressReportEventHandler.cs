@@ -92,16 +92,13 @@ namespace WelsaLor.Transactions.PaymentFlow
                     newState = DeviceState.CardSwipePrompt;
                     break;
                 case MsrProgressReportStep.TapSwipeSelectionNeeded:
-                    newState = DeviceState.CardTapOrInsertPrompt;
+                    newState = DeviceState.CardTapOrSwipePrompt;
                     break;
                 case MsrProgressReportStep.InsertSwipeSelectionNeeded:
                     newState = DeviceState.CardSwipeOrInsertPrompt;
                     break;
-                // The tap-or-insert selection step maps to the tap-or-swipe prompt, and the
-                // insert-or-swipe step above maps to the swipe-or-insert prompt. A change here
-                // alters what the cashier sees.
                 case MsrProgressReportStep.TapInsertSelectionNeeded:
-                    newState = DeviceState.CardTapOrSwipePrompt;
+                    newState = DeviceState.CardTapOrInsertPrompt;
                     break;
                 case MsrProgressReportStep.InsertTapSwipeSelectionNeeded:
                     newState = DeviceState.CardInsertTapOrSwipePrompt;
