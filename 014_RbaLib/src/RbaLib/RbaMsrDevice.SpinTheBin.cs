@@ -1053,12 +1053,12 @@ namespace RbaLib
             {
                 _paymentState.TACDefault = MsrLib.ChipTags.Formats.b.GetStringValue(card_tac_default);
             }
-            var card_tac_denial = cd[0xDF03];
+            var card_tac_denial = cd[0xDF04];
             if (card_tac_denial != null)
             {
                 _paymentState.TACDenial = MsrLib.ChipTags.Formats.b.GetStringValue(card_tac_denial);
             }
-            var card_tac_online = cd[0xDF03];
+            var card_tac_online = cd[0xDF05];
             if (card_tac_online != null)
             {
                 _paymentState.TACOnline = MsrLib.ChipTags.Formats.b.GetStringValue(card_tac_online);
