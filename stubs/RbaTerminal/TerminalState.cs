@@ -19,6 +19,8 @@ namespace RbaTerminal
         public const string VarTrack2 = "000407";
         public const string VarEncryptionStatus = "000414";
         public const string Var23xEncryptionStatus = "000395";
+        public const string Var23xServiceCode = "000394";
+        public const string Var23xCardNumber = "000398";
         public const string VarSigBlockCount = "000712";
         public const string VarSmidStatus = "000810";
         private const int SigBlockLength = 200;
@@ -234,13 +236,16 @@ namespace RbaTerminal
             PendingAuthNumber = null;
         }
 
-        /// <summary>Puts a presented card into the variables the driver reads after the 50. request.</summary>
+        /// <summary>Puts a presented card into the variables the driver reads after the 50. request or a card read.</summary>
         public void TakeCard(Card card)
         {
             Card = card;
             SwipeCount++;
             Variables[VarTrack1] = card.Track1 ?? "";
             Variables[VarTrack2] = card.Track2 ?? "";
+            Variables[Var23xCardNumber] = card.Pan ?? "";
+            int sep = card.Track2 != null ? card.Track2.IndexOf('=') : -1;
+            Variables[Var23xServiceCode] = sep >= 0 && card.Track2.Length >= sep + 8 ? card.Track2.Substring(sep + 5, 3) : "";
             Variables[VarCashBack] = card.CashbackCents.ToString(CultureInfo.InvariantCulture);
             char type = ForcedPaymentType != '\0' && ForcedPaymentType != '9' ? ForcedPaymentType : (card.Pin != null ? 'A' : 'B');
             Variables[VarPaymentType] = type.ToString();

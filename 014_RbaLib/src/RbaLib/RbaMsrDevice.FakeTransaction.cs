@@ -39,7 +39,7 @@ namespace RbaLib
 
             if (pan.Length >= 6)
             {
-                string bin = pan.Substring(4, 6);
+                string bin = pan.Substring(0, 6);
                 cardType = _binMap.GetCardType(bin, svcCode, _forceCardType, (_msrFallback != FallbackMode.NoFallback) || (flds.EntryMode == "rfid"), out hasChipOrContactlessData);
 
                 if ((_forceCardType == NO_FORCED_CARD_TYPE) || ((cardType == CHIP_CARD_TYPE) && (flds.EntryMode == "swiped")))

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using MsrLib;
 using MsrLib.Logging;
@@ -81,6 +82,48 @@ namespace Enterprise.Tests.RbaLib
                 lane.DetachDevice();
                 terminal.Join(5000);
                 File.Delete(cards);
+            }
+        }
+
+        [Fact]
+        public void SwipedCardWhoseBinTheCardTypeMapMarksAsChipIsSentBackToTheChipReader()
+        {
+            // The terminal's card type map (config 14/4) marks BIN 411111 as a chip card ('-').
+            var state = new global::RbaTerminal.TerminalState();
+            state.SetConfig("14", "4", "411111XXX-");
+            var sentBack = new ManualResetEvent(false);
+            Action<string> terminalLog = m => { if (m == "Rx: 87.100") sentBack.Set(); };
+            var cards = new global::RbaTerminal.CardSource(new StringReader(";4111111111111111=29121010000012300000?\n"), terminalLog);
+            var kernel = new MsrLibKernelImpl();
+            kernel.Logger = NullMsrLogger.NullLogger;
+            kernel.RegisterMsrDeviceFactory(new RbaMsrDeviceFactory(kernel));
+            MsrDeviceLane lane = kernel.GetLane(0, true);
+            lane.SetLaneOpen(true);
+            var attached = new ManualResetEvent(false);
+            lane.DeviceAttached += (s, e) => attached.Set();
+            var listener = new NetworkDeviceListener(IPAddress.Loopback, 0, "rba");
+            kernel.RegisterMsrDeviceEnumerator(listener);
+            var client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndPoint).Port) { NoDelay = true };
+            var terminal = new Thread(() => new global::RbaTerminal.Terminal(state, cards, terminalLog).Run(new global::RbaTerminal.RbaLink(client.GetStream(), terminalLog)));
+            terminal.IsBackground = true;
+            terminal.Start();
+            try
+            {
+                Assert.True(attached.WaitOne(60000), "the terminal was not attached");
+                // A keyed-entry sale runs on the driver's own card read (87.), after which the driver checks the BIN.
+                var options = new PaymentOptions { PaymentMode = PaymentMode.Purchase, Amount = 12.34m, TenderAmount = 12.34m, EnableCardReadEvent = true, ForcedEntryMode = "keyed" };
+                using (IMsrPaymentOperation op = lane.GetCurrentDevice().OpenPaymentOperation(options))
+                {
+                    op.Begin();
+                    Assert.True(sentBack.WaitOne(30000), "the swiped chip card was not sent back to the chip reader");
+                }
+            }
+            finally
+            {
+                kernel.UnregisterMsrDeviceEnumerator(listener);
+                lane.DetachDevice();
+                client.Close();
+                terminal.Join(5000);
             }
         }
     }
