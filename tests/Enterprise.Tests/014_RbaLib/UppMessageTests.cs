@@ -72,6 +72,15 @@ namespace Enterprise.Tests.RbaLib
         }
 
         [Fact]
+        public void EmvSetVariablesResponseIsToldApartFromSetTagData()
+        {
+            var setVariables = EmvSetVariablesResponse.Parse(Enc, Bytes("33.08.0000\x1C"), new LogShim());
+            var setTagData = EmvSetTagDataResponse.Parse(Enc, Bytes("33.09.0000\x1C"), new LogShim());
+
+            Assert.NotEqual(setTagData.MessageId, setVariables.MessageId);
+        }
+
+        [Fact]
         public void TermsAndConditionsResponseGivesTheExitKey()
         {
             // "25." + signature status '0' (ok) + FS + exit key '@' (accept).

@@ -16,12 +16,8 @@ namespace RbaLib.Upp.Messages
 		/// </summary>
 		private static readonly byte[] Prefix = RbaLib.Upp.Utilities.Utils.UppEncoding.GetBytes( "33.08." );
 
-		/// <summary>
-		/// This constructor reports UppMessageId.EmvSetTagData, the same ID the set-tag response
-		/// uses.
-		/// </summary>
 		public EmvSetVariablesResponse( EmvHeader header )
-			: base( UppMessageId.EmvSetTagData, header )
+			: base( UppMessageId.EmvSetVariables, header )
 		{
 		}
 

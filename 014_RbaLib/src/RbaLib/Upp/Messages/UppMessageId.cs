@@ -43,6 +43,7 @@ namespace RbaLib.Upp.Messages
         EmvAuthorizationRequest,
         EmvAuthorizationResponse,
         EmvAuthorizationConfirmation,
+        EmvSetVariables,
         EmvSetTagData,
         EmvGetTagData,
         EmvExternalAidSelectionNotification,
