@@ -72,6 +72,17 @@ namespace Enterprise.Tests.RbaLib
         }
 
         [Fact]
+        public void EmvStatusResponseGivesTheCardStatus()
+        {
+            // "33.01." + header (status 00, packet 0, only packet, FS) + transaction code 00 (purchase)
+            // + card status 'I' (inserted) + the other 32 status characters, '-' for none.
+            var parsed = UppMessageParser.ParseMessage(Enc, Bytes("33.01.0000\x1C" + "00I" + new string('-', 32)), new LogShim());
+
+            var status = Assert.IsType<EmvStatusResponse>(parsed);
+            Assert.Equal(EmvStatusResponse.EmvCardStatus.Inserted, status.CardStatus);
+        }
+
+        [Fact]
         public void EmvSetVariablesResponseIsToldApartFromSetTagData()
         {
             var setVariables = EmvSetVariablesResponse.Parse(Enc, Bytes("33.08.0000\x1C"), new LogShim());

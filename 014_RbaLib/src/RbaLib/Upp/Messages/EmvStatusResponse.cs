@@ -36,10 +36,10 @@ namespace RbaLib.Upp.Messages
         public EmvCardStatus CardStatus { get { return _cardStatus; } }
         public enum EmvCardStatus
         {
-            NotInserted,
-            Inserted,
-            Removed,
-            Unknown
+            Unknown,
+            NotInserted = '-',
+            Inserted = 'I',
+            Removed = 'R'
         }
 
         public bool EmvStarted { get { return _emvStarted; } }
