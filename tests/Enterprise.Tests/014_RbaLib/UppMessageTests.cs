@@ -72,7 +72,7 @@ namespace Enterprise.Tests.RbaLib
         }
 
         [Fact]
-        public void EmvStatusResponseGivesTheCardStatus()
+        public void EmvStatusResponseGivesTheCardAndAuthorisationStatus()
         {
             // "33.01." + header (status 00, packet 0, only packet, FS) + transaction code 00 (purchase)
             // + card status 'I' (inserted) + the other 32 status characters, '-' for none.
@@ -80,6 +80,9 @@ namespace Enterprise.Tests.RbaLib
 
             var status = Assert.IsType<EmvStatusResponse>(parsed);
             Assert.Equal(EmvStatusResponse.EmvCardStatus.Inserted, status.CardStatus);
+            Assert.Equal(EmvStatusResponse.EmvAuthResponseSent.NotReceived, status.AuthResponseReceived);
+            Assert.Equal(EmvStatusResponse.EmvConfirmationResponseSent.NotSent, status.ConfirmationResponseSent);
+            Assert.Equal(EmvStatusResponse.EmvCardCannotRead.ValidOrUndetected, status.CardCannotRead);
         }
 
         [Fact]

@@ -156,41 +156,33 @@ namespace RbaLib.Upp.Messages
         }
 
         public EmvAuthResponseSent AuthResponseReceived { get { return _authResponseReceived; } }
-        /// <summary>
-        /// Unlike the character-valued enums, these members are small integers 1 to 4. A status
-        /// byte holding a printable character will not equal them through the plain cast in Parse.
-        /// </summary>
         public enum EmvAuthResponseSent
         {
             Unknown,
-            NotReceived = 1,
-            Received = 2,
-            TerminalTimeout = 3,
-            HotNotAvailable = 4
+            NotReceived = '-',
+            Received = 'R',
+            TerminalTimeout = 'T',
+            HotNotAvailable = 'H'
         }
 
         public EmvConfirmationResponseSent ConfirmationResponseSent { get { return _confirmationResponseSent; } }
         public enum EmvConfirmationResponseSent
         {
             Unknown,
-            NotSent = 1,
-            Sent = 2,
-            FailedToSend = 3
+            NotSent = '-',
+            Sent = 'S',
+            FailedToSend = 'F'
         }
 
         public bool TransactionCancelled { get { return _transactionCancelled; } }
 
         public EmvCardCannotRead CardCannotRead { get { return _cardCannotRead; } }
-        /// <summary>
-        /// This enum is valued 1 to 3 rather than by characters, like EmvAuthResponseSent. Only a
-        /// raw byte of that value maps to a named member.
-        /// </summary>
         public enum EmvCardCannotRead
         {
             Unknown,
-            ValidOrUndetected = 1,
-            InvalidFallbackPermitted = 2,
-            InvalidNoFallback = 3
+            ValidOrUndetected = '-',
+            InvalidFallbackPermitted = 'I',
+            InvalidNoFallback = 'N'
         }
 
         public EmvCardOrAppBlocked CardOrApplicationBlocked { get { return _cardOrApplicationBlocked; } }
