@@ -17,6 +17,8 @@ namespace WelsaLor.SynolixConn
         const ulong POI_PROXY_MAGIC = 0x504F4950524F5859UL;
         const int POI_PROXY_MSGLEVEL_V1 = 1;
         const int POI_PROXY_MSGTYPE_INIT = 1;
+        // The init message, the only one, carries a handful of short settings; a longer one is refused.
+        const int POI_PROXY_MAX_MSG_LENGTH = 65536;
 
         internal PoiProxyClient(IMsrLogger logger, Stream s)
         {
@@ -83,7 +85,7 @@ namespace WelsaLor.SynolixConn
 
             var len = BitConverter.ToInt32(r.Data, 0);
 
-            if (len < 0)
+            if (len < 0 || len > POI_PROXY_MAX_MSG_LENGTH)
             {
                 _logger.LogMessage(MsrLogLevel.Error, "PoiProxyDeviceListener: Invalid msg length from client ({0})", len);
                 _s.Close();

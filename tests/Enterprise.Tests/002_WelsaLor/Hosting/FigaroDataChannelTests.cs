@@ -148,6 +148,27 @@ namespace Enterprise.Tests.WelsaLorHosting
         }
 
         [Fact]
+        public void HandshakeDeclaringAMessageFarLongerThanAnInitMessageIsRefused()
+        {
+            Connected(out TcpClient workstation, out NetworkStream figaro);
+            using (workstation)
+            using (figaro)
+            {
+                // Magic and a 1 MB payload size; the proxy closes the connection without reading on.
+                byte[] header = new byte[12];
+                BitConverter.GetBytes(0x504F4950524F5859UL).CopyTo(header, 0);
+                BitConverter.GetBytes(1 << 20).CopyTo(header, 8);
+                workstation.GetStream().Write(header, 0, header.Length);
+
+                var proxy = new PoiProxyClient(new NullLogger(), figaro);
+                proxy.Start();
+                workstation.ReceiveTimeout = 5000;
+                Assert.Equal(0, workstation.GetStream().Read(new byte[1], 0, 1));
+                Assert.False(proxy.Success);
+            }
+        }
+
+        [Fact]
         public void WorkstationGoingAwayLosesTheConnectionOnce()
         {
             Connected(out TcpClient workstation, out NetworkStream figaro);
