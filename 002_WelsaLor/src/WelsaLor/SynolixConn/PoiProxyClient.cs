@@ -118,7 +118,7 @@ namespace WelsaLor.SynolixConn
                 b = br.ReadByte();
             }
 
-            acc = acc | b;
+            acc = (acc << 7) | b;
             return acc;
         }
 

@@ -32,7 +32,8 @@ namespace Enterprise.Tests.WelsaLorHosting
         private const int NoReply = 2;
 
         // The workstation's handshake: magic, payload size, level, type, mflags, oflags, then
-        // the VLI-length-prefixed key/value strings.
+        // the VLI-length-prefixed key/value strings (7 bits a byte, high groups first with the
+        // top bit set; lengths under 16384 here).
         private static byte[] InitMessage(int mflags, params string[] keysAndValues)
         {
             var payload = new MemoryStream();
@@ -45,7 +46,9 @@ namespace Enterprise.Tests.WelsaLorHosting
             foreach (var s in keysAndValues)
             {
                 byte[] b = Encoding.UTF8.GetBytes(s);
-                bw.Write((byte)b.Length);
+                if (b.Length >= 128)
+                    bw.Write((byte)(0x80 | (b.Length >> 7)));
+                bw.Write((byte)(b.Length & 0x7F));
                 bw.Write(b);
             }
             bw.Flush();
@@ -144,6 +147,26 @@ namespace Enterprise.Tests.WelsaLorHosting
                 proxy.Start();
                 Assert.True(proxy.WaitUntilReady(5000));
                 Assert.False(proxy.Success);
+            }
+        }
+
+        [Fact]
+        public void HandshakeValueOfTwoHundredBytesIsReadWhole()
+        {
+            Connected(out TcpClient workstation, out NetworkStream figaro);
+            using (workstation)
+            using (figaro)
+            {
+                string token = new string('t', 200);
+                byte[] init = InitMessage(NoReply, "basicAuthToken", token, "workstationId", "WS1");
+                workstation.GetStream().Write(init, 0, init.Length);
+
+                var proxy = new PoiProxyClient(new NullLogger(), figaro);
+                proxy.Start();
+                Assert.True(proxy.WaitUntilReady(5000));
+                Assert.True(proxy.Success);
+                Assert.Equal(token, proxy.DeviceInfo["basicAuthToken"]);
+                Assert.Equal("WS1", proxy.DeviceInfo["workstationId"]);
             }
         }
 
