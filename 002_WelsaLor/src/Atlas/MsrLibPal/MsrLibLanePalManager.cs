@@ -802,6 +802,10 @@ namespace Atlas.MsrLibPal
                 throw new Exception("Already running PAL on this lane");
             }
 
+            // A caller's lock is held for every pass and released by the caller; a lock taken
+            // here lasts one pass.
+            ILaneLock callerLock = lockHandle;
+
             // Only PalDeviceChangedException leads to another pass. Every other exit path breaks
             // out after the first pass.
             for (int tryNo = 0; tryNo < 3; tryNo++) // try executing at most 3 times
@@ -940,7 +944,8 @@ namespace Atlas.MsrLibPal
                     // must run before the lock is disposed so it can reuse that lock.
                     HandleDeviceConfigurationCheck(lockHandle, out acquired, leaveOpen: false);
 
-                    if (lockHandle != null) lockHandle.Dispose();
+                    if (lockHandle != null && lockHandle != callerLock) lockHandle.Dispose();
+                    lockHandle = callerLock;
                 }
             }
         }

@@ -26,10 +26,12 @@ namespace Enterprise.Tests.WelsaLorPal
             {
             }
 
+            // Like the lane's own lock handle: owned until released.
             private sealed class HeldLock : ILaneLock
             {
-                public bool IsOwner { get { return true; } }
-                public void Dispose() { }
+                private bool _released;
+                public bool IsOwner { get { return !_released; } }
+                public void Dispose() { _released = true; }
             }
 
             protected override ILaneLock TryAcquireLaneLock(string name, int timeout) { return new HeldLock(); }
@@ -40,6 +42,17 @@ namespace Enterprise.Tests.WelsaLorPal
 
             public readonly List<PackageNotWrittenEventArgs> NotWritten = new List<PackageNotWrittenEventArgs>();
             protected override void OnPackageNotWritten(PackageNotWrittenEventArgs eventArgs) { NotWritten.Add(eventArgs); }
+
+            // Pushes that find another terminal on the lane as they start, as the adapter reports it.
+            public int DeviceChanges;
+            protected override void OnBeforeProfileExecute(IPalProfileExecutor exec)
+            {
+                if (DeviceChanges > 0)
+                {
+                    DeviceChanges--;
+                    throw new PalDeviceChangedException("old", "new");
+                }
+            }
         }
 
         private static MockMsrDevice CreateTerminal(string serial, Dictionary<string, byte[]> written)
@@ -99,6 +112,34 @@ namespace Enterprise.Tests.WelsaLorPal
                 Assert.Equal("hello", Encoding.ASCII.GetString(written["WELCOME.TXT"]));
                 Assert.Equal("1.0.0.3", db.GetInstalledVersion(deviceId, "welcome").Version.ToString());
             });
+        }
+
+        [Fact]
+        public void PushCutShortByADeviceChangeIsRetriedUnderANewLock()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "pal-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "welcome"));
+            File.WriteAllText(Path.Combine(dir, "profile.txt"), "welcome\n");
+            File.WriteAllText(Path.Combine(dir, "welcome", "manifest.dat"), "NAME=welcome\nVERSION=1.0.0.7\nENDHEADER\nifile WELCOME.TXT\n");
+            File.WriteAllText(Path.Combine(dir, "welcome", "WELCOME.TXT"), "hello");
+            var written = new Dictionary<string, byte[]>();
+            MockMsrDevice mock = CreateTerminal("PAL" + Guid.NewGuid().ToString("N").Substring(0, 8), written);
+            string deviceId = MsrLibPalDeviceAdapterFactory.GetPoiDeviceIdentifier(mock.DeviceInstance);
+            var db = new RegistryPalAgentDb();
+            try
+            {
+                var manager = new TestLanePalManager(mock.DeviceEndpoint, Path.Combine(dir, "profile.txt"), Path.Combine(dir, "device")) { DeviceChanges = 1 };
+
+                Assert.True(manager.ForceCheckNow(true, true, "test"));
+
+                Assert.Equal("hello", Encoding.ASCII.GetString(written["WELCOME.TXT"]));
+                Assert.Equal("1.0.0.7", db.GetInstalledVersion(deviceId, "welcome").Version.ToString());
+            }
+            finally
+            {
+                db.DeleteDeviceData(deviceId);
+                Directory.Delete(dir, true);
+            }
         }
 
         [Fact]
