@@ -143,6 +143,22 @@ namespace Enterprise.Tests.WelsaLorMessages
         }
 
         [Fact]
+        public void OlderResponseFormsCloneToACopyOfTheirOwnValues()
+        {
+            var opera = new WelsaLor.Compatibility.TransactionResponseOperaFigaro { Decision = "A", RequestId = "R-3" };
+            var operaCopy = opera.Clone();
+            Assert.NotSame(opera, operaCopy);
+            Assert.Equal("A", operaCopy.Decision);
+            Assert.Equal("R-3", operaCopy.RequestId);
+
+            var v1 = new WelsaLor.Compatibility.TransactionResponseV1 { Decision = "D", Message = "DECLINED" };
+            var v1Copy = v1.Clone();
+            Assert.NotSame(v1, v1Copy);
+            Assert.Equal("D", v1Copy.Decision);
+            Assert.Equal("DECLINED", v1Copy.Message);
+        }
+
+        [Fact]
         public void MalformedMessagesGiveAnErrorRequestWhoseReplyEncodes()
         {
             // Cobol: the required amount is not a number.

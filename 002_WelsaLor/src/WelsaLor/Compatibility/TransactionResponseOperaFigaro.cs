@@ -343,12 +343,11 @@ namespace WelsaLor.Compatibility
 
 		#region Everything below was needed to support First Data's EMV tags
 
-		public TransactionResponse Clone()
+		public TransactionResponseOperaFigaro Clone()
 		{
 			// MemberwiseClone is a shallow copy: strings and SigCapData are shared with the
-			// source, not duplicated. The cast to TransactionResponse only succeeds when the
-			// runtime object is of that type.
-			return ((TransactionResponse)this.MemberwiseClone());
+			// source, not duplicated.
+			return ((TransactionResponseOperaFigaro)this.MemberwiseClone());
 		}
 
         /// <summary>

@@ -333,9 +333,9 @@ namespace WelsaLor.Compatibility
             set { _sigCapData = value; }
         }
 
-        public TransactionResponse Clone()
+        public TransactionResponseV1 Clone()
         {
-            return (TransactionResponse)this.MemberwiseClone();
+            return (TransactionResponseV1)this.MemberwiseClone();
         }
     }
 }
