@@ -32,7 +32,8 @@ namespace Enterprise.Tests.WelsaLorHosting
         private const int NoReply = 2;
 
         // The workstation's handshake: magic, payload size, level, type, mflags, oflags, then
-        // the VLI-length-prefixed key/value strings.
+        // the VLI-length-prefixed key/value strings (7 bits a byte, high groups first with the
+        // top bit set; lengths under 16384 here).
         private static byte[] InitMessage(int mflags, params string[] keysAndValues)
         {
             var payload = new MemoryStream();
@@ -45,7 +46,9 @@ namespace Enterprise.Tests.WelsaLorHosting
             foreach (var s in keysAndValues)
             {
                 byte[] b = Encoding.UTF8.GetBytes(s);
-                bw.Write((byte)b.Length);
+                if (b.Length >= 128)
+                    bw.Write((byte)(0x80 | (b.Length >> 7)));
+                bw.Write((byte)(b.Length & 0x7F));
                 bw.Write(b);
             }
             bw.Flush();
@@ -143,6 +146,47 @@ namespace Enterprise.Tests.WelsaLorHosting
                 var proxy = new PoiProxyClient(new NullLogger(), figaro);
                 proxy.Start();
                 Assert.True(proxy.WaitUntilReady(5000));
+                Assert.False(proxy.Success);
+            }
+        }
+
+        [Fact]
+        public void HandshakeValueOfTwoHundredBytesIsReadWhole()
+        {
+            Connected(out TcpClient workstation, out NetworkStream figaro);
+            using (workstation)
+            using (figaro)
+            {
+                string token = new string('t', 200);
+                byte[] init = InitMessage(NoReply, "basicAuthToken", token, "workstationId", "WS1");
+                workstation.GetStream().Write(init, 0, init.Length);
+
+                var proxy = new PoiProxyClient(new NullLogger(), figaro);
+                proxy.Start();
+                Assert.True(proxy.WaitUntilReady(5000));
+                Assert.True(proxy.Success);
+                Assert.Equal(token, proxy.DeviceInfo["basicAuthToken"]);
+                Assert.Equal("WS1", proxy.DeviceInfo["workstationId"]);
+            }
+        }
+
+        [Fact]
+        public void HandshakeDeclaringAMessageFarLongerThanAnInitMessageIsRefused()
+        {
+            Connected(out TcpClient workstation, out NetworkStream figaro);
+            using (workstation)
+            using (figaro)
+            {
+                // Magic and a 1 MB payload size; the proxy closes the connection without reading on.
+                byte[] header = new byte[12];
+                BitConverter.GetBytes(0x504F4950524F5859UL).CopyTo(header, 0);
+                BitConverter.GetBytes(1 << 20).CopyTo(header, 8);
+                workstation.GetStream().Write(header, 0, header.Length);
+
+                var proxy = new PoiProxyClient(new NullLogger(), figaro);
+                proxy.Start();
+                workstation.ReceiveTimeout = 5000;
+                Assert.Equal(0, workstation.GetStream().Read(new byte[1], 0, 1));
                 Assert.False(proxy.Success);
             }
         }
