@@ -528,16 +528,16 @@ namespace MsrLib
             return GetTagInfo(true).GetBinValue(this);
         }
 
-        ///<summary>Parses out the item data as a binary integer value.</summary>
+        ///<summary>Parses out the item data as a binary integer value, divided by 10^exponent.</summary>
         ///<remarks>Requires that calling code knows that the parsed value is a
         ///binary numeric value.  Currently C# only provides for signed integer
         ///values, so this function works in those terms using a 4-byte integer,
         ///and will fail if presented with a value larger than a signed 4-byte
         ///integerr value.</remarks>
         /// <exception cref="NotSupportedException">tag does not provide a known translation to a number</exception>
-        public int GetBinValue(int exponent)
+        public decimal GetBinValue(int exponent)
         {
-            return GetTagInfo(true).GetBinValue(this);
+            return GetTagInfo(true).GetBinValue(this, exponent);
         }
     }
 }

@@ -34,6 +34,12 @@ namespace Enterprise.Tests.RbaLib
         }
 
         [Fact]
+        public void BinaryValueIsScaledByTheExponent()
+        {
+            Assert.Equal(12.34m, new ChipDataElement(0x81, new byte[] { 0x00, 0x00, 0x04, 0xD2 }).GetBinValue(2));
+        }
+
+        [Fact]
         public void LongFormLengthsAndBrokenInput()
         {
             var value = new byte[200];
