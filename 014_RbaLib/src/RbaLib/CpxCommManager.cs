@@ -623,6 +623,7 @@ namespace RbaLib
                             if (ch == 0x2E)
                             {
                                 _readState = ReadMessageState.WaitFxLength1;
+                                _fxTimeoutTime = Environment.TickCount + MidMessageTimeout;
                                 _curMessage.Add(ch);
                                 continue;
                             }
@@ -636,7 +637,6 @@ namespace RbaLib
                         case ReadMessageState.WaitFxLength1:
                             _fxPayloadLeft = ch << 8;
                             _readState = ReadMessageState.WaitFxLength2;
-                            _fxTimeoutTime = Environment.TickCount + MidMessageTimeout;
                             _curMessage.Add(ch);
                             continue;
 

@@ -71,5 +71,32 @@ namespace Enterprise.Tests.RbaLib
                 Assert.True(pump.Join(5000));
             }
         }
+
+        [Fact]
+        public void ReadEndingAfterTheF0HeaderKeepsTheMessage()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var terminal = new TcpClient())
+            {
+                terminal.Connect((IPEndPoint)listener.LocalEndpoint);
+                var comm = new CpxCommManager(NullMsrLogger.NullLogger, new TeliumNetworkStream(new SocketDevice(listener.AcceptSocket())));
+                listener.Stop();
+                byte[] received = null;
+                var got = new SemaphoreSlim(0);
+                comm.MessageReceived = (sender, message) => { received = message; got.Release(); };
+                new Thread(() => comm.PumpInput()) { IsBackground = true }.Start();
+
+                byte[] f0 = { (byte)'F', (byte)'0', (byte)'.', 0x00, 0x01, 0x41 };
+                byte[] frame = Frame(f0);
+                NetworkStream wire = terminal.GetStream();
+                wire.Write(frame, 0, 4);
+                Thread.Sleep(200);
+                wire.Write(frame, 4, frame.Length - 4);
+
+                Assert.True(got.Wait(5000));
+                Assert.Equal(f0, received);
+            }
+        }
     }
 }
