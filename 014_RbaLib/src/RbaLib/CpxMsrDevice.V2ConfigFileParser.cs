@@ -267,6 +267,10 @@ namespace RbaLib
                         case "aid":
                             ProcessAidEntry(entry);
                             break;
+                        case "strings":
+                            if (entry.EntryType == IniEntryType.Entry)
+                                cfg.AddString((int)ParseLanguageCode(entry.SectionName), entry.Key, entry.Value);
+                            break;
                     }
                 }
                 catch (Exception ex)

@@ -1,3 +1,8 @@
+using System;
+using System.IO;
+using System.Reflection;
+using MsrLib;
+using RbaLib;
 using ZalroNo;
 using Xunit;
 
@@ -38,6 +43,17 @@ namespace Enterprise.Tests.RbaLib
 
             Assert.Equal("EMV AdditionalTerminalCapabilities field does not support Debit Cashback", ex.Message);
             Assert.Equal("E0F8C8", config.EMV.TerminalCapabilities);
+        }
+
+        [Fact]
+        public void StringsSectionOfTheConfigFileIsLoaded()
+        {
+            var cfg = new CpxMsrDevice.DeviceConfiguration();
+            Type type = typeof(CpxMsrDevice).GetNestedType("V2ConfigFileParser", BindingFlags.NonPublic);
+            object parser = Activator.CreateInstance(type, cfg);
+            IniFileParser.Parse(new StringReader("[Strings:fr]\nTotal=Montant\n"), e => type.GetMethod("ProcessIniEntry").Invoke(parser, new object[] { e }));
+
+            Assert.Equal("Montant", cfg.ResolveString(1, "Total", null));
         }
 
         [Fact]
