@@ -419,7 +419,7 @@ namespace RamLib
 				else
 				{
 					int len = Data.Length + 1;
-					byte[] buffer = new byte[len + 6];
+					byte[] buffer = new byte[len + 5];
 					buffer[0] = 255;
 					buffer[1] = Instruction;
 					buffer[2] = Param1;

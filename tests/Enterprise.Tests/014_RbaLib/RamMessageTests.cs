@@ -46,6 +46,12 @@ namespace Enterprise.Tests.RbaLib
         }
 
         [Fact]
+        public void FileCommandFrameEndsWithItsData()
+        {
+            Assert.Equal(new byte[] { 0xFF, 0x80, 0x08, 0x03, 0x00, 0x07, (byte)'a', (byte)'b' }, RamMsrDevice.StandardRamCommands.ReadFile("ab").ToBytes());
+        }
+
+        [Fact]
         public void AidWithoutItsOwnAppVersionTakesTheTerminalDefault()
         {
             var ram = (RamMsrDevice)FormatterServices.GetUninitializedObject(typeof(RamMsrDevice));
