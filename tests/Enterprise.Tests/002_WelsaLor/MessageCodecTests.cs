@@ -127,7 +127,7 @@ namespace Enterprise.Tests.WelsaLorMessages
 
             var response = new TransactionResponse
             {
-                Decision = "A", RequestId = "R-2", ApprovedAmount = 20.00m, SigCaptured = true,
+                Decision = "A", RequestId = "R-2", ApprovedAmount = 20.00m, SigCaptured = true, CardTypeCode = 2,
                 Token = "9411111111111111", ExpiryDate = "1227", CardIssuerName = "VISA",
             };
             var ms = new MemoryStream();
@@ -136,6 +136,7 @@ namespace Enterprise.Tests.WelsaLorMessages
 
             object rspCookie;
             var decoded = (TransactionResponse)codec.Decode(ms.ToArray(), out rspCookie);
+            Assert.Equal(2, decoded.CardTypeCode);
             Assert.True(decoded.SigCaptured);
             Assert.Equal("9411111111111111", decoded.Token);
             Assert.Equal("1227", decoded.ExpiryDate);

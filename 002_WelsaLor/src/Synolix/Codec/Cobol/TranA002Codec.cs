@@ -61,9 +61,8 @@ namespace Synolix.Codec.Cobol
             w.WriteString(MaskedCardNumber19, a.MaskedCardNumber);
             // The approval code is cut to 6 characters to fit its field.
             w.WriteStringTrunc(ApprovalCode, a.ApprovalCode);
-            // The card type code is not encoded; the field is always
-            // written as "000".
-            w.WriteString(CardType3, "000");
+            // The card type code is zero-filled to its 3 digits.
+            w.WriteInteger(CardType3, a.CardTypeCode);
             // Signature capture goes out as a single 'Y' or 'N'.
             w.WriteChar(SigCaptured, a.SigCaptured ? 'Y' : 'N');
             // The reserved field is written as 19 blank characters.
