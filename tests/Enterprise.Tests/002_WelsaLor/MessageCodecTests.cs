@@ -92,7 +92,7 @@ namespace Enterprise.Tests.WelsaLorMessages
             {
                 Decision = "A", ErrorCode = "100", Message = "APPROVED",
                 RequestId = "R-1", ApprovedAmount = 12.50m, AccountBalance = 87.25m,
-                MaskedCardNumber = "XXXXXXXXXXXX1111", ApprovalCode = "OK123456",
+                MaskedCardNumber = "XXXXXXXXXXXX1111", ApprovalCode = "OK123456", CardTypeCode = 1,
             };
             var ms = new MemoryStream();
             codec.Encode(ms, response, cookie);
@@ -109,6 +109,7 @@ namespace Enterprise.Tests.WelsaLorMessages
             Assert.Equal("XXXXXXXXXXXX1111", decoded.MaskedCardNumber);
             // The approval code field is 6 wide; the longer code is cut.
             Assert.Equal("OK1234", decoded.ApprovalCode);
+            Assert.Equal(1, decoded.CardTypeCode);
         }
 
         [Fact]

@@ -36,8 +36,7 @@ namespace Synolix.Codec.Cobol
             a.ApprovedAmount = r.ReadDecimal(ApprovedAmount);
             a.MaskedCardNumber = r.ReadString(MaskedCardNumber19);
             a.ApprovalCode = r.ReadString(ApprovalCode);
-            // On decoding, the card type is parsed as an integer, but Encode always sends "000",
-            // so a round trip gives 0.
+            // On decoding, the card type is parsed as an integer.
             a.CardTypeCode = r.ReadInteger(CardType3);
 
             return a;
@@ -53,9 +52,8 @@ namespace Synolix.Codec.Cobol
             w.WriteString(MaskedCardNumber19, a.MaskedCardNumber);
             // The approval code is cut to 6 characters instead of overflowing the field.
             w.WriteStringTrunc(ApprovalCode, a.ApprovalCode);
-            // The card type code is not encoded; the field is always
-            // written as "000".
-            w.WriteString(CardType3, "000");
+            // The card type code is zero-filled to its 3 digits.
+            w.WriteInteger(CardType3, a.CardTypeCode);
         }
     }
 }
