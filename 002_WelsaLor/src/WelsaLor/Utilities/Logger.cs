@@ -28,7 +28,7 @@ namespace WelsaLor.Utilities
         /// </summary>
         private Dictionary<string, string> attributes = new Dictionary<string, string>();
         private MsrLogLevel _logLevel = MsrLogLevel.Debug;
-        public MsrLogLevel LogLevel { get { return _logLevel; } }
+        public MsrLogLevel LogLevel { get { return _logLevel; } internal set { _logLevel = value; } }
         public bool DontLog { get; set; }
         public string LogType { get; set; }
         StreamWriter sw;
@@ -491,13 +491,13 @@ namespace WelsaLor.Utilities
         {
             LogMessage(message, type, new string[] { }, contents);
         }
-        public void LogMessage(LogEntry message, string type, string[] attributes, string contents)
+        public void LogMessage(LogEntry message, string type, string[] attributes, string contents, MsrLogLevel level = MsrLogLevel.Debug)
         {
             if (type == "Critical")
                 WriteEventLog(contents, EventLogEntryType.Error);
             if (message == null)
             {
-                message = new LogEntry(type);
+                message = new LogEntry(type) { LogLevel = level };
                 message.AddAttributes(attributes);
                 message.LogMessage(contents);
                 EndMessage(message);
@@ -516,7 +516,7 @@ namespace WelsaLor.Utilities
         public void LogMessage(MsrLogLevel level, string contents)
         {
             if (WillLog(level))
-                LogMessage((LogEntry)null, level == MsrLogLevel.Debug ? "Info": level.ToString(), contents);
+                LogMessage((LogEntry)null, level == MsrLogLevel.Debug ? "Info": level.ToString(), new string[] { }, contents, level);
         }
         public void LogMessage(MsrLogLevel level, string format, params object[] parms)
         {

@@ -1,6 +1,9 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Xml;
 using Freeway.Clients.SoapWebReference;
+using MsrLib.Logging;
 using WelsaLor.Utilities;
 using Xunit;
 
@@ -79,6 +82,19 @@ namespace Enterprise.Tests.WelsaLorLogging
 
             Assert.Contains("holder=\"********\"", logged);
             Assert.Contains("<accountNumber>4111111111111111</accountNumber>", logged);
+        }
+
+        [Fact]
+        public void AnErrorLoggedByLevelUnderAnInfoThresholdIsWritten()
+        {
+            var seen = new List<string>();
+            using (var logger = new Logger(false) { LogThreshold = MsrLogLevel.Information })
+            {
+                logger.AddSink((ev, l) => { lock (seen) seen.Add(ev.message); });
+                logger.LogMessage(MsrLogLevel.Error, "reader lost");
+                SpinWait.SpinUntil(() => { lock (seen) return seen.Count > 0; }, 5000);
+            }
+            Assert.Contains("reader lost", Assert.Single(seen));
         }
     }
 }
