@@ -10,6 +10,7 @@ using FreewayGateway;
 using MsrLib;
 using MsrLib.Logging;
 using MsrLib.Mock;
+using MsrLib.SigCap;
 using WelsaLor;
 using WelsaLor.PoiDrivers;
 using WelsaLor.TransFlow;
@@ -26,7 +27,8 @@ namespace Enterprise.Tests.FreewaySusannaService
         /// <summary>The gateway's side: approves every authorisation and counts them.</summary>
         private class ApprovingGateway : AlsaNiaProcessor
         {
-            public int Authorized;
+            public int Authorized, SigCaps;
+            public readonly ManualResetEventSlim FollowedUp = new ManualResetEventSlim();
 
             public PaymentProcessorResponseData Authorize(PaymentStateData psd, CardSwipeEvents e, bool allowSaf, bool forceOffline)
             {
@@ -43,8 +45,8 @@ namespace Enterprise.Tests.FreewaySusannaService
             public PaymentProcessorResponseData ApproveOffline(PaymentReferralResult referralResult, bool forceOffline) => throw new NotSupportedException();
             public PaymentProcessorResponseData PosStoreApproveOffline(PaymentReferralResult referralResult, bool useEmvChipApproval) => throw new NotSupportedException();
             public PaymentProcessorResponseData Abort(string reversalReasonCode, string decisionCode, string errorCode, string errorMessage) => throw new NotSupportedException();
-            public void Followup() { }
-            public void UpdateFollowupSigCap(string signature) { }
+            public void Followup() => FollowedUp.Set();
+            public void UpdateFollowupSigCap(string signature) => SigCaps++;
             public void UpdateFollowupMsrResults(MsrOperationEventArgs e, bool supportsOfflineChipApproval) { }
             public void UpdateOfflineChipData(CardSwipeEvents e) { }
             public bool DidTransaction => Authorized > 0;
@@ -58,6 +60,12 @@ namespace Enterprise.Tests.FreewaySusannaService
         {
             public Task<PaymentReferralResult> CallForAuthorizationAsync(PaymentDriverEvent referralData, CancellationToken cancellationToken) => throw new NotSupportedException();
             public Task<SignatureResult> VerifySignatureAsync(PaymentDriverEvent verifySignatureData, CancellationToken cancellationToken) => throw new NotSupportedException();
+        }
+
+        private class SigningPos : AlsaNiaDriverCallbacks
+        {
+            public Task<PaymentReferralResult> CallForAuthorizationAsync(PaymentDriverEvent referralData, CancellationToken cancellationToken) => throw new NotSupportedException();
+            public Task<SignatureResult> VerifySignatureAsync(PaymentDriverEvent verifySignatureData, CancellationToken cancellationToken) => Task.FromResult(SignatureResult.Accepted);
         }
 
         [Fact]
@@ -95,6 +103,29 @@ namespace Enterprise.Tests.FreewaySusannaService
             Assert.NotNull(result.Result);
             Assert.Equal(PaymentDriverEventType.PaymentApproved, result.Result.EventType);
             Assert.True(result.Result.PaymentResponseData.IsApproved);
+        }
+
+        [Fact]
+        public void ASignatureTheTerminalSendsWithTheCompletedPaymentGoesToTheGatewayOnce()
+        {
+            MsrLibKernel.GetLane(11, true).SetLaneOpen(true);
+            MockMsrDevice mock = MsrLibKernel.CreateMockDevice(11, new MsrDeviceProperties { DevicePath = "MOCKLANE11" });
+            mock.ContinuePayment += (s, e) => mock.RaiseAuthorizeEvent(new MockOperationEventData());
+            mock.AuthorizeCompleted += (s, e) =>
+            {
+                var done = new MockOperationEventData { Result = MsrOperationResult.Success, SigCapData = new SimpleSigCapData(new[] { new SigCapPoint(1, 2) }) };
+                done._data.OperationComplete = true;
+                mock.RaisePaymentCompleteEvent(done);
+            };
+            var gateway = new ApprovingGateway();
+            new MsrLibPaymentDriver(mock.DeviceInstance, gateway).RunPaymentAsync(
+                new PaymentDriverPaymentOptions { PaymentMode = PaymentMode.Purchase, Amount = 12.34m }, new SigningPos());
+            var card = new MockOperationEventData();
+            card._data.Track2 = (SecretString)";4111111111111111=29121010000012300000?";
+            mock.RaiseCardReadEvent(card);
+
+            Assert.True(gateway.FollowedUp.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Equal(1, gateway.SigCaps);
         }
 
         [Fact]

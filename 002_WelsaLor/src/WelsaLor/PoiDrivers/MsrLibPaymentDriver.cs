@@ -948,9 +948,15 @@ namespace WelsaLor.PoiDrivers
 
             if (e.SigCapData != null)
             {
+                // A verification run here submits an accepted signature itself. Only a signature
+                // verified before this event is submitted here, unless the POS stored the payment.
+                bool verifiedBefore = _signatureEventState == SignatureEventState.AlreadyVerified;
                 HandleSignatureEvent(e);
-                var data = new SigCapDataEncoding308200().Encode(e.SigCapData);
-                _gateway.UpdateFollowupSigCap(Convert.ToBase64String(data));
+                if (verifiedBefore && _paymentStateData.ReferralResult?.Status != PaymentReferralStatus.PosStored)
+                {
+                    var data = new SigCapDataEncoding308200().Encode(e.SigCapData);
+                    _gateway.UpdateFollowupSigCap(Convert.ToBase64String(data));
+                }
             }
             else if (_signatureEventState != SignatureEventState.AlreadyVerified
                 && !_paymentRequest.SuppressSignature && e.SignatureRequired == true)
