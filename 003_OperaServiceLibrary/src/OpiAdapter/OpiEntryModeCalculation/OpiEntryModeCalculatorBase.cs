@@ -16,8 +16,8 @@ namespace OperaServiceLibrary.OpiAdapter.OpiEntryModeCalculation
             get {
                 if (_opiSuppressSignatureCheck == null)
                 {
-                    // Defaults to true, so signature and PIN detail is stripped unless the setting
-                    // turns it off.
+                    // Defaults to true, so signature detail is stripped unless the setting turns it
+                    // off.
                     _opiSuppressSignatureCheck =
                         WelsaLor.Utilities.ConfigurationManagerEx.GetBooleanSetting("Opi.SuppressSignatureCheck", true);
                 }

@@ -77,14 +77,15 @@ namespace OperaServiceLibrary.OpiAdapter.OpiEntryModeCalculation
                     break;
             }
 
-            // With suppression on, signature-verified modes drop to their NoCVM form. EMV PIN
-            // verification also drops to ICC_NoCVM, but swiped PIN verification is kept. Modes not
-            // listed stay unchanged.
+            // With suppression on, signature-verified modes drop to their NoCVM form. PIN
+            // verification is kept, as in the swipe and contactless modes. Modes not listed stay
+            // unchanged.
             if (OpiSuppressSignatureCheck)
             {
                 switch (controllerEntryMode)
                 {
                     case EntryMode.SwipingWithPIN_PINVerification:
+                    case EntryMode.EMV_PINVerification:
                     case EntryMode.Swiping_NoCVM:
                     case EntryMode.Manual_NoCVM:
                         break;
@@ -92,7 +93,6 @@ namespace OperaServiceLibrary.OpiAdapter.OpiEntryModeCalculation
                         controllerEntryMode = EntryMode.ProximityViaICC_NoCVM;
                         break;
                     case EntryMode.EMV_SignatureVerification:
-                    case EntryMode.EMV_PINVerification:
                         controllerEntryMode = EntryMode.ICC_NoCVM;
                         break;
                     case EntryMode.ProximityViaMagneticStripe_SignatureVerification:

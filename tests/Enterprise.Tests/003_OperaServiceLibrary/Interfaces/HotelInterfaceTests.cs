@@ -150,6 +150,14 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
         }
 
         [Fact]
+        public void OpiEntryMode62KeepsAChipPinVerificationWhenSignaturesAreSuppressed()
+        {
+            var chipWithPin = new WelsaLor.POSResponse { EntryMode = "icc", PinVerified = true };
+            Assert.Equal(global::OperaServiceLibrary.OpiAdapter.EntryMode.EMV_PINVerification,
+                new global::OperaServiceLibrary.OpiAdapter.OpiEntryModeCalculation.OpiEntryMode_6_2_Calculator().Calculate(chipWithPin));
+        }
+
+        [Fact]
         public void MiSaleIsApprovedWithTheGatewaysAuthorizationCode()
         {
             var rsp = Post("/MI/", "<TVMGW vid=\"1\" sys=\"PMS\"><Site>S1</Site><Lane>L1</Lane><POSTranID>MI0001</POSTranID>" +
