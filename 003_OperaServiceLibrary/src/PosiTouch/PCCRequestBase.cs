@@ -200,7 +200,7 @@ namespace OperaServiceLibrary.PosiTouch
         {
             PosiTouchPOSRequest fccrequest = new PosiTouchPOSRequest();
             fccrequest.request = new POSRequest();
-            fccrequest.request.AllowPartial = "Y";
+            fccrequest.request.AllowPartial = this.AllowPartial ? "Y" : "N";
             fccrequest.request.ChargeAmount = this.TotalAmount;
             fccrequest.PosiTouchRequestID = this.ReferenceNumber;
             fccrequest.PosiTouchToken = this.TokenNumber;

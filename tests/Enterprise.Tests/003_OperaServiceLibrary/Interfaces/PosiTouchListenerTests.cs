@@ -59,5 +59,13 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
                 }
             }
         }
+
+        [Fact]
+        public void ASaleWhoseSubtypeLacksThePartialBitAsksForNoPartialApproval()
+        {
+            var sale = new PCCCreditMessage(new PCCMessage(new[] { "&UM4", "3", "1", "0", "1", ";4111111111111111=3012?", "", "12.50", "", "1", "",
+                "00010002", "0611", "1405", "1", "", "INV1", "0", "", "", "" }));
+            Assert.Equal("N", sale.CreateFCCRequest().request.AllowPartial);
+        }
     }
 }
