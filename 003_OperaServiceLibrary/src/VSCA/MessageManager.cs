@@ -808,7 +808,7 @@ namespace OperaServiceLibrary.VSCA
                         // Only an approved financial result is saved as the last payment. Any
                         // event after it clears _newPayment, but _lastPayment has already been
                         // saved.
-                        if (_checkDuplicatePayment)
+                        if (_checkDuplicatePayment && pmtResponse.ResultCode == 4)
                         {
                             _lastPayment.Copy(_newPayment);
                             _lastPayment.response = pmtResponse;

@@ -30,6 +30,7 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
         private readonly FCCServer _poi;
         private readonly int _port = FreePort();
         private readonly List<string> _actions = new List<string>();
+        private string _eventError;
 
         public VscaDynamicPoiTests()
         {
@@ -75,7 +76,11 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
                 {
                     case "beginTrans": rsp = _t._lane.DispatchBeginTrans(Read<BeginTransRequest>(ctx)); break;
                     case "updateDisplay": rsp = _t._lane.DispatchUpdateDisplay(Read<UpdateDisplayRequest>(ctx)); break;
-                    case "waitEvent": rsp = _t._lane.DispatchWaitEvent(Read<WaitEventRequest>(ctx)); break;
+                    case "waitEvent":
+                        var waited = _t._lane.DispatchWaitEvent(Read<WaitEventRequest>(ctx));
+                        waited.ErrorCode = _t._eventError ?? waited.ErrorCode;
+                        rsp = waited;
+                        break;
                     case "endPayment": rsp = _t._lane.DispatchEndPayment(Read<EndPaymentRequest>(ctx)); break;
                     case "endTrans": rsp = _t._lane.DispatchEndTrans(Read<EndTransRequest>(ctx)); break;
                     case "beginRead":
@@ -117,24 +122,35 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
             }
         }
 
-        // Runs once 002 has two one-line mends (another part's folder): POSRequest's
-        // ShouldSerializeReceiptFormat leaves the XmlIgnore'd unspecified format out (writing it
-        // throws), and CreateAcceptResponse sets ErrorCode "0", which VSCA reads as success.
-        [Fact]
-        public void ACaptureReadsTheCardOnTheLaneAndAnswersTheRegisterWithTheApproval()
+        private MessageManager StartedRegister()
         {
             var logger = new WelsaLor.Utilities.Logger(false);
             var register = new MessageManager(logger, "S1", "T1", "1", IPAddress.Parse("10.1.2.3"), new PosResponseMap(logger, null));
             // The register's Direct-POI URL (VSCA.DPOI.URL) points at the lane of this test.
             typeof(MessageManager).GetField("_dynamicPOI", BindingFlags.NonPublic | BindingFlags.Instance)
                 .SetValue(register, new DynamicPoi(logger, "S1", "T1", "1", "VSCA test", "http://127.0.0.1:" + _port + "/poi/"));
+            Assert.Contains("<RESULT>OK</RESULT>", Send(register, "SESSION", "START", "<INVOICE>INV9</INVOICE>"));
+            return register;
+        }
 
-            string started = register.HandleRequest("<TRANSACTION><FUNCTION_TYPE>SESSION</FUNCTION_TYPE><COMMAND>START</COMMAND><COUNTER>1</COUNTER><INVOICE>INV9</INVOICE></TRANSACTION>");
+        private static string Send(MessageManager register, string function, string command, string fields)
+        {
+            string rsp = register.HandleRequest("<TRANSACTION><FUNCTION_TYPE>" + function + "</FUNCTION_TYPE><COMMAND>" + command +
+                "</COMMAND><COUNTER>2</COUNTER>" + fields + "</TRANSACTION>");
             register.RequestComplete();
-            Assert.Contains("<RESULT>OK</RESULT>", started);
+            return rsp;
+        }
 
-            string paid = register.HandleRequest("<TRANSACTION><FUNCTION_TYPE>PAYMENT</FUNCTION_TYPE><COMMAND>CAPTURE</COMMAND><COUNTER>2</COUNTER><TRANS_AMOUNT>12.34</TRANS_AMOUNT></TRANSACTION>");
-            register.RequestComplete();
+        private const string Amount = "<TRANS_AMOUNT>12.34</TRANS_AMOUNT>";
+
+        // Runs once 002 has two one-line mends (another part's folder): POSRequest's
+        // ShouldSerializeReceiptFormat leaves the XmlIgnore'd unspecified format out (writing it
+        // throws), and CreateAcceptResponse sets ErrorCode "0", which VSCA reads as success.
+        [Fact]
+        public void ACaptureReadsTheCardOnTheLaneAndAnswersTheRegisterWithTheApproval()
+        {
+            var register = StartedRegister();
+            string paid = Send(register, "PAYMENT", "CAPTURE", Amount);
             Assert.Contains("<RESULT>CAPTURED</RESULT>", paid);
             Assert.Contains("<RESULT_CODE>4</RESULT_CODE>", paid);
             Assert.Contains("<AUTH_CODE>AP1234</AUTH_CODE>", paid);
@@ -145,6 +161,19 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
             Assert.Contains("<INVOICE>INV9</INVOICE>", paid);
             lock (_actions)
                 Assert.Equal(new[] { "beginTrans", "updateDisplay", "beginRead", "waitEvent", "beginPayment", "waitEvent" }, _actions.GetRange(0, 6).ToArray());
+        }
+
+        // The lane's answers carry an error code, so the capture is declined; with the duplicate
+        // check on, the same card and amount tried again are paid, not refused as a duplicate.
+        [Fact]
+        public void ACaptureRetriedAfterADeclineIsPaid()
+        {
+            var register = StartedRegister();
+            typeof(MessageManager).GetField("_checkDuplicatePayment", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(register, true);
+            _eventError = "5";
+            Assert.Contains("<RESULT>DECLINED</RESULT>", Send(register, "PAYMENT", "CAPTURE", Amount));
+            _eventError = null;
+            Assert.Contains("<RESULT>CAPTURED</RESULT>", Send(register, "PAYMENT", "CAPTURE", Amount));
         }
     }
 }
