@@ -772,7 +772,18 @@ namespace OperaServiceLibrary.VSCA
             List<WaitEventResponse> waitResponses = _dynamicPOI.BeginPayment(invoice, MerchantRefCode, amount, trxnMode, suppressSignature);
             CurrentState = States.PaymentResults;
 
-            string xml = CreateDpoalsaNiaResponse(pmtResponse, waitResponses);
+            string xml;
+            try
+            {
+                xml = CreateDpoalsaNiaResponse(pmtResponse, waitResponses);
+            }
+            finally
+            {
+                // Results that failed to build, or set no outcome, must not stay in
+                // PaymentResults, where RaiseAbort would wait for ever.
+                if (CurrentState == States.PaymentResults)
+                    CurrentState = States.PaymentDeclineError;
+            }
             // EndPayment runs after the response is built, including any update of the approved
             // amount shown on the device.
             _dynamicPOI.EndPayment();

@@ -31,6 +31,7 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
         private readonly int _port = FreePort();
         private readonly List<string> _actions = new List<string>();
         private string _eventError;
+        private TransactionEventType _paymentEvent = TransactionEventType.PaymentApproved;
 
         public VscaDynamicPoiTests()
         {
@@ -92,7 +93,7 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
                         rsp = _t._lane.DispatchBeginPayment(payment);
                         // The gateway's sale is made from the template: it approves the template's amount.
                         var reply = new POSResponse { Decision = "A", ApprovalCode = "AP1234", ApprovedAmount = payment.Template.POSRequest.ChargeAmount ?? 0m, RequestId = "RQ77", TransactionId = "5150", CardType = "visa" };
-                        _t._lane.PostEventFromUI(new TransactionEvent(TransactionEventType.PaymentApproved, new TransactionEventData
+                        _t._lane.PostEventFromUI(new TransactionEvent(_t._paymentEvent, new TransactionEventData
                         {
                             Card = Card,
                             PaymentResponse = new PaymentResponseData { ServerResponse = new ServerResponseData(reply) }
@@ -174,6 +175,19 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
             Assert.Contains("<RESULT>DECLINED</RESULT>", Send(register, "PAYMENT", "CAPTURE", Amount));
             _eventError = null;
             Assert.Contains("<RESULT>CAPTURED</RESULT>", Send(register, "PAYMENT", "CAPTURE", Amount));
+        }
+
+        // The lane has no completeReferral, so building the results of a referral throws; a
+        // FINISH after that still ends the session.
+        [Fact]
+        public void AFinishAfterTheResultsOfAPaymentFailedEndsTheSession()
+        {
+            var register = StartedRegister();
+            _paymentEvent = TransactionEventType.PaymentReferral;
+            Assert.Contains("INTERNAL_ERROR", Send(register, "PAYMENT", "CAPTURE", Amount));
+            var finish = System.Threading.Tasks.Task.Run(() => Send(register, "SESSION", "FINISH", ""));
+            Assert.True(finish.Wait(10000));
+            Assert.Contains("<RESULT>OK</RESULT>", finish.Result);
         }
     }
 }
