@@ -631,6 +631,7 @@ namespace OperaServiceLibrary.VSCA
 
             }
 
+            CurrentState = States.Payment;
             WaitEventResponse response = _dynamicPOI.BeginRead(TransType.Refund, credit.IsManualEntry);
             if (response.Decision == "A" && response.EventType == TransactionEventType.PaymentCard)
             {

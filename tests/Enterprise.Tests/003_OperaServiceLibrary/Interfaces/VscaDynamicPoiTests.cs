@@ -32,6 +32,7 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
         private readonly List<string> _actions = new List<string>();
         private string _eventError;
         private TransactionEventType _paymentEvent = TransactionEventType.PaymentApproved;
+        private bool _noCard;
 
         public VscaDynamicPoiTests()
         {
@@ -84,9 +85,10 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
                         break;
                     case "endPayment": rsp = _t._lane.DispatchEndPayment(Read<EndPaymentRequest>(ctx)); break;
                     case "endTrans": rsp = _t._lane.DispatchEndTrans(Read<EndTransRequest>(ctx)); break;
+                    case "abortFlow": rsp = _t._lane.DispatchAbortFlow(Read<AbortFlowRequest>(ctx)); break;
                     case "beginRead":
                         rsp = _t._lane.DispatchBeginRead(Read<BeginReadRequest>(ctx));
-                        _t._lane.PostEventFromUI(new TransactionEvent(TransactionEventType.PaymentCard, new TransactionEventData { Card = Card }));
+                        if (!_t._noCard) _t._lane.PostEventFromUI(new TransactionEvent(TransactionEventType.PaymentCard, new TransactionEventData { Card = Card }));
                         break;
                     case "beginPayment":
                         var payment = Read<BeginPaymentRequest>(ctx);
@@ -188,6 +190,19 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
             var finish = System.Threading.Tasks.Task.Run(() => Send(register, "SESSION", "FINISH", ""));
             Assert.True(finish.Wait(10000));
             Assert.Contains("<RESULT>OK</RESULT>", finish.Result);
+        }
+
+        // A FINISH while a refund waits for its card aborts the read on the lane.
+        [Fact]
+        public void AFinishDuringARefundsCardReadAbortsTheRead()
+        {
+            var register = StartedRegister();
+            _noCard = true;
+            System.Threading.Tasks.Task.Run(() => Send(register, "PAYMENT", "CREDIT", Amount));
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => { lock (_actions) return _actions.Contains("waitEvent"); }, 10000));
+            Send(register, "SESSION", "FINISH", "");
+            lock (_actions)
+                Assert.Contains("abortFlow", _actions);
         }
     }
 }
