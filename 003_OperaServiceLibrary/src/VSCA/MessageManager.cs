@@ -631,6 +631,7 @@ namespace OperaServiceLibrary.VSCA
 
             }
 
+            CurrentState = States.Payment;
             WaitEventResponse response = _dynamicPOI.BeginRead(TransType.Refund, credit.IsManualEntry);
             if (response.Decision == "A" && response.EventType == TransactionEventType.PaymentCard)
             {
@@ -772,7 +773,18 @@ namespace OperaServiceLibrary.VSCA
             List<WaitEventResponse> waitResponses = _dynamicPOI.BeginPayment(invoice, MerchantRefCode, amount, trxnMode, suppressSignature);
             CurrentState = States.PaymentResults;
 
-            string xml = CreateDpoalsaNiaResponse(pmtResponse, waitResponses);
+            string xml;
+            try
+            {
+                xml = CreateDpoalsaNiaResponse(pmtResponse, waitResponses);
+            }
+            finally
+            {
+                // Results that failed to build, or set no outcome, must not stay in
+                // PaymentResults, where RaiseAbort would wait for ever.
+                if (CurrentState == States.PaymentResults)
+                    CurrentState = States.PaymentDeclineError;
+            }
             // EndPayment runs after the response is built, including any update of the approved
             // amount shown on the device.
             _dynamicPOI.EndPayment();
@@ -808,7 +820,7 @@ namespace OperaServiceLibrary.VSCA
                         // Only an approved financial result is saved as the last payment. Any
                         // event after it clears _newPayment, but _lastPayment has already been
                         // saved.
-                        if (_checkDuplicatePayment)
+                        if (_checkDuplicatePayment && pmtResponse.ResultCode == 4)
                         {
                             _lastPayment.Copy(_newPayment);
                             _lastPayment.response = pmtResponse;

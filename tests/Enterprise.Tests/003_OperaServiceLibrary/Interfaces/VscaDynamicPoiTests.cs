@@ -30,6 +30,9 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
         private readonly FCCServer _poi;
         private readonly int _port = FreePort();
         private readonly List<string> _actions = new List<string>();
+        private string _eventError;
+        private TransactionEventType _paymentEvent = TransactionEventType.PaymentApproved;
+        private bool _noCard;
 
         public VscaDynamicPoiTests()
         {
@@ -75,19 +78,24 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
                 {
                     case "beginTrans": rsp = _t._lane.DispatchBeginTrans(Read<BeginTransRequest>(ctx)); break;
                     case "updateDisplay": rsp = _t._lane.DispatchUpdateDisplay(Read<UpdateDisplayRequest>(ctx)); break;
-                    case "waitEvent": rsp = _t._lane.DispatchWaitEvent(Read<WaitEventRequest>(ctx)); break;
+                    case "waitEvent":
+                        var waited = _t._lane.DispatchWaitEvent(Read<WaitEventRequest>(ctx));
+                        waited.ErrorCode = _t._eventError ?? waited.ErrorCode;
+                        rsp = waited;
+                        break;
                     case "endPayment": rsp = _t._lane.DispatchEndPayment(Read<EndPaymentRequest>(ctx)); break;
                     case "endTrans": rsp = _t._lane.DispatchEndTrans(Read<EndTransRequest>(ctx)); break;
+                    case "abortFlow": rsp = _t._lane.DispatchAbortFlow(Read<AbortFlowRequest>(ctx)); break;
                     case "beginRead":
                         rsp = _t._lane.DispatchBeginRead(Read<BeginReadRequest>(ctx));
-                        _t._lane.PostEventFromUI(new TransactionEvent(TransactionEventType.PaymentCard, new TransactionEventData { Card = Card }));
+                        if (!_t._noCard) _t._lane.PostEventFromUI(new TransactionEvent(TransactionEventType.PaymentCard, new TransactionEventData { Card = Card }));
                         break;
                     case "beginPayment":
                         var payment = Read<BeginPaymentRequest>(ctx);
                         rsp = _t._lane.DispatchBeginPayment(payment);
                         // The gateway's sale is made from the template: it approves the template's amount.
                         var reply = new POSResponse { Decision = "A", ApprovalCode = "AP1234", ApprovedAmount = payment.Template.POSRequest.ChargeAmount ?? 0m, RequestId = "RQ77", TransactionId = "5150", CardType = "visa" };
-                        _t._lane.PostEventFromUI(new TransactionEvent(TransactionEventType.PaymentApproved, new TransactionEventData
+                        _t._lane.PostEventFromUI(new TransactionEvent(_t._paymentEvent, new TransactionEventData
                         {
                             Card = Card,
                             PaymentResponse = new PaymentResponseData { ServerResponse = new ServerResponseData(reply) }
@@ -117,24 +125,35 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
             }
         }
 
-        // Runs once 002 has two one-line mends (another part's folder): POSRequest's
-        // ShouldSerializeReceiptFormat leaves the XmlIgnore'd unspecified format out (writing it
-        // throws), and CreateAcceptResponse sets ErrorCode "0", which VSCA reads as success.
-        [Fact]
-        public void ACaptureReadsTheCardOnTheLaneAndAnswersTheRegisterWithTheApproval()
+        private MessageManager StartedRegister()
         {
             var logger = new WelsaLor.Utilities.Logger(false);
             var register = new MessageManager(logger, "S1", "T1", "1", IPAddress.Parse("10.1.2.3"), new PosResponseMap(logger, null));
             // The register's Direct-POI URL (VSCA.DPOI.URL) points at the lane of this test.
             typeof(MessageManager).GetField("_dynamicPOI", BindingFlags.NonPublic | BindingFlags.Instance)
                 .SetValue(register, new DynamicPoi(logger, "S1", "T1", "1", "VSCA test", "http://127.0.0.1:" + _port + "/poi/"));
+            Assert.Contains("<RESULT>OK</RESULT>", Send(register, "SESSION", "START", "<INVOICE>INV9</INVOICE>"));
+            return register;
+        }
 
-            string started = register.HandleRequest("<TRANSACTION><FUNCTION_TYPE>SESSION</FUNCTION_TYPE><COMMAND>START</COMMAND><COUNTER>1</COUNTER><INVOICE>INV9</INVOICE></TRANSACTION>");
+        private static string Send(MessageManager register, string function, string command, string fields)
+        {
+            string rsp = register.HandleRequest("<TRANSACTION><FUNCTION_TYPE>" + function + "</FUNCTION_TYPE><COMMAND>" + command +
+                "</COMMAND><COUNTER>2</COUNTER>" + fields + "</TRANSACTION>");
             register.RequestComplete();
-            Assert.Contains("<RESULT>OK</RESULT>", started);
+            return rsp;
+        }
 
-            string paid = register.HandleRequest("<TRANSACTION><FUNCTION_TYPE>PAYMENT</FUNCTION_TYPE><COMMAND>CAPTURE</COMMAND><COUNTER>2</COUNTER><TRANS_AMOUNT>12.34</TRANS_AMOUNT></TRANSACTION>");
-            register.RequestComplete();
+        private const string Amount = "<TRANS_AMOUNT>12.34</TRANS_AMOUNT>";
+
+        // Runs once 002 has two one-line mends (another part's folder): POSRequest's
+        // ShouldSerializeReceiptFormat leaves the XmlIgnore'd unspecified format out (writing it
+        // throws), and CreateAcceptResponse sets ErrorCode "0", which VSCA reads as success.
+        [Fact]
+        public void ACaptureReadsTheCardOnTheLaneAndAnswersTheRegisterWithTheApproval()
+        {
+            var register = StartedRegister();
+            string paid = Send(register, "PAYMENT", "CAPTURE", Amount);
             Assert.Contains("<RESULT>CAPTURED</RESULT>", paid);
             Assert.Contains("<RESULT_CODE>4</RESULT_CODE>", paid);
             Assert.Contains("<AUTH_CODE>AP1234</AUTH_CODE>", paid);
@@ -145,6 +164,45 @@ namespace Enterprise.Tests.OperaServiceLibrary.Interfaces
             Assert.Contains("<INVOICE>INV9</INVOICE>", paid);
             lock (_actions)
                 Assert.Equal(new[] { "beginTrans", "updateDisplay", "beginRead", "waitEvent", "beginPayment", "waitEvent" }, _actions.GetRange(0, 6).ToArray());
+        }
+
+        // The lane's answers carry an error code, so the capture is declined; with the duplicate
+        // check on, the same card and amount tried again are paid, not refused as a duplicate.
+        [Fact]
+        public void ACaptureRetriedAfterADeclineIsPaid()
+        {
+            var register = StartedRegister();
+            typeof(MessageManager).GetField("_checkDuplicatePayment", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(register, true);
+            _eventError = "5";
+            Assert.Contains("<RESULT>DECLINED</RESULT>", Send(register, "PAYMENT", "CAPTURE", Amount));
+            _eventError = null;
+            Assert.Contains("<RESULT>CAPTURED</RESULT>", Send(register, "PAYMENT", "CAPTURE", Amount));
+        }
+
+        // The lane has no completeReferral, so building the results of a referral throws; a
+        // FINISH after that still ends the session.
+        [Fact]
+        public void AFinishAfterTheResultsOfAPaymentFailedEndsTheSession()
+        {
+            var register = StartedRegister();
+            _paymentEvent = TransactionEventType.PaymentReferral;
+            Assert.Contains("INTERNAL_ERROR", Send(register, "PAYMENT", "CAPTURE", Amount));
+            var finish = System.Threading.Tasks.Task.Run(() => Send(register, "SESSION", "FINISH", ""));
+            Assert.True(finish.Wait(10000));
+            Assert.Contains("<RESULT>OK</RESULT>", finish.Result);
+        }
+
+        // A FINISH while a refund waits for its card aborts the read on the lane.
+        [Fact]
+        public void AFinishDuringARefundsCardReadAbortsTheRead()
+        {
+            var register = StartedRegister();
+            _noCard = true;
+            System.Threading.Tasks.Task.Run(() => Send(register, "PAYMENT", "CREDIT", Amount));
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => { lock (_actions) return _actions.Contains("waitEvent"); }, 10000));
+            Send(register, "SESSION", "FINISH", "");
+            lock (_actions)
+                Assert.Contains("abortFlow", _actions);
         }
     }
 }
