@@ -261,9 +261,7 @@ namespace LorroTra.Handlers
                                         break;
 
                                     case ResponseType.CHIP_DECLINE_CONTACT:
-                                        // The entry mode is set to Contactless even though the
-                                        // response type names a contact decline.
-                                        paymentState.CardEntryMode = CardEntryMode.ricc;
+                                        paymentState.CardEntryMode = CardEntryMode.icc;
                                         if (transactionData.PaymentOptions.PaymentMode == PaymentMode.Purchase)
                                         {
                                             if (paymentOptions.EnableCardReadEvent)

@@ -131,15 +131,37 @@ namespace Enterprise.Tests.LorroTra
             Assert.Equal(false, result);
         }
 
+        // The driver on the reader stand-in, not attached to a kernel.
+        private static RoamMsrLibDevice NewDevice()
+        {
+            var props = new MsrDeviceProperties { DevicePath = ReaderPath };
+            return new RoamMsrLibDevice(new MsrDeviceCreateParams { DeviceInfo = new EnumeratedDevice(props, new object()), Logger = NullMsrLogger.NullLogger });
+        }
+
         [Fact]
         public void InsertOrSwipePromptLeavesTheSwipeAndChipReadersActive()
         {
-            var props = new MsrDeviceProperties { DevicePath = ReaderPath };
-            var device = new RoamMsrLibDevice(new MsrDeviceCreateParams { DeviceInfo = new EnumeratedDevice(props, new object()), Logger = NullMsrLogger.NullLogger });
+            var device = NewDevice();
 
             new TransactionResponseHandler(device).onProgress(ProgressMessage.DO_INSERT_OR_SWIPE_CARD, "");
 
             Assert.Equal(RoamCardReader.Swipe | RoamCardReader.Contact, device.GetTransactionData().ActiveReaders);
+        }
+
+        [Fact]
+        public void ContactChipDeclineIsRecordedAsAnInsertedChipCard()
+        {
+            var device = NewDevice();
+            TransactionData data = device.GetTransactionData();
+            data.PaymentOptions = new PaymentOptions { PaymentMode = PaymentMode.Purchase };
+            data.PaymentState = new PaymentState();
+
+            new TransactionResponseHandler(device).onResponse(new Dictionary<Parameter, object>
+            {
+                { Parameter.ResponseCode, "Success" }, { Parameter.Command, "START_TRANSACTION" }, { Parameter.ResponseType, "CHIP_DECLINE_CONTACT" },
+            });
+
+            Assert.Equal(CardEntryMode.icc, data.PaymentState.CardEntryMode);
         }
     }
 }
