@@ -1025,11 +1025,10 @@ namespace LorroTra
             var cvmResults = _transactionData.ResponseMap.ContainsKey(Parameter.CVM_RESULTS) ? 
                 _transactionData.ResponseMap[Parameter.CVM_RESULTS]?.ToString() : null;
 
-            // The value is parsed as decimal digits after the first two characters, so "0x02"
-            // becomes 2. byte.Parse throws on hex letters or on values above 255.
+            // The value is hex; its last two digits are the byte read, so "0x02" and "02" give 2.
             if (cvmResults != null && cvmResults.Length > 1)
             {
-                var cvmResult = byte.Parse(cvmResults.Substring(2));
+                var cvmResult = Convert.ToByte(cvmResults.Substring(cvmResults.Length - 2), 16);
                 // Bit value 2 of the parsed number sets the signature flag.
                 _transactionData.SignatureRequired = (cvmResult & 2) == 2;
             }

@@ -163,5 +163,16 @@ namespace Enterprise.Tests.LorroTra
 
             Assert.Equal(CardEntryMode.icc, data.PaymentState.CardEntryMode);
         }
+
+        [Fact]
+        public void HexCvmResultsWithTheSignatureBitAskForASignature()
+        {
+            var device = NewDevice();
+            device.GetTransactionData().ResponseMap = new Dictionary<Parameter, object> { { Parameter.CHIP_DATA, null }, { Parameter.CVM_RESULTS, "0A" } };
+
+            device.DoFinalize();
+
+            Assert.True(device.GetTransactionData().SignatureRequired);
+        }
     }
 }
