@@ -1039,8 +1039,8 @@ namespace LorroTra
             
             if (!string.IsNullOrEmpty(cvmCompletedReason) && cvmCompletedReason.Length > 1)
             {
-                var cvm = cvmCompletedReason.Substring(2);
-                var cvmDeviceCompleted = byte.Parse(cvm);
+                var cvm = cvmCompletedReason.Substring(cvmCompletedReason.Length - 2);
+                var cvmDeviceCompleted = Convert.ToByte(cvm, 16);
                 // Bit 1 forces a signature and bit 8 marks consumer-device verification; for
                 // example, 9 sets both.
                 if ((cvmDeviceCompleted & 1) == 1)

@@ -174,5 +174,16 @@ namespace Enterprise.Tests.LorroTra
 
             Assert.True(device.GetTransactionData().SignatureRequired);
         }
+
+        [Fact]
+        public void HexCvmCompletedReasonWithTheDeviceBitMarksTheConsumerDeviceVerified()
+        {
+            var device = NewDevice();
+            device.GetTransactionData().ResponseMap = new Dictionary<Parameter, object> { { Parameter.CHIP_DATA, null }, { Parameter.CVM_COMPLETED_REASON, "0C" } };
+
+            device.DoFinalize();
+
+            Assert.True(device.GetTransactionData().ConsumerDeviceVerified);
+        }
     }
 }
