@@ -1227,16 +1227,14 @@ namespace LorroTra
                     MsrOperationResult.UserCancel, true);
             }
 
-            f.SignatureRequired = _transactionData.SignatureRequired;
-            f.ConsumerDeviceVerified = _transactionData.ConsumerDeviceVerified;
-
-            // This sets the flag after the event fields have already taken it, so it has no effect
-            // on the event sent below.
             if (_transactionData.PaymentState.CardEntryMode == CardEntryMode.icc ||
                 _transactionData.PaymentState.CardEntryMode == CardEntryMode.swiped)
             {
                 _transactionData.SignatureRequired = true;
             }
+
+            f.SignatureRequired = _transactionData.SignatureRequired;
+            f.ConsumerDeviceVerified = _transactionData.ConsumerDeviceVerified;
             
             OnOperationEvent(f);
             SetOperationComplete();

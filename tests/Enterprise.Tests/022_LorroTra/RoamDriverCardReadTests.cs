@@ -119,6 +119,29 @@ namespace Enterprise.Tests.LorroTra
         }
 
         [Fact]
+        public void ApprovedSwipedPaymentAsksForASignature()
+        {
+            MsrOperationEventArgs done = null;
+            WithReader("serial=RP75012345678\nversion=RP750x 4.2.3\ntrack1=" + Track1 + "\ntrack2=" + Track2 + "\n", reader =>
+            {
+                using (IMsrPaymentOperation op = reader.OpenPaymentOperation(new PaymentOptions { PaymentMode = PaymentMode.Purchase, Amount = 1m, TenderAmount = 1m }))
+                {
+                    op.Event += (s, e) =>
+                    {
+                        if (e.EventType == MsrEventType.Authorize)
+                            e.GetEventCallbacks<IAuthorizeEventCallbacks>().ProcessAuthResponse(new HostResponseData { AuthorizationResult = AuthorizationStatus.OnlineApproval, ApprovedAmount = 1m });
+                        else if (e.EventType == MsrEventType.PaymentComplete)
+                            done = e;
+                    };
+                    op.Begin();
+                    Assert.Equal(MsrOperationRunResult.Complete, op.Run(null, 10000, true));
+                }
+            });
+
+            Assert.True(done.SignatureRequired);
+        }
+
+        [Fact]
         public void FirmwareWriteThatFailsPartwayIsNotReportedAsDone()
         {
             // The stand-in's version report has no boot file entry, so the update throws in its
