@@ -525,8 +525,7 @@ namespace LorroTra
             switch (arg)
             {
                 case string s:
-                    // Only strings ending in ".xml" are accepted, yet the same string is then
-                    // parsed as XML content by LoadXml.
+                    // Only strings ending in ".xml" are accepted; the string names the file to load.
                     if (!s.EndsWith(".xml"))
                     {
                         return false;
@@ -534,7 +533,7 @@ namespace LorroTra
                 
                     //load emv xml document
                     var doc = new XmlDocument();
-                    doc.LoadXml(s);
+                    doc.Load(s);
                 
                     _emvFileData = EmvConfig.UpdateEmvConfig(doc, this, true);
                     break;

@@ -154,11 +154,38 @@ namespace Enterprise.Tests.LorroTra
             Assert.Equal(false, result);
         }
 
+        [Fact]
+        public void EmvSettingsUpdateLoadsTheXmlFileNamed()
+        {
+            var storage = new FolderStorage();
+            var device = NewDevice();
+            device.LocalStorageHelper = new LocalStorageHelper(storage, null, "roam");
+            string file = Path.Combine(storage.Folder, "EMVCONTACT.xml");
+            File.WriteAllText(file, "<tlvtree />");
+
+            Assert.Equal(true, device.Ioctl(RoamIoctls.IOCTL_ROAM_UPDATE_EMV_SETTINGS, file));
+            Directory.Delete(storage.Folder, true);
+        }
+
         // The driver on the reader stand-in, not attached to a kernel.
         private static RoamMsrLibDevice NewDevice()
         {
             var props = new MsrDeviceProperties { DevicePath = ReaderPath };
             return new RoamMsrLibDevice(new MsrDeviceCreateParams { DeviceInfo = new EnumeratedDevice(props, new object()), Logger = NullMsrLogger.NullLogger });
+        }
+
+        // Local storage kept as files in a new temp folder.
+        private sealed class FolderStorage : ILocalStorageService
+        {
+            public readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+
+            public Stream OpenFile(OpenFileParameters p) { return new FileStream(Path.Combine(Folder, p.Path), p.Mode, p.Access); }
+            public KeyValuePair<string, string>[] GetAllLaneConfigSettings(MsrDeviceLane lane) { throw new NotSupportedException(); }
+            public KeyValuePair<string, string>[] GetLaneConfigSettings(MsrDeviceLane lane, string[] keys) { throw new NotSupportedException(); }
+            public void StoreLaneConfigSettings(MsrDeviceLane lane, KeyValuePair<string, string>[] settings) { throw new NotSupportedException(); }
+            public KeyValuePair<string, string>[] GetAllDeviceConfigSettings(string deviceId) { throw new NotSupportedException(); }
+            public KeyValuePair<string, string>[] GetDeviceConfigSettings(string deviceId, string[] keys) { throw new NotSupportedException(); }
+            public void StoreDeviceConfigSettings(string deviceId, KeyValuePair<string, string>[] settings) { throw new NotSupportedException(); }
         }
 
         [Fact]
