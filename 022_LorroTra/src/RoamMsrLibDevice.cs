@@ -1381,16 +1381,17 @@ namespace LorroTra
         {
             try
             {
-                var stream =
+                using (var stream =
                     LocalStorageHelper.OpenFile(new OpenFileParameters
                     {
                         Access = FileAccess.ReadWrite,
                         Mode = FileMode.Create,
                         Path = path
-                    });
-                // The stream is never closed or disposed here.
-                stream.Write(data, 0, data.Length);
-                return true;
+                    }))
+                {
+                    stream.Write(data, 0, data.Length);
+                    return true;
+                }
             }
             catch (Exception e)
             {

@@ -167,6 +167,18 @@ namespace Enterprise.Tests.LorroTra
             Directory.Delete(storage.Folder, true);
         }
 
+        [Fact]
+        public void FileWrittenToLocalStorageHoldsItsDataOnReturn()
+        {
+            var storage = new FolderStorage();
+            var device = NewDevice();
+            device.LocalStorageHelper = new LocalStorageHelper(storage, null, "roam");
+
+            Assert.True(device.LocalStorageHelperWriteFile("config.dat", new byte[] { 1, 2, 3 }));
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(storage.Folder, "config.dat")));
+            Directory.Delete(storage.Folder, true);
+        }
+
         // The driver on the reader stand-in, not attached to a kernel.
         private static RoamMsrLibDevice NewDevice()
         {
