@@ -370,11 +370,11 @@ namespace LorroTra.Handlers
                             case Command.FINALIZE_TRANSACTION:
                                 if (transactionData.CardInserted)
                                 {
-                                    // While a card is still inserted, the cancel command waits for
-                                    // its removal; its reply then reaches the
+                                    // While a card is still inserted, the wait-for-removal command
+                                    // waits for its removal; its reply then reaches the
                                     // READER_CANCEL_TRANSACTION case, which finishes the
                                     // operation.
-                                    _device.SendTransactionCommand(Command.READER_CANCEL_TRANSACTION, null);
+                                    _device.SendTransactionCommand(Command.WaitForCardRemoval, null);
                                 }
                                 else
                                 {

@@ -227,6 +227,22 @@ namespace Enterprise.Tests.LorroTra
         }
 
         [Fact]
+        public void FinalizeWithTheChipCardInsertedCompletesThePaymentOnceTheCardIsRemoved()
+        {
+            var device = NewDevice();
+            TransactionData data = device.GetTransactionData();
+            data.PaymentOptions = new PaymentOptions();
+            data.PaymentState = new PaymentState { CardEntryMode = CardEntryMode.icc };
+            data.CardInserted = true;
+
+            new TransactionResponseHandler(device).onResponse(new Dictionary<Parameter, object> { { Parameter.ResponseCode, "Success" }, { Parameter.Command, "FINALIZE_TRANSACTION" } });
+
+            // Completing a chip payment marks it as needing a signature; the reader answers the
+            // removal wait on its own thread.
+            Assert.True(SpinWait.SpinUntil(() => data.SignatureRequired, 5000));
+        }
+
+        [Fact]
         public void HexCvmResultsWithTheSignatureBitAskForASignature()
         {
             var device = NewDevice();
