@@ -525,8 +525,7 @@ namespace LorroTra
             switch (arg)
             {
                 case string s:
-                    // Only strings ending in ".xml" are accepted, yet the same string is then
-                    // parsed as XML content by LoadXml.
+                    // Only strings ending in ".xml" are accepted; the string names the file to load.
                     if (!s.EndsWith(".xml"))
                     {
                         return false;
@@ -534,7 +533,7 @@ namespace LorroTra
                 
                     //load emv xml document
                     var doc = new XmlDocument();
-                    doc.LoadXml(s);
+                    doc.Load(s);
                 
                     _emvFileData = EmvConfig.UpdateEmvConfig(doc, this, true);
                     break;
@@ -1025,11 +1024,10 @@ namespace LorroTra
             var cvmResults = _transactionData.ResponseMap.ContainsKey(Parameter.CVM_RESULTS) ? 
                 _transactionData.ResponseMap[Parameter.CVM_RESULTS]?.ToString() : null;
 
-            // The value is parsed as decimal digits after the first two characters, so "0x02"
-            // becomes 2. byte.Parse throws on hex letters or on values above 255.
+            // The value is hex; its last two digits are the byte read, so "0x02" and "02" give 2.
             if (cvmResults != null && cvmResults.Length > 1)
             {
-                var cvmResult = byte.Parse(cvmResults.Substring(2));
+                var cvmResult = Convert.ToByte(cvmResults.Substring(cvmResults.Length - 2), 16);
                 // Bit value 2 of the parsed number sets the signature flag.
                 _transactionData.SignatureRequired = (cvmResult & 2) == 2;
             }
@@ -1040,8 +1038,8 @@ namespace LorroTra
             
             if (!string.IsNullOrEmpty(cvmCompletedReason) && cvmCompletedReason.Length > 1)
             {
-                var cvm = cvmCompletedReason.Substring(2);
-                var cvmDeviceCompleted = byte.Parse(cvm);
+                var cvm = cvmCompletedReason.Substring(cvmCompletedReason.Length - 2);
+                var cvmDeviceCompleted = Convert.ToByte(cvm, 16);
                 // Bit 1 forces a signature and bit 8 marks consumer-device verification; for
                 // example, 9 sets both.
                 if ((cvmDeviceCompleted & 1) == 1)
@@ -1228,16 +1226,14 @@ namespace LorroTra
                     MsrOperationResult.UserCancel, true);
             }
 
-            f.SignatureRequired = _transactionData.SignatureRequired;
-            f.ConsumerDeviceVerified = _transactionData.ConsumerDeviceVerified;
-
-            // This sets the flag after the event fields have already taken it, so it has no effect
-            // on the event sent below.
             if (_transactionData.PaymentState.CardEntryMode == CardEntryMode.icc ||
                 _transactionData.PaymentState.CardEntryMode == CardEntryMode.swiped)
             {
                 _transactionData.SignatureRequired = true;
             }
+
+            f.SignatureRequired = _transactionData.SignatureRequired;
+            f.ConsumerDeviceVerified = _transactionData.ConsumerDeviceVerified;
             
             OnOperationEvent(f);
             SetOperationComplete();
@@ -1385,16 +1381,17 @@ namespace LorroTra
         {
             try
             {
-                var stream =
+                using (var stream =
                     LocalStorageHelper.OpenFile(new OpenFileParameters
                     {
                         Access = FileAccess.ReadWrite,
                         Mode = FileMode.Create,
                         Path = path
-                    });
-                // The stream is never closed or disposed here.
-                stream.Write(data, 0, data.Length);
-                return true;
+                    }))
+                {
+                    stream.Write(data, 0, data.Length);
+                    return true;
+                }
             }
             catch (Exception e)
             {

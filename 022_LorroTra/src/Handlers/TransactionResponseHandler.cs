@@ -261,9 +261,7 @@ namespace LorroTra.Handlers
                                         break;
 
                                     case ResponseType.CHIP_DECLINE_CONTACT:
-                                        // The entry mode is set to Contactless even though the
-                                        // response type names a contact decline.
-                                        paymentState.CardEntryMode = CardEntryMode.ricc;
+                                        paymentState.CardEntryMode = CardEntryMode.icc;
                                         if (transactionData.PaymentOptions.PaymentMode == PaymentMode.Purchase)
                                         {
                                             if (paymentOptions.EnableCardReadEvent)
@@ -372,11 +370,11 @@ namespace LorroTra.Handlers
                             case Command.FINALIZE_TRANSACTION:
                                 if (transactionData.CardInserted)
                                 {
-                                    // While a card is still inserted, the cancel command waits for
-                                    // its removal; its reply then reaches the
+                                    // While a card is still inserted, the wait-for-removal command
+                                    // waits for its removal; its reply then reaches the
                                     // READER_CANCEL_TRANSACTION case, which finishes the
                                     // operation.
-                                    _device.SendTransactionCommand(Command.READER_CANCEL_TRANSACTION, null);
+                                    _device.SendTransactionCommand(Command.WaitForCardRemoval, null);
                                 }
                                 else
                                 {

@@ -119,6 +119,29 @@ namespace Enterprise.Tests.LorroTra
         }
 
         [Fact]
+        public void ApprovedSwipedPaymentAsksForASignature()
+        {
+            MsrOperationEventArgs done = null;
+            WithReader("serial=RP75012345678\nversion=RP750x 4.2.3\ntrack1=" + Track1 + "\ntrack2=" + Track2 + "\n", reader =>
+            {
+                using (IMsrPaymentOperation op = reader.OpenPaymentOperation(new PaymentOptions { PaymentMode = PaymentMode.Purchase, Amount = 1m, TenderAmount = 1m }))
+                {
+                    op.Event += (s, e) =>
+                    {
+                        if (e.EventType == MsrEventType.Authorize)
+                            e.GetEventCallbacks<IAuthorizeEventCallbacks>().ProcessAuthResponse(new HostResponseData { AuthorizationResult = AuthorizationStatus.OnlineApproval, ApprovedAmount = 1m });
+                        else if (e.EventType == MsrEventType.PaymentComplete)
+                            done = e;
+                    };
+                    op.Begin();
+                    Assert.Equal(MsrOperationRunResult.Complete, op.Run(null, 10000, true));
+                }
+            });
+
+            Assert.True(done.SignatureRequired);
+        }
+
+        [Fact]
         public void FirmwareWriteThatFailsPartwayIsNotReportedAsDone()
         {
             // The stand-in's version report has no boot file entry, so the update throws in its
@@ -132,14 +155,113 @@ namespace Enterprise.Tests.LorroTra
         }
 
         [Fact]
-        public void InsertOrSwipePromptLeavesTheSwipeAndChipReadersActive()
+        public void EmvSettingsUpdateLoadsTheXmlFileNamed()
+        {
+            var storage = new FolderStorage();
+            var device = NewDevice();
+            device.LocalStorageHelper = new LocalStorageHelper(storage, null, "roam");
+            string file = Path.Combine(storage.Folder, "EMVCONTACT.xml");
+            File.WriteAllText(file, "<tlvtree />");
+
+            Assert.Equal(true, device.Ioctl(RoamIoctls.IOCTL_ROAM_UPDATE_EMV_SETTINGS, file));
+            Directory.Delete(storage.Folder, true);
+        }
+
+        [Fact]
+        public void FileWrittenToLocalStorageHoldsItsDataOnReturn()
+        {
+            var storage = new FolderStorage();
+            var device = NewDevice();
+            device.LocalStorageHelper = new LocalStorageHelper(storage, null, "roam");
+
+            Assert.True(device.LocalStorageHelperWriteFile("config.dat", new byte[] { 1, 2, 3 }));
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(storage.Folder, "config.dat")));
+            Directory.Delete(storage.Folder, true);
+        }
+
+        // The driver on the reader stand-in, not attached to a kernel.
+        private static RoamMsrLibDevice NewDevice()
         {
             var props = new MsrDeviceProperties { DevicePath = ReaderPath };
-            var device = new RoamMsrLibDevice(new MsrDeviceCreateParams { DeviceInfo = new EnumeratedDevice(props, new object()), Logger = NullMsrLogger.NullLogger });
+            return new RoamMsrLibDevice(new MsrDeviceCreateParams { DeviceInfo = new EnumeratedDevice(props, new object()), Logger = NullMsrLogger.NullLogger });
+        }
+
+        // Local storage kept as files in a new temp folder.
+        private sealed class FolderStorage : ILocalStorageService
+        {
+            public readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+
+            public Stream OpenFile(OpenFileParameters p) { return new FileStream(Path.Combine(Folder, p.Path), p.Mode, p.Access); }
+            public KeyValuePair<string, string>[] GetAllLaneConfigSettings(MsrDeviceLane lane) { throw new NotSupportedException(); }
+            public KeyValuePair<string, string>[] GetLaneConfigSettings(MsrDeviceLane lane, string[] keys) { throw new NotSupportedException(); }
+            public void StoreLaneConfigSettings(MsrDeviceLane lane, KeyValuePair<string, string>[] settings) { throw new NotSupportedException(); }
+            public KeyValuePair<string, string>[] GetAllDeviceConfigSettings(string deviceId) { throw new NotSupportedException(); }
+            public KeyValuePair<string, string>[] GetDeviceConfigSettings(string deviceId, string[] keys) { throw new NotSupportedException(); }
+            public void StoreDeviceConfigSettings(string deviceId, KeyValuePair<string, string>[] settings) { throw new NotSupportedException(); }
+        }
+
+        [Fact]
+        public void InsertOrSwipePromptLeavesTheSwipeAndChipReadersActive()
+        {
+            var device = NewDevice();
 
             new TransactionResponseHandler(device).onProgress(ProgressMessage.DO_INSERT_OR_SWIPE_CARD, "");
 
             Assert.Equal(RoamCardReader.Swipe | RoamCardReader.Contact, device.GetTransactionData().ActiveReaders);
+        }
+
+        [Fact]
+        public void ContactChipDeclineIsRecordedAsAnInsertedChipCard()
+        {
+            var device = NewDevice();
+            TransactionData data = device.GetTransactionData();
+            data.PaymentOptions = new PaymentOptions { PaymentMode = PaymentMode.Purchase };
+            data.PaymentState = new PaymentState();
+
+            new TransactionResponseHandler(device).onResponse(new Dictionary<Parameter, object>
+            {
+                { Parameter.ResponseCode, "Success" }, { Parameter.Command, "START_TRANSACTION" }, { Parameter.ResponseType, "CHIP_DECLINE_CONTACT" },
+            });
+
+            Assert.Equal(CardEntryMode.icc, data.PaymentState.CardEntryMode);
+        }
+
+        [Fact]
+        public void FinalizeWithTheChipCardInsertedCompletesThePaymentOnceTheCardIsRemoved()
+        {
+            var device = NewDevice();
+            TransactionData data = device.GetTransactionData();
+            data.PaymentOptions = new PaymentOptions();
+            data.PaymentState = new PaymentState { CardEntryMode = CardEntryMode.icc };
+            data.CardInserted = true;
+
+            new TransactionResponseHandler(device).onResponse(new Dictionary<Parameter, object> { { Parameter.ResponseCode, "Success" }, { Parameter.Command, "FINALIZE_TRANSACTION" } });
+
+            // Completing a chip payment marks it as needing a signature; the reader answers the
+            // removal wait on its own thread.
+            Assert.True(SpinWait.SpinUntil(() => data.SignatureRequired, 5000));
+        }
+
+        [Fact]
+        public void HexCvmResultsWithTheSignatureBitAskForASignature()
+        {
+            var device = NewDevice();
+            device.GetTransactionData().ResponseMap = new Dictionary<Parameter, object> { { Parameter.CHIP_DATA, null }, { Parameter.CVM_RESULTS, "0A" } };
+
+            device.DoFinalize();
+
+            Assert.True(device.GetTransactionData().SignatureRequired);
+        }
+
+        [Fact]
+        public void HexCvmCompletedReasonWithTheDeviceBitMarksTheConsumerDeviceVerified()
+        {
+            var device = NewDevice();
+            device.GetTransactionData().ResponseMap = new Dictionary<Parameter, object> { { Parameter.CHIP_DATA, null }, { Parameter.CVM_COMPLETED_REASON, "0C" } };
+
+            device.DoFinalize();
+
+            Assert.True(device.GetTransactionData().ConsumerDeviceVerified);
         }
     }
 }
