@@ -1,12 +1,13 @@
 namespace RbaLib
 {
     /// <summary>
-    /// How the driver is to treat the host's answer for the transaction in progress.
+    /// How the driver is to treat the host's answer for the transaction in progress. A new
+    /// transaction starts at NotReferral, which is the same value as None: no referral pending.
     /// </summary>
     internal enum ReferralResultAction
     {
         None,
-        NotReferral,
+        NotReferral = None,
         ProcessAuthResponse,
         EmvContactReferral,
     }

@@ -86,6 +86,57 @@ namespace Enterprise.Tests.RbaLib
         }
 
         [Fact]
+        public void HostReferralOnASwipedSaleRaisesTheReferralEventAndItsApprovalCompletesThePayment()
+        {
+            string cards = Path.GetTempFileName();
+            File.WriteAllText(cards, ";4111111111111111=29121010000012300000?\n");
+            var kernel = new MsrLibKernelImpl();
+            kernel.Logger = NullMsrLogger.NullLogger;
+            kernel.RegisterMsrDeviceFactory(new RbaMsrDeviceFactory(kernel));
+            MsrDeviceLane lane = kernel.GetLane(0, true);
+            lane.SetLaneOpen(true);
+            var attached = new ManualResetEvent(false);
+            lane.DeviceAttached += (s, e) => attached.Set();
+            var listener = new NetworkDeviceListener(IPAddress.Loopback, 0, "rba");
+            kernel.RegisterMsrDeviceEnumerator(listener);
+            int port = ((IPEndPoint)listener.LocalEndPoint).Port;
+            var terminal = new Thread(() => global::RbaTerminal.Program.Main(new[] { "127.0.0.1", port.ToString(), "--cards", cards, "--spin-the-bin", "--once" }));
+            terminal.IsBackground = true;
+            terminal.Start();
+            try
+            {
+                Assert.True(attached.WaitOne(60000), "the terminal was not attached");
+                var seen = new List<MsrEventType>();
+                var options = new PaymentOptions { PaymentMode = PaymentMode.Purchase, Amount = 12.34m, TenderAmount = 12.34m, EnableCardReadEvent = true, EnableReferralEvent = true };
+                using (IMsrPaymentOperation op = lane.GetCurrentDevice().OpenPaymentOperation(options))
+                {
+                    op.Event += (s, e) =>
+                    {
+                        if (e.EventType != MsrEventType.DeviceIdle)
+                            lock (seen) seen.Add(e.EventType);
+                        if (e.EventType == MsrEventType.CardRead)
+                            e.GetEventCallbacks<ICardReadEventCallbacks>().UpdatePaymentOptions(options);
+                        else if (e.EventType == MsrEventType.Authorize)
+                            e.GetEventCallbacks<IAuthorizeEventCallbacks>().ProcessAuthResponse(new HostResponseData { AuthorizationResult = AuthorizationStatus.OnlineReferral });
+                        else if (e.EventType == MsrEventType.Referral)
+                            e.GetEventCallbacks<IReferralEventCallbacks>().SetReferralResult(new HostResponseData { AuthorizationResult = AuthorizationStatus.OnlineApproval, ApprovedAmount = 12.34m, ApprovalCode = "654321" });
+                    };
+                    op.Begin();
+                    Assert.Equal(MsrOperationRunResult.Complete, op.Run(null, 60000, true));
+                    Assert.Equal(AuthorizationStatus.OnlineApproval, op.PaymentState.AuthorizationStatus);
+                }
+                Assert.Equal(new[] { MsrEventType.CardRead, MsrEventType.Authorize, MsrEventType.Referral, MsrEventType.PaymentComplete }, seen.ToArray());
+            }
+            finally
+            {
+                kernel.UnregisterMsrDeviceEnumerator(listener);
+                lane.DetachDevice();
+                terminal.Join(5000);
+                File.Delete(cards);
+            }
+        }
+
+        [Fact]
         public void SwipedCardWhoseBinTheCardTypeMapMarksAsChipIsSentBackToTheChipReader()
         {
             // The terminal's card type map (config 14/4) marks BIN 411111 as a chip card ('-').
